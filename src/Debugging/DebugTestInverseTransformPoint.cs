@@ -1,0 +1,25 @@
+using UnityEngine;
+using Utilities_Scripts;
+using static Utilities_Scripts.WorldGlobals;
+
+namespace Debugging
+{
+    public class DebugTestInverseTransformPoint : MonoBehaviour
+    {
+        //Tester class to see what values the different 
+        //variables would get
+        [SerializeField]
+        private PlayerData playerData;
+
+        private void Update()
+        {
+            // Converts this object's world position into latitude/longitude relative to the
+            // assigned playerData; this runs and logs on every frame.
+            WorldCoordinate curCoordinate =
+               TransformUtilities.InverseTransformCoord(
+                   transform.position, playerData);
+            
+            Debug.Log($"Lat: {curCoordinate.latitude}, Long: {curCoordinate.longitude}");
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Has no members; only referenced through InputManager.HidFilter.
+/// </summary>
+public class HidFilter : MonoBehaviour
+{
+}
