@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using ATC;
 
 public class AircraftPerformanceProcessor {
     readonly AircraftPerformance.AircraftPerformanceData performanceData;

@@ -207,8 +207,10 @@ public class Airport {
     /// Listeners of OnActiveRunwaysRedefined are told after every recomputation, including the
     /// early returns inside the core method.
     /// </summary>
-    public void DefineRunwaysFromMetar(CommonData commonData, bool relaxShortRunwayFloorForVfr = false) {
+    public void DefineRunwaysFromMetar(CommonData commonData, bool relaxShortRunwayFloorForVfr = false, bool suppressNoPreferredRunwayError = false) {
         DefineRunwaysFromMetarCore(commonData, relaxShortRunwayFloorForVfr);
+        if (!suppressNoPreferredRunwayError && runways.Count > 0 && !runways.Any(r => r.isActiveDeparture || r.isActiveArrival))
+            EventLogger.LogError($"[AirportOps] {icaoId}: no preferred runway could be chosen");
         OnActiveRunwaysRedefined?.Invoke(this);
     }
     
@@ -2615,7 +2617,7 @@ public class Airport {
         // Assumes an ICAO id of at least two characters.
         areaCode = this.icaoId.Substring(0, 2).ToUpper();
         region = areaCode.StartsWith("K") || areaCode.StartsWith("PH") || areaCode.StartsWith("PA") || areaCode.StartsWith("PG") || areaCode.StartsWith("TJ") || areaCode.StartsWith("TI") ? 
-            Phraseology.US : Phraseology.ICAO;
+            Phraseology.FAA : Phraseology.ICAO;
         usesMetricAltitude = areaCode.StartsWith("Z");
         ApplyRegionVfrDefaults();
     }
@@ -2624,7 +2626,7 @@ public class Airport {
     private void ApplyRegionVfrDefaults() {
         // 7000 in both bounds means not set. Any other value from data is kept.
         if (vfrSquawkBlockMin != 7000 || vfrSquawkBlockMax != 7000) return;
-        if (region == Phraseology.US) {
+        if (region == Phraseology.FAA) {
             vfrSquawkBlockMin = 1200;
             vfrSquawkBlockMax = 1200;
         } else if (areaCode.StartsWith("Y")) {

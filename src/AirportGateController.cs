@@ -48,14 +48,14 @@ public class AirportGateController : MonoBehaviour, IAirportController
     public List<GateDetails> ReturnAllGates()
     {
         return airport.gates
-            .Where(aGate => aGate.gateType != GateDetails.GateType.Dock && aGate.gateType != GateDetails.GateType.Ignore)
+            .Where(aGate => aGate.gateType != GateDetails.GateType.Dock && aGate.gateType != GateDetails.GateType.None)
             .ToList();
     }
 
     public List<GateDetails> ReturnAllGatesIncTrafficParked()
     {
         return airport.gates
-            .Where(aGate => aGate.gateType != GateDetails.GateType.Dock && aGate.gateType != GateDetails.GateType.Ignore 
+            .Where(aGate => aGate.gateType != GateDetails.GateType.Dock && aGate.gateType != GateDetails.GateType.None 
                             && (!aGate.ParkedAircraft || !aGate.ParkedAircraft.IsPlayer && (aGate.ParkedAircraft.AILogicController && aGate.ParkedAircraft.AILogicController.CurrentFlightState == FlightState.Parked)))
             .ToList();
     }
@@ -63,7 +63,7 @@ public class AirportGateController : MonoBehaviour, IAirportController
     public List<GateDetails> ReturnAllAvailableGates()
     {
         return airport.gates
-            .Where(aGate => aGate.gateType != GateDetails.GateType.Dock && aGate.gateType != GateDetails.GateType.Ignore && !aGate.IsOccupied)
+            .Where(aGate => aGate.gateType != GateDetails.GateType.Dock && aGate.gateType != GateDetails.GateType.None && !aGate.IsOccupied)
             .ToList();
     }
     

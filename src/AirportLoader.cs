@@ -349,7 +349,7 @@ public class AirportLoader : MonoBehaviour
             }
             else if (Singleton<ServerCommunicator>.exists && Singleton<ServerCommunicator>.main.IsSimConnected)
             {
-                yield return extractorSim.LoadAirportsAsync(icao, faa, airportData);
+                yield return extractorSim.LoadAirportsAsync(icao, faa, airportData, loadAirportFromFile);
                 // A raw-file-only session stops once the sim data has been fetched, without
                 // building the airport.
                 if (Singleton<ServerCommunicator>.main.loadRawfileOnly) { yield break; }

@@ -5,6 +5,7 @@ using UnityEngine;
 using Newtonsoft.Json;
 using System.Linq;
 using System.Text.RegularExpressions;
+using AirportOperationsCommJSON = AirportOps.AirportOperationsComm;
 
 /// <summary>
 /// Asset holding per-airport runway-use plans, filled from the raw ops JSON and looked up by ICAO

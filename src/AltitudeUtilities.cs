@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using System.Linq;
+using ATC;
 
 /// <summary>
 /// Altitude helpers work in feet unless a name says meters; climb tables are in meters, meters per

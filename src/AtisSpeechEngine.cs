@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using UnityEngine.Networking;
 using System;
 using UnityEngine.Audio;
-using Logger;
 using System.Collections.Generic;
 
 // Note "MonoBehaviour" is a base class used for components which can be assigned to game objects
@@ -148,7 +147,7 @@ public class AtisSpeechEngine : MonoBehaviour
             transmittionTarget = new TransmissionValue();
         // The proxy instance always reports com2 and the main instance com1. Update uses the same
         // split.
-        transmittionTarget.SetValue(broadcastType, isProxy ? SpeechEngine.RadioChannel.com2 : SpeechEngine.RadioChannel.com1);
+        transmittionTarget.SetValue(broadcastType, isProxy ? SpeechEngine.RadioChannel.Com2 : SpeechEngine.RadioChannel.Com1);
 
         // Wait until previous file has finished playing
         while (commonData.LockSpeechFile.Value)
@@ -192,7 +191,7 @@ public class AtisSpeechEngine : MonoBehaviour
             else if (!atisCharacterByIcao.TryGetValue(targetAirport.icaoId, out localVoiceCharacter))
             {
                 // Generate a new voice, cache it by ICAO so regenerations keep the same voice.
-                localVoiceCharacter = commonData.OnControllerVoiceRequest(targetAirport.areaCode, worldCoord, targetAirport.icaoId);
+                localVoiceCharacter = commonData.OnControllerVoiceRequest.Invoke(targetAirport.areaCode, worldCoord, targetAirport.icaoId);
                 // A null voice is not cached, so the next regeneration asks for a voice again.
                 if (localVoiceCharacter != null)
                     atisCharacterByIcao[targetAirport.icaoId] = localVoiceCharacter;

@@ -3,6 +3,7 @@ using UnityEngine;
 using UnityEngine.Serialization;
 
 using RalroFen;
+using ATC;
 
 /// <summary>
 /// Shared asset that every consumer reads through the same instance. All setters are private, so

@@ -65,10 +65,10 @@ public class CommunicationActionPanel : MonoBehaviour
             // Comm1 tuned to a frequency with no controller in range
             bool tunedOutOfRange = currentPilot == null && controller != null && controller.TunedFrequencyOutOfRange;
             CommunicationAction.ActionType displayAction = pilotIsMonitoring
-                ? CommunicationAction.ActionType.Busy
+                ? CommunicationAction.ActionType.MonitorOnly
                 : tunedOutOfRange
                     ? CommunicationAction.ActionType.OutOfRange
-                    : CommunicationAction.ActionType.NoTraffic;
+                    : CommunicationAction.ActionType.NoActions;
             Instantiate(actionDisplayPrefab, actionDisplayHolder).Sync(null, displayAction, 0, 0);
         }
 

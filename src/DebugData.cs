@@ -10,6 +10,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
+using ATC;
 using CPDLC_Relay = CPDLCSystem.CPDLC_Relay;
 using CPDLC_Server = CPDLCSystem.CPDLC_Server;
 using CPDLCMessage = CPDLCSystem.CPDLCMessage;

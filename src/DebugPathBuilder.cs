@@ -1,3 +1,4 @@
+using Pathing;
 using global::Pathing;
 using UnityEngine;
 

@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using TTS;
+using ATC;
+using TrafficAI;
 
 [System.Serializable]
 public class FlightPlan
@@ -975,7 +976,7 @@ public class FlightPlan
         // In the Global region, a SID with restrictions that reach above 5000 ft starts the climb
         // at its lowest restriction, capped at cruise. Otherwise the initial climb is the
         // elevation plus 4000 ft, rounded.
-        if (departureAirport.region == Region.Global)
+        if (departureAirport.region == Phraseology.ICAO)
         {
             if (this.planHasSid && this.assignedSid.HasAltitudeRestrictions && maxAltNeededInFeet > 5000)
             {

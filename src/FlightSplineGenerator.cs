@@ -5,11 +5,13 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.Splines;
+using ATC;
 using Random     = UnityEngine.Random;
 using Spline     = UnityEngine.Splines.Spline;
 using Unity.Mathematics;
 using FlightPoint = FlightSplineGenerator.FlightPoint;
 using Debugging.Performance;
+using Interpolators = UnityEngine.Splines.Interpolators;
 
 public static class FlightSplineGenerator
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AircraftPerformance;
+using ATC;
 using UnityEngine;
 
 [CreateAssetMenu(menuName = "TorriLio/Player Data Asset")]

@@ -1,7 +1,5 @@
 using System.Linq;
 using Pathing;
-using Pathing.RouteResult;
-using Reservations;
 using TrafficAI;
 using UnityEngine;
 

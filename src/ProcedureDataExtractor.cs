@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using WebSocketSharp;
+using ATC;
 
 
 /// <summary>

@@ -1,6 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
-using static SpeechEngine;
+using SpeechEngine;
 
 //A scriptable object to store a speech recognition result.
 //Has full fidelity with the input processing, keeps track of the full details of a transcription result, and ensures backwards compatibility with the old speech transcription system.

@@ -1,6 +1,4 @@
 using System;
-using CommonUtils.Coordinates;
-using CycloneGames.Logger;
 using Pathing;
 using UnityEngine;
 

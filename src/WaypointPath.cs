@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq; 
 using UnityEngine;
+using ATC;
 
 /// <summary>
 /// Route for one aircraft. WaypointIndex is the start of the segment being flown, so the aircraft

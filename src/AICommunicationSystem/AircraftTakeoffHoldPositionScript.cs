@@ -39,7 +39,7 @@ namespace AICommunicationSystem
 
             if (TargetAircraft.IsPlayer && !skipCallsign)
             {
-                EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(orderImportance: true);
+                EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(true);
                 // currentScript is this same object, so setting skipCallsign also changes this
                 // instance. When the verify script pushes it back, the check is skipped and the
                 // loop does not repeat.

@@ -1,5 +1,4 @@
 using AICommunicationSystem;
-using Pilots;
 using UnityEngine;
 
 namespace AICommunicationSystem

@@ -5,11 +5,11 @@ using System.Threading.Tasks;
 using Debugging.Performance;
 using RalroFen;
 using CPDLCSystem;
-using CPDLCSystem.CPDLCMessage;
-using TerrainManagement;
+using static CPDLCSystem.CPDLCMessage;
 using UnityEngine;
 using Speech;
 using FrequencyManagement;
+using ATC;
 
 namespace AICommunicationSystem
 {

@@ -329,7 +329,7 @@ namespace AICommunicationSystem
             }
 
             // Force cleanup if AI is no longer communicating (prevents stuck flags)
-            if (atcAI.State == ControllerAI.ControllerAiState.NotCommunicating)
+            if (atcAI.State != ControllerAI.AIState.Communicating)
             {
                 MarkTrafficCommunicationComplete();
                 // Sets isInitialized false without CommunicationComplete; the AI's own state
@@ -508,7 +508,7 @@ namespace AICommunicationSystem
                         thisComm,
                         atcAI,
                         CommunicatingAircraft,
-                        evaluators, false, false);
+                        evaluators, false, thisComm.suppressAutoRespond);
                 }
             }
             else if (nextComm is TrafficCommunication)

@@ -1,7 +1,6 @@
 using AICommunicationSystem;
 using System.Collections.Generic;
 using UnityEngine;
-using Pilots;
 
 namespace AICommunicationSystem
 {
@@ -48,7 +47,7 @@ namespace AICommunicationSystem
             action = pilotComm.NewAction(TargetAircraft, commonData, affirmative, true, affirmative + ", " + callsignText + ".",  affirmative + ", " + callsignSpoken + ".");
             // Standalone: one matching keyword is enough to select this reply. The grade value is
             // the callsign number, so the answer is tied to this aircraft.
-            evaluator = action.parseEntry.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Standalone);
+            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
             evaluator.NewKeyword(keyword: "affirmative", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
             evaluator.NewKeyword(keyword: "affirm", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
             evaluator.NewKeyword(keyword: "afirm", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
@@ -64,7 +63,7 @@ namespace AICommunicationSystem
 
             // The negative reply has no follow-up script, so the request ends here.
             action = pilotComm.NewAction(TargetAircraft, commonData, "Negative", true, "Negative, " + callsignText + ".", "Negative, " + callsignSpoken + ".");
-            evaluator = action.parseEntry.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Standalone);
+            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
             evaluator.NewKeyword(keyword: "disrgard", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
             evaluator.NewKeyword(keyword: "negative", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
             evaluator.NewKeyword(keyword: "no", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);

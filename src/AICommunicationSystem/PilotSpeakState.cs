@@ -197,6 +197,7 @@ namespace AICommunicationSystem
 				{
 					AtcCommunication retryComm = new AtcCommunication();
 					retryComm.terminateScriptOnAtcExit = false;
+					retryComm.suppressAutoRespond = suppressAutoRespondFromCommunicator;
 					// A one-off controller prompt built from the failed evaluators. It reuses the
 					// same failed list, which the next PilotSpeakState receives.
 					retryComm.transmission.textSpeakPhrases.Add(playAction.parseEntry.ReturnResponsePhrase(failedEvaluators));

@@ -1,5 +1,4 @@
 using AICommunicationSystem;
-using Pilots;
 using System.Linq;
 
 namespace AICommunicationSystem
@@ -34,7 +33,7 @@ namespace AICommunicationSystem
 
                 // Join: the matched icing-type word is kept and appended to the parsed text.
                 // "rhyme" covers how speech recognition may transcribe "rime".
-                evaluator = evalComm1.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Join);
+                evaluator = evalComm1.NewEvaluator(true, 0, "", ElementAppendRule.Join);
                 evaluator.NewKeyword(keyword: "rime", rule: KeywordParseRule.Exact, gradeValue: "");
                 evaluator.NewKeyword(keyword: "rhyme", rule: KeywordParseRule.Exact, gradeValue: "");
                 evaluator.NewKeyword(keyword: "clear", rule: KeywordParseRule.Exact, gradeValue: "");
@@ -43,7 +42,7 @@ namespace AICommunicationSystem
                 evaluator.pushScriptOnFailure = new IcingPirepSayTypeScript(TargetAircraft, this.ControllerAI, false);
 
                 // This intensity list has no "extreme", unlike the turbulence lists.
-                evaluator = evalComm1.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Join);
+                evaluator = evalComm1.NewEvaluator(true, 0, "", ElementAppendRule.Join);
                 evaluator.NewKeyword(keyword: "light", rule: KeywordParseRule.Exact, gradeValue: "");
                 evaluator.NewKeyword(keyword: "moderate", rule: KeywordParseRule.Exact, gradeValue: "");
                 evaluator.NewKeyword(keyword: "heavy", rule: KeywordParseRule.Exact, gradeValue: "");
@@ -95,7 +94,7 @@ namespace AICommunicationSystem
                 // Separate evaluator communications grade type and intensity on later
                 // transmissions, each with its own follow-up on failure.
                 EvaluatorCommunication evalComm1 = returningScript.NewEvaluatorCommunication(true);
-                evaluator = evalComm1.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Join);
+                evaluator = evalComm1.NewEvaluator(true, 0, "", ElementAppendRule.Join);
                 evaluator.NewKeyword(keyword: "rime", rule: KeywordParseRule.Exact, gradeValue: "");
                 evaluator.NewKeyword(keyword: "rhyme", rule: KeywordParseRule.Exact, gradeValue: "");
                 evaluator.NewKeyword(keyword: "clear", rule: KeywordParseRule.Exact, gradeValue: "");
@@ -103,7 +102,7 @@ namespace AICommunicationSystem
                 evaluator.pushScriptOnFailure = new IcingPirepSayTypeScript(TargetAircraft, this.ControllerAI, false);
 
                 evalComm1 = returningScript.NewEvaluatorCommunication(true);
-                evaluator = evalComm1.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Join);
+                evaluator = evalComm1.NewEvaluator(true, 0, "", ElementAppendRule.Join);
                 evaluator.NewKeyword(keyword: "light", rule: KeywordParseRule.Exact, gradeValue: "");
                 evaluator.NewKeyword(keyword: "moderate", rule: KeywordParseRule.Exact, gradeValue: "");
                 evaluator.NewKeyword(keyword: "heavy", rule: KeywordParseRule.Exact, gradeValue: "");
@@ -144,22 +143,22 @@ namespace AICommunicationSystem
 
                 // Each option is Standalone, so a single matching word selects that intensity.
                 action = pilotComm.NewAction(TargetAircraft, commonData, "Light", true, "Light icing, " + callsignText + ".", "Light icing, " + callsignSpoken + ".");
-                evaluator = action.parseEntry.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Standalone);
+                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
                 evaluator.NewKeyword(keyword: "light", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
                 evaluator.NewKeyword(keyword: "lite", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
                 // "lite" and "while" are accepted as transcriptions of "light".
                 evaluator.NewKeyword(keyword: "while", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
 
                 action = pilotComm.NewAction(TargetAircraft, commonData, "Moderate", true, "Moderate icing, " + callsignText + ".", "Moderate icing, " + callsignSpoken + ".");
-                evaluator = action.parseEntry.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Standalone);
+                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
                 evaluator.NewKeyword(keyword: "moderate", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
               
                 action = pilotComm.NewAction(TargetAircraft, commonData, "Heavy", true, "Heavy icing, " + callsignText + ".", "Heavy icing, " + callsignSpoken + ".");
-                evaluator = action.parseEntry.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Standalone);
+                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
                 evaluator.NewKeyword(keyword: "heavy", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
                 
                 action = pilotComm.NewAction(TargetAircraft, commonData, "Severe", true, "Severe icing, " + callsignText + ".", "Severe icing, " + callsignSpoken + ".");
-                evaluator = action.parseEntry.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Standalone);
+                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
                 evaluator.NewKeyword(keyword: "severe", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
 
             atcComm = returningScript.NewAtcCommunication();
@@ -197,23 +196,23 @@ namespace AICommunicationSystem
                 pilotComm = returningScript.NewPilotCommunication();
 
                 action = pilotComm.NewAction(TargetAircraft, commonData, "Rime", true, "Rime icing, " + callsignText + ".", "Rime icing, " + callsignSpoken + ".");
-                evaluator = action.parseEntry.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Standalone);
+                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
                 evaluator.NewKeyword(keyword: "rime", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
                 // "rhyme" is accepted as a transcription of "rime".
                 evaluator.NewKeyword(keyword: "rhyme", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
 
                 action = pilotComm.NewAction(TargetAircraft, commonData, "Clear", true, "Clear icing, " + callsignText + ".", "Clear icing, " + callsignSpoken + ".");
-                evaluator = action.parseEntry.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Standalone);
+                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
                 evaluator.NewKeyword(keyword: "clear", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
                 
                 action = pilotComm.NewAction(TargetAircraft, commonData, "Mixed", true, "Mixed icing, " + callsignText + ".", "Mixed icing, " + callsignSpoken + ".");
-                evaluator = action.parseEntry.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Standalone);
+                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
                 evaluator.NewKeyword(keyword: "mixed", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
 
                 // Intensity is graded after the type reply. A missing intensity starts the
                 // intensity follow-up.
                 EvaluatorCommunication evalComm1 = returningScript.NewEvaluatorCommunication(true);
-                evaluator = evalComm1.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Join);
+                evaluator = evalComm1.NewEvaluator(true, 0, "", ElementAppendRule.Join);
                 evaluator.NewKeyword(keyword: "light", rule: KeywordParseRule.Exact, gradeValue: "");
                 evaluator.NewKeyword(keyword: "moderate", rule: KeywordParseRule.Exact, gradeValue: "");
                 evaluator.NewKeyword(keyword: "heavy", rule: KeywordParseRule.Exact, gradeValue: "");
@@ -251,7 +250,7 @@ namespace AICommunicationSystem
                     evaluator.NewKeyword(keyword: callsignNumber ?? "", rule: KeywordParseRule.CallsignExactNumeric, gradeValue: "");
                     evaluator.pushScriptOnFailure = new TurbulencePirepSayCallsignScript(TargetAircraft, this.ControllerAI, false);
 
-                    evaluator = evalComm1.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Join);
+                    evaluator = evalComm1.NewEvaluator(true, 0, "", ElementAppendRule.Join);
                     evaluator.NewKeyword(keyword: "light", rule: KeywordParseRule.Exact, gradeValue: "");
                     evaluator.NewKeyword(keyword: "moderate", rule: KeywordParseRule.Exact, gradeValue: "");
                     evaluator.NewKeyword(keyword: "heavy", rule: KeywordParseRule.Exact, gradeValue: "");
@@ -263,7 +262,7 @@ namespace AICommunicationSystem
                 // A second evaluator communication looks only for "extreme". On a match it pushes
                 // the verify-and-assist exchange.
                 evalComm1 = returningScript.NewEvaluatorCommunication(true);
-                    evaluator = evalComm1.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Join);
+                    evaluator = evalComm1.NewEvaluator(true, 0, "", ElementAppendRule.Join);
                     evaluator.NewKeyword(keyword: "extreme", rule: KeywordParseRule.Exact, gradeValue: "");
                     // pushScriptOnSuccess is used here, so the follow-up runs only when the
                     // keyword is found.
@@ -307,7 +306,7 @@ namespace AICommunicationSystem
                 evaluator.atcResponse.NewPhrase("Aircraft reporting PIREP say callsign.");
 
                 EvaluatorCommunication evalComm1 = returningScript.NewEvaluatorCommunication(true);
-                evaluator = evalComm1.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Join);
+                evaluator = evalComm1.NewEvaluator(true, 0, "", ElementAppendRule.Join);
                 evaluator.NewKeyword(keyword: "light", rule: KeywordParseRule.Exact, gradeValue: "");
                 evaluator.NewKeyword(keyword: "moderate", rule: KeywordParseRule.Exact, gradeValue: "");
                 evaluator.NewKeyword(keyword: "heavy", rule: KeywordParseRule.Exact, gradeValue: "");
@@ -318,7 +317,7 @@ namespace AICommunicationSystem
             // This extreme check has the same pattern as the one in the turbulence entry script,
             // so both paths lead to the same verification.
             evalComm1 = returningScript.NewEvaluatorCommunication(true);
-            evaluator = evalComm1.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Join);
+            evaluator = evalComm1.NewEvaluator(true, 0, "", ElementAppendRule.Join);
             evaluator.NewKeyword(keyword: "extreme", rule: KeywordParseRule.Exact, gradeValue: "");
             evaluator.pushScriptOnSuccess = new TurbulencePirepExtremeScript(TargetAircraft, this.ControllerAI, false);
 
@@ -352,26 +351,26 @@ namespace AICommunicationSystem
                 pilotComm = returningScript.NewPilotCommunication();
 
                 action = pilotComm.NewAction(TargetAircraft, commonData, "Light", true, "Light turbulence, " + callsignText + ".", "Light turbulence, " + callsignSpoken + ".");
-                evaluator = action.parseEntry.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Standalone);
+                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
                 evaluator.NewKeyword(keyword: "light", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
                 evaluator.NewKeyword(keyword: "lite", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
                 // "lite" and "while" are accepted as transcriptions of "light".
                 evaluator.NewKeyword(keyword: "while", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
 
                 action = pilotComm.NewAction(TargetAircraft, commonData, "Moderate", true, "Moderate turbulence, " + callsignText + ".", "Moderate turbulence, " + callsignSpoken + ".");
-                evaluator = action.parseEntry.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Standalone);
+                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
                 evaluator.NewKeyword(keyword: "moderate", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
 
                 action = pilotComm.NewAction(TargetAircraft, commonData, "Heavy", true, "Heavy turbulence, " + callsignText + ".", "Heavy turbulence, " + callsignSpoken + ".");
-                evaluator = action.parseEntry.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Standalone);
+                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
                 evaluator.NewKeyword(keyword: "heavy", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
 
                 action = pilotComm.NewAction(TargetAircraft, commonData, "Severe", true, "Severe turbulence, " + callsignText + ".", "Severe turbulence, " + callsignSpoken + ".");
-                evaluator = action.parseEntry.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Standalone);
+                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
                 evaluator.NewKeyword(keyword: "severe", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
 
                 action = pilotComm.NewAction(TargetAircraft, commonData, "Extreme", true, "Extreme turbulence, " + callsignText + ".", "Extreme turbulence, " + callsignSpoken + ".");
-                evaluator = action.parseEntry.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Standalone);
+                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
                 evaluator.NewKeyword(keyword: "extreme", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
                 // Only the extreme reply pushes a follow-up script.
                 action.pushScriptOnSuccess = new TurbulencePirepExtremeScript(TargetAircraft, this.ControllerAI, false);
@@ -407,7 +406,7 @@ namespace AICommunicationSystem
                 // The ICAO region uses "Affirm". Other regions use "Affirmative".
                 string affirmative = this.ControllerAI.Region == Phraseology.ICAO ? "Affirm" : "Affirmative";
                 action = pilotComm.NewAction(TargetAircraft, commonData, affirmative, true, affirmative + ", " + callsignText + ".",  affirmative + ", " + callsignSpoken + ".");
-                evaluator = action.parseEntry.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Standalone);
+                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
                 evaluator.NewKeyword(keyword: "affirmative", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
                 evaluator.NewKeyword(keyword: "affirm", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
                 evaluator.NewKeyword(keyword: "afirm", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
@@ -419,7 +418,7 @@ namespace AICommunicationSystem
                 action.pushScriptOnSuccess = new TurbulencePirepExtremeAffirmitiveScript(TargetAircraft, this.ControllerAI, false);
 
                 action = pilotComm.NewAction(TargetAircraft, commonData, "Negative", true, "Negative, " + callsignText + ".", "Negative, " + callsignSpoken + ".");
-                evaluator = action.parseEntry.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Standalone);
+                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
                 evaluator.NewKeyword(keyword: "negative", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
                 evaluator.NewKeyword(keyword: "no", rule: KeywordParseRule.Exact, gradeValue: callsignNumber);
 
@@ -483,7 +482,7 @@ namespace AICommunicationSystem
             // and changes nothing.
             if (string.IsNullOrEmpty(requestedAltitude) || !int.TryParse(requestedAltitude, out int parsedFL))
             {
-                Utility.EventLogger.Log($"[CPDLC] Could not parse altitude from message: '{requestRaw}'", true);
+                EventLogger.Log($"[CPDLC] Could not parse altitude from message: '{requestRaw}'", true);
 
                 returningCPDLCScript.AddCPDLCMessageToScript(
                     "UNABLE: ALTITUDE PARSE ERROR",
@@ -503,7 +502,7 @@ namespace AICommunicationSystem
             // feet.
             if (RequestAltitudeChangeParseAltitude.QueryOperativeAltitudeTooLow(requestedAltitude))
             {
-                Utility.EventLogger.Log($"[CPDLC] Altitude request rejected — invalid altitude '{requestedAltitude}'", true);
+                EventLogger.Log($"[CPDLC] Altitude request rejected — invalid altitude '{requestedAltitude}'", true);
 
                 returningCPDLCScript.AddCPDLCMessageToScript(
                     "UNABLE: ALTITUDE INVALID",
@@ -516,7 +515,7 @@ namespace AICommunicationSystem
             // changed.
             if (RequestAltitudeChangeParseAltitude.QueryWithinOperativeAltitude(requestedAltitudeFt))
             {
-                Utility.EventLogger.Log($"[CPDLC] Altitude request rejected — already at FL{requestedAltitude}", true);
+                EventLogger.Log($"[CPDLC] Altitude request rejected — already at FL{requestedAltitude}", true);
 
                 returningCPDLCScript.AddCPDLCMessageToScript(
                     "UNABLE: ALREADY AT ALTITUDE",
@@ -587,7 +586,7 @@ namespace AICommunicationSystem
             //2.2 ALTITUDE IDENTIFIER
 
             // 1. SEPERATE EVALUATOR FOR HANDLING THE NUMERIC FORMATS & ALTITUDE TEXTS.
-            this.evaluator = evaluatorCommunication.NewEvaluator(evaluateBool: true, passingGrade: 0, text: "", append: ElementAppendRule.Join);
+            this.evaluator = evaluatorCommunication.NewEvaluator(true, 0, "", ElementAppendRule.Join);
             // Numeric formats of 3, 4 and 5 digits are accepted, for example "350" for a flight
             // level or "5000" and "12000" in feet. The words are kept and joined to the parsed
             // text.

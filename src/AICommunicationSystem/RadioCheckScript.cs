@@ -20,7 +20,7 @@ namespace AICommunicationSystem
 
             // The evaluator joins its keyword onto the rest of the parse and asks for a higher
             // lexicon level.
-            evaluator = script.NewEvaluatorCommunication(false).NewEvaluator(requestHigherLexiconLevel: true, addAtStart: "", joinRule: ElementAppendRule.Join);
+            evaluator = script.NewEvaluatorCommunication(false).NewEvaluator(true, 0, "", ElementAppendRule.Join);
             // A null callsign number is replaced with an empty keyword so that NewKeyword always
             // gets a string.
             evaluator.NewKeyword(callsignNumber ?? "", KeywordParseRule.CallsignExactNumeric);

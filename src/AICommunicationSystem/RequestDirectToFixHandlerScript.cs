@@ -136,7 +136,7 @@ namespace AICommunicationSystem
             evaluator.NewKeyword("a firm", KeywordParseRule.Exact, callsignNumber);
             evaluator.NewKeyword("roger", KeywordParseRule.Exact, callsignNumber);
             evaluator.NewKeyword("yes", KeywordParseRule.Exact, callsignNumber);
-            evaluator.NewKeyword("direct " + requestFix.nameId, KeywordParseRule.Exact, spokenWord: "direct " + requestFix.nameSpoken);
+            evaluator.NewKeyword("direct " + requestFix.nameId, KeywordParseRule.Exact, alternateKeyword: "direct " + requestFix.nameSpoken);
 
             evaluator.atcResponse.NewPhrase(
                 $"{callsignText}, I didn't get that, say again confirmation direct {requestFix.nameId}.",

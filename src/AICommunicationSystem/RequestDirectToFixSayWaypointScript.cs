@@ -89,9 +89,9 @@ namespace AICommunicationSystem
                 evaluator = action.parseEntry.NewEvaluator();
             }
 
-            // With orderImportance set, "cancel" is evaluated first. Anything else, including a
-            // fix name, falls to the evaluator script, which reads the cached transcription.
-            EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(orderImportance: true);
+            // Evaluated on the cached transcription: "cancel" is checked first. Anything else,
+            // including a fix name, falls to the evaluator script, which reads it as well.
+            EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(true);
             evaluator = evalComm.NewEvaluator(appendRule:ElementAppendRule.Join);
             evaluator.NewKeyword("cancel", KeywordParseRule.Exact);
 

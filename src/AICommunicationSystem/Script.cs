@@ -18,10 +18,11 @@ namespace AICommunicationSystem
         {
             OnScriptComplete = onScriptComplete;
         }
-        public EvaluatorCommunication NewEvaluatorCommunication(bool evaluateCachedTranscription)
+        public EvaluatorCommunication NewEvaluatorCommunication(bool evaluateCachedTranscription = false, bool suppressAutoRespond = false)
         {
             EvaluatorCommunication newEval = new EvaluatorCommunication();
             newEval.evaluateCachedTranscription = evaluateCachedTranscription;
+            newEval.suppressAutoRespond = suppressAutoRespond;
             communications.Add(newEval);
             return newEval;
         }
@@ -29,17 +30,19 @@ namespace AICommunicationSystem
         /// By default, ATC and pilot communications keep the script going when ATC exits. Generic
         /// player communications default to ending it.
         /// </summary>
-        public AtcCommunication NewAtcCommunication(bool terminateOnExit = false)
+        public AtcCommunication NewAtcCommunication(bool terminateOnExit = false, bool suppressAutoRespond = false)
         {
             AtcCommunication newAtc = new AtcCommunication();
             newAtc.terminateScriptOnAtcExit = terminateOnExit;
+            newAtc.suppressAutoRespond = suppressAutoRespond;
             communications.Add(newAtc);
             return newAtc;
         }
-        public PilotCommunication NewPilotCommunication(bool terminateOnExit = false)
+        public PilotCommunication NewPilotCommunication(bool terminateOnExit = false, bool suppressAutoRespond = false)
         {
             PilotCommunication newPilot = new PilotCommunication();
             newPilot.terminateScriptOnAtcExit = terminateOnExit;
+            newPilot.suppressAutoRespond = suppressAutoRespond;
             communications.Add(newPilot);
             return newPilot;
         }
@@ -77,6 +80,11 @@ namespace AICommunicationSystem
     {
         public bool terminateScriptOnAtcExit;
         public bool isRepeat;
+        /// <summary>
+        /// On a pilot communication, its reply is not spoken automatically. On any other
+        /// communication, the pilot communication that follows it is not.
+        /// </summary>
+        public bool suppressAutoRespond;
     }
 
     [Serializable]
@@ -127,7 +135,6 @@ namespace AICommunicationSystem
         public float lastCommRepeatTime = 18f;
         public int maxFailureCountOverride = -1;
         public bool passAndCacheIfNoActionsFound;
-        public bool suppressAutoRespond;
 
         public bool HasActions => playerActions.Count > 0;
 
@@ -371,9 +378,13 @@ namespace AICommunicationSystem
         public Transmission atcResponse = new Transmission();
         public ScriptGenerator pushScriptOnFailure;
         public ScriptGenerator pushScriptOnSuccess;
-        public void NewKeyword(string keyword, KeywordParseRule rule, string excludeString = "", string alternateKeyword = "")
+        /// <summary>
+        /// gradeValue is the number a NumericFormat keyword must not be graded on (the callsign
+        /// number, so it is not taken for the value read back).
+        /// </summary>
+        public void NewKeyword(string keyword, KeywordParseRule rule = KeywordParseRule.Exact, string gradeValue = "", string alternateKeyword = "")
         {
-            var newKeyword = new ParseKeyword(keyword, rule, excludeString, alternateKeyword);
+            var newKeyword = new ParseKeyword(keyword, rule, gradeValue, alternateKeyword);
             keywords.Add(newKeyword);
         }
         public List<string> ReturnKeywordsStrings()

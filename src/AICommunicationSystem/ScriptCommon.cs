@@ -144,7 +144,7 @@ namespace AICommunicationSystem
                     return string.Empty;
 
             var signoffList = new List<string>();
-            if (region == Phraseology.American)
+            if (region == Phraseology.FAA)
             {
                 signoffList.Add(", take care");
                 signoffList.Add(", see you");
@@ -529,7 +529,7 @@ namespace AICommunicationSystem
                 // Without a flight plan, the transition altitude defaults to 18000 ft for American
                 // phrasing and 5000 ft otherwise.
                 if (flags.hasFlightPlan) transitionAltitude = aircraft.ReturnClosestAirport().transitionLevel;
-                else transitionAltitude = region == Phraseology.American ? 18000 : 5000;
+                else transitionAltitude = region == Phraseology.FAA ? 18000 : 5000;
 
                 string climbDescendWith = ReturnClimbDescendFromAssignedAlt(aircraft, region, sayContinueInstruction);
                 var assignedAltParsed = StringUtilities.ReturnAltitudeDynamic(flags.assignedAltitude, transitionAltitude, region, out bool isBelowFL, false, isMetricAltitude);
@@ -712,7 +712,7 @@ namespace AICommunicationSystem
             {
                 verb = isClimbing ? "continue climb to" : "continue descent to";
             }
-            else if (region == Phraseology.American)
+            else if (region == Phraseology.FAA)
             {
                 int vertToggle = Random.Range(0, 2);
                 if (vertToggle == 0)

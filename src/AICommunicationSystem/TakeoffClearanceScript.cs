@@ -128,7 +128,7 @@ namespace AICommunicationSystem
 			{
 				// Only USA phraseology says "RNAV to" on a parallel runway. Other regions use the
 				// plain runway clearance.
-				if (region == Phraseology.USA)
+				if (region == Phraseology.FAA)
 					RNavWithParallel(ref script);
 				else
 					RNavNoParallel(ref script);

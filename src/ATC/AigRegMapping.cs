@@ -3,7 +3,6 @@ namespace ATC
     using System.Collections.Generic;
     using System.Linq;
     using Newtonsoft.Json;
-    using Shared;
     using UnityEngine;
 
     [System.Serializable]

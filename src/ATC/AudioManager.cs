@@ -1,7 +1,6 @@
 namespace ATC
 {
     using System.Collections.Generic;
-    using Shared;
     using UnityEngine;
     using UnityEngine.Audio;
 

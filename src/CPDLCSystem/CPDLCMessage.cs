@@ -332,7 +332,7 @@ namespace CPDLCSystem
 
             if (airport == null || string.IsNullOrEmpty(atis)) return "";
             
-            if (phraseology == Phraseology.USA)
+            if (phraseology == Phraseology.FAA)
                 return "INFORMATION " + atis + " CURRENT";
 
             if (phraseology == Phraseology.ICAO)

@@ -1,5 +1,4 @@
 using UnityEngine;
-using VoxelBusters.NativePlugins;
 
 namespace ControllerVoices
 {

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
-using Arinc424.Records;
 using Navigraph;
 using Newtonsoft.Json;
 using TrafficAI;
-using TrafficAI.Procedures;
 using UnityEngine;
 
 namespace Debugging

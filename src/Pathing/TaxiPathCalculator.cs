@@ -1,5 +1,4 @@
 using Debugging.Performance;
-using Settings;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using CallaTia.DateTimeHelpers;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -48,7 +47,7 @@ namespace RalroFen
             PlayerData playerData = commonData.PlayerData;
 
             string corePrompt = CorePrompt;
-            if (controller.Region == Phraseology.US)
+            if (controller.Region == Phraseology.FAA)
             {
                 // This only works while CorePrompt contains the exact quoted text 'decimal'.
                 // Rewording that sentence silently disables the US wording.
@@ -222,7 +221,7 @@ namespace RalroFen
                     var region = playerAircraft.AircraftData.Region;
                     // Ramp keeps its label in every region. A gate is called "Gate" in the US
                     // region and "Stand" elsewhere.
-                    string gateLabel = gate.gateType == GateDetails.GateType.Ramp ? "Ramp" : (region == Phraseology.US ? "Gate" : "Stand");
+                    string gateLabel = gate.gateType == GateDetails.GateType.Ramp ? "Ramp" : (region == Phraseology.FAA ? "Gate" : "Stand");
                     string number = gate.gateNumber.ToString();
                     string suffix = gate.gateSuffix;
                     // "NONE" marks a missing suffix. Clearing it leaves a trailing space, which is
@@ -232,7 +231,7 @@ namespace RalroFen
                 }
             }
 
-            string gateWord = playerAircraft.AircraftData.Region == Phraseology.US ? "Gate" : "Stand";
+            string gateWord = playerAircraft.AircraftData.Region == Phraseology.FAA ? "Gate" : "Stand";
             string assignedGateText = !string.IsNullOrEmpty(flags.assignedGate?.TextSpeakGateName.text)
                 ? $"The flight has been assigned arrival {gateWord} {flags.assignedGate.TextSpeakGateName.text}.\n"
                 : $"The flight has no {gateWord} assigned.\n";

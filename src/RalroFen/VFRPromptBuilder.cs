@@ -1,4 +1,3 @@
-using CallaTia.DateTimeHelpers;
 using System.Text;
 using UnityEngine;
 

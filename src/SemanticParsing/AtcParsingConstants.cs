@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace SemanticParsing
 {
@@ -198,6 +199,79 @@ namespace SemanticParsing
 
             letter = null;
             return false;
+        }
+
+        /// <summary>
+        /// Looks a spoken number word up in NumberWordToDigit, homophones included, so "niner"
+        /// gives "9" and "twenty" gives "20". "hundred" and "thousand" are scale words, not
+        /// digits, and give false.
+        /// </summary>
+        public static bool TryGetDigit(string word, out string digit)
+        {
+            if (!string.IsNullOrEmpty(word) &&
+                NumberWordToDigit.TryGetValue(word, out digit) &&
+                (digit.Length == 1 || digit[0] != '0'))
+            {
+                return true;
+            }
+
+            digit = null;
+            return false;
+        }
+
+        /// <summary>
+        /// Replaces number words with digits and joins each run of consecutive numbers into one
+        /// group: "american one zero zero" gives "american 100", "two thousand" gives "2000". A
+        /// tens word takes a following ones digit ("twenty five" gives "25"). Other words are kept
+        /// as they are.
+        /// </summary>
+        public static string ConvertNumberWordsToDigits(string input)
+        {
+            if (string.IsNullOrEmpty(input))
+                return string.Empty;
+
+            string[] words = input.Split(new[] { ' ', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+            var result = new List<string>();
+            var run = new System.Text.StringBuilder();
+            bool lastWasTens = false;
+
+            foreach (string word in words)
+            {
+                string bare = word.Trim(',', '.', '?', '!', ';', ':');
+                string digits = null;
+
+                if (bare.Length > 0 && bare.All(char.IsDigit))
+                    digits = bare;
+                else if (NumberWordToDigit.TryGetValue(bare, out string mapped))
+                    digits = mapped;
+
+                if (digits == null)
+                {
+                    if (run.Length > 0)
+                    {
+                        result.Add(run.ToString());
+                        run.Clear();
+                    }
+                    result.Add(word);
+                    lastWasTens = false;
+                    continue;
+                }
+
+                if (lastWasTens && digits.Length == 1 && digits != "0")
+                {
+                    run[run.Length - 1] = digits[0];
+                    lastWasTens = false;
+                    continue;
+                }
+
+                run.Append(digits);
+                lastWasTens = digits.Length == 2 && digits[1] == '0' && digits[0] != '0' && digits[0] != '1';
+            }
+
+            if (run.Length > 0)
+                result.Add(run.ToString());
+
+            return string.Join(" ", result);
         }
 
         /// <summary>

@@ -119,6 +119,121 @@ namespace SemanticParsing
         }
 
         /// <summary>
+        /// Frequencies spoken as words: "one two one point five" or "one one eight decimal seven
+        /// five" give 121.5 and 118.75. The last three (then two) digits before "point" or
+        /// "decimal" are the whole part, so leading callsign digits are ignored. After a frequency
+        /// word such as "contact", a run of four to six digits with no separator is split as in
+        /// the concatenated pass.
+        /// </summary>
+        private List<SemanticToken> ExtractFrequenciesFromWords(string transcription)
+        {
+            var tokens = new List<SemanticToken>();
+            if (string.IsNullOrEmpty(transcription))
+                return tokens;
+
+            string[] words = SplitIntoWords(transcription);
+
+            // Reads consecutive number words from start; a tens word takes a following ones digit.
+            int ReadDigits(int start, out string digits)
+            {
+                var builder = new System.Text.StringBuilder();
+                int j = start;
+                bool lastWasTens = false;
+                for (; j < words.Length; j++)
+                {
+                    string lower = words[j].ToLower();
+                    string value;
+                    if (lower.All(char.IsDigit))
+                        value = lower;
+                    else if (!AtcParsingConstants.TryGetDigit(lower, out value))
+                        break;
+
+                    if (lastWasTens && value.Length == 1 && value != "0")
+                    {
+                        builder[builder.Length - 1] = value[0];
+                        lastWasTens = false;
+                        continue;
+                    }
+
+                    builder.Append(value);
+                    lastWasTens = value.Length == 2 && value[1] == '0' && value[0] != '1';
+                }
+                digits = builder.ToString();
+                return j - start;
+            }
+
+            bool indicatorSeen = false;
+            int i = 0;
+            while (i < words.Length)
+            {
+                string word = words[i].ToLower();
+                int wholeCount = ReadDigits(i, out string wholeDigits);
+                if (wholeCount == 0)
+                {
+                    if (word != "point" && word != "decimal" && AtcParsingConstants.FrequencyIndicators.Contains(word))
+                        indicatorSeen = true;
+                    i++;
+                    continue;
+                }
+
+                int next = i + wholeCount;
+                string separator = next < words.Length ? words[next].ToLower() : null;
+                if ((separator == "point" || separator == "decimal") && next + 1 < words.Length)
+                {
+                    int decimalCount = ReadDigits(next + 1, out string decimalDigits);
+                    if (decimalCount > 0)
+                    {
+                        if (decimalDigits.Length > 3)
+                            decimalDigits = decimalDigits.Substring(0, 3);
+
+                        (string whole, string decimal_, bool expanded)? normalized = null;
+                        foreach (int length in new[] { 3, 2 })
+                        {
+                            if (wholeDigits.Length < length)
+                                continue;
+                            normalized = ExpandFrequencyShorthand(wholeDigits.Substring(wholeDigits.Length - length), decimalDigits);
+                            if (normalized.HasValue)
+                                break;
+                        }
+
+                        if (normalized.HasValue)
+                        {
+                            int used = wholeCount + 1 + decimalCount;
+                            tokens.Add(new SemanticToken
+                            {
+                                Type = TokenType.Frequency,
+                                RawText = string.Join(" ", words, i, used),
+                                NormalizedValue = FormatFrequency(normalized.Value.whole, normalized.Value.decimal_),
+                                Confidence = normalized.Value.expanded ? 0.85f : 0.9f
+                            });
+                            i += used;
+                            continue;
+                        }
+                    }
+                }
+
+                if (indicatorSeen && wholeDigits.Length >= 4 && wholeDigits.Length <= 6)
+                {
+                    var parsed = TryParseConcatenatedFrequency(wholeDigits);
+                    if (parsed.HasValue)
+                    {
+                        tokens.Add(new SemanticToken
+                        {
+                            Type = TokenType.Frequency,
+                            RawText = string.Join(" ", words, i, wholeCount),
+                            NormalizedValue = parsed.Value.value,
+                            Confidence = parsed.Value.confidence * 0.9f
+                        });
+                    }
+                }
+
+                i += wholeCount;
+            }
+
+            return tokens;
+        }
+
+        /// <summary>
         /// Tries decimal lengths from shortest upward and returns the first split with a valid
         /// whole part. "1215": "121"/"5" gives 121.5. Concatenated matches get lower confidence
         /// than separated ones.

@@ -12,6 +12,137 @@ namespace SemanticParsing
     public partial class NumericNormalizer
     {
         /// <summary>
+        /// Extracts and normalizes all altitudes from text
+        /// </summary>
+        public List<SemanticToken> ExtractAltitudes(string transcription)
+        {
+            if (string.IsNullOrEmpty(transcription))
+                return new List<SemanticToken>();
+
+            var tokens = new List<SemanticToken>();
+            var words = SplitIntoWords(transcription);
+
+            for (int i = 0; i < words.Length; i++)
+            {
+                var word = words[i].ToLower();
+
+                // "to" and "for" are also digit homophones; as filler words they never start an
+                // altitude, so "descend to four thousand" gives 4000 and not 24000.
+                if (AtcParsingConstants.FilterWords.Contains(word))
+                    continue;
+
+                // Flight levels: "flight level three five zero", "FL 350" or "FL350" give "FL350".
+                int levelStart = -1;
+                if (word == "flight" && i + 1 < words.Length && words[i + 1].ToLower() == "level")
+                    levelStart = i + 2;
+                else if (word == "fl" || word == "level")
+                    levelStart = i + 1;
+
+                string levelDigits = null;
+                int levelConsumed = 0;
+                if (levelStart >= 0)
+                {
+                    // Flight levels are read digit by digit ("three five zero"); "hundred"
+                    // appends two zeros ("one hundred" gives 100).
+                    var levelBuilder = new StringBuilder();
+                    int k = levelStart;
+                    for (; k < words.Length && levelBuilder.Length < 3; k++)
+                    {
+                        var part = words[k].ToLower();
+                        if (part.All(char.IsDigit))
+                            levelBuilder.Append(part);
+                        else if (part == "hundred" && levelBuilder.Length > 0)
+                            levelBuilder.Append("00");
+                        else if (AtcParsingConstants.TryGetDigit(part, out var levelDigit) && levelDigit.Length == 1)
+                            levelBuilder.Append(levelDigit);
+                        else
+                            break;
+                    }
+
+                    if (levelBuilder.Length > 0)
+                    {
+                        levelDigits = levelBuilder.ToString();
+                        levelConsumed = k - i;
+                    }
+                }
+                else if (word.Length > 2 && word.StartsWith("fl") && word.Substring(2).All(char.IsDigit))
+                {
+                    levelDigits = word.Substring(2);
+                    levelConsumed = 1;
+                }
+
+                if (levelDigits != null)
+                {
+                    if (int.TryParse(levelDigits, out int level) && level >= 1 && level <= 999)
+                    {
+                        tokens.Add(new SemanticToken
+                        {
+                            Type = TokenType.Altitude,
+                            RawText = string.Join(" ", words, i, levelConsumed),
+                            NormalizedValue = "FL" + level.ToString("D3"),
+                            Confidence = 1.0f
+                        });
+                        i += levelConsumed - 1;
+                    }
+                    continue;
+                }
+
+                // "altitude" announces the number that follows it.
+                if (word == "altitude")
+                {
+                    var indicated = TryParseAltitude(words, i);
+                    if (indicated.token != null)
+                    {
+                        tokens.Add(indicated.token);
+                        i += indicated.consumed - 1;
+                    }
+                    continue;
+                }
+
+                // Other indicator words ("feet", "thousand"...) only ever follow a number.
+                if (AtcParsingConstants.AltitudeIndicators.Contains(word))
+                    continue;
+
+                var direct = TryParseAltitudeFromNumber(words, i);
+                if (direct.token != null)
+                {
+                    tokens.Add(direct.token);
+                    i += direct.consumed - 1;
+                    continue;
+                }
+
+                // The number parser takes "thousand" and "hundred" in itself, so "climb five
+                // thousand" ends with no unit word left over; the scale word still marks it as an
+                // altitude.
+                var spoken = ParseNumericValue(words, i);
+                if (spoken.value != null && spoken.consumed > 1)
+                {
+                    bool scaled = false;
+                    for (int k = i; k < i + spoken.consumed; k++)
+                    {
+                        var part = words[k].ToLower();
+                        if (part == "thousand" || part == "hundred")
+                            scaled = true;
+                    }
+
+                    if (scaled)
+                    {
+                        tokens.Add(new SemanticToken
+                        {
+                            Type = TokenType.Altitude,
+                            RawText = string.Join(" ", words, i, spoken.consumed),
+                            NormalizedValue = spoken.value,
+                            Confidence = 0.9f
+                        });
+                        i += spoken.consumed - 1;
+                    }
+                }
+            }
+
+            return tokens;
+        }
+
+        /// <summary>
         /// Extracts and normalizes all headings from text
         /// </summary>
         public List<SemanticToken> ExtractHeadings(string transcription)
@@ -277,6 +408,73 @@ namespace SemanticParsing
                 Type = TokenType.Heading,
                 RawText = string.Join(" ", rawText),
                 NormalizedValue = result.value,
+                Confidence = 1.0f
+            };
+
+            return (token, consumed);
+        }
+
+        /// <summary>
+        /// Tries to parse squawk code after its indicator (e.g., "squawk one two zero zero")
+        /// </summary>
+        private (SemanticToken token, int consumed) TryParseSquawk(string[] words, int startIndex)
+        {
+            if (startIndex >= words.Length) return (null, 0);
+
+            var rawText = new List<string> { words[startIndex] };
+            int consumed = 1;
+
+            // Optional "code" after the indicator
+            if (startIndex + consumed < words.Length && words[startIndex + consumed].ToLower() == "code")
+            {
+                rawText.Add(words[startIndex + consumed]);
+                consumed++;
+            }
+
+            // Digits are read one word at a time until four are collected; "seven seven hundred"
+            // appends "00" and gives 7700, "seven thousand" gives 7000.
+            var builder = new StringBuilder();
+            while (startIndex + consumed < words.Length && builder.Length < 4)
+            {
+                var word = words[startIndex + consumed].ToLower();
+                string digits;
+
+                if (word.All(char.IsDigit))
+                    digits = word;
+                else if (word == "hundred" && builder.Length > 0)
+                    digits = "00";
+                else if (word == "thousand" && builder.Length > 0)
+                    digits = "000";
+                else if (AtcParsingConstants.TryGetDigit(word, out var digit))
+                    digits = digit;
+                else
+                    break;
+
+                // "seventy seven hundred": a tens word takes the ones digit that follows it.
+                if (digits.Length == 2 && digits[1] == '0' && digits[0] != '1' &&
+                    startIndex + consumed + 1 < words.Length &&
+                    AtcParsingConstants.TryGetDigit(words[startIndex + consumed + 1].ToLower(), out var ones) &&
+                    ones.Length == 1 && ones != "0")
+                {
+                    digits = digits[0] + ones;
+                    rawText.Add(words[startIndex + consumed]);
+                    consumed++;
+                }
+
+                builder.Append(digits);
+                rawText.Add(words[startIndex + consumed]);
+                consumed++;
+            }
+
+            // A transponder code has exactly four digits.
+            if (builder.Length != 4)
+                return (null, 0);
+
+            var token = new SemanticToken
+            {
+                Type = TokenType.Squawk,
+                RawText = string.Join(" ", rawText),
+                NormalizedValue = builder.ToString(),
                 Confidence = 1.0f
             };
 

@@ -125,6 +125,87 @@ namespace SemanticParsing
             return result;
         }
 
+        /// <summary>
+        /// A taxiway is a letter, spoken phonetically ("bravo") or written ("B"), with an optional
+        /// number of up to three digits after it: "alpha one two" and "A12" both give "A12".
+        /// Filler words end the number, so "alpha to" stays "A".
+        /// </summary>
+        private (SemanticToken token, int consumed) TryParseTaxiway(string[] words, int startIndex)
+        {
+            if (startIndex >= words.Length)
+                return (null, 0);
+
+            string first = words[startIndex];
+            string letter;
+            string number = string.Empty;
+
+            if (!AtcParsingConstants.TryGetLetter(first, out letter))
+            {
+                // Written form: one letter and one or two digits, e.g. "B12"
+                if (first.Length >= 2 && first.Length <= 3 && char.IsLetter(first[0]) &&
+                    first.Skip(1).All(char.IsDigit))
+                {
+                    return (new SemanticToken
+                    {
+                        Type = TokenType.Taxiway,
+                        RawText = first,
+                        NormalizedValue = first.ToUpper(),
+                        Confidence = 1.0f
+                    }, 1);
+                }
+
+                return (null, 0);
+            }
+
+            var rawText = new List<string> { first };
+            int consumed = 1;
+            bool lastWasTens = false;
+
+            while (startIndex + consumed < words.Length && (number.Length < 3 || lastWasTens))
+            {
+                string word = words[startIndex + consumed];
+                string lower = word.ToLower();
+                string digits;
+
+                if (AtcParsingConstants.FilterWords.Contains(lower))
+                    break;
+
+                if (lower.All(char.IsDigit))
+                    digits = lower;
+                else if (!AtcParsingConstants.TryGetDigit(lower, out digits))
+                    break;
+
+                if (lastWasTens && digits.Length == 1 && digits != "0")
+                {
+                    // "twenty one" gives 21, not 201
+                    number = number.Substring(0, number.Length - 1) + digits;
+                    lastWasTens = false;
+                }
+                else if (number.Length + digits.Length > 3)
+                {
+                    break;
+                }
+                else
+                {
+                    number += digits;
+                    lastWasTens = digits.Length == 2 && digits[1] == '0' && digits[0] != '1';
+                }
+
+                rawText.Add(word);
+                consumed++;
+            }
+
+            var token = new SemanticToken
+            {
+                Type = TokenType.Taxiway,
+                RawText = string.Join(" ", rawText),
+                NormalizedValue = letter + number,
+                Confidence = 1.0f
+            };
+
+            return (token, consumed);
+        }
+
         private List<SemanticToken> TryDecomposeCompoundWord(string word)
         {
             // A letter/digit split is tried first, e.g. "B12" becomes ["B", "12"]. Only if it

@@ -5,8 +5,8 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Newtonsoft.Json;
 using UnityEngine;
-using RuntimeSetsExtension;
 using UnityEngine.Splines;
+using ATC;
 
 namespace TrafficAI
 {

@@ -1,5 +1,4 @@
 using AICommunicationSystem.IFR;
-using AircraftAnnunciations;
 using System.Collections.Generic;
 using System.Linq;
 using Pathing;

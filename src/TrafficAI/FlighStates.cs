@@ -188,7 +188,7 @@ namespace TrafficAI
             // tuned.
             if (!FlightPlanningUtilities.SetFlightPhase(aircraft, FlightState.Cruise, logicController.CommonData))
             {
-                EventLogger.Log($"[Traffic] Aircraft {aircraft.name} was unable to set their flight state. Removing aircraft.", debug: true);
+                EventLogger.Log($"[Traffic] Aircraft {aircraft.name} was unable to set their flight state. Removing aircraft.", isDebug: true);
                 aircraft.Remove(true);
                 return;
             }
@@ -253,7 +253,7 @@ namespace TrafficAI
         {
             if (!FlightPlanningUtilities.SetFlightPhase(aircraft, FlightState.Descend, logicController.CommonData))
             {
-                EventLogger.Log($"[Traffic] Aircraft {aircraft.name} was unable to set their flight state. Removing aircraft.", debug: true);
+                EventLogger.Log($"[Traffic] Aircraft {aircraft.name} was unable to set their flight state. Removing aircraft.", isDebug: true);
                 aircraft.Remove(true);
                 return;
             }
@@ -376,7 +376,7 @@ namespace TrafficAI
             if (!airportData.AirportsByIcao.TryGetValue(destinationIcao, out Airport destinationAirport)
                 || !destinationAirport.runwaysById.ContainsKey(aircraft.FlightPlan.planDestRunway))
             {
-                EventLogger.Log($"[Traffic] {aircraft.name} could not resolve arrival runway {aircraft.FlightPlan.planDestRunway} at {destinationIcao} (airport reloading?). Removing aircraft.", debug: true);
+                EventLogger.Log($"[Traffic] {aircraft.name} could not resolve arrival runway {aircraft.FlightPlan.planDestRunway} at {destinationIcao} (airport reloading?). Removing aircraft.", isDebug: true);
                 aircraft.Remove(true);
                 return;
             }
@@ -385,7 +385,7 @@ namespace TrafficAI
 
             if (!FlightPlanningUtilities.SetFlightPhase(aircraft, FlightState.Land, logicController.CommonData))
             {
-                EventLogger.Log($"[Traffic] Aircraft {aircraft.name} was unable to set their flight state. Removing aircraft.", debug: true);
+                EventLogger.Log($"[Traffic] Aircraft {aircraft.name} was unable to set their flight state. Removing aircraft.", isDebug: true);
                 aircraft.Remove(true);
                 return;
             }

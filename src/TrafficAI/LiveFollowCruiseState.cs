@@ -1,5 +1,4 @@
 using System;
-using FlightSim3D.Scripts;
 using AICommunicationSystem;
 using AICommunicationSystem.IFR;
 using UnityEngine;

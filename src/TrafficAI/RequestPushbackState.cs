@@ -1,5 +1,4 @@
 using AICommunicationSystem.IFR;
-using AircraftAnnunciations;
 using UnityEngine;
 using UnityEngine.Splines;
 

@@ -1,5 +1,4 @@
 using AICommunicationSystem.IFR;
-using TrafficInjector.Procedures.Inbounds;
 using UnityEngine;
 
 namespace TrafficAI

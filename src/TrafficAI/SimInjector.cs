@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Debugging.Performance;
 using Unity.Profiling;
 using UnityEngine;
+using ATC;
 
 namespace TrafficAI {
     /// <summary>

@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using MapServer;
 using Navigraph;
 using Newtonsoft.Json;
 using Unity.Mathematics;

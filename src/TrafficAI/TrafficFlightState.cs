@@ -2,6 +2,7 @@ using Debugging.Performance;
 using System;
 using UnityEngine;
 using System.Linq;
+using AICommunicationSystem.IFR;
 
 namespace TrafficAI
 {

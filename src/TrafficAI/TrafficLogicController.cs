@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
 using AICommunicationSystem;
-using Core;
 using Debugging.Performance;
 using FrequencyManagement;
-using Input;
 using Pathing;
-using Rendering.Map;
-using Toolbox;
 using Unity.Profiling;
 using UnityEngine;
 using static AICommunicationSystem.ControllerAI;

@@ -6,8 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using TrafficAI.Networking;
 using UnityEngine;
+using ATC;
 
 namespace TrafficAI
 {
@@ -106,16 +106,16 @@ namespace TrafficAI
                 {
                     switch (modelPriorityValue.ModelPriorities[i])
                     {
-                        case (int)ModelPriorityValue.PriorityModels.FSL:
+                        case (int)ModelPriorityValue.ModelMatchingPriorityService.FSLTL:
                             ModelOrdering[i] = ModelAuthor.FSLTL;
                             break;
-                        case (int)ModelPriorityValue.PriorityModels.AIG:
+                        case (int)ModelPriorityValue.ModelMatchingPriorityService.AIG:
                             ModelOrdering[i] = ModelAuthor.AIG;
                             break;
-                        case (int)ModelPriorityValue.PriorityModels.JustFlight:
+                        case (int)ModelPriorityValue.ModelMatchingPriorityService.FSTraffic:
                             ModelOrdering[i] = ModelAuthor.JF;
                             break;
-                        case (int)ModelPriorityValue.PriorityModels.BravoATG:
+                        case (int)ModelPriorityValue.ModelMatchingPriorityService.BravoATG:
                             ModelOrdering[i] = ModelAuthor.BravoATG;
                             break;
                     }

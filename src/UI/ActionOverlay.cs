@@ -1,5 +1,4 @@
 using Speech;
-using Traffic;
 using UnityEngine;
 
 /// <summary>

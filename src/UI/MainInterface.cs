@@ -13,15 +13,13 @@ using CPDLCSystem;
 using SpeechEngine;
 using TMPro;
 using UI.TaxiMap;
-using UI.HowToFly;
-using UI.Audio;
 using UnityEngine;
 using UnityEngine.Networking;
 using Navigraph;
 using UnityEngine.UI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PrettyBytes;
+using ATC;
 
 
 namespace UI

@@ -6,10 +6,9 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
-using Vapor;
 
 using static SpeechEngine.SpeechGenerator;
-using static ControllerVoices;
+using ControllerVoices;
 
 namespace UI
 { 

@@ -1,7 +1,6 @@
 using Pathing;
 using System.Collections.Generic;
 using UnityEngine;
-using Core.Logging;
 
 namespace VectorInstructions
 {

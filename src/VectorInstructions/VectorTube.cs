@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Airports.WaypointAndPath;
 using UnityEngine;
 
 namespace VectorInstructions

@@ -1,11 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
-using PlayerScripts;
 using System.Linq;
 
-using AICommunicationSystem.AircraftComms;
-using AICommunicationSystem.ATC;
-using AICommunicationSystem.Scripts;
 
 using VectorInstructions;
 

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using AISpeechTextSystem;
-using PropertyData;
 using UnityEngine;
 using VectorInstructions;
-using PositionUtilities = PropertyData.PositionUtilities;
 
 namespace AICommunicationSystem.IFR
 {

@@ -1,4 +1,3 @@
-using static AICommunicationSystem.AICommsUtils;
 using UnityEngine;
 
 namespace AICommunicationSystem.IFR

@@ -1,4 +1,3 @@
-using static AICommunicationSystem.AICommsUtils;
 
 namespace AICommunicationSystem.IFR
 {

@@ -1,5 +1,4 @@
 using UnityEngine;
-using static AICommunicationSystem.AICommsUtils;
 
 namespace AICommunicationSystem.IFR
 {

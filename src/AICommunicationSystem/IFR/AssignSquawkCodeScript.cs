@@ -26,7 +26,7 @@ namespace AICommunicationSystem.IFR
             atcComm.infoBoxItemData.NewInfoBoxItem("Squawk", t_squawkCode);
 
             pilotComm = script.NewPilotCommunication();
-            action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.acknowledgeInstruction, isCancelable: true);
+            action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.acknowledgeInstruction, true);
 
             // ICAO-region pilots get an extra phrasing option. Both phrases are added, so ICAO has
             // two readbacks and other regions have one.

@@ -17,7 +17,7 @@ namespace AICommunicationSystem.IFR
             if (atcAI.Airport == null) return (false, null, null);
             if (atcAI.Airport.airportInstance == null) return (false, null, null);
             if (!atcAI.Airport.airportInstance.NewAtisReady) return (false, null, null);
-            if (atcAI.CommonData.SpeechState.State != CommSpeechToTextState.State.None) return (false, null, null);
+            if (atcAI.CommonData.SpeechState.State != Speech.SpeechInputState.None) return (false, null, null);
             if (!atcAI.IsPlayerRegistered) return (false, null, null);
 
             // A cycle that is not relevant is still consumed, so it is never broadcast later.

@@ -32,7 +32,7 @@ namespace AICommunicationSystem.IFR
 
                 // The handoff waits while any request is pending or speech recognition is active,
                 // so a transmission is never interrupted.
-                if (atcAI.PendingRequests.Count > 0 || atcAI.CommonData.SpeechState.State != SpeechRecognitionState.Stopped)
+                if (atcAI.PendingRequests.Count > 0 || atcAI.CommonData.SpeechState.State != Speech.SpeechInputState.None)
                 {
                     continue;
                 }

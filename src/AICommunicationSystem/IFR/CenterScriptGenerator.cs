@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using RadioCommunication;
 using UnityEngine;
 
 namespace AICommunicationSystem.IFR

@@ -20,7 +20,7 @@ namespace AICommunicationSystem.IFR
                                            $"{callsignSpoken}, check transponder, no Mode Charlie indication.");
 
             pilotComm = script.NewPilotCommunication();
-            action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.acknowledgeInstruction, isCancelable: true);
+            action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.acknowledgeInstruction, true);
 
             action.transmission.NewPhrase($"Checking transponder, {callsignText}.",
                                           $"Checking transponder, {callsignSpoken}.");

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Unity.Mathematics;
 using UnityEngine;
-using static ScriptCommon;
+using static AICommunicationSystem.ScriptCommon;
 
 namespace AICommunicationSystem.IFR
 {

@@ -1,5 +1,5 @@
 using UnityEngine;
-using static ScriptCommon;
+using static AICommunicationSystem.ScriptCommon;
 
 namespace AICommunicationSystem.IFR
 {

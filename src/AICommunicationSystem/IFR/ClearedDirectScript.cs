@@ -1,7 +1,7 @@
 using System;
 using Unity.Mathematics;
 using UnityEngine;
-using static ScriptCommon;
+using static AICommunicationSystem.ScriptCommon;
 
 namespace AICommunicationSystem.IFR
 {
@@ -33,9 +33,9 @@ namespace AICommunicationSystem.IFR
         /// The datalink version always names the fix and requires a response, even when
         /// excludeSayingFix hides the fix in the voice message.
         /// </summary>
-        public override CPDLCSystem.CPDLCScript GenerateCpdlcScript()
+        public override CPDLCScript GenerateCpdlcScript()
         {
-            CPDLCSystem.CPDLCScript cpdlcTransmission = new();
+            CPDLCScript cpdlcTransmission = new();
 
             cpdlcTransmission.AddCPDLCMessageToScript("CLEARED DIRECT " + tsFix.text.ToUpper(), CPDLCSystem.CPDLCHeader.ResponseRequired.R);
             return cpdlcTransmission;

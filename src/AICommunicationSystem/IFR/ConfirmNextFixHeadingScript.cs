@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using static ScriptCommon;
+using static AICommunicationSystem.ScriptCommon;
 
 namespace AICommunicationSystem.IFR
 {
@@ -35,7 +35,7 @@ namespace AICommunicationSystem.IFR
             // step.
             if (TargetAircraft.IsPlayer && !skipCallsign)
             {
-                EvaluatorCommunication checkCallsign = commScript.NewEvaluatorCommunication(on: true);
+                EvaluatorCommunication checkCallsign = commScript.NewEvaluatorCommunication(true);
                 checkCallsign.pushScriptOnStart =
                     new GenericVerifyCallsignEvaluatorScript(TargetAircraft, ControllerAI, IsProxy, this, new TextSpeakPhrase(string.Empty));    
             }
@@ -88,7 +88,7 @@ namespace AICommunicationSystem.IFR
                         commonData, ScriptCommon.acknowledgeInstruction, true, string.Empty, string.Empty);
                     action.transmission.NewPhrase(StringUtilities.CapitalizeFirstInSentence(genericPhraseAck) + ", " + callsignText + ".",
                         StringUtilities.CapitalizeFirstInSentence(genericPhraseAck) + ", " + callsignSpoken + ".");
-                    action.parseEntry.NewEvaluator(on: true, 0).passOnAnyResponse = true;
+                    action.parseEntry.NewEvaluator(true, 0).passOnAnyResponse = true;
                     return commScript;
                 }
                 string waypointId = waypointPath.CurrentWaypoint.nameId;
@@ -114,7 +114,7 @@ namespace AICommunicationSystem.IFR
                 action.transmission.NewPhrase(StringUtilities.CapitalizeFirstInSentence(genericPhraseAck) + ", direct to " + waypointId + tsNextWp.text + ", " + callsignText + ".",
                     StringUtilities.CapitalizeFirstInSentence(genericPhraseAck) + ", direct to " + waypointSpoken + tsNextWp.speak + ", " + callsignSpoken + ".");  
                 // This is a confirmation rather than a clearance, so any reply passes.
-                action.parseEntry.NewEvaluator(on: true, 0).passOnAnyResponse = true;
+                action.parseEntry.NewEvaluator(true, 0).passOnAnyResponse = true;
             }
 
             return commScript;

@@ -1,4 +1,4 @@
-using static ScriptCommon;
+using static AICommunicationSystem.ScriptCommon;
 
 namespace AICommunicationSystem.IFR
 {
@@ -26,7 +26,7 @@ namespace AICommunicationSystem.IFR
             // For flight plan things, calc w fp, otherwise default by region
             int aircraftTransistionAlt = stateFlags.hasFlightPlan
                 ? int.Parse(TargetAircraft.FlightPlan.planDestinationTransitionAltitude)
-                : (int) region == (int) Phraseology.Us ? 18000 : 5000;
+                : (int) region == (int) Phraseology.FAA ? 18000 : 5000;
             
             string dynamicLevelString = ScriptCommon.ReturnClimbDescendFromAssignedAlt(TargetAircraft, region, false);
             TextSpeakPhrase tsAssignedAlt =

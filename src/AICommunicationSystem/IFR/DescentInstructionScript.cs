@@ -2,9 +2,6 @@ using System.Linq;
 using System.Text;
 using System.Collections.Generic;
 using UnityEngine;
-using PathSystem.FlightPlanning.NavigationDatabase;
-using PathSystem.FlightPlanning;
-using PathSystem;
 using static AICommunicationSystem.ScriptCommon;
 
 namespace AICommunicationSystem.IFR
@@ -50,7 +47,7 @@ namespace AICommunicationSystem.IFR
             // altitude phrasing still has a threshold to compare against.
             if (!int.TryParse(TargetAircraft.FlightPlan.planDestinationTransitionAltitude, out transAlt) || transAlt <= 0)
             {
-                transAlt = region == Phraseology.US ? 18000 : 10000;
+                transAlt = region == Phraseology.FAA ? 18000 : 10000;
                 EventLogger.Log($"[Descent] {TargetAircraft.FlightPlan.planCallsign}: destination transition altitude missing/invalid ('{TargetAircraft.FlightPlan.planDestinationTransitionAltitude}') — using region default {transAlt}", TargetAircraft.IsPlayer);
             }
             // The validated runway is stored on the state flags before the approach is
@@ -91,7 +88,7 @@ namespace AICommunicationSystem.IFR
 
             if (hasStar && !hasStarRestrictions)
             {
-                if (region == Phraseology.US)
+                if (region == Phraseology.FAA)
                 {
                     DescendStarNoRestrictionsFAA(ref script);
                 }
@@ -106,7 +103,7 @@ namespace AICommunicationSystem.IFR
             // plain bools with no side effects.
             if (hasStar & hasStarRestrictions)
             {
-                if (region == Phraseology.US)
+                if (region == Phraseology.FAA)
                 {
                     DescendStarWithRestrictionsFAA(ref script);
                 }
@@ -187,11 +184,11 @@ namespace AICommunicationSystem.IFR
                 tsAltimeterOnly = didAltimeterSwitch ? new TextSpeakPhrase(", " + tsAltimeter.text, ", " + tsAltimeter.speak) : new TextSpeakPhrase(string.Empty);
             }
 
-            string atcAlt = region == Phraseology.US ? "descend and maintain" : "descend to";
+            string atcAlt = region == Phraseology.FAA ? "descend and maintain" : "descend to";
 
             string capitalizeFirstInSentenceAtc = StringUtilities.CapitalizeFirstInSentence(atcAlt);
             atcComm = script.NewAtcCommunication();
-            if (region == Phraseology.US)
+            if (region == Phraseology.FAA)
             {
                 if (shouldChangeAnnouncedAlt)
                 {
@@ -230,7 +227,7 @@ namespace AICommunicationSystem.IFR
 
             pilotComm = script.NewPilotCommunication();
             action = pilotComm.NewAction(TargetAircraft, commonData, acknowledgeInstruction, true, "");
-            if (region == Phraseology.US)
+            if (region == Phraseology.FAA)
             {
                 // When frequencies are busy the readback is kept to the plain form with no
                 // randomised "Alright" variant.
@@ -481,7 +478,7 @@ namespace AICommunicationSystem.IFR
             // later use of this field in the same instance sees the replaced value.
             tsAltimeter = didAltimeterSwitch ? new TextSpeakPhrase(", " + tsAltimeter.text, ", " + tsAltimeter.speak) : new TextSpeakPhrase(string.Empty);
 
-            string atcAlt = region == Phraseology.US ? "descend and maintain" : "descend to";
+            string atcAlt = region == Phraseology.FAA ? "descend and maintain" : "descend to";
 
             string capitalizeFirstInSentenceAtc = StringUtilities.CapitalizeFirstInSentence(atcAlt);
             string atcStarMessage;
@@ -563,7 +560,7 @@ namespace AICommunicationSystem.IFR
                 if (possessesRunway)
                 {
                     evaluator = action.parseEntry.NewEvaluator(
-                        wordsToSpeak: 0, wordsToLearn: "",
+                        priority: 0, key: "",
                         appendRule: ElementAppendRule.Join);
                     evaluator.NewKeyword(tsRunway.speak ?? string.Empty, KeywordParseRule.RunwayExact);
                     evaluator.atcResponse.NewPhrase(
@@ -607,7 +604,7 @@ namespace AICommunicationSystem.IFR
                 if (possessesRunway)
                 {
                     evaluator = action.parseEntry.NewEvaluator(
-                        wordsToSpeak: 0, wordsToLearn: "",
+                        priority: 0, key: "",
                         appendRule: ElementAppendRule.Join);
                     evaluator.NewKeyword(tsRunway.speak ?? string.Empty, KeywordParseRule.RunwayExact);
                     evaluator.atcResponse.NewPhrase(
@@ -674,7 +671,7 @@ namespace AICommunicationSystem.IFR
             // This check accepts several descend forms and the bare "via"; a failed readback is
             // answered with the descend-via phrase.
             evaluator = action.parseEntry.NewEvaluator(
-                wordsToSpeak: 0, wordsToLearn: "",
+                priority: 0, key: "",
                 appendRule: ElementAppendRule.Join);
             evaluator.NewKeyword("descend via", KeywordParseRule.Exact);
             evaluator.NewKeyword("descend", KeywordParseRule.Exact);
@@ -687,7 +684,7 @@ namespace AICommunicationSystem.IFR
             // The runway is always part of this clearance, so it is always checked as a separate
             // readback item.
             evaluator = action.parseEntry.NewEvaluator(
-                wordsToSpeak: 0, wordsToLearn: "",
+                priority: 0, key: "",
                 appendRule: ElementAppendRule.Join);
             evaluator.NewKeyword(tsRunway.speak ?? string.Empty, KeywordParseRule.RunwayExact);
             evaluator.atcResponse.NewPhrase($"runway {tsRunway.text}", $"runway {tsRunway.speak}");
@@ -739,10 +736,10 @@ namespace AICommunicationSystem.IFR
             bool didAltimeterSwitch;
 
             tsAlt = StringUtilities.ReturnAltitudeDynamic(asf.assignedAltitude, transAlt, region, out didAltimeterSwitch, false, bGetMetric: useMetricAltitude);
-            string atcAlt = region == Phraseology.US ? "descend at pilot's discretion, maintain" : "descend to";
+            string atcAlt = region == Phraseology.FAA ? "descend at pilot's discretion, maintain" : "descend to";
             TextSpeakPhrase atcInfo = new TextSpeakPhrase($"after {firstStarWp.nameId}, cleared via {tsStarName.text}, {atcAlt} {tsAlt.text}",
                 $"after {firstStarWp.nameSpoken}, cleared via {tsStarName.speak}, {atcAlt} {tsAlt.speak}");
-            string extraIcao = region == Phraseology.US ? "At and Maintain" : "At Altitude";
+            string extraIcao = region == Phraseology.FAA ? "At and Maintain" : "At Altitude";
 
             atcComm = script.NewAtcCommunication();
             atcComm.transmission.NewPhrase($"{callsignText}, {atcInfo.text}, {tsAltimeter.text}.",

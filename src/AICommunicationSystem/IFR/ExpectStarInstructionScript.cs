@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using static StringUtilities;
-using static Action;
-using static Radio;
-using static CommConfigurables;
-using static ScriptCommon;
+using static AICommunicationSystem.ScriptCommon;
 using Random = UnityEngine.Random;
 
 namespace AICommunicationSystem.IFR

@@ -1,6 +1,6 @@
 using System.Linq;
 using UnityEngine;
-using static ScriptCommon;
+using static AICommunicationSystem.ScriptCommon;
 
 namespace AICommunicationSystem.IFR
 {

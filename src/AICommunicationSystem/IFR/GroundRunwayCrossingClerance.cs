@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Pathing;
 using UnityEngine;
-using UtilityMethods;
 /// <summary>
 /// Taxiway -> Runway clearance.
 /// </summary>

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Unity.Mathematics;
 using UnityEngine;
-using static ScriptCommon;
+using static AICommunicationSystem.ScriptCommon;
 
 namespace AICommunicationSystem.IFR
 {
@@ -39,7 +39,7 @@ namespace AICommunicationSystem.IFR
 
             if (TargetAircraft.IsPlayer && !skipCallsign)
             {
-                EvaluatorCommunication checkCallsign = commScript.NewEvaluatorCommunication(on: true);
+                EvaluatorCommunication checkCallsign = commScript.NewEvaluatorCommunication(true);
                 // This flag is set before the verify script is attached, so if this generator runs
                 // again after verification, the callsign check is not repeated.
                 skipCallsign = true;
@@ -96,7 +96,7 @@ namespace AICommunicationSystem.IFR
                         commonData, ScriptCommon.acknowledgeInstruction, true, string.Empty, string.Empty);
                     action.transmission.NewPhrase(StringUtilities.CapitalizeFirstInSentence(genericPhraseAck) + ", " + callsignText + ".",
                         StringUtilities.CapitalizeFirstInSentence(genericPhraseAck) + ", " + callsignSpoken + ".");
-                    action.parseEntry.NewEvaluator(on: true, 0).passOnAnyResponse = true;
+                    action.parseEntry.NewEvaluator(true, 0).passOnAnyResponse = true;
                     return commScript;
                 }
                 Waypoint currentWp = waypointPath.CurrentWaypoint;
@@ -124,7 +124,7 @@ namespace AICommunicationSystem.IFR
                     StringUtilities.CapitalizeFirstInSentence(genericPhraseAck) + ", direct " + 
                                 waypointSpoken + ", " + customVectorNewToCurrentWp.speak + ", " + callsignSpoken + ".");
                 // Any reply passes, so the heading in the readback is not checked.
-                action.parseEntry.NewEvaluator(on: true, 0).passOnAnyResponse = true;
+                action.parseEntry.NewEvaluator(true, 0).passOnAnyResponse = true;
             }
 
             return commScript;

@@ -180,7 +180,7 @@ namespace AICommunicationSystem.IFR
             string typeSfxSp= hasType ? ", " + aircraftType : string.Empty;
 
             // Every region other than UnitedStates uses the else branch.
-            if (region == Phraseology.UnitedStates)
+            if (region == Phraseology.FAA)
             {
                 // US: "[Facility], [callsign][, pos], request IFR clearance to [Airport][, with Information X]"
                 if (hasFacility && hasPos)

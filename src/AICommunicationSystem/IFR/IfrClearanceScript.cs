@@ -579,7 +579,7 @@ namespace AICommunicationSystem.IFR
                 action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.acknowledgeInstruction, true);
                 action.transmission.NewPhrase($"Roger that, {callsignText}.", $"Roger that, {callsignSpoken}.");
                 action.transmission.NewPhrase($"Wilco, {callsignText}.", $"Wilco, {callsignSpoken}.");
-                action.parseEntry.NewEvaluator(passOnFail: true).passOnAnyResponse = true;
+                action.parseEntry.NewEvaluator(true).passOnAnyResponse = true;
             }
 
             return script;

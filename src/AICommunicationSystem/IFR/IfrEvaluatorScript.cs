@@ -1,7 +1,5 @@
 using UnityEngine;
-using static Action;
-using static CommConfigurables;
-using static ScriptCommon;
+using static AICommunicationSystem.ScriptCommon;
 
 namespace AICommunicationSystem.IFR
 {

@@ -1,9 +1,7 @@
 using System;
 using System.Text;
 using static StringUtilities;
-using static Action;
-using static CommConfigurables;
-using static ScriptCommon;
+using static AICommunicationSystem.ScriptCommon;
 
 namespace AICommunicationSystem.IFR
 {

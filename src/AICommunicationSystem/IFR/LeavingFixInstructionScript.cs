@@ -1,6 +1,5 @@
 using AICommunicationSystem;
 using UnityEngine;
-using static AICommunicationSystem.AICommsUtils;
 
 namespace AICommunicationSystem.IFR
 {

@@ -1,8 +1,6 @@
 using System;
 using UnityEngine;
-using static Action;
-using static CommConfigurables;
-using static ScriptCommon;
+using static AICommunicationSystem.ScriptCommon;
 
 namespace AICommunicationSystem.IFR
 {

@@ -1,5 +1,4 @@
 using UnityEngine;
-using static AICommunicationSystem.AICommsUtils;
 
 namespace AICommunicationSystem.IFR
 {
@@ -40,9 +39,8 @@ namespace AICommunicationSystem.IFR
             string acknowledge = StringUtilities.CapitalizeFirstInSentence(ScriptCommon.ReturnGenericAcknowledge());
 
             pilotComm = script.NewPilotCommunication();
-            // autoReply lets the readback be sent without waiting on input, and any response
-            // passes.
-            action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.acknowledgeInstruction, autoReply: true);
+            // Any response passes.
+            action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.acknowledgeInstruction, true);
             action.transmission.NewPhrase(acknowledge + ". Cleared direct " + clearedWp + ", resume own navigation, " + callsignText + ".", acknowledge + ". Cleared direct " + clearedWpSpoken + ", resume own navigation, " + callsignSpoken + ".");
             ParseEvaluator evaluator = action.parseEntry.NewEvaluator(true, 0);
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PDK;
 using UnityEngine;
 
 namespace AICommunicationSystem.IFR

@@ -190,9 +190,9 @@ namespace AICommunicationSystem.IFR
 				this.action = this.pilotComm.NewAction(this.TargetAircraft,
 													   commonData,
 													   actionName: "Cancel Approach Change",
-													   extendedResponseOptions: true,
-													   actionTextOverride: $"Cancel approach change request, {this.callsignText}.",
-													   actionSpeakOverride: $"Cancel approach change request, {this.callsignSpoken}.");
+													   showAction: true,
+													   textPhrase: $"Cancel approach change request, {this.callsignText}.",
+													   speakPhrase: $"Cancel approach change request, {this.callsignSpoken}.");
 				// cacheTranscription keeps the words, so the re-entered evaluator script can read
 				// them through LastWords once Words has been cleared.
 				this.action.cacheTranscription = true;
@@ -212,9 +212,9 @@ namespace AICommunicationSystem.IFR
 					this.action = this.pilotComm.NewAction(this.TargetAircraft,
 														   commonData,
 														   tsApproach.text ?? "",
-														   extendedResponseOptions: true,
-														   actionTextOverride: $"Request {tsApproach.text}, {this.callsignText}.",
-														   actionSpeakOverride: $"Request {tsApproach.speak}, {this.callsignSpoken}.");
+														   showAction: true,
+														   textPhrase: $"Request {tsApproach.text}, {this.callsignText}.",
+														   speakPhrase: $"Request {tsApproach.speak}, {this.callsignSpoken}.");
 
 					this.action.cacheTranscription = true;
 					this.evaluator = this.action.parseEntry.NewEvaluator(true);
@@ -255,9 +255,9 @@ namespace AICommunicationSystem.IFR
 				this.action = this.pilotComm.NewAction(this.TargetAircraft,
 													   commonData,
 													   actionName: "Say Callsign",
-													   extendedResponseOptions: true,
-													   actionTextOverride: $"{this.callsignText}.",
-													   actionSpeakOverride: $"{this.callsignSpoken}");
+													   showAction: true,
+													   textPhrase: $"{this.callsignText}.",
+													   speakPhrase: $"{this.callsignSpoken}");
 
 				this.evaluator = this.action.parseEntry.NewEvaluator();
 				this.evaluator.NewKeyword(this.callsignNumber ?? "", KeywordParseRule.CallsignExactNumeric);
@@ -353,9 +353,9 @@ namespace AICommunicationSystem.IFR
 				this.action = this.pilotComm.NewAction(this.TargetAircraft,
 													   commonData,
 													   actionName: phrase,
-													   extendedResponseOptions: true,
-													   actionTextOverride: $"{phrase}, {this.callsignText}.",
-													   actionSpeakOverride: $"{phrase}, {this.callsignSpoken}.");
+													   showAction: true,
+													   textPhrase: $"{phrase}, {this.callsignText}.",
+													   speakPhrase: $"{phrase}, {this.callsignSpoken}.");
 
 				this.evaluator = this.action.parseEntry.NewEvaluator();
 				this.evaluator.NewKeyword("affirmative", KeywordParseRule.Exact, this.callsignNumber, "");
@@ -376,9 +376,9 @@ namespace AICommunicationSystem.IFR
 				this.action = this.pilotComm.NewAction(this.TargetAircraft,
 													   commonData,
 													   actionName: "Negative",
-													   extendedResponseOptions: true,
-													   actionTextOverride: $"Negative, {this.callsignText}.",
-													   actionSpeakOverride: $"Negative, {this.callsignSpoken}.");
+													   showAction: true,
+													   textPhrase: $"Negative, {this.callsignText}.",
+													   speakPhrase: $"Negative, {this.callsignSpoken}.");
 
 				this.evaluator = this.action.parseEntry.NewEvaluator();
 				this.evaluator.NewKeyword("negative", KeywordParseRule.Exact, this.callsignNumber, "");

@@ -273,7 +273,7 @@ namespace AICommunicationSystem.IFR
                     evaluator = action.parseEntry.NewEvaluator(true, 0, string.Empty, ElementAppendRule.Standalone);
                 }
 
-                var evalComm = script.NewEvaluatorCommunication(trackAsPilotTransmissions: true);
+                var evalComm = script.NewEvaluatorCommunication(true);
                 evaluator = evalComm.NewEvaluator(true, 0, string.Empty, ElementAppendRule.Join);
                 evaluator.NewKeyword("cancel", KeywordParseRule.Exact);
                 evaluator.pushScriptOnSuccess = new CancelRunwayChange(TargetAircraft, this.ControllerAI, IsProxy);
@@ -555,7 +555,7 @@ namespace AICommunicationSystem.IFR
                 string t_acknowledge = ScriptCommon.ReturnGenericAcknowledge();
 
                 pilotComm = script.NewPilotCommunication();
-                action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.acknowledgeInstruction, isCancelable: true);
+                action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.acknowledgeInstruction, true);
                 action.transmission.NewPhrase($"New landing runway {tsRequestRunway.text}, {t_acknowledge}, {callsignText}.",
                                               $"New landing runway {tsRequestRunway.speak}, {t_acknowledge},  {callsignSpoken}.");
                 // Any pilot response counts as an acknowledgement.

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using AICommunicationSystem.Phraseology.Static;
 using Pathing;
 using UnityEngine;
 
@@ -140,7 +139,7 @@ namespace AICommunicationSystem.IFR
             // reflects the stripped hold-shorts when this clearance is issued.
             TargetAircraft.SetTaxiReadback(taxiReadback, true);
 
-            bool isICAO           = region == Phraseology.Phraseology.ICAO;
+            bool isICAO           = region == Phraseology.ICAO;
             bool hasRunwayHoldShort = taxiReadback.runwayHoldShorts.Count > 0;
 
             TextSpeakPhrase crossingRunwayName = default;

@@ -1,5 +1,4 @@
 using System;
-using PDK;
 using UnityEngine;
 
 namespace AICommunicationSystem.IFR

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using AircraftCockpit;
 using UnityEngine;
 
 namespace AICommunicationSystem.IFR

@@ -2,7 +2,6 @@ using AICommunicationSystem;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using static AICommunicationSystem.AICommsUtils;
 
 namespace AICommunicationSystem.IFR
 {

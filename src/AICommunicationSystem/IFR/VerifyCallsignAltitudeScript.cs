@@ -1,8 +1,6 @@
 using UnityEngine;
 using static StringUtilities;
-using static Action;
-using static CommConfigurables;
-using static ScriptCommon;
+using static AICommunicationSystem.ScriptCommon;
 
 namespace AICommunicationSystem.IFR
 {
@@ -41,7 +39,7 @@ namespace AICommunicationSystem.IFR
             TextSpeakPhrase altitudePhrase =
                 StringUtilities.ReturnAltitudeDynamic((int)currentAltitude,
                     transitionAltitude, phraseology, out bool isFlightLevel, false,
-                    CommConfigurables.useMetricAltitude);
+                    useMetricAltitude);
             
 
             action.transmission.NewPhrase($"{callsignText}, {altitudePhrase.text}.",

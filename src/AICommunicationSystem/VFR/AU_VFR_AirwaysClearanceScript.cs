@@ -43,9 +43,9 @@ namespace AICommunicationSystem.VFR
                 airport.icaoId, airport.GetDepartureFrequencyType(), ControllerAI.Region, commonData, planDepartRunway);
 
             // Squawk
-            if (!flags.HasAssignedSquawk || AICommunicationSystem.FrequencyManagement.FlightServiceSquawkPool.IsConspicuityCode(flags.assignedSquawk))
+            if (!flags.HasAssignedSquawk || FrequencyManagement.FlightServiceSquawkPool.IsConspicuityCode(flags.assignedSquawk))
             {
-                flags.assignedSquawk = AICommunicationSystem.FrequencyManagement.FlightServiceSquawkPool.GetServiceSquawk(ControllerAI.VFRAIRegion);
+                flags.assignedSquawk = FrequencyManagement.FlightServiceSquawkPool.GetServiceSquawk(ControllerAI.VFRAIRegion);
             }
             string squawk = flags.assignedSquawk;
 

@@ -1,4 +1,3 @@
-using CommConstants;
 
 namespace AICommunicationSystem.VFR
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AICommunicationSystem.VFR.Tags;
 using Pathing;
 using UnityEngine;
 
@@ -458,7 +457,7 @@ namespace AICommunicationSystem.VFR
         public static string DensityAltitudeAdvisory(ControllerAI atcAI)
         {
             Airport airport = atcAI.Airport;
-            if (airport == null || airport.region != Phraseology.UK)
+            if (airport == null || airport.region != Phraseology.ICAO)
             {
                 return string.Empty;
             }

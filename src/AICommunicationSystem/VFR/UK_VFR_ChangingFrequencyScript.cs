@@ -1,6 +1,6 @@
 using UnityEngine;
 
-using static AICommunicationSystem.FrequencyManagement.FlightServiceSquawkPool;
+using static FrequencyManagement.FlightServiceSquawkPool;
 
 namespace AICommunicationSystem.VFR
 {

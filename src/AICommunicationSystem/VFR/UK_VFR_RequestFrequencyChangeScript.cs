@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using AICommunicationSystem.FrequencyManagement;
-using CommunicationSystem.ATC.AIControl;
-using CommunicationSystem.ContactTiming;
+using FrequencyManagement;
 using UnityEngine;
 
 namespace AICommunicationSystem.VFR{

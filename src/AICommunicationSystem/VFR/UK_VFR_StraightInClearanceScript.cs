@@ -1,16 +1,8 @@
 using System;
 using UnityEngine;
 using AICommunicationSystem;
-using AICommunicationSystem.Weather;
-using static AICommunicationSystem.ControllerRules;
 using static StringUtilities;
-using AeroAware;
-using static ScriptCommon;
-using static ScriptForEmergencyScenarios;
-using static VectorUtils;
-using static ParsingUtilities;
-using PhraseScheduling;
-using static ScriptForVFR;
+using static AICommunicationSystem.ScriptCommon;
 
 
 namespace AICommunicationSystem.VFR

@@ -1,5 +1,3 @@
-using AICommunicationSystem.IntraruleBehaviour;
-using CommunicationSystem.ContactTiming;
 using UnityEngine;
 
 namespace AICommunicationSystem.VFR

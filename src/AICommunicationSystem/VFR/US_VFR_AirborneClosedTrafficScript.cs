@@ -1,4 +1,3 @@
-using CommunicationSystem.ATC.AIControl;
 
 namespace AICommunicationSystem.VFR
 {

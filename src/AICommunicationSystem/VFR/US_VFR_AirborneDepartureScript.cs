@@ -1,9 +1,6 @@
 namespace AICommunicationSystem.VFR
 {
-    using AICommunicationSystem.FrequencyManagement;
-    using CommunicationSystem.ATC.AIControl;
-    using CommunicationSystem.ContactTiming;
-    using CommunicationSystem.Tower;
+    using FrequencyManagement;
     using UnityEngine;
 
     /// <summary>

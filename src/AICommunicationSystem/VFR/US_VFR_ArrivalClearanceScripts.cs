@@ -1,19 +1,9 @@
 using System.Linq;
 using UnityEngine;
 using AICommunicationSystem;
-using AICommunicationSystem.Weather;
-using static AICommunicationSystem.ControllerRules;
 using static StringUtilities;
-using AeroAware;
-using static ScriptCommon;
-using static ScriptForEmergencyScenarios;
-using Pathfinding;
-using static VectorUtils;
-using static ParsingUtilities;
-using PhraseScheduling;
-using static ScriptForVFR;
+using static AICommunicationSystem.ScriptCommon;
 using UnityEngine.UIElements;
-using static ScriptGeneratorMissedApproach;
 
 namespace AICommunicationSystem.VFR
 {

@@ -1,9 +1,5 @@
 namespace AICommunicationSystem.VFR
 {
-    using CommunicationSystem.ATC.AIControl;
-    using CommunicationSystem.ContactTiming;
-    using CommunicationSystem.FlightSimulation.Navigation;
-    using CommunicationSystem.Tower;
 
     /// <summary>
     /// US/Canada VFR frequency change approval when leaving a delta airspace.

@@ -1,6 +1,3 @@
-using AICommunicationSystem.IntraruleBehaviour;
-using CommunicationSystem.ContactTiming;
-using CommunicationSystem.Tower;
 using UnityEngine;
 
 namespace AICommunicationSystem.VFR

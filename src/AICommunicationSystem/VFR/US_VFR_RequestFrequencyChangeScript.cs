@@ -1,9 +1,5 @@
 namespace AICommunicationSystem.VFR
 {
-    using CommunicationSystem.ATC.AIControl;
-    using CommunicationSystem.ContactTiming;
-    using CommunicationSystem.FlightSimulation.Navigation;
-    using CommunicationSystem.Tower;
     using UnityEngine;
 
     /// <summary>

@@ -1,12 +1,7 @@
 using AICommunicationSystem;
-using AICommunicationSystem.Weather;
-using static AICommunicationSystem.ControllerRules;
-using AeroAware;
 using UnityEngine;
-using static ScriptCommon;
-using static VectorUtils;
+using static AICommunicationSystem.ScriptCommon;
 using static StringUtilities;
-using static ScriptForVFR;
 
 namespace AICommunicationSystem.VFR
 {

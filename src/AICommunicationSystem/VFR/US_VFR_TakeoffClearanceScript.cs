@@ -1,11 +1,5 @@
 namespace AICommunicationSystem.VFR
 {
-    using AICommunicationSystem.UI;
-    using AICommunicationSystem.WeatherSystem;
-    using CommunicationSystem.ATC.AIControl;
-    using CommunicationSystem.ContactTiming;
-    using CommunicationSystem.FlightSimulation.Navigation;
-    using FlightSimulation;
     using UnityEngine;
 
     /// <summary>

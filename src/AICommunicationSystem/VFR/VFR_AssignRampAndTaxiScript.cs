@@ -1,4 +1,3 @@
-using Assets.Scripts.Endless_ATC.Data.ScriptableObjects;
 using AICommunicationSystem.IFR;
 using UnityEngine;
 

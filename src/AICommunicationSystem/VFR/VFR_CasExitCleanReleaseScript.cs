@@ -1,5 +1,4 @@
 using AICommunicationSystem;
-using static AICommunicationSystem.FrequencyManagement;
 using static StringUtilities;
 
 namespace AICommunicationSystem.VFR

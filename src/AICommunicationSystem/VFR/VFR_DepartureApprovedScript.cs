@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.Splines;
 using Unity.Mathematics;
-using static AICommunicationSystem.AircraftData;
+using static AircraftData;
 using static AICommunicationSystem.ControllerAI;
 namespace AICommunicationSystem.VFR
 {

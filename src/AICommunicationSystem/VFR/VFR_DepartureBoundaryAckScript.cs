@@ -1,6 +1,5 @@
 using AICommunicationSystem;
 using UnityEngine;
-using static AICommunicationSystem.FrequencyManagement;
 
 namespace AICommunicationSystem.VFR
 {

@@ -1,4 +1,3 @@
-using AICommunicationSystem.UI;
 
 namespace AICommunicationSystem.VFR
 {

@@ -1,4 +1,3 @@
-using CommConstants;
 using UnityEngine;
 
 namespace AICommunicationSystem.VFR

@@ -1,4 +1,3 @@
-using TrafficManagerCore;
 
 namespace AICommunicationSystem.VFR
 {

@@ -1,5 +1,4 @@
 using UnityEngine;
-using static AICommunicationSystem.FrequencyManagement;
 using static StringUtilities;
 
 namespace AICommunicationSystem.VFR

@@ -1,6 +1,5 @@
 using AICommunicationSystem;
 using UnityEngine;
-using static AICommunicationSystem.FrequencyManagement;
 using static StringUtilities;
 
 namespace AICommunicationSystem.VFR

@@ -1,4 +1,4 @@
-using static AICommunicationSystem.AircraftData;
+using static AircraftData;
 namespace AICommunicationSystem.VFR
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using AICommunicationSystem;
-using AICommunicationSystem.Common;
 using AICommunicationSystem.IFR;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,7 +1,6 @@
 namespace AICommunicationSystem.VFR
 {
     using System.Collections.Generic;
-    using ControllerCommands;
 
     /// <summary>
     /// Sub-menu entry for a frequency change on leaving the field, either to a named

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using AICommunicationSystem;
 using UnityEngine;
+using AICommunicationSystem.IFR;
 
 namespace AITasking.Center
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Serializable;
-using Traffic;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Serialization;

@@ -1,0 +1,10 @@
+namespace AICommunicationSystem
+{
+    public enum IfrSequencingDecision
+    {
+        NoThreat,
+        IfrPriority,
+        VfrPriority,
+        Hold,
+    }
+}

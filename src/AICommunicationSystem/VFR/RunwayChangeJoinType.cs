@@ -1,0 +1,9 @@
+namespace AICommunicationSystem.VFR
+{
+    public enum RunwayChangeJoinType
+    {
+        Circuit,
+        StraightIn,
+        Departure,
+    }
+}

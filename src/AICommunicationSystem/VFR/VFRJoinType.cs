@@ -1,0 +1,10 @@
+namespace AICommunicationSystem.VFR
+{
+    public enum VFRJoinType
+    {
+        Overhead,
+        Downwind,
+        Base,
+        StraightIn,
+    }
+}

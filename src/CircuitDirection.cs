@@ -1,0 +1,5 @@
+public enum CircuitDirection
+{
+    Left,
+    Right,
+}

@@ -1,0 +1,9 @@
+namespace ControllerVoices
+{
+    public enum VoiceGender
+    {
+        Unspecified,
+        Male,
+        Female,
+    }
+}

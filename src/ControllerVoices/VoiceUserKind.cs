@@ -1,0 +1,8 @@
+namespace ControllerVoices
+{
+    public enum VoiceUserKind
+    {
+        Controller,
+        Traffic,
+    }
+}

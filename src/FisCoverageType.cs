@@ -1,0 +1,5 @@
+public enum FisCoverageType
+{
+    Circle,
+    ChartDefined,
+}

@@ -1,0 +1,7 @@
+public enum GroundInteractionType
+{
+    None,
+    SameDirectionFollow,
+    OncomingMerge,
+    DepartureSequence,
+}

@@ -1,0 +1,12 @@
+namespace Navigraph
+{
+    public enum NavigraphLinkState
+    {
+        Idle,
+        Discovering,
+        WaitingForUser,
+        Linked,
+        Unlinked,
+        Failed,
+    }
+}

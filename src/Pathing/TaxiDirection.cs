@@ -1,0 +1,12 @@
+namespace Pathing
+{
+    public enum TaxiDirection
+    {
+        Outgoing,
+        Incoming,
+        ToDestination,
+        FromDestination,
+        SingleDirectionOnly,
+        ReverseOnly,
+    }
+}

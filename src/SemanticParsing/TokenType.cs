@@ -1,0 +1,13 @@
+namespace SemanticParsing
+{
+    public enum TokenType
+    {
+        Altitude,
+        Heading,
+        Squawk,
+        Frequency,
+        Runway,
+        Taxiway,
+        Acknowledgment,
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+
+/// <summary>
+/// Where the program's service gateway lives. Requests name the service they want in the
+/// TALTAREX-Service header, so one address serves them all. The TALTAREX_SERVER_URL environment
+/// setting overrides the default.
+/// </summary>
+public static class ServerDirectory
+{
+    private const string defaultServerUrl = "https://service.example/";
+
+    public static string ServerUrl
+    {
+        get
+        {
+            string configured = Environment.GetEnvironmentVariable("TALTAREX_SERVER_URL");
+            return string.IsNullOrWhiteSpace(configured) ? defaultServerUrl : configured.Trim();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace SpeechEngine
+{
+    public enum RadioChannel
+    {
+        Com1,
+        Com2,
+    }
+}

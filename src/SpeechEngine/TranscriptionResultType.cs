@@ -1,0 +1,12 @@
+namespace SpeechEngine
+{
+    public enum TranscriptionResultType
+    {
+        Success,
+        Empty,
+        NoAudio,
+        ParseFailed,
+        NetworkError,
+        Cancelled,
+    }
+}

@@ -1,0 +1,12 @@
+namespace TrafficAI
+{
+    public enum TaxiDecisionKind
+    {
+        Proceed,
+        ProceedAtSpeed,
+        Hold,
+        Defer,
+        Reroute,
+        Remove,
+    }
+}

@@ -1,0 +1,7 @@
+namespace TrafficAI
+{
+    public enum TaxiHoldReason
+    {
+        None,
+    }
+}

@@ -1,0 +1,8 @@
+public enum VFRIntentionResult
+{
+    None,
+    Unknown,
+    Departure,
+    Circuits,
+    Parking,
+}

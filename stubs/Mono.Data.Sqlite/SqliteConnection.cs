@@ -1,0 +1,131 @@
+// Stand-in for Mono.Data.Sqlite.SqliteConnection: hands on to Microsoft.Data.Sqlite; SetPassword keeps the key (no cipher here).
+using System;
+using System.Data;
+using System.Data.Common;
+using System.Text;
+
+namespace Mono.Data.Sqlite
+{
+    public class SqliteConnection : DbConnection
+    {
+        internal readonly Microsoft.Data.Sqlite.SqliteConnection Inner = new Microsoft.Data.Sqlite.SqliteConnection();
+        private string connectionString = string.Empty;
+
+        /// <summary>The key given by SetPassword or the connection string's Password; kept, not applied.</summary>
+        public string Password { get; private set; }
+
+        public SqliteConnection() { }
+
+        public SqliteConnection(string connectionString)
+        {
+            ConnectionString = connectionString;
+        }
+
+        public void SetPassword(string password)
+        {
+            Password = password;
+        }
+
+        public void SetPassword(byte[] password)
+        {
+            Password = password == null ? null : Encoding.UTF8.GetString(password);
+        }
+
+        public override string ConnectionString
+        {
+            get => connectionString;
+            set
+            {
+                connectionString = value ?? string.Empty;
+                Inner.ConnectionString = Translate(connectionString, out string password);
+                if (password != null) Password = password;
+            }
+        }
+
+        // Mono's keys (URI=file:..., Data Source, Read Only, Password, Version...) become Microsoft's
+        // (Data Source, Mode); keys Microsoft has no use for are left out.
+        private static string Translate(string mono, out string password)
+        {
+            password = null;
+            var builder = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder();
+            foreach (string part in mono.Split(';'))
+            {
+                int eq = part.IndexOf('=');
+                if (eq <= 0) continue;
+                string key = part.Substring(0, eq).Trim().ToLowerInvariant();
+                string value = part.Substring(eq + 1).Trim();
+                switch (key)
+                {
+                    case "uri":
+                        if (value.StartsWith("file://", StringComparison.OrdinalIgnoreCase)) value = value.Substring(7);
+                        else if (value.StartsWith("file:", StringComparison.OrdinalIgnoreCase)) value = value.Substring(5);
+                        builder.DataSource = value;
+                        break;
+                    case "data source":
+                    case "datasource":
+                        builder.DataSource = value;
+                        break;
+                    case "read only":
+                        if (bool.TryParse(value, out bool readOnly) && readOnly) builder.Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadOnly;
+                        break;
+                    case "password":
+                        password = value;
+                        break;
+                    case "pooling":
+                        if (bool.TryParse(value, out bool pooling)) builder.Pooling = pooling;
+                        break;
+                    case "default timeout":
+                        if (int.TryParse(value, out int timeout)) builder.DefaultTimeout = timeout;
+                        break;
+                }
+            }
+            return builder.ToString();
+        }
+
+        public override string Database => Inner.Database;
+        public override string DataSource => Inner.DataSource;
+        public override string ServerVersion => Inner.ServerVersion;
+        public override ConnectionState State => Inner.State;
+
+        public override void Open()
+        {
+            SqliteException.Run(() => Inner.Open());
+        }
+
+        public override void Close()
+        {
+            Inner.Close();
+        }
+
+        public override void ChangeDatabase(string databaseName)
+        {
+            SqliteException.Run(() => Inner.ChangeDatabase(databaseName));
+        }
+
+        public new SqliteCommand CreateCommand()
+        {
+            return new SqliteCommand(this);
+        }
+
+        protected override DbCommand CreateDbCommand()
+        {
+            return CreateCommand();
+        }
+
+        public new SqliteTransaction BeginTransaction()
+        {
+            return (SqliteTransaction)BeginDbTransaction(IsolationLevel.Unspecified);
+        }
+
+        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
+        {
+            return SqliteException.Run(() => new SqliteTransaction(this, Inner.BeginTransaction(isolationLevel)));
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) Inner.Dispose();
+            base.Dispose(disposing);
+        }
+    }
+}

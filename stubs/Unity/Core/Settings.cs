@@ -1,0 +1,97 @@
+// Stand-in for UnityEngine.QualitySettings, Cursor, SystemInfo and Physics settings: values the program sets and reads back.
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace UnityEngine
+{
+    public static class QualitySettings
+    {
+        // Unity's desktop default quality level syncs to the display; the program sets 0 to let targetFrameRate rule.
+        static int s_VSyncCount = 1;
+        public static int vSyncCount { get => s_VSyncCount; set => s_VSyncCount = Math.Max(0, Math.Min(4, value)); }
+        public static int antiAliasing { get; set; }
+        public static int maxQueuedFrames { get; set; } = 2;
+        public static string[] names => new[] { "Low", "Medium", "High" };
+        static int s_Level = 2;
+        public static int GetQualityLevel() => s_Level;
+        public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges) { if (index >= 0 && index < names.Length) s_Level = index; }
+    }
+
+    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum CursorMode { Auto = 0, ForceSoftware = 1 }
+
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; }
+        internal static Texture2D s_Texture;
+        internal static Vector2 s_Hotspot;
+
+        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode)
+        {
+            s_Texture = texture;
+            s_Hotspot = hotspot;
+        }
+    }
+
+    public enum DeviceType { Unknown = 0, Handheld = 1, Console = 2, Desktop = 3 }
+    public enum OperatingSystemFamily { Other = 0, MacOSX = 1, Windows = 2, Linux = 3 }
+
+    public static class SystemInfo
+    {
+        public const string unsupportedIdentifier = "n/a";
+        static string s_DeviceId;
+
+        // A stable identifier of this machine (a setting may give it), hashed as Unity's is.
+        public static string deviceUniqueIdentifier
+        {
+            get
+            {
+                if (s_DeviceId != null) return s_DeviceId;
+                var set = Environment.GetEnvironmentVariable("UNITY_DEVICE_ID");
+                if (!string.IsNullOrEmpty(set)) return s_DeviceId = set;
+                string source = Environment.MachineName;
+                foreach (var f in new[] { "/etc/machine-id", "/var/lib/dbus/machine-id" })
+                {
+                    try { if (File.Exists(f)) { source += File.ReadAllText(f).Trim(); break; } } catch (Exception) { }
+                }
+                var hash = SHA1.HashData(Encoding.UTF8.GetBytes(source));
+                var sb = new StringBuilder();
+                foreach (var b in hash) sb.Append(b.ToString("x2"));
+                return s_DeviceId = sb.ToString();
+            }
+        }
+
+        public static string deviceName => Environment.MachineName;
+        public static string deviceModel => RuntimeInformation.OSArchitecture + " " + RuntimeInformation.OSDescription;
+        public static DeviceType deviceType => DeviceType.Desktop;
+        public static string operatingSystem => RuntimeInformation.OSDescription;
+        public static OperatingSystemFamily operatingSystemFamily =>
+            RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? OperatingSystemFamily.Windows :
+            RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? OperatingSystemFamily.MacOSX :
+            RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? OperatingSystemFamily.Linux : OperatingSystemFamily.Other;
+        public static string processorType => RuntimeInformation.ProcessArchitecture.ToString();
+        public static int processorCount => Environment.ProcessorCount;
+        public static int processorFrequency => 0;
+        public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
+        public static string graphicsDeviceName => "None";
+        public static string graphicsDeviceVendor => "None";
+        public static string graphicsDeviceVersion => "None";
+        public static int graphicsMemorySize => 0;
+        public static float batteryLevel => -1f;
+        public static bool supportsAudio => true;
+    }
+
+    public enum SimulationMode { FixedUpdate = 0, Update = 1, Script = 2 }
+
+    public static class Physics
+    {
+        public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        public static bool autoSyncTransforms { get; set; }
+    }
+}

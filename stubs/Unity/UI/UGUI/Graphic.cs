@@ -1,0 +1,531 @@
+// Stand-in for UnityEngine.UI.Graphic and MaskableGraphic: colour, material, raycast target and the mesh a UI element would draw.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4, MaxUpdateValue = 5 }
+
+    public interface ICanvasElement
+    {
+        void Rebuild(CanvasUpdate executing);
+        Transform transform { get; }
+        void LayoutComplete();
+        void GraphicUpdateComplete();
+        bool IsDestroyed();
+    }
+
+    /// <summary>Elements waiting for a layout or graphic rebuild; run when the canvases update.</summary>
+    public class CanvasUpdateRegistry
+    {
+        private static readonly CanvasUpdateRegistry s_Instance = new CanvasUpdateRegistry();
+        private readonly List<ICanvasElement> m_LayoutRebuildQueue = new List<ICanvasElement>();
+        private readonly List<ICanvasElement> m_GraphicRebuildQueue = new List<ICanvasElement>();
+        private bool m_PerformingLayoutUpdate;
+        private bool m_PerformingGraphicUpdate;
+
+        public static CanvasUpdateRegistry instance => s_Instance;
+
+        public static bool RegisterCanvasElementForLayoutRebuild(ICanvasElement element) => TryRegisterCanvasElementForLayoutRebuild(element);
+
+        public static bool TryRegisterCanvasElementForLayoutRebuild(ICanvasElement element)
+        {
+            if (element == null || s_Instance.m_PerformingLayoutUpdate || s_Instance.m_LayoutRebuildQueue.Contains(element)) return false;
+            if (s_Instance.m_LayoutRebuildQueue.Count >= 256) s_Instance.m_LayoutRebuildQueue.RemoveAll(e => !ObjectValidForUpdate(e));
+            s_Instance.m_LayoutRebuildQueue.Add(element);
+            return true;
+        }
+
+        public static bool RegisterCanvasElementForGraphicRebuild(ICanvasElement element) => TryRegisterCanvasElementForGraphicRebuild(element);
+
+        public static bool TryRegisterCanvasElementForGraphicRebuild(ICanvasElement element)
+        {
+            if (element == null || s_Instance.m_PerformingGraphicUpdate || s_Instance.m_GraphicRebuildQueue.Contains(element)) return false;
+            if (s_Instance.m_GraphicRebuildQueue.Count >= 256) s_Instance.m_GraphicRebuildQueue.RemoveAll(e => !ObjectValidForUpdate(e));
+            s_Instance.m_GraphicRebuildQueue.Add(element);
+            return true;
+        }
+
+        public static void UnRegisterCanvasElementForRebuild(ICanvasElement element)
+        {
+            s_Instance.m_LayoutRebuildQueue.Remove(element);
+            s_Instance.m_GraphicRebuildQueue.Remove(element);
+        }
+
+        public static bool IsRebuildingLayout() => s_Instance.m_PerformingLayoutUpdate;
+        public static bool IsRebuildingGraphics() => s_Instance.m_PerformingGraphicUpdate;
+
+        private static bool ObjectValidForUpdate(ICanvasElement element)
+        {
+            if (element == null || element.IsDestroyed()) return false;
+            return !(element is Object o) || o != null;
+        }
+
+        private static int ParentCount(Transform child)
+        {
+            int count = 0;
+            for (Transform p = child != null ? child.parent : null; p != null; p = p.parent) count++;
+            return count;
+        }
+
+        internal static void PerformUpdate()
+        {
+            var layout = new List<ICanvasElement>(s_Instance.m_LayoutRebuildQueue);
+            s_Instance.m_LayoutRebuildQueue.Clear();
+            layout.RemoveAll(e => !ObjectValidForUpdate(e));
+            layout.Sort((a, b) => ParentCount(a.transform).CompareTo(ParentCount(b.transform)));
+            s_Instance.m_PerformingLayoutUpdate = true;
+            try
+            {
+                for (int i = (int)CanvasUpdate.Prelayout; i <= (int)CanvasUpdate.PostLayout; i++)
+                    foreach (var e in layout)
+                    {
+                        try { e.Rebuild((CanvasUpdate)i); }
+                        catch (Exception ex) { Debug.LogException(ex); }
+                    }
+                foreach (var e in layout) e.LayoutComplete();
+            }
+            finally { s_Instance.m_PerformingLayoutUpdate = false; }
+
+            var graphics = new List<ICanvasElement>(s_Instance.m_GraphicRebuildQueue);
+            s_Instance.m_GraphicRebuildQueue.Clear();
+            graphics.RemoveAll(e => !ObjectValidForUpdate(e));
+            s_Instance.m_PerformingGraphicUpdate = true;
+            try
+            {
+                for (int i = (int)CanvasUpdate.PreRender; i < (int)CanvasUpdate.MaxUpdateValue; i++)
+                    foreach (var e in graphics)
+                    {
+                        try { e.Rebuild((CanvasUpdate)i); }
+                        catch (Exception ex) { Debug.LogException(ex); }
+                    }
+                foreach (var e in graphics) e.GraphicUpdateComplete();
+            }
+            finally { s_Instance.m_PerformingGraphicUpdate = false; }
+        }
+    }
+
+    [DisallowMultipleComponent]
+    [RequireComponent(typeof(RectTransform))]
+    [RequireComponent(typeof(CanvasRenderer))]
+    public abstract class Graphic : UIBehaviour, ICanvasElement
+    {
+        private static Material s_DefaultUI;
+        protected static Mesh s_Mesh;
+        protected static readonly VertexHelper s_VertexHelper = new VertexHelper();
+
+        [SerializeField] protected Material m_Material;
+        [SerializeField] private Color m_Color = Color.white;
+        [SerializeField] private bool m_RaycastTarget = true;
+        [SerializeField] private Vector4 m_RaycastPadding;
+
+        [NonSerialized] private RectTransform m_RectTransform;
+        [NonSerialized] private CanvasRenderer m_CanvasRenderer;
+        [NonSerialized] private Canvas m_Canvas;
+        private bool m_VertsDirty;
+        private bool m_MaterialDirty;
+
+        protected UnityAction m_OnDirtyLayoutCallback;
+        protected UnityAction m_OnDirtyVertsCallback;
+        protected UnityAction m_OnDirtyMaterialCallback;
+
+        [NonSerialized] private Coroutine m_ColorTween;
+
+        public static Material defaultGraphicMaterial
+        {
+            get
+            {
+                if (s_DefaultUI == null) s_DefaultUI = Canvas.GetDefaultCanvasMaterial();
+                return s_DefaultUI;
+            }
+        }
+
+        public virtual Color color
+        {
+            get => m_Color;
+            set
+            {
+                if (m_Color == value) return;
+                m_Color = value;
+                SetVerticesDirty();
+            }
+        }
+
+        public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
+        public Vector4 raycastPadding { get => m_RaycastPadding; set => m_RaycastPadding = value; }
+        protected bool useLegacyMeshGeneration { get; set; } = true;
+
+        public int depth => canvasRenderer.absoluteDepth;
+
+        public RectTransform rectTransform
+        {
+            get
+            {
+                if (ReferenceEquals(m_RectTransform, null)) m_RectTransform = GetComponent<RectTransform>();
+                return m_RectTransform;
+            }
+        }
+
+        public Canvas canvas
+        {
+            get
+            {
+                if (m_Canvas == null) m_Canvas = GetComponentInParent<Canvas>();
+                return m_Canvas;
+            }
+        }
+
+        public CanvasRenderer canvasRenderer
+        {
+            get
+            {
+                if (ReferenceEquals(m_CanvasRenderer, null) || m_CanvasRenderer == null)
+                {
+                    m_CanvasRenderer = GetComponent<CanvasRenderer>();
+                    if (m_CanvasRenderer == null) m_CanvasRenderer = gameObject.AddComponent<CanvasRenderer>();
+                }
+                return m_CanvasRenderer;
+            }
+        }
+
+        public virtual Material defaultMaterial => defaultGraphicMaterial;
+
+        public virtual Material material
+        {
+            get => m_Material != null ? m_Material : defaultMaterial;
+            set
+            {
+                if (m_Material == value) return;
+                m_Material = value;
+                SetMaterialDirty();
+            }
+        }
+
+        public virtual Material materialForRendering
+        {
+            get
+            {
+                var components = new List<Component>();
+                GetComponents(components);
+                Material currentMat = material;
+                foreach (var c in components)
+                    if (c is IMaterialModifier mod) currentMat = mod.GetModifiedMaterial(currentMat);
+                return currentMat;
+            }
+        }
+
+        public virtual Texture mainTexture => Texture2D.whiteTexture;
+
+        public virtual void SetAllDirty()
+        {
+            SetLayoutDirty();
+            SetVerticesDirty();
+            SetMaterialDirty();
+        }
+
+        public virtual void SetLayoutDirty()
+        {
+            if (!IsActive()) return;
+            LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
+            m_OnDirtyLayoutCallback?.Invoke();
+        }
+
+        public virtual void SetVerticesDirty()
+        {
+            if (!IsActive()) return;
+            m_VertsDirty = true;
+            CanvasUpdateRegistry.RegisterCanvasElementForGraphicRebuild(this);
+            m_OnDirtyVertsCallback?.Invoke();
+        }
+
+        public virtual void SetMaterialDirty()
+        {
+            if (!IsActive()) return;
+            m_MaterialDirty = true;
+            CanvasUpdateRegistry.RegisterCanvasElementForGraphicRebuild(this);
+            m_OnDirtyMaterialCallback?.Invoke();
+        }
+
+        protected override void OnRectTransformDimensionsChange()
+        {
+            if (gameObject.activeInHierarchy)
+            {
+                if (CanvasUpdateRegistry.IsRebuildingLayout()) SetVerticesDirty();
+                else { SetVerticesDirty(); SetLayoutDirty(); }
+            }
+        }
+
+        protected override void OnBeforeTransformParentChanged() => LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
+
+        protected override void OnTransformParentChanged()
+        {
+            base.OnTransformParentChanged();
+            m_Canvas = null;
+            if (!IsActive()) return;
+            SetAllDirty();
+        }
+
+        protected override void OnCanvasHierarchyChanged()
+        {
+            m_Canvas = null;
+        }
+
+        public virtual void Rebuild(CanvasUpdate update)
+        {
+            if (canvasRenderer == null || canvasRenderer.cull) return;
+            if (update != CanvasUpdate.PreRender) return;
+            if (m_VertsDirty)
+            {
+                UpdateGeometry();
+                m_VertsDirty = false;
+            }
+            if (m_MaterialDirty)
+            {
+                UpdateMaterial();
+                m_MaterialDirty = false;
+            }
+        }
+
+        public virtual void LayoutComplete() { }
+        public virtual void GraphicUpdateComplete() { }
+
+        protected virtual void UpdateMaterial()
+        {
+            if (!IsActive()) return;
+            canvasRenderer.materialCount = 1;
+            canvasRenderer.SetMaterial(materialForRendering, 0);
+            canvasRenderer.SetTexture(mainTexture);
+        }
+
+        protected static Mesh workerMesh
+        {
+            get
+            {
+                if (s_Mesh == null) s_Mesh = new Mesh { name = "Shared UI Mesh" };
+                return s_Mesh;
+            }
+        }
+
+        /// <summary>Builds the element's mesh, lets the mesh modifiers on the object change it, and hands it to the canvas renderer.</summary>
+        protected virtual void UpdateGeometry()
+        {
+            var r = rectTransform.rect;
+            if (r.width >= 0 && r.height >= 0) OnPopulateMesh(s_VertexHelper);
+            else s_VertexHelper.Clear();
+
+            var components = new List<Component>();
+            GetComponents(components);
+            foreach (var c in components)
+                if (c is IMeshModifier mod && (!(c is Behaviour b) || b.isActiveAndEnabled)) mod.ModifyMesh(s_VertexHelper);
+
+            var mesh = new Mesh { name = name };
+            s_VertexHelper.FillMesh(mesh);
+            canvasRenderer.SetMesh(mesh);
+        }
+
+        protected virtual void OnPopulateMesh(VertexHelper vh)
+        {
+            var r = GetPixelAdjustedRect();
+            var v = new Vector4(r.x, r.y, r.x + r.width, r.y + r.height);
+            Color32 color32 = color;
+            vh.Clear();
+            vh.AddVert(new Vector3(v.x, v.y), color32, new Vector2(0f, 0f));
+            vh.AddVert(new Vector3(v.x, v.w), color32, new Vector2(0f, 1f));
+            vh.AddVert(new Vector3(v.z, v.w), color32, new Vector2(1f, 1f));
+            vh.AddVert(new Vector3(v.z, v.y), color32, new Vector2(1f, 0f));
+            vh.AddTriangle(0, 1, 2);
+            vh.AddTriangle(2, 3, 0);
+        }
+
+        public virtual void SetNativeSize() { }
+
+        /// <summary>True when the screen point falls on this element and no group or filter above it blocks raycasts.</summary>
+        public virtual bool Raycast(Vector2 sp, Camera eventCamera)
+        {
+            if (!isActiveAndEnabled) return false;
+            Transform t = transform;
+            bool continueTraversal = true;
+            while (t != null && continueTraversal)
+            {
+                foreach (var c in t.GetComponents<Component>())
+                {
+                    if (c is Canvas canvas && canvas.overrideSorting) continueTraversal = false;
+                    if (c is ICanvasRaycastFilter filter)
+                    {
+                        if (c is Behaviour b && !b.enabled) continue;
+                        if (c is CanvasGroup group && group.ignoreParentGroups) continueTraversal = false;
+                        if (!filter.IsRaycastLocationValid(sp, eventCamera)) return false;
+                    }
+                }
+                t = t.parent;
+            }
+            return true;
+        }
+
+        public Vector2 PixelAdjustPoint(Vector2 point)
+        {
+            if (canvas == null || canvas.renderMode == RenderMode.WorldSpace || canvas.scaleFactor == 0f || !canvas.pixelPerfect) return point;
+            return new Vector2(Mathf.Round(point.x), Mathf.Round(point.y));
+        }
+
+        public Rect GetPixelAdjustedRect() => rectTransform.rect;
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            m_Canvas = null;
+            SetAllDirty();
+        }
+
+        protected override void OnDisable()
+        {
+            CanvasUpdateRegistry.UnRegisterCanvasElementForRebuild(this);
+            if (!ReferenceEquals(m_CanvasRenderer, null) && m_CanvasRenderer != null) m_CanvasRenderer.Clear();
+            LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
+            base.OnDisable();
+        }
+
+        protected override void OnDestroy()
+        {
+            CanvasUpdateRegistry.UnRegisterCanvasElementForRebuild(this);
+            base.OnDestroy();
+        }
+
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true);
+
+        /// <summary>Fades the canvas renderer's tint to <paramref name="targetColor"/> over <paramref name="duration"/> seconds.</summary>
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB)
+        {
+            if (canvasRenderer == null || (!useRGB && !useAlpha)) return;
+            Color current = canvasRenderer.GetColor();
+            if (current.Equals(targetColor))
+            {
+                StopColorTween();
+                return;
+            }
+            Color target = new Color(useRGB ? targetColor.r : current.r, useRGB ? targetColor.g : current.g, useRGB ? targetColor.b : current.b, useAlpha ? targetColor.a : current.a);
+            StopColorTween();
+            if (duration <= 0f || !isActiveAndEnabled)
+            {
+                canvasRenderer.SetColor(target);
+                return;
+            }
+            m_ColorTween = StartCoroutine(ColorTween(current, target, duration, ignoreTimeScale));
+        }
+
+        private void StopColorTween()
+        {
+            if (m_ColorTween != null) StopCoroutine(m_ColorTween);
+            m_ColorTween = null;
+        }
+
+        private IEnumerator ColorTween(Color from, Color to, float duration, bool ignoreTimeScale)
+        {
+            float elapsed = 0f;
+            while (elapsed < duration)
+            {
+                elapsed += ignoreTimeScale ? Time.unscaledDeltaTime : Time.deltaTime;
+                canvasRenderer.SetColor(Color.Lerp(from, to, Mathf.Clamp01(elapsed / duration)));
+                yield return null;
+            }
+            canvasRenderer.SetColor(to);
+            m_ColorTween = null;
+        }
+
+        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => CrossFadeColor(new Color(1f, 1f, 1f, alpha), duration, ignoreTimeScale, true, false);
+
+        public void RegisterDirtyLayoutCallback(UnityAction action) => m_OnDirtyLayoutCallback += action;
+        public void UnregisterDirtyLayoutCallback(UnityAction action) => m_OnDirtyLayoutCallback -= action;
+        public void RegisterDirtyVerticesCallback(UnityAction action) => m_OnDirtyVertsCallback += action;
+        public void UnregisterDirtyVerticesCallback(UnityAction action) => m_OnDirtyVertsCallback -= action;
+        public void RegisterDirtyMaterialCallback(UnityAction action) => m_OnDirtyMaterialCallback += action;
+        public void UnregisterDirtyMaterialCallback(UnityAction action) => m_OnDirtyMaterialCallback -= action;
+    }
+
+    public interface IMaterialModifier { Material GetModifiedMaterial(Material baseMaterial); }
+    public interface IClippable
+    {
+        GameObject gameObject { get; }
+        void RecalculateClipping();
+        RectTransform rectTransform { get; }
+        void Cull(Rect clipRect, bool validRect);
+        void SetClipRect(Rect value, bool validRect);
+    }
+    public interface IMaskable { void RecalculateMasking(); }
+
+    public abstract class MaskableGraphic : Graphic, IClippable, IMaskable, IMaterialModifier
+    {
+        [Serializable] public class CullStateChangedEvent : UnityEvent<bool> { }
+
+        [SerializeField] private bool m_Maskable = true;
+        [SerializeField] private CullStateChangedEvent m_OnCullStateChanged = new CullStateChangedEvent();
+        protected bool m_ShouldRecalculateStencil = true;
+        protected Material m_MaskMaterial;
+        protected bool m_IncludeForMasking;
+        private bool m_IsMaskingGraphic;
+
+        public CullStateChangedEvent onCullStateChanged { get => m_OnCullStateChanged; set => m_OnCullStateChanged = value; }
+
+        public bool maskable
+        {
+            get => m_Maskable;
+            set
+            {
+                if (value == m_Maskable) return;
+                m_Maskable = value;
+                m_ShouldRecalculateStencil = true;
+                SetMaterialDirty();
+            }
+        }
+
+        public bool isMaskingGraphic { get => m_IsMaskingGraphic; set { if (value == m_IsMaskingGraphic) return; m_IsMaskingGraphic = value; } }
+
+        public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
+
+        public virtual void Cull(Rect clipRect, bool validRect)
+        {
+            bool cull = !validRect || !clipRect.Overlaps(RootCanvasRect(), true);
+            UpdateCull(cull);
+        }
+
+        private Rect RootCanvasRect()
+        {
+            var corners = new Vector3[4];
+            rectTransform.GetWorldCorners(corners);
+            var c = canvas;
+            if (c != null)
+            {
+                var root = c.rootCanvas;
+                for (int i = 0; i < 4; i++) corners[i] = root.transform.InverseTransformPoint(corners[i]);
+            }
+            Vector2 min = corners[0], max = corners[0];
+            for (int i = 1; i < 4; i++) { min = Vector2.Min(corners[i], min); max = Vector2.Max(corners[i], max); }
+            return new Rect(min, max - min);
+        }
+
+        private void UpdateCull(bool cull)
+        {
+            if (canvasRenderer.cull != cull)
+            {
+                canvasRenderer.cull = cull;
+                m_OnCullStateChanged.Invoke(cull);
+                OnCullingChanged();
+            }
+        }
+
+        public virtual void OnCullingChanged() { if (!canvasRenderer.cull) SetVerticesDirty(); }
+
+        public virtual void SetClipRect(Rect clipRect, bool validRect)
+        {
+            if (validRect) canvasRenderer.EnableRectClipping(clipRect);
+            else canvasRenderer.DisableRectClipping();
+        }
+
+        public virtual void SetClipSoftness(Vector2 clipSoftness) => canvasRenderer.clippingSoftness = clipSoftness;
+        public virtual void RecalculateClipping() { }
+        public virtual void RecalculateMasking() { m_ShouldRecalculateStencil = true; SetMaterialDirty(); }
+    }
+}
