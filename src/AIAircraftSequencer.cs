@@ -2127,18 +2127,18 @@ public class AIAircraftSequencer : MonoBehaviour
 
             if (leaderEntry != null)
             {
-                int leaderSpeed = (int)(MathF.Round(entry.finalApproachSpeedKnots / 10f) * 10);
+                int finalApproachSpeed = (int)(MathF.Round(entry.finalApproachSpeedKnots / 10f) * 10);
                 // The 60 s protection window is used here for AI aircraft too. The command is
                 // reissued only when the speed changes and at least the minimum command interval
                 // has passed.
-                if (tracked.commandedSpeedKnots != leaderSpeed
+                if (tracked.commandedSpeedKnots != finalApproachSpeed
                     && !(tracked.lastResumeTime >= 0f
                         && (Time.time - tracked.lastResumeTime) < PlayerResumeProtectionSeconds
                         && requiredSeparationNM > 0f
                         && leaderDistNM / requiredSeparationNM >= CriticalSeparationRatio)
                     && (Time.time - tracked.commandedTime) >= MinCommandInterval)
                 {
-                    IssueSpeedCommand(aircraft, leaderSpeed, tracked);
+                    IssueSpeedCommand(aircraft, finalApproachSpeed, tracked);
                 }
             }
             else if (tracked.commandedSpeedKnots > 0

@@ -1319,7 +1319,7 @@ public class Airport {
         
         // A UNICOM row on a tower channel goes, and so does an approach/departure
         // row on the channel of the center covering the airport.
-        var closestCenter = AirspaceData.GetCenterFrequencyAt(this.WorldCoord);
+        var closestCenter = AirspaceData.GetCenterFrequencyAt(this.WorldCoord, this.elevationFeet);
         // "0.000" stands for no center, so no approach or departure channel can match it.
         var closestCenterFreq = "0.000";
         if (!closestCenter.IsEmpty) {

@@ -956,7 +956,7 @@ public class DebugData : ScriptableObject
         output = WordConverter.ConvertAirframeTypeToSpoken(output);
         output = WordConverter.ConvertNumericsToWords(output, fullSpeechNormalizeSpeaksTree);
         output = WordConverter.ConvertFullStringNouns(output, commonData);
-        output = WordConverter.RemovePunctuationAnomalies(output, excludeLocalPause: fullSpeechNormalizeForLocalEngine);
+        output = WordConverter.RemovePunctuationAnomalies(output, ExcludeLocalPause: fullSpeechNormalizeForLocalEngine);
         output = WordConverter.RemoveNameAnomalies(output);
         output = WordConverter.ConvertAbbreviationsToPhonetic(output);
         // Local voice respellings are gated on the same flag as the pause exclusion above.
@@ -1020,7 +1020,7 @@ public class DebugData : ScriptableObject
 
     public void RunWaypointTest()
     {
-        Debug.Log("Waypoint Test Output: " + commonData.CustomUserDataAsset.ConvertWaypointPronunciation(waypointConvertInput, commonData.PlayerData.PlayerWorldCoord));
+        Debug.Log("Waypoint Test Output: " + commonData.CustomUserDataAsset.ConvertWaypointPronunciation(waypointConvertInput, commonData.PlayerData.PlayerWorldCoord, false));
     }
 
     [Serializable]

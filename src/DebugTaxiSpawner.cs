@@ -178,7 +178,7 @@ public class DebugTaxiSpawner : MonoBehaviour
 
         // The same runway id is used both to find the path and to pick its start point; element 0
         // is the start position.
-        Vector3 pos = airportInstance.Pathing.ReturnRunwayPathById(departingRunwayArray[0]).ReturnStartEndPoints(departingRunwayArray[0])[0];
+        Vector3 pos = airportInstance.Pathing.ReturnRunwayPathById(departingRunwayArray[0]).ReturnStartEndPoints(departingRunwayArray[0], false)[0];
         aircraftManager.OnInjectDebugAircraft(pos, FlightState.Takeoff, trafficIgnoreComms);
     }
 

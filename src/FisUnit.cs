@@ -124,7 +124,7 @@ public class FisUnit
         // Circle units and short boundaries always report false here, so callers must use the
         // radius test for them, as FisRangeManager does.
         if (region == null) return false;
-        Coordinate flat = CoordinateUtilities.ProjectIn2D(
+        Vector2 flat = CoordinateUtilities.ProjectIn2D(
             TransformUtilities.TransformSphericalToCart(coordinate, 11132f), region.Center);
         return PointInPolygon.Check(flat, region.Polygon);
     }

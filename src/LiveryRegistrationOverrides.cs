@@ -16,7 +16,7 @@ public class LiveryRegistrationOverrides : ScriptableObject
     public enum CargoOverride
     {
         // No cargo override for this tail - use the route's natural cargo flag.
-        Unset = 0,
+        Inherit = 0,
         // Force passenger rendering, even on cargo routes.
         NotCargo = 1,
         // Force cargo rendering, even on passenger routes.
@@ -143,7 +143,7 @@ public class LiveryRegistrationOverrides : ScriptableObject
                 registration = StringUtilities.NormalizeRegistration(item.registration),
                 icaoType     = string.IsNullOrEmpty(item.icaotype) ? "" : item.icaotype.ToUpperInvariant(),
                 paintOperator = string.IsNullOrEmpty(item.paintOperator) ? "" : item.paintOperator.ToUpperInvariant(),
-                cargo        = item.cargo.HasValue ? (item.cargo.Value ? CargoOverride.IsCargo : CargoOverride.NotCargo) : CargoOverride.Unset,
+                cargo        = item.cargo.HasValue ? (item.cargo.Value ? CargoOverride.IsCargo : CargoOverride.NotCargo) : CargoOverride.Inherit,
                 notes        = item.notes ?? ""
             });
         }

@@ -1105,7 +1105,7 @@ public class PlayerAircraft : Aircraft
         TextSpeakPhrase phrase = invokeAction.transmission.ReturnRandomPhrase();
 
         GenericPlayerAutoScript genericPlayerAuto = new GenericPlayerAutoScript(this, TunedControllerAI, false, phrase);
-        TunedControllerAI.SubmitPlayerActionCommunication(this, genericPlayerAuto, invokeAction);
+        TunedControllerAI.SubmitPlayerActionCommunication(this, genericPlayerAuto, invokeAction, false);
         if (invokeAction.cacheTranscription)
             commonData.SpeechTranscription.CacheTranscription(); // Cache the previous transcription, since PlayerData.transcript is constantly updating.
 

@@ -1367,7 +1367,7 @@ public static class ProcedureDataExtractor
                     );
 
                     Waypoint insertedWaypoint = new Waypoint(insertedWorldPosition, false);
-                    insertedWaypoint.SetVectorName("VBL");
+                    insertedWaypoint.SetVectorName("VBL", i + 1);
                     insertedWaypoint.isVectorBetweenLegs = true;
                     insertedWaypoint.isInFlightPlan = false;
                     insertedWaypoint.plannedAlt = cWaypoint.plannedAlt;

@@ -56,6 +56,43 @@ public class ProcedureRoute
     public bool HasTopAltitude => TopAltitude > 0;
 
     /// <summary>
+    /// Heading legs (isManual) with RNAV fixes (isRandom) make a hybrid, heading legs alone a
+    /// vectors procedure, RNAV fixes alone an RNAV one, and neither a pilot-nav one; no
+    /// waypoints is None. The top altitude comes from the user top-altitude table, SIDs only.
+    /// The transition is spoken only when the procedure offers more than one.
+    /// </summary>
+    public ProcedureRoute(string airportIcao, TextSpeakPhrase procedureName, string transition,
+        System.Collections.Generic.List<Waypoint> waypoints, CommonData commonData,
+        bool isSid = false, bool isManual = false, bool isRandom = false, int enrouteTransitionCount = 0)
+    {
+        Path = new WaypointPath(waypoints);
+        ProcedureName = procedureName;
+
+        if (Path.Waypoints.Count == 0) Type = ProcedureType.None;
+        else if (isManual) Type = isRandom ? ProcedureType.Hybrid : ProcedureType.Vectors;
+        else Type = isRandom ? ProcedureType.RNav : ProcedureType.PilotNav;
+
+        if (!string.IsNullOrEmpty(transition))
+        {
+            Waypoint transitionFix = Path.Waypoints.Find(x => x.nameId == transition);
+            TransitionName = new TextSpeakPhrase(transition, string.IsNullOrEmpty(transitionFix.nameId)
+                ? WordConverter.ConvertAsWaypoint(transition, commonData)
+                : WordConverter.ConvertWaypoint(transitionFix, commonData));
+        }
+        ShouldSpeakTransition = HasTransition && enrouteTransitionCount > 1;
+
+        TopAltitude = isSid && !string.IsNullOrEmpty(airportIcao) && !string.IsNullOrEmpty(procedureName.text)
+            ? commonData.CustomUserDataAsset.TryGetTopAltitude(airportIcao, procedureName.text)
+            : 0;
+
+        HasAltitudeRestrictions = Path.Waypoints.Any(x => x.HasAltRestriction);
+        HasSpeedRestrictions = Path.Waypoints.Any(x => x.HasSpeedRestriction);
+        HighestRestriction = Path.Waypoints.Where(x => x.HasAltRestriction)
+            .Select(x => Mathf.Max(x.altRestrictionLower, x.altRestrictionUpper)).DefaultIfEmpty(0).Max();
+        LowestRestriction = ReturnLowestAltRestriction();
+    }
+
+    /// <summary>
     /// Resets to the empty state: no type, no names, no restrictions, and LowestRestriction at -1
     /// while HighestRestriction returns to 0.
     /// </summary>

@@ -90,7 +90,7 @@ public class RunwayDetails
         get { return thresholdLength > 0; }
     }
 
-    public WorldCoordinate ReturnStartCoord(bool extendedThreshold)
+    public WorldCoordinate ReturnStartCoord(bool extendedThreshold = false)
     {
         if (extendedThreshold == false) { return new WorldCoordinate(latitudeStart, longitudeStart); }
         return new WorldCoordinate(latitudeStartExtended, longitudeStartExtended);
@@ -114,7 +114,7 @@ public class RunwayDetails
         return new WorldCoordinate(latitudeCenter, longitudeCenter);
     }
 
-    public Vector3 ReturnStartPos(PlayerData playerData, bool extendedThreshold)
+    public Vector3 ReturnStartPos(PlayerData playerData, bool extendedThreshold = false)
     {
         return TransformUtilities.TransformCoord(ReturnStartCoord(extendedThreshold), playerData);
     }

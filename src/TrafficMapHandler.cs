@@ -982,7 +982,7 @@ public class TrafficMapHandler : MonoBehaviour
                 return false;
             }
 
-            List<Aircraft> onRunway = rwCtrl.ReturnAllAircraftInTakeoffLandingList(f.assignedRunway);
+            List<Aircraft> onRunway = rwCtrl.ReturnAllAircraftInTakeoffLandingList(f.assignedRunway, null);
             if (onRunway == null || !onRunway.Contains(ac))
             {
                 return false;

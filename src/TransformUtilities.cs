@@ -273,12 +273,14 @@ public static class TransformUtilities
         return feet * 0.3048f;
     }
 
-    public static float FeetToNauticalMiles(float feet)
+    public static double FeetToMeters(this float feet) => FeetToMeters((double)feet);
+
+    public static float FeetToNauticalMiles(this float feet)
     {
         return feet / 6076.12f;
     }
 
-    public static float NauticalMilesToFeet(float miles)
+    public static float NauticalMilesToFeet(this float miles)
     {
         return miles * 6076.12f;
     }

@@ -583,7 +583,7 @@ namespace AICommunicationSystem
             // Airport is used without a null check, so this line needs an airport-bound controller
             // when a player is registered.
             var worldCoord = Airport.WorldCoord;
-            AtisSpeechEngine.GenerateAtis(Airport.icaoId, worldCoord, CommonData, true, atisBroadcastType: AtisSpeechEngine.ResolveBroadcastType(CommDetails));
+            AtisSpeechEngine.GenerateAtis(Airport.icaoId, worldCoord, CommonData, true, broadcastType: AtisSpeechEngine.ResolveBroadcastType(CommDetails));
         }
 
         /// <summary>

@@ -106,7 +106,7 @@ namespace AICommunicationSystem
             // by ref.
             if (!isTrafficScript && script.communications.Count > 0 && script.communications[script.communications.Count - 1] is PilotCommunication)
             {
-                ThankYouEvaluatorScript.ReturnThankYouEvaluator(ref script, aircraft, atcAI);
+                ThankYouEvaluatorScript.ReturnThankYouEvaluator(ref script, aircraft, atcAI, false);
             }
 
             scriptIndex = 0;

@@ -79,7 +79,7 @@ namespace AICommunicationSystem
 
             result.TargetRunway = targetRunway;
 
-            var startPos = targetRunway.ReturnStartPos(atcAI.CommonData.PlayerData);
+            var startPos = targetRunway.ReturnStartPos(atcAI.CommonData.PlayerData, false);
             var endPos = targetRunway.ReturnEndPos(atcAI.CommonData.PlayerData);
             var aircraftPos = aircraft.WorldPosition.Position;
             // Projection of the aircraft onto the runway centreline; used for the proximity check
@@ -751,7 +751,7 @@ namespace AICommunicationSystem
 
             if (isBacktrack)
             {
-                var runwayStart = targetRunway.ReturnStartPos(atcAI.CommonData.PlayerData);
+                var runwayStart = targetRunway.ReturnStartPos(atcAI.CommonData.PlayerData, false);
                 // Backtrack taxi time from position distance: divided by 0.1 then 12, plus 20s to
                 // turn; e.g. 600 units gives 6000/12 = 500s + 20s.
                 float taxiSeconds = Vector3.Distance(

@@ -31,12 +31,12 @@ namespace AICommunicationSystem
             bool usesMetricAltitude = (aircraft.ReturnClosestAirport()?.usesMetricAltitude ?? false) &&
                                       commonData.VersionMaster.BuildVersion.EnableMetricAltitude;
 
-            TextSpeakPhrase altitudeTextSpeak = StringUtilities.ReturnAltitudeDynamic(altitude: aircraftAltitude,
-                                                                                         transitionLevel: aircraftTransitionLevel,
-                                                                                         region: aircraft.AircraftData.Region,
+            TextSpeakPhrase altitudeTextSpeak = StringUtilities.ReturnAltitudeDynamic(aircraftAltitude,
+                                                                                         aircraftTransitionLevel,
+                                                                                         aircraft.AircraftData.Region,
                                                                                          out _,
                                                                                          false,
-                                                                                         usesMetricAltitude: usesMetricAltitude);
+                                                                                         usesMetricAltitude);
 
             transmission = new Transmission
             {

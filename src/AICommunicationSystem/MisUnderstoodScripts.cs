@@ -31,7 +31,7 @@ namespace AICommunicationSystem
             // Puts the action name into the spoken read-back, so its capitalisation is normalised
             // first.
             string actionName = verifyAction.actionName;
-            actionName = actionName.RemoveCapitalsUnlessIsolated();
+            actionName = StringUtilities.RemoveCapitalsUnlessIsolated(actionName);
 
             // Two phrasings of the same question, so repeated read-backs do not sound identical.
             atcComm = returningScript.NewAtcCommunication(false);
@@ -103,10 +103,10 @@ namespace AICommunicationSystem
             // Any one phrasing of the action is used, picked at random. Evaluators see it as
             // ordinary pilot text.
             TextSpeakPhrase phrase = verifyAction.transmission.ReturnRandomPhrase();
-            List<string> stringList = phrase.text.ReturnWordsInStringAsList();
-            // viaSpeech is false, so the text is marked as typed rather than recognised speech.
+            List<string> stringList = StringUtilities.ReturnWordsInStringAsList(phrase.text);
+            // Not posted as an auto response, so evaluators grade it as pilot text.
             // The word list is built from the same phrase to keep text and elements in step.
-            commonData.SpeechTranscription.PostTranscription(finalProcessedText: phrase.text, elements: stringList, viaSpeech: false);
+            commonData.SpeechTranscription.PostTranscription(phrase.text, stringList, false);
             // Cached so later evaluators read this text instead of the last real transmission.
             commonData.SpeechTranscription.CacheTranscription();
 

@@ -994,7 +994,7 @@ namespace AICommunicationSystem
 
             if (aircraft.IsPlayer)
             {
-                gate = atcAI.Airport.airportInstance.GateController.AssignGateByPositionPlayer(aircraft, atcAI.CommonData);
+                gate = atcAI.Airport.airportInstance.GateController.AssignGateByPositionPlayer(aircraft, atcAI.CommonData, false, false);
             }
             else
             {

@@ -178,10 +178,10 @@ namespace AICommunicationSystem
 
 			Vector3 pos = runwayDetails.ReturnStartPos(ControllerAI.CommonData.PlayerData, TargetAircraft.AircraftStateFlags.assignedExtendedThreshold);
 			Vector3 vector2 = (runwayDetails.ReturnEndPos(ControllerAI.CommonData.PlayerData) - pos).normalized;
-			LeftRight num2 = (LeftRight)PositionUtilities.ReturnLeftRightFromBearing(num, vector2, true);
+			PositionUtilities.LeftRight num2 = PositionUtilities.ReturnLeftRightFromBearing(num, vector2, true);
 			// When the fix bearing lies to the left of the runway direction, the clearance is "fly
 			// runway heading". Otherwise the exact heading is given.
-			string text2 = (num2 == LeftRight.Left) ? "fly runway heading" : "fly heading " + text;
+			string text2 = (num2 == PositionUtilities.LeftRight.Left) ? "fly runway heading" : "fly heading " + text;
 
 			atcComm = script.NewAtcCommunication();
 			atcComm.transmission.NewPhrase(

@@ -31,7 +31,7 @@ namespace AICommunicationSystem {
                 : ControllerAI.Airport.airportInstance.Pathing.ReturnRunwayPathById(runwayId).ReturnClosestTaxiPointWithinExtendedRunwayToOrigin(runwayId, acOrigin);
 
             Phraseology phraseology = ControllerAI.Airport.region;
-            TaxiReadback taxiReadback = ControllerAI.Airport.airportInstance.Pathing.PathCalculator.ReturnTaxiReadback(acOrigin, entryPoint, runwayId, TargetAircraft.RunwayIdCrossingsIssued.ToList(), Pathing.TaxiDirection.Outgoing);
+            TaxiReadback taxiReadback = ControllerAI.Airport.airportInstance.Pathing.PathCalculator.ReturnTaxiReadback(acOrigin, entryPoint, runwayId, TargetAircraft.RunwayIdCrossingsIssued.ToList(), Pathing.TaxiDirection.Outgoing, Vector3.zero, false);
 
             bool hasTaxiInstructions = TargetAircraft.TaxiReadback.taxiIcao.Count > 0 || TargetAircraft.RunwayIdCrossingsIssued.Count > 0;
             // Only for a player with no intersection departure and no taxi route or crossings
@@ -39,7 +39,7 @@ namespace AICommunicationSystem {
             if (TargetAircraft.IsPlayer && !acStateFlags.isIntersectionDeparture && !hasTaxiInstructions) {
                 if (ControllerAI.Airport.TryRevalidatePlayerEntryPoint(TargetAircraft, commonData.PlayerData, runwayId, taxiReadback, entryPoint, out Vector3 revalidatedEntry)) {
                     entryPoint = revalidatedEntry;
-                    taxiReadback = ControllerAI.Airport.airportInstance.Pathing.PathCalculator.ReturnTaxiReadback(acOrigin, entryPoint, runwayId, TargetAircraft.RunwayIdCrossingsIssued.ToList(), Pathing.TaxiDirection.Outgoing);
+                    taxiReadback = ControllerAI.Airport.airportInstance.Pathing.PathCalculator.ReturnTaxiReadback(acOrigin, entryPoint, runwayId, TargetAircraft.RunwayIdCrossingsIssued.ToList(), Pathing.TaxiDirection.Outgoing, Vector3.zero, false);
                 }
             }
 
@@ -82,7 +82,7 @@ namespace AICommunicationSystem {
             if (!existingTaxiReadback) {
                 TargetAircraft.SetTaxiReadback(fullReadback);
             } else {
-                commonData.OnNewPlayerTaxiReadback();
+                commonData.OnNewPlayerTaxiReadback.Invoke();
             }
 
             Script script = new Script(OnScriptComplete);

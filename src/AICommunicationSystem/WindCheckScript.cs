@@ -19,7 +19,7 @@ namespace AICommunicationSystem
 
             // The wind string comes from shared helpers and its first letter is capitalised, so it
             // reads as a full sentence.
-            string text = ScriptCommon.ReturnWindAtAirport(ControllerAI.Airport, commonData).CapitalizeFirstInSentence();
+            string text = StringUtilities.CapitalizeFirstInSentence(ScriptCommon.ReturnWindAtAirport(ControllerAI.Airport, commonData));
             // A direction of "000" is spoken as "360". Any "000" substring in the text is
             // replaced, not only the direction.
             if (text.Contains("000"))

@@ -27,10 +27,10 @@ namespace ATC
 
             }
 
-            public ScriptData(string scriptKey, float cooldownDays)
+            public ScriptData(string scriptKey, float bufferTimeDelay)
             {
                 this.scriptKey = scriptKey;
-                this.cooldownDays = cooldownDays;
+                this.cooldownDays = bufferTimeDelay;
             }
 
             /// <summary>

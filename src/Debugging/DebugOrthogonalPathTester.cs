@@ -32,7 +32,7 @@ namespace Debugging
                     endPos.position,
                     minTrackMeters,
                     out path,   
-                    outboundHeadingDeg: outboundHeadingDeg)
+                    initialHeadingDegrees: outboundHeadingDeg)
                 )
             {
                 Debug.Log($"Generated path with {path.Count} points.");

@@ -829,8 +829,7 @@ namespace RalroFen
                 case AircraftStateFlags.FlightState.Shutdown:
                     stringBuilder.Append("shut down at " + nearestAirport.icaoId + " airport. ");
                     break;
-                case AircraftStateFlags.FlightState.None:
-                // None and any state not listed fall back to "on the ground".
+                // Any state not listed falls back to "on the ground".
                 default:
                     stringBuilder.Append(" currently on the ground. ");
                     break;
@@ -874,7 +873,7 @@ namespace RalroFen
             foreach (string runwayId in runwayIdents)
             {
                 // Count aircraft waiting to takeoff or have been handed off to tower, but not assigned to runway
-                var aircraftWaitingToCrossHoldShort = airport.ReturnAircraftWaitingToCrossTargetRunway(runwayId);
+                var aircraftWaitingToCrossHoldShort = airport.ReturnAircraftWaitingToCrossTargetRunway(runwayId, 0f);
                 // Of the aircraft waiting to cross, only those assigned this runway and already
                 // handed to tower count as waiting for takeoff. So this figure is never larger
                 // than the waiting-to-cross count.

@@ -93,7 +93,7 @@ namespace SpeechEngine
                     if (!NativeLocalVoiceBridge.InitializePhonemizer())
                     {
                         speechError.SetValue(true);
-                        onDisplayError("Failed to initialize local voice engine.", false, false);
+                        onDisplayError.Invoke("Failed to initialize local voice engine.", false, false);
                         lockSpeechFile.SetValue(false);
                         yield break;
                     }
@@ -112,7 +112,7 @@ namespace SpeechEngine
                     {
                         EventLogger.Log("[SpeechEngineLocal] Previous synthesis still running after timeout - aborting new request", false);
                         speechError.SetValue(true);
-                        onDisplayError("Local voice engine is not responding.", false, false);
+                        onDisplayError.Invoke("Local voice engine is not responding.", false, false);
                         lockSpeechFile.SetValue(false);
                         yield break;
                     }
@@ -151,7 +151,7 @@ namespace SpeechEngine
                         // activeSynthesisTask stays set, so future calls wait until the native work returns.
                         EventLogger.Log("[SpeechEngineLocal] Synthesis timeout - raising speech error", false);
                         speechError.SetValue(true);
-                        onDisplayError("Local voice synthesis timed out.", false, false);
+                        onDisplayError.Invoke("Local voice synthesis timed out.", false, false);
                         lockSpeechFile.SetValue(false);
                         yield break;
                     }
@@ -163,7 +163,7 @@ namespace SpeechEngine
                 if (synthesisTask.IsFaulted)
                 {
                     speechError.SetValue(true);
-                    onDisplayError("Local voice synthesis failed: " + synthesisTask.Exception?.InnerException?.Message, false, false);
+                    onDisplayError.Invoke("Local voice synthesis failed: " + synthesisTask.Exception?.InnerException?.Message, false, false);
                     lockSpeechFile.SetValue(false);
                     yield break;
                 }
@@ -174,7 +174,7 @@ namespace SpeechEngine
                 if (result != 0)
                 {
                     speechError.SetValue(true);
-                    onDisplayError($"Local voice synthesis failed (error {result}).", false, false);
+                    onDisplayError.Invoke($"Local voice synthesis failed (error {result}).", false, false);
                     lockSpeechFile.SetValue(false);
                     yield break;
                 }
@@ -184,7 +184,7 @@ namespace SpeechEngine
                 if (!File.Exists(filePath) || new FileInfo(filePath).Length == 0)
                 {
                     speechError.SetValue(true);
-                    onDisplayError("Local voice synthesis produced no audio.", false, false);
+                    onDisplayError.Invoke("Local voice synthesis produced no audio.", false, false);
                     lockSpeechFile.SetValue(false);
                     yield break;
                 }

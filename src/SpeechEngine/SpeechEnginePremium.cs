@@ -95,7 +95,7 @@ namespace SpeechEngine
                 speechError.SetValue(true);
                 // Non-success covers connection failures, HTTP error statuses and data-processing
                 // errors alike.
-                onDisplayError("An error occurred contacting the speech service (" + request.error + ").", false, false);
+                onDisplayError.Invoke("An error occurred contacting the speech service (" + request.error + ").", false, false);
 
                 //Unlock speech file
                 lockSpeechFile.SetValue(false);

@@ -68,7 +68,7 @@ namespace TrafficAI
 
                 // A departure that cannot be routed is logged and removed rather than left without
                 // a path.
-                if (!logicController.GenerateTaxiPathToRunway(targetRwy, assignedExtendedThreshold: sf.assignedExtendedThreshold))
+                if (!logicController.GenerateTaxiPathToRunway(targetRwy, true, sf.assignedExtendedThreshold))
                 {
                     EventLogger.Log($"[Pathing] {aircraft.name} TAXI_PATH_FAILED rwy={targetRwy} at {logicController.CurrentAirport?.icaoId} - removing aircraft");
                     aircraft.Remove(true);

@@ -39,7 +39,7 @@ namespace UI{
         /// The quit flag is only stored here; quitting happens later, in OnErrorDialogClosed, when
         /// the fatal modal is closed.
         /// </summary>
-        public void DisplayError(string error, bool kickToMainMenu, bool quitApplication){
+        public void DisplayError(string error, bool kickToMainMenu = false, bool quitApplication = false){
 
             EventLogger.Log($"ERROR DIALOG: " + error, true);
 

@@ -187,7 +187,7 @@ namespace UI{
                 return;
             }
 
-            if(this.commonData.PlayerData.playerAircraft.TunedControllerAI.State != Traffic.TrafficAI.ControllerState.Ready){
+            if(this.commonData.PlayerData.playerAircraft.TunedControllerAI.State != AICommunicationSystem.ControllerAI.AIState.Evaluating){
                 this.isSendButtonReady = false;
             }
 

@@ -10,7 +10,7 @@ namespace AICommunicationSystem.IFR
     [CreateAssetMenu(menuName = "TorriLio/AITasks/IFR/Tracon/Aircraft Approach Handler")]
     public class AircraftApproachHandler : AITaskBase
     {
-        public override (bool handled, ScriptGenerator generator, Aircraft aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             // Only the first actionable request is answered per evaluation. A go-around for an
             // aircraft already going around is consumed silently and the scan continues.
@@ -659,13 +659,13 @@ namespace AICommunicationSystem.IFR
                         float visibilityMiles = PositionUtilities.ResolveFieldInSightVisibilityNm(airport.visibilityMiles, airport.visibilityKms);
                         Vector3 runwayDir = runway.ReturnRunwayDir(atcAI.CommonData.PlayerData);
 
-                        if (!PositionUtilities.IsInRunwayVisibilityCone(approachRunwayPos, runwayDir, aircraft.WorldPosition.Position, visibilityMiles))
+                        if (!PositionUtilities.IsInRunwayVisibilityCone(approachRunwayPos, runwayDir, aircraft.WorldPosition.Position, visibilityMiles, PositionUtilities.FieldInSightConeHalfAngleDeg))
                         {
                             continue;
                         }
 
                         Vector3 noseFwd = Quaternion.Euler(0f, aircraft.AircraftData.HeadingTrue, 0f) * Vector3.forward;
-                        if (!PositionUtilities.IsNoseTowardThreshold(aircraft.WorldPosition.Position, noseFwd, approachRunwayPos))
+                        if (!PositionUtilities.IsNoseTowardThreshold(aircraft.WorldPosition.Position, noseFwd, approachRunwayPos, PositionUtilities.FieldInSightFacingMaxAngleDeg))
                         {
                             continue;
                         }
@@ -683,7 +683,7 @@ namespace AICommunicationSystem.IFR
                     bool starHasRestriction = hasStar && aircraft.FlightPlan.assignedStar.HasAltitudeRestrictions;
                     if (hasStar && starHasRestriction && currentWaypoint.isStar && !flags.isClearedIf && !flags.calledFieldInSight && !flags.currentVectorInstruction.IsInVectorSegment)
                     {
-                        Waypoint restrictedWaypoint = aircraft.WaypointPath.ReturnNextWaypointWithRestriction();
+                        Waypoint restrictedWaypoint = aircraft.WaypointPath.ReturnNextWaypointWithRestriction(0, false, false);
                         if (restrictedWaypoint.Equals(Waypoint.invalidWaypoint))
                         {
                             continue;

@@ -10,7 +10,7 @@ namespace AICommunicationSystem.IFR
     [CreateAssetMenu(menuName = "TorriLio/AITasks/IFR/General/Aircraft Off Course Handler")]
     public class AircraftOffCourseHandlerListener : AITaskBase
     {
-        public override (bool shouldOverride, ScriptGenerator script, Aircraft aircraftToHandle) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
 
             // Returns on the first aircraft that needs a warning, so later aircraft wait for a

@@ -78,7 +78,7 @@ namespace AICommunicationSystem.IFR
                 entryText + " (" + segment + ")");
         }
 
-        public override (bool shouldOverride, ScriptGenerator script, Aircraft aircraftToHandle) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.IFR_ControlledAircraft.Count; i++)
             {

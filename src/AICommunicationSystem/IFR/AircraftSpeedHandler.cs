@@ -11,7 +11,7 @@ namespace AICommunicationSystem.IFR
     [CreateAssetMenu(menuName = "TorriLio/AITasks/IFR/General/Aircraft Speed Handler")]
     public class AircraftSpeedHandler : AITaskBase
     {
-        public override (bool shouldOverride, ScriptGenerator script, Aircraft aircraftToHandle) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.IFR_ControlledAircraft.Count; i++)
             {

@@ -372,7 +372,7 @@ namespace AICommunicationSystem.IFR
                         // The flags are true only when no vector-between-legs segment has been
                         // entered; they are passed as the script's first three options.
                         bool hasNoVectorInstruction = !aircraftState.hasEnteredVectorBetweenLegs;
-                        var script = new VectorInstructionScript(toHandle, atcAI, isProxy, hasNoVectorInstruction, hasNoVectorInstruction, hasNoVectorInstruction, noVectorFound: justEnteredVectorBetweenLegs, isTraffic: false, alwaysDescribeVectorInstructions: true);
+                        var script = new VectorInstructionScript(toHandle, atcAI, isProxy, hasNoVectorInstruction, hasNoVectorInstruction, hasNoVectorInstruction, justEnteredVectorBetweenLegs, false, true);
 
                         // Only replans fully describe the new vector.
                         if (currentInstruction.HasVectorInstruction && currentInstruction.LastIssueReason.StartsWith("Replan"))

@@ -16,7 +16,7 @@ namespace AICommunicationSystem.IFR
     private TextSpeakPhrase approachComm = new();
     private readonly bool includeComm;
 
-    public ApproachHandoffScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, Airport targetAirport, bool includeComm) : base(targetAircraft, controllerAI, isProxy)
+    public ApproachHandoffScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, Airport targetAirport, bool includeComm = true) : base(targetAircraft, controllerAI, isProxy)
     {
       this.targetAirport = targetAirport;
       this.includeComm = includeComm;
@@ -37,7 +37,7 @@ namespace AICommunicationSystem.IFR
 
       // Infobox uses a Ts type in the infobox handler so must trim whitespace at start.
       string handoffTitle = StringUtilities.CapitalizeFirstInSentence(suffix.Trim()) + " Frequency";
-      string primaryHandoffText = WordConverter.ConvertFrequencyName(targetDetails.commName, targetAirport, targetDetails, targetAirport.region) + suffix;
+      string primaryHandoffText = WordConverter.ConvertFrequencyName(targetDetails.commName, targetAirport, targetDetails, targetAirport.region, false) + suffix;
 
       Script script = new(OnScriptComplete);
 

@@ -37,7 +37,7 @@ namespace AICommunicationSystem.IFR
                     continue;
                 }
 
-                var nextATC = atcAI.CommonData.OnReturnCenterByCoord(currentAircraft);
+                var nextATC = atcAI.CommonData.OnReturnCenterByCoord.Invoke(currentAircraft);
                 if (nextATC == null || nextATC == atcAI)
                 {
                     continue;

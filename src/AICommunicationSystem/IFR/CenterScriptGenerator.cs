@@ -272,7 +272,7 @@ namespace AICommunicationSystem.IFR
             ControllerAI receivingCenter = TargetAircraft.TunedControllerAI;
             // Next centre is found from the aircraft's position and is dereferenced without a null
             // check; the tuned controller may be null.
-            ControllerAI nextCenter = ControllerAI.CommonData.OnReturnCenterByCoord(TargetAircraft);
+            ControllerAI nextCenter = ControllerAI.CommonData.OnReturnCenterByCoord.Invoke(TargetAircraft);
 
             string receivingCenterLogonCode = receivingCenter?.CPDLCLogonCode;
             string nextCenterLogonCode = nextCenter.CPDLCLogonCode;
@@ -302,7 +302,7 @@ namespace AICommunicationSystem.IFR
         public override Script GenerateScript()
         {
             var commonData = ControllerAI.CommonData;
-            ControllerAI nextCenter = ControllerAI.CommonData.OnReturnCenterByCoord(TargetAircraft);
+            ControllerAI nextCenter = ControllerAI.CommonData.OnReturnCenterByCoord.Invoke(TargetAircraft);
             string controllerName = nextCenter.CommDetails.commName ?? "";
             // The frequency is formatted by the next centre's region, not the current
             // controller's.
@@ -419,7 +419,7 @@ namespace AICommunicationSystem.IFR
             
             ScriptCommon.TsVectorInstruction returnedInstruction = ScriptCommon.ReturnVectorInstruction(TargetAircraft, this.ControllerAI,
                 flags.currentVectorInstruction,
-                isPrimaryController: true, useRecency: true, preferReportFinalAfterVectoring: false, isPostApproachClearance: false,
+                true, true, false, false,
                 isAssignedAltUnchanged);
             TextSpeakPhrase vectorInstruction = returnedInstruction.instruction;
             

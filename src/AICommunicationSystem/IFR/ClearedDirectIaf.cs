@@ -58,7 +58,7 @@ namespace AICommunicationSystem.IFR
             // int.Parse throws if the flight plan's transition altitude is empty or not numeric,
             // so a flight plan is required before this script runs.
             int aircraftTransistionAlt = int.Parse(TargetAircraft.FlightPlan.planDestinationTransitionAltitude);
-            TextSpeakPhrase tsWpAlt = wpAlt.ReturnAltitudeDynamic(aircraftTransistionAlt, region, out _, false, useMetricAltitude);
+            TextSpeakPhrase tsWpAlt = StringUtilities.ReturnAltitudeDynamic(wpAlt, aircraftTransistionAlt, region, out _, false, useMetricAltitude);
             
             // The distance result is discarded, and the clearance below never states a distance
             // from the fix.

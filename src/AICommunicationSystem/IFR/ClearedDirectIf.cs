@@ -60,7 +60,7 @@ namespace AICommunicationSystem.IFR
             // int.Parse throws on an empty or non-numeric transition altitude, so this script
             // requires a flight plan.
             int aircraftTransistionAlt = int.Parse(TargetAircraft.FlightPlan.planDestinationTransitionAltitude);
-            TextSpeakPhrase tsWpAlt = wpAlt.ReturnAltitudeDynamic(aircraftTransistionAlt, region, out _, false, useMetricAltitude);
+            TextSpeakPhrase tsWpAlt = StringUtilities.ReturnAltitudeDynamic(wpAlt, aircraftTransistionAlt, region, out _, false, useMetricAltitude);
             
             // Miles from intercept point
             float distanceFromPoint =

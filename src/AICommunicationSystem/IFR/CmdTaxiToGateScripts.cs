@@ -379,7 +379,6 @@ namespace AICommunicationSystem.IFR
             switch (gateDetails.gateType)
             {
                 case GateDetails.GateType.Cargo:
-                case GateDetails.GateType.CargoRamp:
                     actionTypeString = "Taxi to Cargo";
                     break;
                 case GateDetails.GateType.Gate:

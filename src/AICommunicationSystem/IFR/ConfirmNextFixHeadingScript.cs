@@ -82,12 +82,12 @@ namespace AICommunicationSystem.IFR
                         callsignSpoken + ", unable.");
 
                     pilotComm = commScript.NewPilotCommunication(false);
-                    string genericPhraseAck = ScriptCommon.ReturnGenericAcknowledgeInformation();
+                    string unableAck = ScriptCommon.ReturnGenericAcknowledgeInformation();
                     
                     action = pilotComm.NewAction(TargetAircraft,
                         commonData, ScriptCommon.acknowledgeInstruction, true, string.Empty, string.Empty);
-                    action.transmission.NewPhrase(StringUtilities.CapitalizeFirstInSentence(genericPhraseAck) + ", " + callsignText + ".",
-                        StringUtilities.CapitalizeFirstInSentence(genericPhraseAck) + ", " + callsignSpoken + ".");
+                    action.transmission.NewPhrase(StringUtilities.CapitalizeFirstInSentence(unableAck) + ", " + callsignText + ".",
+                        StringUtilities.CapitalizeFirstInSentence(unableAck) + ", " + callsignSpoken + ".");
                     action.parseEntry.NewEvaluator(true, 0).passOnAnyResponse = true;
                     return commScript;
                 }

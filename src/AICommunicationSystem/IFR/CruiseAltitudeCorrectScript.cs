@@ -30,9 +30,9 @@ namespace AICommunicationSystem.IFR
             
             string dynamicLevelString = ScriptCommon.ReturnClimbDescendFromAssignedAlt(TargetAircraft, region, false);
             TextSpeakPhrase tsAssignedAlt =
-                stateFlags.assignedAltitude.ReturnAltitudeDynamic(aircraftTransistionAlt, region, out _, false, useMetricAltitude);
+                StringUtilities.ReturnAltitudeDynamic(stateFlags.assignedAltitude, aircraftTransistionAlt, region, out _, false, useMetricAltitude);
             TextSpeakPhrase tsReportedAlt =
-                aircraftAlt.ReturnAltitudeDynamic(aircraftTransistionAlt, region, out _, false, useMetricAltitude);
+                StringUtilities.ReturnAltitudeDynamic(aircraftAlt, aircraftTransistionAlt, region, out _, false, useMetricAltitude);
 
             
             atcComm = commScript.NewAtcCommunication(false);

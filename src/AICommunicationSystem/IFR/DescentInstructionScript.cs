@@ -174,9 +174,9 @@ namespace AICommunicationSystem.IFR
 
             if (shouldChangeAnnouncedAlt)
             {
-                asf.SetAssignedAltitude(lowerAnnounce, bGetMetric: useMetricAltitude, relativeBearing: TargetAircraft.ReturnRouteBearing());
+                asf.SetAssignedAltitude(lowerAnnounce, useMetricAltitude, TargetAircraft.ReturnRouteBearing());
                 asf.lastSpokenAltitude = asf.assignedAltitude;
-                tsAltitudeMsgOnly = StringUtilities.ReturnAltitudeDynamic(asf.assignedAltitude, transAlt, region, out bool didAltimeterSwitch, false, bGetMetric: useMetricAltitude);
+                tsAltitudeMsgOnly = StringUtilities.ReturnAltitudeDynamic(asf.assignedAltitude, transAlt, region, out bool didAltimeterSwitch, false, useMetricAltitude);
                 altitudeMsgText = tsAltitudeMsgOnly.text;
                 // The altimeter setting is spoken only when the assigned level crosses the
                 // transition altitude, and carries its own leading comma so it slots straight
@@ -467,10 +467,10 @@ namespace AICommunicationSystem.IFR
                 }
             }
 
-            asf.SetAssignedAltitude(lowerAnnounce, bGetMetric: useMetricAltitude, relativeBearing: TargetAircraft.ReturnRouteBearing());
+            asf.SetAssignedAltitude(lowerAnnounce, useMetricAltitude, TargetAircraft.ReturnRouteBearing());
             asf.lastSpokenAltitude = asf.assignedAltitude;
 
-            TextSpeakPhrase tsAltitudeMSLOnly = StringUtilities.ReturnAltitudeDynamic(asf.assignedAltitude, transAlt, region, out bool didAltimeterSwitch, false, bGetMetric: useMetricAltitude);
+            TextSpeakPhrase tsAltitudeMSLOnly = StringUtilities.ReturnAltitudeDynamic(asf.assignedAltitude, transAlt, region, out bool didAltimeterSwitch, false, useMetricAltitude);
             string altitudeMsgText = tsAltitudeMSLOnly.text;
             string altimeterText = tsAltimeter.text;
             // tsAltimeter is overwritten with either the comma-prefixed setting or an empty
@@ -629,7 +629,7 @@ namespace AICommunicationSystem.IFR
             // clearance relies on the descend-via wording alone.
             if (lowestStarAlt != -1)
             {
-                TargetAircraft.AircraftStateFlags.SetAssignedAltitude(lowestStarAlt, bGetMetric: useMetricAltitude, relativeBearing: TargetAircraft.ReturnRouteBearing());
+                TargetAircraft.AircraftStateFlags.SetAssignedAltitude(lowestStarAlt, useMetricAltitude, TargetAircraft.ReturnRouteBearing());
             }
             TargetAircraft.AircraftStateFlags.hasSpokenDescendViaStar = true;
             TargetAircraft.FlightPlan.arrivalDescentRegime = ArrivalDescentRegime.ViaStarRestricted;
@@ -727,7 +727,7 @@ namespace AICommunicationSystem.IFR
             int roundedDown = ExtensionMethods.RoundToNearestThousand(lowestAvailable.plannedAlt);
             // Clamp: don't announce a descent level lower than the approach threshold.
             roundedDown = Mathf.Max(roundedDown, highestApproachAlt);
-            asf.SetAssignedAltitude(roundedDown, bGetMetric: useMetricAltitude, relativeBearing: TargetAircraft.ReturnRouteBearing());
+            asf.SetAssignedAltitude(roundedDown, useMetricAltitude, TargetAircraft.ReturnRouteBearing());
             asf.lastSpokenAltitude = asf.assignedAltitude;
             // The waypoint the descent level came from is stored so the descent can be tied to
             // that waypoint.
@@ -735,7 +735,7 @@ namespace AICommunicationSystem.IFR
             TextSpeakPhrase tsAlt;
             bool didAltimeterSwitch;
 
-            tsAlt = StringUtilities.ReturnAltitudeDynamic(asf.assignedAltitude, transAlt, region, out didAltimeterSwitch, false, bGetMetric: useMetricAltitude);
+            tsAlt = StringUtilities.ReturnAltitudeDynamic(asf.assignedAltitude, transAlt, region, out didAltimeterSwitch, false, useMetricAltitude);
             string atcAlt = region == Phraseology.FAA ? "descend at pilot's discretion, maintain" : "descend to";
             TextSpeakPhrase atcInfo = new TextSpeakPhrase($"after {firstStarWp.nameId}, cleared via {tsStarName.text}, {atcAlt} {tsAlt.text}",
                 $"after {firstStarWp.nameSpoken}, cleared via {tsStarName.speak}, {atcAlt} {tsAlt.speak}");

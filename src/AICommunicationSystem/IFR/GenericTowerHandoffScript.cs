@@ -43,7 +43,7 @@ namespace AICommunicationSystem.IFR
                 TargetAircraft.AircraftStateFlags.assignedRunway);
             
             CommDetails playerCommDetails = airport.ReturnCommDetailsByFrequency(Frequency.Tower, TargetAircraft.AircraftStateFlags.assignedRunway);
-            string preFilterName = WordConverter.ConvertFrequencyName(playerCommDetails.commName, airport, playerCommDetails, airport.region);
+            string preFilterName = WordConverter.ConvertFrequencyName(playerCommDetails.commName, airport, playerCommDetails, airport.region, false);
 
             string signoffATCText = ScriptCommon.Signoff(ControllerAI.Region, commonData, false);
             // The pilot's sign-off follows the aircraft's region, while the controller's follows

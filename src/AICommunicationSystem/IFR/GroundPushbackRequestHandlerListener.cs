@@ -251,10 +251,10 @@ namespace AICommunicationSystem.IFR
                     new List<string>(),
                     Pathing.TaxiDirection.Outgoing,
                     Vector3.zero,
-                    assignRunwayEntryHpWithReadback: true,
-                    doesDestinationContainRunway: false,
-                    assignGateRadiusArcForOutgoing: true,
-                    noTaxiPathFoundOutputsHoldShortLastPoint: true);
+                    true,
+                    false,
+                    true,
+                    true);
 
                 if (taxiReadback != null)
                 {
@@ -391,10 +391,10 @@ namespace AICommunicationSystem.IFR
                 new List<string>(),
                 Pathing.TaxiDirection.Outgoing,
                 Vector3.zero,
-                assignRunwayEntryHpWithReadback: true,
-                doesDestinationContainRunway: false,
-                assignGateRadiusArcForOutgoing: true,
-                noTaxiPathFoundOutputsHoldShortLastPoint: true);
+                true,
+                false,
+                true,
+                true);
 
             if (taxiReadback == null)
                 return (true, null);

@@ -35,7 +35,7 @@ namespace AICommunicationSystem.IFR
         var reservationSystem = atcAI.Airport?.airportInstance?.ReservationSystem;
         if (reservationSystem != null)
         {
-          var (priorityAircraft, _) = reservationSystem.ReturnNextHoldPoint(aircraft);
+          var (priorityAircraft, _, _) = reservationSystem.ReturnNextHoldPoint(aircraft);
           if (priorityAircraft != null && priorityAircraft.AircraftStateFlags.isReadyForDeparture) {
             var aircraftFinalTaxiPoint = stateFlags.finalTaxiPoint;
             var priorityAircraftFinalTaxiPoint = priorityAircraft.AircraftStateFlags.finalTaxiPoint;

@@ -56,7 +56,7 @@ namespace AICommunicationSystem.IFR
 
                 TsVectorInstruction tsInstructions =
                     ScriptCommon.ReturnVectorInstruction(TargetAircraft, ControllerAI,
-                        stateFlags.currentVectorInstruction, canCancel: false);
+                        stateFlags.currentVectorInstruction, false);
                 
                 TextSpeakPhrase tsVectorInstruction = tsInstructions.instruction;
                 
@@ -90,12 +90,12 @@ namespace AICommunicationSystem.IFR
                         callsignSpoken + ", unable.");
 
                     pilotComm = commScript.NewPilotCommunication(false);
-                    string genericPhraseAck = ScriptCommon.ReturnGenericAcknowledgeInformation();
+                    string unableAck = ScriptCommon.ReturnGenericAcknowledgeInformation();
                     
                     action = pilotComm.NewAction(TargetAircraft,
                         commonData, ScriptCommon.acknowledgeInstruction, true, string.Empty, string.Empty);
-                    action.transmission.NewPhrase(StringUtilities.CapitalizeFirstInSentence(genericPhraseAck) + ", " + callsignText + ".",
-                        StringUtilities.CapitalizeFirstInSentence(genericPhraseAck) + ", " + callsignSpoken + ".");
+                    action.transmission.NewPhrase(StringUtilities.CapitalizeFirstInSentence(unableAck) + ", " + callsignText + ".",
+                        StringUtilities.CapitalizeFirstInSentence(unableAck) + ", " + callsignSpoken + ".");
                     action.parseEntry.NewEvaluator(true, 0).passOnAnyResponse = true;
                     return commScript;
                 }
@@ -107,7 +107,7 @@ namespace AICommunicationSystem.IFR
                 
                 TextSpeakPhrase customVectorNewToCurrentWp =
                     ScriptCommon.ReturnVectorInstruction(TargetAircraft, ControllerAI,
-                        stateFlags.customVectorInstruction, canCancel: false).instruction;
+                        stateFlags.customVectorInstruction, false).instruction;
                 
                 atcComm = commScript.NewAtcCommunication(false);
                 // The text form also uses the spoken waypoint name, not the identifier.

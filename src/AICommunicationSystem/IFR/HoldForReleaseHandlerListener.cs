@@ -9,7 +9,7 @@ namespace AICommunicationSystem.IFR
     [CreateAssetMenu(menuName = "TorriLio/AITasks/IFR/Center/Hold For Release Listener")]
     public class HoldForReleaseHandlerListener : AITaskBase
     {
-        public override (bool success, ScriptGenerator scriptToReturn, Aircraft assignedAircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             // Once a player departure that was held for release and has takeoff clearance
             // is airborne, refresh its actions one time.

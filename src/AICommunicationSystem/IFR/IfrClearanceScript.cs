@@ -71,7 +71,7 @@ namespace AICommunicationSystem.IFR
             bool gaveAtisIndex,
             string atisPhonetic,
             string atisLetter,
-            bool skipCallsignCheck) : base(targetAircraft, ControllerAI, isProxy)
+            bool skipCallsignCheck = false) : base(targetAircraft, ControllerAI, isProxy)
         {
             this.gaveAtisIndex = gaveAtisIndex;
             this.atisPhonetic = atisPhonetic;
@@ -262,7 +262,7 @@ namespace AICommunicationSystem.IFR
                         if (hasTowerComm)
                         {
                             var commDetails = ao.ReturnCommDetailsByFrequency(Frequency.Tower, TargetAircraft.AircraftStateFlags.assignedRunway);
-                            fromWho = WordConverter.ConvertFrequencyName(commDetails.commName, ao, commDetails, ao.region);
+                            fromWho = WordConverter.ConvertFrequencyName(commDetails.commName, ao, commDetails, ao.region, false);
                             depComm = towerComm;
                         }
                         else if (hasDepartureComm)
@@ -271,7 +271,7 @@ namespace AICommunicationSystem.IFR
                             // combined approach/departure facility gets its own comm details. "
                             // departure" is then appended to the facility name.
                             var commDetails = ao.ReturnCommDetailsByFrequency(departureAirport.GetDepartureFrequencyType(), TargetAircraft.AircraftStateFlags.assignedRunway);
-                            fromWho = WordConverter.ConvertFrequencyName(commDetails.commName, ao, commDetails, ao.region);
+                            fromWho = WordConverter.ConvertFrequencyName(commDetails.commName, ao, commDetails, ao.region, false);
                             fromWho += " departure";
                             depComm = departureComm;
                         }

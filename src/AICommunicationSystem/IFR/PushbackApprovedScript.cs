@@ -16,7 +16,7 @@ namespace AICommunicationSystem.IFR
     private string commName;
     private bool skipCallsign;
 
-    public PushbackApprovedScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, bool skipCallsign) : base(targetAircraft, controllerAI, isProxy)
+    public PushbackApprovedScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, bool skipCallsign = false) : base(targetAircraft, controllerAI, isProxy)
     {
       CommonData commonData = ControllerAI.CommonData;
       this.skipCallsign = skipCallsign;

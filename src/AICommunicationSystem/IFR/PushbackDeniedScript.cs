@@ -10,7 +10,7 @@ namespace AICommunicationSystem.IFR
         private Aircraft blockingAircraft;
         private bool skipCallsign;
 
-        public PushbackDeniedScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, Aircraft blockingAircraft, bool skipCallsign)
+        public PushbackDeniedScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, Aircraft blockingAircraft, bool skipCallsign = false)
             : base(targetAircraft, controllerAI, isProxy)
         {
             this.blockingAircraft = blockingAircraft;

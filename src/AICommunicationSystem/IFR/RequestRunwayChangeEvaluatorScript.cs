@@ -605,7 +605,7 @@ namespace AICommunicationSystem.IFR
                 flags.hasIfrClearance = true;
 
                 EvaluatorCommunication evalComm = script.NewEvaluatorCommunication();
-                evalComm.pushScriptOnStart = new IfrClearanceScript(TargetAircraft, this.ControllerAI, IsProxy, isRepeat: false, string.Empty, string.Empty, runwayChangeClearance: true);
+                evalComm.pushScriptOnStart = new IfrClearanceScript(TargetAircraft, this.ControllerAI, IsProxy, false, string.Empty, string.Empty, true);
 
                 return script;
             }

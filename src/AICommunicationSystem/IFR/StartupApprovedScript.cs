@@ -9,7 +9,7 @@ namespace AICommunicationSystem.IFR
     {
         private bool skipCallsign;
 
-        public StartupApprovedScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, bool skipCallsign)
+        public StartupApprovedScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, bool skipCallsign = false)
             : base(targetAircraft, controllerAI, isProxy)
         {
             this.skipCallsign = skipCallsign;

@@ -196,9 +196,7 @@ namespace AICommunicationSystem.IFR
                 return "ramp";
             switch (gate.gateType)
             {
-                case GateDetails.GateType.CargoRamp:
-                // Hangar ramps are spoken as cargo ramps.
-                case GateDetails.GateType.HangarRamp:
+                case GateDetails.GateType.Cargo:
                     return "cargo ramp";
                 case GateDetails.GateType.Gate:
                     return "gate";

@@ -14,7 +14,7 @@ namespace AICommunicationSystem.IFR
         /// Handles at most one request per call and returns as soon as it does; returns (false,
         /// null, null) when no arrival request is pending.
         /// </summary>
-        public override ( bool success, ScriptGenerator scriptToReturn, Aircraft assignedAircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.PendingRequests.Count; i++)
             {

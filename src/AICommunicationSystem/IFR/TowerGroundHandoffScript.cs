@@ -47,9 +47,9 @@ namespace AICommunicationSystem.IFR
             tsGroundComm = StringUtilities.ReturnTextSpeakFrequencyByAirport(icaoId, Frequency.Ground, ControllerAI.Region, commonData, TargetAircraft.AircraftStateFlags.assignedRunway);
 
             Phraseology phraseology = ControllerAI.Region;
-            string signoff = ScriptCommon.Signoff(phraseology, ControllerAI.CommonData, eventSpecificSignoff: false);
+            string signoff = ScriptCommon.Signoff(phraseology, ControllerAI.CommonData, false);
             // Resolved separately from the controller signoff so each side picks its own phrase.
-            string signoffReply = ScriptCommon.Signoff(phraseology, ControllerAI.CommonData, eventSpecificSignoff: false);
+            string signoffReply = ScriptCommon.Signoff(phraseology, ControllerAI.CommonData, false);
             // AI pilots are told to monitor ground and the player to contact it.
             string actionVerb = TargetAircraft.IsPlayer ? "contact" : "monitor";
 

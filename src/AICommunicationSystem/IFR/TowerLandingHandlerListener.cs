@@ -14,7 +14,7 @@ namespace AICommunicationSystem.IFR
         /// Pending requests are answered before any controlled aircraft is evaluated; the first
         /// match returns.
         /// </summary>
-        public override (bool success, ScriptGenerator scriptToReturn, Aircraft assignedAircraft) OnEvaluate(
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(
             ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.PendingRequests.Count; i++)

@@ -114,7 +114,7 @@ namespace AICommunicationSystem.IFR
 
                     // The center handoff needs a center covering the aircraft's coordinates; if
                     // none is found, the aircraft stays with the tower.
-                    if (!atcAI.Airport.hasApproachFrequency && !atcAI.ReturnAircraftHandedOff(aircraft) && atcAI.CommonData.OnReturnCenterByCoord(aircraft) != null)
+                    if (!atcAI.Airport.hasApproachFrequency && !atcAI.ReturnAircraftHandedOff(aircraft) && atcAI.CommonData.OnReturnCenterByCoord.Invoke(aircraft) != null)
                     {
                         flags.handedOffCenter = true;
                         atcAI.HandoffAircraft(aircraft);

@@ -56,7 +56,7 @@ namespace AICommunicationSystem.IFR
             var fieldDir = StringUtilities.GetCompassDirectionClock(PositionUtilities.ReturnRelativeBearing(TargetAircraft.AircraftData.HeadingTrue, fieldBearing));
             
             // Distance is rounded to whole miles, so 4.6 miles is spoken as 5.
-            var distanceToField = Mathf.RoundToInt(startCoord.WorldCoordDistanceMilesFloat(acWorldCoord));
+            var distanceToField = Mathf.RoundToInt(TransformUtilities.WorldCoordDistanceMilesFloat(startCoord, acWorldCoord));
             atcComm = _script.NewAtcCommunication();
             atcComm.transmission.NewPhrase
             (

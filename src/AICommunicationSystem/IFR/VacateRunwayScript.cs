@@ -57,8 +57,7 @@ namespace AICommunicationSystem.IFR
                 switch (gate.gateType)
                 {
                     case GateDetails.GateType.Gate:   infoBoxTitle = "Expect Gate"; break;
-                    case GateDetails.GateType.Cargo:
-                    case GateDetails.GateType.Hangar: infoBoxTitle = "Expect Cargo"; break;
+                    case GateDetails.GateType.Cargo:  infoBoxTitle = "Expect Cargo"; break;
                     default:                          infoBoxTitle = "Expect Ramp"; break;
                 }
 
@@ -70,7 +69,7 @@ namespace AICommunicationSystem.IFR
                 // projected 5 simulated seconds ahead at its speed.
                 Vector3 projectedPositionTraffic = asf.turnoffProjectionPointTraffic != null && !asf.turnoffProjectionPointTraffic.worldCoord.Equals(WorldCoordinate.invalidCoord)
                     ? asf.turnoffProjectionPointTraffic.Position
-                    : PositionUtilities.ProjectAircraftPositionBySpeed(TargetAircraft, simulationSeconds: 5);
+                    : PositionUtilities.ProjectAircraftPositionBySpeed(TargetAircraft, 5);
 
                 // Attempt to compute a specific exit taxiway; fall back to generic if unavailable.
                 var (exitTaxiway, exitLR) = pathAirport.airportInstance.Pathing.PathCalculator.ReturnExitOffRunway(pathAirport.icaoId, assignedRunway, projectedPositionTraffic, gatePosition);

@@ -31,7 +31,7 @@ namespace AICommunicationSystem.IFR
         /// </summary>
         private Waypoint crossingRestrictionFix = Waypoint.invalidWaypoint;
 
-        public VectorInstructionScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, bool queryVectorReason, bool forceAltQuery, bool forceSpeedQuery, bool forceSpeakInstruction = false, bool forceSpeedOnly = false, bool allowPostClearanceVector = false) : base(targetAircraft, controllerAI, isProxy)
+        public VectorInstructionScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, bool queryVectorReason, bool forceAltQuery, bool forceSpeedQuery = false, bool forceSpeakInstruction = false, bool forceSpeedOnly = false, bool allowPostClearanceVector = false) : base(targetAircraft, controllerAI, isProxy)
         {
             this.queryVectorReason = queryVectorReason;
             this.forceAltQuery = forceAltQuery;
@@ -60,7 +60,7 @@ namespace AICommunicationSystem.IFR
             Waypoint currentWp = TargetAircraft.WaypointPath.CurrentWaypoint;
 
             // Determine vector instruction.
-            ScriptCommon.TsVectorInstruction vectorInstruction = ScriptCommon.ReturnVectorInstruction(TargetAircraft, ControllerAI, aircraftState.currentVectorInstruction, forceAltQuery, forceSpeedQuery, forceSpeakInstruction, includeExpedite: false, isDepartureExpedite: false, forceSpeedOnly, crossingRestrictionFix, allowPostClearanceVector);
+            ScriptCommon.TsVectorInstruction vectorInstruction = ScriptCommon.ReturnVectorInstruction(TargetAircraft, ControllerAI, aircraftState.currentVectorInstruction, forceAltQuery, forceSpeedQuery, forceSpeakInstruction, false, false, forceSpeedOnly, crossingRestrictionFix, allowPostClearanceVector);
             TextSpeakPhrase vectorInstructionPhrase = vectorInstruction.instruction;
 
             // Returning null means there is nothing to say, unless speaking was forced. Callers

@@ -500,20 +500,25 @@ namespace AICommunicationSystem.VFR
         readonly bool includeWind;
         readonly bool turnaroundAvailable;
 
+        /// <summary>
+        /// A circuit report or a lining-up call is answered with traffic, lining up also with the
+        /// surface wind; leaving is answered with a sign-off; the short acknowledgement of a
+        /// vacated runway ends the flight.
+        /// </summary>
         public AerodromeServiceRogerScript(
             Aircraft targetAircraft,
             ControllerAI controllerAI,
             bool isProxy,
-            bool includeTraffic,
-            bool includeSignoff = false,
-            bool includeWind = false,
-            bool turnaroundAvailable = false
+            bool reportCircuits,
+            bool saidLeaving,
+            bool isInLineUp,
+            bool shortAcknowledgement = false
             ) : base(targetAircraft, controllerAI, isProxy)
         {
-            this.includeTraffic = includeTraffic;
-            this.includeSignoff = includeSignoff;
-            this.includeWind = includeWind;
-            this.turnaroundAvailable = turnaroundAvailable;
+            this.includeTraffic = reportCircuits || isInLineUp;
+            this.includeSignoff = saidLeaving;
+            this.includeWind = isInLineUp;
+            this.turnaroundAvailable = shortAcknowledgement;
         }
 
         public override Script GenerateScript()

@@ -39,15 +39,15 @@ namespace AICommunicationSystem.VFR
         /// <param name="aircraft">Aircraft issuing the request.</param>
         /// <param name="radioCheck">True for a radio-check opener.</param>
         /// <param name="airfieldInfo">True to combine airfield information into this transmission.</param>
-        /// <param name="startup">True to additively request start-up.</param>
+        /// <param name="startUp">True to additively request start-up.</param>
         /// <param name="taxi">True to additively request taxi.</param>
-        public AerodromeServiceComboRequest(Aircraft aircraft, bool radioCheck, bool airfieldInfo, bool startup, bool taxi) : base(aircraft)
+        public AerodromeServiceComboRequest(Aircraft aircraft, bool radioCheck, bool airfieldInfo, bool startUp, bool taxi) : base(aircraft)
         {
             // All four flags are independent, and any combination is accepted, including all
             // false. Nothing here requires a radio check before the service request.
             RadioCheck = radioCheck;
             AirfieldInfo = airfieldInfo;
-            Startup = startup;
+            Startup = startUp;
             Taxi = taxi;
         }
     }

@@ -55,7 +55,7 @@ namespace AICommunicationSystem.VFR
         {
             // The stage changes only on completion, after the pilot's reply, not when the ATC
             // phrase is built.
-            TargetAircraft.AircraftStateFlags.aerodromeServiceStage = touchAndGo ? AircraftStateFlags.AerodromeServiceStage.TouchAndGo : AircraftStateFlags.AerodromeServiceStage.Final;
+            TargetAircraft.AircraftStateFlags.aerodromeServiceStage = touchAndGo ? AircraftStateFlags.AerodromeServiceStage.InCircuit : AircraftStateFlags.AerodromeServiceStage.Final;
             ControllerAI.TryRefreshActions(TargetAircraft);
         }
     }

@@ -22,7 +22,7 @@ namespace AICommunicationSystem.VFR
         /// Returns at most one script per call; the first pass updates stages and always runs, even
         /// when comms are busy, so menus stay in step with takeoff and landing.
         /// </summary>
-        public override (bool evaluation, ScriptGenerator script, Aircraft speakingAircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             if (!IsAerodromeServiceFrequency(atcAI)) return (false, null, null);
 
@@ -287,7 +287,7 @@ namespace AICommunicationSystem.VFR
                     // should survive the landing, so they are saved and put back.
                     bool keepRunwayInfo = flags.hasReceivedRunwayInfo;
                     bool keepQnh = flags.hasReceivedQNH;
-                    flags.ResetForVFRGroundArrival(keepServiceSession: false);
+                    flags.ResetForVFRGroundArrival();
                     flags.hasReceivedRunwayInfo = keepRunwayInfo;
                     flags.hasReceivedQNH = keepQnh;
                     flags.aerodromeServiceStage = AircraftStateFlags.AerodromeServiceStage.None;
@@ -330,12 +330,12 @@ namespace AICommunicationSystem.VFR
             {
                 var changeActions = new System.Collections.Generic.List<PlayerAction>();
                 int changePriority = 1;
-                var stations = VFR_NextStationDirectory.CollectNextStations(atcAI, commonData, joinRangeNm, requireOperating: false);
+                var stations = VFR_NextStationDirectory.CollectNextStations(atcAI, commonData, joinRangeNm);
                 foreach (var station in stations)
                 {
-                    var stationValue = station.unitName;
-                    var stationName = station.display;
-                    var stationFrequency = station.frequencyKhz;
+                    var stationValue = station.stationName;
+                    var stationName = station.freqText;
+                    var stationFrequency = station.freqPhonetic;
                     // Station priorities count up from 1 in directory order; the generic change
                     // takes the next number after them.
                     changeActions.Add(new AerodromeServiceChangingToStationAction(aircraft, commonData, stationValue, stationName, stationFrequency, changePriority++));
@@ -420,7 +420,7 @@ namespace AICommunicationSystem.VFR
                         {
                             // With no other stations in range the change action is shown without
                             // opening the station submenu.
-                            bool hasOtherStations = VFR_NextStationDirectory.CollectNextStations(atcAI, commonData, joinRangeNm, requireOperating: false).Count > 0;
+                            bool hasOtherStations = VFR_NextStationDirectory.CollectNextStations(atcAI, commonData, joinRangeNm).Count > 0;
                             actions.Add(new AerodromeServiceChangingFrequencyAction(aircraft, commonData, startingSubMenu: hasOtherStations, priority: 0));
                         }
                     }

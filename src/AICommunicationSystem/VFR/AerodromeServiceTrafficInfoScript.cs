@@ -20,7 +20,7 @@ namespace AICommunicationSystem.VFR
             Script script = new Script(OnScriptComplete);
 
             TextSpeakPhrase trafficPhrase =
-                AerodromeServicePhrases.Traffic(ControllerAI, TargetAircraft, isVFR: true);
+                AerodromeServicePhrases.Traffic(ControllerAI, TargetAircraft, includeDeparting: true);
 
             AircraftStateFlags flags   = TargetAircraft.AircraftStateFlags;
             string              runwayText  = "";

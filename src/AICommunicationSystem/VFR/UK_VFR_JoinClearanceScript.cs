@@ -367,7 +367,7 @@ namespace AICommunicationSystem.VFR
             // An existing intention is never overwritten; only an unset aircraft is filled in from
             // the words.
             if (aircraft.AircraftStateFlags.lookingForVFRCircuits ||
-                aircraft.AircraftStateFlags.vfrLandingIntention != AircraftStateFlags.VFRLandingIntention.Unset)
+                aircraft.AircraftStateFlags.vfrLandingIntention != AircraftStateFlags.VFRLandingIntention.None)
             {
                 return;
             }

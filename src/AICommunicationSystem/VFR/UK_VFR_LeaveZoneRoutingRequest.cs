@@ -11,7 +11,7 @@ namespace AICommunicationSystem.VFR
         public string RoutingDisplay { get; }
         public bool IsCancel { get; }
 
-        public UK_VFR_LeaveZoneRoutingRequest(Aircraft aircraft, string routingClause, string routingClauseSpoken, string routingDisplay, bool isCancel) : base(aircraft)
+        public UK_VFR_LeaveZoneRoutingRequest(Aircraft aircraft, string routingClause, string routingClauseSpoken, string routingDisplay, bool isCancel = false) : base(aircraft)
         {
             RoutingClause = routingClause;
             RoutingClauseSpoken = routingClauseSpoken;

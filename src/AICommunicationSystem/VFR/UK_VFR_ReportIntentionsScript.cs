@@ -159,7 +159,7 @@ namespace AICommunicationSystem.VFR
                         "Orbit " + orbitDir + ", number " + numberText + ", " + callsignText + ".",
                         "Orbit " + orbitDir + ", number " + numberText + ", " + callsignSpoken + ".");
 
-                    pendingOrbit = true;
+                    ady = true;
                 }
 
                 // Set in both branches, so a traffic-in-sight report is expected after either

@@ -16,7 +16,7 @@ namespace AICommunicationSystem.VFR
     {
         // Multi-tower handoff state (set in BuildStraightInCommunication, acted on in OnScriptComplete)
         private bool needsFrequencyHandoff  = false;
-        private TextSpeakPhrase handoffFreq  = null;
+        private TextSpeakPhrase handoffFreq  = default;
         private string handoffFreqRaw        = null;
 
         public UK_VFR_StraightInClearanceScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy)

@@ -203,7 +203,7 @@ namespace AICommunicationSystem.VFR
             // before the handoff, and keeps the raw tower frequency, so the tower controller
             // starts from a clean arrival state.
             AircraftStateFlags flags = TargetAircraft.AircraftStateFlags;
-            flags.ResetFlightServiceState(clearDivert: true);
+            flags.ResetFlightServiceState();
             flags.usArrivalSatelliteIcao = string.Empty;
             flags.hasVFRClearance = false;
             flags.lookingForVFRDeparture = false;

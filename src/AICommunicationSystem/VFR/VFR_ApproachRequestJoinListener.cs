@@ -29,7 +29,7 @@ namespace AICommunicationSystem.VFR
         // a field in sight of an aircraft reporting far out is not credible.
         private const float auFieldInSightPlausibleNm = 20f;
 
-        public override (bool validResult, ScriptGenerator task, Aircraft taskAircraft) OnEvaluate(
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(
             ControllerAI atcAI,
             bool isProxy)
         {
@@ -413,7 +413,7 @@ namespace AICommunicationSystem.VFR
                 if (flags.vfrJoinHolding &&
                     Time.time - flags.vfrJoinHoldStartTime >= minHoldSeconds)
                 {
-                    bool tierLow = AirspaceCongestion.CurrentTier(atcAI) < AirspaceCongestion.Tier.Medium;
+                    bool tierLow = AirspaceCongestion.CurrentTier(atcAI) < AirspaceCongestion.Tier.Moderate;
                     bool etaMatch = IsHoldEtaReached(atcAI, flags);
                     // While the frequency is busy the hold keeps going until its ETA, and low
                     // congestion releases it early.

@@ -8,9 +8,9 @@ namespace AICommunicationSystem.VFR {
     [CreateAssetMenu(menuName = "TorriLio/AITasks/VFR/Ground/VFR Arrival Taxi Request Listener")]
     public class VFR_ArrivalTaxiRequestListener : AITaskBase {
         public override (
-            bool success,
-            ScriptGenerator script,
-            Aircraft aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy) {
+            bool,
+            ScriptGenerator,
+            Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy) {
             for (int i = 0; i < atcAI.PendingRequests.Count; i++) {
                 AtcRequestBase request = atcAI.PendingRequests[i];
                 Aircraft aircraft = request.Aircraft;
@@ -28,13 +28,13 @@ namespace AICommunicationSystem.VFR {
                 else {
                     switch (atcAI.VFRAIRegion) {
                         case ControllerAI.AIRegion.US:
-                            newScript = new US_VFR_ArrivalRequestTaxiScript(aircraft, atcAI, isProxy);
+                            newScript = new US_VFR_ArrivalRequestTaxiScript(aircraft, atcAI, isProxy, false);
                             break;
                         case ControllerAI.AIRegion.UK:
-                            newScript = new UK_VFR_ArrivalRequestTaxiScript(aircraft, atcAI, isProxy);
+                            newScript = new UK_VFR_ArrivalRequestTaxiScript(aircraft, atcAI, isProxy, false);
                             break;
                         case ControllerAI.AIRegion.AU:
-                            newScript = new AU_VFR_ArrivalRequestTaxiScript(aircraft, atcAI, isProxy);
+                            newScript = new AU_VFR_ArrivalRequestTaxiScript(aircraft, atcAI, isProxy, false);
                             break;
                         // An unknown region still announces and consumes the request and returns
                         // success with a null script.
@@ -69,7 +69,7 @@ namespace AICommunicationSystem.VFR {
                     || !atcAI.Airport.runways.Exists(r => r.runwayIdentifier == aircraft.FlightPlan.planDepartRunway))
                     aircraft.FlightPlan.planDepartRunway = atcAI.Airport.GetDepartureRunwayForAircraft(
                         aircraft, atcAI.CommonData.PlayerData, isDeparture: false);
-                return new TaxiToRunwayInstructionScript(aircraft, atcAI, isProxy);
+                return new TaxiToRunwayInstructionScript(aircraft, atcAI, isProxy, false);
             }
 
             // With a gate already assigned, the final taxi-to-gate instruction is given. Otherwise

@@ -85,7 +85,7 @@ namespace AICommunicationSystem.VFR
             var stateFlags = TargetAircraft.AircraftStateFlags;
             // Marked as reported so the aircraft is not asked again for a boundary report.
             stateFlags.hasReportedDepartureZoneBoundary = true;
-            stateFlags.ResetFlightServiceState(updateText: false);
+            stateFlags.ResetFlightServiceState();
             stateFlags.hasVFRClearance = false;
             stateFlags.lookingForVFRDeparture = false;
             stateFlags.lookingForVFRCircuits = false;

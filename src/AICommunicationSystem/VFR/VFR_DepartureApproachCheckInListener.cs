@@ -9,7 +9,7 @@ namespace AICommunicationSystem.VFR
     [CreateAssetMenu(menuName = "TorriLio/AITasks/VFR/Approach/Departure Approach Check-In Listener")]
     public class VFR_DepartureApproachCheckInListener : AITaskBase
     {
-        public override (bool evaluation, ScriptGenerator script, Aircraft speakingAircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             if (atcAI.VFRAIRegion != ControllerAI.AIRegion.UK && atcAI.VFRAIRegion != ControllerAI.AIRegion.AU)
             {

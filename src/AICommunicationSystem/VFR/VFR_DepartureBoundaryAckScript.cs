@@ -127,7 +127,7 @@ namespace AICommunicationSystem.VFR
 
             // Non-UK only: the surveillance service ended in the transmission, so the aircraft is
             // released from this controller.
-            stateFlags.ResetFlightServiceState(updateText: false);
+            stateFlags.ResetFlightServiceState();
             ControllerAI.UnannounceAircraft(TargetAircraft);
             ControllerAI.TryRefreshActions(TargetAircraft);
         }

@@ -55,7 +55,7 @@ namespace AICommunicationSystem.VFR
             // A null controller, a null airport or an empty VRP list all count as having no VRPs,
             // so the menu skips the mode step and goes straight to directions.
             bool departureHasVrps = airport != null && airport.VRPs != null && airport.VRPs.Count > 0;
-            stateFlags.vfrDepartureMenuStage = departureHasVrps ? AircraftStateFlags.VfrDepartureMenuStage.Mode : AircraftStateFlags.VfrDepartureMenuStage.Directions;
+            stateFlags.vfrDepartureMenuStage = departureHasVrps ? AircraftStateFlags.VfrDepartureMenuStage.ModeChoice : AircraftStateFlags.VfrDepartureMenuStage.DirectionList;
         }
 
         public override AtcRequestBase ReturnRequest()

@@ -53,7 +53,7 @@ namespace AICommunicationSystem.VFR
         public override void OnSubMenuExpand()
         {
             // This only moves the menu stage; this action returns no request of its own.
-            aircraft.AircraftStateFlags.vfrDepartureMenuStage = mode == Mode.ByVrp ? AircraftStateFlags.VfrDepartureMenuStage.Vrps : AircraftStateFlags.VfrDepartureMenuStage.Directions;
+            aircraft.AircraftStateFlags.vfrDepartureMenuStage = mode == Mode.ByVrp ? AircraftStateFlags.VfrDepartureMenuStage.VRPList : AircraftStateFlags.VfrDepartureMenuStage.DirectionList;
         }
     }
 }

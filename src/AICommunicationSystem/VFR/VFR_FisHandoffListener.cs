@@ -12,7 +12,7 @@ namespace AICommunicationSystem.VFR
     {
         const float minServiceSecondsBeforeHandoff = 20f;
 
-        public override (bool evaluation, ScriptGenerator script, Aircraft speakingAircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             if (atcAI.CommDetails.frequency != Frequency.FIS) return (false, null, null);
             if (atcAI.AreCommsBusy()) return (false, null, null);

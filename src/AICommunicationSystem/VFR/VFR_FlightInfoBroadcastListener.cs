@@ -17,7 +17,7 @@ namespace AICommunicationSystem.VFR
             "Initial delay after service starts before the first weather broadcast. Avoids piling onto the squawk readback.")]
         private float initialDelaySeconds = 60f;
 
-        public override (bool evaluation, ScriptGenerator script, Aircraft speakingAircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             if (!IsApproachFrequency(atcAI)) return (false, null, null);
             if (atcAI.AreCommsBusy()) return (false, null, null);

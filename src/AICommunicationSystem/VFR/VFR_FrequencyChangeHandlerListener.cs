@@ -37,7 +37,7 @@ namespace AICommunicationSystem.VFR
                     AircraftStateFlags flags = aircraft.AircraftStateFlags;
                     if (!flags.lookingForVFRDeparture || flags.lookingForVFRCircuits || aircraft.AircraftData.IsOnGround) continue;
                     if (!(flags.hasTakeoffClearance || flags.usAirborneDepartureCoordinated)) continue;
-                    if (flags.flightServiceType != AircraftStateFlags.FlightServiceType.VisualFlightRules) continue;
+                    if (flags.flightServiceType != AircraftStateFlags.FlightServiceType.None) continue;
                     // Pending FF request awaiting controller approval.
                     if (flags.vfrGroundFlightFollowingRequested && !isProxy && (atcAI.Airport.hasApproachFrequency || !string.IsNullOrEmpty(flags.vfrGroundFfResolvedCommValue))) continue;
 
@@ -54,8 +54,8 @@ namespace AICommunicationSystem.VFR
                             UsAirspaceClassification.GetComplexVolumes(usClassDInfo.surfaceAreaName, AirspaceClass.D),
                             acBubbleWorld,
                             aircraft.AircraftData.Altitude,
-                            horizontalShelfMiles: 1f,
-                            verticalCeiling1kFt: 300,
+                            1f,
+                            300,
                             out bool insideClassD))
                     {
                         // The volume result takes precedence whenever the Class D lookup succeeds.
@@ -275,9 +275,9 @@ namespace AICommunicationSystem.VFR
                     ScriptGenerator generator = null;
                     switch (atcAI.VFRAIRegion)
                     {
-                        case ControllerAI.AIRegion.US: generator = new US_VFR_RequestFrequencyChangeScript(aircraft, atcAI, isProxy); break;
-                        case ControllerAI.AIRegion.UK: generator = new UK_VFR_RequestFrequencyChangeScript(aircraft, atcAI, isProxy); break;
-                        case ControllerAI.AIRegion.AU: generator = new AU_VFR_RequestFrequencyChangeScript(aircraft, atcAI, isProxy); break;
+                        case ControllerAI.AIRegion.US: generator = new US_VFR_RequestFrequencyChangeScript(aircraft, atcAI, isProxy, false); break;
+                        case ControllerAI.AIRegion.UK: generator = new UK_VFR_RequestFrequencyChangeScript(aircraft, atcAI, isProxy, false); break;
+                        case ControllerAI.AIRegion.AU: generator = new AU_VFR_RequestFrequencyChangeScript(aircraft, atcAI, isProxy, false); break;
                         default:
                             EventLogger.Log("[VFR - Debug] VFR_FrequencyChangeHandlerListener: Error.. unknown AI Region supplied", true);
                             break;
@@ -385,7 +385,7 @@ namespace AICommunicationSystem.VFR
                         routingActions.Add(new UK_VFR_LeaveZoneRoutingAction(
                             aircraft, commonData, UK_VFR_LeaveZoneRoutingAction.Kind.Vrp,
                             vrp.DisplayName, actionSortOrder++,
-                            showAction: false));
+                            visible: false));
                     }
                 }
                 if (!showCompassMenu)
@@ -395,7 +395,7 @@ namespace AICommunicationSystem.VFR
                         routingActions.Add(new UK_VFR_LeaveZoneRoutingAction(
                             aircraft, commonData, UK_VFR_LeaveZoneRoutingAction.Kind.Compass,
                             label, actionSortOrder++,
-                            showAction: false));
+                            visible: false));
                     }
                 }
                 return routingActions;
@@ -578,7 +578,7 @@ namespace AICommunicationSystem.VFR
                 {
                     actions.Add(new US_VFR_AirborneDepartureAction(
                         aircraft, commonData, US_VFR_AirborneDepartureAction.Kind.Direction, dir, false,
-                        actionSortOrder++, customText: $"Dep {dir}")
+                        actionSortOrder++, nameOverride: $"Dep {dir}")
                     {
                         showAction = false
                     });
@@ -589,7 +589,7 @@ namespace AICommunicationSystem.VFR
                     {
                         actions.Add(new US_VFR_AirborneDepartureAction(
                             aircraft, commonData, US_VFR_AirborneDepartureAction.Kind.Direction, dir, true,
-                            actionSortOrder++, customText: $"FF Dep {dir}")
+                            actionSortOrder++, nameOverride: $"FF Dep {dir}")
                         {
                             showAction = false
                         });

@@ -17,7 +17,7 @@ namespace AICommunicationSystem.VFR
         /// Returns the first aircraft to serve this pass, so at most one script is produced per
         /// evaluation. Non-US regions never run this listener.
         /// </summary>
-        public override (bool flag, ScriptGenerator script, Aircraft aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             if (atcAI.VFRAIRegion != ControllerAI.AIRegion.US) return (false, null, null);
 
@@ -101,7 +101,7 @@ namespace AICommunicationSystem.VFR
             if (atcAI.Airport == null) return null;
             // Flight following needs an approach frequency here or an en-route approach handoff.
             if (!atcAI.Airport.hasApproachFrequency &&
-                !VFR_ServiceCoverageMonitorListener.TryGetUsEnRouteApproachHandoff(aircraft, atcAI, out _, out _, out _, requireChainedApproachFrequency: false))
+                !VFR_ServiceCoverageMonitorListener.TryGetUsEnRouteApproachHandoff(aircraft, atcAI, out _, out _, out _, excludeDestination: false))
                 return null;
 
             var flags = aircraft.AircraftStateFlags;

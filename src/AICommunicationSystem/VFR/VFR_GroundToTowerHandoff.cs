@@ -15,7 +15,7 @@ namespace AICommunicationSystem.VFR
         /// At most one aircraft is handed off per evaluation. In proxy mode every qualifying
         /// aircraft is only marked ready, and nothing is returned for it.
         /// </summary>
-        public override (bool flag, ScriptGenerator script, Aircraft aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.VFR_ControlledAircraft.Count; i++)
             {

@@ -15,7 +15,7 @@ namespace AICommunicationSystem.VFR
         /// <summary>
         /// Only the first intersection departure request found is served per evaluation.
         /// </summary>
-        public override (bool flag, ScriptGenerator script, Aircraft aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.PendingRequests.Count; i++)
             {
@@ -138,7 +138,7 @@ namespace AICommunicationSystem.VFR
                 if (isUS)
                 {
                     bool ffOffered = atcAI.Airport.hasApproachFrequency ||
-                        VFR_ServiceCoverageMonitorListener.TryGetUsEnRouteApproachHandoff(aircraft, atcAI, out _, out _, out _, requireChainedApproachFrequency: false);
+                        VFR_ServiceCoverageMonitorListener.TryGetUsEnRouteApproachHandoff(aircraft, atcAI, out _, out _, out _, excludeDestination: false);
                     if (ffOffered)
                     {
                         ffIntentActions.Add(new VFR_IntersectionIntentionAction(aircraft, commonData, VFR_IntersectionIntentionAction.IntersectionIntention.DepartureWithFF,

@@ -5,9 +5,9 @@ namespace AICommunicationSystem.VFR {
     [CreateAssetMenu(menuName = "TorriLio/AITasks/VFR/Common/Pass Message Request Listener")]
     public class VFR_PassMessageRequestListener : AITaskBase {
         public override (
-            bool success,
-            ScriptGenerator script,
-            Aircraft aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy) {
+            bool,
+            ScriptGenerator,
+            Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy) {
             // This listener is not used in the US region, for both evaluation and the menu.
             if (atcAI.VFRAIRegion == ControllerAI.AIRegion.US)
                 return (false, null, null);
@@ -23,7 +23,7 @@ namespace AICommunicationSystem.VFR {
                 if (atcAI.AreCommsBusy())
                     continue;
 
-                ScriptGenerator newScript = new VFR_PassMessageScript(aircraft, atcAI, isProxy);
+                ScriptGenerator newScript = new VFR_PassMessageScript(aircraft, atcAI, isProxy, false);
 
                 // The request is handled after the script exists and before the return, so it is
                 // consumed exactly once.

@@ -18,7 +18,7 @@ namespace AICommunicationSystem.VFR
          Tooltip("Surface 'Aerodrome in Sight' when the player is within this many NM of the destination field.")]
         private float reportRangeNm = 8f;
 
-        public override (bool success, ScriptGenerator gen, Aircraft ac) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             // Both the pending-request path and the range watcher only run on Approach or combined
             // Approach/Departure frequencies; any other frequency returns no script.

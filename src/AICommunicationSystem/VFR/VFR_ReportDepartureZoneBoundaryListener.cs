@@ -89,8 +89,8 @@ namespace AICommunicationSystem.VFR
                         && ProjectedExitWithinNoticeRange(aircraft, atcAI, out int exitDistanceNm))
                     {
                         return (true, new VFR_CasExitAskScript(aircraft, atcAI, isProxy,
-                                                               zoneAdvance: false, isPilotReport: false,
-                                                               exitDistanceNm: exitDistanceNm), aircraft);
+                                                               atBoundary: false, isPilotReport: false,
+                                                               noticeDistanceNm: exitDistanceNm), aircraft);
                     }
                 }
                 else if (flags.vfrDepartureSeenInsideZone)
@@ -99,7 +99,7 @@ namespace AICommunicationSystem.VFR
                     // flag is not cleared. The UK choice flow below is not repeated.
                     if (surfaceZoneUnansweredCas)
                         return (true, new VFR_DepartureBoundaryAckScript(aircraft, atcAI, isProxy,
-                                                                         isPilotReport: false, continueCraft: false), aircraft);
+                                                                         isPilotReport: false, skipOpening: false), aircraft);
 
                     // The flag is latched before the script is built, so the exit prompt fires
                     // once for each departure.
@@ -132,7 +132,7 @@ namespace AICommunicationSystem.VFR
             if (af.vfrCasExitChoiceMade || af.vfrCasExitNoticeGiven)
                 return new VFR_DepartureBoundaryAckScript(aircraft, atcAI, isProxy, isPilotReport);
 
-            return new VFR_CasExitAskScript(aircraft, atcAI, isProxy, zoneAdvance: true, isPilotReport: isPilotReport);
+            return new VFR_CasExitAskScript(aircraft, atcAI, isProxy, atBoundary: true, isPilotReport: isPilotReport);
         }
         // True while the aircraft is still inside the airport's controlled airspace -
         // its own resolved zone family (with 1nm / 300ft of outward hysteresis), else

@@ -6,7 +6,7 @@ namespace AICommunicationSystem.VFR
     [CreateAssetMenuAttribute(menuName = "TorriLio/AITasks/VFR/Tower/Report Final Request Listener")]
     public class VFR_ReportFinalRequestListener : AITaskBase
     {
-        public override (bool success, ScriptGenerator gen, Aircraft ac) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.PendingRequests.Count; i++)
             {

@@ -16,7 +16,7 @@ namespace AICommunicationSystem.VFR
         // preserves the prior 8 NM behaviour in that case.
         private const float fallbackZoneEnterNm = 8f;
 
-        public override (bool success, ScriptGenerator gen, Aircraft ac) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             // Command: player pressed Ready to Join VRP — speak the tower instruction
             for (int i = 0; i < atcAI.PendingRequests.Count; i++)

@@ -10,7 +10,7 @@ namespace AICommunicationSystem.VFR
     [CreateAssetMenu(menuName = "TorriLio/AITasks/VFR/Tower/Report Overhead Request Listener")]
     public class VFR_ReportOverheadRequestListener : AITaskBase
     {
-        public override (bool success, ScriptGenerator gen, Aircraft ac) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.PendingRequests.Count; i++)
             {

@@ -115,14 +115,14 @@ namespace AICommunicationSystem.VFR
                         return (true, new VFR_TransitTowerCrossingScript(
                                           aircraft, atcAI, isProxy,
                                           VFR_TransitTowerCrossingScript.CrossingMode.Orbit,
-                                          checkInPhase: true), aircraft);
+                                          isFirstContact: true), aircraft);
                     }
 
                     flags.vfrTransitCrossingApproved = true;
                     return (true, new VFR_TransitTowerCrossingScript(
                                       aircraft, atcAI, isProxy,
                                       VFR_TransitTowerCrossingScript.CrossingMode.Cross,
-                                      checkInPhase: true), aircraft);
+                                      isFirstContact: true), aircraft);
                 }
 
                 if (req is VFR_TransitRadarCheckInRequest rc)
@@ -145,7 +145,7 @@ namespace AICommunicationSystem.VFR
                     atcAI.AnnounceAircraft(aircraft);
 
                     atcAI.HandleRequest(req);
-                    return (true, new VFR_TransitRadarResumeScript(aircraft, atcAI, isProxy, noticeName: true), aircraft);
+                    return (true, new VFR_TransitRadarResumeScript(aircraft, atcAI, isProxy, isRecontact: true), aircraft);
                 }
 
                 if (req is VFR_ReportTransitVrpRequest rvr)
@@ -168,7 +168,7 @@ namespace AICommunicationSystem.VFR
 
                         atcAI.HandleRequest(req);
                         return (true, new VFR_TransitReportAckScript(aircraft, atcAI, isProxy,
-                                                                     isExit: false, isPilotReport: true), aircraft);
+                                                                     isFinal: false, isPilotReport: true), aircraft);
                     }
                     if (!flags.hasReportedTransitExit)
                     {
@@ -177,7 +177,7 @@ namespace AICommunicationSystem.VFR
 
                         atcAI.HandleRequest(req);
                         return (true, new VFR_TransitReportAckScript(aircraft, atcAI, isProxy,
-                                                                     isExit: true, isPilotReport: true), aircraft);
+                                                                     isFinal: true, isPilotReport: true), aircraft);
                     }
                     // Redundant report - just dismiss, no script
                     atcAI.HandleRequest(req);
@@ -274,7 +274,7 @@ namespace AICommunicationSystem.VFR
                     flags.flightServiceType = AircraftStateFlags.FlightServiceType.RadarControl;
                     flags.flightServiceCommValue = atcAI.CommDetails.commValue;
                     return (true, new VFR_TransitReportAckScript(aircraft, atcAI, isProxy,
-                                                                 isExit: false,
+                                                                 isFinal: false,
                                                                  isPilotReport: false), aircraft);
                 }
 
@@ -317,13 +317,13 @@ namespace AICommunicationSystem.VFR
                                     return (true, new VFR_TransitTowerCrossingScript(
                                                       aircraft, atcAI, isProxy,
                                                       VFR_TransitTowerCrossingScript.CrossingMode.Orbit,
-                                                      checkInPhase: false), aircraft);
+                                                      isFirstContact: false), aircraft);
                                 }
                                 flags.vfrTransitCrossingApproved = true;
                                 return (true, new VFR_TransitTowerCrossingScript(
                                                   aircraft, atcAI, isProxy,
                                                   VFR_TransitTowerCrossingScript.CrossingMode.Cross,
-                                                  checkInPhase: false), aircraft);
+                                                  isFirstContact: false), aircraft);
                             }
 
                             TextSpeakPhrase towerCallsignSpeak = StringUtilities.ReturnTextSpeakFrequencyByAirport(
@@ -362,13 +362,13 @@ namespace AICommunicationSystem.VFR
                                 return (true, new VFR_TransitTowerCrossingScript(
                                                   aircraft, atcAI, isProxy,
                                                   VFR_TransitTowerCrossingScript.CrossingMode.Orbit,
-                                                  checkInPhase: true), aircraft);
+                                                  isFirstContact: true), aircraft);
                             }
                             flags.vfrTransitCrossingApproved = true;
                             return (true, new VFR_TransitTowerCrossingScript(
                                               aircraft, atcAI, isProxy,
                                               VFR_TransitTowerCrossingScript.CrossingMode.Cross,
-                                              checkInPhase: true), aircraft);
+                                              isFirstContact: true), aircraft);
                         }
                     }
 
@@ -387,7 +387,7 @@ namespace AICommunicationSystem.VFR
                                 flags.vfrTransitCrossingApproved = true;
                                 return (true, new VFR_TransitTowerCrossingScript(
                                                   aircraft, atcAI, isProxy,
-                                                  VFR_TransitTowerCrossingScript.CrossingMode.Continue), aircraft);
+                                                  VFR_TransitTowerCrossingScript.CrossingMode.Continue, isFirstContact: false), aircraft);
                             }
 
                             // Release gate: entered once within half the ATZ radius,
@@ -427,7 +427,7 @@ namespace AICommunicationSystem.VFR
                                     // brief and resume the aircraft on this frequency
                                     flags.transitReportsRequired = true;
                                     return (true, new VFR_TransitRadarResumeScript(
-                                                      aircraft, atcAI, isProxy, noticeName: false),
+                                                      aircraft, atcAI, isProxy, isRecontact: false),
                                             aircraft);
                                 }
                             }
@@ -461,7 +461,7 @@ namespace AICommunicationSystem.VFR
                     flags.hasReportedTransitExit = true;
                     // Latched release moment
                     return (true, new VFR_TransitReportAckScript(aircraft, atcAI, isProxy,
-                                                                 isExit: true,
+                                                                 isFinal: true,
                                                                  isPilotReport: false), aircraft);
                 }
             }
@@ -589,7 +589,7 @@ namespace AICommunicationSystem.VFR
                     {
                         changeActions.Add(new VFR_TransitChangeVrpChoiceAction(
                                               aircraft, commonData, candidates[c].DisplayName,
-                                              phaseEntry, index: 90, countsAgainstActiveActionLimit: true));
+                                              phaseEntry, actionPriority: 90, voiceOnly: true));
                     }
                 }
             }

@@ -82,7 +82,7 @@ namespace AICommunicationSystem.VFR
             // the "Request ..." actions, since both use the same flag.
             if (!TargetAircraft.AircraftStateFlags.lookingForVFRCircuits)
             {
-                Evaluator eval = newScript.NewEvaluatorCommunication(true);
+                EvaluatorCommunication eval = newScript.NewEvaluatorCommunication(true);
                 // The pushed script reads the pilot's words afterwards and reissues a clearance
                 // only if a different entry was asked for.
                 eval.pushScriptOnStart = new US_VFR_JoinTypeResultEvaluatorScript(TargetAircraft, ControllerAI, IsProxy, assignedJoinType);
@@ -384,17 +384,17 @@ namespace AICommunicationSystem.VFR
 
             if (chosenStraightIn && assignedJoinType != VFRJoinType.StraightIn)
             {
-                Evaluator eval = newScript.NewEvaluatorCommunication(false);
+                EvaluatorCommunication eval = newScript.NewEvaluatorCommunication(false);
                 eval.pushScriptOnStart = new US_VFR_StraightInClearanceScript(TargetAircraft, ControllerAI, IsProxy);
             }
             else if (chosenBase && assignedJoinType != VFRJoinType.Base)
             {
-                Evaluator eval = newScript.NewEvaluatorCommunication(false);
+                EvaluatorCommunication eval = newScript.NewEvaluatorCommunication(false);
                 eval.pushScriptOnStart = new US_VFR_BaseClearanceScript(TargetAircraft, ControllerAI, IsProxy);
             }
             else if (chosenDownwind && assignedJoinType != VFRJoinType.Downwind)
             {
-                Evaluator eval = newScript.NewEvaluatorCommunication(false);
+                EvaluatorCommunication eval = newScript.NewEvaluatorCommunication(false);
                 eval.pushScriptOnStart = new US_VFR_JoinClearanceScript(TargetAircraft, ControllerAI, IsProxy);
             }
 

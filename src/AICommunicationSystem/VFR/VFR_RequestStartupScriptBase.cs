@@ -138,7 +138,7 @@ namespace AICommunicationSystem.VFR
         /// </summary>
         public override void OnScriptComplete()
         {
-            if (tsComm == null)
+            if (tsComm.IsEmpty)
                 return;
             ControllerAI.TryAutoTuneRadio(TargetAircraft, tsComm.text);
         }

@@ -84,7 +84,7 @@ namespace AICommunicationSystem.VFR
                             ? VFR_TransitStandbyScript.Mode.UsBravoStandby
                             : (AirspaceCongestion.CurrentTier(atcAI) >= AirspaceCongestion.Tier.Busy
                                 ? VFR_TransitStandbyScript.Mode.UsNoCallsignStandby
-                                : VFR_TransitStandbyScript.Mode.UsStandby);
+                                : VFR_TransitStandbyScript.Mode.UsCallsignStandby);
                         // With no callsign in the standby, the aircraft is not announced until it
                         // is cleared.
                         if (standbyMode != VFR_TransitStandbyScript.Mode.UsNoCallsignStandby)
@@ -462,7 +462,7 @@ namespace AICommunicationSystem.VFR
             if (atcAI.VFRAIRegion == ControllerAI.AIRegion.UK)
             {
                 // In the UK the transit menu is offered only at fields classified as NoTower.
-                var ukOwner = UkTowerFieldClassification.Classify(atcAI.Airport, out _, out _);
+                var ukOwner = UkTowerFieldClassification.GetFieldAuthority(atcAI.Airport, atcAI.CommonData);
                 if (ukOwner != UkTowerFieldClassification.FieldAuthority.NoTower) return null;
             }
 

@@ -7,9 +7,9 @@ namespace AICommunicationSystem.VFR {
     [CreateAssetMenu(menuName = "TorriLio/AITasks/VFR/Common/Runway Change Request Listener")]
     public class VFR_RunwayChangeRequestListener : AITaskBase {
         public override (
-            bool success,
-            ScriptGenerator script,
-            Aircraft aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy) {
+            bool,
+            ScriptGenerator,
+            Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy) {
             for (int i = 0; i < atcAI.PendingRequests.Count; i++) {
                 AtcRequestBase request = atcAI.PendingRequests[i];
                 Aircraft aircraft = request.Aircraft;

@@ -20,7 +20,7 @@ namespace AICommunicationSystem.VFR
             // sector are released or handed on rather than kept once they reach a destination
             // tower's area.
             bool usEnRouteSector = atcAI.CommDetails.frequency == Frequency.Center
-                && (atcAI.VFRAIRegion == ControllerAI.AIRegion.NONE
+                && (atcAI.VFRAIRegion == ControllerAI.AIRegion.US
                     || atcAI.VFRAIRegion == ControllerAI.AIRegion.AU);
             // A Center frequency that also provides flight service. It is the only Center case
             // that passes the frequency gate below.
@@ -61,7 +61,7 @@ namespace AICommunicationSystem.VFR
                 if (Time.time - state.flightServiceStartTime < minServiceSecondsBeforeTerminate)
                     continue;
 
-                if (atcAI.VFRAIRegion == ControllerAI.AIRegion.NONE
+                if (atcAI.VFRAIRegion == ControllerAI.AIRegion.US
                     || atcAI.VFRAIRegion == ControllerAI.AIRegion.AU)
                 {
                     if (state.flightServiceType == AircraftStateFlags.FlightServiceType.FlightFollowing)
@@ -87,7 +87,7 @@ namespace AICommunicationSystem.VFR
 
                         // Destination without approach service — hand to that airport's tower, or
                         // release the aircraft when there is none.
-                        if (atcAI.VFRAIRegion == ControllerAI.AIRegion.NONE
+                        if (atcAI.VFRAIRegion == ControllerAI.AIRegion.US
                             && TryGetUsDestinationTowerRelease(candidate, atcAI,
                                 out string towerName, out string towerFreq, out bool advisoryRelease))
                         {
@@ -141,7 +141,7 @@ namespace AICommunicationSystem.VFR
 
                         if (atcAI.Airport != null)
                         {
-                            if (atcAI.VFRAIRegion == ControllerAI.AIRegion.NONE)
+                            if (atcAI.VFRAIRegion == ControllerAI.AIRegion.US)
                             {
                                 // The aircraft stays with this sector while it is within arrival
                                 // contact range of the sector's own Class B, Class C or TRSA
@@ -484,7 +484,7 @@ namespace AICommunicationSystem.VFR
             facilityIcao = null;
 
             // The US region only. AU and other regions never get an en route approach handoff.
-            if (atcAI.VFRAIRegion != ControllerAI.AIRegion.NONE)
+            if (atcAI.VFRAIRegion != ControllerAI.AIRegion.US)
                 return false;
 
             string destinationIcao = excludeDestination ? aircraft.FlightPlan?.planDestinationIcao : null;

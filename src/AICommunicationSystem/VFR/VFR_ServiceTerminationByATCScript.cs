@@ -259,7 +259,7 @@ namespace AICommunicationSystem.VFR
                             + " " + $"{f.flightServiceType} on {ControllerAI.CommDetails.commValue}"
                             , true);
             // Reset after logging, so the log still shows the service type being ended.
-            f.ResetFlightServiceState(updateText: false);
+            f.ResetFlightServiceState();
             f.hasVFRClearance = false;
             f.lookingForVFRDeparture = false;
             f.lookingForVFRCircuits = false;

@@ -8,7 +8,7 @@ using Random = UnityEngine.Random;
 namespace AICommunicationSystem.VFR {
     [CreateAssetMenu(menuName = "TorriLio/AITasks/VFR/Delivery/Startup Request Listener")]
     public class VFR_StartupRequestListener : AITaskBase {
-        public override (bool success, ScriptGenerator script, Aircraft aircraft) OnEvaluate(ControllerAI atcAI,
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI,
             bool isProxy) {
             for (int i = 0; i < atcAI.PendingRequests.Count; i++) {
                 AtcRequestBase request = atcAI.PendingRequests[i];
@@ -42,13 +42,13 @@ namespace AICommunicationSystem.VFR {
                 ScriptGenerator newScript = null;
                 switch (atcAI.VFRAIRegion) {
                     case ControllerAI.AIRegion.US:
-                        newScript = new US_VFR_RequestClearanceScript(aircraft, atcAI, isProxy);
+                        newScript = new US_VFR_RequestClearanceScript(aircraft, atcAI, isProxy, false);
                         break;
                     case ControllerAI.AIRegion.UK:
-                        newScript = new UK_VFR_RequestStartupScript(aircraft, atcAI, isProxy);
+                        newScript = new UK_VFR_RequestStartupScript(aircraft, atcAI, isProxy, false);
                         break;
                     case ControllerAI.AIRegion.AU:
-                        newScript = new AU_VFR_RequestStartupScript(aircraft, atcAI, isProxy);
+                        newScript = new AU_VFR_RequestStartupScript(aircraft, atcAI, isProxy, false);
                         break;
                 }
 

@@ -16,7 +16,7 @@ namespace AICommunicationSystem.VFR
         /// Only one taxi request is served per evaluation. US player requests flagged for flight
         /// following are skipped here and left pending.
         /// </summary>
-        public override (bool flag, ScriptGenerator script, Aircraft aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.PendingRequests.Count; i++)
             {
@@ -218,13 +218,13 @@ namespace AICommunicationSystem.VFR
                     if (isUS)
                     {
                         bool ffOffered = atcAI.Airport.hasApproachFrequency ||
-                            VFR_ServiceCoverageMonitorListener.TryGetUsEnRouteApproachHandoff(aircraft, atcAI, out _, out _, out _, requireChainedApproachFrequency: false);
+                            VFR_ServiceCoverageMonitorListener.TryGetUsEnRouteApproachHandoff(aircraft, atcAI, out _, out _, out _, excludeDestination: false);
                         if (ffOffered)
                         {
                             // This entry is hidden from the UI but can still be chosen by voice.
                             taxiIntentionActions.Add(new VFR_TaxiIntentionAction(aircraft, commonData, VFR_TaxiIntentionAction.TaxiIntention.DepartureWithFF,
-                                "Taxi: Departure w/ Flight Following", 3, "for circuits",
-                                hideFromUi: true));
+                                "Taxi: Departure w/ Flight Following", 3, "for circuits")
+                                { showAction = false });
                             // Speech-only fallback: lets the player include a direction
                             // for FF in a single utterance without going through the
                             // sub-menu.
@@ -239,7 +239,7 @@ namespace AICommunicationSystem.VFR
             // Any UK menu stage other than Idle replaces the normal menu, and cancel is always
             // added last.
             if (isUkVfr &&
-                aircraft.AircraftStateFlags.vfrDepartureMenuStage != AircraftStateFlags.VfrDepartureMenuStage.Idle)
+                aircraft.AircraftStateFlags.vfrDepartureMenuStage != AircraftStateFlags.VfrDepartureMenuStage.None)
             {
                 var airport = atcAI.Airport;
                 var actions = new List<PlayerAction>();
@@ -301,7 +301,7 @@ namespace AICommunicationSystem.VFR
                 return new List<PlayerAction>
                 {
                     new VFR_DepartureExpanderAction(aircraft, commonData,
-                        index: 1) { actionName = "Request Taxi", isExclusiveSubMenu = false }
+                        actionPriority: 1) { actionName = "Request Taxi", isExclusiveSubMenu = false }
                 };
             }
 
@@ -318,7 +318,7 @@ namespace AICommunicationSystem.VFR
                 bool ffViaUsEnRouteFallback = !ffViaApproach &&
                     VFR_ServiceCoverageMonitorListener.TryGetUsEnRouteApproachHandoff(
                         aircraft, atcAI, out _, out _, out _,
-                        requireChainedApproachFrequency: false);
+                        excludeDestination: false);
                 if (ffViaApproach || ffViaUsEnRouteFallback)
                 {
                     AddHiddenFfDirectionVoiceEntries(requestActions, aircraft, commonData);

@@ -105,7 +105,7 @@ namespace AICommunicationSystem.VFR
                             , true);
             // Unlike the ATC release, clearance and departure or circuit flags are kept; only the
             // service state is reset.
-            TargetAircraft.AircraftStateFlags.ResetFlightServiceState(updateText: false);
+            TargetAircraft.AircraftStateFlags.ResetFlightServiceState();
             ControllerAI.UnannounceAircraft(TargetAircraft);
             ControllerAI.TryRefreshActions(TargetAircraft);
         }

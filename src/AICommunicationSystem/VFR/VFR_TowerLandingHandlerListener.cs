@@ -41,7 +41,7 @@ namespace AICommunicationSystem.VFR
 
                     // Arrival ground path: "Clear of the Runway" after landing —
                     // hand off to Ground for taxi-to-parking.
-                    stateFlags.ResetForVFRGroundArrival(assignParkingBay: true);
+                    stateFlags.ResetForVFRGroundArrival();
 
                     // The landing is recorded for the player only after the reset above. This
                     // block and the circuit unregister below also appear in the intention path and
@@ -94,7 +94,7 @@ namespace AICommunicationSystem.VFR
 
                     // Aircraft has landed — run the base ground arrival reset then
                     // fire the taxi script for the chosen arrival intention.
-                    stateFlags.ResetForVFRGroundArrival(assignParkingBay: true);
+                    stateFlags.ResetForVFRGroundArrival();
 
                     if (aircraft.IsPlayer && atcAI.Airport != null)
                         atcAI.CommonData.PlayerData.NotifyLandedAt(atcAI.Airport.icaoId, aircraft.FlightPlan);
@@ -188,13 +188,13 @@ namespace AICommunicationSystem.VFR
                                     switch (atcAI.VFRAIRegion)
                                     {
                                         case ControllerAI.AIRegion.US:
-                                            go025 = new US_VFR_GoAroundScript(vfrAircraft, atcAI, isProxy, dir025, goAroundReason: "traffic on the runway");
+                                            go025 = new US_VFR_GoAroundScript(vfrAircraft, atcAI, isProxy, dir025, trafficInfo: "traffic on the runway");
                                             break;
                                         case ControllerAI.AIRegion.AU:
-                                            go025 = new AU_VFR_GoAroundScript(vfrAircraft, atcAI, isProxy, dir025, goAroundReason: "traffic on the runway");
+                                            go025 = new AU_VFR_GoAroundScript(vfrAircraft, atcAI, isProxy, dir025, trafficInfo: "traffic on the runway");
                                             break;
                                         default:
-                                            go025 = new UK_VFR_GoAroundScript(vfrAircraft, atcAI, isProxy, dir025, goAroundReason: "traffic on the runway");
+                                            go025 = new UK_VFR_GoAroundScript(vfrAircraft, atcAI, isProxy, dir025, trafficInfo: "traffic on the runway");
                                             break;
                                     }
                                     return (true, go025, vfrAircraft);
@@ -217,13 +217,13 @@ namespace AICommunicationSystem.VFR
                                     switch (atcAI.VFRAIRegion)
                                     {
                                         case ControllerAI.AIRegion.US:
-                                            clearScript025 = new US_VFR_ReportFinalScript(vfrAircraft, atcAI, isProxy, issueClearance: true, reportOnly: false);
+                                            clearScript025 = new US_VFR_ReportFinalScript(vfrAircraft, atcAI, isProxy, skipCallsignCheck: true);
                                             break;
                                         case ControllerAI.AIRegion.AU:
-                                            clearScript025 = new AU_VFR_ReportFinalScript(vfrAircraft, atcAI, isProxy, issueClearance: true, reportOnly: false);
+                                            clearScript025 = new AU_VFR_ReportFinalScript(vfrAircraft, atcAI, isProxy, skipCallsignCheck: true);
                                             break;
                                         default:
-                                            clearScript025 = new UK_VFR_ReportFinalScript(vfrAircraft, atcAI, isProxy, issueClearance: true, reportOnly: false);
+                                            clearScript025 = new UK_VFR_ReportFinalScript(vfrAircraft, atcAI, isProxy, skipCallsignCheck: true);
                                             break;
                                     }
                                     return (true, clearScript025, vfrAircraft);
@@ -271,13 +271,13 @@ namespace AICommunicationSystem.VFR
                     switch (atcAI.VFRAIRegion)
                     {
                         case ControllerAI.AIRegion.US:
-                            clearScript0 = new US_VFR_ReportFinalScript(vfrAircraft, atcAI, isProxy, issueClearance: true, reportOnly: false);
+                            clearScript0 = new US_VFR_ReportFinalScript(vfrAircraft, atcAI, isProxy, skipCallsignCheck: true);
                             break;
                         case ControllerAI.AIRegion.AU:
-                            clearScript0 = new AU_VFR_ReportFinalScript(vfrAircraft, atcAI, isProxy, issueClearance: true, reportOnly: false);
+                            clearScript0 = new AU_VFR_ReportFinalScript(vfrAircraft, atcAI, isProxy, skipCallsignCheck: true);
                             break;
                         default:
-                            clearScript0 = new UK_VFR_ReportFinalScript(vfrAircraft, atcAI, isProxy, issueClearance: true, reportOnly: false);
+                            clearScript0 = new UK_VFR_ReportFinalScript(vfrAircraft, atcAI, isProxy, skipCallsignCheck: true);
                             break;
                     }
                     return (true, clearScript0, vfrAircraft);
@@ -471,7 +471,7 @@ namespace AICommunicationSystem.VFR
                         EventLogger.Log($"[VFR - Debug] LandingHandler Stage4: {vfrAircraft.AircraftData.CallsignText} clear of {assignedRunway}, resetting VFR state{(atcAI.Airport.hasGroundFrequency ? ", handing off to ground" : ", no ground freq")}", true);
                         // With no ground frequency the state is still reset, but nothing is
                         // returned, so the loop moves on to the next aircraft.
-                        flags.ResetForVFRGroundArrival(assignParkingBay: true);
+                        flags.ResetForVFRGroundArrival();
 
                         if (vfrAircraft.IsPlayer && atcAI.Airport != null)
                             atcAI.CommonData.PlayerData.NotifyLandedAt(atcAI.Airport.icaoId, vfrAircraft.FlightPlan);
@@ -538,9 +538,9 @@ namespace AICommunicationSystem.VFR
                 return new List<PlayerAction>
                 {
                     new VFR_ClearOfRunwayExpanderAction(aircraft, commonData),
-                    new VFR_ClearOfRunwayIntentionAction(aircraft, commonData, VFR_ArrivalIntentionAction.ArrivalIntention.Parking, "Taxi to Parking", "request taxi to parking", 90, positionAsIfSubMenuOpen: true),
-                    new VFR_ClearOfRunwayIntentionAction(aircraft, commonData, VFR_ArrivalIntentionAction.ArrivalIntention.Circuits, circuitPhrase, circuitCallback, 91, positionAsIfSubMenuOpen: true),
-                    new VFR_ClearOfRunwayIntentionAction(aircraft, commonData, VFR_ArrivalIntentionAction.ArrivalIntention.Departure, "VFR Departure", "request taxi for VFR departure", 92, positionAsIfSubMenuOpen: true),
+                    new VFR_ClearOfRunwayIntentionAction(aircraft, commonData, VFR_ArrivalIntentionAction.ArrivalIntention.Parking, "Taxi to Parking", "request taxi to parking", 90, voiceOnly: true),
+                    new VFR_ClearOfRunwayIntentionAction(aircraft, commonData, VFR_ArrivalIntentionAction.ArrivalIntention.Circuits, circuitPhrase, circuitCallback, 91, voiceOnly: true),
+                    new VFR_ClearOfRunwayIntentionAction(aircraft, commonData, VFR_ArrivalIntentionAction.ArrivalIntention.Departure, "VFR Departure", "request taxi for VFR departure", 92, voiceOnly: true),
                 };
             }
 

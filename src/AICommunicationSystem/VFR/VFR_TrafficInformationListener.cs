@@ -79,7 +79,7 @@ namespace AICommunicationSystem.VFR
         [SerializeField, Range(10f, 90f), Tooltip("Grace period after a callout before the target can be declared no longer a factor. Stops a call and its close-out landing back to back.")]
         private float noLongerFactorGraceSeconds = 25f;
 
-        public override (bool shouldRaise, ScriptGenerator script, Aircraft aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             // Sighting replies are only drained here, so they are left pending on frequencies that
             // are not flight-service frequencies.

@@ -88,7 +88,7 @@ namespace AICommunicationSystem.VFR
             // in the UK and Flight Following elsewhere.
             if (ControllerAI.VFRAIRegion == ControllerAI.AIRegion.UK)
             {
-                assignedService = AircraftStateFlags.FlightServiceType.BasicService;
+                assignedService = AircraftStateFlags.FlightServiceType.Basic;
             }
             else
             {

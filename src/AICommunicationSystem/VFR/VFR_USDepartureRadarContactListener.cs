@@ -22,7 +22,7 @@ namespace AICommunicationSystem.VFR
         private const float bravoFallbackExitNm = 30f;
         private const float charlieOuterAreaNm = 20f;
 
-        public override (bool shouldRaise, ScriptGenerator script, Aircraft aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             if (atcAI.VFRAIRegion != ControllerAI.AIRegion.US)
                 return (false, null, null);
@@ -103,8 +103,8 @@ namespace AICommunicationSystem.VFR
                         // one boundary advisory.
                         flagsB.usVfrDepartureBoundaryCalled = true;
                         US_VFR_DepartureBoundaryScript.Mode bMode = flagsB.usVfrDepartureWantsFF
-                            ? US_VFR_DepartureBoundaryScript.Mode.BravoLeftForFF
-                            : US_VFR_DepartureBoundaryScript.Mode.BravoLeft;
+                            ? US_VFR_DepartureBoundaryScript.Mode.BravoContinue
+                            : US_VFR_DepartureBoundaryScript.Mode.BravoTerminate;
                         return (true, new US_VFR_DepartureBoundaryScript(aircraftB, atcAI, isProxy, bMode), aircraftB);
                     }
                     continue;

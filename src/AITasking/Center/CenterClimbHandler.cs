@@ -15,7 +15,7 @@ namespace AITasking.Center
         : AITaskBase
     {
         public override
-        (bool status, ScriptGenerator scriptGenerator, Aircraft aircraft)
+        (bool, ScriptGenerator, Aircraft)
         OnEvaluate
         (
             ControllerAI atcAI,
@@ -73,7 +73,7 @@ namespace AITasking.Center
                 {
                     var isIcao = atcAI.Region == Phraseology.ICAO;
                     var todMiles = searched.ReturnTodDistance(atcAI.Region);
-                    var distFromTod = topOfDescent.worldCoord.WorldCoordDistanceMilesFloat(searched.ReturnAircraftPointAlongPath());
+                    var distFromTod = TransformUtilities.WorldCoordDistanceMilesFloat(topOfDescent.worldCoord, searched.ReturnAircraftPointAlongPath());
                     // Before cruise is reached, descent begins within 5 miles of the top of
                     // descent, not at the full region distance.
                     var mileToFirstWaypoint = aircraftStateFlags.hasReachedCruise ? todMiles : 5;
@@ -113,7 +113,7 @@ namespace AITasking.Center
                 // within 5 miles of the top of descent or when the live track descends.
                 if (topOfDescent != null && aircraftStateFlags.waitingCallReadyDescent && !aircraftStateFlags.hasDescentInstruction)
                 {
-                    var distanceToFirstWaypoint = topOfDescent.worldCoord.WorldCoordDistanceMilesFloat(searched.WorldPosition.worldCoord);
+                    var distanceToFirstWaypoint = TransformUtilities.WorldCoordDistanceMilesFloat(topOfDescent.worldCoord, searched.WorldPosition.worldCoord);
                     if (liveFollowOwnsDescentTiming ? liveTrackIsDescending : distanceToFirstWaypoint < 5f)
                     {
                         TryReselectStarFromLivePosition(searched, aircraftStateFlags, liveFollowOwnsDescentTiming);

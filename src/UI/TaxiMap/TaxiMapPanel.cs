@@ -303,7 +303,7 @@ namespace UI.TaxiMap {
             foreach (GateDetails gateDetails in airport.airportInstance.Airport.gates)
             {
                 // Gates with no type get no label.
-                if (gateDetails.gateType == GateDetails.GateType.none) continue;
+                if (gateDetails.gateType == GateDetails.GateType.None) continue;
                 
                 TaxiMapIcao newGateIcao = Instantiate(taxiMapGateNumberPrefab, Vector3.zero, Quaternion.identity, taxiMapGateNumberHolder);
                 var type = gateDetails.gateType.ToString();
