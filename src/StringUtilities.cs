@@ -1365,6 +1365,35 @@ public static string NumberToWords(int number)
     }
 
     /// <summary>
+    /// The taxiways of the route in order, spoken phonetically ("A3" gives "Alpha 3"); "XRW"
+    /// crossings are left to ParseTaxiCrossings. Without a region the names are space-separated
+    /// (the short form read back and matched); with one they are comma-separated for a
+    /// controller's transmission.
+    /// </summary>
+    public static TextSpeakPhrase ParseTaxiRoute(TaxiReadback taxiReadback, CommonData commonData, Phraseology? region)
+    {
+        var outputText = new StringBuilder();
+        var outputSpeak = new StringBuilder();
+        string separator = region.HasValue ? ", " : " ";
+
+        foreach (var token in taxiReadback.taxiIcao)
+        {
+            if (string.IsNullOrEmpty(token) || token.StartsWith("XRW", StringComparison.OrdinalIgnoreCase))
+                continue;
+
+            if (outputText.Length > 0)
+            {
+                outputText.Append(separator);
+                outputSpeak.Append(separator);
+            }
+            outputText.Append(token);
+            outputSpeak.Append(ParsePhoneticAlphabet(token, commonData.PhoneticAlphabet));
+        }
+
+        return new TextSpeakPhrase(outputText.ToString(), outputSpeak.ToString());
+    }
+
+    /// <summary>
     /// Only "XRW&lt;runway&gt;" tokens contribute. "XRW17L" gives "cross runway 17L" and "cross
     /// runway one seven Left", and several crossings are comma-separated.
     /// </summary>

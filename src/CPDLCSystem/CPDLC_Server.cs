@@ -225,7 +225,7 @@ namespace CPDLCSystem
                 }
 
                 if (!string.IsNullOrEmpty(cpdlc_message.content))
-                    UIEventLog.Invoke(cpdlc_message.content, TransmissionLogType.CPDLC_Pilot);
+                    UIEventLog.Invoke(cpdlc_message.content, TransmissionLogType.CPDLC_Pilot, false);
 
                 // Unity's integer Random.Range excludes the upper bound, so the delay is 8 to 24
                 // seconds with these constants.
@@ -1109,7 +1109,7 @@ namespace CPDLCSystem
             // already shows approval when SetTaxiReadback runs.
             playerAircraft.AircraftStateFlags.hasPushbackClearance = true;
             playerAircraft.AircraftStateFlags.waitingPushbackClearance = false;
-            playerAircraft.SetTaxiReadback(taxiReadback, fetchPathByPoint: false);
+            playerAircraft.SetTaxiReadback(taxiReadback, pushToTaxiMap: false);
 
             if (playerAircraft.IsPlayer)
             {
@@ -1278,7 +1278,7 @@ namespace CPDLCSystem
             // Set readback directly, no recalculation needed in most cases
             if (!hadExistingReadback)
             {
-                playerAircraft.SetTaxiReadback(taxiReadback, fetchPathByPoint: true);
+                playerAircraft.SetTaxiReadback(taxiReadback, pushToTaxiMap: true);
             }
             else
             {

@@ -198,7 +198,7 @@ namespace Pathing
             // Gates.
             foreach (GateDetails gate in airportInstance.Airport.gates)
             {
-                if (gate.gateType == GateDetails.GateType.OpenApron)
+                if (gate.gateType == GateDetails.GateType.None)
                 {
                     continue;
                 }

@@ -663,7 +663,7 @@ namespace TrafficAI
             {
                 simInjector.TryInjectAircraftFromFeeder(
                     debugAircraft,
-                    commonData.PlayerData.simIs2024);
+                    commonData.PlayerData.simIs2024, null);
             }
             AddActiveAircraft(debugAircraft);
             departureAirport.airportInstance.RegisterAircraft(debugAircraft);
@@ -816,7 +816,7 @@ namespace TrafficAI
                 string selectedRunway = null;
                 yield return departureAirport.GetDepartureRunwayForAircraftAsync(
                     aircraft, commonData.PlayerData,
-                    r => selectedRunway = r, retry: false);
+                    r => selectedRunway = r);
                 if (aircraft == null) { yield break; }
                 aircraft.FlightPlan.planDepartRunway = selectedRunway;
             }
@@ -922,7 +922,7 @@ namespace TrafficAI
             // the aircraft hasNoTaxiPath and aborts.
             yield return commonData.AirportData.ReturnAirportByIcao(aircraft.FlightPlan.planDepartureIcao).GetDepartureRunwayForAircraftAsync(
                 aircraft, commonData.PlayerData,
-                r => runwayId = r, retry: false);
+                r => runwayId = r);
             if (aircraft == null) { yield break; }
 
             if (string.IsNullOrEmpty(runwayId))
@@ -1381,7 +1381,7 @@ namespace TrafficAI
             else
             {
                 aircraft.FlightPlan.planDestinationTransitionAltitude =
-                    (int)destinationAirport.region == (int)FlightRegion.NAM ? "18000" : "10000";
+                    (int)destinationAirport.region == (int)Phraseology.FAA ? "18000" : "10000";
             }
             if (departureAirport.transitionLevel > 0)
             {
@@ -1390,7 +1390,7 @@ namespace TrafficAI
             else
             {
                 aircraft.FlightPlan.planOriginTransitionAltitude =
-                    (int)departureAirport.region == (int)FlightRegion.NAM ? "18000" : "10000";
+                    (int)departureAirport.region == (int)Phraseology.FAA ? "18000" : "10000";
             }
 
             aircraft.AircraftData.SetRegion(departureAirport.region, commonData);
@@ -2045,7 +2045,7 @@ namespace TrafficAI
                 // Gate assignment uses the park position that matches the end of the flight the
                 // aircraft is at, along with that position's accuracy flag. With no gate, the
                 // aircraft is discarded before it is activated.
-                GateAssignment gateIsAssigned = airportInstanceDest.GateController.AssignGateByPositionTraffic(aircraft, commonData, true, false, aircraft.AircraftData.TrafficAtDestination ? aircraft.FlightPlan.TrafficDestinationParkPosition : aircraft.FlightPlan.TrafficDepartureParkPosition, false, false, aircraft.AircraftData.TrafficAtDestination ? aircraft.FlightPlan.TrafficDestinationParkPositionAccurate : aircraft.FlightPlan.TrafficDepartureParkPositionAccurate);
+                GateDetails gateIsAssigned = airportInstanceDest.GateController.AssignGateByPositionTraffic(aircraft, commonData, true, false, aircraft.AircraftData.TrafficAtDestination ? aircraft.FlightPlan.TrafficDestinationParkPosition : aircraft.FlightPlan.TrafficDepartureParkPosition, false, false, aircraft.AircraftData.TrafficAtDestination ? aircraft.FlightPlan.TrafficDestinationParkPositionAccurate : aircraft.FlightPlan.TrafficDepartureParkPositionAccurate);
                 if (gateIsAssigned == null)
                 {
                     EventLogger.Log($"[Traffic] Aircraft {aircraft.FlightPlan.planCallsign} can't get a gate!");

@@ -71,6 +71,7 @@ namespace TrafficAI
         {
             // Decide on the first tick after (re-)entering.
             decisionTimer = 0f;
+            lookAheadPos = transform.position;
         }
 
         public override void OnTick()
@@ -541,7 +542,7 @@ namespace TrafficAI
         /// Waiting at a crossing hold-short: publishes the wait for the ground controller, which
         /// clears waiting aircraft that have room to vacate the far side. Where no controller can
         /// (no ground or tower, or comms ignored) the aircraft clears itself once there is room
-        /// and nothing takes off or lands on the runway.
+        /// and the runway is not blocked for crossing.
         /// </summary>
         private void HoldAtCrossing(RunwayHoldShort crossing, int index)
         {
@@ -559,7 +560,7 @@ namespace TrafficAI
                 return;
 
             AirportRunwayController runwayController = CurrentAirport.airportInstance?.RunwayController;
-            if (runwayController != null && runwayController.ReturnHasAircraftTakingOffOrLanding(crossing.RunwayIdentifier, aircraft) != null)
+            if (runwayController != null && runwayController.ReturnRunwayBlockedForCrossing(crossing.RunwayIdentifier, aircraft))
                 return;
             aircraft.AddRunwayClearanceIssued(crossing.RunwayIdentifier);
         }
@@ -598,7 +599,7 @@ namespace TrafficAI
         /// <summary>
         /// Stopped at the final hold point: tower takes over through the switch-to-tower and
         /// takeoff-clearance substates. At a field without tower a departure that is not held
-        /// for release lines up on its own.
+        /// for release lines up on its own once the runway is clear.
         /// </summary>
         private void ArriveAtHoldPoint(TaxiPoint holdPoint)
         {
@@ -614,11 +615,27 @@ namespace TrafficAI
 
             if (!CurrentAirport.hasTowerFrequency && !aircraft.FlightPlan.holdForRelease)
             {
-                trafficTaxiState.SetTaxiOntoRunway(true);
+                if (RunwayClearForSelfRelease())
+                    trafficTaxiState.SetTaxiOntoRunway(true);
                 return;
             }
 
             parentStateMachine.PushSubstate<SwitchToTowerTaxiState>();
+        }
+
+        /// <summary>
+        /// Nothing takes off or lands on the departure runway, nothing stands on it and no
+        /// arrival is closer than 5 nm (the same gates as a release request).
+        /// </summary>
+        private bool RunwayClearForSelfRelease()
+        {
+            AirportRunwayController runwayController = CurrentAirport.airportInstance?.RunwayController;
+            string runwayId = SplineController.RunwayTargetId;
+            if (runwayController == null || string.IsNullOrEmpty(runwayId))
+                return true;
+            return runwayController.ReturnHasAircraftTakingOffOrLanding(runwayId, aircraft) == null
+                   && runwayController.ReturnAircraftWithinRunwayBoundsTakeoffLanding(runwayId, aircraft) == 0
+                   && runwayController.ReturnClosestAircraftLandingDistance(runwayId, aircraft) >= 5f;
         }
 
         /// <summary>

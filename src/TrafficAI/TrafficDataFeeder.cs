@@ -913,7 +913,7 @@ namespace TrafficAI
             if (communityCount == 0 && commonData.PlayerData.simIs2024)
             {
                 float deadline = Time.realtimeSinceStartup + 18f;
-                while (trafficModelManager.BravoATGStatus == TrafficModelManager.BravoATGProbeStatus.Unknown
+                while (trafficModelManager.BravoATGStatus == TrafficModelManager.BravoATGProbeStatus.NotProbed
                        || trafficModelManager.BravoATGStatus == TrafficModelManager.BravoATGProbeStatus.Probing)
                 {
                     if (Time.realtimeSinceStartup > deadline)
@@ -969,7 +969,7 @@ namespace TrafficAI
             {
                 // Wait for the BravoATG probe so its livery count is accurate.
                 float deadline = Time.realtimeSinceStartup + 15f;
-                while (trafficModelManager.BravoATGStatus == TrafficModelManager.BravoATGProbeStatus.Unknown
+                while (trafficModelManager.BravoATGStatus == TrafficModelManager.BravoATGProbeStatus.NotProbed
                        || trafficModelManager.BravoATGStatus == TrafficModelManager.BravoATGProbeStatus.Probing)
                 {
                     if (Time.realtimeSinceStartup > deadline)

@@ -112,8 +112,8 @@ namespace TrafficAI
                     junctionPos, cached, depRunway,
                     aircraft.RunwayIdCrossingsIssued.ToList(),
                     TaxiDirection.Outgoing, Vector3.zero,
-                    avoidRunways: false, avoidStops: false, avoidPushbacks: true,
-                    ignoreOnMovementRunwayEntries: true,
+                    false, false, true,
+                    true,
                     TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
 
                 // A cached point only needs a non-empty path. The freshly evaluated points further
@@ -147,8 +147,8 @@ namespace TrafficAI
                         junctionPos, runwaydestinationPosition, depRunway,
                         aircraft.RunwayIdCrossingsIssued.ToList(),
                         TaxiDirection.Outgoing, Vector3.zero,
-                        avoidRunways: false, avoidStops: false, avoidPushbacks: true,
-                        ignoreOnMovementRunwayEntries: true,
+                        false, false, true,
+                        true,
                         TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
 
                     // A path to the runway without a hold-short is rejected, and the aircraft
@@ -171,8 +171,8 @@ namespace TrafficAI
                         junctionPos, fullRunwayPathDestination, depRunway,
                         aircraft.RunwayIdCrossingsIssued.ToList(),
                         TaxiDirection.Outgoing, Vector3.zero,
-                        avoidRunways: false, avoidStops: false, avoidPushbacks: true,
-                        ignoreOnMovementRunwayEntries: true,
+                        false, false, true,
+                        true,
                         TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
 
                     // Unlike the earlier phases, this one does not require taxiPointPath to be
@@ -198,8 +198,8 @@ namespace TrafficAI
                             junctionPos, interiorDestination, depRunway,
                             aircraft.RunwayIdCrossingsIssued.ToList(),
                             TaxiDirection.Outgoing, Vector3.zero,
-                            avoidRunways: false, avoidStops: false, avoidPushbacks: true,
-                            ignoreOnMovementRunwayEntries: true,
+                            false, false, true,
+                            true,
                             TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
 
                         pathFound = readback != null && readback.targetRunwayHasHoldShort;

@@ -614,7 +614,7 @@ namespace TrafficAI
             var spline = container[0];
 
             // Traverse the backtrack waypoint path from the aircraft to the lineup target.
-            var backtrackPath = logicController.CommonData.OnGenerateRunwayBacktrackPoints(start, end,
+            var backtrackPath = logicController.CommonData.OnGenerateRunwayBacktrackPoints.Invoke(start, end,
                 runway.widthFeet);
             if (backtrackPath == null || backtrackPath.Count == 0) return null;
 

@@ -62,7 +62,7 @@ namespace AICommunicationSystem.VFR
             // lines never disagree about the position.
             string identifySpeak = alreadyIdentified ? "" : $"identified {positionLong}. ";
 
-            atcComm = script.NewAtcCommunication(parseTrigger: false);
+            atcComm = script.NewAtcCommunication(false);
             atcComm.transmission.NewPhrase(
                 $"{callsignText}, {identifyText}Cleared to {currentAirport.name}, not above {altitude} feet, expect runway {tsRunway.text}{sequenceText}{qnhText}. Report field in sight.",
                 $"{callsignSpoken}, {identifySpeak}Cleared to {currentAirport.name}, not above {altitudeWords} feet, expect runway {tsRunway.speak}{sequenceSpeak}{qnhSpeak}. Report field in sight.");
@@ -77,7 +77,7 @@ namespace AICommunicationSystem.VFR
             atcComm.infoBoxItemData.NewInfoBoxItem("Report", "Field in sight");
             atcComm.infoBoxItemData.additive = false;
 
-            pilotComm = script.NewPilotCommunication(parseTrigger: false);
+            pilotComm = script.NewPilotCommunication(false);
             action = pilotComm.NewAction(
                 TargetAircraft, commonData, "Readback", true,
                 $"Cleared to {currentAirport.name}, not above {altitude} feet, runway {tsRunway.text}{qnhText}, {callsignText}.",

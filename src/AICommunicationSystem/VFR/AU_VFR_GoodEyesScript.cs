@@ -17,7 +17,7 @@ namespace AICommunicationSystem.VFR
 
             // The only reply set to trigger parsing, so the next pilot call is parsed straight
             // away.
-            atcComm = script.NewAtcCommunication(parseTrigger: true);
+            atcComm = script.NewAtcCommunication(true);
             atcComm.transmission.NewPhrase(
                 $"{callsignText}, you must have very good eyes. Continue, report field in sight.",
                 $"{callsignSpoken}, you must have very good eyes. Continue, report field in sight.");

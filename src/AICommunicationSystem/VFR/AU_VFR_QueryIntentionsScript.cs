@@ -25,7 +25,7 @@ namespace AICommunicationSystem.VFR
             Script script = new Script(OnScriptComplete);
 
             // ── ATC: one phrasing ───────────────────────────────────────
-            atcComm = script.NewAtcCommunication(persistentChoice: false);
+            atcComm = script.NewAtcCommunication(false);
             atcComm.transmission.NewPhrase(
                 $"{callsignText}, say intentions.",
                 $"{callsignSpoken}, say intentions.");

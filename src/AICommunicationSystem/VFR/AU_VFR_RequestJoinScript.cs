@@ -46,7 +46,7 @@ namespace AICommunicationSystem.VFR
                 TargetAircraft.AircraftStateFlags.hasReceivedRunwayInfo = true;
             }
 
-            atcComm = script.NewAtcCommunication(parseTrigger: false);
+            atcComm = script.NewAtcCommunication(false);
             atcComm.transmission.NewPhrase(
                 $"{callsignText},{greetingTrim} {ControllerAI.CommDetails.commName}{runwayText}, pass your message.",
                 $"{callsignSpoken},{greetingTrim} {ControllerAI.CommDetails.commName}{runwaySpeak}, pass your message.");
@@ -100,7 +100,7 @@ namespace AICommunicationSystem.VFR
             // second variant matches the first one.
             string designatorSpeak  = !string.IsNullOrEmpty(designatorText) ? StringUtilities.ParseRegistrationToSpoken(designatorText).Trim() : fullCallsignText;
 
-            pilotComm = script.NewPilotCommunication(parseTrigger: false);
+            pilotComm = script.NewPilotCommunication(false);
             action = pilotComm.NewAction(TargetAircraft, commonData, "Readback", true, "", "");
             // The transcription is kept so the next step can read what the pilot actually said.
             action.cacheTranscription = true;
@@ -119,7 +119,7 @@ namespace AICommunicationSystem.VFR
         protected override void BuildAfterPositionReport(Script script, CommonData commonData)
         {
             // the join type is picked before the clearance so its wording can be locked in
-            EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(wordDetectionOnly: false);
+            EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(false);
             Airport currentAirport = ControllerAI.Airport;
             // The join type is fixed before the clearance script is created, and this script never
             // changes it. Any change comes from the result evaluator.

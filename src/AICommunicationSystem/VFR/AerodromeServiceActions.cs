@@ -533,7 +533,7 @@ namespace AICommunicationSystem.VFR
             string trafficSegment = includeTraffic ? ", " + traffic.text : "";
             string trafficSegmentSpoken = includeTraffic ? ", " + traffic.speak : "";
             string signoffSegment = includeSignoff
-                ? ScriptCommon.Signoff(ControllerAI.Region, ControllerAI.CommonData, includeSignoffRequest: true, includeGoodbye: true)
+                ? ScriptCommon.Signoff(ControllerAI.Region, ControllerAI.CommonData, includeGoodFlight: true, alwaysSignoff: true)
                 : "";
             string windSegment = string.Empty;
             if (includeWind)
@@ -545,7 +545,7 @@ namespace AICommunicationSystem.VFR
                 }
             }
 
-            atcComm = script.NewAtcCommunication(intermediate: false);
+            atcComm = script.NewAtcCommunication(false);
             atcComm.transmission.NewPhrase(
                  callsignText + ", roger" + trafficSegment + windSegment + signoffSegment + ".",
                  callsignSpoken + ", roger" + trafficSegmentSpoken + windSegment + signoffSegment + ".");
@@ -586,7 +586,7 @@ namespace AICommunicationSystem.VFR
 
             bool atInformation = AerodromeServicePhrases.IsInformation(ControllerAI);
 
-            atcComm = script.NewAtcCommunication(intermediate: false);
+            atcComm = script.NewAtcCommunication(false);
 
             if (atInformation)
             {
@@ -598,13 +598,13 @@ namespace AICommunicationSystem.VFR
                 atcComm.transmission.NewPhrase(callsignText + ", roger, " + traffic.text + ".", callsignSpoken + ", roger, " + traffic.speak + ".");
             }
 
-            pilotComm = script.NewPilotCommunication(intermediate: false);
-            action = pilotComm.NewAction(TargetAircraft, ControllerAI.CommonData, "Acknowledge", intermediate: true,
+            pilotComm = script.NewPilotCommunication(false);
+            action = pilotComm.NewAction(TargetAircraft, ControllerAI.CommonData, "Acknowledge", true,
                 atInformation ? ("Starting up, " + callsignText + ".") : ("Roger, " + callsignText + "."),
                 atInformation ? ("Starting up, " + callsignSpoken + ".") : ("Roger, " + callsignSpoken + ".")
                 );
             // Any readback is accepted.
-            evaluator = action.parseEntry.NewEvaluator(appendEntry: true, responseIndex: 0, prefix: "", ruleType: ElementAppendRule.Standalone);
+            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
             // Any readback is accepted.
             evaluator.passOnAnyResponse = true;
 
@@ -677,7 +677,7 @@ namespace AICommunicationSystem.VFR
             string toHoldingPoint = atMachine ? "taxi holding point" : "taxi to the holding point";
             string toHoldingPointCap = atMachine ? "Taxi holding point" : "Taxi to the holding point";
 
-            atcComm = script.NewAtcCommunication(intermediate: false);
+            atcComm = script.NewAtcCommunication(false);
             if (atInformation)
             {
                 atcComm.transmission.NewPhrase(
@@ -695,8 +695,8 @@ namespace AICommunicationSystem.VFR
                 );
             }
 
-            pilotComm = script.NewPilotCommunication(intermediate: false);
-            action = pilotComm.NewAction(TargetAircraft, ControllerAI.CommonData, "Readback", intermediate: true,
+            pilotComm = script.NewPilotCommunication(false);
+            action = pilotComm.NewAction(TargetAircraft, ControllerAI.CommonData, "Readback", true,
                 atInformation
                     ? (toHoldingPointCap + " runway " + runway.text + qnhTextPart + ", " + callsignText + ".")
                     : ("Runway " + runway.text + qnhTextPart + ", taxiing, " + callsignText + "."),
@@ -704,7 +704,7 @@ namespace AICommunicationSystem.VFR
                     ? (toHoldingPointCap + " runway " + runway.speak + qnhSpeakPart + ", " + callsignSpoken + ".")
                     : ("Runway " + runway.speak + qnhSpeakPart + ", taxiing, " + callsignSpoken + ".")
                 );
-            evaluator = action.parseEntry.NewEvaluator(appendEntry: true, responseIndex: 0, prefix: "", ruleType: ElementAppendRule.Standalone);
+            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
             evaluator.passOnAnyResponse = true;
 
             return script;
@@ -757,7 +757,7 @@ namespace AICommunicationSystem.VFR
 
             // The aircraft's taxi readback and final point are set only once the route has been
             // accepted, so a fallback leaves them untouched.
-            TargetAircraft.SetTaxiReadback(readback, readbackHasComponents: true);
+            TargetAircraft.SetTaxiReadback(readback, true);
             if (TargetAircraft.IsPlayer)
             {
                 TargetAircraft.AircraftStateFlags.finalTaxiPoint = readback.ReturnFinalHoldShortInPath(selectedRunway);
@@ -792,7 +792,7 @@ namespace AICommunicationSystem.VFR
             string machineToHolding = machineFrequencies ? "taxi holding point" : "taxi to holding point";
             string machineToHoldingCap = machineFrequencies ? "Taxi holding point" : "Taxi to holding point";
 
-            atcComm = script.NewAtcCommunication(intermediate: false);
+            atcComm = script.NewAtcCommunication(false);
             if (!string.IsNullOrEmpty(holdLine))
             {
                 atcComm.transmission.NewPhrase(
@@ -833,8 +833,8 @@ namespace AICommunicationSystem.VFR
                 atcComm.infoBoxItemData.NewInfoBoxItem("Hold Position", holdLine);
             }
 
-            pilotComm = script.NewPilotCommunication(intermediate: false);
-            action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.taxiReadback, intermediate: true, "", "");
+            pilotComm = script.NewPilotCommunication(false);
+            action = pilotComm.NewAction(TargetAircraft, commonData, ScriptCommon.taxiReadback, true, "", "");
 
             if (!string.IsNullOrEmpty(holdLine))
             {
@@ -854,13 +854,13 @@ namespace AICommunicationSystem.VFR
 
             // The readback must contain the exact runway; otherwise the controller asks the pilot
             // to clarify it.
-            evaluator = action.parseEntry.NewEvaluator(appendEntry: true, responseIndex: 0, prefix: "", ruleType: ElementAppendRule.Join);
+            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Join);
             evaluator.NewKeyword(runway.speak ?? "", KeywordParseRule.RunwayExact, "", "");
             evaluator.atcResponse.NewPhrase("clarify runway " + runway.text, "clarify runway " + runway.speak);
 
             // The readback must also contain the exact taxi route; otherwise the controller
             // repeats the route.
-            evaluator = action.parseEntry.NewEvaluator(appendEntry: true, responseIndex: 0, prefix: "", ruleType: ElementAppendRule.Join);
+            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Join);
             evaluator.NewKeyword(route.speak ?? "", KeywordParseRule.TaxiExact, "", "");
             evaluator.atcResponse.NewPhrase("taxi via " + route.text, "taxi via " + route.speak);
 
@@ -899,7 +899,7 @@ namespace AICommunicationSystem.VFR
         public override Script GenerateScript()
         {
             Script script = new Script(OnScriptComplete);
-            atcComm = script.NewAtcCommunication(intermediate: false);
+            atcComm = script.NewAtcCommunication(false);
             atcComm.transmission.NewPhrase(
                 (callsignText + ", roger, PIREP copied, thank you."),
                 (callsignSpoken + ", roger, PIREP copied, thank you."));

@@ -23,7 +23,7 @@ namespace AICommunicationSystem.VFR
 
             // Built from the service held before the reset that OnScriptComplete performs.
             string readbackPhrase = ScriptCommon.UkServiceTerminated(serviceBeforeTerm);
-            string signoff        = ScriptCommon.Signoff(ControllerAI.Region, ControllerAI.CommonData, include: false);
+            string signoff        = ScriptCommon.Signoff(ControllerAI.Region, ControllerAI.CommonData, includeGoodFlight: false);
 
             string requestedStation = TargetAircraft.AircraftStateFlags.requestedFrequencyChangeStation;
             bool hasRequest         = !string.IsNullOrEmpty(requestedStation);
@@ -84,7 +84,7 @@ namespace AICommunicationSystem.VFR
             // them.
             atcComm.infoBoxItemData.additive = false;
 
-            string pilotSignoff = ScriptCommon.Signoff(TargetAircraft.AircraftData.Region, ControllerAI.CommonData, include: false);
+            string pilotSignoff = ScriptCommon.Signoff(TargetAircraft.AircraftData.Region, ControllerAI.CommonData, includeGoodFlight: false);
 
             pilotComm = script.NewPilotCommunication();
 

@@ -36,8 +36,8 @@ namespace AICommunicationSystem.VFR
 
             Script script = new Script(OnScriptComplete);
 
-            string signoff      = ScriptCommon.Signoff(ControllerAI.Region, ControllerAI.CommonData, include: false);
-            string talkPhrase   = ScriptCommon.Signoff(TargetAircraft.AircraftData.Region, ControllerAI.CommonData, include: false);
+            string signoff      = ScriptCommon.Signoff(ControllerAI.Region, ControllerAI.CommonData, includeGoodFlight: false);
+            string talkPhrase   = ScriptCommon.Signoff(TargetAircraft.AircraftData.Region, ControllerAI.CommonData, includeGoodFlight: false);
 
             string headingSpokenClause = "";
             // The heading clause is added only to the controller transmission, never to the

@@ -420,7 +420,7 @@ namespace AICommunicationSystem.VFR
 
             var speakPhrase = StringUtilities.ReturnTextSpeakFrequencyByAirport(
                 airport.icaoId, Frequency.Tower,
-                atcAI.Region, commonData, runwayId, includeAirportPrefix: false);
+                atcAI.Region, commonData, runwayId);
             return (true, speakPhrase, targetFreqRaw);
         }
 

@@ -28,7 +28,7 @@ namespace AICommunicationSystem.VFR{
 
         protected override void BuildFrequencyChangeCommunication(Script script, CommonData commonData)
         {
-            string controllerSignoff = ScriptCommon.Signoff(ControllerAI.Region, commonData, justGoodbye: true);
+            string controllerSignoff = ScriptCommon.Signoff(ControllerAI.Region, commonData);
             string aircraftSignoff = ScriptCommon.Signoff(TargetAircraft.AircraftData.Region, commonData);
             string airportName = ControllerAI.Airport?.name ?? "";
 

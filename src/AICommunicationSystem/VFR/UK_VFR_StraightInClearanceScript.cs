@@ -56,12 +56,12 @@ namespace AICommunicationSystem.VFR
             string vocFreqPhrase    = needsFrequencyHandoff ? " on " + handoffFreq.speak : "";
             // The tower signoff uses the controller's region and the pilot signoff uses the
             // aircraft's region, so each side signs off in its own style.
-            string commTowerSignoff = needsFrequencyHandoff ? ScriptCommon.Signoff(this.ControllerAI.Region, commonData, includeCallsign: false, includeDayOrNight: false) : "";
-            string commTcSignoff    = needsFrequencyHandoff ? ScriptCommon.Signoff(TargetAircraft.AircraftData.Region, commonData, includeCallsign: false, includeDayOrNight: false) : "";
+            string commTowerSignoff = needsFrequencyHandoff ? ScriptCommon.Signoff(this.ControllerAI.Region, commonData) : "";
+            string commTcSignoff    = needsFrequencyHandoff ? ScriptCommon.Signoff(TargetAircraft.AircraftData.Region, commonData) : "";
 
             // The phrase with surface wind is added first and only when wind is known; the phrase
             // without wind is always added, so the transmission never ends up with no phrase.
-            atcComm = script.NewAtcCommunication(includeWithOtherPhraseByDefault: false);
+            atcComm = script.NewAtcCommunication(false);
             if (!string.IsNullOrEmpty(currentAirportWind))
             {
                 atcComm.transmission.NewPhrase(
@@ -82,7 +82,7 @@ namespace AICommunicationSystem.VFR
             // Non-additive: this info box replaces earlier items instead of adding to them.
             atcComm.infoBoxItemData.additive = false;
 
-            pilotComm = script.NewPilotCommunication(includeWithOtherPhraseByDefault: false);
+            pilotComm = script.NewPilotCommunication(false);
             // With a handoff, the readback carries the new frequency and signoff instead of the
             // QNH and "wilco".
             if (needsFrequencyHandoff)

@@ -50,8 +50,8 @@ namespace AICommunicationSystem.VFR
             nextComm = StringUtilities.ReturnTextSpeakFrequencyByComm(nextCommValue, nextRegion);
 
             // The controller and the pilot each sign off in their own region's style.
-            string signoffCtrl = ScriptCommon.Signoff(this.ControllerAI.Region, cd, randomness: false, roleKeyword: false);
-            string signoffAircraft = ScriptCommon.Signoff(TargetAircraft.AircraftData.Region, cd, randomness: false, roleKeyword: false);
+            string signoffCtrl = ScriptCommon.Signoff(this.ControllerAI.Region, cd, alwaysSignoff: true);
+            string signoffAircraft = ScriptCommon.Signoff(TargetAircraft.AircraftData.Region, cd, alwaysSignoff: true);
 
             atcComm = script.NewAtcCommunication(false);
             atcComm.transmission.NewPhrase(

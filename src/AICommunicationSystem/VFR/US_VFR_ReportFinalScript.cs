@@ -62,7 +62,7 @@ namespace AICommunicationSystem.VFR
                 }
             }
 
-            atcComm = script.NewAtcCommunication(parseTrigger: false);
+            atcComm = script.NewAtcCommunication(false);
             // A position of 0 or 1 means nobody is ahead, so the "number N" part is left out. The
             // readback below uses the same test so that the two stay in step.
             if (queuePosition <= 1)
@@ -83,7 +83,7 @@ namespace AICommunicationSystem.VFR
             // are cleared.
             atcComm.infoBoxItemData.additive = false;
 
-            pilotComm = script.NewPilotCommunication(parseTrigger: false);
+            pilotComm = script.NewPilotCommunication(false);
             if (queuePosition <= 1)
             {
                 action = pilotComm.NewAction(
@@ -106,7 +106,8 @@ namespace AICommunicationSystem.VFR
             }
             // The readback is checked only for spoken words, with no keyword rules, so any
             // readback of the clearance is accepted.
-            evaluator = action.parseEntry.NewEvaluator(wordDetectionOnly: true);
+            evaluator = action.parseEntry.NewEvaluator(true);
+            evaluator.passOnAnyResponse = true;
         }
     }
 }

@@ -21,7 +21,7 @@ namespace AICommunicationSystem.VFR
 
         protected override void BuildFrequencyChangeCommunication(Script script, CommonData commonData)
         {
-            string controllerSignoff = ScriptCommon.Signoff(ControllerAI.Region, commonData, justGoodbye: true);
+            string controllerSignoff = ScriptCommon.Signoff(ControllerAI.Region, commonData);
             string aircraftSignoff = ScriptCommon.Signoff(TargetAircraft.AircraftData.Region, commonData);
 
             // A 50/50 choice between "approved" and "at your discretion". The expected read-back

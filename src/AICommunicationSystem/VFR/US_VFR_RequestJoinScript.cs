@@ -48,12 +48,12 @@ namespace AICommunicationSystem.VFR
 
             pilotComm = script.NewPilotCommunication(false);
             action = pilotComm.NewAction(
-                targetAircraft: TargetAircraft,
+                aircraft: TargetAircraft,
                 commonData: commonData,
-                actionGroup: "Position Report",
-                forced: true,
-                commText: $"{pilotCommName}, {callsignText}, {TargetAircraft.AircraftData.AirframeName}, {distanceMiles} miles to the {direction} at {altitude}FT, {purpose}{commwithInfo}, {callsignText}.",
-                vocText: $"{pilotCommName}, {callsignSpoken}, {TargetAircraft.AircraftData.AirframeName}, {NumberToWords(distanceMiles)} miles to the {direction} at {NumberToWords(altitude)} feet, {purpose}{vocwithInfo}, {callsignSpoken}.");
+                actionName: "Position Report",
+                showAction: true,
+                textPhrase: $"{pilotCommName}, {callsignText}, {TargetAircraft.AircraftData.AirframeName}, {distanceMiles} miles to the {direction} at {altitude}FT, {purpose}{commwithInfo}, {callsignText}.",
+                speakPhrase: $"{pilotCommName}, {callsignSpoken}, {TargetAircraft.AircraftData.AirframeName}, {NumberToWords(distanceMiles)} miles to the {direction} at {NumberToWords(altitude)} feet, {purpose}{vocwithInfo}, {callsignSpoken}.");
             // The pilot's transcription is cached so later steps can reuse what was said in the
             // report.
             action.cacheTranscription = true;

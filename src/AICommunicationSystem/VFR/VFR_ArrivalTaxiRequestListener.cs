@@ -68,7 +68,7 @@ namespace AICommunicationSystem.VFR {
                 if (string.IsNullOrEmpty(aircraft.FlightPlan.planDepartRunway)
                     || !atcAI.Airport.runways.Exists(r => r.runwayIdentifier == aircraft.FlightPlan.planDepartRunway))
                     aircraft.FlightPlan.planDepartRunway = atcAI.Airport.GetDepartureRunwayForAircraft(
-                        aircraft, atcAI.CommonData.PlayerData, isDeparture: false);
+                        aircraft, atcAI.CommonData.PlayerData);
                 return new TaxiToRunwayInstructionScript(aircraft, atcAI, isProxy, false);
             }
 

@@ -44,14 +44,14 @@ namespace AICommunicationSystem.VFR
                 // The name is looked up with the same frequency type and runway as the spoken
                 // frequency, so the facility and the number stay paired.
                 CommDetails commDetails = airport.ReturnCommDetailsByFrequency(deptFreqType, runwayId);
-                string deptFacilityNameBase = WordConverter.ConvertFrequencyName(commDetails.commName, airport, commDetails, airport.region);
+                string deptFacilityNameBase = WordConverter.ConvertFrequencyName(commDetails.commName, airport, commDetails, airport.region, false);
                 deptFacilityName = AppendFacilitySuffix(deptFacilityNameBase);
             }
 
             Script script = new Script(OnScriptComplete);
 
             // Both communications are created with transmit false.
-            atcComm = script.NewAtcCommunication(transmit: false);
+            atcComm = script.NewAtcCommunication(false);
 
             atcComm.transmission.NewPhrase(callsignText + ", contact " + deptFacilityName + " " + approachComm.text + ".",
                 callsignSpoken + ", contact " + deptFacilityName + " " + approachComm.speak + ".");
@@ -61,12 +61,12 @@ namespace AICommunicationSystem.VFR
                 ControllerAI.VFRAIRegion == AIRegion.US ? "Departure Frequency" : "Approach Frequency";
             atcComm.infoBoxItemData.NewInfoBoxItem(approachTransitionLabel, approachComm.text);
 
-            pilotComm = script.NewPilotCommunication(transmit: false);
+            pilotComm = script.NewPilotCommunication(false);
             action = pilotComm.NewAction(TargetAircraft, commonData, "Readback", true,
                 "Contact " + deptFacilityName + " " + approachComm.text + ", " + callsignText + ".",
                 "Contact " + deptFacilityName + " " + approachComm.speak + ", " + callsignSpoken + ".");
             // passOnAnyResponse below means the readback is graded but never blocks the handoff.
-            evaluator = action.parseEntry.NewEvaluator(exactOrder: true, order: 0, contextName: "", appendRule: ElementAppendRule.Standalone);
+            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
             evaluator.passOnAnyResponse = true;
             return script;
         }

@@ -39,7 +39,7 @@ namespace AICommunicationSystem.VFR
                     DepartureEvaluationService.ApplyHoldShortFlags(TargetAircraft);
                     var holdShort = new AircraftTakeoffHoldPositionScript(
                         TargetAircraft, ControllerAI, IsProxy,
-                        evalResult.OccupyingAircraft, evalResult.QueuePosition, vfr: true);
+                        evalResult.OccupyingAircraft, evalResult.QueuePosition, skipCallsign: true);
                     return holdShort.GenerateScript();
 
                 case DepartureEvaluationService.DepartureAction.LineupAndWait:

@@ -60,7 +60,7 @@ namespace AICommunicationSystem.VFR
             }
 
             // evaluator signal: AU_VFR_JoinTypeResultEvaluatorScript listens for intention word detection.
-            EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(wordDetectionOnly: true);
+            EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(true);
             evalComm.pushScriptOnStart = new AU_VFR_JoinTypeResultEvaluatorScript(
                 TargetAircraft, ControllerAI, IsProxy, assignedJoinType);
 
@@ -88,7 +88,7 @@ namespace AICommunicationSystem.VFR
             // replaced.
             if (!string.IsNullOrEmpty(windText) && windText.Contains("000")) windText = windText.Replace("000", "360");
 
-            atcComm = script.NewAtcCommunication(parseTrigger: false);
+            atcComm = script.NewAtcCommunication(false);
             atcComm.transmission.NewPhrase(
                 $"{callsignText}, join {joinDirectionShort} downwind, runway {tsRunway.text}{windText}, not above altitude {currentAirport.vfrCircuitAlt}FT{qnhText}{trafficInfo}, report downwind.",
                 $"{callsignSpoken}, join {joinDirectionShort} downwind, runway {tsRunway.speak}{windText}, not above altitude {StringUtilities.NumberToWords(currentAirport.vfrCircuitAlt)} feet{qnhSpeak}{trafficInfo}, report downwind.");
@@ -97,7 +97,7 @@ namespace AICommunicationSystem.VFR
             atcComm.infoBoxItemData.NewInfoBoxItem("Altitude Clearance", $"Not above<br>{currentAirport.vfrCircuitAlt} ft");
             atcComm.infoBoxItemData.additive = false;
 
-            pilotComm = script.NewPilotCommunication(parseTrigger: false);
+            pilotComm = script.NewPilotCommunication(false);
             action = pilotComm.NewAction(
                 TargetAircraft, commonData, "Readback", true,
                 $"Join {joinDirectionShort} downwind, runway {tsRunway.text}, not above altitude {currentAirport.vfrCircuitAlt}FT{qnhText}, wilco, {callsignText}.",
@@ -159,7 +159,7 @@ namespace AICommunicationSystem.VFR
             // A direction of 000 is spoken as 360, as in the other builders.
             if (!string.IsNullOrEmpty(windText) && windText.Contains("000")) windText = windText.Replace("000", "360");
 
-            atcComm = script.NewAtcCommunication(parseTrigger: false);
+            atcComm = script.NewAtcCommunication(false);
             // A base join has no "not above" altitude, unlike downwind, so the readback does not
             // check an altitude.
             atcComm.transmission.NewPhrase(
@@ -173,7 +173,7 @@ namespace AICommunicationSystem.VFR
             }
             atcComm.infoBoxItemData.additive = false;
 
-            pilotComm = script.NewPilotCommunication(parseTrigger: false);
+            pilotComm = script.NewPilotCommunication(false);
             action = pilotComm.NewAction(
                 TargetAircraft, commonData, "Readback", true,
                 $"Join {joinDirectionShort} base, runway {tsRunway.text}{qnhText}, wilco, {callsignText}.",
@@ -221,7 +221,7 @@ namespace AICommunicationSystem.VFR
             windText = string.IsNullOrEmpty(windText) ? string.Empty : ", " + windText;
             if (!string.IsNullOrEmpty(windText) && windText.Contains("000")) windText = windText.Replace("000", "360");
 
-            atcComm = script.NewAtcCommunication(parseTrigger: false);
+            atcComm = script.NewAtcCommunication(false);
             atcComm.transmission.NewPhrase(
                 $"{callsignText}, make straight-in approach, runway {tsRunway.text}{windText}{qnhText}{trafficInfo}, report final.",
                 $"{callsignSpoken}, make straight-in approach, runway {tsRunway.speak}{windText}{qnhSpeak}{trafficInfo}, report final.");
@@ -238,7 +238,7 @@ namespace AICommunicationSystem.VFR
             }
             atcComm.infoBoxItemData.additive = false;
 
-            pilotComm = script.NewPilotCommunication(parseTrigger: false);
+            pilotComm = script.NewPilotCommunication(false);
             action = pilotComm.NewAction(
                 TargetAircraft, commonData, "Readback", true,
                 $"Straight-in approach, runway {tsRunway.text}{qnhText}, wilco, {callsignText}.",
@@ -357,19 +357,19 @@ namespace AICommunicationSystem.VFR
             if (wantsStraight && assignedJoinType != VFRJoinType.StraightIn)
             {
                 // player said "straight" but was assigned something else - request straight-in
-                EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(wordDetectionOnly: false);
+                EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(false);
                 evalComm.pushScriptOnStart = new AU_VFR_StraightInClearanceScript(TargetAircraft, ControllerAI, IsProxy);
             }
             else if (wantsBase && assignedJoinType != VFRJoinType.Base && !TargetAircraft.AircraftStateFlags.lookingForVFRCircuits)
             {
                 // player said "base" but was assigned something else and isn't already looking for circuits - request base join
-                EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(wordDetectionOnly: false);
+                EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(false);
                 evalComm.pushScriptOnStart = new AU_VFR_BaseClearanceScript(TargetAircraft, ControllerAI, IsProxy);
             }
             else if (wantsDownwind && assignedJoinType != VFRJoinType.Downwind)
             {
                 // player said "downwind" but was assigned straight-in/base - request downwind join
-                EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(wordDetectionOnly: false);
+                EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(false);
                 evalComm.pushScriptOnStart = new AU_VFR_JoinClearanceScript(TargetAircraft, ControllerAI, IsProxy);
             }
 

@@ -134,7 +134,7 @@ namespace AICommunicationSystem.VFR {
                 // Compares the converted station names so that a station with the same name on a
                 // different frequency is not offered again.
                 if (!string.IsNullOrEmpty(currentFrequencyName)) {
-                    string candidateName = WordConverter.ConvertFrequencyName(comm.commName, airport, comm, atcAI.Region);
+                    string candidateName = WordConverter.ConvertFrequencyName(comm.commName, airport, comm, atcAI.Region, false);
                     if (string.Equals(candidateName, currentFrequencyName, StringComparison.OrdinalIgnoreCase))
                         continue;
                 }
@@ -194,7 +194,7 @@ namespace AICommunicationSystem.VFR {
             if (!seenComms.Add(comm.commValue))
                 return;
 
-            string stationName = WordConverter.ConvertFrequencyName(comm.commName, airport, comm, region);
+            string stationName = WordConverter.ConvertFrequencyName(comm.commName, airport, comm, region, false);
             if (string.IsNullOrEmpty(stationName))
                 return;
 

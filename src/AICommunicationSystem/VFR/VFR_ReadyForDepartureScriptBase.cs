@@ -47,7 +47,7 @@ namespace AICommunicationSystem.VFR
             // confirmed. That repeat run skips the check.
             if (TargetAircraft.IsPlayer && !skipCallsign)
             {
-                EvaluatorCommunication evaluatorComms = script.NewEvaluatorCommunication(transmit: true);
+                EvaluatorCommunication evaluatorComms = script.NewEvaluatorCommunication(true);
                 skipCallsign = true;
 
                 TextSpeakPhrase callsignVerification = GetCallsignVerificationPhrase();

@@ -51,7 +51,7 @@ namespace AICommunicationSystem.VFR
             // instance.
             if (TargetAircraft.IsPlayer && !skipCallsignCheck)
             {
-                EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(wordDetectionOnly: true);
+                EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(true);
                 // The flag is set before the verify script is pushed, so when that script brings
                 // control back here the check is not queued a second time.
                 skipCallsignCheck = true;

@@ -27,7 +27,7 @@ namespace AICommunicationSystem.VFR
             // pushing, so a rerun of this instance skips it.
             if (TargetAircraft.IsPlayer && !skipCallsign)
             {
-                EvaluatorCommunication evaluatorComms = script.NewEvaluatorCommunication(transmit: true);
+                EvaluatorCommunication evaluatorComms = script.NewEvaluatorCommunication(true);
                 skipCallsign = true;
 
                 TextSpeakPhrase callsignVerification = GetCallsignVerificationPhrase();

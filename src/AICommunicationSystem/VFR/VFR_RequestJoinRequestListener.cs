@@ -68,7 +68,7 @@ namespace AICommunicationSystem.VFR
                     {
                         if (!atcAI.Airport.isPlayerAirport)
                         {
-                            AirportLoader.Main?.LoadAirport(atcAI.Airport.icaoId);
+                            AirportLoader.Main?.LoadAirport(atcAI.Airport.icaoId, false);
                         }
                         rtf.vfrJoinCallbackPending = true;
                         // Storing this controller's frequency makes it the hold owner, which lets
@@ -161,7 +161,7 @@ namespace AICommunicationSystem.VFR
                     // Check if the target airport is loaded — use standby if not
                     if (atcAI.Airport.airportInstance == null && !atcAI.Airport.isPlayerAirport)
                     {
-                        AirportLoader.Main?.LoadAirport(atcAI.Airport.icaoId);
+                        AirportLoader.Main?.LoadAirport(atcAI.Airport.icaoId, false);
                         aircraft.AircraftStateFlags.vfrJoinCallbackPending = true;
                         aircraft.AircraftStateFlags.vfrJoinHoldCommValue = atcAI.CommDetails.commValue;
                         atcAI.AnnounceAircraft(aircraft);

@@ -274,7 +274,7 @@ namespace AICommunicationSystem.VFR
             {
                 var evalComm = script.NewEvaluatorCommunication();
                 evalComm.pushScriptOnStart = new TaxiToRunwayInstructionScript(
-                    TargetAircraft, ControllerAI, IsProxy, skipRunwayClearance: true);
+                    TargetAircraft, ControllerAI, IsProxy, skipCallsign: true);
             }
 
             return script;

@@ -93,7 +93,7 @@ namespace AICommunicationSystem.VFR
 
             if (TargetAircraft.IsPlayer && !isCommand)
             {
-                EvaluatorCommunication evaluatorComms = script.NewEvaluatorCommunication(transmit: true);
+                EvaluatorCommunication evaluatorComms = script.NewEvaluatorCommunication(true);
                 // Set true so that when the verifier reruns this instance it does not ask for the
                 // callsign again.
                 isCommand = true;
