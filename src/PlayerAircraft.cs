@@ -1388,7 +1388,7 @@ public class PlayerAircraft : Aircraft
                 float magnitude = target.magnitude;
                 Vector3 direction = magnitude > 0.001f ? target / magnitude : Vector3.forward;
 
-                float headingTowards = PositionUtilities.ReturnHeadingFromVector(direction, declination: 0);
+                float headingTowards = PositionUtilities.ReturnHeadingFromVector(direction, magneticDeclination: 0);
                 float taxiDeltaHeading = Mathf.Abs(Mathf.DeltaAngle(playerData.trueHeading, headingTowards));
 
                 playerData.trueHeading = TurnTowardsHeading(playerData.trueHeading, headingTowards, 30f * Time.deltaTime);

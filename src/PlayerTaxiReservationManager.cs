@@ -223,9 +223,8 @@ public class PlayerTaxiReservationManager : MonoBehaviour
                         taxiDirection = TaxiDirection.Outgoing;
                     }
                     
-                    var taxiReadback2 = pathing.PathCalculator.ReturnTaxiReadback(currentAircraftPos, positionToPathTowards, runwayId, runwayAssignments: aircraft.RunwayIdCrossingsIssued.ToList(), taxiDirection: taxiDirection, destinationDirectionToCheck: aircraft.transform.forward, 
-                        includeRunwayCrossing: true, includeRunwayHolds: false, includeRunwayCrossingsOnlyOnGiven: false, includeRunwayCrossingsOnlyToPath: true, searchType: TaxiPathCalculator.PathingSearchType.DirectionAndAngle,
-                        useWaypointStop: false);
+                    var taxiReadback2 = pathing.PathCalculator.ReturnTaxiReadback(currentAircraftPos, positionToPathTowards, runwayId, ignoreCrossingIds: aircraft.RunwayIdCrossingsIssued.ToList(), taxiDirection: taxiDirection, outgoingDir: aircraft.transform.forward, 
+                        truncateToHoldShorts: false, searchType: TaxiPathCalculator.PathingSearchType.DirectionAndAngle);
                     // Cleared so the next tick registers the rebuilt path as a new reservation.
                     hasReservation = false;
                     

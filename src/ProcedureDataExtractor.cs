@@ -1600,7 +1600,7 @@ public static class ProcedureDataExtractor
 
         WorldPosition worldPoint = new WorldPosition(worldCoord, commonData.PlayerData);
 
-        Waypoint waypoint = new Waypoint(worldPoint);
+        Waypoint waypoint = new Waypoint(worldPoint, true);
         waypoint.isGoAround = true;
 
         Waypoint.AltitudeRestriction altRestrictionType =

@@ -1365,16 +1365,15 @@ public static string NumberToWords(int number)
     }
 
     /// <summary>
-    /// The taxiways of the route in order, spoken phonetically ("A3" gives "Alpha 3"); "XRW"
-    /// crossings are left to ParseTaxiCrossings. Without a region the names are space-separated
-    /// (the short form read back and matched); with one they are comma-separated for a
-    /// controller's transmission.
+    /// The taxiways of the route in order, comma-separated and spoken phonetically ("A3" gives
+    /// "Alpha 3"); "XRW" crossings are left to ParseTaxiCrossings. With a region, a stretch along
+    /// a runway ("27L") is named as the runway the way that region says it; without one it is
+    /// spelled like a taxiway.
     /// </summary>
     public static TextSpeakPhrase ParseTaxiRoute(TaxiReadback taxiReadback, CommonData commonData, Phraseology? region)
     {
         var outputText = new StringBuilder();
         var outputSpeak = new StringBuilder();
-        string separator = region.HasValue ? ", " : " ";
 
         foreach (var token in taxiReadback.taxiIcao)
         {
@@ -1383,9 +1382,18 @@ public static string NumberToWords(int number)
 
             if (outputText.Length > 0)
             {
-                outputText.Append(separator);
-                outputSpeak.Append(separator);
+                outputText.Append(", ");
+                outputSpeak.Append(", ");
             }
+
+            if (region.HasValue && Regex.IsMatch(token, @"^\d{1,2}[LRC]?$"))
+            {
+                string runway = RunwayRemoveLeadingZeroForRegion(token, region.Value);
+                outputText.Append("runway " + runway);
+                outputSpeak.Append("runway " + FormatRunwayIdSpoken(runway));
+                continue;
+            }
+
             outputText.Append(token);
             outputSpeak.Append(ParsePhoneticAlphabet(token, commonData.PhoneticAlphabet));
         }
@@ -2140,7 +2148,7 @@ public static string NumberToWords(int number)
     /// <param name="startHour">0-23</param>
     /// <param name="startMinute">0-59</param>
     /// <param name="addMinutes">The amount of time to add to the original time</param>
-    public static TextSpeakPhrase ReturnTextSpeakTime(int startHour, int startMinute, int addMinutes)
+    public static TextSpeakPhrase ReturnTextSpeakTime(int startHour, int startMinute, int addMinutes = 0)
     {
         // Normalize into 24-hour clock
         var addMinute = startMinute + addMinutes;
@@ -2701,7 +2709,7 @@ public static string NumberToWords(int number)
     /// Extracts the altimeter (FAA) or QNH (ICAO) value from a metar, falling back to the other form if missing.
     /// </summary>
     /// <returns>The pressure value found and the region whose form it is in</returns>
-    public static (string firstParsedString, Phraseology regionUsed) GetQNHOrAltimeterFromMetar(Phraseology region, string metar, bool addDecimal)
+    public static (string firstParsedString, Phraseology regionUsed) GetQNHOrAltimeterFromMetar(Phraseology region, string metar, bool addDecimal = false)
     {
         // If the requested form is missing, the other form is tried and the returned region says
         // which form was found.
@@ -2728,6 +2736,20 @@ public static string NumberToWords(int number)
             }
         }
         return (returnedString, regionUsed);
+    }
+
+    /// <summary>
+    /// The letters before the first digit: "A3" gives "A", "AB12" gives "AB". A name without
+    /// leading letters, or without digits, is returned unchanged.
+    /// </summary>
+    private static string ExtractTaxiwayPrefix(string taxiway)
+    {
+        if (string.IsNullOrEmpty(taxiway)) return taxiway;
+
+        int firstDigit = 0;
+        while (firstDigit < taxiway.Length && !char.IsDigit(taxiway[firstDigit])) firstDigit++;
+
+        return firstDigit == 0 ? taxiway : taxiway.Substring(0, firstDigit);
     }
 
     /// <summary>

@@ -13,6 +13,7 @@ using UnityEngine;
 using WebSocketSharp;
 using WebSocketSharp.Server;
 using Debug = UnityEngine.Debug;
+using MessageEventArgs = WebSocketSharp.MessageEventArgs;
 
 public class TrafficMapHandler : MonoBehaviour
 {
@@ -316,7 +317,7 @@ public class TrafficMapHandler : MonoBehaviour
             Aircraft ac = aircraftManager.ActiveAircraft.FirstOrDefault(a => a.FlightPlan.planCallsign == cs);
             if (ac != null)
             {
-                aircraftManager.RemoveAircraft(ac, deleteObject: true, recordDespawnForFailsafe: true);
+                aircraftManager.RemoveAircraft(ac, addToBlacklist: true, deleteFromSim: true);
                 EventLogger.Log($"[TrafficMap] Deleted {ac.FlightPlan.planCallsign} via map button");
             }
         }

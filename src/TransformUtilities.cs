@@ -9,12 +9,12 @@ public static class TransformUtilities
 
     public const float shrinkScale = 0.1f;
 
-    public static Vector3 TransformCoord(WorldCoordinate p, PlayerData playerData) 
+    public static Vector3 TransformCoord(this WorldCoordinate p, PlayerData playerData) 
     {
         return TransformCoord(p, playerData.PlayerWorldCoord);
     }
 
-    public static Vector3 TransformCoord(WorldCoordinate p, WorldCoordinate anchor)
+    public static Vector3 TransformCoord(this WorldCoordinate p, WorldCoordinate anchor)
     {
         // Despite the name, this holds the latitude in radians; its cosine is taken below.
         double latitudeCosine = 0.01745329238474369 * anchor.latitude;

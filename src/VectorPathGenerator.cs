@@ -176,7 +176,7 @@ public class VectorPathGenerator : MonoBehaviour
         foreach (Vector3 position in offsets)
         {
             WorldPosition wppos = new WorldPosition(TransformUtilities.InverseTransformCoord(position, commonData.PlayerData), commonData.PlayerData);
-            Waypoint wpt = new Waypoint(wppos);
+            Waypoint wpt = new Waypoint(wppos, false);
             wpt.SetVectorName(vectorName, index);
             
             if(this.finalLegDist > 0 && index == 1)

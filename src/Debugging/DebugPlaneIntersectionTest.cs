@@ -1,5 +1,4 @@
 using UnityEngine;
-using Utilities_Scripts;
 using static Debugging.DebugPlaneIntersectionTest;
 
 namespace Debugging

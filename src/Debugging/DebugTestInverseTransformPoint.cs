@@ -1,6 +1,4 @@
 using UnityEngine;
-using Utilities_Scripts;
-using static Utilities_Scripts.WorldGlobals;
 
 namespace Debugging
 {

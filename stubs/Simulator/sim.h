@@ -200,7 +200,8 @@ typedef struct {
     int enumeration_requested, enumeration_complete;
     char jetway_requested_icao[8];
     int jetway_request_pending;
-    int jetway_airport;      /* index into airports, -1 none loaded */
+    jetway_t *jetways; int jetway_count; /* jetway data loaded for one airport */
+    char jetway_icao[8];
     gsx_t gsx;
 } sim_t;
 
@@ -219,6 +220,7 @@ void sim_destination(double lat, double lon, double bearing_deg, double dist_m, 
 double sim_distance_m(double lat1, double lon1, double lat2, double lon2);
 void sim_copy_str(char *dst, size_t size, const char *src);
 void sim_load_world_sections(void);
+void sim_fill_player(PlayerAircraftData *d);
 void jetway_on_object_moved(simobj_t *o);
 void jetway_on_object_removed(int object_id);
 void jetway_clear(void);

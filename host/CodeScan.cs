@@ -1,0 +1,171 @@
+// What the scene must hold, read from the program's compiled code: the components it finds at run time and the fields it instantiates.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
+
+namespace Host
+{
+    public static class CodeScan
+    {
+        const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+        static readonly Dictionary<short, OpCode> s_OpCodes = new Dictionary<short, OpCode>();
+        static bool s_Scanned;
+        static readonly List<Type> s_Found = new List<Type>();
+        static readonly HashSet<FieldInfo> s_Instantiated = new HashSet<FieldInfo>();
+        static readonly Dictionary<FieldInfo, List<Type>> s_TakenFromClone = new Dictionary<FieldInfo, List<Type>>();
+
+        // Component types the code looks up in the scene (FindObjectOfType<T> and its kin, Singleton<T>.main, a static Instance).
+        public static IReadOnlyList<Type> FoundTypes { get { Scan(); return s_Found; } }
+
+        // True for a field whose value the code passes to Instantiate: a prefab.
+        public static bool IsInstantiated(FieldInfo field) { Scan(); return s_Instantiated.Contains(Normal(field)); }
+
+        // The component types the code gets from a clone of that prefab field (GetComponent<T> after the Instantiate).
+        public static IReadOnlyList<Type> TakenFromClone(FieldInfo field)
+        {
+            Scan();
+            return s_TakenFromClone.TryGetValue(Normal(field), out var list) ? list : (IReadOnlyList<Type>)Array.Empty<Type>();
+        }
+
+        static FieldInfo Normal(FieldInfo f) => f.DeclaringType.GetField(f.Name, All) ?? f;
+
+        struct Instr
+        {
+            public OpCode Op;
+            public int Token;
+        }
+
+        static void Scan()
+        {
+            if (s_Scanned) return;
+            s_Scanned = true;
+            foreach (var fi in typeof(OpCodes).GetFields(BindingFlags.Public | BindingFlags.Static))
+                if (fi.GetValue(null) is OpCode op) s_OpCodes[op.Value] = op;
+
+            var asm = Scene.ProgramAssembly;
+            if (asm == null) return;
+            var found = new HashSet<Type>();
+            foreach (var type in Scene.ProgramTypes)
+            {
+                MethodBase[] methods;
+                try
+                {
+                    var list = new List<MethodBase>(type.GetMethods(All));
+                    list.AddRange(type.GetConstructors(All));
+                    methods = list.ToArray();
+                }
+                catch (Exception) { continue; }
+                foreach (var m in methods)
+                {
+                    List<Instr> code;
+                    try { code = Read(m); }
+                    catch (Exception) { continue; }
+                    if (code == null) continue;
+                    Look(m, code, found);
+                }
+            }
+            foreach (var t in found)
+                if (typeof(UnityEngine.Component).IsAssignableFrom(t) && t.Assembly == asm && !t.IsAbstract && !t.ContainsGenericParameters)
+                    s_Found.Add(t);
+            s_Found.Sort((a, b) => string.CompareOrdinal(a.FullName, b.FullName));
+        }
+
+        static List<Instr> Read(MethodBase m)
+        {
+            var body = m.GetMethodBody();
+            var il = body?.GetILAsByteArray();
+            if (il == null) return null;
+            var list = new List<Instr>();
+            int i = 0;
+            while (i < il.Length)
+            {
+                short value = il[i++];
+                if (value == 0xFE) value = (short)(0xFE00 | il[i++]);
+                if (!s_OpCodes.TryGetValue(value, out var op)) return list;
+                int token = 0;
+                switch (op.OperandType)
+                {
+                    case OperandType.InlineNone: break;
+                    case OperandType.ShortInlineBrTarget:
+                    case OperandType.ShortInlineI:
+                    case OperandType.ShortInlineVar: i += 1; break;
+                    case OperandType.InlineVar: i += 2; break;
+                    case OperandType.InlineI8:
+                    case OperandType.InlineR: i += 8; break;
+                    case OperandType.InlineSwitch:
+                        int n = BitConverter.ToInt32(il, i);
+                        i += 4 + 4 * n;
+                        break;
+                    default:
+                        token = BitConverter.ToInt32(il, i);
+                        i += 4;
+                        break;
+                }
+                list.Add(new Instr { Op = op, Token = token });
+            }
+            return list;
+        }
+
+        static void Look(MethodBase m, List<Instr> code, HashSet<Type> found)
+        {
+            var module = m.Module;
+            Type[] typeArgs = m.DeclaringType != null && m.DeclaringType.IsGenericType ? m.DeclaringType.GetGenericArguments() : null;
+            Type[] methodArgs = m.IsGenericMethod ? m.GetGenericArguments() : null;
+            FieldInfo lastField = null;
+            int lastFieldAt = -100;
+            FieldInfo pendingPrefab = null;
+            int pendingAt = 0;
+            for (int i = 0; i < code.Count; i++)
+            {
+                var ins = code[i];
+                if (ins.Op == OpCodes.Ldfld || ins.Op == OpCodes.Ldsfld)
+                {
+                    try { lastField = module.ResolveField(ins.Token, typeArgs, methodArgs); lastFieldAt = i; }
+                    catch (Exception) { lastField = null; }
+                    continue;
+                }
+                if (ins.Op != OpCodes.Call && ins.Op != OpCodes.Callvirt) continue;
+                MethodBase callee;
+                try { callee = module.ResolveMethod(ins.Token, typeArgs, methodArgs); }
+                catch (Exception) { continue; }
+                if (callee == null) continue;
+                string name = callee.Name;
+                var declaring = callee.DeclaringType;
+
+                if (declaring == typeof(UnityEngine.Object) && callee.IsGenericMethod &&
+                    (name.StartsWith("FindObjectOfType") || name.StartsWith("FindObjectsOfType") || name.StartsWith("FindFirstObjectByType")
+                     || name.StartsWith("FindAnyObjectByType") || name.StartsWith("FindObjectsByType")))
+                {
+                    found.Add(callee.GetGenericArguments()[0]);
+                }
+                else if (name == "get_main" && declaring != null && declaring.IsGenericType && declaring.Name.StartsWith("Singleton"))
+                {
+                    found.Add(declaring.GetGenericArguments()[0]);
+                }
+                else if (name == "get_Instance" && callee.IsStatic && declaring != null && ((MethodInfo)callee).ReturnType == declaring)
+                {
+                    found.Add(declaring);
+                }
+                else if (name == "Instantiate" && declaring == typeof(UnityEngine.Object))
+                {
+                    // The prefab is the first argument: the field loaded last before the call's other arguments.
+                    if (lastField != null && i - lastFieldAt <= 8 && typeof(UnityEngine.Object).IsAssignableFrom(Scene.ElementType(lastField.FieldType)))
+                    {
+                        var f = Normal(lastField);
+                        s_Instantiated.Add(f);
+                        pendingPrefab = f;
+                        pendingAt = i;
+                    }
+                }
+                else if (pendingPrefab != null && i - pendingAt <= 30 && callee.IsGenericMethod && name.StartsWith("GetComponent") && !name.StartsWith("GetComponents"))
+                {
+                    var t = callee.GetGenericArguments()[0];
+                    if (!s_TakenFromClone.TryGetValue(pendingPrefab, out var list)) s_TakenFromClone[pendingPrefab] = list = new List<Type>();
+                    if (!t.IsInterface && !list.Contains(t)) list.Add(t);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,197 @@
+// Stand-in for the program's speech services: speech-to-text (WAV posted to the gateway, or PCM streamed over a
+// WebSocket) through Debian's pocketsphinx with its US English model, and the speech relay (voice key and text in,
+// audio out) through Debian's espeak-ng, answering WAV.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Services
+{
+    public static class Speech
+    {
+        const int RecognitionRate = 16000;
+
+        static string Recognizer => Program.Setting("SERVICES_STT_COMMAND", "pocketsphinx_continuous");
+        static string Synthesizer => Program.Setting("SERVICES_TTS_COMMAND", "espeak-ng");
+
+        // ---- speech-to-text ----
+
+        public static void Transcribe(Exchange x)
+        {
+            if (Accounts.Validate(x.Request.Headers["X-Auth"]) == null) { x.SendText(401, "Token not valid."); return; }
+            short[] pcm;
+            try { pcm = Wav.ReadMono(x.Body, RecognitionRate); }
+            catch (Exception e) { x.SendText(400, "Audio not readable: " + e.Message); return; }
+            string transcript = Recognize(pcm);
+            Program.Log($"recognized \"{transcript}\" from {pcm.Length / (double)RecognitionRate:F1}s");
+            x.SendJson(200, new { results = new[] { new { alternatives = new[] { new { transcript } } } } });
+        }
+
+        /// <summary>
+        /// The streaming session: binary frames are 16-bit mono PCM at 16 kHz; {"type":"CloseStream"} ends the stream and
+        /// is answered with the final transcript.
+        /// </summary>
+        public static async Task StreamAsync(HttpListenerContext context)
+        {
+            if (Accounts.Validate(context.Request.Headers["X-Auth"]) == null)
+            {
+                context.Response.StatusCode = 401;
+                context.Response.Close();
+                return;
+            }
+            HttpListenerWebSocketContext wsContext = await context.AcceptWebSocketAsync(null);
+            WebSocket ws = wsContext.WebSocket;
+            var audio = new MemoryStream();
+            var message = new MemoryStream();
+            var buffer = new byte[16 * 1024];
+            try
+            {
+                while (ws.State == WebSocketState.Open)
+                {
+                    WebSocketReceiveResult result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                    if (result.MessageType == WebSocketMessageType.Close)
+                    {
+                        await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
+                        break;
+                    }
+                    message.Write(buffer, 0, result.Count);
+                    if (!result.EndOfMessage) continue;
+                    byte[] data = message.ToArray();
+                    message.SetLength(0);
+
+                    if (result.MessageType == WebSocketMessageType.Binary)
+                    {
+                        audio.Write(data, 0, data.Length);
+                        continue;
+                    }
+                    string type = null;
+                    try { type = (string)JObject.Parse(Encoding.UTF8.GetString(data))["type"]; } catch (JsonException) { }
+                    if (type != "CloseStream") continue;
+
+                    byte[] bytes = audio.ToArray();
+                    var pcm = new short[bytes.Length / 2];
+                    Buffer.BlockCopy(bytes, 0, pcm, 0, pcm.Length * 2);
+                    string transcript = Recognize(pcm);
+                    Program.Log($"recognized (stream) \"{transcript}\" from {pcm.Length / (double)RecognitionRate:F1}s");
+                    string answer = JsonConvert.SerializeObject(new
+                    {
+                        type = "Results",
+                        is_final = true,
+                        speech_final = true,
+                        channel = new { alternatives = new[] { new { transcript } } },
+                    });
+                    await ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(answer)), WebSocketMessageType.Text, true, CancellationToken.None);
+                    await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None);
+                    break;
+                }
+            }
+            catch (WebSocketException e)
+            {
+                Program.Log("stream ended: " + e.Message);
+            }
+            finally
+            {
+                ws.Dispose();
+            }
+        }
+
+        /// <summary>Runs pocketsphinx over 16 kHz mono PCM and returns the words it heard, lower case.</summary>
+        static string Recognize(short[] pcm)
+        {
+            if (pcm.Length < RecognitionRate / 10) return string.Empty;
+            string file = Path.Combine(Path.GetTempPath(), "services-stt-" + Guid.NewGuid().ToString("N") + ".wav");
+            try
+            {
+                File.WriteAllBytes(file, Wav.Write(pcm, RecognitionRate));
+                var info = new ProcessStartInfo(Recognizer) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+                foreach (string arg in new[] { "-infile", file, "-samprate", RecognitionRate.ToString(), "-logfn", "/dev/null" })
+                    info.ArgumentList.Add(arg);
+                string output = Run(info, null, out _);
+                var words = new List<string>();
+                foreach (string line in output.Split('\n'))
+                    if (line.Trim().Length > 0) words.Add(line.Trim());
+                return string.Join(" ", words);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        // ---- speech relay ----
+
+        static readonly string[] Voices = { "en-us", "en-gb", "en-gb-scotland", "en-gb-x-rp", "en-029", "en-gb-x-gbclan" };
+        static readonly string[] Variants = { "m1", "m2", "m3", "m4", "m5", "m6", "m7", "f1", "f2", "f3", "f4" };
+
+        /// <summary>
+        /// Body: {"voiceKey":..., "payload":{"text":..., "voice_settings":{"speed":...}}}. The voice key picks one espeak-ng
+        /// voice and variant, the same one every time; speed 1 is espeak-ng's default rate.
+        /// </summary>
+        public static void Speak(Exchange x)
+        {
+            if (Accounts.Validate(x.Request.Headers["X-Auth"]) == null) { x.SendText(401, "Token not valid."); return; }
+            JObject body;
+            try { body = JObject.Parse(x.Text); }
+            catch (JsonException) { x.SendText(400, "Body is not JSON."); return; }
+            string text = (string)body["payload"]?["text"];
+            if (string.IsNullOrWhiteSpace(text)) { x.SendText(400, "No text to speak."); return; }
+            string voiceKey = (string)body["voiceKey"] ?? "";
+            double speed = (double?)body["payload"]?["voice_settings"]?["speed"] ?? 1.0;
+            if (speed <= 0) speed = 1.0;
+
+            int hash = StableHash(voiceKey);
+            string voice = Voices[hash % Voices.Length] + "+" + Variants[(hash / Voices.Length) % Variants.Length];
+            var info = new ProcessStartInfo(Synthesizer) { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
+            foreach (string arg in new[] { "-v", voice, "-s", ((int)Math.Round(175 * speed)).ToString(), "--stdout", "--stdin" })
+                info.ArgumentList.Add(arg);
+            byte[] wav = RunBinary(info, text, out int exit);
+            if (exit != 0 || wav.Length < 44) { x.SendText(500, "Speech could not be made."); return; }
+            Program.Log($"spoke {text.Length} chars with {voice}");
+            x.Send(200, "audio/wav", Wav.FixSizes(wav));
+        }
+
+        static int StableHash(string s)
+        {
+            int h = 17;
+            foreach (char c in s) h = unchecked(h * 31 + c);
+            return h & 0x7fffffff;
+        }
+
+        // ---- processes ----
+
+        static string Run(ProcessStartInfo info, string input, out int exit)
+        {
+            using var process = Process.Start(info);
+            Task<string> error = process.StandardError.ReadToEndAsync();
+            if (input != null) { process.StandardInput.Write(input); process.StandardInput.Close(); }
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            error.Wait();
+            exit = process.ExitCode;
+            return output;
+        }
+
+        static byte[] RunBinary(ProcessStartInfo info, string input, out int exit)
+        {
+            using var process = Process.Start(info);
+            Task<string> error = process.StandardError.ReadToEndAsync();
+            var output = new MemoryStream();
+            Task copy = process.StandardOutput.BaseStream.CopyToAsync(output);
+            process.StandardInput.Write(input);
+            process.StandardInput.Close();
+            copy.Wait();
+            process.WaitForExit();
+            error.Wait();
+            exit = process.ExitCode;
+            return output.ToArray();
+        }
+    }
+}
