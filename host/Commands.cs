@@ -1,0 +1,203 @@
+// What the player's mouse and keyboard would deliver, from lines of standard input: click, type, key, wait, quit.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Michsky.MUIP;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using Object = UnityEngine.Object;
+
+namespace Host
+{
+    public static class Commands
+    {
+        public const string Help = "commands: click <object>, type <object> <text>, key <action | Map/Action | <Device>/control | KeyCode>, wait <seconds>, quit";
+
+        // Reads lines on a background thread and hands each command to the main thread; the end of input quits.
+        public static Thread StartReading(System.IO.TextReader input)
+        {
+            var t = new Thread(() =>
+            {
+                string line;
+                while ((line = SafeRead(input)) != null)
+                {
+                    line = line.Trim();
+                    if (line.Length == 0 || line.StartsWith("#")) continue;
+                    if (line.StartsWith("wait ") && double.TryParse(line.Substring(5), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var seconds))
+                    {
+                        Thread.Sleep(TimeSpan.FromSeconds(Math.Max(0, seconds)));
+                        continue;
+                    }
+                    var command = line;
+                    PlayerLoop.Post(() => Run(command));
+                    if (command == "quit") return;
+                }
+                PlayerLoop.Post(() => Run("quit"));
+            }) { IsBackground = true, Name = "stdin" };
+            t.Start();
+            return t;
+        }
+
+        static string SafeRead(System.IO.TextReader input)
+        {
+            try { return input.ReadLine(); }
+            catch (Exception) { return null; }
+        }
+
+        // Runs one command on the main thread (during a frame).
+        public static void Run(string line)
+        {
+            int sp = line.IndexOf(' ');
+            string verb = sp < 0 ? line : line.Substring(0, sp);
+            string rest = sp < 0 ? "" : line.Substring(sp + 1).Trim();
+            switch (verb)
+            {
+                case "click": Click(rest); break;
+                case "type":
+                    {
+                        int s2 = rest.IndexOf(' ');
+                        Type(s2 < 0 ? rest : rest.Substring(0, s2), s2 < 0 ? "" : rest.Substring(s2 + 1));
+                        break;
+                    }
+                case "key": Key(rest); break;
+                case "quit":
+                    Scene.Say("quit");
+                    PlayerLoop.Quit();
+                    break;
+                default:
+                    Scene.Say("unknown command '" + line + "'; " + Help);
+                    break;
+            }
+        }
+
+        // The live object of that name (or path ending "parent/child"), shown ones first.
+        public static GameObject Find(string name, out bool hidden)
+        {
+            hidden = false;
+            if (string.IsNullOrEmpty(name)) return null;
+            string[] parts = name.Split('/');
+            GameObject hiddenMatch = null;
+            foreach (var go in Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.InstanceID))
+            {
+                if (!Matches(go.transform, parts)) continue;
+                if (go.activeInHierarchy) return go;
+                hiddenMatch ??= go;
+            }
+            hidden = hiddenMatch != null;
+            return hiddenMatch;
+        }
+
+        static bool Matches(Transform t, string[] parts)
+        {
+            for (int i = parts.Length - 1; i >= 0; i--, t = t.parent)
+            {
+                if (t == null) return false;
+                string n = t.name.EndsWith("(Clone)") ? t.name.Substring(0, t.name.Length - 7) : t.name;
+                if (n != parts[i] && t.name != parts[i]) return false;
+            }
+            return true;
+        }
+
+        static GameObject Target(string name)
+        {
+            var go = Find(name, out bool hidden);
+            if (go == null) Scene.Say($"no object named '{name}'");
+            else if (hidden) { Scene.Say($"'{name}' is not shown"); return null; }
+            return go;
+        }
+
+        static PointerEventData Pointer() => new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+
+        public static void Click(string name)
+        {
+            var go = Target(name);
+            if (go == null) return;
+            Scene.Say("click " + name);
+            var data = Pointer();
+            ExecuteEvents.Execute(go, data, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.Execute(go, data, ExecuteEvents.pointerUpHandler);
+            if (!ExecuteEvents.Execute(go, data, ExecuteEvents.pointerClickHandler))
+                Scene.Say($"'{name}' takes no clicks");
+        }
+
+        // Focuses the field as a click would, types the text over what it holds (over the next frames, as keys arrive), then moves
+        // the focus away so the field ends its edit.
+        public static void Type(string name, string text)
+        {
+            var go = Target(name);
+            if (go == null) return;
+            var field = go.GetComponentInChildren<TMP_InputField>();
+            if (field == null) { Scene.Say($"'{name}' is not a text field"); return; }
+            Scene.Say($"type {name} \"{text}\"");
+            EventSystem.current.SetSelectedGameObject(field.gameObject);
+            ExecuteEvents.Execute(field.gameObject, Pointer(), ExecuteEvents.pointerClickHandler);
+            PlayerLoop.Post(() =>
+            {
+                // the field took the focus in the last frame: select what it holds, then the keys arrive
+                field.selectionStringAnchorPosition = 0;
+                field.selectionStringFocusPosition = field.text.Length;
+                Input.TypeText(text.Length == 0 ? "\b" : text);
+                PlayerLoop.Post(() =>
+                {
+                    if (EventSystem.current.currentSelectedGameObject == field.gameObject) EventSystem.current.SetSelectedGameObject(null);
+                });
+            });
+        }
+
+        static readonly Dictionary<Key, KeyCode> s_LegacyKeys = new Dictionary<Key, KeyCode>
+        {
+            [UnityEngine.InputSystem.Key.Enter] = KeyCode.Return, [UnityEngine.InputSystem.Key.NumpadEnter] = KeyCode.KeypadEnter,
+            [UnityEngine.InputSystem.Key.LeftCtrl] = KeyCode.LeftControl, [UnityEngine.InputSystem.Key.RightCtrl] = KeyCode.RightControl,
+            [UnityEngine.InputSystem.Key.Backquote] = KeyCode.BackQuote, [UnityEngine.InputSystem.Key.Digit0] = KeyCode.Alpha0,
+            [UnityEngine.InputSystem.Key.Digit1] = KeyCode.Alpha1, [UnityEngine.InputSystem.Key.Digit2] = KeyCode.Alpha2,
+            [UnityEngine.InputSystem.Key.Digit3] = KeyCode.Alpha3, [UnityEngine.InputSystem.Key.Digit4] = KeyCode.Alpha4,
+            [UnityEngine.InputSystem.Key.Digit5] = KeyCode.Alpha5, [UnityEngine.InputSystem.Key.Digit6] = KeyCode.Alpha6,
+            [UnityEngine.InputSystem.Key.Digit7] = KeyCode.Alpha7, [UnityEngine.InputSystem.Key.Digit8] = KeyCode.Alpha8,
+            [UnityEngine.InputSystem.Key.Digit9] = KeyCode.Alpha9,
+        };
+
+        // An action of the enabled input actions (by name or Map/Action) is pressed and released through its first binding; a control
+        // path ("<Joystick>/trigger") is pressed and released; a key name presses that key on the keyboard (for both input systems).
+        public static void Key(string name)
+        {
+            if (string.IsNullOrEmpty(name)) { Scene.Say(Help); return; }
+            Scene.Say("key " + name);
+            if (name.Contains("<"))
+            {
+                InputSystem.PressControl(name);
+                PlayerLoop.Post(() => InputSystem.ReleaseControl(name));
+                return;
+            }
+            if (name.Contains("/") || IsEnabledAction(name))
+            {
+                InputSystem.TriggerAction(name);
+                return;
+            }
+            bool isKey = Enum.TryParse(name, true, out Key key) && key != UnityEngine.InputSystem.Key.None;
+            bool isCode = Enum.TryParse(name, true, out KeyCode code) && code != KeyCode.None;
+            if (isKey && !isCode && !s_LegacyKeys.TryGetValue(key, out code)) code = KeyCode.None;
+            if (!isKey && isCode)
+            {
+                foreach (var pair in s_LegacyKeys) if (pair.Value == code) { key = pair.Key; isKey = true; break; }
+            }
+            if (!isKey && code == KeyCode.None) { Scene.Say($"no action or key named '{name}'"); return; }
+            if (code != KeyCode.None) Input.PressKey(code);
+            if (isKey)
+            {
+                string path = "<Keyboard>/" + char.ToLowerInvariant(key.ToString()[0]) + key.ToString().Substring(1);
+                InputSystem.PressControl(path);
+                PlayerLoop.Post(() => InputSystem.ReleaseControl(path));
+            }
+        }
+
+        static bool IsEnabledAction(string name)
+        {
+            foreach (var input in PlayerInput.all)
+                if (input.actions != null && input.actions.FindAction(name) is InputAction a && a.enabled) return true;
+            return false;
+        }
+    }
+}

@@ -1,0 +1,633 @@
+// The program's scene, built as Unity would load it: root objects, a prefab of the interface and managers, assets, and every serialized
+// reference filled by reflection over the program's types (with SceneContent's few tables for what the code cannot tell).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Michsky.MUIP;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+namespace Host
+{
+    public static class Scene
+    {
+        static Assembly s_Program;
+        static Type[] s_Types;
+        static Dictionary<string, Type> s_ByFullName, s_ByName;
+
+        public static Assembly ProgramAssembly { get { LoadProgram(); return s_Program; } }
+        public static IReadOnlyList<Type> ProgramTypes { get { LoadProgram(); return s_Types; } }
+
+        // Where the data that assets would hold lies (copied beside the host).
+        public static string AssetsDirectory => Path.Combine(AppContext.BaseDirectory, "Assets");
+
+        // What the last Build made.
+        public static List<GameObject> Roots { get; private set; } = new List<GameObject>();
+        public static GameObject ProgramPrefab { get; private set; }
+        public static GameObject ProjectMasterObject { get; private set; }
+
+        public static void Say(string text)
+        {
+            lock (Console.Out)
+            {
+                Console.Out.WriteLine("[host] " + text);
+                Console.Out.Flush();
+            }
+        }
+
+        static void LoadProgram()
+        {
+            if (s_Program != null) return;
+            try { s_Program = Assembly.Load("Program"); }
+            catch (Exception e) { Say("the program's assembly cannot be loaded: " + e.Message); s_Types = Array.Empty<Type>(); return; }
+            try { s_Types = s_Program.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { s_Types = e.Types.Where(t => t != null).ToArray(); }
+            s_ByFullName = new Dictionary<string, Type>();
+            s_ByName = new Dictionary<string, Type>();
+            foreach (var t in s_Types)
+            {
+                if (t.FullName != null) s_ByFullName[t.FullName] = t;
+                if (!s_ByName.ContainsKey(t.Name) || t.Namespace == null) s_ByName[t.Name] = t;
+            }
+        }
+
+        // A program type by full name (or by name); null when that type is not in the build.
+        public static Type FindType(string name)
+        {
+            LoadProgram();
+            if (s_ByFullName == null || string.IsNullOrEmpty(name)) return null;
+            if (s_ByFullName.TryGetValue(name, out var t)) return t;
+            return s_ByName.TryGetValue(name, out t) ? t : null;
+        }
+
+        // Unity's element type of a serialized list or array; the type itself otherwise.
+        public static Type ElementType(Type t)
+        {
+            if (t.IsArray) return t.GetElementType();
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return t.GetGenericArguments()[0];
+            return t;
+        }
+
+        // Builds the scene and loads it: its roots wake (ProjectMaster first, which instantiates the program's prefab).
+        public static List<GameObject> Build()
+        {
+            var roots = new Builder().Build();
+            Roots = roots;
+            return roots;
+        }
+
+        sealed class Container
+        {
+            public string Name;
+            public GameObject Root;
+            public Transform Canvas;
+            public PersistentCalls Calls;
+            public readonly List<Component> Components = new List<Component>();
+
+            public Component Find(Type t)
+            {
+                foreach (var c in Components) if (c != null && t.IsInstanceOfType(c)) return c;
+                return null;
+            }
+        }
+
+        sealed class Builder
+        {
+            const int MaxDepth = 6;
+            const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+            readonly Dictionary<Type, ScriptableObject> m_TypeAssets = new Dictionary<Type, ScriptableObject>();
+            readonly Dictionary<string, ScriptableObject> m_NameAssets = new Dictionary<string, ScriptableObject>();
+            readonly List<ScriptableObject> m_Templates = new List<ScriptableObject>();
+            readonly Dictionary<ScriptableObject, ScriptableObject> m_Finals = new Dictionary<ScriptableObject, ScriptableObject>();
+            readonly Dictionary<FieldInfo, GameObject> m_ItemPrefabs = new Dictionary<FieldInfo, GameObject>();
+            readonly Queue<(object obj, GameObject owner, Container container, int depth)> m_Queue = new Queue<(object, GameObject, Container, int)>();
+            readonly List<object> m_Filled = new List<object>();
+            readonly List<Action> m_After = new List<Action>();
+            readonly HashSet<string> m_Missing = new HashSet<string>();
+            readonly Dictionary<Type, FieldInfo[]> m_FieldCache = new Dictionary<Type, FieldInfo[]>();
+            InputActionAsset m_Actions;
+            bool m_ActionsLoaded;
+            Camera m_Camera;
+            Container m_Scene;
+
+            public List<GameObject> Build()
+            {
+                var roots = new List<GameObject>();
+                var program = Scene.ProgramAssembly;
+                if (program == null) return roots;
+
+                // scene roots: ProjectMaster first, then the camera
+                m_Scene = new Container { Name = "scene" };
+                var pmType = FindType("ProjectMaster");
+                var pmGo = new GameObject("ProjectMaster");
+                pmGo.SetActive(false);
+                roots.Add(pmGo);
+                ProjectMasterObject = pmGo;
+                var camGo = new GameObject("Main Camera") { tag = "MainCamera" };
+                camGo.SetActive(false);
+                m_Camera = camGo.AddComponent<Camera>();
+                roots.Add(camGo);
+
+                // the prefab ProjectMaster instantiates: the interface and the managers the code finds
+                var prefab = PlayerLoop.CreatePrefab(SceneContent.ProgramPrefab, typeof(PersistentCalls));
+                ProgramPrefab = prefab;
+                var main = new Container { Name = prefab.name, Root = prefab, Calls = prefab.GetComponent<PersistentCalls>() };
+                var canvas = new GameObject("Canvas", typeof(RectTransform));
+                canvas.transform.SetParent(prefab.transform, false);
+                canvas.AddComponent<Canvas>();
+                canvas.AddComponent<CanvasScaler>();
+                canvas.AddComponent<GraphicRaycaster>();
+                main.Canvas = canvas.transform;
+                var es = new GameObject("EventSystem");
+                es.transform.SetParent(prefab.transform, false);
+                main.Components.Add(es.AddComponent<EventSystem>());
+
+                var seeds = new List<Type>(CodeScan.FoundTypes);
+                foreach (var name in SceneContent.Seeds)
+                {
+                    var t = FindType(name);
+                    if (t == null) NotInBuild(name);
+                    else if (!seeds.Contains(t)) seeds.Add(t);
+                }
+                foreach (var t in seeds)
+                {
+                    var concrete = Concrete(t);
+                    if (concrete != null && main.Find(concrete) == null) Create(main, concrete);
+                }
+
+                if (pmType != null)
+                {
+                    var pm = pmGo.AddComponent(pmType);
+                    m_Scene.Components.Add(pm);
+                    var list = pmType.GetField("instantiatePrefabs", Fields);
+                    if (list != null && list.GetValue(pm) is List<GameObject> prefabs) prefabs.Add(prefab);
+                    Enqueue(pm, pmGo, m_Scene, 0);
+                }
+                else NotInBuild("ProjectMaster");
+
+                Drain();
+                foreach (var a in m_After) a();
+                Drain();
+                FinishAssets();
+                roots.AddRange(m_SceneRoots);
+
+                Say($"scene: roots {string.Join(", ", roots.Select(r => r.name))}; prefab {prefab.name} with {main.Components.Count} components; "
+                    + $"{m_Finals.Count} assets");
+
+                // load: the roots wake in order
+                foreach (var r in roots) r.SetActive(true);
+                if (pmType == null)
+                {
+                    // nothing instantiates the prefab without ProjectMaster; the scene still shows the program
+                    roots.Add(Object.Instantiate(prefab));
+                }
+                return roots;
+            }
+
+            void NotInBuild(string name)
+            {
+                if (m_Missing.Add(name)) Say(name + " not in the build");
+            }
+
+            void Enqueue(object obj, GameObject owner, Container c, int depth) => m_Queue.Enqueue((obj, owner, c, depth));
+
+            void Drain()
+            {
+                while (m_Queue.Count > 0)
+                {
+                    var (obj, owner, c, depth) = m_Queue.Dequeue();
+                    try { Fill(obj, obj.GetType(), owner, c, depth); }
+                    catch (Exception e) { Say($"filling {obj.GetType().Name}: {e.GetType().Name}: {e.Message}"); }
+                }
+            }
+
+            // ---- types ----
+
+            static bool IsProgram(Type t) => t.Assembly == Scene.ProgramAssembly;
+
+            static string DisplayName(FieldInfo f)
+            {
+                string n = f.Name;
+                if (n.StartsWith("<") && n.Contains(">k__BackingField")) n = n.Substring(1, n.IndexOf('>') - 1);
+                return n;
+            }
+
+            static string Key(string name) => name.Length == 0 ? name : char.ToLowerInvariant(name[0]) + name.Substring(1);
+            static string Title(string name) => name.Length == 0 ? name : char.ToUpperInvariant(name[0]) + name.Substring(1);
+
+            FieldInfo[] SerializedFields(Type type)
+            {
+                if (m_FieldCache.TryGetValue(type, out var cached)) return cached;
+                var chain = new List<Type>();
+                for (var t = type; t != null && t != typeof(object) && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component)
+                     && t != typeof(ScriptableObject) && t != typeof(Object); t = t.BaseType) chain.Insert(0, t);
+                var list = new List<FieldInfo>();
+                foreach (var t in chain)
+                    foreach (var f in t.GetFields(Fields))
+                    {
+                        if (f.IsInitOnly || f.IsLiteral || f.IsNotSerialized) continue;
+                        if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), false) && !f.IsDefined(typeof(SerializeReference), false)) continue;
+                        list.Add(f);
+                    }
+                return m_FieldCache[type] = list.ToArray();
+            }
+
+            static readonly Dictionary<Type, Type> s_Concrete = new Dictionary<Type, Type>
+            {
+                [typeof(TMPro.TMP_Text)] = typeof(TMPro.TextMeshProUGUI),
+                [typeof(Graphic)] = typeof(Image),
+                [typeof(MaskableGraphic)] = typeof(Image),
+                [typeof(Selectable)] = typeof(Button),
+            };
+
+            static Type Concrete(Type t)
+            {
+                if (t == null || t.IsInterface || t.ContainsGenericParameters) return null;
+                if (!t.IsAbstract) return t;
+                if (s_Concrete.TryGetValue(t, out var c)) return c;
+                Type pick = null;
+                foreach (var asm in new[] { Scene.ProgramAssembly, t.Assembly }.Distinct())
+                {
+                    if (asm == null) continue;
+                    Type[] types;
+                    try { types = asm == Scene.ProgramAssembly ? Scene.ProgramTypes.ToArray() : asm.GetTypes(); }
+                    catch (ReflectionTypeLoadException e) { types = e.Types.Where(x => x != null).ToArray(); }
+                    foreach (var x in types)
+                        if (!x.IsAbstract && !x.ContainsGenericParameters && t.IsAssignableFrom(x) && (pick == null || string.CompareOrdinal(x.FullName, pick.FullName) < 0)) pick = x;
+                    if (pick != null) break;
+                }
+                return pick;
+            }
+
+            // Components the scene holds once (the program's own, and the engine's scene-wide ones); every other engine or library
+            // component (UI, audio sources, animators...) is its own object per field.
+            static bool IsShared(Type t) =>
+                IsProgram(t) || typeof(Camera).IsAssignableFrom(t) || typeof(PlayerInput).IsAssignableFrom(t) || typeof(EventSystem).IsAssignableFrom(t);
+
+            static bool IsPanel(Type t) => t.Namespace == "UI" || t.Name.EndsWith("Panel") || typeof(UIBehaviour).IsAssignableFrom(t);
+
+            // ---- objects ----
+
+            Component Create(Container c, Type type)
+            {
+                var go = new GameObject(type.Name);
+                var parent = IsPanel(type) && c.Canvas != null ? c.Canvas : c.Root != null ? c.Root.transform : null;
+                if (parent != null) go.transform.SetParent(parent, false);
+                else
+                {
+                    // a scene root, loaded with the others
+                    go.SetActive(false);
+                    m_SceneRoots.Add(go);
+                }
+                var comp = go.AddComponent(type);
+                if (comp == null) return null;
+                foreach (var other in go.GetComponents<Component>())
+                {
+                    if (other is Transform || other == comp || c.Components.Contains(other)) continue;
+                    c.Components.Add(other);
+                    if (IsProgram(other.GetType())) Enqueue(other, go, c, 0);
+                }
+                c.Components.Add(comp);
+                Enqueue(comp, go, c, 0);
+                return comp;
+            }
+
+            readonly List<GameObject> m_SceneRoots = new List<GameObject>();
+
+            static GameObject NewChild(GameObject owner, string name, bool rect = false)
+            {
+                var go = rect ? new GameObject(name, typeof(RectTransform)) : new GameObject(name);
+                if (owner != null) go.transform.SetParent(owner.transform, false);
+                return go;
+            }
+
+            Component NewUi(GameObject owner, string name, Type type, Container c, int depth)
+            {
+                var go = NewChild(owner, name, typeof(UIBehaviour).IsAssignableFrom(type) || type.Namespace?.StartsWith("Michsky") == true);
+                var comp = go.GetComponent(type) ?? go.AddComponent(type);
+                if (comp == null) return null;
+                c.Components.Add(comp);
+                Enqueue(comp, go, c, depth + 1);
+                return comp;
+            }
+
+            GameObject ItemPrefab(FieldInfo field, Type component)
+            {
+                var key = field.DeclaringType.GetField(field.Name, Fields) ?? field;
+                if (m_ItemPrefabs.TryGetValue(key, out var existing)) return existing;
+                var prefab = PlayerLoop.CreatePrefab(Title(DisplayName(field)), typeof(PersistentCalls));
+                m_ItemPrefabs[key] = prefab;
+                var c = new Container { Name = prefab.name, Root = prefab, Calls = prefab.GetComponent<PersistentCalls>() };
+                var types = component != null ? new List<Type> { component } : new List<Type>(CodeScan.TakenFromClone(field));
+                foreach (var t in types)
+                {
+                    var concrete = Concrete(t);
+                    if (concrete == null || typeof(Transform).IsAssignableFrom(concrete)) continue;
+                    var comp = prefab.GetComponent(concrete) ?? prefab.AddComponent(concrete);
+                    if (comp == null) continue;
+                    foreach (var other in prefab.GetComponents<Component>())
+                        if (!(other is Transform) && !(other is PersistentCalls) && !c.Components.Contains(other)) { c.Components.Add(other); Enqueue(other, prefab, c, 0); }
+                }
+                return prefab;
+            }
+
+            // ---- assets ----
+
+            ScriptableObject Asset(Type fieldType, string fieldName)
+            {
+                var t = Concrete(fieldType);
+                if (t == null) return null;
+                bool perName = SceneContent.PerFieldNameAssets.Contains(t.Name);
+                string key = t.FullName + ":" + Key(fieldName);
+                if (perName ? m_NameAssets.TryGetValue(key, out var found) : m_TypeAssets.TryGetValue(t, out found)) return found;
+
+                // A template holds the asset's data until every asset is made; the loaded asset is a copy made from it, so that its
+                // Awake/OnEnable see the data (as Unity deserializes before them).
+                ScriptableObject template;
+                if (t == typeof(InputActionAsset)) return LoadActions();
+                try { template = (ScriptableObject)Activator.CreateInstance(t, true); }
+                catch (Exception e) { Say($"asset {t.Name} cannot be made: {(e.InnerException ?? e).Message}"); return null; }
+                template.name = perName ? Title(fieldName) : t.Name;
+                if (perName) m_NameAssets[key] = template; else m_TypeAssets[t] = template;
+                m_Templates.Add(template);
+                LoadData(template, perName ? t.Name + "." + Title(fieldName) : t.Name);
+                Enqueue(template, null, m_Scene, 0);
+                return template;
+            }
+
+            // Data an asset holds: Assets/<Type>.json (or <Type>.<Field>.json for the per-name ones), keys named as the fields.
+            void LoadData(object target, string name)
+            {
+                var file = Path.Combine(AssetsDirectory, name + ".json");
+                if (!File.Exists(file)) return;
+                try
+                {
+                    var json = JObject.Parse(File.ReadAllText(file));
+                    var fields = SerializedFields(target.GetType());
+                    foreach (var p in json.Properties())
+                    {
+                        var f = fields.FirstOrDefault(x => string.Equals(DisplayName(x), p.Name, StringComparison.OrdinalIgnoreCase));
+                        if (f == null) { Say($"{file}: {target.GetType().Name} has no field {p.Name}"); continue; }
+                        f.SetValue(target, p.Value.ToObject(f.FieldType));
+                    }
+                }
+                catch (Exception e) { Say($"{file}: {e.Message}"); }
+            }
+
+            InputActionAsset LoadActions()
+            {
+                if (m_ActionsLoaded) return m_Actions;
+                m_ActionsLoaded = true;
+                var file = Path.Combine(AssetsDirectory, SceneContent.InputActionsFile);
+                try
+                {
+                    m_Actions = InputActionAsset.FromJson(File.ReadAllText(file));
+                    m_Actions.name = Path.GetFileNameWithoutExtension(file);
+                }
+                catch (Exception e) { Say($"{file}: {e.Message}"); }
+                return m_Actions;
+            }
+
+            void FinishAssets()
+            {
+                foreach (var t in m_Templates) Finish(t, new HashSet<ScriptableObject>());
+                foreach (var o in m_Filled) Remap(o, 0);
+                foreach (var f in m_Finals.Values) Remap(f, 0);
+                foreach (var t in m_Templates) Object.DestroyImmediate(t);
+            }
+
+            ScriptableObject Finish(ScriptableObject template, HashSet<ScriptableObject> visiting)
+            {
+                if (m_Finals.TryGetValue(template, out var done)) return done;
+                if (!visiting.Add(template)) return template;
+                Remap(template, 0, visiting);
+                var final = Object.Instantiate(template);
+                final.name = template.name;
+                m_Finals[template] = final;
+                return final;
+            }
+
+            // Points serialized references from asset templates at the loaded assets.
+            void Remap(object obj, int depth, HashSet<ScriptableObject> visiting = null)
+            {
+                if (obj == null || depth > MaxDepth) return;
+                foreach (var f in SerializedFields(obj.GetType()))
+                {
+                    var v = f.GetValue(obj);
+                    if (v is ScriptableObject so) { var r = Swap(so, visiting); if (!ReferenceEquals(r, so)) f.SetValue(obj, r); }
+                    else if (v is IList list && !(v is string))
+                    {
+                        for (int i = 0; i < list.Count; i++)
+                        {
+                            if (list[i] is ScriptableObject e) { var r = Swap(e, visiting); if (!ReferenceEquals(r, e)) list[i] = r; }
+                            else if (list[i] != null && IsDataClass(list[i].GetType())) Remap(list[i], depth + 1, visiting);
+                        }
+                    }
+                    else if (v != null && IsDataClass(v.GetType())) Remap(v, depth + 1, visiting);
+                }
+            }
+
+            ScriptableObject Swap(ScriptableObject so, HashSet<ScriptableObject> visiting)
+            {
+                if (!m_Templates.Contains(so)) return so;
+                if (m_Finals.TryGetValue(so, out var f)) return f;
+                return visiting != null ? Finish(so, visiting) : so;
+            }
+
+            static bool IsDataClass(Type t) =>
+                t.IsClass && t != typeof(string) && !typeof(Object).IsAssignableFrom(t) && !typeof(Delegate).IsAssignableFrom(t)
+                && !typeof(UnityEngine.Events.UnityEventBase).IsAssignableFrom(t) && t.IsSerializable && IsProgram(t);
+
+            // ---- filling ----
+
+            void Fill(object obj, Type type, GameObject owner, Container c, int depth)
+            {
+                if (depth > MaxDepth) return;
+                bool program = IsProgram(type);
+                string[] allowed = null;
+                if (!program && !SceneContent.LibraryFields.TryGetValue(type.FullName ?? "", out allowed)) return;
+                if (obj is Object) m_Filled.Add(obj);
+
+                if (type.FullName == "UI.MainInterface" && obj is Component mi) MainWindows(mi, owner, c);
+
+                var fields = SerializedFields(type);
+                foreach (var f in fields)
+                {
+                    if (allowed != null && Array.IndexOf(allowed, f.Name) < 0) continue;
+                    var ft = f.FieldType;
+                    var v = f.GetValue(obj);
+                    string name = DisplayName(f);
+                    if (typeof(Object).IsAssignableFrom(ft))
+                    {
+                        if (v is Object o && o != null) continue;
+                        var value = Resolve(obj, f, ft, name, owner, c, depth);
+                        if (value != null) f.SetValue(obj, value);
+                    }
+                    else if (IsDataClass(ft) && !ft.IsArray && depth < MaxDepth)
+                    {
+                        if (v == null)
+                        {
+                            try { v = Activator.CreateInstance(ft, true); f.SetValue(obj, v); }
+                            catch (Exception) { continue; }
+                        }
+                        Fill(v, ft, owner, c, depth + 1);
+                    }
+                }
+                // lists after the single fields, which they may gather
+                foreach (var f in fields)
+                {
+                    if (allowed != null) break;
+                    var et = ElementType(f.FieldType);
+                    if (et == f.FieldType || !typeof(Object).IsAssignableFrom(et)) continue;
+                    if (!(f.GetValue(obj) is IList list) || list.Count > 0) continue;
+                    FillList(obj, f, et, list, owner, c);
+                }
+
+                if (program && obj is MonoBehaviour mb && owner != null) MethodButtons(mb, owner, c);
+            }
+
+            object Resolve(object obj, FieldInfo f, Type ft, string name, GameObject owner, Container c, int depth)
+            {
+                if (typeof(ScriptableObject).IsAssignableFrom(ft)) return Asset(ft, name);
+                bool prefab = CodeScan.IsInstantiated(f);
+                if (ft == typeof(GameObject) && prefab) return ItemPrefab(f, null);
+                if (typeof(Component).IsAssignableFrom(ft) && prefab && !typeof(Transform).IsAssignableFrom(ft)) return ItemPrefab(f, Concrete(ft))?.GetComponent(ft);
+                // an asset refers to other assets and prefabs only
+                if (owner == null) return null;
+                if (ft == typeof(GameObject)) return NewChild(owner, name, owner.transform is RectTransform);
+                if (typeof(Transform).IsAssignableFrom(ft)) return NewChild(owner, name, ft == typeof(RectTransform) || owner.transform is RectTransform).transform;
+                if (!typeof(Component).IsAssignableFrom(ft)) return null;
+
+                var concrete = Concrete(ft);
+                if (concrete == null) return null;
+                if (typeof(Camera).IsAssignableFrom(concrete)) return m_Camera;
+                if (IsShared(concrete))
+                {
+                    var found = c.Find(ft) ?? Create(c, concrete);
+                    if (found is PlayerInput input && obj is Component target && c.Calls != null)
+                        c.Calls.inputs.Add(new PersistentCalls.InputEvents { input = input, actions = LoadActions(), target = target });
+                    return found;
+                }
+                return NewUi(owner, name, concrete, c, depth);
+            }
+
+            void FillList(object obj, FieldInfo f, Type et, IList list, GameObject owner, Container c)
+            {
+                string owning = obj.GetType().FullName;
+                if (owning == "UI.MainInterface" && f.Name == "rebindElements") { RebindElements(obj, list, et, owner, c); return; }
+                if (owning == "ProjectMaster") return;
+                // A list of UI elements (a tab order, say) holds the owner's own fields of that type, in order.
+                if (IsProgram(et) || typeof(ScriptableObject).IsAssignableFrom(et) || et == typeof(GameObject)) return;
+                var items = new List<Object>();
+                foreach (var other in SerializedFields(obj.GetType()))
+                    if (other.FieldType == et && other.GetValue(obj) is Object o && o != null) items.Add(o);
+                if (items.Count == 0) return;
+                if (list is Array arr)
+                {
+                    var copy = Array.CreateInstance(et, items.Count);
+                    for (int i = 0; i < items.Count; i++) copy.SetValue(items[i], i);
+                    f.SetValue(obj, copy);
+                }
+                else foreach (var o in items) list.Add(o);
+            }
+
+            // ---- the scene's content that the code cannot tell ----
+
+            void MainWindows(Component mi, GameObject owner, Container c)
+            {
+                var type = mi.GetType();
+                var wmField = type.GetField("windowManger", Fields);
+                if (wmField == null || wmField.FieldType != typeof(WindowManager)) return;
+                var wm = (WindowManager)NewUi(owner, "windowManger", typeof(WindowManager), c, 0);
+                wmField.SetValue(mi, wm);
+                // No window is shown until the interface opens the first.
+                wm.currentWindowIndex = -1;
+                foreach (var (window, fieldName) in SceneContent.MainWindows)
+                {
+                    var wgo = NewChild(wm.gameObject, window, true);
+                    wm.windows.Add(new WindowManager.WindowItem { windowName = window, windowObject = wgo });
+                    if (fieldName == null) continue;
+                    var pf = type.GetField(fieldName, Fields);
+                    var pt = pf == null ? null : Concrete(pf.FieldType);
+                    if (pt == null) { NotInBuild(type.Name + "." + fieldName); continue; }
+                    var panel = wgo.AddComponent(pt);
+                    if (panel == null) continue;
+                    c.Components.Add(panel);
+                    pf.SetValue(mi, panel);
+                    Enqueue(panel, wgo, c, 0);
+                }
+                c.Calls.calls.Add(new PersistentCalls.Call { source = wm, member = "onWindowChange", target = mi, method = "OnWindowOpenEvent" });
+
+                m_After.Add(() =>
+                {
+                    foreach (var (window, button, method, parent) in SceneContent.WindowButtons)
+                    {
+                        var w = wm.windows.Find(x => x.windowName == window)?.windowObject;
+                        if (w == null) continue;
+                        var p = string.IsNullOrEmpty(parent) ? w.transform : w.transform.Find(parent);
+                        if (p == null) continue;
+                        var b = NewChild(p.gameObject, button, true).AddComponent<Button>();
+                        c.Calls.calls.Add(new PersistentCalls.Call { source = b, member = "onClick", target = mi, method = method });
+                    }
+                });
+            }
+
+            void RebindElements(object mi, IList list, Type et, GameObject owner, Container c)
+            {
+                var actions = LoadActions();
+                if (actions == null) return;
+                var options = (mi.GetType().GetField("optionsWindow", Fields)?.GetValue(mi) as Component)?.gameObject ?? owner;
+                for (int i = 0; i < SceneContent.RebindActions.Length; i++)
+                {
+                    var action = actions.FindAction(SceneContent.RebindActions[i]);
+                    if (action == null) { Say($"{SceneContent.InputActionsFile} has no action {SceneContent.RebindActions[i]}"); continue; }
+                    var go = NewChild(options, "KeyRebindElement " + action.name, true);
+                    var el = go.AddComponent(et);
+                    if (el == null) continue;
+                    Set(el, "itemIndex", 0);
+                    Set(el, "bindingIndex", i);
+                    Set(el, "bindingAction", InputActionReference.Create(action));
+                    c.Components.Add(el);
+                    list.Add(el);
+                    Enqueue(el, go, c, 0);
+                }
+            }
+
+            void Set(object obj, string field, object value) => obj.GetType().GetField(field, Fields)?.SetValue(obj, value);
+
+            // A public method named "...Button" (OnLoginButton, AgreeButton) is what a button of that name calls: the owner's field of
+            // that name when it has one, otherwise a button made under the owner.
+            void MethodButtons(MonoBehaviour mb, GameObject owner, Container c)
+            {
+                if (c.Calls == null) return;
+                foreach (var m in mb.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public))
+                {
+                    if (!IsProgram(m.DeclaringType) || m.ReturnType != typeof(void) || m.GetParameters().Length != 0 || m.IsSpecialName) continue;
+                    string n = m.Name;
+                    if (!n.EndsWith("Button") || n.Length <= "Button".Length) continue;
+                    string stem = n.StartsWith("On") && n.Length > "OnButton".Length && char.IsUpper(n[2]) ? n.Substring(2) : n;
+                    string button = Key(stem);
+                    GameObject go = null;
+                    var field = mb.GetType().GetField(button, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    if (field != null)
+                    {
+                        var v = field.GetValue(mb);
+                        go = v is GameObject g ? g : (v as Component)?.gameObject;
+                    }
+                    if (go == null) go = NewChild(owner, button, true);
+                    Object source = go.GetComponent<ButtonManager>();
+                    if (source == null) source = go.GetComponent<Button>() ?? go.AddComponent<Button>();
+                    c.Calls.calls.Add(new PersistentCalls.Call { source = source, member = "onClick", target = mb, method = n });
+                }
+            }
+        }
+    }
+}
