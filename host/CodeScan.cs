@@ -15,9 +15,14 @@ namespace Host
         static readonly List<Type> s_Found = new List<Type>();
         static readonly HashSet<FieldInfo> s_Instantiated = new HashSet<FieldInfo>();
         static readonly Dictionary<FieldInfo, List<Type>> s_TakenFromClone = new Dictionary<FieldInfo, List<Type>>();
+        static readonly HashSet<Type> s_Made = new HashSet<Type>();
 
-        // Component types the code looks up in the scene (FindObjectOfType<T> and its kin, Singleton<T>.main, a static Instance).
+        // Component types the code looks up in the scene (FindObjectOfType<T> and its kin, Singleton<T>.main, a static Instance), less
+        // those it makes itself (Instantiate<T>, AddComponent<T>).
         public static IReadOnlyList<Type> FoundTypes { get { Scan(); return s_Found; } }
+
+        // Component types the code makes at run time.
+        public static bool IsMadeByCode(Type t) { Scan(); return s_Made.Contains(t); }
 
         // True for a field whose value the code passes to Instantiate: a prefab.
         public static bool IsInstantiated(FieldInfo field) { Scan(); return s_Instantiated.Contains(Normal(field)); }
@@ -67,7 +72,7 @@ namespace Host
                 }
             }
             foreach (var t in found)
-                if (typeof(UnityEngine.Component).IsAssignableFrom(t) && t.Assembly == asm && !t.IsAbstract && !t.ContainsGenericParameters)
+                if (typeof(UnityEngine.Component).IsAssignableFrom(t) && t.Assembly == asm && !t.IsAbstract && !t.ContainsGenericParameters && !s_Made.Contains(t))
                     s_Found.Add(t);
             s_Found.Sort((a, b) => string.CompareOrdinal(a.FullName, b.FullName));
         }
@@ -113,8 +118,8 @@ namespace Host
             var module = m.Module;
             Type[] typeArgs = m.DeclaringType != null && m.DeclaringType.IsGenericType ? m.DeclaringType.GetGenericArguments() : null;
             Type[] methodArgs = m.IsGenericMethod ? m.GetGenericArguments() : null;
-            FieldInfo lastField = null;
-            int lastFieldAt = -100;
+            // fields loaded since the last statement boundary: the arguments of the call to come
+            var loaded = new List<FieldInfo>();
             FieldInfo pendingPrefab = null;
             int pendingAt = 0;
             for (int i = 0; i < code.Count; i++)
@@ -122,8 +127,14 @@ namespace Host
                 var ins = code[i];
                 if (ins.Op == OpCodes.Ldfld || ins.Op == OpCodes.Ldsfld)
                 {
-                    try { lastField = module.ResolveField(ins.Token, typeArgs, methodArgs); lastFieldAt = i; }
-                    catch (Exception) { lastField = null; }
+                    try { var f = module.ResolveField(ins.Token, typeArgs, methodArgs); if (f != null) loaded.Add(f); }
+                    catch (Exception) { }
+                    continue;
+                }
+                if (ins.Op.FlowControl == FlowControl.Branch || ins.Op.FlowControl == FlowControl.Cond_Branch || ins.Op.FlowControl == FlowControl.Return
+                    || ins.Op == OpCodes.Pop || ins.Op.Name.StartsWith("stloc") || ins.Op == OpCodes.Stfld || ins.Op == OpCodes.Stsfld)
+                {
+                    loaded.Clear();
                     continue;
                 }
                 if (ins.Op != OpCodes.Call && ins.Op != OpCodes.Callvirt) continue;
@@ -148,14 +159,29 @@ namespace Host
                 {
                     found.Add(declaring);
                 }
+                else if (name == "AddComponent" && callee.IsGenericMethod)
+                {
+                    s_Made.Add(callee.GetGenericArguments()[0]);
+                }
                 else if (name == "Instantiate" && declaring == typeof(UnityEngine.Object))
                 {
-                    // The prefab is the first argument: the field loaded last before the call's other arguments.
-                    if (lastField != null && i - lastFieldAt <= 8 && typeof(UnityEngine.Object).IsAssignableFrom(Scene.ElementType(lastField.FieldType)))
+                    if (callee.IsGenericMethod && typeof(UnityEngine.Component).IsAssignableFrom(callee.GetGenericArguments()[0]))
+                        s_Made.Add(callee.GetGenericArguments()[0]);
+                    // The prefab is the first argument: of the engine objects loaded from fields for this call, the one named a prefab,
+                    // else the first.
+                    FieldInfo prefab = null;
+                    foreach (var f in loaded)
                     {
-                        var f = Normal(lastField);
-                        s_Instantiated.Add(f);
-                        pendingPrefab = f;
+                        if (!typeof(UnityEngine.Object).IsAssignableFrom(Scene.ElementType(f.FieldType))) continue;
+                        if (prefab == null || (f.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0
+                                               && prefab.Name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) < 0)) prefab = f;
+                    }
+                    loaded.Clear();
+                    if (prefab != null)
+                    {
+                        prefab = Normal(prefab);
+                        s_Instantiated.Add(prefab);
+                        pendingPrefab = prefab;
                         pendingAt = i;
                     }
                 }

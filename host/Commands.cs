@@ -16,7 +16,26 @@ namespace Host
     {
         public const string Help = "commands: click <object>, type <object> <text>, key <action | Map/Action | <Device>/control | KeyCode>, wait <seconds>, quit";
 
-        // Reads lines on a background thread and hands each command to the main thread; the end of input quits.
+        static readonly System.Collections.Concurrent.ConcurrentQueue<string> s_Lines = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        static System.Collections.IEnumerator s_Current;
+
+        public static void Enqueue(string line) => s_Lines.Enqueue(line);
+
+        // Called on the main thread between frames: runs the commands one after the other, a step (and at most one command) a frame.
+        public static void Pump()
+        {
+            if (s_Current == null)
+            {
+                if (!s_Lines.TryDequeue(out var line)) return;
+                s_Current = Run(line);
+            }
+            bool more;
+            try { more = s_Current.MoveNext(); }
+            catch (Exception e) { Debug.LogException(e); more = false; }
+            if (!more) s_Current = null;
+        }
+
+        // Reads lines on a background thread and queues each command for the main thread; the end of input quits.
         public static Thread StartReading(System.IO.TextReader input)
         {
             var t = new Thread(() =>
@@ -31,11 +50,10 @@ namespace Host
                         Thread.Sleep(TimeSpan.FromSeconds(Math.Max(0, seconds)));
                         continue;
                     }
-                    var command = line;
-                    PlayerLoop.Post(() => Run(command));
-                    if (command == "quit") return;
+                    Enqueue(line);
+                    if (line == "quit") return;
                 }
-                PlayerLoop.Post(() => Run("quit"));
+                Enqueue("quit");
             }) { IsBackground = true, Name = "stdin" };
             t.Start();
             return t;
@@ -47,8 +65,8 @@ namespace Host
             catch (Exception) { return null; }
         }
 
-        // Runs one command on the main thread (during a frame).
-        public static void Run(string line)
+        // One command, run on the main thread; it yields where it waits for the next frame.
+        public static System.Collections.IEnumerator Run(string line)
         {
             int sp = line.IndexOf(' ');
             string verb = sp < 0 ? line : line.Substring(0, sp);
@@ -59,10 +77,16 @@ namespace Host
                 case "type":
                     {
                         int s2 = rest.IndexOf(' ');
-                        Type(s2 < 0 ? rest : rest.Substring(0, s2), s2 < 0 ? "" : rest.Substring(s2 + 1));
+                        var steps = Type(s2 < 0 ? rest : rest.Substring(0, s2), s2 < 0 ? "" : rest.Substring(s2 + 1));
+                        while (steps.MoveNext()) yield return null;
                         break;
                     }
-                case "key": Key(rest); break;
+                case "key":
+                    {
+                        var steps = Key(rest);
+                        while (steps.MoveNext()) yield return null;
+                        break;
+                    }
                 case "quit":
                     Scene.Say("quit");
                     PlayerLoop.Quit();
@@ -116,6 +140,8 @@ namespace Host
             var go = Target(name);
             if (go == null) return;
             Scene.Say("click " + name);
+            var selectable = go.GetComponent<UnityEngine.UI.Selectable>();
+            if (selectable != null && !selectable.IsInteractable()) { Scene.Say($"'{name}' is not interactable"); return; }
             var data = Pointer();
             ExecuteEvents.Execute(go, data, ExecuteEvents.pointerDownHandler);
             ExecuteEvents.Execute(go, data, ExecuteEvents.pointerUpHandler);
@@ -125,26 +151,22 @@ namespace Host
 
         // Focuses the field as a click would, types the text over what it holds (over the next frames, as keys arrive), then moves
         // the focus away so the field ends its edit.
-        public static void Type(string name, string text)
+        public static System.Collections.IEnumerator Type(string name, string text)
         {
             var go = Target(name);
-            if (go == null) return;
+            if (go == null) yield break;
             var field = go.GetComponentInChildren<TMP_InputField>();
-            if (field == null) { Scene.Say($"'{name}' is not a text field"); return; }
+            if (field == null) { Scene.Say($"'{name}' is not a text field"); yield break; }
             Scene.Say($"type {name} \"{text}\"");
             EventSystem.current.SetSelectedGameObject(field.gameObject);
             ExecuteEvents.Execute(field.gameObject, Pointer(), ExecuteEvents.pointerClickHandler);
-            PlayerLoop.Post(() =>
-            {
-                // the field took the focus in the last frame: select what it holds, then the keys arrive
-                field.selectionStringAnchorPosition = 0;
-                field.selectionStringFocusPosition = field.text.Length;
-                Input.TypeText(text.Length == 0 ? "\b" : text);
-                PlayerLoop.Post(() =>
-                {
-                    if (EventSystem.current.currentSelectedGameObject == field.gameObject) EventSystem.current.SetSelectedGameObject(null);
-                });
-            });
+            yield return null;
+            // the field took the focus: select what it holds, then the keys arrive
+            field.selectionStringAnchorPosition = 0;
+            field.selectionStringFocusPosition = field.text.Length;
+            Input.TypeText(text.Length == 0 ? "\b" : text);
+            yield return null;
+            if (EventSystem.current.currentSelectedGameObject == field.gameObject) EventSystem.current.SetSelectedGameObject(null);
         }
 
         static readonly Dictionary<Key, KeyCode> s_LegacyKeys = new Dictionary<Key, KeyCode>
@@ -161,20 +183,21 @@ namespace Host
 
         // An action of the enabled input actions (by name or Map/Action) is pressed and released through its first binding; a control
         // path ("<Joystick>/trigger") is pressed and released; a key name presses that key on the keyboard (for both input systems).
-        public static void Key(string name)
+        public static System.Collections.IEnumerator Key(string name)
         {
-            if (string.IsNullOrEmpty(name)) { Scene.Say(Help); return; }
+            if (string.IsNullOrEmpty(name)) { Scene.Say(Help); yield break; }
             Scene.Say("key " + name);
             if (name.Contains("<"))
             {
                 InputSystem.PressControl(name);
-                PlayerLoop.Post(() => InputSystem.ReleaseControl(name));
-                return;
+                yield return null;
+                InputSystem.ReleaseControl(name);
+                yield break;
             }
             if (name.Contains("/") || IsEnabledAction(name))
             {
                 InputSystem.TriggerAction(name);
-                return;
+                yield break;
             }
             bool isKey = Enum.TryParse(name, true, out Key key) && key != UnityEngine.InputSystem.Key.None;
             bool isCode = Enum.TryParse(name, true, out KeyCode code) && code != KeyCode.None;
@@ -183,14 +206,13 @@ namespace Host
             {
                 foreach (var pair in s_LegacyKeys) if (pair.Value == code) { key = pair.Key; isKey = true; break; }
             }
-            if (!isKey && code == KeyCode.None) { Scene.Say($"no action or key named '{name}'"); return; }
+            if (!isKey && code == KeyCode.None) { Scene.Say($"no action or key named '{name}'"); yield break; }
             if (code != KeyCode.None) Input.PressKey(code);
-            if (isKey)
-            {
-                string path = "<Keyboard>/" + char.ToLowerInvariant(key.ToString()[0]) + key.ToString().Substring(1);
-                InputSystem.PressControl(path);
-                PlayerLoop.Post(() => InputSystem.ReleaseControl(path));
-            }
+            if (!isKey) yield break;
+            string path = "<Keyboard>/" + char.ToLowerInvariant(key.ToString()[0]) + key.ToString().Substring(1);
+            InputSystem.PressControl(path);
+            yield return null;
+            InputSystem.ReleaseControl(path);
         }
 
         static bool IsEnabledAction(string name)

@@ -23,10 +23,16 @@ namespace Host
                 return 1;
             }
 
+            if (Environment.GetEnvironmentVariable("HOST_SHOW_SCENE") == "1") Scene.Show();
             Scene.Say(Commands.Help);
-            Console.CancelKeyPress += (s, e) => { e.Cancel = true; PlayerLoop.Post(() => Commands.Run("quit")); };
+            Console.CancelKeyPress += (s, e) => { e.Cancel = true; Commands.Enqueue("quit"); };
             Commands.StartReading(Console.In);
-            PlayerLoop.Run(() => { ScreenLog.Poll(); return true; });
+            PlayerLoop.Run(() =>
+            {
+                ScreenLog.Poll();
+                Commands.Pump();
+                return true;
+            });
 
             Scene.Say("exit " + PlayerLoop.ExitCode);
             Console.Out.Flush();

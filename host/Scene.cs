@@ -32,6 +32,7 @@ namespace Host
         public static List<GameObject> Roots { get; private set; } = new List<GameObject>();
         public static GameObject ProgramPrefab { get; private set; }
         public static GameObject ProjectMasterObject { get; private set; }
+        public static List<GameObject> ItemPrefabs { get; private set; } = new List<GameObject>();
 
         public static void Say(string text)
         {
@@ -65,6 +66,27 @@ namespace Host
             if (s_ByFullName == null || string.IsNullOrEmpty(name)) return null;
             if (s_ByFullName.TryGetValue(name, out var t)) return t;
             return s_ByName.TryGetValue(name, out t) ? t : null;
+        }
+
+        // Prints the loaded scene's hierarchy with each object's components.
+        public static void Show()
+        {
+            foreach (var root in UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects()) Show(root.transform, 0);
+            Say("prefabs:");
+            foreach (var p in ItemPrefabs) Show(p.transform, 1);
+            var present = new HashSet<Type>();
+            foreach (var c in Object.FindObjectsByType<Component>(FindObjectsInactive.Include, FindObjectsSortMode.None)) present.Add(c.GetType());
+            foreach (var p in ItemPrefabs) foreach (var c in p.GetComponentsInChildren<Component>(true)) present.Add(c.GetType());
+            var absent = ProgramTypes.Where(t => typeof(MonoBehaviour).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters
+                                                 && !present.Contains(t) && !CodeScan.IsMadeByCode(t)).Select(t => t.FullName).OrderBy(n => n);
+            Say("program scripts in no scene object or prefab: " + string.Join(", ", absent));
+        }
+
+        static void Show(Transform t, int depth)
+        {
+            var comps = t.GetComponents<Component>().Where(c => !(c is Transform)).Select(c => c.GetType().Name);
+            Say(new string(' ', depth * 2) + t.name + (t.gameObject.activeSelf ? "" : " (hidden)") + " [" + string.Join(", ", comps) + "]");
+            for (int i = 0; i < t.childCount; i++) Show(t.GetChild(i), depth + 1);
         }
 
         // Unity's element type of a serialized list or array; the type itself otherwise.
@@ -180,7 +202,8 @@ namespace Host
                 roots.AddRange(m_SceneRoots);
 
                 Say($"scene: roots {string.Join(", ", roots.Select(r => r.name))}; prefab {prefab.name} with {main.Components.Count} components; "
-                    + $"{m_Finals.Count} assets");
+                    + $"{m_ItemPrefabs.Count} more prefabs; {m_Finals.Count} assets");
+                ItemPrefabs = m_ItemPrefabs.Values.ToList();
 
                 // load: the roots wake in order
                 foreach (var r in roots) r.SetActive(true);
@@ -212,6 +235,7 @@ namespace Host
             // ---- types ----
 
             static bool IsProgram(Type t) => t.Assembly == Scene.ProgramAssembly;
+            static bool IsSeed(Type t) => Array.IndexOf(SceneContent.Seeds, t.FullName) >= 0;
 
             static string DisplayName(FieldInfo f)
             {
@@ -235,6 +259,8 @@ namespace Host
                     {
                         if (f.IsInitOnly || f.IsLiteral || f.IsNotSerialized) continue;
                         if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), false) && !f.IsDefined(typeof(SerializeReference), false)) continue;
+                        // serialized, but not shown in the inspector: the scene never sets it
+                        if (f.IsDefined(typeof(HideInInspector), false)) continue;
                         list.Add(f);
                     }
                 return m_FieldCache[type] = list.ToArray();
@@ -272,14 +298,16 @@ namespace Host
             static bool IsShared(Type t) =>
                 IsProgram(t) || typeof(Camera).IsAssignableFrom(t) || typeof(PlayerInput).IsAssignableFrom(t) || typeof(EventSystem).IsAssignableFrom(t);
 
+            static readonly HashSet<string> s_OwnTransform = new HashSet<string> { "transform", "recttransform", "rect", "thisrect", "thistransform", "myrect", "selfrect", "ownrect" };
+
             static bool IsPanel(Type t) => t.Namespace == "UI" || t.Name.EndsWith("Panel") || typeof(UIBehaviour).IsAssignableFrom(t);
 
             // ---- objects ----
 
-            Component Create(Container c, Type type)
+            Component Create(Container c, Type type, GameObject under = null)
             {
                 var go = new GameObject(type.Name);
-                var parent = IsPanel(type) && c.Canvas != null ? c.Canvas : c.Root != null ? c.Root.transform : null;
+                var parent = under != null ? under.transform : IsPanel(type) && c.Canvas != null ? c.Canvas : c.Root != null ? c.Root.transform : null;
                 if (parent != null) go.transform.SetParent(parent, false);
                 else
                 {
@@ -311,11 +339,11 @@ namespace Host
 
             Component NewUi(GameObject owner, string name, Type type, Container c, int depth)
             {
-                var go = NewChild(owner, name, typeof(UIBehaviour).IsAssignableFrom(type) || type.Namespace?.StartsWith("Michsky") == true);
+                var go = NewChild(owner, name, typeof(UIBehaviour).IsAssignableFrom(type) || type.Namespace?.StartsWith("Michsky") == true || IsProgram(type));
                 var comp = go.GetComponent(type) ?? go.AddComponent(type);
                 if (comp == null) return null;
                 c.Components.Add(comp);
-                Enqueue(comp, go, c, depth + 1);
+                Enqueue(comp, go, c, IsProgram(type) ? 0 : depth + 1);
                 return comp;
             }
 
@@ -327,6 +355,12 @@ namespace Host
                 m_ItemPrefabs[key] = prefab;
                 var c = new Container { Name = prefab.name, Root = prefab, Calls = prefab.GetComponent<PersistentCalls>() };
                 var types = component != null ? new List<Type> { component } : new List<Type>(CodeScan.TakenFromClone(field));
+                // scripts that refer to the made component (and that the scene does not hold) sit beside it on the prefab
+                if (component != null && IsProgram(component))
+                    foreach (var t in Scene.ProgramTypes)
+                        if (typeof(MonoBehaviour).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters && t != component
+                            && !CodeScan.FoundTypes.Contains(t) && !CodeScan.IsMadeByCode(t) && !IsSeed(t)
+                            && SerializedFields(t).Any(x => x.FieldType == component)) types.Add(t);
                 foreach (var t in types)
                 {
                     var concrete = Concrete(t);
@@ -340,6 +374,18 @@ namespace Host
             }
 
             // ---- assets ----
+
+            // The audio mixer asset, with a group (or snapshot) per field name.
+            UnityEngine.Audio.AudioMixer m_Mixer;
+            readonly Dictionary<string, Object> m_MixerParts = new Dictionary<string, Object>();
+            UnityEngine.Audio.AudioMixer Mixer => m_Mixer ??= new UnityEngine.Audio.AudioMixer("Mixer");
+
+            Object MixerPart(string name, Func<Object> make)
+            {
+                string key = Key(name);
+                if (!m_MixerParts.TryGetValue(key, out var part)) m_MixerParts[key] = part = make();
+                return part;
+            }
 
             ScriptableObject Asset(Type fieldType, string fieldName)
             {
@@ -461,14 +507,25 @@ namespace Host
                 var fields = SerializedFields(type);
                 foreach (var f in fields)
                 {
-                    if (allowed != null && Array.IndexOf(allowed, f.Name) < 0) continue;
+                    bool own = false;
+                    if (allowed != null)
+                    {
+                        own = Array.IndexOf(allowed, "=" + f.Name) >= 0;
+                        if (!own && Array.IndexOf(allowed, f.Name) < 0) continue;
+                    }
                     var ft = f.FieldType;
                     var v = f.GetValue(obj);
                     string name = DisplayName(f);
                     if (typeof(Object).IsAssignableFrom(ft))
                     {
                         if (v is Object o && o != null) continue;
-                        var value = Resolve(obj, f, ft, name, owner, c, depth);
+                        object value;
+                        if (own)
+                        {
+                            var t = Concrete(ft);
+                            value = t == null || owner == null ? null : owner.GetComponent(t) ?? owner.AddComponent(t);
+                        }
+                        else value = Resolve(obj, f, ft, name, owner, c, depth);
                         if (value != null) f.SetValue(obj, value);
                     }
                     else if (IsDataClass(ft) && !ft.IsArray && depth < MaxDepth)
@@ -500,18 +557,33 @@ namespace Host
                 bool prefab = CodeScan.IsInstantiated(f);
                 if (ft == typeof(GameObject) && prefab) return ItemPrefab(f, null);
                 if (typeof(Component).IsAssignableFrom(ft) && prefab && !typeof(Transform).IsAssignableFrom(ft)) return ItemPrefab(f, Concrete(ft))?.GetComponent(ft);
+                if (ft == typeof(UnityEngine.Audio.AudioMixer)) return Mixer;
+                if (ft == typeof(UnityEngine.Audio.AudioMixerGroup))
+                    return MixerPart(name, () => new UnityEngine.Audio.AudioMixerGroup(Mixer, Title(name)));
+                if (ft == typeof(UnityEngine.Audio.AudioMixerSnapshot))
+                    return MixerPart(name, () => new UnityEngine.Audio.AudioMixerSnapshot(Mixer, Title(name)));
                 // an asset refers to other assets and prefabs only
                 if (owner == null) return null;
                 if (ft == typeof(GameObject)) return NewChild(owner, name, owner.transform is RectTransform);
-                if (typeof(Transform).IsAssignableFrom(ft)) return NewChild(owner, name, ft == typeof(RectTransform) || owner.transform is RectTransform).transform;
+                if (typeof(Transform).IsAssignableFrom(ft))
+                {
+                    // the owner's own transform, when the field is named so
+                    if (s_OwnTransform.Contains(name.ToLowerInvariant()) && ft.IsInstanceOfType(owner.transform)) return owner.transform;
+                    if (s_OwnTransform.Contains(name.ToLowerInvariant()) && ft == typeof(RectTransform)) return owner.AddComponent<RectTransform>();
+                    return NewChild(owner, name, ft == typeof(RectTransform) || owner.transform is RectTransform).transform;
+                }
                 if (!typeof(Component).IsAssignableFrom(ft)) return null;
 
                 var concrete = Concrete(ft);
                 if (concrete == null) return null;
                 if (typeof(Camera).IsAssignableFrom(concrete)) return m_Camera;
+                if (SceneContent.OwnComponents.Contains(concrete.FullName)) return NewUi(owner, name, concrete, c, depth);
+                // what the code makes at run time (the player's aircraft, say) is in the scene only inside its own prefab
+                if (IsProgram(concrete) && CodeScan.IsMadeByCode(concrete)) return c.Find(ft);
                 if (IsShared(concrete))
                 {
-                    var found = c.Find(ft) ?? Create(c, concrete);
+                    var ownerType = obj.GetType();
+                    var found = c.Find(ft) ?? Create(c, concrete, IsPanel(concrete) && IsProgram(ownerType) && IsPanel(ownerType) ? owner : null);
                     if (found is PlayerInput input && obj is Component target && c.Calls != null)
                         c.Calls.inputs.Add(new PersistentCalls.InputEvents { input = input, actions = LoadActions(), target = target });
                     return found;
@@ -565,6 +637,17 @@ namespace Host
                     Enqueue(panel, wgo, c, 0);
                 }
                 c.Calls.calls.Add(new PersistentCalls.Call { source = wm, member = "onWindowChange", target = mi, method = "OnWindowOpenEvent" });
+                foreach (var (window, scripts) in SceneContent.WindowScripts)
+                {
+                    var w = wm.windows.Find(x => x.windowName == window)?.windowObject;
+                    if (w == null) continue;
+                    foreach (var name in scripts)
+                    {
+                        var t = Concrete(FindType(name));
+                        if (t == null) { NotInBuild(name); continue; }
+                        if (c.Find(t) == null) Create(c, t, w);
+                    }
+                }
 
                 m_After.Add(() =>
                 {

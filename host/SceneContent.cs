@@ -14,8 +14,18 @@ namespace Host
             "AudioSFXEvent", "VoiceQualityValue", "ModelPriorityValue", "TransmissionValue", "CommDetailsValue",
         };
 
-        // The scene's root of the program itself besides what the code finds (found types come from CodeScan).
-        public static readonly string[] Seeds = { "UI.MainInterface", "InputSystemHandler" };
+        // The scene's scripts that nothing finds or refers to (they listen to event assets), besides what the code finds (CodeScan).
+        public static readonly string[] Seeds =
+        {
+            "UI.MainInterface", "InputSystemHandler", "ObjectLoader", "FrequencyManagement.FrequencyManager", "DynamicAirportManager",
+            "FisRangeManager", "SpeechEngine.SpeechGenerator", "ATC.AudioManager", "ATC.ChimeTrigger",
+            "Speech.SpeechStateHandler", "ControllerVoices.ControllerCharacterManager", "MetarDownloader", "RunwayBacktrackGenerator", "VectorPathGenerator", "AccentLookup", "Tutorial.TutorialPanel", "UI.DonutSpawner",
+            "EasterEggs.SnowController", "Debugging.FpsDisplay",
+        };
+
+        // Program components each owner has its own of (a validator or typewriter per panel); other program components are one in
+        // the scene, made under the first owner that refers to them when they are parts of the interface.
+        public static readonly HashSet<string> OwnComponents = new HashSet<string> { "UI.PasswordValidator", "UI.TypewriterEffect" };
 
         // ProjectMaster.instantiatePrefabs: the prefab that holds the interface and the managers (so that a defaults reset, which
         // destroys the other scene roots, keeps them).
@@ -43,6 +53,12 @@ namespace Host
             ("MicrophoneTest", "microphoneTest"),
         };
 
+        // Scripts of the main windows that the interface does not refer to: they live on that window.
+        public static readonly (string window, string[] scripts)[] WindowScripts =
+        {
+            ("ATCInterface", new[] { "CommunicationActionPanel", "UI.MoveableKeyboardController", "UI.ActionOverlay", "MicInputIcon", "UI.MicrophoneIcon", "UI.MidAirFlightPanel" }),
+        };
+
         // Buttons of the main windows that no field or "...Button" method names: (window, button, MainInterface method, parent object
         // below the window).
         public static readonly (string window, string button, string method, string parent)[] WindowButtons =
@@ -55,10 +71,14 @@ namespace Host
             ("PrivacyPolicy", "backButton", "ContinueFromPrivacyPolicy", "group1"),
         };
 
-        // Fields of library components that the scene fills (the rest they make or find themselves).
+        // Fields of library components that the scene fills (the rest they make or find themselves); "=field" holds a component on
+        // the component's own object, "field" a child object of that name.
         public static readonly Dictionary<string, string[]> LibraryFields = new Dictionary<string, string[]>
         {
             ["Michsky.MUIP.ModalWindowManager"] = new[] { "confirmButton", "cancelButton" },
+            ["Michsky.MUIP.CustomInputField"] = new[] { "=inputText" },
+            ["Michsky.MUIP.ButtonManager"] = new[] { "=buttonVar" },
+            ["Michsky.MUIP.SwitchManager"] = new[] { "=switchButton" },
         };
 
         // The input actions asset the PlayerInput of InputManager uses; each action calls InputManager.On<Action>.

@@ -550,6 +550,7 @@ namespace SemanticParsing
             int current = 0;
             int consumed = 0;
             bool foundAnything = false;
+            bool spelled = false;
 
             for (int i = startIndex; i < words.Length; i++)
             {
@@ -631,6 +632,7 @@ namespace SemanticParsing
                     if (val >= 20 && val % 10 == 0)
                     {
                         current = val;
+                        spelled = false;
                         consumed++;
                         foundAnything = true;
 
@@ -650,6 +652,7 @@ namespace SemanticParsing
                     if (val >= 10 && val <= 19)
                     {
                         current = val;
+                        spelled = false;
                         consumed++;
                         foundAnything = true;
                         continue;
@@ -657,10 +660,10 @@ namespace SemanticParsing
 
                     if (val >= 0 && val <= 9)
                     {
-                        // A ones digit after a tens or teens value closes that value into total;
-                        // after a single digit it is appended, so "two five zero" gives 2, 25,
-                        // 250.
-                        if (current == 0 || current >= 10)
+                        // A ones digit after a tens or teens word closes that value into total;
+                        // after digits spoken one by one it is appended, so "two five zero" gives
+                        // 2, 25, 250.
+                        if (current == 0 || (current >= 10 && !spelled))
                         {
                             if (current >= 10)
                             {
@@ -675,6 +678,7 @@ namespace SemanticParsing
                         else
                         {
                             current = current * 10 + val;
+                            spelled = true;
                         }
 
                         consumed++;

@@ -406,13 +406,16 @@ namespace SemanticParsing
             {
                 int expectedDigitCount = normalizedFormat.Length;
 
-                string transcriptionDigits = AtcParsingConstants.ExtractDigits(transcription);
+                // The excluded number (the callsign's) is taken out once where it stands as its own
+                // number, so a reply of only the callsign does not count as the value.
+                string excludeDigits = AtcParsingConstants.ExtractDigits(exclude);
+                string transcriptionDigits = DigitsWithout(transcription, excludeDigits);
                 // This counts all digits in the string, not a contiguous run. "1 2 3 4" scattered
                 // across the reply satisfies "XXXX".
                 if (ContainsDigitSequenceOfLength(transcriptionDigits, expectedDigitCount))
                     return true;
 
-                string convertedDigits = AtcParsingConstants.ExtractDigits(AtcParsingConstants.ConvertNumberWordsToDigits(transcription));
+                string convertedDigits = DigitsWithout(AtcParsingConstants.ConvertNumberWordsToDigits(transcription), excludeDigits);
                 if (ContainsDigitSequenceOfLength(convertedDigits, expectedDigitCount))
                     return true;
 
@@ -443,6 +446,13 @@ namespace SemanticParsing
             }
 
             return MatchNumeric(format, transcription);
+        }
+
+        private string DigitsWithout(string text, string excludedGroup)
+        {
+            var groups = ExtractDigitGroups(text);
+            groups.Remove(excludedGroup);
+            return string.Concat(groups);
         }
 
         private bool ContainsDigitSequenceOfLength(string digits, int length)

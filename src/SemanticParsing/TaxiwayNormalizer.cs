@@ -248,11 +248,11 @@ namespace SemanticParsing
             }
 
             // The first phonetic word in dictionary order that prefixes the word wins, so
-            // overlapping keys depend on that order. Requiring word to be longer than the key
-            // keeps an exact phonetic word out of this path.
+            // overlapping keys depend on that order. An exact phonetic word is taken too, as the
+            // last part of a glued word ("yankee" in "hotelyankee").
             foreach (var pair in AtcParsingConstants.PhoneticToLetter)
             {
-                if (word.Length > pair.Key.Length &&
+                if (word.Length >= pair.Key.Length &&
                     word.StartsWith(pair.Key, StringComparison.OrdinalIgnoreCase))
                 {
                     string rest = word.Substring(pair.Key.Length);

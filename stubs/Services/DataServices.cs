@@ -33,7 +33,7 @@ namespace Services
             var spots = (all[dest] as JArray)?.OfType<JObject>().ToList() ?? new List<JObject>();
             // The operator's own stands when it has any at this airport, else every stand.
             var own = spots.Where(s => string.Equals((string)s["operator"], op, StringComparison.OrdinalIgnoreCase)).ToList();
-            x.SendJson(200, (own.Count > 0 ? own : spots).Select(s => new { DestLat = (double)s["lat"], DestLon = (double)s["lon"] }));
+            x.SendJson(200, (own.Count > 0 ? own : spots).Select(s => new { DestLat = (double)s["lat"], DestLon = (double)s["lon"] }).Distinct());
         }
 
         /// <summary>
@@ -63,7 +63,10 @@ namespace Services
             x.SendJson(200, new JArray(chosen).ToString(Formatting.None));
         }
 
-        public static void Exclusions(Exchange x) => x.Send(200, "application/json", File.ReadAllBytes(DataFile("exclusions.json")));
+        /// <summary>The data files carry a comment line; answers are the JSON alone.</summary>
+        static string Clean(string file) => JsonConvert.DeserializeObject<JToken>(File.ReadAllText(file)).ToString(Formatting.None);
+
+        public static void Exclusions(Exchange x) => x.SendJson(200, Clean(DataFile("exclusions.json")));
 
         /// <summary>GET ?json=1&amp;userid=N → the flight plan kept for that user (the sample plan for any other id).</summary>
         public static void FlightPlan(Exchange x)
@@ -73,7 +76,7 @@ namespace Services
             string file = DataFile(Path.Combine("flightplans", id + ".json"));
             if (!File.Exists(file)) file = DataFile(Path.Combine("flightplans", "default.json"));
             if (!File.Exists(file)) { x.SendText(400, "Error: no flight plan for this user."); return; }
-            x.Send(200, "application/json", File.ReadAllBytes(file));
+            x.SendJson(200, Clean(file));
         }
 
         /// <summary>GET ?ids=EGKK,EGJJ → the reports for those stations, one a line, as issued at the last half hour.</summary>

@@ -103,7 +103,7 @@ namespace Services
         }
 
         static HashSet<string> Words(string text) =>
-            new HashSet<string>(Regex.Matches((text ?? "").ToLowerInvariant(), "[a-z0-9']+").Select(m => m.Value).Where(w => !StopWords.Contains(w)));
+            new HashSet<string>(Regex.Matches((text ?? "").ToLowerInvariant(), "[a-z0-9]+(?:'[a-z]+)?").Select(m => m.Value).Where(w => !StopWords.Contains(w)));
 
         // ---- transcription fixing ----
 

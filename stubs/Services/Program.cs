@@ -9,6 +9,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Services
@@ -33,22 +34,36 @@ namespace Services
                 return 0;
             }
 
-            Port = args.Length > 0 && int.TryParse(args[0], out int p) ? p : int.Parse(Setting("SERVICES_PORT", "8080"));
+            Start(args.Length > 0 && int.TryParse(args[0], out int p) ? p : int.Parse(Setting("SERVICES_PORT", "8080")));
+            Thread.Sleep(Timeout.Infinite);
+            return 0;
+        }
+
+        /// <summary>Starts listening on 127.0.0.1:<paramref name="port"/>; requests are served on another thread until the listener is closed.</summary>
+        public static HttpListener Start(int port)
+        {
+            DataPath ??= Setting("SERVICES_DATA_PATH", Path.Combine(ProjectFolder(), "data"));
+            AppDataPath ??= Setting("SERVICES_APPDATA_PATH", Path.Combine(ProjectFolder(), "appdata"));
+            Port = port;
             WorldDb.EnsureBuilt();
 
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
             listener.Start();
             Log($"listening on http://127.0.0.1:{Port}/ (data {DataPath})");
+            new Thread(() => Serve(listener)) { IsBackground = true, Name = "services" }.Start();
+            return listener;
+        }
 
+        static void Serve(HttpListener listener)
+        {
             while (listener.IsListening)
             {
                 HttpListenerContext context;
                 try { context = listener.GetContext(); }
-                catch (HttpListenerException) { break; }
+                catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException || e is InvalidOperationException) { break; }
                 Task.Run(() => Router.HandleAsync(context));
             }
-            return 0;
         }
 
         public static string Setting(string name, string fallback)

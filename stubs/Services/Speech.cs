@@ -1,5 +1,5 @@
 // Stand-in for the program's speech services: speech-to-text (WAV posted to the gateway, or PCM streamed over a
-// WebSocket) through Debian's pocketsphinx with its US English model, and the speech relay (voice key and text in,
+// WebSocket) through Debian's pocketsphinx with its US English model (held to the radio words of data/atc.gram), and the speech relay (voice key and text in,
 // audio out) through Debian's espeak-ng, answering WAV.
 using System;
 using System.Collections.Generic;
@@ -21,6 +21,7 @@ namespace Services
 
         static string Recognizer => Program.Setting("SERVICES_STT_COMMAND", "pocketsphinx_continuous");
         static string Synthesizer => Program.Setting("SERVICES_TTS_COMMAND", "espeak-ng");
+        static string Grammar => Program.Setting("SERVICES_STT_GRAMMAR", System.IO.Path.Combine(Program.DataPath, "atc.gram"));
 
         // ---- speech-to-text ----
 
@@ -114,6 +115,11 @@ namespace Services
                 var info = new ProcessStartInfo(Recognizer) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
                 foreach (string arg in new[] { "-infile", file, "-samprate", RecognitionRate.ToString(), "-logfn", "/dev/null" })
                     info.ArgumentList.Add(arg);
+                if (File.Exists(Grammar))
+                {
+                    info.ArgumentList.Add("-jsgf");
+                    info.ArgumentList.Add(Grammar);
+                }
                 string output = Run(info, null, out _);
                 var words = new List<string>();
                 foreach (string line in output.Split('\n'))

@@ -281,6 +281,7 @@ namespace AICommunicationSystem.VFR
             {
                 // straight-in: intentions reported and VFR clearance given, but the circuit is not marked active
                 TargetAircraft.AircraftStateFlags.hasReportedCircuitIntentions = true;
+                TargetAircraft.AircraftStateFlags.vfrHasReportFinalInstruction = true;
                 TargetAircraft.AircraftStateFlags.SetHasVFRClearance(true);
             }
             else if (assignedJoinType == VFRJoinType.Base)

@@ -40,6 +40,7 @@ namespace AICommunicationSystem.VFR
 			// Clears any earlier overhead join flag so a straight-in is not treated as overhead.
 			TargetAircraft.AircraftStateFlags.isOverheadJoin = false;
 			TargetAircraft.AircraftStateFlags.hasReportedCircuitIntentions = true;
+			TargetAircraft.AircraftStateFlags.vfrHasReportFinalInstruction = true;
 			TargetAircraft.AircraftStateFlags.SetHasVFRClearance(true);
 			// Without an airport the circuit airport code keeps its previous value.
 			if (ControllerAI.Airport != null)

@@ -251,7 +251,7 @@ namespace UnityEngine
         {
             foreach (var o in LiveObjects())
             {
-                if (o is MonoBehaviour mb && !mb.m_Destroyed) Call(mb, ScriptMessages.Get(mb.GetType()).OnApplicationQuit);
+                if (o is MonoBehaviour mb && !mb.m_Destroyed && mb.gameObject != null && !mb.gameObject.IsAssetTree) Call(mb, ScriptMessages.Get(mb.GetType()).OnApplicationQuit);
             }
             Application.RaiseQuitting();
             foreach (var o in LiveObjects())

@@ -1,0 +1,12 @@
+#!/usr/bin/env bash
+# Installs what the stand-ins hand on to (Debian's espeak-ng, pocketsphinx, sqlite3) and builds the native stand-ins.
+set -euo pipefail
+cd "$(dirname "$0")"
+need=()
+command -v espeak-ng >/dev/null || need+=(espeak-ng)
+command -v pocketsphinx_continuous >/dev/null || need+=(pocketsphinx pocketsphinx-en-us)
+[ -n "$(ldconfig -p | grep 'libsqlite3.so ')" ] || need+=(libsqlite3-dev)
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+for d in Simulator MetarManager LocalVoice; do sh "stubs/$d/build.sh"; done
