@@ -3,6 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 need=()
+command -v gcc >/dev/null || need+=(gcc libc6-dev)
 command -v espeak-ng >/dev/null || need+=(espeak-ng)
 command -v pocketsphinx_continuous >/dev/null || need+=(pocketsphinx pocketsphinx-en-us)
 [ -n "$(ldconfig -p | grep 'libsqlite3.so ')" ] || need+=(libsqlite3-dev)

@@ -31,8 +31,19 @@ namespace Host
             public UnityEngine.Object target;
         }
 
+        [Serializable]
+        public class AnimationEvent
+        {
+            public Animator animator;
+            public string state;
+            public UnityEngine.Object target;
+            public string method;
+            [NonSerialized] public float played;
+        }
+
         public List<Call> calls = new List<Call>();
         public List<InputEvents> inputs = new List<InputEvents>();
+        public List<AnimationEvent> animationEvents = new List<AnimationEvent>();
 
         const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
@@ -56,6 +67,22 @@ namespace Host
                     events.Add(ev);
                 }
                 i.input.actionEvents = events.ToArray();
+            }
+        }
+
+        // The animators of the animation events play on (the engine advances them), and each event's method is called once its state
+        // has played through.
+        private void Update()
+        {
+            foreach (var e in animationEvents)
+            {
+                if (e.animator == null || e.target == null) continue;
+                e.animator.Update(Time.deltaTime);
+                var info = e.animator.GetCurrentAnimatorStateInfo(0);
+                float before = e.played;
+                e.played = info.IsName(e.state) ? info.normalizedTime : 0f;
+                if (before < 1f && e.played >= 1f)
+                    e.target.GetType().GetMethod(e.method, Members, null, Type.EmptyTypes, null)?.Invoke(e.target, null);
             }
         }
 

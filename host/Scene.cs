@@ -198,6 +198,7 @@ namespace Host
                 Drain();
                 foreach (var a in m_After) a();
                 Drain();
+                foreach (var (mb, c) in m_EventOwners) OwnerEvents(mb, c);
                 FinishAssets();
                 roots.AddRange(m_SceneRoots);
 
@@ -548,7 +549,62 @@ namespace Host
                     FillList(obj, f, et, list, owner, c);
                 }
 
-                if (program && obj is MonoBehaviour mb && owner != null) MethodButtons(mb, owner, c);
+                if (program && obj is MonoBehaviour mb && owner != null)
+                {
+                    MethodButtons(mb, owner, c);
+                    m_EventOwners.Add((mb, c));
+                }
+            }
+
+            // The value at the end of a path of fields ("group.dropdown") from obj; null where a field is missing or empty.
+            static object Walk(object obj, string path)
+            {
+                foreach (var part in path.Split('.'))
+                    obj = obj?.GetType().GetField(part, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(obj);
+                return obj;
+            }
+
+            readonly List<(MonoBehaviour mb, Container c)> m_EventOwners = new List<(MonoBehaviour, Container)>();
+
+            // SceneContent.Events and AnimationEvents of the owner's type, once its parts are filled.
+            void OwnerEvents(MonoBehaviour mb, Container c)
+            {
+                if (c.Calls == null) return;
+                string type = mb.GetType().FullName;
+                foreach (var (owner, path, method) in SceneContent.Events)
+                {
+                    int dot = path.LastIndexOf('.');
+                    if (owner == type && Walk(mb, path.Substring(0, dot)) is Object o && o != null)
+                        c.Calls.calls.Add(new PersistentCalls.Call { source = o, member = path.Substring(dot + 1), target = mb, method = method });
+                }
+                foreach (var (owner, path, items) in SceneContent.DropdownItems)
+                {
+                    if (owner != type || !(Walk(mb, path) is CustomDropdown dropdown) || dropdown.items.Count > 0) continue;
+                    foreach (var item in items) dropdown.CreateNewItem(item, null, false);
+                }
+                foreach (var (owner, button, method, argument) in SceneContent.Buttons)
+                {
+                    if (owner != type) continue;
+                    var b = NewChild(mb.gameObject, button, true).AddComponent<Button>();
+                    c.Calls.calls.Add(new PersistentCalls.Call { source = b, member = "onClick", target = mb, method = method, argument = argument });
+                }
+                foreach (var (owner, field, from, fromField) in SceneContent.SharedFields)
+                {
+                    var other = owner == type && FindType(from) is Type ft ? c.Find(ft) : null;
+                    if (other != null && Walk(other, fromField) is Object part && part != null)
+                        mb.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(mb, part);
+                }
+                foreach (var (owner, field, min, max) in SceneContent.Sliders)
+                {
+                    if (owner != type || !(Walk(mb, field) is Slider slider)) continue;
+                    slider.minValue = min;
+                    slider.maxValue = max;
+                }
+                foreach (var (owner, field, state, method) in SceneContent.AnimationEvents)
+                {
+                    if (owner != type || !(Walk(mb, field) is Animator animator)) continue;
+                    c.Calls.animationEvents.Add(new PersistentCalls.AnimationEvent { animator = animator, state = state, target = mb, method = method });
+                }
             }
 
             object Resolve(object obj, FieldInfo f, Type ft, string name, GameObject owner, Container c, int depth)
@@ -624,11 +680,14 @@ namespace Host
                 wm.currentWindowIndex = -1;
                 foreach (var (window, fieldName) in SceneContent.MainWindows)
                 {
+                    var pf = fieldName == null ? null : type.GetField(fieldName, Fields);
+                    var pt = pf == null ? null : Concrete(pf.FieldType);
                     var wgo = NewChild(wm.gameObject, window, true);
                     wm.windows.Add(new WindowManager.WindowItem { windowName = window, windowObject = wgo });
+                    // a panel the code finds stays where the scene holds it (awake while its window is hidden)
+                    var found = pt != null && CodeScan.FoundTypes.Contains(pt) ? c.Find(pt) : null;
+                    if (found != null) { pf.SetValue(mi, found); continue; }
                     if (fieldName == null) continue;
-                    var pf = type.GetField(fieldName, Fields);
-                    var pt = pf == null ? null : Concrete(pf.FieldType);
                     if (pt == null) { NotInBuild(type.Name + "." + fieldName); continue; }
                     var panel = wgo.AddComponent(pt);
                     if (panel == null) continue;

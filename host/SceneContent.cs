@@ -71,6 +71,95 @@ namespace Host
             ("PrivacyPolicy", "backButton", "ContinueFromPrivacyPolicy", "group1"),
         };
 
+        // The scene's persistent calls from a part's event to its owner: (owner type, path of the event from the owner through its fields,
+        // method of the owner). A validator's fields report their edits; a panel hears its validator's commit and cancel, its modal's close.
+        public static readonly (string owner, string @event, string method)[] Events =
+        {
+            ("UI.PasswordValidator", "passwordBase.inputText.onValueChanged", "OnPasswordValueChanged"),
+            ("UI.PasswordValidator", "passwordConfirm.inputText.onValueChanged", "OnPasswordValueChanged"),
+            ("UI.EmailValidator", "emailBase.inputText.onValueChanged", "OnEmailValueChanged"),
+            ("UI.EmailValidator", "emailConfirm.inputText.onValueChanged", "OnEmailValueChanged"),
+            ("UI.RegisterPanel", "passwordValidator.onCommitEvent", "OnRegisterButton"),
+            ("UI.RegisterPanel", "passwordValidator.onCancelEvent", "OnCancelRegistrationButton"),
+            ("UI.RegisterPanel", "registrationCompleteModal.onClose", "OnModalClosed"),
+            ("UI.AccountManagementPanel", "passwordValidator.onCommitEvent", "OnChangePasswordButton"),
+            ("UI.AccountManagementPanel", "passwordValidator.onCancelEvent", "OnCloseChangePasswordModal"),
+            ("UI.AccountManagementPanel", "emailValidator.onCommitEvent", "OnSubmitUpdateEmail"),
+            ("UI.AccountManagementPanel", "emailValidator.onCancelEvent", "OnCloseUpdateEmailModal"),
+            ("UI.AccountManagementPanel", "emailUpdateConfirmModal.onClose", "OnModalClosed"),
+            ("UI.AccountManagementPanel", "versionDropdown.onValueChanged", "OnSelectNewVersion"),
+            ("UI.MainInterface", "introModal.onConfirm", "CloseIntroModal"),
+            ("UI.MainInterface", "basePackageUpsellModal.onConfirm", "UpsellBuyNowButton"),
+            ("UI.MainInterface", "basePackageUpsellModal.onCancel", "UpsellCancelButton"),
+            ("UI.MainInterface", "dataAnalyticsModal.onConfirm", "ConfirmDataAnalyticsModal"),
+            ("UI.MainInterface", "dataAnalyticsModal.onCancel", "CloseDataAnalyticsModal"),
+            ("UI.MainInterface", "purchaseConfirmationModalWindow.onClose", "OnPurchaseViewedCloseModal"),
+            ("UI.MainInterface", "closeApplicationModal.onConfirm", "OnConfirmCloseApplication"),
+            ("UI.MainInterfaceErrorHandler", "fatalErrorModal.onClose", "OnErrorDialogClosed"),
+            ("UI.OptionsWindowManager", "voiceVolumeSlider.onValueChanged", "OnSetMasterVolume"),
+            ("UI.OptionsWindowManager", "parkedDensitySlider.onValueChanged", "OnParkedDensityChanged"),
+            ("UI.OptionsWindowManager", "departuresDensitySlider.onValueChanged", "OnDepartureDensityChanged"),
+            ("UI.OptionsWindowManager", "arrivalsDensitySlider.onValueChanged", "OnArrivalDensityChanged"),
+            ("UI.OptionsWindowManager", "enrouteDensitySlider.onValueChanged", "OnEnrouteDensityChanged"),
+            ("UI.OptionsWindowManager", "activeTrafficSwitch.onValueChanged", "RefreshTrafficActiveCoverState"),
+            ("UI.OptionsWindowManager", "autoRespondDropdown.onValueChanged", "OnSetAutoRespondCharacter"),
+            ("UI.OptionsWindowManager", "micInputDropdown.onValueChanged", "MicDropdownValueChanged"),
+            ("UI.OptionsWindowManager", "controllerVoiceQualityGroup.voiceQualityDropdown.onValueChanged", "OnControllerQualityChanged"),
+            ("UI.OptionsWindowManager", "trafficVoiceQualityGroup.voiceQualityDropdown.onValueChanged", "OnTrafficQualityChanged"),
+            ("UI.ProductItem", "selectionToggle.onValueChanged", "OnProductSelected"),
+            ("UI.RoadmapItem", "selectionToggle.onValueChanged", "OnProductSelected"),
+        };
+
+        // Buttons of the scene that call a method of their owner with a fixed argument (or none), besides the "...Button" methods:
+        // (owner type, button made under the owner, method, argument).
+        public static readonly (string owner, string button, string method, string argument)[] Buttons =
+        {
+            ("UI.MainInterface", "optionsButton", "OpenWindow", "Options"),
+            ("UI.MainInterface", "accountButton", "OpenWindow", "Account"),
+            ("UI.MainInterface", "storeButton", "OpenWindow", "Store"),
+            ("UI.MainInterface", "roadmapButton", "OpenWindow", "Roadmap"),
+            ("UI.MainInterface", "mainMenuButton", "OpenWindow", "MainMenu"),
+            ("UI.AccountManagementPanel", "changePasswordButton", "OnOpenChangePasswordModal", null),
+            ("UI.AccountManagementPanel", "updateEmailButton", "OnOpenUpdateEmailModal", null),
+            ("UI.KeyRebindElement", "rebindButton", "StartRebinding", null),
+            ("UI.MicrophoneTest", "startTestButton", "StartTest", null),
+            ("UI.MicrophoneTest", "concludeTestButton", "ConcludeTest", null),
+            ("Tutorial.TutorialPanel", "startTutorialButton", "OnStartInteractiveTutorial", "0"),
+        };
+
+        // Slider ranges the scene sets: (owner type, slider field, min, max).
+        public static readonly (string owner, string slider, float min, float max)[] Sliders =
+        {
+            ("UI.OptionsWindowManager", "voiceVolumeSlider", 0, 100),
+            ("UI.OptionsWindowManager", "parkedDensitySlider", 0, 10),
+            ("UI.OptionsWindowManager", "departuresDensitySlider", 0, 10),
+            ("UI.OptionsWindowManager", "arrivalsDensitySlider", 0, 10),
+            ("UI.OptionsWindowManager", "enrouteDensitySlider", 0, 10),
+        };
+
+        // Items of the scene's dropdowns that the code does not fill: (owner type, path of the dropdown from the owner, item names).
+        public static readonly (string owner, string dropdown, string[] items)[] DropdownItems =
+        {
+            ("UI.OptionsWindowManager", "targetFpsDropdown", new[] { "24", "30", "45", "60", "75", "90", "120", "144" }),
+            ("UI.OptionsWindowManager", "vfrFallbackRegionDropdown", new[] { "Auto", "US", "UK", "AU" }),
+            ("UI.OptionsWindowManager", "controllerVoiceQualityGroup.voiceQualityDropdown", new[] { "Off", "Local", "Premium" }),
+            ("UI.OptionsWindowManager", "trafficVoiceQualityGroup.voiceQualityDropdown", new[] { "Off", "Local", "Premium" }),
+        };
+
+        // Parts two scripts share in the scene (one audio source the tutorial plays the voice-over and the recording through, one the
+        // microphone is monitored through): (owner type, field) holds what (other type, field) holds.
+        public static readonly (string owner, string field, string from, string fromField)[] SharedFields =
+        {
+            ("Tutorial.TutorialMicrophoneController", "speechPlayback", "Tutorial.InteractiveTutorialController", "voPlaybackSource"),
+            ("Tutorial.TutorialWaveformDrawer", "recordingSource", "Tutorial.TutorialMicrophoneController", "micRecognition"),
+        };
+
+        // Animation events: (owner type, animator field, state, method of the owner called when the state has played through once).
+        public static readonly (string owner, string animator, string state, string method)[] AnimationEvents =
+        {
+            ("UI.MainInterface", "welcomeAnimator", "Welcome_Transition", "OnMainMenuAnimationComplete"),
+        };
+
         // Fields of library components that the scene fills (the rest they make or find themselves); "=field" holds a component on
         // the component's own object, "field" a child object of that name.
         public static readonly Dictionary<string, string[]> LibraryFields = new Dictionary<string, string[]>

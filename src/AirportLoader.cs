@@ -385,9 +385,9 @@ public class AirportLoader : MonoBehaviour
 
         bool hasInstance = preExisting != null && preExisting.airportInstance != null;
 
-        // If the airport is already loaded and has an instance, the load stops here. forceLoad
-        // still builds it again.
-        if ((loadedAirports.Contains(icao) && !forceLoad) && hasInstance) { yield break; } // if we already loaded this airport, don't make it again
+        // If the airport is already loaded and has an instance, the load stops here, keeping the
+        // built airport in place of the fresh extraction. forceLoad still builds it again.
+        if ((loadedAirports.Contains(icao) && !forceLoad) && hasInstance) { airportData.AddAirport(preExisting); airportLoadRequests.Remove(icao); yield break; } // if we already loaded this airport, don't make it again
 
         airport.BuildVRPList(commonData.VRPData);
 

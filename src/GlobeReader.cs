@@ -42,6 +42,7 @@ public class GlobeReader
 
     public bool IsDirValid(string path)
     {
+        if (!Directory.Exists(path)) return false;
         // The "???g" pattern lists only four-character names ending in 'g'; one such file is
         // enough for the directory to count.
         var fileList = new DirectoryInfo(path).GetFiles("???g").OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase);

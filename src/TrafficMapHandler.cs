@@ -252,14 +252,12 @@ public class TrafficMapHandler : MonoBehaviour
             {
                 // Async send, per-client, so a slow/stalled client can't block the Unity
                 // main thread (SendDataLoop/SendInitialState are the caller).
-                socket.SendAsync(message, delegate(bool completed)
+                Task.Run(() =>
                 {
                     // A failed send drops the client from the list. The socket itself is not
                     // closed here.
-                    if (!completed)
-                    {
-                        RemoveClient(clientSession);
-                    }
+                    try { socket.Send(message); }
+                    catch { RemoveClient(clientSession); }
                 });
             }
             catch
@@ -289,7 +287,7 @@ public class TrafficMapHandler : MonoBehaviour
 
         try
         {
-            socket.SendAsync(payload, null);
+            Task.Run(() => socket.Send(payload));
         }
         catch (Exception e)
         {

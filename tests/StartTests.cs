@@ -50,14 +50,75 @@ public class StartTests
             Assert.NotNull(live);
             Assert.Same(instanced[0].transform, live.transform.root);
 
+            // the terrain warm-up started
+            Assert.Equal(1, typeof(TerrainQuery).GetField("buildStarted", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null));
+
             // Start, then the frame rate coroutine a second later: the rate stays one the options offer
             TestScene.Frames(60);
             Assert.Contains(Application.targetFrameRate, Constants.fpsTargets);
             Assert.Equal("en-US", CultureInfo.CurrentCulture.Name);
+
+            // the frame-rate option picks by index, out-of-range indices snap to the ends
+            var fps = (IntValue)type.GetField("targetFpsSetting", Fields).GetValue(master);
+            fps.SetValue(5);
+            Assert.Equal(90, Application.targetFrameRate);
+            fps.SetValue(99);
+            Assert.Equal(144, Application.targetFrameRate);
+            fps.SetValue(-1);
+            Assert.Equal(24, Application.targetFrameRate);
         }
         finally
         {
             TestScene.Clear();
+        }
+    }
+
+    // A listed version wipes the saved preferences once (the marker is written after the wipe), keeping the account's rememberMe and
+    // sessionId; a later start of that version, and any unlisted version, keep them.
+    [Fact]
+    public void PlayerPrefs_reset_once_per_listed_version()
+    {
+        TestScene.Clear();
+        var version = ScriptableObject.CreateInstance<VersionMasterAsset>();
+        var data = ScriptableObject.CreateInstance<CommonData>();
+        typeof(CommonData).GetField("<VersionMaster>k__BackingField", Fields).SetValue(data, version);
+        void Start(string v)
+        {
+            version.BuildVersion.Version = v;
+            var go = new GameObject("ProjectMaster");
+            go.SetActive(false);
+            var pm = go.AddComponent<ProjectMaster>();
+            typeof(ProjectMaster).GetField("commonData", Fields).SetValue(pm, data);
+            typeof(ProjectMaster).GetField("targetFpsSetting", Fields).SetValue(pm, ScriptableObject.CreateInstance<IntValue>());
+            typeof(ProjectMaster).GetField("restoreAllDefaults", Fields).SetValue(pm, ScriptableObject.CreateInstance<VoidEvent>());
+            go.SetActive(true);
+            Object.DestroyImmediate(go);
+        }
+        Constants.resetPlayerPrefsOnVersion.Add("9.9.9");
+        try
+        {
+            PlayerPrefs.DeleteAll();
+            PlayerPrefs.SetInt("rememberMe", 1);
+            PlayerPrefs.SetInt("sessionId", 42);
+            PlayerPrefs.SetInt("autoTune", 1);
+            Start("9.9.8");
+            Assert.Equal(1, PlayerPrefs.GetInt("autoTune"));
+            Assert.False(PlayerPrefs.HasKey("ResetPrefs_9.9.8"));
+
+            Start("9.9.9");
+            Assert.False(PlayerPrefs.HasKey("autoTune"));
+            Assert.Equal(1, PlayerPrefs.GetInt("rememberMe"));
+            Assert.Equal(42, PlayerPrefs.GetInt("sessionId"));
+            Assert.Equal(1, PlayerPrefs.GetInt("ResetPrefs_9.9.9"));
+
+            PlayerPrefs.SetInt("autoTune", 1);
+            Start("9.9.9");
+            Assert.Equal(1, PlayerPrefs.GetInt("autoTune"));
+        }
+        finally
+        {
+            Constants.resetPlayerPrefsOnVersion.Remove("9.9.9");
+            PlayerPrefs.DeleteAll();
         }
     }
 }

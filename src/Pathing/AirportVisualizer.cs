@@ -259,6 +259,8 @@ namespace Pathing
             // destroyed visualizer.
             taxiPathCalculator.OnPathTreeReady += BuildAirportVisualization;
             onNewPlayerTaxiReadback.OnEvent += TryBuildTaxiPath;
+            // The airport loader builds the tree in the frame that creates this instance, before Start.
+            if (taxiPathCalculator.PathTreeReady) BuildAirportVisualization();
         }
 
         private void OnDestroy()

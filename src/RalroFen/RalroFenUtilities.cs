@@ -460,7 +460,7 @@ namespace RalroFen
             // Both a downloaded flight plan and a live player aircraft are required. The lookups
             // below index the airport table directly, which would throw a KeyNotFoundException for
             // an unknown ICAO.
-            if (!commonData.IsFlightplanDownloaded || !commonData.PlayerData.playerAircraft)
+            if (!commonData.IsFlightplanDownloaded.Value || !commonData.PlayerData.playerAircraft)
             {
                 return "{description: 'Weather data is currently unavailble. '}";
             }

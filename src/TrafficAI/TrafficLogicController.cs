@@ -611,7 +611,7 @@ namespace TrafficAI
             }
             
             // Already tuned to tower
-            if (aircraft.TunedControllerAI.CommDetails.frequency == Frequency.Tower)
+            if (aircraft.TunedControllerAI?.CommDetails.frequency == Frequency.Tower)
             {
                 return true;
             }

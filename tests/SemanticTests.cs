@@ -1,0 +1,55 @@
+using System.Collections.Generic;
+using AICommunicationSystem;
+using SemanticParsing;
+using Xunit;
+
+// J12: a readback is checked against the keywords the controller's script expects.
+public class SemanticTests
+{
+    static ParseEvaluator Expect(string keyword, KeywordParseRule rule, string gradeValue = "")
+    {
+        var evaluator = new ParseEvaluator();
+        evaluator.NewKeyword(keyword, rule, gradeValue);
+        return evaluator;
+    }
+
+    static List<ParseEvaluator> Failed(List<ParseEvaluator> evaluators, string reply) =>
+        new SemanticEvaluator().ReturnFailedEvaluators(evaluators, reply, new List<string>(reply.Split(' ')));
+
+    [Fact]
+    public void ReadbackPassesOnlyWithTheClearedValues()
+    {
+        var runway = Expect("two six left", KeywordParseRule.RunwayExact);
+        var frequency = Expect("121.800", KeywordParseRule.RadioExact);
+        var route = Expect("H, Y", KeywordParseRule.TaxiExact);
+        var all = new List<ParseEvaluator> { Expect("AAL123", KeywordParseRule.CallsignExactNumeric), runway, frequency, route };
+
+        Assert.Empty(Failed(all, "taxi via hotelyankee holding short runway two six left, one two one decimal eight, american one two three"));
+        Assert.Equal(new[] { runway, frequency, route },
+            Failed(all, "taxi via hotel holding short runway two four left, one two four decimal two two five, american one two three"));
+    }
+
+    [Fact]
+    public void AltitudeRequestNeedsANumberBesidesTheCallsign()
+    {
+        // As RequestAltitudeChange builds it: digit-count formats that must not be met by the callsign number.
+        var altitude = new ParseEvaluator();
+        foreach (string format in new[] { "X", "XX", "XXX", "XXXX", "XXXXX" })
+            altitude.NewKeyword(format, KeywordParseRule.NumericFormat, "123");
+        var evaluators = new List<ParseEvaluator> { altitude };
+
+        Assert.Single(Failed(evaluators, "American 123"));
+        Assert.Single(Failed(evaluators, "american one two three"));
+        Assert.Empty(Failed(evaluators, "American 123 request 9000"));
+    }
+
+    [Fact]
+    public void SpokenDigitsAndGluedTaxiwaysNormalise()
+    {
+        var matcher = new SemanticMatcher();
+        Assert.True(matcher.Match("turn left heading two five zero", "250", TokenType.Heading).IsMatch);
+        Assert.True(matcher.Match("heading one zero five", "105", TokenType.Heading).IsMatch);
+        Assert.True(matcher.Match("climb one four thousand", "14000", TokenType.Altitude).IsMatch);
+        Assert.True(matcher.MatchTaxiRoute("via hotelyankee", new List<string> { "H", "Y" }).IsMatch);
+    }
+}

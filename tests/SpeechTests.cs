@@ -1,0 +1,296 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.WebSockets;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
+using AICommunicationSystem;
+using FrequencyManagement;
+using Newtonsoft.Json;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+/// <summary>
+/// The scene's radio parts for one airport (Gatwick ground, offering a radio check and answering free-form calls): common data, a VFR
+/// player aircraft tuned to it, the controller, the speech state handler, the action controller, the speech engines (voices off),
+/// the LLM controller and the given UI parts, with the few asset contents the code cannot do without.
+/// </summary>
+sealed class RadioRig
+{
+    static readonly string[] PerName = { "BoolValue", "IntValue", "FloatValue", "StringValue", "VoidEvent", "StringEvent", "BoolEvent",
+        "IntEvent", "FloatEvent", "AudioSFXEvent", "VoiceQualityValue", "TransmissionValue", "CommDetailsValue" };
+    readonly Dictionary<string, ScriptableObject> assets = new Dictionary<string, ScriptableObject>();
+    readonly Dictionary<Type, Component> parts = new Dictionary<Type, Component>();
+    readonly List<GameObject> made = new List<GameObject>();
+    public readonly List<string> Log = new List<string>();
+    public readonly CommonData Data;
+    public readonly PlayerAircraft Player;
+
+    public RadioRig(params Type[] ui)
+    {
+        TestScene.Clear();
+        Environment.SetEnvironmentVariable("UNITY_DATA_PATH", System.IO.Path.GetFullPath(AppContext.BaseDirectory + "../../../../stubs/Services/appdata/Data"));
+        Data = (CommonData)Asset(typeof(CommonData), "commonData");
+        Player = Part<PlayerAircraft>();
+        foreach (var t in new[] { typeof(PlayerActionController), typeof(SpeechEngine.SpeechGenerator), typeof(Speech.SpeechStateHandler),
+            typeof(ControllerVoices.ControllerCharacterManager), typeof(RalroFen.RalroFen), typeof(ToolbarServer), typeof(SpeechEngine.SpeechRecognitionEngine) }.Concat(ui))
+            Part(t);
+        var voice = (ControllerVoices.ControllerCharacter)Asset(typeof(ControllerVoices.ControllerCharacter), "c");
+        ((ControllerVoices.ControllerCharacterSet)Asset(typeof(ControllerVoices.ControllerCharacterSet), "set")).Controllers.Add(voice);
+        Data.AutoRespondCharacterSet.AutoRespondCharacters.Add(new ControllerVoices.AutoRespondCharacterSet.AutoRespondCharacter { character = voice });
+        ((VoiceQualityValue)Asset(typeof(VoiceQualityValue), "controllerVoiceQuality")).speechVoiceQuality = SpeechEngine.SpeechGenerator.SpeechVoiceQuality.Off;
+        Set(Part<AccentLookup>(), "accentMap", new Texture2D(360, 180));
+        Set(Data.LLMControllerPersonalityPromptPool, "personalityPrompts", new List<RalroFen.LLMControllerPersonalityPromptPool.LLMPersonalityPrompt>
+            { new RalroFen.LLMControllerPersonalityPromptPool.LLMPersonalityPrompt { personalityPrompt = "Calm and brief." } });
+        Set(Part<SpeechEngine.SpeechGenerator>(), "staticClips", Enumerable.Range(0, 6).Select(i => AudioClip.Create("static" + i, 100, 1, 8000, false)).ToList());
+        Value("voicesEnabledSetting", true);
+        Value("ApplicationReady", true);
+        var prefab = PlayerLoop.CreatePrefab("Ground", typeof(ControllerAI), typeof(ControllerAICommunicator));
+        var ai = prefab.GetComponent<ControllerAI>();
+        Set(ai, "<StateMachine>k__BackingField", prefab.GetComponent<ControllerAICommunicator>());
+        Set(prefab.GetComponent<ControllerAICommunicator>(), "atcAI", ai);
+        Set(ai, "aiTasks", new List<AITaskBase> { ScriptableObject.CreateInstance<RadioCheckRequestListener>(), ScriptableObject.CreateInstance<SystemListener>() });
+        Fill(ai);
+        Set(Part<FrequencyManager>(), "controllerAIs", new List<FrequencyManager.ControllerFrequency> { new FrequencyManager.ControllerFrequency(Frequency.Ground, ai) });
+        ((LogEvent)Asset(typeof(LogEvent), "onLogCommunication")).OnEvent += (text, type, toPlayer) => Log.Add(type + ": " + text);
+        var airport = JsonConvert.DeserializeObject<Airport>(@"{icaoId:'EGKK',name:'London Gatwick',latitude:51.148056,longitude:-0.190278,
+            elevationFeet:202,transitionLevel:6000,hasGroundFrequency:true,runways:[],gates:[],comms:[{frequency:5,commValue:'121.800',commName:'GATWICK GROUND'}]}");
+        airport.SetAreaCodeAndRegion();
+        Data.AirportData.AddAirport(airport);
+        Data.PlayerData.SetPlayerWorldCoord(airport.WorldCoord);
+        foreach (var go in made) go.SetActive(true);
+        TestScene.Frames(2);
+        Player.FlightPlan.planCallsign = "BAW123";
+        Player.AircraftData.SetFlightNumber("123");
+        Player.AircraftData.SetCallsign("BAW", Data);
+        Player.AircraftStateFlags.isVfr = true;
+        Player.FlightPlan.planDepartureIcao = Player.FlightPlan.planDestinationIcao = "EGKK";
+        Data.PlayerData.SetComm1("121.800");
+        TestScene.Frames(2);
+    }
+
+    public T Part<T>() where T : Component => (T)Part(typeof(T));
+
+    Component Part(Type t)
+    {
+        if (parts.TryGetValue(t, out var c)) return c;
+        var go = new GameObject(t.Name);
+        go.SetActive(false);
+        made.Add(go);
+        parts[t] = c = go.AddComponent(t);
+        Fill(c);
+        return c;
+    }
+
+    public ScriptableObject Asset(Type t, string field)
+    {
+        string key = PerName.Contains(t.Name) ? t.Name + ":" + field.Trim('<', '_').Replace(">k__BackingField", "").Replace("SubmittedValue", "Submitted").ToLowerInvariant() : t.Name;
+        if (assets.TryGetValue(key, out var a)) return a;
+        assets[key] = a = ScriptableObject.CreateInstance(t);
+        Fill(a);
+        return a;
+    }
+
+    public void Value(string field, bool value) => ((BoolValue)Asset(typeof(BoolValue), field)).SetValue(value);
+
+    // Fills the serialized references still empty, as the scene's references would be.
+    public void Fill(object o, int depth = 0)
+    {
+        for (var t = o.GetType(); t != null && t.Assembly != typeof(Object).Assembly && depth < 4; t = t.BaseType)
+            foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            {
+                if (!f.IsPublic && !f.IsDefined(typeof(SerializeField)) || f.IsDefined(typeof(NonSerializedAttribute))) continue;
+                var v = f.GetValue(o);
+                if (v != null && !(v is Object uo && !uo)) continue;
+                var ft = f.FieldType;
+                // A GameObject or a UI part of a component is its own child object, named after the field.
+                if (o is Component owner && (ft == typeof(GameObject) || typeof(Component).IsAssignableFrom(ft) && ft.Assembly != typeof(PlayerAircraft).Assembly))
+                {
+                    var child = new GameObject(f.Name, ft == typeof(GameObject) ? Type.EmptyTypes : new[] { ft });
+                    child.transform.SetParent(owner.transform);
+                    f.SetValue(o, ft == typeof(GameObject) ? child : child.GetComponent(ft));
+                    if (ft != typeof(GameObject)) Fill(child.GetComponent(ft), depth + 1);
+                    continue;
+                }
+                if (ft.IsAbstract || ft == typeof(GameObject) || ft.IsPrimitive) continue;
+                if (typeof(ScriptableObject).IsAssignableFrom(ft)) f.SetValue(o, Asset(ft, f.Name));
+                else if (typeof(Component).IsAssignableFrom(ft)) f.SetValue(o, Part(ft));
+                else if (typeof(Object).IsAssignableFrom(ft) && ft.GetConstructor(Type.EmptyTypes) != null) f.SetValue(o, Activator.CreateInstance(ft));
+                else if (ft.IsClass && ft.IsSerializable && ft != typeof(string) && !ft.IsArray && ft.GetConstructor(Type.EmptyTypes) != null)
+                {
+                    var n = Activator.CreateInstance(ft);
+                    f.SetValue(o, n);
+                    Fill(n, depth + 1);
+                }
+            }
+    }
+
+    public static void Set(object o, string field, object value)
+    {
+        for (var t = o.GetType(); t != null; t = t.BaseType)
+        {
+            var f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+            if (f != null) { f.SetValue(o, value); return; }
+        }
+        throw new MissingFieldException(o.GetType().Name, field);
+    }
+
+    public bool Atc(string part) => Log.Any(l => l.StartsWith("ATC") && l.Contains(part));
+}
+
+/// <summary>
+/// The program's services on this machine, where its settings point: the project's service stand-in signed in as a new user (no
+/// answer given), or the given answer in its place, by the service a request names (request text, or the byte count of a
+/// speech-to-text stream; null answers 404).
+/// </summary>
+sealed class LocalServices : IDisposable
+{
+    readonly HttpListener listener;
+    readonly Func<string, string, string> answer;
+
+    public LocalServices(Func<string, string, string> answer = null)
+    {
+        this.answer = answer;
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        string url = "http://127.0.0.1:" + port + "/";
+        Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", url);
+        Environment.SetEnvironmentVariable(UnityEngine.Networking.UnityWebRequest.RedirectSetting, url.TrimEnd('/'));
+        if (answer == null)
+        {
+            if (Environment.GetEnvironmentVariable("SERVICES_DATA_PATH") == null)
+                Environment.SetEnvironmentVariable("SERVICES_DATA_PATH", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "speech-tests-" + Environment.ProcessId));
+            listener = Services.Program.Start(port);
+            using var http = new System.Net.Http.HttpClient();
+            var user = new { user_name = "pilot" + Guid.NewGuid().ToString("N"), password = "secret", email = Guid.NewGuid() + "@example.com" };
+            var signedIn = Newtonsoft.Json.Linq.JObject.Parse(http.PostAsync(url + "lm/api/v1/register_user",
+                new System.Net.Http.StringContent(JsonConvert.SerializeObject(user))).Result.Content.ReadAsStringAsync().Result);
+            MetarHandler.UpdateToken((string)signedIn["jwt_token"]);
+            return;
+        }
+        listener = new HttpListener();
+        listener.Prefixes.Add(url);
+        listener.Start();
+        Task.Run(async () => { while (listener.IsListening) Handle(await listener.GetContextAsync()); });
+    }
+
+    async void Handle(HttpListenerContext c)
+    {
+        string service = c.Request.Headers["TALTAREX-Service"] ?? c.Request.Url.AbsolutePath;
+        if (c.Request.IsWebSocketRequest)
+        {
+            var ws = (await c.AcceptWebSocketAsync(null)).WebSocket;
+            var buffer = new byte[1 << 16];
+            long bytes = 0;
+            WebSocketReceiveResult r;
+            while ((r = await ws.ReceiveAsync(buffer, default)).MessageType == WebSocketMessageType.Binary) bytes += r.Count;
+            await ws.SendAsync(Encoding.UTF8.GetBytes(answer(service, bytes.ToString()) ?? ""), WebSocketMessageType.Text, true, default);
+            await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", default);
+            return;
+        }
+        string reply = answer(service, new System.IO.StreamReader(c.Request.InputStream).ReadToEnd());
+        c.Response.StatusCode = reply == null ? 404 : 200;
+        if (reply != null) c.Response.OutputStream.Write(Encoding.UTF8.GetBytes(reply));
+        c.Response.Close();
+    }
+
+    // A chat-completion envelope with the given message content.
+    public static string Chat(object content) =>
+        JsonConvert.SerializeObject(new { choices = new[] { new { finish_reason = "stop", message = new { role = "assistant", content = content as string ?? JsonConvert.SerializeObject(content) } } } });
+
+    public void Dispose()
+    {
+        listener.Close();
+        Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", null);
+        Environment.SetEnvironmentVariable(UnityEngine.Networking.UnityWebRequest.RedirectSetting, null);
+    }
+}
+
+// J10, J11: the pilot is heard (push-to-talk, microphone, speech-to-text, correction) or types or clicks a transmission.
+public class SpeechTests
+{
+    // The speech-to-text service's final result for a stream.
+    static string Heard(string transcript) =>
+        JsonConvert.SerializeObject(new { type = "Results", is_final = true, speech_final = true, channel = new { alternatives = new[] { new { transcript } } } });
+
+    // Holds push-to-talk for the given real time while the microphone (a WAV of a tone) records.
+    static void Speak(RadioRig rig, int milliseconds)
+    {
+        var tone = AudioClip.Create("tone", 16000, 1, 16000, false);
+        tone.SetData(Enumerable.Range(0, 16000).Select(i => 0.3f * Mathf.Sin(i * 0.2f)).ToArray(), 0);
+        string wav = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "speech-tests.wav");
+        System.IO.File.WriteAllBytes(wav, SaveWav.Save("tone", tone));
+        Environment.SetEnvironmentVariable(Microphone.WavSetting, wav);
+        ((StringValue)rig.Asset(typeof(StringValue), "micInputSelection")).SetValue(Microphone.devices[0]);
+        var pushToTalk = (BoolEvent)rig.Asset(typeof(BoolEvent), "onPushToTalk");
+        pushToTalk.Invoke(true);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        TestScene.RunUntil(() => clock.ElapsedMilliseconds > milliseconds, 1000000);
+        pushToTalk.Invoke(false);
+    }
+
+    [Fact]
+    public void SpokenCallIsStreamedCorrectedAndAnswered()
+    {
+        var rig = new RadioRig();
+        long streamed = 0;
+        string toCorrect = null;
+        using var service = new LocalServices((name, body) =>
+            name == "en_stream_recog" ? Heard((streamed = long.Parse(body)) > 0 ? "radio chek" : "") :
+            body.Contains("transcription_fix_response") ? LocalServices.Chat(new { corrected_text = (toCorrect = body).Length > 0 ? "Radio check." : "" }) : null);
+        Speak(rig, 1000);
+        Assert.True(TestScene.RunUntil(() => rig.Atc("loud and clear") || rig.Atc("5 by 5"), 100000), string.Join("\n", rig.Log));
+        Assert.InRange(streamed, 16000 * 2 * 9 / 10, 16000 * 2 * 3);  // about a second of 16 kHz 16-bit audio
+        Assert.Contains("radio chek", toCorrect);
+        var posted = rig.Data.SpeechTranscription.CurrentResult;
+        Assert.Equal(("radio check", "radio chek"), (posted.Transcription, posted.FallbackTranscription.Trim()));
+        Environment.SetEnvironmentVariable(Microphone.WavSetting, null);
+    }
+
+    [Fact]
+    public void UnheardCallFreesTheMicAndUncorrectedCallIsStillAnswered()
+    {
+        var rig = new RadioRig();
+        string heard = "";
+        int posts = 0;
+        using var service = new LocalServices((name, body) => name == "en_stream_recog" ? Heard(heard) : null);
+        rig.Data.SpeechTranscription.OnNewSpeechTranscription.OnEvent += _ => posts++;
+        Speak(rig, 300);
+        Assert.True(TestScene.RunUntil(() => posts == 1, 100000));
+        TestScene.Frames(50);
+        Assert.Equal(Speech.SpeechInputState.MicReady, rig.Data.SpeechState.State);
+        Assert.True(rig.Log.Count == 0, string.Join("\n", rig.Log));
+
+        heard = "radio check";  // the correction service does not answer: the table's parse is used
+        Speak(rig, 300);
+        Assert.True(TestScene.RunUntil(() => rig.Atc("loud and clear") || rig.Atc("5 by 5"), 100000), string.Join("\n", rig.Log));
+        Environment.SetEnvironmentVariable(Microphone.WavSetting, null);
+    }
+
+    [Fact]
+    public void ClickedAndTypedCallsReachTheController()
+    {
+        var rig = new RadioRig(typeof(CommunicationActionPanel), typeof(UI.MoveableKeyboardController));
+        var menu = rig.Part<CommunicationActionPanel>().GetComponentsInChildren<UI.CommunicationAction>();
+        Assert.Equal("Radio Check", Assert.Single(menu).GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+        menu[0].OnButtonPress();
+        Assert.True(TestScene.RunUntil(() => rig.Atc("BAW 123, "), 1500), string.Join("\n", rig.Log));
+
+        TestScene.Frames(300);
+        rig.Log.Clear();
+        var keyboard = rig.Part<UI.MoveableKeyboardController>();
+        keyboard.OnSetKeyboardState(true);
+        keyboard.OnControllerButton();
+        var input = (Michsky.MUIP.CustomInputField)typeof(UI.MoveableKeyboardController).GetField("messageInput", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(keyboard);
+        input.inputText.text += "radio check";
+        keyboard.OnSendButton();
+        Assert.Equal("", input.inputText.text);
+        Assert.True(TestScene.RunUntil(() => rig.Atc("5 by 5") || rig.Atc("loud and clear"), 1500), string.Join("\n", rig.Log));
+        Assert.Contains("Player: Gatwick Ground, radio check", rig.Log);
+    }
+}
