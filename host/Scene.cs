@@ -756,18 +756,21 @@ namespace Host
                     string n = m.Name;
                     if (!n.EndsWith("Button") || n.Length <= "Button".Length) continue;
                     string stem = n.StartsWith("On") && n.Length > "OnButton".Length && char.IsUpper(n[2]) ? n.Substring(2) : n;
-                    string button = Key(stem);
-                    GameObject go = null;
-                    var field = mb.GetType().GetField(button, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    if (field != null)
+                    string[] buttons = SceneContent.ButtonsOfMethod.TryGetValue(n, out var named) ? named : new[] { Key(stem) };
+                    foreach (string button in buttons)
                     {
-                        var v = field.GetValue(mb);
-                        go = v is GameObject g ? g : (v as Component)?.gameObject;
+                        GameObject go = null;
+                        var field = mb.GetType().GetField(button, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                        if (field != null)
+                        {
+                            var v = field.GetValue(mb);
+                            go = v is GameObject g ? g : (v as Component)?.gameObject;
+                        }
+                        if (go == null) go = NewChild(owner, button, true);
+                        Object source = go.GetComponent<ButtonManager>();
+                        if (source == null) source = go.GetComponent<Button>() ?? go.AddComponent<Button>();
+                        c.Calls.calls.Add(new PersistentCalls.Call { source = source, member = "onClick", target = mb, method = n });
                     }
-                    if (go == null) go = NewChild(owner, button, true);
-                    Object source = go.GetComponent<ButtonManager>();
-                    if (source == null) source = go.GetComponent<Button>() ?? go.AddComponent<Button>();
-                    c.Calls.calls.Add(new PersistentCalls.Call { source = source, member = "onClick", target = mb, method = n });
                 }
             }
         }

@@ -110,6 +110,13 @@ namespace Host
             ("UI.RoadmapItem", "selectionToggle.onValueChanged", "OnProductSelected"),
         };
 
+        // "...Button" methods that the scene's buttons of other names call: the fly buttons start the flight, and they are
+        // interactable only when the product is owned.
+        public static readonly Dictionary<string, string[]> ButtonsOfMethod = new Dictionary<string, string[]>
+        {
+            ["OnStartProgramButton"] = new[] { "ifrFlyButton", "vfrFlyButton" },
+        };
+
         // Buttons of the scene that call a method of their owner with a fixed argument (or none), besides the "...Button" methods:
         // (owner type, button made under the owner, method, argument).
         public static readonly (string owner, string button, string method, string argument)[] Buttons =
