@@ -6,8 +6,11 @@ need=()
 command -v gcc >/dev/null || need+=(gcc libc6-dev)
 command -v espeak-ng >/dev/null || need+=(espeak-ng)
 command -v pocketsphinx_continuous >/dev/null || need+=(pocketsphinx pocketsphinx-en-us)
+command -v sqlite3 >/dev/null || need+=(sqlite3)
 [ -n "$(ldconfig -p | grep 'libsqlite3.so ')" ] || need+=(libsqlite3-dev)
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
 for d in Simulator MetarManager LocalVoice; do sh "stubs/$d/build.sh"; done
+db=stubs/Services/appdata/Data/StreamingAssets/Database
+rm -f "$db/world.db" && sqlite3 "$db/world.db" < "$db/world.sql"

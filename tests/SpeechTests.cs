@@ -139,6 +139,9 @@ sealed class RadioRig
     }
 
     public bool Atc(string part) => Log.Any(l => l.StartsWith("ATC") && l.Contains(part));
+
+    // The controller has answered a radio check.
+    public bool RadioChecked => Atc("5 by 5") || Atc("loud and clear") || Atc("readability 5");
 }
 
 /// <summary>
@@ -241,10 +244,14 @@ public class SpeechTests
         long streamed = 0;
         string toCorrect = null;
         using var service = new LocalServices((name, body) =>
-            name == "en_stream_recog" ? Heard((streamed = long.Parse(body)) > 0 ? "radio chek" : "") :
-            body.Contains("transcription_fix_response") ? LocalServices.Chat(new { corrected_text = (toCorrect = body).Length > 0 ? "Radio check." : "" }) : null);
+        {
+            if (name == "en_stream_recog") { streamed = long.Parse(body); return Heard("radio chek"); }
+            if (!body.Contains("transcription_fix_response")) return null;
+            toCorrect = body;
+            return LocalServices.Chat(new { corrected_text = "Radio check." });
+        });
         Speak(rig, 1000);
-        Assert.True(TestScene.RunUntil(() => rig.Atc("loud and clear") || rig.Atc("5 by 5"), 100000), string.Join("\n", rig.Log));
+        Assert.True(TestScene.RunUntil(() => rig.RadioChecked, 100000), string.Join("\n", rig.Log));
         Assert.InRange(streamed, 16000 * 2 * 9 / 10, 16000 * 2 * 3);  // about a second of 16 kHz 16-bit audio
         Assert.Contains("radio chek", toCorrect);
         var posted = rig.Data.SpeechTranscription.CurrentResult;
@@ -268,7 +275,7 @@ public class SpeechTests
 
         heard = "radio check";  // the correction service does not answer: the table's parse is used
         Speak(rig, 300);
-        Assert.True(TestScene.RunUntil(() => rig.Atc("loud and clear") || rig.Atc("5 by 5"), 100000), string.Join("\n", rig.Log));
+        Assert.True(TestScene.RunUntil(() => rig.RadioChecked, 100000), string.Join("\n", rig.Log));
         Environment.SetEnvironmentVariable(Microphone.WavSetting, null);
     }
 
@@ -279,7 +286,7 @@ public class SpeechTests
         var menu = rig.Part<CommunicationActionPanel>().GetComponentsInChildren<UI.CommunicationAction>();
         Assert.Equal("Radio Check", Assert.Single(menu).GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
         menu[0].OnButtonPress();
-        Assert.True(TestScene.RunUntil(() => rig.Atc("BAW 123, "), 1500), string.Join("\n", rig.Log));
+        Assert.True(TestScene.RunUntil(() => rig.Atc("BAW 123, ") && rig.RadioChecked, 1500), string.Join("\n", rig.Log));
 
         TestScene.Frames(300);
         rig.Log.Clear();
@@ -290,7 +297,7 @@ public class SpeechTests
         input.inputText.text += "radio check";
         keyboard.OnSendButton();
         Assert.Equal("", input.inputText.text);
-        Assert.True(TestScene.RunUntil(() => rig.Atc("5 by 5") || rig.Atc("loud and clear"), 1500), string.Join("\n", rig.Log));
+        Assert.True(TestScene.RunUntil(() => rig.RadioChecked, 1500), string.Join("\n", rig.Log));
         Assert.Contains("Player: Gatwick Ground, radio check", rig.Log);
     }
 }

@@ -53,7 +53,7 @@ namespace AICommunicationSystem.IFR
             evaluator.atcResponse.NewPhrase("Aircraft calling, say callsign.");
 
             evaluator = action.parseEntry.NewEvaluator();
-            // The callsign number is also accepted in three-, four- and five-digit formats.
+            // A three-, four- or five-digit number other than the callsign number counts as the altitude.
             evaluator.NewKeyword("XXX", KeywordParseRule.NumericFormat, callsignNumber);
             evaluator.NewKeyword("XXXX", KeywordParseRule.NumericFormat, callsignNumber);
             evaluator.NewKeyword("XXXXX", KeywordParseRule.NumericFormat, callsignNumber);
