@@ -82,6 +82,7 @@ public class FlightTests
         finally
         {
             Application.logMessageReceived -= OnLog;
+            if (Singleton<CPDLCSystem.CPDLC_Relay>.exists) Singleton<CPDLCSystem.CPDLC_Relay>.main.StopServer();
             KillBridge();
             sim.Kill();
             TestScene.Clear();

@@ -286,6 +286,16 @@ public class UiTests
         ui.Frames(10);
         Assert.Empty(Get<CustomDropdown>(panel, "versionDropdown").items);
 
+        // the chat account is linked in the browser, with the session in the link
+        Assert.Equal("Discord Not Linked", Get<TMPro.TextMeshProUGUI>(panel, "discordUserName").text);
+        Assert.False(Get<GameObject>(panel, "unlinkDiscordButton").activeSelf);
+        string opened = null;
+        Application.LogCallback see = (text, stack, type) => opened = text.StartsWith("Application.OpenURL: ") ? text : opened;
+        Application.logMessageReceived += see;
+        ui.Click("linkDiscordButton");
+        Application.logMessageReceived -= see;
+        Assert.EndsWith("/discord/account/create/" + ui.Session.SessionId, opened);
+
         ui.Click("changePasswordButton");
         ui.Type("Account/passwordValidator/passwordBase", "password9");
         ui.Type("Account/passwordValidator/passwordConfirm", "password9");
@@ -389,7 +399,6 @@ public class UiTests
             Assert.True(Get<SwitchManager>(options, "uiSoundsSwitch").isOn);
             Assert.False((bool)Call(options, "ApplyExternalLiveTraffic", true));
             Assert.False(Get<SwitchManager>(options, "liveTrafficSwitch").isOn);
-            ui.Click("parkedDensitySlider");
             Get<UnityEngine.UI.Slider>(options, "parkedDensitySlider").value = 9;
             Call(options, "SaveSettings");
             Assert.Equal(0.9f, PlayerPrefs.GetFloat("TrafficParked"), 3);
@@ -507,5 +516,281 @@ public class UiTests
         Press("<Keyboard>/f6", true);
         Assert.False(down.Value);
         Press("<Keyboard>/f6", false);
+    }
+
+    // ---- J31 ----
+
+    static Component Of(Transform t, string type) => t.GetComponent(Host.Scene.FindType(type));
+    static int Live(Transform t) => t.Cast<Transform>().Count(c => c != null);
+
+    [Fact]
+    public void Signed_in_player_gets_no_message_of_the_day_and_sees_store_and_roadmap_with_nothing_owned()
+    {
+        using var ui = new Ui(services: true);
+        ui.Account("shopper1", "shopper@example.org", "password1");
+        Assert.True(ui.Shows("Login"));
+        ui.SignIn("shopper1", "password1");
+        Assert.True(ui.Shows("MainMenu"));
+        // after the welcome, the upsell (nothing is owned); then the message of the day, of which the service has none
+        Assert.True(ui.Until(() => ui.Modal("basePackageUpsellModal")));
+        ui.Click("basePackageUpsellModal/cancelButton");
+        Assert.True(ui.Until(() => Get<bool>(ui.Main, "initializedMessageOfTheDay")));
+        Assert.Equal(0f, Get<CanvasGroup>(Get(ui.Main, "messageOfTheDayBox"), "canvasGroup").alpha);
+
+        ui.Click("storeButton");
+        var store = ui.Part("UI.StorePanel");
+        var products = Get<Transform>(store, "productHolder");
+        Assert.True(ui.Until(() => products.childCount == 3));
+        var items = products.Cast<Transform>().Select(t => Of(t, "UI.ProductItem")).ToList();
+        Assert.All(items, item => Assert.False(Get<GameObject>(item, "ownedCheck").activeSelf));
+        Get<UnityEngine.UI.Toggle>(items[2], "selectionToggle").isOn = true;
+        Assert.Equal("Supporter Upgrade", Get<TMPro.TextMeshProUGUI>(store, "selectedName").text);
+        Assert.Equal("$10.00", Get<TMPro.TextMeshProUGUI>(store, "selectedPrice").text);
+        Assert.False(Get<GameObject>(store, "selectedOwnedCheck").activeSelf);
+
+        ui.Click("roadmapButton");
+        var roadmap = ui.Part("UI.RoadmapPanel");
+        var holder = Get<Transform>(roadmap, "itemHolder");
+        ui.Frames(1);
+        Assert.Equal(5, holder.childCount);
+        var vfr = Of(holder.GetChild(2), "UI.RoadmapItem");
+        Assert.True(Get<GameObject>(vfr, "experimentalBadge").activeSelf);
+        Assert.True(Get<GameObject>(Of(holder.GetChild(0), "UI.RoadmapItem"), "completedCheck").activeSelf);
+        Get<UnityEngine.UI.Toggle>(vfr, "selectionToggle").isOn = true;
+        var text = Get<TMPro.TextMeshProUGUI>(Get(roadmap, "description"), "description");
+        Assert.True(ui.Until(() => text.text == "Circuits, joins and en-route services."));
+    }
+
+    [Fact]
+    public void Logs_info_boxes_messages_of_the_day_and_radio_entries_show_what_they_are_given()
+    {
+        using var ui = new Ui();
+        var log = ui.Part("UI.TransmissionLogController");
+        var logs = Get<Transform>(log, "logHolder");
+        Get<LogEvent>(log, "onLogCommunication").Invoke("Speedbird 12, climb FL120", UI.TransmissionLogType.ATC, true);
+        Assert.Equal("Speedbird 12, climb FL120", Get<TMPro.TextMeshProUGUI>(Of(logs.GetChild(0), "UI.MessageLog"), "text").text);
+        Call(log, "ClearAllLogs");
+        ui.Frames(1);
+        Assert.Equal(0, Live(logs));
+
+        var boxes = ui.Part("UI.InfoBoxController");
+        var shown = Get<Transform>(boxes, "infoBoxHolder");
+        var update = Get<InfoBoxItemEvent>(boxes, "onUpdateInfoBoxItems");
+        var data = new AICommunicationSystem.InfoBoxItemData();
+        data.NewInfoBoxItem("Squawk", "4521");
+        data.NewInfoBoxItem("Runway", "two six left");
+        update.Invoke(data);
+        Assert.Equal("Two Six Left", Get<TMPro.TextMeshProUGUI>(Of(shown.GetChild(1), "UI.InfoBoxItem"), "infoText").text);
+        data = new AICommunicationSystem.InfoBoxItemData { additive = true };
+        data.NewInfoBoxItem("QNH", "1013");
+        update.Invoke(data);
+        ui.Frames(1);
+        Assert.Equal(3, Live(shown));
+        data = new AICommunicationSystem.InfoBoxItemData();
+        data.ClearInfoBoxes();
+        update.Invoke(data);
+        ui.Frames(1);
+        Assert.Equal(0, Live(shown));
+        Assert.True(Get<GameObject>(boxes, "title").activeSelf);
+
+        var box = Get(ui.Main, "messageOfTheDayBox");
+        MOTD.MOTDHandler.AddMessageOfTheDayObject(new MOTD.MOTDObject("Maintenance", "Servers down at 02:00Z"));
+        MOTD.MOTDHandler.AddMessageOfTheDayObject(new MOTD.MOTDObject("New", "VFR circuits"));
+        try
+        {
+            Call(box, "OnInitialize");
+            Assert.Equal(1f, Get<CanvasGroup>(box, "canvasGroup").alpha);
+            Assert.Equal("1/2", Get<TMPro.TextMeshProUGUI>(box, "countText").text);
+            Assert.False(Get<UnityEngine.UI.Button>(box, "scrollArrowLeft").interactable);
+            Call(box, "TryScrollRight");
+            Call(box, "TryScrollRight");
+            Assert.Equal("VFR circuits", Get<TMPro.TextMeshProUGUI>(box, "messageText").text);
+            Assert.Equal("2/2", Get<TMPro.TextMeshProUGUI>(box, "countText").text);
+            Assert.False(Get<UnityEngine.UI.Button>(box, "scrollArrowRight").interactable);
+        }
+        finally { MOTD.MOTDHandler.ClearMessagesOfTheDay(); }
+
+        // the radio list: a set per frequency type; a click tunes COM1 here (COM2 is tuned only through the simulator)
+        var radios = ui.Part("UI.AirportRadioListPanel");
+        Get<List<Airport>>(radios, "listedAirports").Add(new Airport
+        {
+            icaoId = "EGKK", name = "Gatwick",
+            comms = new List<CommDetails>
+            {
+                new CommDetails("124.230") { frequency = Frequency.Tower },
+                new CommDetails("121.805") { frequency = Frequency.Ground },
+                new CommDetails("121.955") { frequency = Frequency.Ground },
+            },
+        });
+        Call(radios, "OnAirportButtonClicked", 0);
+        var sets = Get<Transform>(radios, "commSetHolder");
+        Assert.Equal(2, sets.childCount);
+        Assert.Equal("Ground", Get<TMPro.TextMeshProUGUI>(Of(sets.GetChild(1), "UI.RadioCommSet"), "titleText").text);
+        var entry = Get<Transform>(Of(sets.GetChild(1), "UI.RadioCommSet"), "commHolder").GetChild(1);
+        var tuned = new List<string>();
+        Get<StringEvent>(Of(entry, "UI.RadioCommEntry"), "onTryTuneFrequency").OnEvent += tuned.Add;
+        var button = entry.GetComponentInChildren<UnityEngine.UI.Button>().gameObject;
+        void Press(UnityEngine.EventSystems.PointerEventData.InputButton which) => UnityEngine.EventSystems.ExecuteEvents.Execute(button,
+            new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = which }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+        Press(UnityEngine.EventSystems.PointerEventData.InputButton.Right);
+        Assert.Empty(tuned);
+        Press(UnityEngine.EventSystems.PointerEventData.InputButton.Left);
+        Assert.Equal(new[] { "121.955" }, tuned);
+        Assert.Equal(0f, Get<CanvasGroup>(radios, "canvasGroup").alpha);
+    }
+
+    // ---- J32 ----
+
+    /// <summary>A microphone: the stand-in's one device plays this tone (a WAV file) from the start of each recording.</summary>
+    static string Microphone(float seconds = 2f)
+    {
+        var tone = AudioClip.Create("tone", (int)(16000 * seconds), 1, 16000, false);
+        tone.SetData(Enumerable.Range(0, tone.samples).Select(i => 0.5f * Mathf.Sin(i * 0.2f)).ToArray(), 0);
+        string wav = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ui-tests-" + Environment.ProcessId, "mic.wav");
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(wav));
+        System.IO.File.WriteAllBytes(wav, SaveWav.Save("mic", tone));
+        return wav;
+    }
+
+    static T Step<T>(Tutorial.TutorialStepBase.StepType type) where T : Tutorial.TutorialStepBase
+    {
+        var step = ScriptableObject.CreateInstance<T>();
+        typeof(Tutorial.TutorialStepBase).GetField("<Type>k__BackingField", F).SetValue(step, type);
+        return step;
+    }
+
+    [Fact]
+    public void Tutorial_plays_the_voice_over_records_the_player_with_a_waveform_and_plays_it_back()
+    {
+        Environment.SetEnvironmentVariable(UnityEngine.Microphone.WavSetting, Microphone());
+        try
+        {
+            using var ui = new Ui();
+            var tutorial = ui.Part("Tutorial.InteractiveTutorialController");
+            // the tutorial asset's chapter: a one-second voice-over, a recording, its playback
+            var chapter = new Tutorial.TutorialMasterAsset.TutorialChapter();
+            var vo = Step<Tutorial.TutorialStepVO>(Tutorial.TutorialStepBase.StepType.TutorialVO);
+            vo.GetType().GetField("voClip", F).SetValue(vo, AudioClip.Create("vo", 8000, 1, 8000, false));
+            var read = Step<Tutorial.TutorialUserRecordingStep>(Tutorial.TutorialStepBase.StepType.UserRecording);
+            typeof(Tutorial.TutorialUserRecordingStep).GetField("<TextToRead>k__BackingField", F).SetValue(read, "Radio check");
+            Get<List<Tutorial.TutorialStepBase>>(chapter, "tutorialSteps").AddRange(new Tutorial.TutorialStepBase[] { vo, read, Step<Tutorial.TutorialUserPlaybackStep>(Tutorial.TutorialStepBase.StepType.UserPlayback) });
+            Get<List<Tutorial.TutorialMasterAsset.TutorialChapter>>(Get(tutorial, "tutorialMasterAsset"), "tutorialChaptersByIndex").Add(chapter);
+            var next = Get<ButtonManager>(tutorial, "nextButton");
+            var voice = Get<AudioSource>(tutorial, "voPlaybackSource");
+
+            ui.Click("startTutorialButton");
+            Assert.Equal("STEP 1/3", Get<TMPro.TextMeshProUGUI>(tutorial, "stepHeaderText").text);
+            Assert.True(voice.isPlaying);
+            Assert.False(next.isInteractable);
+            Assert.True(ui.Until(() => next.isInteractable, 40));
+            Assert.Equal(1f, Get<UnityEngine.UI.Image>(tutorial, "voFillbar").fillAmount);
+
+            ui.Click("nextStepButton");
+            Assert.Equal("Radio check", Get<TMPro.TextMeshProUGUI>(tutorial, "recordingTextToRead").text);
+            Assert.False(next.isInteractable);
+            ui.Click("clickStartRecordingButton");
+            Assert.True(Get<GameObject>(tutorial, "stopRecordingButton").activeSelf);
+            System.Threading.Thread.Sleep(300);
+            ui.Frames(2);
+            var waveform = (Texture2D)Get<UnityEngine.UI.RawImage>(ui.Part("Tutorial.TutorialWaveformDrawer"), "imageTarget").texture;
+            Assert.Contains(Enumerable.Range(0, 513), x => Enumerable.Range(0, 125).Any(y => (y < 61 || y > 63) && waveform.GetPixel(x, y).a > 0));
+            ui.Click("clickStopRecordingButton");
+            Assert.True(next.isInteractable);
+            var recording = Get<AudioSource>(ui.Part("Tutorial.TutorialMicrophoneController"), "speechPlayback").clip;
+            Assert.InRange(recording.length, 0.2f, 2f);
+            Assert.True(System.IO.File.Exists(System.IO.Path.Combine(Application.persistentDataPath, "TutorialSpeechCapture.wav")));
+
+            ui.Click("nextStepButton");
+            Assert.Same(recording, voice.clip);
+            Assert.True(voice.isPlaying);
+            Assert.True(next.isInteractable);
+        }
+        finally { Environment.SetEnvironmentVariable(UnityEngine.Microphone.WavSetting, null); }
+    }
+
+    [Fact]
+    public void Microphone_test_needs_a_microphone_and_then_counts_down_listens_and_shows_a_result()
+    {
+        var ui = new Ui();
+        try
+        {
+            Assert.True(ui.Shows("Login"));
+            ui.Click("microphoneTestButton");
+            Assert.Equal("MicrophoneTest", ui.Window);
+            ui.Click("startTestButton");
+            Assert.Equal("No microphone has been selected! Please select a microphone and try again.", ui.Error());
+            Assert.Equal("Login", ui.Window);
+
+            ui.Dispose();
+            Environment.SetEnvironmentVariable(UnityEngine.Microphone.WavSetting, Microphone());
+            ui = new Ui(services: true);
+            var test = ui.Part("UI.MicrophoneTest");
+            var talk = new List<bool>();
+            Get<BoolEvent>(test, "onPushToTalk").OnEvent += talk.Add;
+            Assert.True(ui.Shows("Login"));
+            ui.Click("microphoneTestButton");
+            ui.Click("startTestButton");
+            Assert.Equal("5", Get<TMPro.TextMeshProUGUI>(test, "countdownText").text);
+            Assert.True(Get<GameObject>(test, "testFrame").activeSelf);
+            Assert.True(ui.Until(() => talk.Count == 1, 120));
+            Assert.True(ui.Until(() => Get<GameObject>(test, "resultFrame").activeSelf, 600));
+            Assert.Equal(new[] { true, false }, talk);
+            Assert.False(string.IsNullOrEmpty(Get<TMPro.TextMeshProUGUI>(test, "resultText").text));
+            ui.Click("concludeTestButton");
+            Assert.Equal("Login", ui.Window);
+        }
+        finally
+        {
+            ui.Dispose();
+            Environment.SetEnvironmentVariable(UnityEngine.Microphone.WavSetting, null);
+        }
+    }
+
+    // ---- J33 ----
+
+    [Fact]
+    public void Donuts_drop_in_and_go_in_bites_snow_melts_after_ten_seconds_and_ornaments_take_a_bauble()
+    {
+        using var ui = new Ui();
+        float start = Time.time;
+        var spawner = ui.Part("UI.DonutSpawner");
+        Sprite Picture() => Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), Vector2.zero);
+        var bites = new List<Sprite> { Picture(), Picture(), Picture() };
+        Get<EasterEggs.DonutDataAsset>(spawner, "donutDataAsset").DonutDataEntires.Add(new EasterEggs.DonutDataAsset.DonutData { donutSprites = bites });
+        var chomp = Get<AudioSource>(spawner, "audioSource");
+        chomp.clip = AudioClip.Create("chomp", 4000, 1, 8000, false);
+        Call(spawner, "OnSpawnDonut");
+        var donut = Of(Get<Transform>(spawner, "donutHolder").GetChild(0), "EasterEggs.DonutController");
+        var image = Get<UnityEngine.UI.Image>(donut, "donutImage");
+        Assert.Same(bites[0], image.sprite);
+        Assert.True(donut.transform.position.y > Screen.height);
+        ui.Click("DonutPrefab");
+        Assert.Same(bites[1], image.sprite);
+        Assert.True(chomp.isPlaying);
+        // held, it is thrown, not bitten
+        var pointer = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
+        UnityEngine.EventSystems.ExecuteEvents.Execute(donut.gameObject, pointer, UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
+        ui.Frames(4);
+        UnityEngine.EventSystems.ExecuteEvents.Execute(donut.gameObject, pointer, UnityEngine.EventSystems.ExecuteEvents.pointerUpHandler);
+        Assert.Same(bites[1], image.sprite);
+        ui.Click("DonutPrefab");
+        ui.Click("DonutPrefab");
+        Assert.True(donut == null);
+
+        var snow = ui.Part("EasterEggs.SnowController");
+        var flakes = Get<UnityEngine.UI.Image>(snow, "snowImage");
+        Assert.True(ui.Until(() => flakes.color.a < 1f, 400));
+        Assert.InRange(Time.time - start, 10f, 11f);
+        Assert.True(ui.Until(() => snow == null, 200));
+
+        var ornament = new GameObject("Ornament", typeof(RectTransform));
+        var bauble = ornament.AddComponent<UnityEngine.UI.Image>();
+        var tree = ornament.AddComponent(Host.Scene.FindType("EasterEggs.ChristmasOrnamentController"));
+        foreach (var (field, value) in new (string, object)[] { ("rect", ornament.transform), ("rb", ornament.AddComponent<Rigidbody2D>()), ("ornamentImage", bauble), ("ornamentSprites", new List<Sprite> { bites[2] }) })
+            typeof(EasterEggs.ChristmasOrnamentController).BaseType.GetField(field, F)?.SetValue(tree, value);
+        foreach (var (field, value) in new (string, object)[] { ("ornamentImage", bauble), ("ornamentSprites", new List<Sprite> { bites[2] }) })
+            tree.GetType().GetField(field, F).SetValue(tree, value);
+        ui.Frames(1);
+        Assert.Same(bites[2], bauble.sprite);
     }
 }

@@ -1,0 +1,446 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using AICommunicationSystem;
+using AICommunicationSystem.VFR;
+using FrequencyManagement;
+using UnityEngine;
+using Xunit;
+
+// J17-J20: VFR flows at a loaded airport, spoken or clicked by the pilot and answered by the controllers the frequency manager makes
+// for the tuned frequencies; then the airspace and circuit rules the flows rest on.
+public class VfrTests
+{
+    static VfrTests()
+    {
+        // The program's data (world DB, airport JSON) ships beside the service stand-in.
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("UNITY_DATA_PATH")))
+            Environment.SetEnvironmentVariable("UNITY_DATA_PATH", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/Services/appdata/Data")));
+    }
+
+    static readonly Type[] ground = { typeof(VFR_StartupRequestListener), typeof(VFR_TaxiRequestListener), typeof(VFR_ArrivalTaxiRequestListener) };
+
+    [Fact]
+    public void J17_UkDepartureFromStartupToControlledAirspaceExit()
+    {
+        var s = new VfrScene("EGKK", (Frequency.Ground, ground),
+            (Frequency.Tower, new[] { typeof(VFR_DepartureRequestListener), typeof(VFR_FrequencyChangeHandlerListener) }),
+            (Frequency.ApproachDeparture, new[] { typeof(VFR_DepartureApproachCheckInListener), typeof(VFR_ReportDepartureZoneBoundaryListener) }));
+        var f = s.Player.AircraftStateFlags;
+        s.Tune("121.800");
+        s.Say("Gatwick Ground, G-ABCD request startup VFR departure");
+        s.Hear("Gatwick Ground startup approved");
+        Assert.True(f.hasStartupClearance && f.lookingForVFRDeparture);
+        s.Say("Gatwick Ground, G-ABCD request taxi");
+        s.Hear("taxi holding point B, runway 26L");
+        Assert.True(f.hasTaxiInstructions);
+        s.Tune("124.225");
+        s.Say("Gatwick Tower, G-ABCD ready for departure");
+        s.Hear("cleared to leave the London Gatwick control zone, not above altitude 2200 feet VFR");
+        s.Hear("runway 26L, cleared for takeoff");
+        Assert.DoesNotContain(s.Radio.Lines, l => l.Contains("say callsign"));
+        s.Fly(3, 270, 1500);
+        s.Hear("contact Gatwick Director 126.825");
+        Assert.True(f.vfrDepartureHandedToApproach);
+        s.Tune("126.825");
+        s.Say("Gatwick Director, G-ABCD passing altitude 1500 feet");
+        s.Hear("identified, radar control service");
+        Assert.True(f.flightServiceType == AircraftStateFlags.FlightServiceType.RadarControl);
+        s.Hear("controlled airspace");
+        Assert.True(f.vfrCasExitNoticeGiven);
+        Assert.True(s.Errors.Count == 0, string.Join("\n", s.Errors));
+    }
+
+    [Fact]
+    public void J18_UkStraightInJoinToArrivalTaxi()
+    {
+        var s = new VfrScene("EGKK", (Frequency.Ground, ground),
+            (Frequency.Tower, new[] { typeof(VFR_RequestJoinRequestListener), typeof(VFR_ReportFinalRequestListener), typeof(VFR_TowerLandingHandlerListener) }),
+            (Frequency.ApproachDeparture, new[] { typeof(VFR_ApproachRequestJoinListener), typeof(VFR_ReportAerodromeInSightListener) }));
+        var f = s.Player.AircraftStateFlags;
+        s.Fly(12, 90, 2000, 270);
+        s.Tune("126.825");
+        s.Say("Gatwick Director, G-ABCD request join");
+        s.Hear("pass your message");
+        s.Say("G-ABCD, Cessna 172, 12 miles east of Gatwick, 2000 feet, request join for landing");
+        s.Hear("cleared to enter the London Gatwick control zone VFR, make straight-in approach, runway 26L");
+        s.Click("Readback");
+        s.Fly(6, 80, 1500, 257);
+        s.Click("Aerodrome in Sight");
+        s.Hear("contact London Gatwick Tower 124.225");
+        s.Tune("124.225");
+        s.Click("Announce On Frequency");
+        s.Hear("straight-in approach, runway 26L, to land");
+        s.Hear("report final, runway 26L");
+        s.Fly(3, 77, 1000, 257);
+        s.Click("Report Final");
+        s.Hear("runway 26L, cleared to land");
+        Assert.True(f.hasLandingClearance);
+        s.Fly(1.5f, 77, 400, 257);
+        s.Run(() => f.blockedRunwayOnLanding);
+        s.Fly(0, 77, 202, 257);
+        s.Common.PlayerData.isOnGround = true;
+        Assert.True(s.Run(() => f.hasLanded));
+        s.Click("Report Clear of Runway");
+        s.Hear("contact ground 121.8");
+        s.Tune("121.800");
+        s.Say("Gatwick Ground, G-ABCD request taxi to parking");
+        s.Hear("ramp");
+        s.Say("any ramp is fine");
+        s.Hear("taxi");
+        Assert.True(f.hasTaxiInstructions);
+        Assert.True(s.Errors.Count == 0, string.Join("\n", s.Errors));
+    }
+
+    [Fact]
+    public void J19_UkBasicServiceEndsOnLeavingCoverage()
+    {
+        var s = new VfrScene("EGKK", (Frequency.ApproachDeparture, new[] { typeof(VFR_FlightServiceListener), typeof(VFR_ServiceCoverageMonitorListener) }));
+        var f = s.Player.AircraftStateFlags;
+        s.Fly(8, 150, 2000);
+        s.Tune("126.825");
+        s.Say("Gatwick Director, G-ABCD request basic service");
+        s.Hear("Gatwick Director");
+        s.Hear("pass your message");
+        s.Say("G-ABCD, Cessna 172, from Shoreham to Redhill, 8 miles south east of Gatwick, altitude 2000 feet, request basic service");
+        s.Hear("Basic Service, squawk");
+        Assert.True(f.flightServiceType == AircraftStateFlags.FlightServiceType.Basic);
+        s.Fly(40, 150, 2000);
+        s.Hear("squawk conspicuity");
+        Assert.True(s.Run(() => f.flightServiceType == AircraftStateFlags.FlightServiceType.None));
+        Assert.True(s.Errors.Count == 0, string.Join("\n", s.Errors));
+    }
+
+    [Fact]
+    public void J20_AirGroundRadioCircuitWithTouchAndGo()
+    {
+        var s = new VfrScene("EGXA", (Frequency.Radio, new[] { typeof(AerodromeServiceFlowListener) }));
+        var f = s.Player.AircraftStateFlags;
+        s.Tune("130.500");
+        s.Click("Request Taxi Information");
+        s.Click("Taxi: Circuits");
+        s.Hear("runway 27, surface wind 250 degrees, 8 knots, QNH 1013");
+        Assert.True(f.aerodromeServiceCircuits);
+        s.Click("Ready for Departure");
+        s.Hear("traffic, surface wind");
+        s.Click("Taking Off");
+        s.Fly(1, 270, 800);
+        s.Fly(1.5f, 0, 1300, 90);
+        s.Click("Report Downwind");
+        s.Hear("GABCD, roger");
+        s.Fly(1.5f, 90, 700, 270);
+        s.Click("Report Final (Touch and Go)");
+        s.Hear("surface wind");
+        s.Fly(0, 90, 300, 270);
+        s.Common.PlayerData.isOnGround = true;
+        s.Run(() => false, 100);
+        s.Fly(1, 270, 800);
+        Assert.True(s.Run(() => s.Actions.Any(a => a.actionName == "Report Downwind")));
+        Assert.Equal(AircraftStateFlags.AerodromeServiceStage.InCircuit, f.aerodromeServiceStage);
+        Assert.True(s.Errors.Count == 0, string.Join("\n", s.Errors));
+    }
+
+    // A square volume of the given half-width (nm) around a point, floor and ceiling in feet MSL.
+    static AirspaceVolume Volume(string name, AirspaceClass cls, int floor, int ceiling, double lat, double lon, double halfNm)
+    {
+        double dLat = halfNm / 60, dLon = halfNm / (60 * Math.Cos(lat * Math.PI / 180));
+        var corners = new[] { new WorldCoordinate(lat - dLat, lon - dLon), new WorldCoordinate(lat + dLat, lon - dLon),
+            new WorldCoordinate(lat + dLat, lon + dLon), new WorldCoordinate(lat - dLat, lon + dLon) };
+        return new AirspaceVolume(name, AirspaceCategory.Controlled, cls, false, floor, AltitudeDatum.Msl, ceiling, AltitudeDatum.Msl,
+            lon - dLon, lat - dLat, lon + dLon, lat + dLat, corners);
+    }
+
+    static Airport Field(string icao, string name, double lat, double lon, bool runway, params Frequency[] comms) => new Airport
+    {
+        icaoId = icao, name = name, latitude = lat, longitude = lon,
+        runways = runway ? new List<RunwayDetails> { new RunwayDetails { runwayIdentifier = "09", latitudeCenter = lat, longitudeCenter = lon, lengthFeet = 3000 } } : new List<RunwayDetails>(),
+        comms = comms.Select((f, i) => new CommDetails("12" + i + ".500") { frequency = f }).ToList(),
+    };
+
+    [Fact]
+    public void AirspaceClassificationOnATinyAirspaceSet()
+    {
+        var index = typeof(AirspaceData).GetField("volumeIndex", BindingFlags.Static | BindingFlags.NonPublic);
+        _ = AirspaceData.VolumeCount;
+        var worldIndex = index.GetValue(null);
+        index.SetValue(null, new AirspaceVolumeIndex(new[]
+        {
+            Volume("ALPHA CTR", AirspaceClass.D, 0, 2500, 50, 5, 5), Volume("ALPHA CTA", AirspaceClass.D, 1500, 3500, 50, 5, 10),
+            Volume("BRAVO CTR", AirspaceClass.D, 0, 2500, 50, 7, 5), Volume("WIDE TMA", AirspaceClass.A, 2000, 9000, 50, 7, 15),
+            Volume("LOW TMA", AirspaceClass.A, 2000, 9000, 52, 5, 5),
+            Volume("DELTAVILLE CLASS D", AirspaceClass.D, 0, 2500, 40, -100, 4), Volume("DELTAVILLE TRSA", AirspaceClass.C, 2500, 4500, 40, -100, 10),
+            Volume("METRO CLASS C AREA A", AirspaceClass.C, 0, 4000, 40, -98, 5), Volume("METRO CLASS C AREA B", AirspaceClass.C, 1200, 4000, 40, -97.85, 5),
+            Volume("CAPITAL CTR", AirspaceClass.D, 0, 2500, -35, 149, 5), Volume("CAPITAL CTA", AirspaceClass.C, 0, 8500, -35, 149, 3),
+        }));
+        try
+        {
+            (UkTowerFieldClass, string, int) Uk(Airport a) => (UkTowerFieldClassification.Classify(a, out string zone, out int alt), zone, alt);
+            // Own zone: radar unit, tower only, or a pocket in another name's controlled airspace.
+            Assert.Equal(UkTowerFieldClass.CtrOwner, Uk(Field("EGZA", "Alpha", 50, 5, true, Frequency.Tower, Frequency.Approach)).Item1);
+            Assert.Equal(UkTowerFieldClass.TowerField, Uk(Field("EGZJ", "Alpha", 50, 5, true, Frequency.Tower)).Item1);
+            Assert.Equal(UkTowerFieldClass.Contained, Uk(Field("EGZB", "Bravo", 50, 7, true, Frequency.Tower)).Item1);
+            // Inside a neighbour's zone, with or without a tower; beside it; under a low shelf; alone with an ATZ; nothing known.
+            Assert.Equal(UkTowerFieldClass.DelegatedFull, Uk(Field("EGZD", "Delta", 50.075, 5, true, Frequency.Tower)).Item1);
+            Assert.Equal(UkTowerFieldClass.Regional, Uk(Field("EGZE", "Echo", 50.075, 5, true, Frequency.Radio)).Item1);
+            Assert.Equal((UkTowerFieldClass.Delegated, "Alpha", 1000), Uk(Field("EGZF", "Foxtrot", 49.88, 5, true, Frequency.Radio)));
+            Assert.Equal((UkTowerFieldClass.Delegated, "Low", 1500), Uk(Field("EGZG", "Golf", 52, 5, true)));
+            Assert.Equal((UkTowerFieldClass.AtzOnly, "", 2000), Uk(Field("EGZH", "Hotel", 55, 5, true)));
+            Assert.Equal(UkTowerFieldClass.Standard, Uk(Field("EGZI", "India", 55, 8, false)).Item1);
+            Assert.True(UkTowerFieldClassification.IsNoRadarTower(Field("EGZJ", "Alpha", 50, 5, true, Frequency.Tower), null));
+
+            // US: a Delta surface area ringed by its own TRSA; a field under another's Charlie shelf; the complex's sectors.
+            UsAirspaceInfo delta = UsAirspaceClassification.Classify(Field("KDVL", "Deltaville Regional", 40, -100, true));
+            Assert.Equal((UsSurfaceClass.Delta, "DELTAVILLE TRSA", true), (delta.surfaceClass, delta.trsaName, delta.IsTrsaPrimary));
+            UsAirspaceInfo shelf = UsAirspaceClassification.Classify(Field("KSHF", "Shelby", 40, -97.85, true));
+            Assert.Equal((UsSurfaceClass.Uncontrolled, true, AirspaceClass.C, 1200), (shelf.surfaceClass, shelf.HasShelf, shelf.shelfClass, shelf.shelfBaseFeet));
+            Assert.Equal(2, UsAirspaceClassification.GetComplexVolumes("METRO CLASS C AREA B", AirspaceClass.C).Count);
+            Assert.Equal("Metro", UsAirspaceClassification.SpokenComplexName("METRO CLASS C AREA A"));
+            // AU: Charlie over Delta where both reach the ground.
+            Assert.Equal(AuSurfaceClass.Charlie, AuAirspaceClassification.Classify(Field("YCAP", "Capital", -35, 149, true)).surfaceClass);
+
+            // Proximity: inside with a lateral margin, distance to the edge, and the way out.
+            var zone = UsAirspaceClassification.GetComplexVolumes("ALPHA CTR", AirspaceClass.D);
+            var outside = new WorldCoordinate(50 + 5.5 / 60, 5);
+            Assert.True(AirspaceProximity.TryIsInsideVolumes(zone, outside, 1000, 1f, 0, out bool inside) && inside);
+            Assert.True(AirspaceProximity.TryIsInsideVolumes(zone, outside, 1000, 0f, 0, out inside) && !inside);
+            Assert.True(AirspaceProximity.TryGetDistanceToVolumesNm(zone, outside, int.MaxValue, out float nm) && Math.Abs(nm - 0.5f) < 0.1f);
+            Assert.True(AirspaceProximity.TryGetExitVectorFromVolumes(zone, new WorldCoordinate(50, 5 + 4.0 / 60 / Math.Cos(50 * Math.PI / 180)), 1000,
+                out float bearing, out float exitNm, out int shelfFloor));
+            Assert.True(Math.Abs(bearing - 90) < 5 && Math.Abs(exitNm - 1) < 0.1f && shelfFloor == 0);
+        }
+        finally { index.SetValue(null, worldIndex); }
+    }
+
+    [Fact]
+    public void CircuitLegsAndSequencing()
+    {
+        var s = new VfrScene("EGKK");
+        var circuit = s.Airport.airportInstance.CircuitManager;
+        var traffic = s.Traffic();
+        CircuitLeg Leg(Aircraft a) => circuit.GetCircuitLeg(a, "26L");
+        // Left-hand circuits on 26L: downwind lies south of the runway, flown eastbound.
+        s.Fly(1, 168, 1200, 78);
+        Assert.Equal(CircuitLeg.Downwind, Leg(s.Player));
+        s.Fly(1, 168, 1200, 168);
+        Assert.Equal(CircuitLeg.None, Leg(s.Player));
+        s.Fly(1, 168, 3000, 78);
+        Assert.Equal(CircuitLeg.None, Leg(s.Player));
+        s.Fly(1, 168, 1200, 78);
+        s.Place(traffic, 3, 78, 800, 258);
+        Assert.Equal(CircuitLeg.Final, Leg(traffic));
+        circuit.RegisterCircuitAircraft(s.Player, "26L");
+        circuit.RegisterCircuitAircraft(traffic, "26L");
+        Assert.Equal((2, traffic), (circuit.GetQueuePosition(s.Player, "26L"), circuit.GetTrafficAhead(s.Player, "26L")));
+        s.Place(traffic, 2, 258, 800, 258);
+        circuit.RegisterCircuitAircraft(traffic, "26L");
+        Assert.Equal((CircuitLeg.Upwind, 1, null), (Leg(traffic), circuit.GetQueuePosition(s.Player, "26L"), circuit.GetTrafficAhead(s.Player, "26L")));
+    }
+}
+
+// The scene a VFR flow needs: shared assets, the player aircraft, a frequency manager whose controller prefabs carry the listeners,
+// the airport loaded through the program's own loader, and a radio that plays each transmission for a frame.
+sealed class VfrScene
+{
+    static readonly HashSet<string> perField = new HashSet<string> { "BoolValue", "IntValue", "FloatValue", "StringValue", "VoidEvent",
+        "StringEvent", "BoolEvent", "IntEvent", "FloatEvent", "AudioSFXEvent", "VoiceQualityValue", "ModelPriorityValue", "TransmissionValue", "CommDetailsValue" };
+    readonly Dictionary<string, ScriptableObject> assets = new Dictionary<string, ScriptableObject>();
+    public readonly List<string> Errors = new List<string>();
+    public readonly CommonData Common;
+    public readonly PlayerAircraft Player;
+    public readonly Airport Airport;
+    public readonly VfrRadio Radio;
+
+    public VfrScene(string icao, params (Frequency frequency, Type[] listeners)[] controllers)
+    {
+        TestScene.Clear();
+        Application.logMessageReceived += (c, st, t) => { if (t == LogType.Exception) Errors.Add(c + st); };
+        Common = Asset<CommonData>(null);
+        Common.AutoRespond.SetValue(true);
+        Common.ApplicationReady.SetValue(true);
+        Common.OnControllerVoiceRequest.OnEvent += (a, c, i) => Asset<ControllerVoices.ControllerCharacter>(null);
+        Field<List<RalroFen.LLMControllerPersonalityPromptPool.LLMPersonalityPrompt>>(Common.LLMControllerPersonalityPromptPool, "personalityPrompts")
+            .Add(new RalroFen.LLMControllerPersonalityPromptPool.LLMPersonalityPrompt());
+        Common.AutoRespondCharacterSet.AutoRespondCharacters.Add(new ControllerVoices.AutoRespondCharacterSet.AutoRespondCharacter { character = Common.ApplicationCharacter });
+
+        foreach (var w in "Alpha Bravo Charlie Delta Echo Foxtrot Golf Hotel India Juliett Kilo Lima Mike November Oscar Papa Quebec Romeo Sierra Tango Uniform Victor Whiskey X-ray Yankee Zulu".Split(' '))
+            Common.PhoneticAlphabet.Alphabet[w.Substring(0, 1)] = w;
+        Component<ServerCommunicator>();
+        var instance = PlayerLoop.CreatePrefab("AirportInstance", typeof(AirportInstance), typeof(Pathing.AirportPathing), typeof(Pathing.TaxiPathCalculator),
+            typeof(AirportAtisController), typeof(AirportGateController), typeof(TaxiReservationSystem), typeof(AirportRunwayController),
+            typeof(AirportTaxiManager), typeof(CircuitManager), typeof(IntersectionManager));
+        foreach (var c in instance.GetComponents<Component>()) Fill(c, instance);
+        var loader = Component<AirportLoader>(inactive: true);
+        typeof(AirportLoader).GetField("airportInstancePrefab", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(loader, instance.GetComponent<AirportInstance>());
+        loader.gameObject.SetActive(true);
+        string metar = icao + " 131220Z 25008KT 9999 FEW030 12/06 Q1013", file = Path.Combine(AppContext.BaseDirectory, "../../../data/vfr-field.json");
+        if (icao != "EGKK")
+        {
+            // A small field near the player, loaded as the loader loads a traffic airport (a US one by its FAA id) before readying its VFR data.
+            Airport = new AirportDataExtractorSim().ExtractTrafficAirportDataFromFile(icao, icao[0] == 'K' ? icao.Substring(1) : "", file);
+            Airport.metar = metar;
+            Airport.DefineRunwaysFromMetar(Common);
+            Airport.SetExtraRunwayDetails(Common);
+            Airport.DefineRunwaysById();
+            Common.AirportData.AddAirport(Airport);
+        }
+        else
+        {
+            loader.LoadAirport(icao, true);
+            TestScene.RunUntil(() => Common.AirportData.ReturnAirportByIcao(icao)?.PathTreeReady == true, 2000);
+            Airport = Common.AirportData.ReturnAirportByIcao(icao);
+            Airport.metar = metar;
+        }
+        loader.EnsureVfrDataReady(Airport);
+
+        var pd = Common.PlayerData;
+        pd.playerLatitude = Airport.latitude;
+        pd.playerLongitude = Airport.longitude;
+        pd.altitude = pd.pressureAltitude = pd.trueAltitude = Airport.elevationFeet;
+        pd.isOnGround = true;
+        pd.comm1On = pd.comm1Receive = true;
+        pd.comm1Vol = 1;
+        Player = Component<PlayerAircraft>();
+        Player.FlightPlan.planDepartureIcao = Player.FlightPlan.planDestinationIcao = icao;
+        Player.FlightPlan.planDepartRunway = Player.FlightPlan.planDestRunway = Airport.runways.First(r => r.isActiveDeparture).runwayIdentifier;
+        ProcedureDataExtractor.GenerateSidBasedOnFlightPlan(Player.FlightPlan, Common, Player.AircraftPerformanceData);
+        ProcedureDataExtractor.GenerateStarBasedOnFlightPlan(Player.FlightPlan, Common, true);
+        Player.AircraftData.SetCallsign("GABCD", Common);
+        Player.AircraftData.SetRegion(Airport.region, Common);
+        Player.AircraftStateFlags.isVfr = Player.AircraftStateFlags.hasFlightPlan = true;
+        Component<PlayerActionController>();
+        Radio = Component<VfrRadio>();
+
+        var fm = Component<FrequencyManager>(inactive: true);
+        foreach (var (frequency, listeners) in controllers)
+        {
+            var prefab = PlayerLoop.CreatePrefab(frequency + "Controller", typeof(ControllerAICommunicator), typeof(ControllerAI));
+            var ai = prefab.GetComponent<ControllerAI>();
+            Fill(ai, prefab);
+            Fill(prefab.GetComponent<ControllerAICommunicator>(), prefab);
+            foreach (var t in listeners) Field<List<AITaskBase>>(ai, "aiTasks").Add((AITaskBase)ScriptableObject.CreateInstance(t));
+            Field<List<FrequencyManager.ControllerFrequency>>(fm, "controllerAIs").Add(new FrequencyManager.ControllerFrequency(frequency, ai));
+        }
+        fm.gameObject.SetActive(true);
+        TestScene.Frames(150); // the airport's periodic work (circuit geometry) settles
+    }
+
+    public List<PlayerAction> Actions => Common.ActionStack.RequestActions.ToList();
+    public ControllerAI Controller => Player.TunedControllerAI;
+
+    public void Tune(string frequency) { Common.PlayerData.SetComm1(frequency); TestScene.Frames(2); }
+
+    // The pilot clicks an action of the menu or of the controller's pending exchange.
+    public void Click(string name)
+    {
+        Radio.Lines.Clear();
+        PlayerAction Find() => Common.ActionStack.ResponseActions.Concat(Common.ActionStack.RequestActions).FirstOrDefault(a => a.actionName == name);
+        TestScene.RunUntil(() => Find() != null);
+        Asset<PlayerActionEvent>(null).Invoke(Find() ?? throw new Exception("no action " + name));
+        TestScene.Frames(2);
+    }
+
+    // The pilot speaks: the transcription goes to the action controller as the speech engine posts it.
+    public void Say(string text)
+    {
+        Radio.Lines.Clear();
+        Common.SpeechTranscription.PostTranscription(text, text.Split(' ').ToList(), false);
+        TestScene.Frames(2);
+    }
+
+    public static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+
+    // The simulator moves the player: distance (nm) and bearing from the field, altitude (ft), airborne.
+    public void Fly(float nm, float bearing, float altitude, float heading = -1)
+    {
+        var c = TransformUtilities.WorldCoordProjectionByBearingMeters(Airport.WorldCoord, bearing, nm * 1852f);
+        var pd = Common.PlayerData;
+        Radio.Lines.Clear();
+        (pd.playerLatitude, pd.playerLongitude, pd.trueHeading, pd.isOnGround) = (c.latitude, c.longitude, heading < 0 ? bearing : heading, false);
+        pd.altitude = pd.pressureAltitude = pd.trueAltitude = altitude;
+    }
+
+    // A traffic aircraft in the scene, and the traffic system's placing of it relative to the player.
+    public Aircraft Traffic() => Component<Aircraft>();
+
+    public void Place(Aircraft a, float nm, float bearing, float altitude, float heading)
+    {
+        a.transform.position = TransformUtilities.TransformCoord(TransformUtilities.WorldCoordProjectionByBearingMeters(Airport.WorldCoord, bearing, nm * 1852f), Common.PlayerData);
+        a.AircraftData.SetAltitude(altitude);
+        a.AircraftData.SetHeadingTrue(heading);
+    }
+
+    public bool Run(Func<bool> until, int frames = 3000) => TestScene.RunUntil(until, frames);
+
+    // Waits for a transmission since the pilot's last call or move that holds the text.
+    public void Hear(string text)
+    {
+        if (!Run(() => Radio.Lines.Any(l => l.Contains(text)))) throw new Exception($"not heard '{text}' after:\n" + string.Join("\n", Radio.History));
+        TestScene.Frames(10); // the transmission ends before the pilot answers
+
+    }
+
+    T Component<T>(bool inactive = false) where T : Component
+    {
+        var go = new GameObject(typeof(T).Name);
+        go.SetActive(false);
+        var c = go.AddComponent<T>();
+        Fill(c, go);
+        if (!inactive) go.SetActive(true);
+        return c;
+    }
+
+    T Asset<T>(string field) where T : ScriptableObject => (T)Asset(typeof(T), field);
+
+    ScriptableObject Asset(Type t, string field)
+    {
+        string key = perField.Contains(t.Name) ? t.Name + ":" + field.Trim('<', '_').Split('>')[0].ToLowerInvariant() : t.FullName;
+        if (!assets.TryGetValue(key, out var a))
+        {
+            assets[key] = a = ScriptableObject.CreateInstance(t);
+            Fill(a, null);
+        }
+        return a;
+    }
+
+    // Fills the serialized references the scene would: assets by type, and components of this object.
+    void Fill(object o, GameObject owner, int depth = 0)
+    {
+        for (var t = o.GetType(); t != null && t.Assembly != typeof(UnityEngine.Object).Assembly; t = t.BaseType)
+            foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            {
+                if (!(f.IsPublic && !f.IsNotSerialized || f.IsDefined(typeof(SerializeField)))) continue;
+                var (v, ft) = (f.GetValue(o), f.FieldType);
+                if (v == null && typeof(ScriptableObject).IsAssignableFrom(ft) && !ft.IsAbstract) f.SetValue(o, Asset(ft, f.Name));
+                else if (v == null && owner != null && typeof(Component).IsAssignableFrom(ft)) f.SetValue(o, owner.GetComponent(ft) ?? UnityEngine.Object.FindObjectOfType(ft));
+                // Unity's serializer makes every serializable plain class field.
+                else if (depth < 4 && ft.IsSerializable && ft.IsClass && !ft.IsAbstract && !typeof(UnityEngine.Object).IsAssignableFrom(ft)
+                    && ft.Assembly != typeof(object).Assembly && (v != null || ft.GetConstructor(Type.EmptyTypes) != null))
+                {
+                    if (v == null) f.SetValue(o, v = Activator.CreateInstance(ft));
+                    Fill(v, null, depth + 1);
+                }
+            }
+    }
+}
+
+// The speech engine's part: each transmission is logged and plays for one frame.
+sealed class VfrRadio : MonoBehaviour
+{
+    [SerializeField] CommonData commonData;
+    public readonly List<string> Lines = new List<string>(), History = new List<string>();
+    readonly Queue<Speech.SpeechInputState> next = new Queue<Speech.SpeechInputState>();
+
+    void OnEnable() => commonData.OnGenerateSpeechRequest.OnEvent += r =>
+    {
+        Lines.Add(r.transmissionType + ": " + r.textSpeakPhrase.text);
+        History.Add(Lines[^1]);
+        bool atc = r.transmissionType != SpeechEngine.SpeechTransmission.TransmissionType.Player;
+        next.Enqueue(atc ? Speech.SpeechInputState.NonPlayerSpeaking : Speech.SpeechInputState.PlayerAutoRespond);
+        next.Enqueue(atc ? Speech.SpeechInputState.None : Speech.SpeechInputState.RequestSubmitted);
+        if (!atc) next.Enqueue(Speech.SpeechInputState.None);
+    };
+
+    void Update() { if (next.Count > 0) commonData.SpeechState.SetValue(next.Dequeue()); }
+}

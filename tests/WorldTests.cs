@@ -1,0 +1,435 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+// J7, J8, J9, J25, J26, J29: airports, flight plans, METAR/ATIS, taxi routing, vectoring, airspace.
+public class WorldTests
+{
+    // ---- the scene's part: objects made inactive, their serialized references filled, then woken ----
+    static readonly Dictionary<string, ScriptableObject> assets = new Dictionary<string, ScriptableObject>();
+
+    // The program's data as it ships (stubs/Services/appdata/Data), copied to a temp folder the program may write in, with the world
+    // DB built from its SQL text as the services' stand-in builds it.
+    static WorldTests()
+    {
+        string temp = Path.Combine(Path.GetTempPath(), "world-tests-" + Environment.ProcessId);
+        if (Environment.GetEnvironmentVariable("UNITY_DATA_PATH") == null) Environment.SetEnvironmentVariable("UNITY_DATA_PATH", temp + "/Data");
+        if (Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH") == null) Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", temp + "/Persistent");
+        string shipped = Repo("stubs/Services/appdata/Data");
+        foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(Constants.assetsPath, Path.GetRelativePath(shipped, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            if (!File.Exists(target)) File.Copy(file, target);
+        }
+        Directory.CreateDirectory(Constants.terrainDonwloadPath);   // as the program's start makes it for the bridge's downloads
+        if (!File.Exists(Constants.databaseFile)) Services.WorldDb.Build(Path.ChangeExtension(Constants.databaseFile, ".sql"), Constants.databaseFile);
+    }
+
+    static string Repo(string path, [CallerFilePath] string src = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(src), "..", path));
+
+    static void NewScene()
+    {
+        TestScene.Clear();
+        assets.Clear();
+        var alphabet = Asset<PhoneticAlphabet>();
+        foreach (var w in "Alfa Bravo Charlie Delta Echo Foxtrot Golf Hotel India Juliett Kilo Lima Mike November Oscar Papa Quebec Romeo Sierra Tango Uniform Victor Whiskey Xray Yankee Zulu".Split(' '))
+            alphabet.Alphabet.Add(w.Substring(0, 1), w);
+    }
+
+    static T Asset<T>(string field = "") where T : ScriptableObject => (T)Asset(typeof(T), field);
+
+    static ScriptableObject Asset(Type t, string field)
+    {
+        string key = t.Name.EndsWith("Value") || t.Name.EndsWith("Event") ? t.Name + ":" + field.Trim('<').Split('>')[0].TrimStart('_').ToLowerInvariant() : t.Name;
+        if (assets.TryGetValue(key, out var so)) return so;
+        assets[key] = so = ScriptableObject.CreateInstance(t);
+        Fill(so, null);
+        return so;
+    }
+
+    static void Fill(object o, GameObject owner)
+    {
+        for (Type t = o.GetType(); t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != null; t = t.BaseType)
+            foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            {
+                if (!(f.IsPublic || f.IsDefined(typeof(SerializeField))) || (f.GetValue(o) is Object v && v)) continue;
+                Type ft = f.FieldType;
+                if (typeof(ScriptableObject).IsAssignableFrom(ft) && !ft.IsAbstract) f.SetValue(o, Asset(ft, f.Name));
+                else if (f.Name.Contains("refab") && ft == typeof(GameObject)) f.SetValue(o, PlayerLoop.CreatePrefab(f.Name));
+                else if (!(typeof(Component).IsAssignableFrom(ft) || ft == typeof(GameObject)) || owner == null) continue;
+                else if (f.Name.Contains("refab")) f.SetValue(o, Prefab(ft));
+                else if (ft == typeof(GameObject) || typeof(Transform).IsAssignableFrom(ft) || ft.Namespace == "TMPro" || ft.Namespace == "UnityEngine.UI")
+                {
+                    // a UI part: its own child object, named after the field
+                    var child = new GameObject(f.Name, typeof(RectTransform));
+                    child.transform.SetParent(owner.transform, false);
+                    f.SetValue(o, ft == typeof(GameObject) ? child : child.GetComponent(ft) ?? child.AddComponent(ft));
+                }
+                else f.SetValue(o, owner.GetComponent(ft) ?? owner.AddComponent(ft));
+            }
+    }
+
+    static T Make<T>() where T : Component
+    {
+        var go = new GameObject(typeof(T).Name);
+        go.SetActive(false);
+        T c = go.AddComponent<T>();
+        FillAll(go);
+        go.SetActive(true);
+        return c;
+    }
+
+    // Frames until the condition holds, letting real time pass for replies from other threads.
+    static bool Wait(Func<bool> condition)
+    {
+        for (int i = 0; i < 200 && !TestScene.RunUntil(condition, 10); i++) System.Threading.Thread.Sleep(10);
+        return condition();
+    }
+
+    // A prefab as the project holds it: its script and the components it names on one object, filled, outside the scene.
+    static T Prefab<T>() where T : MonoBehaviour => (T)Prefab(typeof(T));
+
+    static Component Prefab(Type t)
+    {
+        GameObject prefab = PlayerLoop.CreatePrefab(t.Name, t);
+        FillAll(prefab);
+        return prefab.GetComponent(t);
+    }
+
+    // Every script on the object, with those they add to it.
+    static void FillAll(GameObject go)
+    {
+        for (int i = 0; i < go.GetComponents<MonoBehaviour>().Length; i++) Fill(go.GetComponents<MonoBehaviour>()[i], go);
+    }
+
+    // The player's aircraft as ObjectLoader makes it, where the simulator reports it.
+    static PlayerAircraft Player(WorldCoordinate at, float altitudeFeet, float headingTrue, bool vfr)
+    {
+        PlayerAircraft player = Object.Instantiate(Prefab<PlayerAircraft>());
+        TestScene.Frames(1);
+        PlayerData data = Asset<PlayerData>();
+        data.SetPlayerWorldCoord(at);
+        data.altitude = data.pressureAltitude = altitudeFeet;
+        data.trueHeading = data.magneticHeading = headingTrue;
+        data.airspeedKnots = data.groundVelocity = 180;
+        player.AircraftStateFlags.isVfr = vfr;
+        return player;
+    }
+
+    /// <summary>The scene's airport loader, with the bridge's communicator beside it (not connected).</summary>
+    static void AirportLoader()
+    {
+        Make<ServerCommunicator>();
+        Make<AirportLoader>();
+    }
+
+    /// <summary>Loads EGKK from the program-shaped airport JSON the way a player flight loads it.</summary>
+    static Airport LoadEgkk()
+    {
+        AirportLoader();
+        Asset<LoadAirportEvent>("onLoadAirport").Invoke("EGKK", true, "");
+        Airport airport = null;
+        Assert.True(TestScene.RunUntil(() => (airport = Asset<AirportData>().ReturnAirportByIcao("EGKK")) != null && airport.PathTreeReady));
+        return airport;
+    }
+
+    [Fact]
+    public void J7_LoadAirport_FromJson_SyncsControllers()
+    {
+        NewScene();
+        Airport airport = LoadEgkk();
+        Assert.Equal("EGKK", airport.airportInstance.name);
+        Assert.Single(airport.airportInstance.Pathing.RunwayPaths);
+        Assert.Equal(new[] { "08R", "26L" }, airport.runwaysById.Keys.OrderBy(k => k));
+        Assert.True(airport.hasAtisFrequency && airport.hasTowerFrequency);
+        Assert.NotNull(airport.atisInformationLetter);
+        Assert.All(airport.gates, g => Assert.Same(airport.airportInstance, g.airportInstance));
+
+        // loading it again (a new flight plan from the same field) keeps the built airport
+        Asset<LoadAirportEvent>("onLoadAirport").Invoke("EGKK", true, "");
+        TestScene.Frames(5);
+        Assert.Same(airport, Asset<AirportData>().ReturnAirportByIcao("EGKK"));
+        Assert.False(Object.FindObjectOfType<AirportLoader>().IsLoadInFlight("EGKK"));
+    }
+
+    /// <summary>
+    /// The services' stand-in for a test: answers http requests by path (the gateway and redirected hosts point here while it
+    /// lives) and holds websockets open (the bridge's port is written to its config the way the program writes it).
+    /// </summary>
+    sealed class Serve : IDisposable
+    {
+        readonly System.Net.HttpListener http = new System.Net.HttpListener();
+
+        public Serve(Func<string, string> answer)
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            http.Prefixes.Add($"http://127.0.0.1:{port}/");
+            http.Start();
+            Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", $"http://127.0.0.1:{port}/");
+            Environment.SetEnvironmentVariable("UNITY_WEBREQUEST_REDIRECT", $"http://127.0.0.1:{port}");
+            KeyBindingMapper.UpdatePortInConfigFile(port);
+            System.Threading.Tasks.Task.Run(async () =>
+            {
+                while (http.IsListening)
+                {
+                    var ctx = await http.GetContextAsync();
+                    if (ctx.Request.IsWebSocketRequest)
+                    {
+                        _ = (await ctx.AcceptWebSocketAsync(null)).WebSocket.ReceiveAsync(new byte[4096], default);
+                        continue;
+                    }
+                    string text = answer(ctx.Request.Url.PathAndQuery);
+                    ctx.Response.StatusCode = text == null ? 404 : 200;
+                    ctx.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(text ?? ""));
+                    ctx.Response.Close();
+                }
+            });
+        }
+
+        public void Dispose()
+        {
+            http.Close();
+            Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", null);
+            Environment.SetEnvironmentVariable("UNITY_WEBREQUEST_REDIRECT", null);
+        }
+    }
+
+    [Fact]
+    public void J9_NewMetar_AdvancesAtisLetter_AndRunways()
+    {
+        NewScene();
+        string metar = "EGKK 121250Z 24012KT 9999 FEW035 14/07 Q1016";
+        using var service = new Serve(path => metar == null ? null : metar + "\n");
+        Make<MetarDownloader>();
+        Airport airport = LoadEgkk();
+        AirportAtisController atis = airport.airportInstance.AtisController;
+        int index = airport.atisInformationIndex;
+        atis.CreateNewAtis(airport);
+        Assert.True(Wait(() => airport.airportInstance.NewAtisReady));
+        Assert.Equal((metar, (index + 1) % 26), (airport.metar, airport.atisInformationIndex));
+        Assert.True(airport.runwaysById["26L"].isActiveArrival && !airport.runwaysById["08R"].isActiveArrival);
+        Assert.StartsWith("EGKK ATIS " + airport.atisInformationLetter, airport.atis.text);
+        Assert.Contains("Q1016 RWY 26 LEFT IN USE", airport.atis.text);
+
+        // the letter wraps after Zulu; the wind now favours 08R
+        airport.atisInformationIndex = 25;
+        metar = "EGKK 121320Z 07015KT 9999 FEW035 14/07 Q1012";
+        atis.CreateNewAtis(airport);
+        Assert.True(Wait(() => airport.atis.text.Contains("Q1012")));
+        Assert.Equal("A", airport.atisInformationLetter);
+        Assert.True(airport.runwaysById["08R"].isActiveArrival);
+
+        // a failed download keeps the report and the letter
+        metar = null;
+        atis.CreateNewAtis(airport);
+        TestScene.Frames(5);
+        Assert.True(Wait(() => !airport.metarUpdating));
+        TestScene.Frames(2);
+        Assert.Equal(("EGKK 121320Z 07015KT 9999 FEW035 14/07 Q1012", "A"), (airport.metar, airport.atisInformationLetter));
+    }
+
+    [Fact]
+    public void J8_DownloadFlightPlan_BuildsRouteAndApproach()
+    {
+        NewScene();
+        using var service = new Serve(path => path.StartsWith("/metar") ? File.ReadAllText(Repo("stubs/Services/data/metars.txt"))
+            : path.StartsWith("/api/xml.fetcher.php") ? File.ReadAllText(Repo("stubs/Services/data/flightplans/default.json")) : null);
+        Make<MetarDownloader>();
+        Make<FlightPlanningUtilities>();
+        AirportLoader();
+        Singleton<ServerCommunicator>.main.ConnectToSimConnectWS();
+        Assert.True(Wait(() => Singleton<ServerCommunicator>.main.IsConnected));
+        Make<ObjectLoader>();
+        Asset<VoidEvent>("onLoadObjects").Invoke();
+        Asset<CommonData>().SimbriefId.SetValue("1");
+        Asset<VoidEvent>("onLoadSimbriefDownloader").Invoke();
+        Assert.True(Wait(() => Asset<BoolValue>("isFlightplanDownloaded").Value));
+        FlightPlan plan = Asset<PlayerData>().playerAircraft.FlightPlan;
+        Assert.Equal(("EGKK", "EGJJ", "26L", "26"), (plan.planDepartureIcao, plan.planDestinationIcao, plan.planDepartRunway, plan.planDestRunway));
+        Assert.Contains(plan.route.Waypoints, w => w.nameId == "SAM");
+        Assert.Equal(new[] { "CF26", "FF26", "RW26" }, plan.assignedApproach.Waypoints.Skip(1).Select(w => w.nameId));
+        Assert.NotEmpty(plan.goAround.Waypoints);
+    }
+
+    [Fact]
+    public void J25_TaxiRoute_AndTaxiMap()
+    {
+        NewScene();
+        Airport airport = LoadEgkk();
+        var pathing = airport.airportInstance.Pathing;
+        Vector3 gate = airport.gates.First(g => g.gateNumber == 2).Position;
+        Vector3 runway = pathing.ReturnRunwayPathById("26L").ReturnClosestTaxiPointWithinExtendedRunwayToOrigin("26L", gate);
+        TaxiReadback readback = pathing.PathCalculator.ReturnTaxiReadback(gate, runway, "26L", new List<string>(),
+            Pathing.TaxiDirection.Outgoing, Vector3.zero, false);
+        Assert.True(readback.taxiPointPath.Last().IsRunwayHoldShort);
+        Assert.True(Vector3.Distance(gate, readback.taxiPointPath[0].Position) < 10f);
+        Assert.Equal(new[] { "A", "B" }, readback.taxiIcao);
+
+        // the taxi map panel, opened at the player's airport, labels the taxiways, gates and the airport
+        FlightPlan plan = Player(airport.WorldCoord, airport.elevationFeet, 0, false).FlightPlan;
+        (plan.planDepartureIcao, plan.planDestinationIcao) = ("EGKK", "EGJJ");
+        var map = Make<UI.TaxiMap.TaxiMapPanel>();
+        TestScene.Frames(1);
+        map.TogglePanelState();
+        string[] labels = map.GetComponentsInChildren<UI.TaxiMap.TaxiMapIcao>().Select(l => l.TextValue).ToArray();
+        Assert.True(Asset<BoolValue>("isTaxiMapActive").Value);
+        Assert.Contains("A", labels);
+        Assert.Contains("B", labels);
+        Assert.Contains("EGKK", labels);
+        Assert.Equal(4, labels.Count(l => l.Contains("<br>")));
+
+        // taxi arrows along the read-back route, placed in the simulator
+        Singleton<ServerCommunicator>.main.ConnectToSimconnectDLL();
+        var arrows = Make<PlayerTaxiArrowController>();
+        Asset<CommonData>().PlayerData.playerAircraft.SetTaxiReadback(readback, true);
+        arrows.Toggle();
+        var placed = ((System.Collections.IList)typeof(PlayerTaxiArrowController).GetField("arrows", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(arrows)).Cast<object>();
+        Assert.True(Wait(() => placed.Count() > 5 && placed.All(m => (int)m.GetType().GetField("simId").GetValue(m) > 0)));
+        arrows.Toggle();
+        Assert.Empty(placed);
+    }
+
+    [Fact]
+    public void J29_Airspace_Sector_Fis_NearestVor_AroundGatwick()
+    {
+        NewScene();
+        AirspaceData.Initialize(true);   // as the flight's start does with the build's en-route sector setting
+        var gatwick = new WorldCoordinate(51.148056, -0.190278);
+        Assert.Equal(AirspaceClass.D, AirspaceData.GetControllingClass(gatwick, 1500));
+        Assert.Equal(AirspaceClass.A, AirspaceData.GetControllingClass(gatwick, 3000));
+        Assert.Contains(AirspaceData.GetAirspacesAt(gatwick, 1500), v => v.Name == "GATWICK CTR");
+        Assert.True(AirspaceData.IsInDanger(new WorldCoordinate(50.65, -0.8), 1000) && !AirspaceData.IsInDanger(new WorldCoordinate(50.65, -0.8), 3000));
+        Assert.Equal("EGTT", AirspaceData.GetCpdlcLogonCodeAt(gatwick));
+        Assert.Equal("S29", AirspaceData.GetControllingSectorAt(gatwick, 10000).SectorId);
+        Assert.True(NearestVorResolver.TryGetNearest(gatwick, 50, out string vor, out _, out float nm));
+        Assert.Equal(("Ockham", 13), (vor, (int)nm));
+
+        var farnborough = new FisUnit { displayName = "Farnborough", frequency = "125.250", latitude = 51.2758, longitude = -0.7763, coverageRadiusNm = 25, verticalLimitFt = 5000 };
+        var newquay = new FisUnit { displayName = "Newquay", frequency = "133.400", latitude = 50.4406, longitude = -4.9954, coverageRadiusNm = 40 };
+        Asset<FisUnitData>().FisUnits.AddRange(new[] { farnborough, newquay });
+        Player(gatwick, 2000, 0, true);
+        Make<FisRangeManager>();
+        TestScene.Frames(2);
+        Assert.Equal(new[] { farnborough }, Asset<FisUnitData>().InRangeUnits);
+        Assert.True(Asset<FisUnitData>().TryGetTunableUnitByFrequency("133.400", out _) && !Asset<FisUnitData>().TryGetInRangeUnitByFrequency("133.400", out _));
+        Asset<PlayerData>().altitude = 6000;
+        TestScene.Frames(300);
+        Assert.Empty(Asset<FisUnitData>().InRangeUnits);
+    }
+
+    /// <summary>
+    /// Terrain as the bridge downloads it: the 30-arc-second tile b10g (90°W-0°, 90°N-50°N, int16 metres), sea level but for a block
+    /// of high ground. The reader is told to look again, as after a download.
+    /// </summary>
+    static void TerrainTile(double lat0, double lat1, double lon0, double lon1, short metres)
+    {
+        string file = Path.Combine(Constants.terrainDataPath, "b10g");
+        using (var f = new FileStream(file, FileMode.Create))
+        {
+            f.SetLength(4800L * 10800 * 2);
+            for (int row = (int)((90 - lat1) * 120); row < (90 - lat0) * 120; row++)
+            {
+                f.Position = ((long)row * 10800 + (int)((lon0 + 90) * 120)) * 2;
+                for (int col = (int)((lon0 + 90) * 120); col < (lon1 + 90) * 120; col++) f.Write(BitConverter.GetBytes(metres));
+            }
+        }
+        TerrainWrapper.Reader.OpenFiles();
+    }
+
+    [Fact]
+    public void J26_Vectors_TurnAwayFromTerrain()
+    {
+        NewScene();
+        TerrainTile(51.9, 52.1, -1.85, -1.75, 1500);
+        try
+        {
+            var at = new WorldCoordinate(52.04, -2.0);
+            PlayerAircraft player = Player(at, 3000, 45, false);
+            player.FlightPlan.planDestinationIcao = "EGJJ";
+            player.WaypointPath.PopulatePath(new List<Waypoint> { Fix("V0", 52.0, -2.0), Fix("FIXAA", 52.0, -1.0) }, true);
+            TestScene.Frames(2);
+            var vectors = player.AircraftStateFlags.currentVectorInstruction;
+            vectors.OnTick(player.AircraftStateFlags.lastVectorInstruction);
+            Assert.True(vectors.HasVectorInstruction);
+            Assert.Contains("terrain", vectors.LastIssueReason);
+            Assert.True(VectorInstructions.TerrainValidator.ValidateHeading(at, vectors.VectorHeading, 3000, 10).isSafe);
+            Assert.False(VectorInstructions.TerrainValidator.ValidateHeading(at, 95, 3000, 10).isSafe);
+        }
+        finally
+        {
+            File.Delete(Path.Combine(Constants.terrainDataPath, "b10g"));
+            TerrainWrapper.Reader.OpenFiles();
+        }
+    }
+
+    static Waypoint Fix(string name, double lat, double lon)
+    {
+        var fix = new Waypoint(new WorldPosition(new WorldCoordinate(lat, lon), Asset<PlayerData>()), false);
+        fix.SetName(name, name, Asset<CommonData>());
+        return fix;
+    }
+
+    [Fact]
+    public void DirectToFix_HeadingAndTurnSide()
+    {
+        NewScene();
+        PlayerAircraft player = Player(new WorldCoordinate(52.0, -2.0), 3000, 45, false);
+        player.WaypointPath.PopulatePath(new List<Waypoint> { Fix("EAST", 52.0, -1.0) }, true);
+        TestScene.Frames(2);
+        var vectors = player.AircraftStateFlags.customVectorInstruction;
+        vectors.CalculateCustomVectorInstruction(player.WaypointPath.CurrentWaypoint, Waypoint.invalidWaypoint);
+        Assert.Equal((90, PositionUtilities.LeftRight.Right), (vectors.VectorHeading, vectors.VectorLR));
+        Asset<PlayerData>().trueHeading = 150;
+        Asset<PlayerData>().magneticHeading = 140;   // variation 10° east: headings are spoken magnetic
+        player.WaypointPath.PopulatePath(new List<Waypoint> { Fix("NORTH", 52.5, -2.0) }, true);
+        vectors.CalculateCustomVectorInstruction(player.WaypointPath.CurrentWaypoint, Waypoint.invalidWaypoint);
+        Assert.Equal((350, PositionUtilities.LeftRight.Left), (vectors.VectorHeading, vectors.VectorLR));
+    }
+
+    [Fact]
+    public void DynamicAirports_FarOnesEvicted_UnlessTuned()
+    {
+        NewScene();
+        AirportData airports = Asset<AirportData>();
+        foreach (var (icao, lat, lon, freq) in new[] { ("EGJJ", 49.2079, -2.1955, "119.455"), ("EGJB", 49.4350, -2.6020, "119.855"), ("EGLL", 51.4775, -0.4614, "118.505") })
+            airports.AddAirport(new Airport { icaoId = icao, latitude = lat, longitude = lon, lifecycleMark = AirportLifecycle.Dynamic,
+                comms = new List<CommDetails> { new CommDetails(freq) { frequency = Frequency.Tower } } });
+        Player(new WorldCoordinate(51.148056, -0.190278), 2000, 0, true);
+        Asset<PlayerData>().comm1Value = "119.855";
+        Make<DynamicAirportManager>();
+        Assert.True(Wait(() => !airports.ReturnHasAirportLoaded("EGJJ")));
+        Assert.True(airports.ReturnHasAirportLoaded("EGJB") && airports.ReturnHasAirportLoaded("EGLL"));
+    }
+
+    [Fact]
+    public void SimulatorPlan_ParsedWithRunwaysProceduresAndFixes()
+    {
+        string pln = Path.Combine(Path.GetTempPath(), "world-tests-" + Environment.ProcessId + ".PLN");
+        File.WriteAllText(pln, @"<?xml version=""1.0"" encoding=""UTF-8""?><SimBase.Document><FlightPlan.FlightPlan>
+<FPType>IFR</FPType><CruisingAlt>19000</CruisingAlt><DepartureID>EGKK</DepartureID><DestinationID>EGJJ</DestinationID>
+<ATCWaypoint id=""EGKK""><ATCWaypointType>Airport</ATCWaypointType><WorldPosition>N51° 8' 53.00"",W0° 11' 25.00"",+000202.00</WorldPosition>
+<DepartureFP>MID1X</DepartureFP><RunwayNumberFP>26</RunwayNumberFP><RunwayDesignatorFP>LEFT</RunwayDesignatorFP></ATCWaypoint>
+<ATCWaypoint id=""SAM""><ATCWaypointType>VOR</ATCWaypointType><WorldPosition>N50° 57' 19.00"",W1° 20' 42.00"",+019000.00</WorldPosition></ATCWaypoint>
+<ATCWaypoint id=""EGJJ""><ATCWaypointType>Airport</ATCWaypointType><WorldPosition>N49° 12' 28.60"",W2° 11' 43.80"",+000277.00</WorldPosition>
+<ArrivalFP>ORTAC1J</ArrivalFP><ApproachTypeFP>ILS</ApproachTypeFP><RunwayNumberFP>26</RunwayNumberFP></ATCWaypoint>
+</FlightPlan.FlightPlan></SimBase.Document>");
+        MsfsPlnParser.PlnData plan = MsfsPlnParser.ParsePlnFile(pln);
+        File.Delete(pln);
+        Assert.True(plan.isValid, plan.error);
+        Assert.Equal(("EGKK", "EGJJ", "26L", "26", "MID1X", "ORTAC1J", "ILS"),
+            (plan.departureIcao, plan.destinationIcao, plan.departureRunway, plan.destinationRunway, plan.sidName, plan.starName, plan.approachType));
+        RouteRawWaypoint sam = Assert.Single(plan.waypoints);
+        Assert.Equal(("SAM", 50.9553, -1.345), (sam.fixId, Math.Round(double.Parse(sam.lat, System.Globalization.CultureInfo.InvariantCulture), 4), Math.Round(double.Parse(sam.lon, System.Globalization.CultureInfo.InvariantCulture), 4)));
+        Assert.False(MsfsPlnParser.ParsePlnFile(pln).isValid);
+    }
+}
