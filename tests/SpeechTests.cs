@@ -32,7 +32,6 @@ sealed class RadioRig
     public RadioRig(params Type[] ui)
     {
         TestScene.Clear();
-        Environment.SetEnvironmentVariable("UNITY_DATA_PATH", System.IO.Path.GetFullPath(AppContext.BaseDirectory + "../../../../stubs/Services/appdata/Data"));
         Data = (CommonData)Asset(typeof(CommonData), "commonData");
         Player = Part<PlayerAircraft>();
         foreach (var t in new[] { typeof(PlayerActionController), typeof(SpeechEngine.SpeechGenerator), typeof(Speech.SpeechStateHandler),

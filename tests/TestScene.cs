@@ -10,6 +10,22 @@ using Xunit;
 /// <summary>Runs the stand-in's frame loop for tests and clears the scene between them.</summary>
 public static class TestScene
 {
+    /// <summary>Before any test: the program's data as it ships, copied to a folder the program may write in.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void ShipData()
+    {
+        string temp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "atc-tests-" + Environment.ProcessId);
+        string shipped = System.IO.Path.GetFullPath(AppContext.BaseDirectory + "../../../../stubs/Services/appdata/Data");
+        foreach (string file in System.IO.Directory.GetFiles(shipped, "*", System.IO.SearchOption.AllDirectories))
+        {
+            string target = System.IO.Path.Combine(temp, "Data", System.IO.Path.GetRelativePath(shipped, file));
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target));
+            System.IO.File.Copy(file, target, true);
+        }
+        Environment.SetEnvironmentVariable("UNITY_DATA_PATH", temp + "/Data");
+        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", temp + "/Persistent");
+    }
+
     /// <summary>Runs frames of a fixed length (1/fps seconds) until the condition holds; false if it never did.</summary>
     public static bool RunUntil(Func<bool> condition, int maxFrames = 500, int fps = 50)
     {

@@ -19,6 +19,7 @@ public class UiTests
     sealed class Ui : IDisposable
     {
         readonly System.Net.HttpListener services;
+        readonly string keyFile;
         public readonly Component Main;
 
         public Ui(bool services = false, bool fresh = true, bool agreed = true)
@@ -46,6 +47,8 @@ public class UiTests
                 Environment.SetEnvironmentVariable("UNITY_WEBREQUEST_REDIRECT", $"http://127.0.0.1:{port}");
                 Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", $"http://127.0.0.1:{port}/");
             }
+            // the bridge's key-binding file is put back as it was when the scene goes
+            if (System.IO.File.Exists(Constants.serverConfigFilePath)) keyFile = System.IO.File.ReadAllText(Constants.serverConfigFilePath);
             TestScene.Clear();
             if (fresh) PlayerPrefs.DeleteAll();
             // a returning player has seen the agreements and the first-run modals
@@ -142,6 +145,7 @@ public class UiTests
         public void Dispose()
         {
             TestScene.Clear();
+            if (keyFile != null) System.IO.File.WriteAllText(Constants.serverConfigFilePath, keyFile);
             if (services == null) return;
             services.Close();
             Environment.SetEnvironmentVariable("UNITY_WEBREQUEST_REDIRECT", null);
@@ -314,6 +318,11 @@ public class UiTests
         Assert.True(ui.Until(() => ui.Modal("emailUpdateConfirmModal")));
         ui.Click("emailUpdateConfirmModal/confirmButton");
 
+        ui.Type("versionPasswordInput", "beta-pass");
+        ui.Click("unlockVersionButton");
+        ui.Frames(10);
+        Assert.False(Get<NotificationManager>(panel, "unlockingVersionNotification").isOn);
+        Assert.Empty(Get<CustomDropdown>(panel, "versionDropdown").items);
         ui.Type("productCodeInput", "GIFT-0001");
         ui.Click("redeemProductButton");
         Assert.True(ui.Until(() => Get<TMPro.TMP_InputField>(Get(panel, "productCodeInput"), "inputText").text == ""));
@@ -456,8 +465,8 @@ public class UiTests
             Assert.Equal("F5", ui.Find<TMPro.TMP_Text>(row + "/bindingDisplayNameText").text);
             Assert.Contains("f5", PlayerPrefs.GetString(UI.KeyRebindElement.rebindPrefKeyPrefix));
 
-            KeyBindingMapper.ClearBindingAndAlertMonitor(0);
             ui.Dispose();
+            Assert.Equal(0, KeyFile()[0]);
             ui = new Ui(fresh: false);
             Assert.True(ui.Until(() => KeyFile()[0] == 116));
             Assert.Equal("F5", ui.Find<TMPro.TMP_Text>(row + "/bindingDisplayNameText").text);

@@ -114,7 +114,7 @@ public class VfrTests
     }
 
     [Fact]
-    public void J20_AirGroundRadioCircuitWithTouchAndGo()
+    public void J20_AirGroundRadioCircuitAndUnicomSelfAnnounce()
     {
         var s = new VfrScene("EGXA", (Frequency.Radio, new[] { typeof(AerodromeServiceFlowListener) }));
         var f = s.Player.AircraftStateFlags;
@@ -140,6 +140,20 @@ public class VfrTests
         Assert.True(s.Run(() => s.Actions.Any(a => a.actionName == "Report Downwind")));
         Assert.Equal(AircraftStateFlags.AerodromeServiceStage.InCircuit, f.aerodromeServiceStage);
         Assert.True(s.Errors.Count == 0, string.Join("\n", s.Errors));
+
+        // A US field with no station: the pilot announces in the blind.
+        var u = new VfrScene("KXAF", (Frequency.UNICOM, new[] { typeof(VFR_SelfAnnounceListener) }));
+        u.Tune("122.800");
+        u.Click("Announce Taxi");
+        u.Click("Taxi: Circuits");
+        u.Hear("Ashfield traffic, GABCD, taxiing to runway 27 for pattern work");
+        u.Fly(6, 90, 2000, 270);
+        u.Run(() => false, 300);
+        u.Fly(0, 90, 300, 270);
+        u.Common.PlayerData.isOnGround = true;
+        u.Click("Announce Clear of Runway");
+        u.Hear("clear of runway");
+        Assert.True(u.Run(() => u.Player.AircraftStateFlags.unicomPostLanding));
     }
 
     // A square volume of the given half-width (nm) around a point, floor and ceiling in feet MSL.
@@ -327,7 +341,6 @@ sealed class VfrScene
     }
 
     public List<PlayerAction> Actions => Common.ActionStack.RequestActions.ToList();
-    public ControllerAI Controller => Player.TunedControllerAI;
 
     public void Tune(string frequency) { Common.PlayerData.SetComm1(frequency); TestScene.Frames(2); }
 
@@ -378,7 +391,6 @@ sealed class VfrScene
     {
         if (!Run(() => Radio.Lines.Any(l => l.Contains(text)))) throw new Exception($"not heard '{text}' after:\n" + string.Join("\n", Radio.History));
         TestScene.Frames(10); // the transmission ends before the pilot answers
-
     }
 
     T Component<T>(bool inactive = false) where T : Component

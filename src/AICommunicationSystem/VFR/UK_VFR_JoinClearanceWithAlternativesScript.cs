@@ -482,6 +482,7 @@ public class UK_VFR_JoinClearanceWithAlternativesScript : ScriptGenerator {
             // GenerateScript.
             if (assignedJoinType == VFRJoinType.StraightIn) {
                 TargetAircraft.AircraftStateFlags.hasReportedCircuitIntentions = true;
+                TargetAircraft.AircraftStateFlags.vfrHasReportFinalInstruction = true;
                 TargetAircraft.AircraftStateFlags.SetHasVFRClearance(true);
             } else {
                 // Downwind/overhead: activate the circuit on the stored runway

@@ -44,9 +44,9 @@ namespace AICommunicationSystem.VFR
 
                 case DepartureEvaluationService.DepartureAction.LineupAndWait:
                 {
-                    // Read before the flags are applied, so the command state reflects the flags
-                    // as they were on entry.
-                    bool lawIsCommand = DepartureEvaluationService.IsCommand(flags);
+                    // The pilot's callsign was checked on the ready-for-departure readback, so the
+                    // controller's instruction here is a command.
+                    bool lawIsCommand = true;
                     DepartureEvaluationService.ApplyLineupAndWaitFlags(
                         TargetAircraft, ControllerAI, runwayId);
                     var law = new AircraftTakeoffLineupAndWaitScript(
@@ -63,7 +63,7 @@ namespace AICommunicationSystem.VFR
                     // state.
                     WakeDesignation lastWake = DepartureEvaluationService.GetLastWakeOnRunway(
                         ControllerAI, runwayId);
-                    bool isCommand = DepartureEvaluationService.IsCommand(flags);
+                    bool isCommand = true;
                     DepartureEvaluationService.ApplyTakeoffClearanceFlags(
                         TargetAircraft, ControllerAI, runwayId, evalResult.PointAlongRunway);
                     return CreateTakeoffScript(isCommand, lastWake).GenerateScript();
