@@ -13,13 +13,6 @@ using Xunit;
 // for the tuned frequencies; then the airspace and circuit rules the flows rest on.
 public class VfrTests
 {
-    static VfrTests()
-    {
-        // The program's data (world DB, airport JSON) ships beside the service stand-in.
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("UNITY_DATA_PATH")))
-            Environment.SetEnvironmentVariable("UNITY_DATA_PATH", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/Services/appdata/Data")));
-    }
-
     static readonly Type[] ground = { typeof(VFR_StartupRequestListener), typeof(VFR_TaxiRequestListener), typeof(VFR_ArrivalTaxiRequestListener) };
 
     [Fact]
