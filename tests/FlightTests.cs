@@ -83,6 +83,7 @@ public class FlightTests
         {
             Application.logMessageReceived -= OnLog;
             if (Singleton<CPDLCSystem.CPDLC_Relay>.exists) Singleton<CPDLCSystem.CPDLC_Relay>.main.StopServer();
+            if (Singleton<ToolbarServer>.exists) Singleton<ToolbarServer>.main.StopServer();
             KillBridge();
             sim.Kill();
             TestScene.Clear();

@@ -161,7 +161,7 @@ public class UiTests
         using var ui = new Ui(agreed: false);
         Assert.True(ui.Shows("Disclaimer"));
         var agree = ui.Find<ButtonManager>("agreeButton");
-        ui.Until(() => false, 24 * 20);
+        ui.Frames(24 * 20);
         Assert.False(agree.isInteractable);
         Assert.True(ui.Until(() => agree.isInteractable, 2 * 20));
         ui.Click("agreeButton");
