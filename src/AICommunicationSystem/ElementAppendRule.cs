@@ -7,6 +7,7 @@ namespace AICommunicationSystem
     {
         Join,
         Replace,
-        Standalone,
+        // A whole reply of its own ("Negative, ground on ..."), so it replaces the joined one.
+        Standalone = Replace,
     }
 }

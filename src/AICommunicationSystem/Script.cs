@@ -289,7 +289,7 @@ namespace AICommunicationSystem
         }
         /// <summary>
         /// Builds the ATC reply to a failed readback. Only evaluators at the lowest priority value
-        /// count. A Replace evaluator among them short-circuits with its own phrase.
+        /// count. A Replace (Standalone) evaluator among them short-circuits with its own phrase.
         /// </summary>
         public TextSpeakPhrase ReturnResponsePhrase(List<ParseEvaluator> useEvaluators)
         {
@@ -324,7 +324,7 @@ namespace AICommunicationSystem
             failureTextBuilder.Append(failurePrefix);
             failureSpeakBuilder.Append(failurePrefix);
             // Only Join evaluators add text. For three of them this gives "Negative, A, B and C.",
-            // and for one it gives "Negative, A.". Standalone ones are skipped.
+            // and for one it gives "Negative, A.".
             for (int i = 0; i < usedEvaluators.Count; i++)
             {
                 var element = usedEvaluators[i];
@@ -336,8 +336,7 @@ namespace AICommunicationSystem
                     // displayed and spoken replies can differ.
                     failureSpeakBuilder.Append(" " + element.atcResponse.ReturnRandomPhrase().speak);
 
-                    // This counts every evaluator that was used, not only Join ones. So a single
-                    // Join plus a Standalone still takes the multi-item path.
+                    // This counts every evaluator that was used, not only Join ones.
                     if (usedEvaluators.Count < 2)
                     {
                         failureTextBuilder.Append(".");

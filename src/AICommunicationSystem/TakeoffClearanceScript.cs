@@ -199,9 +199,8 @@ namespace AICommunicationSystem
 			// The readback passes only if it contains the exact spoken runway. A null runway speak
 			// becomes an empty keyword rather than a null.
 			evaluator.NewKeyword(tsRunway.speak ?? "", KeywordParseRule.RunwayExact);
-			// This correction is spoken when the runway keyword is missing from the readback. With
-			// ElementAppendRule.Standalone it is neither joined into the "Negative," list nor used
-			// as the Replace shortcut.
+			// This correction is spoken, as the whole reply, when the runway keyword is missing
+			// from the readback.
 			evaluator.atcResponse.NewPhrase($"NO! {callsignText} {clearedForTakeoffAtc} runway {tsRunway.text}!", $"NO! {callsignSpoken} {clearedForTakeoffAtc} runway {tsRunway.speak}!");
 		}
 		private void RNavWithParallel(ref Script script)
