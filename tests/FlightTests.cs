@@ -20,7 +20,7 @@ public class FlightTests
 
     static FlightTests()
     {
-        string shipped = Root + "stubs/Services/appdata/Data/StreamingAssets";
+        string shipped = Root + "src/Data/StreamingAssets";
         foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
         {
             string target = Path.Combine(Streaming, Path.GetRelativePath(shipped, file));

@@ -15,7 +15,7 @@ public static class TestScene
     internal static void ShipData()
     {
         string temp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "atc-tests-" + Environment.ProcessId);
-        string shipped = System.IO.Path.GetFullPath(AppContext.BaseDirectory + "../../../../stubs/Services/appdata/Data");
+        string shipped = System.IO.Path.GetFullPath(AppContext.BaseDirectory + "../../../../src/Data");
         foreach (string file in System.IO.Directory.GetFiles(shipped, "*", System.IO.SearchOption.AllDirectories))
         {
             string target = System.IO.Path.Combine(temp, "Data", System.IO.Path.GetRelativePath(shipped, file));

@@ -146,14 +146,14 @@ static class Wire
 
 public class TrafficTests
 {
-    // The program's data as it ships (stubs/Services/appdata/Data), where the program reads it.
+    // The program's data as it ships (src/Data), where the program reads it.
     static TrafficTests() => ShipData();
 
     static void ShipData([System.Runtime.CompilerServices.CallerFilePath] string src = "")
     {
         string temp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "world-tests-" + Environment.ProcessId);
         if (Environment.GetEnvironmentVariable("UNITY_DATA_PATH") == null) Environment.SetEnvironmentVariable("UNITY_DATA_PATH", temp + "/Data");
-        string shipped = System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(src), "../stubs/Services/appdata/Data"));
+        string shipped = System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(src), "../src/Data"));
         foreach (string file in System.IO.Directory.GetFiles(shipped, "*", System.IO.SearchOption.AllDirectories))
         {
             string target = System.IO.Path.Combine(Constants.assetsPath, System.IO.Path.GetRelativePath(shipped, file));

@@ -27,7 +27,7 @@ public class UiTests
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("UNITY_DATA_PATH")))
             {
                 // a copy of the program's data that it may write in (its key-binding file among it)
-                string from = System.IO.Path.GetFullPath(AppContext.BaseDirectory + "../../../../stubs/Services/appdata/Data"), to = Temp("Data");
+                string from = System.IO.Path.GetFullPath(AppContext.BaseDirectory + "../../../../src/Data"), to = Temp("Data");
                 foreach (string file in System.IO.Directory.GetFiles(from, "*", System.IO.SearchOption.AllDirectories))
                 {
                     string target = System.IO.Path.Combine(to, System.IO.Path.GetRelativePath(from, file));

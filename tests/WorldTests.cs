@@ -14,14 +14,14 @@ public class WorldTests
     // ---- the scene's part: objects made inactive, their serialized references filled, then woken ----
     static readonly Dictionary<string, ScriptableObject> assets = new Dictionary<string, ScriptableObject>();
 
-    // The program's data as it ships (stubs/Services/appdata/Data), copied to a temp folder the program may write in, with the world
+    // The program's data as it ships (src/Data), copied to a temp folder the program may write in, with the world
     // DB built from its SQL text as the services' stand-in builds it.
     static WorldTests()
     {
         string temp = Path.Combine(Path.GetTempPath(), "world-tests-" + Environment.ProcessId);
         if (Environment.GetEnvironmentVariable("UNITY_DATA_PATH") == null) Environment.SetEnvironmentVariable("UNITY_DATA_PATH", temp + "/Data");
         if (Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH") == null) Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", temp + "/Persistent");
-        string shipped = Repo("stubs/Services/appdata/Data");
+        string shipped = Repo("src/Data");
         foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
         {
             string target = Path.Combine(Constants.assetsPath, Path.GetRelativePath(shipped, file));

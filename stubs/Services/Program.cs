@@ -23,7 +23,7 @@ namespace Services
         public static int Main(string[] args)
         {
             DataPath = Setting("SERVICES_DATA_PATH", Path.Combine(ProjectFolder(), "data"));
-            AppDataPath = Setting("SERVICES_APPDATA_PATH", Path.Combine(ProjectFolder(), "appdata"));
+            AppDataPath = Setting("SERVICES_APPDATA_PATH", Path.Combine(ProjectFolder(), "..", "..", "src"));
 
             if (args.Length > 0 && args[0] == "build-db")
             {
@@ -43,7 +43,7 @@ namespace Services
         public static HttpListener Start(int port)
         {
             DataPath ??= Setting("SERVICES_DATA_PATH", Path.Combine(ProjectFolder(), "data"));
-            AppDataPath ??= Setting("SERVICES_APPDATA_PATH", Path.Combine(ProjectFolder(), "appdata"));
+            AppDataPath ??= Setting("SERVICES_APPDATA_PATH", Path.Combine(ProjectFolder(), "..", "..", "src"));
             Port = port;
             WorldDb.EnsureBuilt();
 
