@@ -12,5 +12,6 @@ if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
 for d in Simulator MetarManager LocalVoice; do sh "stubs/$d/build.sh"; done
+install -D -m 755 stubs/AtisGenerator/generateATIS.exe src/Data/StreamingAssets/AtisGenerator/generateATIS.exe
 db=src/Data/StreamingAssets/Database
 rm -f "$db/world.db" && sqlite3 "$db/world.db" < "$db/world.sql"

@@ -16,6 +16,7 @@ namespace Host
         static readonly HashSet<FieldInfo> s_Instantiated = new HashSet<FieldInfo>();
         static readonly Dictionary<FieldInfo, List<Type>> s_TakenFromClone = new Dictionary<FieldInfo, List<Type>>();
         static readonly HashSet<Type> s_Made = new HashSet<Type>();
+        static readonly HashSet<MethodBase> s_Called = new HashSet<MethodBase>();
 
         // Component types the code looks up in the scene (FindObjectOfType<T> and its kin, Singleton<T>.main, a static Instance), less
         // those it makes itself (Instantiate<T>, AddComponent<T>).
@@ -23,6 +24,9 @@ namespace Host
 
         // Component types the code makes at run time.
         public static bool IsMadeByCode(Type t) { Scan(); return s_Made.Contains(t); }
+
+        // True for a method the program's code calls.
+        public static bool IsCalled(MethodBase method) { Scan(); return s_Called.Contains(method); }
 
         // True for a field whose value the code passes to Instantiate: a prefab.
         public static bool IsInstantiated(FieldInfo field) { Scan(); return s_Instantiated.Contains(Normal(field)); }
@@ -142,6 +146,7 @@ namespace Host
                 try { callee = module.ResolveMethod(ins.Token, typeArgs, methodArgs); }
                 catch (Exception) { continue; }
                 if (callee == null) continue;
+                s_Called.Add(callee);
                 string name = callee.Name;
                 var declaring = callee.DeclaringType;
 

@@ -130,6 +130,7 @@ namespace Host
             readonly List<ScriptableObject> m_Templates = new List<ScriptableObject>();
             readonly Dictionary<ScriptableObject, ScriptableObject> m_Finals = new Dictionary<ScriptableObject, ScriptableObject>();
             readonly Dictionary<FieldInfo, GameObject> m_ItemPrefabs = new Dictionary<FieldInfo, GameObject>();
+            readonly List<GameObject> m_Prefabs = new List<GameObject>();
             readonly Queue<(object obj, GameObject owner, Container container, int depth)> m_Queue = new Queue<(object, GameObject, Container, int)>();
             readonly List<object> m_Filled = new List<object>();
             readonly List<Action> m_After = new List<Action>();
@@ -203,8 +204,8 @@ namespace Host
                 roots.AddRange(m_SceneRoots);
 
                 Say($"scene: roots {string.Join(", ", roots.Select(r => r.name))}; prefab {prefab.name} with {main.Components.Count} components; "
-                    + $"{m_ItemPrefabs.Count} more prefabs; {m_Finals.Count} assets");
-                ItemPrefabs = m_ItemPrefabs.Values.ToList();
+                    + $"{m_ItemPrefabs.Count + m_Prefabs.Count} more prefabs; {m_Finals.Count} assets");
+                ItemPrefabs = m_ItemPrefabs.Values.Concat(m_Prefabs).ToList();
 
                 // load: the roots wake in order
                 foreach (var r in roots) r.SetActive(true);
@@ -360,7 +361,7 @@ namespace Host
                 if (component != null && IsProgram(component))
                     foreach (var t in Scene.ProgramTypes)
                         if (typeof(MonoBehaviour).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters && t != component
-                            && !CodeScan.FoundTypes.Contains(t) && !CodeScan.IsMadeByCode(t) && !IsSeed(t)
+                            && !CodeScan.FoundTypes.Contains(t) && !CodeScan.IsMadeByCode(t) && !IsSeed(t) && !t.IsAssignableFrom(field.DeclaringType)
                             && SerializedFields(t).Any(x => x.FieldType == component)) types.Add(t);
                 foreach (var t in types)
                 {
@@ -393,6 +394,7 @@ namespace Host
                 var t = Concrete(fieldType);
                 if (t == null) return null;
                 bool perName = SceneContent.PerFieldNameAssets.Contains(t.Name);
+                if (perName && SceneContent.SameAsset.TryGetValue(Key(fieldName), out var same)) fieldName = same;
                 string key = t.FullName + ":" + Key(fieldName);
                 if (perName ? m_NameAssets.TryGetValue(key, out var found) : m_TypeAssets.TryGetValue(t, out found)) return found;
 
@@ -423,11 +425,51 @@ namespace Host
                     {
                         var f = fields.FirstOrDefault(x => string.Equals(DisplayName(x), p.Name, StringComparison.OrdinalIgnoreCase));
                         if (f == null) { Say($"{file}: {target.GetType().Name} has no field {p.Name}"); continue; }
-                        f.SetValue(target, p.Value.ToObject(f.FieldType));
+                        f.SetValue(target, p.Value.ToObject(f.FieldType, m_Data ??= Newtonsoft.Json.JsonSerializer.Create(new Newtonsoft.Json.JsonSerializerSettings { ContractResolver = new DataResolver(this) })));
                     }
                 }
                 catch (Exception e) { Say($"{file}: {e.Message}"); }
             }
+
+            Newtonsoft.Json.JsonSerializer m_Data;
+
+            // Unity's deserializer: an object's serialized fields (public or [SerializeField]) by name, its plain classes made as in New,
+            // and an asset inside the data an asset of its own, with its name.
+            sealed class DataResolver : Newtonsoft.Json.Serialization.DefaultContractResolver
+            {
+                readonly Builder m_Builder;
+                public DataResolver(Builder builder) { m_Builder = builder; }
+
+                protected override IList<Newtonsoft.Json.Serialization.JsonProperty> CreateProperties(Type type, Newtonsoft.Json.MemberSerialization ms)
+                {
+                    var props = new List<Newtonsoft.Json.Serialization.JsonProperty>();
+                    foreach (var f in m_Builder.SerializedFields(type))
+                    {
+                        var p = CreateProperty(f, ms);
+                        p.PropertyName = DisplayName(f);
+                        p.Writable = true;
+                        p.Ignored = false;
+                        props.Add(p);
+                    }
+                    if (typeof(Object).IsAssignableFrom(type)) props.Add(CreateProperty(typeof(Object).GetProperty("name"), ms));
+                    return props;
+                }
+
+                protected override Newtonsoft.Json.Serialization.JsonObjectContract CreateObjectContract(Type type)
+                {
+                    var c = base.CreateObjectContract(type);
+                    c.OverrideCreator = null;
+                    c.CreatorParameters.Clear();
+                    c.DefaultCreator = () => typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type) : New(type);
+                    c.DefaultCreatorNonPublic = false;
+                    return c;
+                }
+            }
+
+            // A serialized plain class as Unity makes it: through its constructor without parameters, uninitialized when it has none.
+            static object New(Type t) =>
+                t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                    ? Activator.CreateInstance(t, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
 
             InputActionAsset LoadActions()
             {
@@ -443,12 +485,27 @@ namespace Host
                 return m_Actions;
             }
 
+            readonly List<string> m_NoData = new List<string>();
+
+            // What the editor's import put in a data asset: its loaders (private Load... methods that nothing in the program calls) read
+            // the raw data files into its serialized lists.
+            void Import(ScriptableObject template)
+            {
+                foreach (var m in template.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (!m.Name.StartsWith("Load") || m.GetParameters().Length != 0 || m.ReturnType != typeof(void) || CodeScan.IsCalled(m)) continue;
+                    try { m.Invoke(template, null); }
+                    catch (Exception e) { m_NoData.Add($"{template.name} ({(e.InnerException ?? e).Message})"); }
+                }
+            }
+
             void FinishAssets()
             {
                 foreach (var t in m_Templates) Finish(t, new HashSet<ScriptableObject>());
                 foreach (var o in m_Filled) Remap(o, 0);
                 foreach (var f in m_Finals.Values) Remap(f, 0);
                 foreach (var t in m_Templates) Object.DestroyImmediate(t);
+                if (m_NoData.Count > 0) Say("data assets left empty: " + string.Join("; ", m_NoData));
             }
 
             ScriptableObject Finish(ScriptableObject template, HashSet<ScriptableObject> visiting)
@@ -456,6 +513,7 @@ namespace Host
                 if (m_Finals.TryGetValue(template, out var done)) return done;
                 if (!visiting.Add(template)) return template;
                 Remap(template, 0, visiting);
+                Import(template);
                 var final = Object.Instantiate(template);
                 final.name = template.name;
                 m_Finals[template] = final;
@@ -504,6 +562,7 @@ namespace Host
                 if (obj is Object) m_Filled.Add(obj);
 
                 if (type.FullName == "UI.MainInterface" && obj is Component mi) MainWindows(mi, owner, c);
+                if (type.FullName == "FrequencyManagement.FrequencyManager") ControllerPrefabs(obj);
 
                 var fields = SerializedFields(type);
                 foreach (var f in fields)
@@ -533,7 +592,7 @@ namespace Host
                     {
                         if (v == null)
                         {
-                            try { v = Activator.CreateInstance(ft, true); f.SetValue(obj, v); }
+                            try { v = New(ft); f.SetValue(obj, v); }
                             catch (Exception) { continue; }
                         }
                         Fill(v, ft, owner, c, depth + 1);
@@ -594,6 +653,32 @@ namespace Host
                     if (other != null && Walk(other, fromField) is Object part && part != null)
                         mb.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(mb, part);
                 }
+                foreach (var (path, name) in SceneContent.SameAsset)
+                {
+                    int dot = path.LastIndexOf('.');
+                    var part = dot < 0 ? null : Walk(mb, path.Substring(0, dot));
+                    var f = part?.GetType().GetField(path.Substring(dot + 1), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    if (f != null) f.SetValue(part, Asset(f.FieldType, name));
+                }
+                foreach (var (owner, path, width, height) in SceneContent.BlankMedia)
+                {
+                    int dot = path.LastIndexOf('.');
+                    var part = owner != type ? null : dot < 0 ? mb : Walk(mb, path.Substring(0, dot));
+                    string field = path.Substring(dot + 1);
+                    var f = part?.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    if (f?.FieldType == typeof(Texture2D))
+                    {
+                        // a new texture is Unity's grey (205 in every channel); the blank is black
+                        var blank = new Texture2D(width, height) { name = Title(field) };
+                        blank.SetPixels(new Color[width * height]);
+                        blank.Apply();
+                        f.SetValue(part, blank);
+                    }
+                    else if (f?.GetValue(part) is List<AudioClip> clips && clips.Count == 0)
+                        for (int i = 0; i < width; i++) clips.Add(AudioClip.Create(Title(field) + i, 800, 1, 8000, false));
+                    else if (f?.GetValue(part) is List<AudioSource> sources && sources.Count == 0)
+                        for (int i = 0; i < width; i++) sources.Add(NewChild(mb.gameObject, Title(path.Substring(0, Math.Max(dot, 0))) + i).AddComponent<AudioSource>());
+                }
                 foreach (var (owner, field, min, max) in SceneContent.Sliders)
                 {
                     if (owner != type || !(Walk(mb, field) is Slider slider)) continue;
@@ -652,6 +737,12 @@ namespace Host
                 string owning = obj.GetType().FullName;
                 if (owning == "UI.MainInterface" && f.Name == "rebindElements") { RebindElements(obj, list, et, owner, c); return; }
                 if (owning == "ProjectMaster") return;
+                // A list of assets (character sets, say) holds the scene's one asset of that type.
+                if (typeof(ScriptableObject).IsAssignableFrom(et) && !et.IsAbstract && IsProgram(et) && !SceneContent.PerFieldNameAssets.Contains(et.Name))
+                {
+                    if (Asset(et, f.Name) is ScriptableObject asset) list.Add(asset);
+                    return;
+                }
                 // A list of UI elements (a tab order, say) holds the owner's own fields of that type, in order.
                 if (IsProgram(et) || typeof(ScriptableObject).IsAssignableFrom(et) || et == typeof(GameObject)) return;
                 var items = new List<Object>();
@@ -722,6 +813,32 @@ namespace Host
                 });
             }
 
+            // FrequencyManager.controllerAIs: a controller prefab per frequency, its ControllerAI holding that frequency's listener assets.
+            void ControllerPrefabs(object manager)
+            {
+                var f = manager.GetType().GetField("controllerAIs", Fields);
+                var ai = FindType("AICommunicationSystem.ControllerAI");
+                if (f == null || ai == null || !(f.GetValue(manager) is IList list) || list.Count > 0) return;
+                foreach (var (frequency, common, listeners) in SceneContent.ControllerPrefabs)
+                {
+                    var prefab = PlayerLoop.CreatePrefab("ControllerAI " + frequency, typeof(PersistentCalls));
+                    var c = new Container { Name = prefab.name, Root = prefab, Calls = prefab.GetComponent<PersistentCalls>() };
+                    var controller = prefab.AddComponent(ai);
+                    c.Components.Add(controller);
+                    c.Components.Add(prefab.AddComponent(FindType("AICommunicationSystem.ControllerAICommunicator")));
+                    var tasks = (IList)ai.GetField("aiTasks", Fields).GetValue(controller);
+                    foreach (var name in common ? listeners.Concat(SceneContent.CommonListeners) : listeners)
+                    {
+                        var t = FindType(name);
+                        if (t == null) NotInBuild(name);
+                        else if (Asset(t, name) is ScriptableObject task && !tasks.Contains(task)) tasks.Add(task);
+                    }
+                    foreach (var comp in c.Components) Enqueue(comp, prefab, c, 0);
+                    list.Add(Activator.CreateInstance(ElementType(f.FieldType), Enum.Parse(FindType("Frequency"), frequency), controller));
+                    m_Prefabs.Add(prefab);
+                }
+            }
+
             void RebindElements(object mi, IList list, Type et, GameObject owner, Container c)
             {
                 var actions = LoadActions();
@@ -729,12 +846,13 @@ namespace Host
                 var options = (mi.GetType().GetField("optionsWindow", Fields)?.GetValue(mi) as Component)?.gameObject ?? owner;
                 for (int i = 0; i < SceneContent.RebindActions.Length; i++)
                 {
-                    var action = actions.FindAction(SceneContent.RebindActions[i]);
-                    if (action == null) { Say($"{SceneContent.InputActionsFile} has no action {SceneContent.RebindActions[i]}"); continue; }
-                    var go = NewChild(options, "KeyRebindElement " + action.name, true);
+                    var (name, binding) = SceneContent.RebindActions[i];
+                    var action = actions.FindAction(name);
+                    if (action == null) { Say($"{SceneContent.InputActionsFile} has no action {name}"); continue; }
+                    var go = NewChild(options, "KeyRebindElement " + action.name + (binding > 0 ? " " + (binding + 1) : ""), true);
                     var el = go.AddComponent(et);
                     if (el == null) continue;
-                    Set(el, "itemIndex", 0);
+                    Set(el, "itemIndex", binding);
                     Set(el, "bindingIndex", i);
                     Set(el, "bindingAction", InputActionReference.Create(action));
                     c.Components.Add(el);

@@ -11,7 +11,33 @@ namespace Host
         public static readonly HashSet<string> PerFieldNameAssets = new HashSet<string>
         {
             "BoolValue", "IntValue", "FloatValue", "StringValue", "VoidEvent", "StringEvent", "BoolEvent", "IntEvent", "FloatEvent",
-            "AudioSFXEvent", "VoiceQualityValue", "ModelPriorityValue", "TransmissionValue", "CommDetailsValue",
+            "AudioSFXEvent", "VoiceQualityValue", "ModelPriorityValue", "TransmissionValue", "CommDetailsValue", "AircraftEvent",
+        };
+
+        // One asset under two field names: a field (or a path from a scene object through its parts) that holds the asset of another
+        // field name, where one name is set or raised and the other read or heard.
+        public static readonly Dictionary<string, string> SameAsset = new Dictionary<string, string>
+        {
+            ["requestSubmittedValue"] = "requestSubmitted",
+            ["onTryTuneRadio"] = "onTryTuneFrequency",
+            ["isApplicationReady"] = "applicationReady",
+            ["isFlightPlanDownloading"] = "isFlightplanDownloading",
+            ["isMicTestRunning"] = "isRunningMicTest",
+            ["cockpitRadioControlsSetting"] = "cockpitRadioControls",
+            ["useMs24GaModelsSetting"] = "useMS24GAModelsSetting",
+            ["activeTrafficGroundDensitySetting"] = "trafficParkedDensitySetting",
+            ["activeTrafficDepartureDensitySetting"] = "trafficDeparturesDensitySetting",
+            ["activeTrafficArrivalDensitySetting"] = "trafficArrivalsDensitySetting",
+            ["activeTrafficEnrouteDensitySetting"] = "trafficEnrouteDensitySetting",
+            ["onRestoreAllDefaults"] = "restoreAllDefaults",
+            ["onResetSimbriefDownloadPanel"] = "onResetSimbriefPanel",
+            ["onPushToTalkButton"] = "onPushToTalk",
+            ["modelPriorityValue"] = "modelPrioritySetting",
+            ["transmissionFromValue"] = "transmittionTarget",
+            ["playerTunedFrequencyValue"] = "tunedFrequencyValue",
+            ["applicationVoiceQualitySetting"] = "controllerVoiceQuality",
+            ["controllerVoiceQualityGroup.voiceQualitySetting"] = "controllerVoiceQuality",
+            ["trafficVoiceQualityGroup.voiceQualitySetting"] = "trafficVoiceQuality",
         };
 
         // The scene's scripts that nothing finds or refers to (they listen to event assets), besides what the code finds (CodeScan).
@@ -177,10 +203,73 @@ namespace Host
             ["Michsky.MUIP.SwitchManager"] = new[] { "=switchButton" },
         };
 
+        // FrequencyManager.controllerAIs: a controller prefab per frequency (AWOS shares ATIS's), each with the listener assets it
+        // answers by, besides the common ones every talking controller holds.
+        public static readonly string[] CommonListeners =
+        {
+            "RadioCheckRequestListener", "AircraftPirepListener", "ExtrasRequestListener", "SystemListener", "AcknowledgmentListener",
+            "SimilarCallsignListener", "WindCheckRequestListener",
+        };
+        static readonly string[] Radar =
+        {
+            "CenterWithYouListener", "CenterRadarContact", "TraconRadarContact", "CenterHandoff", "CenterClimbHandler", "AircraftPathHandler", "AircraftSpeedHandler",
+            "AircraftVectoringHandler", "FlightChangeRequestListener", "AircraftApproachHandler", "AircraftDescentHandlerListener",
+            "AircraftOffCourseHandlerListener", "CenterDirectToAirportHandler", "IfrVfrTrafficAdvisoryListener", "SquawkVerificationListener",
+            "VFR_DepartureApproachCheckInListener", "VFR_ReportDepartureZoneBoundaryListener", "VFR_ApproachRequestJoinListener",
+            "VFR_ReportAerodromeInSightListener", "VFR_FlightServiceListener", "VFR_ServiceCoverageMonitorListener", "VFR_RequestTransitListener",
+            "VFR_ReportTransitVrpListener", "VFR_PassMessageRequestListener", "VFR_USDepartureRadarContactListener", "VFR_FrequencyChangeHandlerListener",
+            "VFR_TrafficInformationListener", "VFR_FlightInfoBroadcastListener",
+        };
+        static readonly string[] FlightInformation =
+        {
+            "VFR_FlightServiceListener", "VFR_ServiceCoverageMonitorListener", "VFR_FisHandoffListener", "VFR_PassMessageRequestListener",
+            "VFR_RequestTransitListener", "VFR_FrequencyChangeHandlerListener", "VFR_TrafficInformationListener", "VFR_FlightInfoBroadcastListener",
+        };
+        public static readonly (string frequency, bool common, string[] listeners)[] ControllerPrefabs =
+        {
+            ("ATIS", false, new[] { "AtisUpdateHandler" }),
+            ("Clearance", true, new[] { "IfrCleranceRequestListener", "FlightChangeRequestListener" }),
+            ("Ground", true, new[] { "GroundPushbackRequestHandlerListener", "GroundTaxiDepartureRequestsListener", "GroundRunwayCrossingClerance",
+                "GroundTaxiSituationHandler", "GroundToTowerHandoff", "GroundTaxiArrivalRequestsListener", "FlightChangeRequestListener",
+                "VFR_StartupRequestListener", "VFR_TaxiRequestListener", "VFR_ArrivalTaxiRequestListener", "VFR_IntersectionDepartureRequestListener",
+                "VFR_GroundToTowerHandoff", "VFR_GroundFlightFollowingListener" }),
+            ("Tower", true, new[] { "TowerDepartureRequestHandlerListener", "TowerTakeoffHandler", "TowerArrivalRequestListener", "TowerLandingHandlerListener",
+                "HoldForReleaseHandlerListener", "IfrVfrTrafficAdvisoryListener", "VFR_DepartureRequestListener", "VFR_IntersectionDepartureRequestListener",
+                "VFR_FrequencyChangeHandlerListener", "VFR_RequestJoinRequestListener", "VFR_ReportJoinVrpListener", "VFR_ReportOverheadRequestListener",
+                "VFR_ReportDeadsideRequestListener", "VFR_ReportCircuitIntentionsHandlerListener", "VFR_ChangeCircuitIntentionHandlerListener",
+                "VFR_CircuitDirectionChangeRequestListener", "VFR_CircuitHoldListener", "VFR_ReportFinalRequestListener", "VFR_TowerLandingHandlerListener",
+                "VFR_GoAroundRequestListener", "VFR_RunwayChangeRequestListener", "VFR_ReportTrafficInSightListener", "VFR_RequestTransitListener",
+                "VFR_ReportTransitVrpListener", "VFR_TrafficInformationListener" }),
+            ("Approach", true, Radar),
+            ("Departure", true, Radar),
+            ("ApproachDeparture", true, Radar),
+            ("Center", true, Radar),
+            ("FIS", true, FlightInformation),
+            ("Information", true, FlightInformation),
+            ("FlightService", true, FlightInformation),
+            ("Radio", true, new[] { "AerodromeServiceFlowListener" }),
+            ("UNICOM", false, new[] { "VFR_SelfAnnounceListener" }),
+        };
+
+        // Placeholders for the scene's media that nothing here can play or show: (owner type, field or path, count of blank clips or of
+        // audio sources, or width and height of a blank texture). The static noise clips (by the intensity index 0-5), the background
+        // chatter sources (by the controller's chatter index 0-3) and engine sources, and the accent map (every place index 0).
+        public static readonly (string owner, string field, int width, int height)[] BlankMedia =
+        {
+            ("SpeechEngine.SpeechGenerator", "staticClips", 6, 0),
+            ("SpeechEngine.SpeechGenerator", "chatterBucket.sfxSources", 4, 0),
+            ("SpeechEngine.SpeechGenerator", "lightPropBucket.sfxSources", 1, 0),
+            ("SpeechEngine.SpeechGenerator", "turboPropBucket.sfxSources", 1, 0),
+            ("SpeechEngine.SpeechGenerator", "jetBucket.sfxSources", 1, 0),
+            ("AccentLookup", "accentMap", 360, 180),
+        };
+
         // The input actions asset the PlayerInput of InputManager uses; each action calls InputManager.On<Action>.
         public const string InputActionsFile = "Controls.inputactions";
 
-        // MainInterface.rebindElements: the rebindable actions in the order of the bridge's key_bindings slots.
-        public static readonly string[] RebindActions = { "PushToTalk", "DoActionOne", "ToggleBringToFront", "ToggleTaxiArrows" };
+        // MainInterface.rebindElements: the rebindable bindings (action, binding index) in the order of the bridge's key_bindings slots
+        // (KeyBindingMapper's default file: push-to-talk's second binding on the space bar, the rest unbound for the bridge).
+        public static readonly (string action, int binding)[] RebindActions =
+            { ("PushToTalk", 0), ("PushToTalk", 1), ("ToggleBringToFront", 0), ("DoActionOne", 0), ("ToggleTaxiArrows", 0) };
     }
 }

@@ -2334,21 +2334,21 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
             plannedStar = plan.plannedStar;
             plannedStarX = plan.plannedStarX;
             assignedApproach = plan.assignedApproach;
-            approachWaypoints = plan.assignedApproach != null ? new List<Waypoint>(plan.assignedApproach.Waypoints) : null;
+            approachWaypoints = CopyWaypoints(plan.assignedApproach);
             planHasApproach = plan.planHasApproach;
             approachNameRaw = plan.approachNameRaw;
             approachName = plan.approachName;
             plannedApproachX = plan.plannedApproachX;
             plannedApproachTransitionCount = plan.plannedApproachTransitionCount;
             shelfAltitude = plan.shelfAltitide;
-            goAround = plan.goAround != null ? new List<Waypoint>(plan.goAround.Waypoints) : null;
+            goAround = CopyWaypoints(plan.goAround);
             chartedMissedApproach = plan.chartedMissedApproach;
             usingChartedGoAround = plan.usingChartedGoAround;
             lastInStarIsFirstInApproach = plan.lastInStarIsFirstInApproach;
             lastInRouteIsFirstInApproach = plan.lastInRouteIsFirstInApproach;
             lastInSidIsFirstInApproach = plan.lastInSidIsFirstInApproach;
-            routeWaypoints = plan.route != null ? new List<Waypoint>(plan.route.Waypoints) : null;
-            sidWaypoints = plan.assignedSid?.Path != null ? new List<Waypoint>(plan.assignedSid.Path.Waypoints) : null;
+            routeWaypoints = CopyWaypoints(plan.route);
+            sidWaypoints = CopyWaypoints(plan.assignedSid?.Path);
         }
 
         public void Restore(FlightPlan plan)
@@ -2358,38 +2358,34 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
             plan.plannedStar = plannedStar;
             plan.plannedStarX = plannedStarX;
             plan.assignedApproach = assignedApproach;
-            if (assignedApproach != null && approachWaypoints != null)
-            {
-                assignedApproach.Waypoints.Clear();
-                assignedApproach.Waypoints.AddRange(approachWaypoints);
-            }
+            RestoreWaypoints(plan.assignedApproach, approachWaypoints);
             plan.planHasApproach = planHasApproach;
             plan.approachNameRaw = approachNameRaw;
             plan.approachName = approachName;
             plan.plannedApproachX = plannedApproachX;
             plan.plannedApproachTransitionCount = plannedApproachTransitionCount;
             plan.shelfAltitide = shelfAltitude;
-            if (plan.goAround != null && goAround != null)
-            {
-                plan.goAround.Waypoints.Clear();
-                plan.goAround.Waypoints.AddRange(goAround);
-            }
+            RestoreWaypoints(plan.goAround, goAround);
             plan.chartedMissedApproach = chartedMissedApproach;
             plan.usingChartedGoAround = usingChartedGoAround;
             plan.lastInStarIsFirstInApproach = lastInStarIsFirstInApproach;
             plan.lastInRouteIsFirstInApproach = lastInRouteIsFirstInApproach;
             plan.lastInSidIsFirstInApproach = lastInSidIsFirstInApproach;
-            if (plan.route != null && routeWaypoints != null)
-            {
-                plan.route.Waypoints.Clear();
-                plan.route.Waypoints.AddRange(routeWaypoints);
-            }
-            if (plan.assignedSid?.Path != null && sidWaypoints != null)
-            {
-                plan.assignedSid.Path.Waypoints.Clear();
-                plan.assignedSid.Path.Waypoints.AddRange(sidWaypoints);
-            }
+            RestoreWaypoints(plan.route, routeWaypoints);
+            RestoreWaypoints(plan.assignedSid?.Path, sidWaypoints);
             plan.InvalidateCompletePath();
+        }
+
+        private static List<Waypoint> CopyWaypoints(WaypointPath path)
+        {
+            return path != null ? new List<Waypoint>(path.Waypoints) : null;
+        }
+
+        private static void RestoreWaypoints(WaypointPath path, List<Waypoint> waypoints)
+        {
+            if (path == null || waypoints == null) return;
+            path.Waypoints.Clear();
+            path.Waypoints.AddRange(waypoints);
         }
     }
 

@@ -135,16 +135,8 @@ public static class MsfsAircraftCfgResolver
     /// </summary>
     private static bool FileHasTitle(string file, string wantedTitle)
     {
-        string section = string.Empty;
-        foreach (string raw in File.ReadLines(file))
+        foreach (var (section, line) in ReadSectionLines(file))
         {
-            string line = StripComment(raw);
-            if (line.Length == 0) continue;
-            if (line[0] == '[')
-            {
-                section = line.Trim('[', ']').Trim().ToUpperInvariant();
-                continue;
-            }
             if (!section.StartsWith("FLTSIM")) continue;
             if (TryReadKey(line, "title", out string title)
                 && string.Equals(title, wantedTitle, StringComparison.OrdinalIgnoreCase))
@@ -158,8 +150,23 @@ public static class MsfsAircraftCfgResolver
     /// </summary>
     private static string ReadIcaoDesignator(string aircraftCfg)
     {
+        foreach (var (section, line) in ReadSectionLines(aircraftCfg))
+        {
+            if (section != "GENERAL") continue;
+            if (TryReadKey(line, "icao_type_designator", out string icao) && !string.IsNullOrEmpty(icao))
+                return icao.ToUpperInvariant();
+        }
+        return string.Empty;
+    }
+
+    /// <summary>
+    /// The non-empty lines of a cfg file, comments stripped, each with the upper-cased name of
+    /// the section it stands in.
+    /// </summary>
+    private static IEnumerable<(string section, string line)> ReadSectionLines(string file)
+    {
         string section = string.Empty;
-        foreach (string raw in File.ReadLines(aircraftCfg))
+        foreach (string raw in File.ReadLines(file))
         {
             string line = StripComment(raw);
             if (line.Length == 0) continue;
@@ -168,11 +175,8 @@ public static class MsfsAircraftCfgResolver
                 section = line.Trim('[', ']').Trim().ToUpperInvariant();
                 continue;
             }
-            if (section != "GENERAL") continue;
-            if (TryReadKey(line, "icao_type_designator", out string icao) && !string.IsNullOrEmpty(icao))
-                return icao.ToUpperInvariant();
+            yield return (section, line);
         }
-        return string.Empty;
     }
 
     private static bool TryReadKey(string line, string key, out string value)

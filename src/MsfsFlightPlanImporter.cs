@@ -780,6 +780,11 @@ public class MsfsFlightPlanImporter : MonoBehaviour
         aircraft.AircraftStateFlags.hasFlightPlan = true;
         aircraft.AircraftData.SetRegion(departureAirport.region, commonData);
 
+        // A VFR plan has no SID or STAR: its path is the PLN's waypoints only.
+        FlightPlanParser.ExtractRouteDataAI(aircraft, commonData);
+        ProcedureDataExtractor.GenerateSidBasedOnFlightPlan(flightPlan, commonData, aircraft.AircraftPerformanceData, false);
+        ProcedureDataExtractor.GenerateStarBasedOnFlightPlan(flightPlan, commonData, false);
+
         // Runs only after both airports are loaded and both runways are final, because it takes
         // the departure Airport and both regions.
         flightPlan.InitializeFlightPlan(departIcao, destIcao, departureAirport.region, destinationAirport.region, departureAirport);

@@ -64,7 +64,7 @@ public static class TaxiConflictResolver
             bool moving = data.GroundSpeedKnots > MovingKnots;
             float along;
 
-            if (TryProjectOntoRoute(polyline, pos, out along, out Vector3 routeDir))
+            if (TryProjectOntoRoute(polyline, pos, CorridorHalfWidthUnits, out along, out Vector3 routeDir))
             {
                 bool sameDirection = Vector3.Dot(other.transform.forward, routeDir) > 0.7f;
                 // Oncoming moving traffic is given way to at the full lookahead; traffic standing
@@ -78,7 +78,7 @@ public static class TaxiConflictResolver
                 // Converging: where the aircraft will be shortly must be on the route, and it must
                 // come from the player's right.
                 Vector3 projected = pos + other.transform.forward * (data.GroundSpeedKnots * KnotsToUnitsPerSecond * ConvergeProjectionSeconds);
-                if (!TryProjectOntoRoute(polyline, projected, out along, out _)) continue;
+                if (!TryProjectOntoRoute(polyline, projected, CorridorHalfWidthUnits, out along, out _)) continue;
                 Vector3 toOther = pos - player.transform.position;
                 if (Vector3.Cross(player.transform.forward, toOther).y <= 0f) continue;
             }
@@ -93,10 +93,11 @@ public static class TaxiConflictResolver
     }
 
     /// <summary>
-    /// True when <paramref name="pos"/> lies within the corridor of the route, ahead of its start;
-    /// gives the distance along the route to the nearest such point and the route direction there.
+    /// True when <paramref name="pos"/> lies within <paramref name="halfWidth"/> of the route, ahead
+    /// of its start; gives the distance along the route to the nearest such point and the route
+    /// direction there.
     /// </summary>
-    private static bool TryProjectOntoRoute(List<Vector3> polyline, Vector3 pos, out float along, out Vector3 direction)
+    internal static bool TryProjectOntoRoute(List<Vector3> polyline, Vector3 pos, float halfWidth, out float along, out Vector3 direction)
     {
         along = 0f;
         direction = Vector3.zero;
@@ -118,7 +119,7 @@ public static class TaxiConflictResolver
             float lateral = Vector3.Distance(flatPos, closest);
             // Behind the player (before the first segment's start) does not count.
             bool ahead = i > 0 || Vector3.Dot(flatPos - a, ab) > 0f;
-            if (ahead && lateral <= CorridorHalfWidthUnits && lateral < bestLateral)
+            if (ahead && lateral <= halfWidth && lateral < bestLateral)
             {
                 bestLateral = lateral;
                 along = walked + segLength * t;

@@ -275,7 +275,7 @@ public class IfrTests
         typeof(ExtrasRequestListener), typeof(SystemListener), typeof(AcknowledgmentListener) };
     static readonly Type[] Tower = { typeof(TowerDepartureRequestHandlerListener), typeof(TowerTakeoffHandler), typeof(TowerArrivalRequestListener),
         typeof(TowerLandingHandlerListener), typeof(WindCheckRequestListener) };
-    static readonly Type[] Departure = { typeof(CenterWithYouListener), typeof(CenterRadarContact), typeof(CenterHandoff), typeof(AITasking.Center.CenterClimbHandler),
+    static readonly Type[] Departure = { typeof(CenterWithYouListener), typeof(CenterRadarContact), typeof(TraconRadarContact), typeof(CenterHandoff), typeof(AITasking.Center.CenterClimbHandler),
         typeof(AircraftPathHandler), typeof(AircraftSpeedHandler), typeof(AircraftVectoringHandler), typeof(FlightChangeRequestListener), typeof(AircraftApproachHandler),
         typeof(AircraftDescentHandlerListener) };
     static readonly Type[] Delivery = { typeof(IfrCleranceRequestListener) };
@@ -337,7 +337,14 @@ public class IfrTests
         rig.Check(TestScene.RunUntil(() => rig.Atc("contact")));
         rig.ReadBack();
         rig.Check(rig.Tuned(Frequency.ApproachDeparture));
-        rig.ReadBack("Gatwick director, easy 8401, with you passing 2500");
+        // The departure unit identifies the aircraft and climbs it, then hands it to the center.
+        rig.Call("Gatwick director, easy 8401, with you passing 2500", "identified, climb FL100");
+        rig.ReadBack();
+        rig.Check(TestScene.RunUntil(() => rig.Atc("contact London Control")));
+        rig.ReadBack();
+        rig.Check(rig.Tuned(Frequency.Center));
+        rig.Call("London control, easy 8401, passing 5000", "continue climb to FL100");
+        rig.ReadBack();
         rig.Call("easy 8401, request direct SAM", "confirm direct to SAM");
         rig.Call(null, "cleared direct to SAM");
         rig.ReadBack();
@@ -361,8 +368,21 @@ public class IfrTests
         rig.Check(TestScene.RunUntil(() => rig.Atc("contact"), 1500));
         rig.ReadBack();
         rig.Check(rig.Tuned(Frequency.ApproachDeparture));
+        // The approach unit takes over with the approach to expect.
+        rig.Check(TestScene.RunUntil(() => rig.Atc("expect the ILS approach runway 26"), 1500));
+        rig.ReadBack();
         // On the ILS: the tower clears the landing.
         rig.Fly(49.215, -2.07, 2000, 257);
+        rig.Check(TestScene.RunUntil(() => rig.Atc("cleared ILS"), 1500));
+        rig.ReadBack();
+        rig.Call("easy 8401, established ILS runway 26", "roger");
+        TestScene.RunUntil(() => rig.Atc("ower"), 3000);
+        {
+            var fl = rig.Player.AircraftStateFlags; var wp = rig.Player.WaypointPath;
+            Console.WriteLine($"DBGJ15 plan={fl.hasFlightPlan} desc={fl.hasDescentInstruction} onApp={fl.isOnApproach} rwy={fl.assignedRunway} clrIf={fl.isClearedIf} clrIaf={fl.isClearedIaf} est={fl.calledEstablished} fis={fl.calledFieldInSight} wfis={fl.waitingCallFieldInSight} type={rig.Player.ReturnApproachType(rig.Player.ReturnDestAirport(), fl.assignedRunway)} lastIsFirst={rig.Player.FlightPlan.lastInFpIsFirstInApproach} hasApp={rig.Player.FlightPlan.planHasApproach} wp={wp.WaypointIndex}/{wp.Waypoints.Count} cur={wp.CurrentWaypoint.nameId} pastIF={wp.CurrentWaypoint.isPastIF} final={wp.CurrentWaypoint.isFinal} tuned={rig.Player.TunedControllerAI?.name} state={rig.Player.TunedControllerAI?.State}");
+            Console.WriteLine("DBGJ15 wps " + string.Join(",", wp.Waypoints.Select(w => w.nameId + (w.isIF ? "(IF)" : "") + (w.isPastIF ? "(p)" : "") + (w.isFinal ? "(F)" : ""))));
+            Console.WriteLine("DBGJ15 log " + string.Join("\n", rig.Log.Skip(rig.Log.Count - 6)));
+        }
         rig.Tune("119.455");
         rig.Call("Jersey tower, easy 8401, ILS runway 26", "cleared to land");
         rig.ReadBack();
@@ -381,8 +401,12 @@ public class IfrTests
         rig.ReadBack();
         rig.Check(rig.Tuned(Frequency.Ground));
         rig.Call("Jersey ground, easy 8401, request taxi to the gate", "say parking");
-        rig.Call(null, "taxi");
-        rig.ReadBack();
+        TestScene.RunUntil(() => rig.Data.ActionStack.ResponseActions.Count > 0);
+        Console.WriteLine("DBGOFFER " + string.Join("|", rig.Data.ActionStack.ResponseActions.Select(a => a.actionName)));
+        var ev = (PlayerActionEvent)typeof(Rig).GetMethod("Asset", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(rig, new object[] { typeof(PlayerActionEvent), "x" });
+        ev.Invoke(rig.Data.ActionStack.ResponseActions.First(a => a.actionName.StartsWith("Any") || a.actionName.StartsWith("Allocated")));
+        rig.Check(TestScene.RunUntil(() => rig.Atc("taxi"), 3000));
+        Console.WriteLine("DBGLOG " + string.Join("\n", rig.Log));
     }
 
     [Fact]

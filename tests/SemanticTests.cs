@@ -51,5 +51,7 @@ public class SemanticTests
         Assert.True(matcher.Match("heading one zero five", "105", TokenType.Heading).IsMatch);
         Assert.True(matcher.Match("climb one four thousand", "14000", TokenType.Altitude).IsMatch);
         Assert.True(matcher.MatchTaxiRoute("via hotelyankee", new List<string> { "H", "Y" }).IsMatch);
+        // A typed readback writes the letters; "A" is taxiway Alfa, not the article.
+        Assert.Empty(Failed(new List<ParseEvaluator> { Expect("Alfa, Bravo", KeywordParseRule.TaxiExact) }, "via A, B"));
     }
 }

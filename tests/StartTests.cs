@@ -50,6 +50,16 @@ public class StartTests
             Assert.NotNull(live);
             Assert.Same(instanced[0].transform, live.transform.root);
 
+            // the scene joins what one part raises and another hears under another name, and its data assets hold their data
+            var data = (CommonData)type.GetField("commonData", Fields).GetValue(master);
+            var player = (PlayerAircraft)typeof(ObjectLoader).GetField("playerAircraftPrefab", Fields).GetValue(Object.FindObjectOfType<ObjectLoader>());
+            Assert.Same(data.OnTryTuneRadio, typeof(PlayerAircraft).GetField("onTryTuneFrequency", Fields).GetValue(player));
+            Assert.Same(Object.FindObjectOfType<Speech.SpeechStateHandler>().RequestSubmittedValue,
+                typeof(PlayerActionController).GetField("requestSubmitted", Fields).GetValue(player.GetComponent<PlayerActionController>()));
+            Assert.Equal("Alfa", data.PhoneticAlphabet.Alphabet["A"]);
+            Assert.NotEmpty(data.AirlineCodes.CallsignData);
+            Assert.StartsWith("London", data.OnControllerVoiceRequest.Invoke("EG", new WorldCoordinate(51.15, -0.19), "EGKK").name);
+
             // the terrain warm-up started
             Assert.Equal(1, typeof(TerrainQuery).GetField("buildStarted", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null));
 

@@ -305,8 +305,7 @@ public class TrafficTests
     static string Scenario(int airspeedKnots, string path = null)
     {
         string ini = System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "simulator.ini"));
-        ini = System.Text.RegularExpressions.Regex.Replace(ini, @"airspeed_kt = \d+", "airspeed_kt = " + airspeedKnots)
-            .Replace("[liveries]", "[liveries]\na320_neo_airarabia");   // a livery only the third-party model package ships
+        ini = System.Text.RegularExpressions.Regex.Replace(ini, @"airspeed_kt = \d+", "airspeed_kt = " + airspeedKnots);
         if (path != null)
         {
             System.IO.File.WriteAllText(path, ini);
@@ -393,7 +392,8 @@ public class TrafficTests
             return (200, Wire.Text(flights));
         });
         Environment.SetEnvironmentVariable("TALTAREX_TRAFFIC_DATA_URL", service.Url);
-        var feeder = Wire.Make<TrafficAI.TrafficDataFeeder>(manager, Wire.Make<TrafficAI.TrafficModelManager>());
+        var models = Wire.Make<TrafficAI.TrafficModelManager>();
+        var feeder = Wire.Make<TrafficAI.TrafficDataFeeder>(manager, models);
         Wire.Asset<IntValue>("activeTrafficGroundDensitySetting").SetValue(3);
         foreach (string setting in new[] { "activeTrafficEnabledSetting", "trafficReadyForSpawning" }) Wire.Asset<BoolValue>(setting).SetValue(true);
         Wire.Asset<VoidEvent>("onInitializeTrafficDataFeeder").Invoke();
@@ -406,6 +406,13 @@ public class TrafficTests
             var range = Newtonsoft.Json.Linq.JObject.Parse(service.Requests.First(r => r.path == "/ds/api/v4/range").body);
             Assert.Equal(("EGKK", "EGJJ", now - 10800L), ((string)range["orig"], (string)range["dest"], (long)range["low_end_player"]));
             Assert.Equal(new[] { "EIDCL" }, ((System.Collections.IList)Wire.Get(feeder, "trafficFlights")).Cast<TrafficAI.TrafficFlightDB>().Select(f => f.Registration));
+            // every airline and type of the traffic service's schedule has a model of its airline among the simulator's liveries
+            string schedule = System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../stubs/Services/data/traffic_flights.json"));
+            foreach (var f in Newtonsoft.Json.JsonConvert.DeserializeObject<TrafficAI.TrafficFlightDB[]>(schedule))
+            {
+                TrafficAI.Livery livery = models.MatchLiveries(f.Operator, f.Type, f.Registration, "", false, commonData);
+                Assert.Equal((f.Operator, f.Type), (livery?.airline, livery?.icaoType));
+            }
         }
         finally { Environment.SetEnvironmentVariable("TALTAREX_TRAFFIC_DATA_URL", null); }
     }

@@ -483,16 +483,15 @@ public class UiTests
         ui.Click(row + "/rebindButton");
         ui.Key("ContextMenu");
         Assert.Equal("The key contextmenu is not supported. Please select another.", ui.Error());
-        Assert.Equal(0, KeyFile()[1]);
+        Assert.Equal(0, KeyFile()[3]);
         ui.Click(row + "/rebindButton");
         ui.Key("Escape");
         Assert.False(ui.Modal(row + "/keyRebindModal"));
         ui.Click(row + "/rebindButton");
         ui.Key("PageUp");
-        Assert.Equal(33, KeyFile()[1]);
-        Assert.Equal(0, KeyFile()[0]);
+        Assert.Equal(new[] { 0, 32, 0, 33, 0 }, KeyFile());
         ui.Click(row + "/clearBindingButton");
-        Assert.Equal(0, KeyFile()[1]);
+        Assert.Equal(0, KeyFile()[3]);
         Assert.Equal("", ui.Find<TMPro.TMP_Text>(row + "/bindingDisplayNameText").text);
     }
 

@@ -81,7 +81,7 @@ public class VfrTests
         s.Tune("121.800");
         s.Say("Gatwick Ground, G-ABCD request taxi to parking");
         s.Hear("ramp");
-        s.Say("any ramp is fine");
+        s.Click("Any Ramp");
         s.Hear("taxi");
         Assert.True(f.hasTaxiInstructions);
         Assert.True(s.Errors.Count == 0, string.Join("\n", s.Errors));
@@ -147,6 +147,30 @@ public class VfrTests
         u.Click("Announce Clear of Runway");
         u.Hear("clear of runway");
         Assert.True(u.Run(() => u.Player.AircraftStateFlags.unicomPostLanding));
+    }
+
+    [Fact]
+    public void J17_UsAndAuDeparturesLeaveTheirZones()
+    {
+        // US: the tower releases a departure as it leaves the Class D surface area of the world data, not at the 5-mile fallback.
+        var s = new VfrScene("KOSH", (Frequency.Tower, new[] { typeof(VFR_FrequencyChangeHandlerListener) }));
+        var f = s.Player.AircraftStateFlags;
+        s.Tune("118.500");
+        f.lookingForVFRDeparture = f.hasTakeoffClearance = true;
+        s.Fly(4.8f, 0, 1500);
+        s.Run(() => false, 300);
+        Assert.Empty(s.Radio.Lines);
+        s.Fly(6, 0, 1500);
+        s.Hear("frequency change approved");
+
+        // AU: the tower of a Class D zone clears the departure out of it.
+        var a = new VfrScene("YMMB", (Frequency.Tower, new[] { typeof(VFR_DepartureRequestListener) }));
+        Assert.Equal(AuSurfaceClass.Delta, AuAirspaceClassification.Classify(a.Airport).surfaceClass);
+        a.Player.AircraftStateFlags.lookingForVFRDeparture = a.Player.AircraftStateFlags.hasTaxiInstructions = true;
+        a.Tune("118.100");
+        a.Say("Moorabbin Tower, G-ABCD ready for departure");
+        a.Hear("cleared to leave the Moorabbin control zone");
+        Assert.True(a.Errors.Count == 0, string.Join("\n", a.Errors));
     }
 
     // A square volume of the given half-width (nm) around a point, floor and ceiling in feet MSL.
@@ -281,7 +305,8 @@ sealed class VfrScene
         var loader = Component<AirportLoader>(inactive: true);
         typeof(AirportLoader).GetField("airportInstancePrefab", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(loader, instance.GetComponent<AirportInstance>());
         loader.gameObject.SetActive(true);
-        string metar = icao + " 131220Z 25008KT 9999 FEW030 12/06 Q1013", file = Path.Combine(AppContext.BaseDirectory, "../../../data/vfr-field.json");
+        string metar = icao + " 131220Z 25008KT 9999 FEW030 12/06 Q1013", data = Path.Combine(AppContext.BaseDirectory, "../../../data/"),
+            file = data + (File.Exists(data + icao + ".json") ? icao : "vfr-field") + ".json";
         if (icao != "EGKK")
         {
             // A small field near the player, loaded as the loader loads a traffic airport (a US one by its FAA id) before readying its VFR data.
@@ -430,7 +455,8 @@ sealed class VfrScene
     }
 }
 
-// The speech engine's part: each transmission is logged and plays for one frame.
+// The speech engine's part: each transmission is logged and plays for one frame, then the microphone is ready (as the state handler
+// shows it while the controller awaits a reply).
 sealed class VfrRadio : MonoBehaviour
 {
     [SerializeField] CommonData commonData;
@@ -443,8 +469,7 @@ sealed class VfrRadio : MonoBehaviour
         History.Add(Lines[^1]);
         bool atc = r.transmissionType != SpeechEngine.SpeechTransmission.TransmissionType.Player;
         next.Enqueue(atc ? Speech.SpeechInputState.NonPlayerSpeaking : Speech.SpeechInputState.PlayerAutoRespond);
-        next.Enqueue(atc ? Speech.SpeechInputState.None : Speech.SpeechInputState.RequestSubmitted);
-        if (!atc) next.Enqueue(Speech.SpeechInputState.None);
+        next.Enqueue(Speech.SpeechInputState.None);
     };
 
     void Update() { if (next.Count > 0) commonData.SpeechState.SetValue(next.Dequeue()); }

@@ -157,6 +157,30 @@ public class WorldTests
         TestScene.Frames(5);
         Assert.Same(airport, Asset<AirportData>().ReturnAirportByIcao("EGKK"));
         Assert.False(Object.FindObjectOfType<AirportLoader>().IsLoadInFlight("EGKK"));
+
+        // EGJJ from the simulator's facility data: its bridge, started in the folder the program starts it in, writes the airport
+        // JSON the loader polls for, gates with the airlines they serve
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        KeyBindingMapper.UpdatePortInConfigFile(((System.Net.IPEndPoint)probe.LocalEndpoint).Port);
+        probe.Stop();
+        string bridgeExe = Repo($"stubs/SimBridge/bin/{new DirectoryInfo(AppContext.BaseDirectory).Parent.Name}/net10.0/simconnect_ws");
+        using var bridge = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(bridgeExe, "token")
+            { WorkingDirectory = Application.streamingAssetsPath, RedirectStandardError = true });
+        try
+        {
+            while (!bridge.StandardError.ReadLine().Contains("listening")) { }
+            var server = Singleton<ServerCommunicator>.main;
+            Asset<CommonData>().IsSimconnectEnababled.SetValue(true);
+            server.ConnectToSimconnectDLL();
+            server.ConnectToSimConnectWS();
+            Assert.True(Wait(() => server.IsSimConnected));
+            Asset<LoadAirportEvent>("onLoadAirport").Invoke("EGJJ", false, "");
+            Airport jersey = null;
+            Assert.True(Wait(() => (jersey = Asset<AirportData>().ReturnAirportByIcao("EGJJ")) != null && jersey.PathTreeReady));
+            Assert.Equal(new[] { "AUR", "BAW", "EZY" }, jersey.airportInstance.GateController.existsAirlineGateMapping.OrderBy(a => a));
+        }
+        finally { bridge.Kill(); }
     }
 
     /// <summary>
@@ -221,6 +245,13 @@ public class WorldTests
         Assert.StartsWith("EGKK ATIS " + airport.atisInformationLetter, airport.atis.text);
         Assert.Contains("Q1016 RWY 26 LEFT IN USE", airport.atis.text);
 
+        // the AWOS broadcast: the ATIS generator speaks its text into the WAV that the engine waits for, loads and plays
+        var broadcast = Make<AtisSpeechEngine>();
+        typeof(AtisSpeechEngine).GetField("comm1AtisGroup", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(broadcast, new UnityEngine.Audio.AudioMixerGroup());
+        broadcast.GenerateAtis("EGKK", airport.WorldCoord, Asset<CommonData>(), true, TransmissionValue.TransmissionType.Awos);
+        Assert.True(Wait(() => broadcast.IsPlayingAtis));
+        Assert.True(broadcast.GetComponent<AudioSource>().clip.length > 2 && File.Exists(Constants.generatedWavPath));
+
         // the letter wraps after Zulu; the wind now favours 08R
         airport.atisInformationIndex = 25;
         metar = "EGKK 121320Z 07015KT 9999 FEW035 14/07 Q1012";
@@ -257,6 +288,8 @@ public class WorldTests
         FlightPlan plan = Asset<PlayerData>().playerAircraft.FlightPlan;
         Assert.Equal(("EGKK", "EGJJ", "26L", "26"), (plan.planDepartureIcao, plan.planDestinationIcao, plan.planDepartRunway, plan.planDestRunway));
         Assert.Contains(plan.route.Waypoints, w => w.nameId == "SAM");
+        // the route's first and last words name the SID and STAR of the airports' data, entered and left at MID and ORTAC
+        Assert.Equal(("MID1X", "MID", "ORTAC1J", "ORTAC", 6000), (plan.plannedSid, plan.plannedSidX, plan.plannedStar, plan.plannedStarX, plan.assignedSid.TopAltitude));
         Assert.Equal(new[] { "CF26", "FF26", "RW26" }, plan.assignedApproach.Waypoints.Skip(1).Select(w => w.nameId));
         Assert.NotEmpty(plan.goAround.Waypoints);
     }

@@ -243,7 +243,7 @@ namespace Debugging
                 searchAirport = airportOrRunway.ToUpper();
             }
 
-            var commonData = (CommonData)null;
+            var commonData = UnityEngine.Object.FindObjectOfType<PlayerAircraft>()?.CommonData;
             if (commonData == null)
             {
                 UnityEngine.Debug.Log("[DebugRunwayState] CommonData asset not found");
@@ -451,7 +451,7 @@ namespace Debugging
                 searchAirport = airportOrRunway.ToUpper();
             }
 
-            var commonData = (CommonData)null;
+            var commonData = UnityEngine.Object.FindObjectOfType<PlayerAircraft>()?.CommonData;
             if (commonData == null)
             {
                 UnityEngine.Debug.Log("[ProcedureState] CommonData asset not found");
@@ -556,7 +556,7 @@ namespace Debugging
 
         public static void LogUsAirspaceClass(string icaoList)
         {
-            var commonData = (CommonData)null;
+            var commonData = UnityEngine.Object.FindObjectOfType<PlayerAircraft>()?.CommonData;
             // With no airspace volumes, classification cannot produce anything, so the whole list
             // is skipped at once.
             if (AirspaceData.VolumeCount == 0)

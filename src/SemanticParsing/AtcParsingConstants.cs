@@ -220,6 +220,51 @@ namespace SemanticParsing
         }
 
         /// <summary>
+        /// Reads a number spoken as digits or digit words from startIndex, at most maxDigits long:
+        /// "two seven" and "twenty seven" give "27", "twenty one" gives "21", not "201". Reading
+        /// stops at the first word that is not a number, or with stopAtFilterWords at a filter
+        /// word. No number gives an empty string and nothing consumed.
+        /// </summary>
+        public static (string number, int consumed) ReadSpokenNumber(string[] words, int startIndex, int maxDigits, bool stopAtFilterWords)
+        {
+            string number = string.Empty;
+            int consumed = 0;
+            bool lastWasTens = false;
+
+            for (int i = startIndex; i < words.Length && (number.Length < maxDigits || lastWasTens); i++)
+            {
+                string lower = words[i].ToLower();
+                string digits;
+
+                if (stopAtFilterWords && FilterWords.Contains(lower))
+                    break;
+
+                if (lower.Length > 0 && lower.All(char.IsDigit))
+                    digits = lower;
+                else if (!TryGetDigit(lower, out digits))
+                    break;
+
+                if (lastWasTens && digits.Length == 1 && digits != "0")
+                {
+                    number = number.Substring(0, number.Length - 1) + digits;
+                    lastWasTens = false;
+                }
+                else if (number.Length + digits.Length > maxDigits)
+                {
+                    break;
+                }
+                else
+                {
+                    number += digits;
+                    lastWasTens = digits.Length == 2 && digits[1] == '0' && digits[0] != '1';
+                }
+                consumed++;
+            }
+
+            return (number, consumed);
+        }
+
+        /// <summary>
         /// Replaces number words with digits and joins each run of consecutive numbers into one
         /// group: "american one zero zero" gives "american 100", "two thousand" gives "2000". A
         /// tens word takes a following ones digit ("twenty five" gives "25"). Other words are kept

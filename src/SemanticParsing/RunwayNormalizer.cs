@@ -211,40 +211,8 @@ namespace SemanticParsing
         /// </summary>
         private (string value, int consumed) TryParseRunwayNumber(string[] words, int startIndex)
         {
-            string number = string.Empty;
-            int consumed = 0;
-            bool lastWasTens = false;
-
-            for (int i = startIndex; i < words.Length && (number.Length < 2 || lastWasTens); i++)
-            {
-                string lower = words[i].ToLower();
-                string digits;
-
-                if (lower.Length > 0 && lower.All(char.IsDigit))
-                    digits = lower;
-                else if (!AtcParsingConstants.TryGetDigit(lower, out digits))
-                    break;
-
-                if (lastWasTens && digits.Length == 1 && digits != "0")
-                {
-                    number = number.Substring(0, number.Length - 1) + digits;
-                    lastWasTens = false;
-                    consumed++;
-                    continue;
-                }
-
-                if (number.Length + digits.Length > 2)
-                    break;
-
-                number += digits;
-                lastWasTens = digits.Length == 2 && digits[1] == '0' && digits[0] != '1';
-                consumed++;
-            }
-
-            if (consumed == 0)
-                return (null, 0);
-
-            return (number, consumed);
+            var (number, consumed) = AtcParsingConstants.ReadSpokenNumber(words, startIndex, 2, false);
+            return consumed == 0 ? (null, 0) : (number, consumed);
         }
 
         /// <summary>

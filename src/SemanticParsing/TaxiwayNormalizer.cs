@@ -30,7 +30,8 @@ namespace SemanticParsing
             {
                 string word = words[i].ToLower();
 
-                if (AtcParsingConstants.FilterWords.Contains(word))
+                // A written capital "A" is taxiway Alfa, not the article.
+                if (AtcParsingConstants.FilterWords.Contains(word) && words[i] != "A")
                 {
                     i++;
                     continue;
@@ -137,7 +138,6 @@ namespace SemanticParsing
 
             string first = words[startIndex];
             string letter;
-            string number = string.Empty;
 
             if (!AtcParsingConstants.TryGetLetter(first, out letter))
             {
@@ -157,48 +157,13 @@ namespace SemanticParsing
                 return (null, 0);
             }
 
-            var rawText = new List<string> { first };
-            int consumed = 1;
-            bool lastWasTens = false;
-
-            while (startIndex + consumed < words.Length && (number.Length < 3 || lastWasTens))
-            {
-                string word = words[startIndex + consumed];
-                string lower = word.ToLower();
-                string digits;
-
-                if (AtcParsingConstants.FilterWords.Contains(lower))
-                    break;
-
-                if (lower.All(char.IsDigit))
-                    digits = lower;
-                else if (!AtcParsingConstants.TryGetDigit(lower, out digits))
-                    break;
-
-                if (lastWasTens && digits.Length == 1 && digits != "0")
-                {
-                    // "twenty one" gives 21, not 201
-                    number = number.Substring(0, number.Length - 1) + digits;
-                    lastWasTens = false;
-                }
-                else if (number.Length + digits.Length > 3)
-                {
-                    break;
-                }
-                else
-                {
-                    number += digits;
-                    lastWasTens = digits.Length == 2 && digits[1] == '0' && digits[0] != '1';
-                }
-
-                rawText.Add(word);
-                consumed++;
-            }
+            var (number, numberWords) = AtcParsingConstants.ReadSpokenNumber(words, startIndex + 1, 3, true);
+            int consumed = 1 + numberWords;
 
             var token = new SemanticToken
             {
                 Type = TokenType.Taxiway,
-                RawText = string.Join(" ", rawText),
+                RawText = string.Join(" ", words, startIndex, consumed),
                 NormalizedValue = letter + number,
                 Confidence = 1.0f
             };

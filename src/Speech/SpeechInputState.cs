@@ -6,7 +6,7 @@ namespace Speech
     public enum SpeechInputState
     {
         None,
-        MicReady,
+        MicReady = None,
         AwaitingSpeech,
         AwaitingTranscription,
         RequestSubmitted,

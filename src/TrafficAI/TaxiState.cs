@@ -343,7 +343,7 @@ namespace TrafficAI
                     continue;
                 if (other.AircraftStateFlags != null && other.AircraftStateFlags.holdingForTaxiAircraft == aircraft)
                     continue;
-                if (!TryProjectOntoRoute(polyline, other.transform.position, out float along, out Vector3 routeDirection))
+                if (!TaxiConflictResolver.TryProjectOntoRoute(polyline, other.transform.position, CorridorHalfWidth, out float along, out Vector3 routeDirection))
                     continue;
 
                 float gap = along - halfLength - LengthUnits(other) * 0.5f;
@@ -721,43 +721,6 @@ namespace TrafficAI
                 polyline.Add(next);
             }
             return polyline;
-        }
-
-        /// <summary>
-        /// True when pos lies within the corridor of the route ahead of its start; gives the
-        /// distance along the route to the nearest such point and the route direction there.
-        /// </summary>
-        private static bool TryProjectOntoRoute(List<Vector3> polyline, Vector3 pos, out float along, out Vector3 direction)
-        {
-            along = 0f;
-            direction = Vector3.zero;
-            bool found = false;
-            float bestLateral = float.MaxValue;
-            float walked = 0f;
-            Vector3 flatPos = Flat(pos);
-
-            for (int i = 0; i + 1 < polyline.Count; i++)
-            {
-                Vector3 a = polyline[i];
-                Vector3 ab = polyline[i + 1] - a;
-                float segmentLength = ab.magnitude;
-                if (segmentLength < 0.001f)
-                    continue;
-
-                float projected = Vector3.Dot(flatPos - a, ab) / (segmentLength * segmentLength);
-                float t = Mathf.Clamp01(projected);
-                float lateral = Vector3.Distance(flatPos, a + ab * t);
-                bool ahead = i > 0 || projected > 0f;
-                if (ahead && lateral <= CorridorHalfWidth && lateral < bestLateral)
-                {
-                    bestLateral = lateral;
-                    along = walked + segmentLength * t;
-                    direction = ab / segmentLength;
-                    found = true;
-                }
-                walked += segmentLength;
-            }
-            return found;
         }
 
         private static float LengthUnits(Aircraft a) => a.AircraftData.AircraftLengthMeters * 0.1f;

@@ -224,6 +224,7 @@ namespace SimBridge
                     ["heading"] = Number(p, "HEADING", 0),
                     ["gateType"] = GateType((int)Number(p, "TYPE", 0)),
                     ["numberAirlines"] = airlines.Count,
+                    ["Airlines"] = new JsonArray(airlines.Select(a => (JsonNode)new JsonObject { ["AirlineName"] = a }).ToArray()),
                     ["AllowedAirlineCodes"] = new JsonArray(airlines.Select(a => (JsonNode)a).ToArray()),
                     ["parkingIndex"] = i,
                 });

@@ -227,7 +227,7 @@ namespace UnityEngine
             if (t != null)
                 foreach (var child in t.ChildrenSnapshot()) DestroyGameObject(child.gameObject);
             foreach (var c in go.ComponentsSnapshot()) DestroyComponent(c, false);
-            if (t != null && t.parent != null) t.DetachFromParent();
+            t?.DetachFromParent();
             go.m_Destroyed = true;
             go.ClearComponents();
             Unregister(go);

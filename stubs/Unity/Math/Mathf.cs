@@ -36,39 +36,20 @@ namespace UnityEngine
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
         public static float Min(float a, float b) => a < b ? a : b;
-        public static float Min(params float[] values)
-        {
-            int len = values.Length;
-            if (len == 0) return 0;
-            float m = values[0];
-            for (int i = 1; i < len; i++) if (values[i] < m) m = values[i];
-            return m;
-        }
+        public static float Min(params float[] values) => Pick(values, Min);
         public static int Min(int a, int b) => a < b ? a : b;
-        public static int Min(params int[] values)
-        {
-            int len = values.Length;
-            if (len == 0) return 0;
-            int m = values[0];
-            for (int i = 1; i < len; i++) if (values[i] < m) m = values[i];
-            return m;
-        }
+        public static int Min(params int[] values) => Pick(values, Min);
         public static float Max(float a, float b) => a > b ? a : b;
-        public static float Max(params float[] values)
-        {
-            int len = values.Length;
-            if (len == 0) return 0;
-            float m = values[0];
-            for (int i = 1; i < len; i++) if (values[i] > m) m = values[i];
-            return m;
-        }
+        public static float Max(params float[] values) => Pick(values, Max);
         public static int Max(int a, int b) => a > b ? a : b;
-        public static int Max(params int[] values)
+        public static int Max(params int[] values) => Pick(values, Max);
+
+        // The first value, then each later one that the pick prefers; 0 for none.
+        static T Pick<T>(T[] values, Func<T, T, T> pick)
         {
-            int len = values.Length;
-            if (len == 0) return 0;
-            int m = values[0];
-            for (int i = 1; i < len; i++) if (values[i] > m) m = values[i];
+            if (values.Length == 0) return default;
+            T m = values[0];
+            for (int i = 1; i < values.Length; i++) m = pick(values[i], m);
             return m;
         }
 

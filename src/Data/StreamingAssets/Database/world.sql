@@ -68,3 +68,23 @@ INSERT INTO airspace VALUES ('JERSEY CTR', 'Controlled', 'D', 0, 0, 'MSL', 8000,
 INSERT INTO airspace VALUES ('EG D037', 'Danger', NULL, 1, 0, 'MSL', 2000, 'MSL', -0.9000, 50.6000, -0.7000, 50.7000, X'04000000666666BF66664A42666666BFCDCC4A42333333BFCDCC4A42333333BF66664A42');
 INSERT INTO enroute_sector VALUES ('EGTT', 'S29', 'LONDON', 'London Control', 'CTR', '127.430', 0, 66000, -3.0000, 50.0000, 2.0000, 52.5000, X'04000000000040C000004842000040C00000524200000040000052420000004000004842', 'EGTT');
 INSERT INTO enroute_sector VALUES ('EGJJ', 'JSY', 'JERSEY', 'Jersey Control', 'CTR', '125.200', 0, 19500, -3.0000, 48.8000, -1.5000, 50.0000, X'04000000000040C033334342000040C0000048420000C0BF000048420000C0BF33334342', NULL);
+
+-- A small towered field in the US (Class D surface area) and one in Australia (Class D control zone), for the US and AU VFR flows.
+INSERT INTO airport (ident, iata, name, airport_name, laty, lonx, altitude, mag_var, is_closed) VALUES ('KOSH', 'OSH', 'Wittman Regional', 'WITTMAN RGNL', 43.984444, -88.556944, 808, -2.5, 0);
+INSERT INTO airport (ident, iata, name, airport_name, laty, lonx, altitude, mag_var, is_closed) VALUES ('YMMB', 'MBW', 'Moorabbin', 'MOORABBIN', -37.975833, 145.102222, 50, 11.5, 0);
+INSERT INTO com (airport_ident, type, frequency, name) VALUES ('KOSH', 'T', 118500, 'OSHKOSH TOWER');
+INSERT INTO com (airport_ident, type, frequency, name) VALUES ('KOSH', 'G', 121900, 'OSHKOSH GROUND');
+INSERT INTO com (airport_ident, type, frequency, name) VALUES ('KOSH', 'ATIS', 125900, 'OSHKOSH ATIS');
+INSERT INTO com (airport_ident, type, frequency, name) VALUES ('YMMB', 'T', 118100, 'MOORABBIN TOWER');
+INSERT INTO com (airport_ident, type, frequency, name) VALUES ('YMMB', 'G', 119900, 'MOORABBIN GROUND');
+INSERT INTO com (airport_ident, type, frequency, name) VALUES ('YMMB', 'ATIS', 120900, 'MOORABBIN ATIS');
+INSERT INTO airspace VALUES ('OSHKOSH CLASS D', 'Controlled', 'D', 0, 0, 'MSL', 3300, 'MSL', -88.6589, 43.9111, -88.4551, 44.0578, X'040000005B51B1C2F7A42F425B51B1C2303B304203E9B0C2303B304203E9B0C2F7A42F42');
+INSERT INTO airspace VALUES ('MOORABBIN CTR', 'Controlled', 'D', 0, 0, 'MSL', 2500, 'MSL', 145.0388, -38.0258, 145.1656, -37.9258, X'04000000EF0911436B1A18C2EF09114305B417C2652A114305B417C2652A11436B1A18C2');
+INSERT INTO centers VALUES ('CHICAGO', 43.0000, -90.0000, 132.525, 'Chicago Center', NULL);
+INSERT INTO centers VALUES ('CHICAGO', 45.0000, -90.0000, 132.525, 'Chicago Center', NULL);
+INSERT INTO centers VALUES ('CHICAGO', 45.0000, -87.0000, 132.525, 'Chicago Center', NULL);
+INSERT INTO centers VALUES ('CHICAGO', 43.0000, -87.0000, 132.525, 'Chicago Center', NULL);
+INSERT INTO centers VALUES ('MELBOURNE', -39.0000, 144.0000, 135.700, 'Melbourne Centre', NULL);
+INSERT INTO centers VALUES ('MELBOURNE', -37.0000, 144.0000, 135.700, 'Melbourne Centre', NULL);
+INSERT INTO centers VALUES ('MELBOURNE', -37.0000, 146.0000, 135.700, 'Melbourne Centre', NULL);
+INSERT INTO centers VALUES ('MELBOURNE', -39.0000, 146.0000, 135.700, 'Melbourne Centre', NULL);

@@ -150,6 +150,15 @@ namespace UnityEngine.Splines
             return distSq(tRefined) <= best ? tRefined : bestT;
         }
 
+        // Up vector along one curve of a spline, turning from its start knot's up to its end knot's.
+        internal static float3 GetCurveUpVector<T>(T spline, int index, float t) where T : ISpline
+        {
+            if (spline.Count < 1) return float3.zero;
+            float3 startUp = math.rotate(spline[index].Rotation, math.up());
+            if (spline.Count < 2) return startUp;
+            return EvaluateUpVector(spline.GetCurve(index), t, startUp, math.rotate(spline.Next(index).Rotation, math.up()));
+        }
+
         // Up vector along the curve from rotation-minimising frames (double reflection), blended so the
         // frame reaches endUp at t = 1.
         internal static float3 EvaluateUpVector(BezierCurve curve, float t, float3 startUp, float3 endUp, bool fixEndUpMismatch = true)

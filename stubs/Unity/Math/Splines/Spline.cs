@@ -367,15 +367,7 @@ namespace UnityEngine.Splines
             return CurveUtility.GetDistanceToInterpolation(GetCurveLut(curveIndex), curveDistance);
         }
 
-        public float3 GetCurveUpVector(int index, float t)
-        {
-            if (Count < 1) return float3.zero;
-            int next = SplineUtility.NextIndex(index, Count, m_Closed);
-            float3 startUp = math.rotate(m_Knots[index].Rotation, math.up());
-            float3 endUp = math.rotate(m_Knots[next].Rotation, math.up());
-            if (Count < 2) return startUp;
-            return CurveUtility.EvaluateUpVector(GetCurve(index), t, startUp, endUp);
-        }
+        public float3 GetCurveUpVector(int index, float t) => CurveUtility.GetCurveUpVector(this, index, t);
 
         public void Warmup()
         {

@@ -165,29 +165,6 @@ namespace UnityEngine
                 Array.Copy(colors, row * blockWidth, m_Pixels, (y + row) * m_Width + x, blockWidth);
         }
 
-        public Color32[] GetPixels32() => GetPixels32(0);
-        public Color32[] GetPixels32(int miplevel)
-        {
-            CheckReadable();
-            var result = new Color32[m_Pixels.Length];
-            for (int i = 0; i < result.Length; i++) result[i] = m_Pixels[i];
-            return result;
-        }
-
-        public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
-        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(0, 0, m_Width, m_Height, colors);
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
-        {
-            CheckReadable();
-            if (colors == null) throw new ArgumentNullException(nameof(colors));
-            if (colors.Length < blockWidth * blockHeight) throw new ArgumentException("Array size must be at least width*height");
-            if (x < 0 || y < 0 || x + blockWidth > m_Width || y + blockHeight > m_Height)
-                throw new ArgumentException("Texture rectangle is out of bounds");
-            for (int row = 0; row < blockHeight; row++)
-                for (int col = 0; col < blockWidth; col++)
-                    m_Pixels[(y + row) * m_Width + x + col] = colors[row * blockWidth + col];
-        }
-
         /// <summary>The pixels as 8-bit RGBA bytes, bottom row first.</summary>
         public byte[] GetRawTextureData()
         {

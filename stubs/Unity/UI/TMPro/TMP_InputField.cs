@@ -388,52 +388,20 @@ namespace TMPro
 
         private void EnforceContentType()
         {
-            switch (contentType)
+            if (contentType == ContentType.Custom) return;
+            (m_InputType, m_CharacterValidation) = contentType switch
             {
-                case ContentType.Standard:
-                    m_InputType = InputType.Standard;
-                    m_CharacterValidation = CharacterValidation.None;
-                    break;
-                case ContentType.Autocorrected:
-                    m_InputType = InputType.AutoCorrect;
-                    m_CharacterValidation = CharacterValidation.None;
-                    break;
-                case ContentType.IntegerNumber:
-                    m_LineType = LineType.SingleLine;
-                    m_InputType = InputType.Standard;
-                    m_CharacterValidation = CharacterValidation.Integer;
-                    break;
-                case ContentType.DecimalNumber:
-                    m_LineType = LineType.SingleLine;
-                    m_InputType = InputType.Standard;
-                    m_CharacterValidation = CharacterValidation.Decimal;
-                    break;
-                case ContentType.Alphanumeric:
-                    m_LineType = LineType.SingleLine;
-                    m_InputType = InputType.Standard;
-                    m_CharacterValidation = CharacterValidation.Alphanumeric;
-                    break;
-                case ContentType.Name:
-                    m_LineType = LineType.SingleLine;
-                    m_InputType = InputType.Standard;
-                    m_CharacterValidation = CharacterValidation.Name;
-                    break;
-                case ContentType.EmailAddress:
-                    m_LineType = LineType.SingleLine;
-                    m_InputType = InputType.Standard;
-                    m_CharacterValidation = CharacterValidation.EmailAddress;
-                    break;
-                case ContentType.Password:
-                    m_LineType = LineType.SingleLine;
-                    m_InputType = InputType.Password;
-                    m_CharacterValidation = CharacterValidation.None;
-                    break;
-                case ContentType.Pin:
-                    m_LineType = LineType.SingleLine;
-                    m_InputType = InputType.Password;
-                    m_CharacterValidation = CharacterValidation.Digit;
-                    break;
-            }
+                ContentType.Autocorrected => (InputType.AutoCorrect, CharacterValidation.None),
+                ContentType.IntegerNumber => (InputType.Standard, CharacterValidation.Integer),
+                ContentType.DecimalNumber => (InputType.Standard, CharacterValidation.Decimal),
+                ContentType.Alphanumeric => (InputType.Standard, CharacterValidation.Alphanumeric),
+                ContentType.Name => (InputType.Standard, CharacterValidation.Name),
+                ContentType.EmailAddress => (InputType.Standard, CharacterValidation.EmailAddress),
+                ContentType.Password => (InputType.Password, CharacterValidation.None),
+                ContentType.Pin => (InputType.Password, CharacterValidation.Digit),
+                _ => (InputType.Standard, CharacterValidation.None),
+            };
+            if (contentType != ContentType.Standard && contentType != ContentType.Autocorrected) m_LineType = LineType.SingleLine;
         }
 
         private void SetToCustomIfContentTypeIsNot(params ContentType[] allowedContentTypes)

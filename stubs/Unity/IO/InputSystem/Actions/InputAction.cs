@@ -182,24 +182,9 @@ namespace UnityEngine.InputSystem
                     bool pressed = magnitude >= PressPoint(control);
                     if (pressed && m_Phase == InputActionPhase.Waiting)
                     {
-                        m_ActiveControl = control;
-                        m_StartTime = Now;
-                        m_PressedFrame = Time.frameCount;
-                        m_Phase = InputActionPhase.Started;
-                        Fire(started, control);
-                        if (m_Phase != InputActionPhase.Started) return;
-                        m_Phase = InputActionPhase.Performed;
-                        m_PerformedFrame = Time.frameCount;
-                        Fire(performed, control);
+                        if (Begin(control)) Perform(control);
                     }
-                    else if (!pressed && control == m_ActiveControl && (m_Phase == InputActionPhase.Started || m_Phase == InputActionPhase.Performed))
-                    {
-                        m_ReleasedFrame = Time.frameCount;
-                        m_Phase = InputActionPhase.Canceled;
-                        Fire(canceled, control);
-                        if (m_Phase == InputActionPhase.Canceled) m_Phase = InputActionPhase.Waiting;
-                        m_ActiveControl = null;
-                    }
+                    else if (!pressed && control == m_ActiveControl && IsInProgress()) Cancel(control);
                     break;
                 }
                 case InputActionType.Value:
@@ -209,12 +194,7 @@ namespace UnityEngine.InputSystem
                     {
                         if (m_Phase == InputActionPhase.Waiting)
                         {
-                            m_ActiveControl = control;
-                            m_StartTime = Now;
-                            m_PressedFrame = Time.frameCount;
-                            m_Phase = InputActionPhase.Started;
-                            Fire(started, control);
-                            if (m_Phase != InputActionPhase.Started) return;
+                            if (!Begin(control)) return;
                         }
                         else if (control != m_ActiveControl)
                         {
@@ -222,30 +202,46 @@ namespace UnityEngine.InputSystem
                             if (m_ActiveControl != null && m_ActiveControl.EvaluateMagnitude() >= magnitude) return;
                             m_ActiveControl = control;
                         }
-                        m_Phase = InputActionPhase.Performed;
-                        m_PerformedFrame = Time.frameCount;
-                        Fire(performed, control);
+                        Perform(control);
                     }
-                    else if (control == m_ActiveControl && (m_Phase == InputActionPhase.Started || m_Phase == InputActionPhase.Performed))
-                    {
-                        m_ReleasedFrame = Time.frameCount;
-                        m_Phase = InputActionPhase.Canceled;
-                        Fire(canceled, control);
-                        if (m_Phase == InputActionPhase.Canceled) m_Phase = InputActionPhase.Waiting;
-                        m_ActiveControl = null;
-                    }
+                    else if (control == m_ActiveControl && IsInProgress()) Cancel(control);
                     break;
                 }
                 default:
                 {
                     m_ActiveControl = control;
-                    m_Phase = InputActionPhase.Performed;
-                    m_PerformedFrame = Time.frameCount;
                     if (magnitude >= ButtonControl.kDefaultButtonPressPoint) m_PressedFrame = Time.frameCount;
-                    Fire(performed, control);
+                    Perform(control);
                     break;
                 }
             }
+        }
+
+        // Starts the action on the control; false when a started handler ended it.
+        bool Begin(InputControl control)
+        {
+            m_ActiveControl = control;
+            m_StartTime = Now;
+            m_PressedFrame = Time.frameCount;
+            m_Phase = InputActionPhase.Started;
+            Fire(started, control);
+            return m_Phase == InputActionPhase.Started;
+        }
+
+        void Perform(InputControl control)
+        {
+            m_Phase = InputActionPhase.Performed;
+            m_PerformedFrame = Time.frameCount;
+            Fire(performed, control);
+        }
+
+        void Cancel(InputControl control)
+        {
+            m_ReleasedFrame = Time.frameCount;
+            m_Phase = InputActionPhase.Canceled;
+            Fire(canceled, control);
+            if (m_Phase == InputActionPhase.Canceled) m_Phase = InputActionPhase.Waiting;
+            m_ActiveControl = null;
         }
 
         static float PressPoint(InputControl control) => control is ButtonControl b ? b.pressPointOrDefault : ButtonControl.kDefaultButtonPressPoint;
