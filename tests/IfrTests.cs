@@ -371,20 +371,15 @@ public class IfrTests
         // The approach unit takes over with the approach to expect.
         rig.Check(TestScene.RunUntil(() => rig.Atc("expect the ILS approach runway 26"), 1500));
         rig.ReadBack();
-        // On the ILS: the tower clears the landing.
+        // On the ILS: cleared for it, the pilot reports established and is handed to the tower, which clears the landing.
         rig.Fly(49.215, -2.07, 2000, 257);
-        rig.Check(TestScene.RunUntil(() => rig.Atc("cleared ILS"), 1500));
+        rig.Check(TestScene.RunUntil(() => rig.Atc("cleared ILS approach runway 26"), 1500));
         rig.ReadBack();
-        rig.Call("easy 8401, established ILS runway 26", "roger");
-        TestScene.RunUntil(() => rig.Atc("ower"), 3000);
-        {
-            var fl = rig.Player.AircraftStateFlags; var wp = rig.Player.WaypointPath;
-            Console.WriteLine($"DBGJ15 plan={fl.hasFlightPlan} desc={fl.hasDescentInstruction} onApp={fl.isOnApproach} rwy={fl.assignedRunway} clrIf={fl.isClearedIf} clrIaf={fl.isClearedIaf} est={fl.calledEstablished} fis={fl.calledFieldInSight} wfis={fl.waitingCallFieldInSight} type={rig.Player.ReturnApproachType(rig.Player.ReturnDestAirport(), fl.assignedRunway)} lastIsFirst={rig.Player.FlightPlan.lastInFpIsFirstInApproach} hasApp={rig.Player.FlightPlan.planHasApproach} wp={wp.WaypointIndex}/{wp.Waypoints.Count} cur={wp.CurrentWaypoint.nameId} pastIF={wp.CurrentWaypoint.isPastIF} final={wp.CurrentWaypoint.isFinal} tuned={rig.Player.TunedControllerAI?.name} state={rig.Player.TunedControllerAI?.State}");
-            Console.WriteLine("DBGJ15 wps " + string.Join(",", wp.Waypoints.Select(w => w.nameId + (w.isIF ? "(IF)" : "") + (w.isPastIF ? "(p)" : "") + (w.isFinal ? "(F)" : ""))));
-            Console.WriteLine("DBGJ15 log " + string.Join("\n", rig.Log.Skip(rig.Log.Count - 6)));
-        }
-        rig.Tune("119.455");
-        rig.Call("Jersey tower, easy 8401, ILS runway 26", "cleared to land");
+        rig.Call("easy 8401, established ILS runway 26", "contact Jersey Tower 119.455");
+        // With auto-respond on, the pilot reads back and, once tuned to the tower, announces himself.
+        rig.Value("AutoRespond", true);
+        rig.Check(TestScene.RunUntil(() => rig.Atc("cleared to land"), 3000) && rig.Log.Contains("Player: Jersey Tower, EASY 8401, ILS approach runway 26."));
+        rig.Value("AutoRespond", false);
         rig.ReadBack();
         // Touchdown and roll-out, then off the runway: the tower has the aircraft vacate and hands it to ground.
         var pd = rig.Data.PlayerData;
@@ -401,12 +396,8 @@ public class IfrTests
         rig.ReadBack();
         rig.Check(rig.Tuned(Frequency.Ground));
         rig.Call("Jersey ground, easy 8401, request taxi to the gate", "say parking");
-        TestScene.RunUntil(() => rig.Data.ActionStack.ResponseActions.Count > 0);
-        Console.WriteLine("DBGOFFER " + string.Join("|", rig.Data.ActionStack.ResponseActions.Select(a => a.actionName)));
-        var ev = (PlayerActionEvent)typeof(Rig).GetMethod("Asset", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(rig, new object[] { typeof(PlayerActionEvent), "x" });
-        ev.Invoke(rig.Data.ActionStack.ResponseActions.First(a => a.actionName.StartsWith("Any") || a.actionName.StartsWith("Allocated")));
-        rig.Check(TestScene.RunUntil(() => rig.Atc("taxi"), 3000));
-        Console.WriteLine("DBGLOG " + string.Join("\n", rig.Log));
+        rig.Call(null, "taxi");
+        rig.ReadBack();
     }
 
     [Fact]

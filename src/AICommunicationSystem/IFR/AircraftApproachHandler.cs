@@ -83,7 +83,6 @@ namespace AICommunicationSystem.IFR
                 if (!atcAI.ReturnAircraftCanBeHandled(aircraft))
                     continue;
                 AircraftStateFlags flags = aircraft.AircraftStateFlags;
-                if (aircraft.IsPlayer && flags.isClearedIaf) System.Console.WriteLine("DBGAAH top");
                 if (!flags.hasFlightPlan || !flags.hasDescentInstruction || !flags.isOnApproach)
                     continue;
 
@@ -677,7 +676,6 @@ namespace AICommunicationSystem.IFR
                 }
                 // ICAO descend-via. This steps down toward the next STAR restriction, no lower
                 // than the shelf altitude, and only below the current assignment.
-                if (aircraft.IsPlayer && flags.isClearedIaf) System.Console.WriteLine("DBGAAH bring=" + bringAroundVisualGate + " cur=" + currentWaypoint.nameId);
                 if(phraseology == Phraseology.ICAO && !bringAroundVisualGate)
                 {
                     //check if star uses "descend via phrasology"
@@ -894,7 +892,6 @@ namespace AICommunicationSystem.IFR
             if (distToField > 20f) return false;
 
             Waypoint lastWp = waypointPath.LastWaypoint;
-            System.Console.WriteLine($"DBGRANGE dist={distToField} last={lastWp.nameId} F={lastWp.isFinal} IF={lastWp.isIF} cur={waypointPath.CurrentWaypoint.nameId} ac={aircraft.WorldPosition.worldCoord.latitude},{aircraft.WorldPosition.worldCoord.longitude}");
             if (!lastWp.Equals(Waypoint.invalidWaypoint) && lastWp.isFinal && !lastWp.isIF)
                 return distToField < 12f;
 
