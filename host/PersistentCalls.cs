@@ -104,10 +104,10 @@ namespace Host
                 var ps = mi.GetParameters();
                 if (ps.Length == eventArgs.Length && Array.TrueForAll(ps, p => p.ParameterType == eventArgs[p.Position])) exact = mi;
                 else if (ps.Length == 0) none = mi;
-                else if (ps.Length == 1 && argument != null) one = mi;
+                else if (ps.Length == 1 && !string.IsNullOrEmpty(argument)) one = mi;
             }
             Delegate d;
-            if (exact != null && argument == null) d = Delegate.CreateDelegate(actionType, target, exact);
+            if (exact != null && string.IsNullOrEmpty(argument)) d = Delegate.CreateDelegate(actionType, target, exact);
             else
             {
                 var mi = one ?? none ?? exact ?? throw new ArgumentException("no method " + method + " to call");

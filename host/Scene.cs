@@ -349,6 +349,14 @@ namespace Host
                 return comp;
             }
 
+            Component Beside(GameObject owner, Type type, Container c)
+            {
+                var comp = owner.AddComponent(type);
+                c.Components.Add(comp);
+                Enqueue(comp, owner, c, 0);
+                return comp;
+            }
+
             GameObject ItemPrefab(FieldInfo field, Type component)
             {
                 var key = field.DeclaringType.GetField(field.Name, Fields) ?? field;
@@ -724,7 +732,8 @@ namespace Host
                 if (IsShared(concrete))
                 {
                     var ownerType = obj.GetType();
-                    var found = c.Find(ft) ?? Create(c, concrete, IsPanel(concrete) && IsProgram(ownerType) && IsPanel(ownerType) ? owner : null);
+                    var found = c.Find(ft) ?? (SceneContent.PartsOnOwnObject.Contains(ownerType.FullName) && IsProgram(concrete) ? Beside(owner, concrete, c)
+                        : Create(c, concrete, IsPanel(concrete) && IsProgram(ownerType) && IsPanel(ownerType) ? owner : null));
                     if (found is PlayerInput input && obj is Component target && c.Calls != null)
                         c.Calls.inputs.Add(new PersistentCalls.InputEvents { input = input, actions = LoadActions(), target = target });
                     return found;

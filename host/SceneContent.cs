@@ -53,6 +53,9 @@ namespace Host
         // the scene, made under the first owner that refers to them when they are parts of the interface.
         public static readonly HashSet<string> OwnComponents = new HashSet<string> { "UI.PasswordValidator", "UI.TypewriterEffect" };
 
+        // Program scripts whose program parts sit on their own object (AirportInstance syncs the controllers on its object).
+        public static readonly HashSet<string> PartsOnOwnObject = new HashSet<string> { "AirportInstance" };
+
         // ProjectMaster.instantiatePrefabs: the prefab that holds the interface and the managers (so that a defaults reset, which
         // destroys the other scene roots, keeps them).
         public const string ProgramPrefab = "Program";

@@ -42,7 +42,7 @@ public class FlightTests
     static string error;
     static void OnLog(string text, string stack, LogType type) { if (text.StartsWith("ERROR DIALOG")) error = text; }
 
-    [Fact(Skip = "passes alone; on a clean checkout in the whole suite the bridge connection is not made in time (next session)")]
+    [Fact]
     public void StartProgram_connects_the_bridge_and_simulator_and_opens_the_atc_screen()
     {
         TestScene.Clear();
@@ -54,6 +54,7 @@ public class FlightTests
         try
         {
             Host.Scene.Build();
+            TestScene.Frames(1);   // the main menu is up before the player presses fly
             var ui = UnityEngine.Object.FindObjectOfType<UI.MainInterface>();
             // the main menu as the player leaves it: a Simbrief ID typed, SimConnect on, the debug download switches off
             ((Michsky.MUIP.CustomInputField)Get(ui, "ifrSimbriefIdInput")).inputText.text = "123456";

@@ -146,22 +146,6 @@ static class Wire
 
 public class TrafficTests
 {
-    // The program's data as it ships (src/Data), where the program reads it.
-    static TrafficTests() => ShipData();
-
-    static void ShipData([System.Runtime.CompilerServices.CallerFilePath] string src = "")
-    {
-        string temp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "world-tests-" + Environment.ProcessId);
-        if (Environment.GetEnvironmentVariable("UNITY_DATA_PATH") == null) Environment.SetEnvironmentVariable("UNITY_DATA_PATH", temp + "/Data");
-        string shipped = System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(src), "../src/Data"));
-        foreach (string file in System.IO.Directory.GetFiles(shipped, "*", System.IO.SearchOption.AllDirectories))
-        {
-            string target = System.IO.Path.Combine(Constants.assetsPath, System.IO.Path.GetRelativePath(shipped, file));
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target));
-            System.IO.File.Copy(file, target, true);
-        }
-    }
-
     static Wire.Service bridge;
 
     /// <summary>The scene's traffic: the player's flight EGKK to EGJJ with both airports loaded, the simulator and its bridge
@@ -404,7 +388,8 @@ public class TrafficTests
             Assert.Equal(("RYR1AB", "EIDCL", "Boeing 737-800"), (parked.FlightPlan.planCallsign, parked.AircraftData.TailNumber, parked.AircraftData.TrafficTitle));
             Assert.Equal(TrafficAI.FlightState.Parked, parked.AILogicController.CurrentFlightState);
             var range = Newtonsoft.Json.Linq.JObject.Parse(service.Requests.First(r => r.path == "/ds/api/v4/range").body);
-            Assert.Equal(("EGKK", "EGJJ", now - 10800L), ((string)range["orig"], (string)range["dest"], (long)range["low_end_player"]));
+            Assert.Equal(("EGKK", "EGJJ"), ((string)range["orig"], (string)range["dest"]));
+            Assert.InRange((long)range["low_end_player"], now - 10800L, now - 10798L);   // the simulator's clock has run on
             Assert.Equal(new[] { "EIDCL" }, ((System.Collections.IList)Wire.Get(feeder, "trafficFlights")).Cast<TrafficAI.TrafficFlightDB>().Select(f => f.Registration));
             // every airline and type of the traffic service's schedule has a model of its airline among the simulator's liveries
             string schedule = System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../stubs/Services/data/traffic_flights.json"));

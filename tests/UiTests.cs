@@ -24,18 +24,6 @@ public class UiTests
 
         public Ui(bool services = false, bool fresh = true, bool agreed = true)
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("UNITY_DATA_PATH")))
-            {
-                // a copy of the program's data that it may write in (its key-binding file among it)
-                string from = System.IO.Path.GetFullPath(AppContext.BaseDirectory + "../../../../src/Data"), to = Temp("Data");
-                foreach (string file in System.IO.Directory.GetFiles(from, "*", System.IO.SearchOption.AllDirectories))
-                {
-                    string target = System.IO.Path.Combine(to, System.IO.Path.GetRelativePath(from, file));
-                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target));
-                    System.IO.File.Copy(file, target, true);
-                }
-                Environment.SetEnvironmentVariable("UNITY_DATA_PATH", to);
-            }
             if (services)
             {
                 Environment.SetEnvironmentVariable("SERVICES_DATA_PATH", Temp("services"));

@@ -282,6 +282,7 @@ public class WorldTests
         Assert.True(Wait(() => Singleton<ServerCommunicator>.main.IsConnected));
         Make<ObjectLoader>();
         Asset<VoidEvent>("onLoadObjects").Invoke();
+        Assert.Null(Object.FindObjectOfType<PlayerAircraft>().ReturnClosestAirport());   // no plan yet (the simulator tunes COM1 before it comes)
         Asset<CommonData>().SimbriefId.SetValue("1");
         Asset<VoidEvent>("onLoadSimbriefDownloader").Invoke();
         Assert.True(Wait(() => Asset<BoolValue>("isFlightplanDownloaded").Value));

@@ -149,7 +149,8 @@ namespace UnityEngine
         {
             if (v == null)
             {
-                // Unity's serializer never leaves a serializable class field null.
+                // Unity's serializer never leaves a serializable class or string field null.
+                if (!engine && declared == typeof(string)) return "";
                 if (!engine && depth <= MaxDepth && declared.IsClass && !declared.IsAbstract && declared != typeof(string)
                     && !typeof(Object).IsAssignableFrom(declared) && (declared.IsSerializable || declared.IsArray || IsList(declared)))
                 {

@@ -27,13 +27,13 @@ namespace UnityEngine
 
         public static bool IsMainThread => s_MainThread == null || Thread.CurrentThread == s_MainThread;
 
-        // Makes the calling thread the main thread; where it has no synchronization context yet, async continuations
-        // posted to it run during the frame, as with Unity's.
+        // Makes the calling thread the main thread, with the engine's synchronization context: async continuations posted to
+        // it run during the frame, as with Unity's.
         public static void Initialize()
         {
             s_MainThread = Thread.CurrentThread;
             s_Context ??= new MainThreadContext();
-            if (SynchronizationContext.Current == null) SynchronizationContext.SetSynchronizationContext(s_Context);
+            SynchronizationContext.SetSynchronizationContext(s_Context);
         }
 
         // The first thread that makes an engine object counts as the main thread until the frame loop starts.
