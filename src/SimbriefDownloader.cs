@@ -913,7 +913,7 @@ public class SimbriefDownloader : MonoBehaviour
             }
         }
 
-        departAirport.airportInstance.GateController.LoadParkingDataPlayer(commonData.PlayerData);
+        destAirport.airportInstance.GateController.LoadParkingDataPlayer(commonData.PlayerData);
 
         if (flightPlanHasPreviousDeparture)
         {

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Debugging;
 using Debugging.Performance;
 using TMPro;
@@ -11,8 +10,6 @@ using Xunit;
 /// the frame budget.</summary>
 public class DebugTests
 {
-    const BindingFlags Fields = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-
     [Fact]
     public void Fps_counter_and_jitter_overlay_capture_spikes_and_timed_csv()
     {
@@ -23,9 +20,9 @@ public class DebugTests
         var display = fps.AddComponent<FpsDisplay>();
         var counter = new GameObject("fpsObject");
         var show = ScriptableObject.CreateInstance<BoolValue>();
-        typeof(FpsDisplay).GetField("fpsObject", Fields).SetValue(display, counter);
-        typeof(FpsDisplay).GetField("fpsText", Fields).SetValue(display, counter.AddComponent<TextMeshProUGUI>());
-        typeof(FpsDisplay).GetField("showFpsSetting", Fields).SetValue(display, show);
+        Wire.Set(display, "fpsObject", counter);
+        Wire.Set(display, "fpsText", counter.AddComponent<TextMeshProUGUI>());
+        Wire.Set(display, "showFpsSetting", show);
         fps.SetActive(true);
         // the overlay and the frame-budget pump spawn themselves when the scene has loaded
         PlayerLoop.RuntimeInitialize(RuntimeInitializeLoadType.AfterSceneLoad);

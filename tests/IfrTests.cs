@@ -15,108 +15,65 @@ public class IfrTests
     // The scene as the program would have it: common data, the managers, the frequency manager with a controller prefab (ControllerAI
     // and its listener assets) per frequency, the speech generator (voices off, so it logs each transmission), the speech state
     // handler, and the player aircraft prefab with its action controller; prefabs and assets filled as the scene fills them.
-    sealed class Rig
+    sealed class Rig : SceneRig
     {
-        static readonly string[] PerName = { "BoolValue", "IntValue", "FloatValue", "StringValue", "VoidEvent", "StringEvent", "BoolEvent",
-            "IntEvent", "FloatEvent", "AudioSFXEvent", "VoiceQualityValue", "TransmissionValue", "CommDetailsValue" };
-        readonly Dictionary<string, ScriptableObject> assets = new Dictionary<string, ScriptableObject>();
-        readonly Dictionary<Type, Component> parts = new Dictionary<Type, Component>();
-        readonly List<GameObject> made = new List<GameObject>();
         int mark;
-        public readonly List<string> Log = new List<string>();
-        public CommonData Data;
-        public PlayerAircraft Player;
         public Airport Airport;
 
-        static Rig()
-        {
-            // The flight-planning and METAR services answer here, at the address the program's settings name, and the bridge's
-            // websocket is held open; the terrain folder is the one the start of the program makes.
-            System.IO.Directory.CreateDirectory(Constants.terrainDonwloadPath);
-            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            l.Start();
-            Port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            var http = new System.Net.HttpListener();
-            http.Prefixes.Add(Url);
-            http.Start();
-            string data = System.IO.Path.GetFullPath(AppContext.BaseDirectory + "../../../../stubs/Services/data/");
-            System.Threading.Tasks.Task.Run(async () =>
-            {
-                while (true)
-                {
-                    var ctx = await http.GetContextAsync();
-                    if (ctx.Request.IsWebSocketRequest)
-                    {
-                        var ws = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
-                        lock (Sockets) Sockets.Add(ws);
-                        _ = ws.ReceiveAsync(new byte[65536], default);
-                        continue;
-                    }
-                    string path = ctx.Request.Url.AbsolutePath;
-                    string file = path == "/metar" ? "metars.txt" : path == "/api/xml.fetcher.php" ? "flightplans/default.json" : null;
-                    ctx.Response.StatusCode = file == null ? 404 : 200;
-                    if (file != null) ctx.Response.OutputStream.Write(System.IO.File.ReadAllBytes(data + file));
-                    ctx.Response.Close();
-                }
-            });
-        }
-
-        static readonly int Port;
-        static string Url => $"http://127.0.0.1:{Port}/";
-        static readonly List<System.Net.WebSockets.WebSocket> Sockets = new List<System.Net.WebSockets.WebSocket>();
+        // The flight-planning and METAR services answer where the program's settings point, and the bridge's websocket is held open;
+        // the terrain folder is the one the start of the program makes.
+        static readonly Serve Services = new Serve(Serve.Stubs);
+        static Rig() => System.IO.Directory.CreateDirectory(Constants.terrainDonwloadPath);
 
         // The scene, then the start of a flight as the program makes it: the player aircraft, the flight plan downloaded, the airports
         // loaded; the player sits at EGKK on the ground.
         public Rig(params (Frequency frequency, Type[] tasks)[] controllers)
         {
-            Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", Url);
-            Environment.SetEnvironmentVariable(UnityEngine.Networking.UnityWebRequest.RedirectSetting, Url.TrimEnd('/'));
-            KeyBindingMapper.UpdatePortInConfigFile(Port);
+            Services.Point();
             TestScene.Clear();
             Application.logMessageReceived += (c, st, t) => { if (t != LogType.Log) Log.Add(t + ": " + c.Split('\n')[0]); };
-            Data = (CommonData)Asset(typeof(CommonData), "commonData");
+            Data = Asset<CommonData>("commonData");
             foreach (var t in new[] { typeof(SpeechEngine.SpeechGenerator), typeof(Speech.SpeechStateHandler), typeof(SpeechEngine.SpeechRecognitionEngine),
                 typeof(AudioSource), typeof(ControllerVoices.ControllerCharacterManager), typeof(ServerCommunicator), typeof(MetarDownloader),
                 typeof(FlightPlanningUtilities), typeof(CPDLCSystem.CPDLC_Server), typeof(CPDLCSystem.CPDLC_Relay), typeof(RalroFen.RalroFen) })
                 Part(t);
-            var character = (ControllerVoices.ControllerCharacter)Asset(typeof(ControllerVoices.ControllerCharacter), "character");
-            var set = (ControllerVoices.ControllerCharacterSet)Asset(typeof(ControllerVoices.ControllerCharacterSet), "set");
+            var character = Asset<ControllerVoices.ControllerCharacter>("character");
+            var set = Asset<ControllerVoices.ControllerCharacterSet>("set");
             set.Controllers.Add(character);
             set.AccentAreaCodes.Add("EG");
-            Set(Part<AccentLookup>(), "accentMap", new Texture2D(360, 180));
-            Set(Part<ControllerVoices.ControllerCharacterManager>(), "characterSets", new List<ControllerVoices.ControllerCharacterSet> { set });
-            ((VoiceQualityValue)Asset(typeof(VoiceQualityValue), "controllerVoiceQuality")).speechVoiceQuality = SpeechEngine.SpeechGenerator.SpeechVoiceQuality.Off;
+            Wire.Set(Part<AccentLookup>(), "accentMap", new Texture2D(360, 180));
+            Wire.Set(Part<ControllerVoices.ControllerCharacterManager>(), "characterSets", new List<ControllerVoices.ControllerCharacterSet> { set });
+            Asset<VoiceQualityValue>("controllerVoiceQuality").speechVoiceQuality = SpeechEngine.SpeechGenerator.SpeechVoiceQuality.Off;
             Value("voicesEnabledSetting", true);
             foreach (var w in "Alfa Bravo Charlie Delta Echo Foxtrot Golf Hotel India Juliett Kilo Lima Mike November Oscar Papa Quebec Romeo Sierra Tango Uniform Victor Whiskey Xray Yankee Zulu".Split(' '))
                 Data.PhoneticAlphabet.Alphabet.Add(w.Substring(0, 1), w);
-            Get<List<RalroFen.LLMControllerPersonalityPromptPool.LLMPersonalityPrompt>>(Data.LLMControllerPersonalityPromptPool, "personalityPrompts").Add(new RalroFen.LLMControllerPersonalityPromptPool.LLMPersonalityPrompt());
+            ((List<RalroFen.LLMControllerPersonalityPromptPool.LLMPersonalityPrompt>)Wire.Get(Data.LLMControllerPersonalityPromptPool, "personalityPrompts")).Add(new RalroFen.LLMControllerPersonalityPromptPool.LLMPersonalityPrompt());
             Data.AutoRespondCharacterSet.AutoRespondCharacters.Add(new ControllerVoices.AutoRespondCharacterSet.AutoRespondCharacter { character = character });
             Value("AutoRespond", false);
             Value("ApplicationReady", true);
             Value("AutoTuneRadio", true);
-            Set(Part<SpeechEngine.SpeechGenerator>(), "staticClips", Enumerable.Range(0, 7).Select(i => AudioClip.Create("static" + i, 800, 1, 8000, false)).ToList());
+            Wire.Set(Part<SpeechEngine.SpeechGenerator>(), "staticClips", Enumerable.Range(0, 7).Select(i => AudioClip.Create("static" + i, 800, 1, 8000, false)).ToList());
             var list = new List<FrequencyManager.ControllerFrequency>();
             foreach (var (frequency, tasks) in controllers)
             {
                 var prefab = PlayerLoop.CreatePrefab(frequency.ToString(), typeof(ControllerAI), typeof(ControllerAICommunicator));
-                Set(prefab.GetComponent<ControllerAI>(), "aiTasks", tasks.Concat(Common).Select(t => (AITaskBase)ScriptableObject.CreateInstance(t)).ToList());
+                Wire.Set(prefab.GetComponent<ControllerAI>(), "aiTasks", tasks.Concat(Common).Select(t => (AITaskBase)ScriptableObject.CreateInstance(t)).ToList());
                 list.Add(new FrequencyManager.ControllerFrequency(frequency, Prefab<ControllerAI>(prefab)));
             }
-            Set(Part<FrequencyManager>(), "controllerAIs", list);
-            ((LogEvent)Asset(typeof(LogEvent), "onLogCommunication")).OnEvent += (text, type, toPlayer) => Log.Add(type + ": " + text);
-            Set(Part<AirportLoader>(), "airportInstancePrefab", Prefab<AirportInstance>(PlayerLoop.CreatePrefab("AirportInstance", typeof(AirportInstance))));
-            Set(Part<ObjectLoader>(), "playerAircraftPrefab", Prefab<PlayerAircraft>(PlayerLoop.CreatePrefab("Player", typeof(PlayerAircraft), typeof(PlayerActionController))));
-            Set(Part<ObjectLoader>(), "simbriefDownloaderPrefab", Prefab<SimbriefDownloader>(PlayerLoop.CreatePrefab("SimbriefDownloader", typeof(SimbriefDownloader))));
+            Wire.Set(Part<FrequencyManager>(), "controllerAIs", list);
+            Asset<LogEvent>("onLogCommunication").OnEvent += (text, type, toPlayer) => Log.Add(type + ": " + text);
+            Wire.Set(Part<AirportLoader>(), "airportInstancePrefab", Prefab<AirportInstance>(PlayerLoop.CreatePrefab("AirportInstance", typeof(AirportInstance))));
+            Wire.Set(Part<ObjectLoader>(), "playerAircraftPrefab", Prefab<PlayerAircraft>(PlayerLoop.CreatePrefab("Player", typeof(PlayerAircraft), typeof(PlayerActionController))));
+            Wire.Set(Part<ObjectLoader>(), "simbriefDownloaderPrefab", Prefab<SimbriefDownloader>(PlayerLoop.CreatePrefab("SimbriefDownloader", typeof(SimbriefDownloader))));
             foreach (var c in parts.Values.ToList()) Fill(c);
             foreach (var go in made) go.SetActive(true);
             TestScene.Frames(2);
             Part<ServerCommunicator>().ConnectToSimConnectWS();
-            Check(Wait(() => Part<ServerCommunicator>().IsConnected));
-            ((VoidEvent)Asset(typeof(VoidEvent), "onLoadObjects")).Invoke();
+            Check(Wire.Wait(() => Part<ServerCommunicator>().IsConnected));
+            Asset<VoidEvent>("onLoadObjects").Invoke();
             Data.SimbriefId.SetValue("1");
-            ((VoidEvent)Asset(typeof(VoidEvent), "onLoadSimbriefDownloader")).Invoke();
-            Check(Wait(() => ((BoolValue)Asset(typeof(BoolValue), "isFlightplanDownloaded")).Value));
+            Asset<VoidEvent>("onLoadSimbriefDownloader").Invoke();
+            Check(Wire.Wait(() => Asset<BoolValue>("isFlightplanDownloaded").Value));
             Player = Data.PlayerData.playerAircraft;
             Airport = Data.AirportData.ReturnAirportByIcao("EGKK");
             Data.PlayerData.SetPlayerWorldCoord(Airport.gates[0].WorldCoord);
@@ -128,48 +85,10 @@ public class IfrTests
             return prefab.GetComponent<T>();
         }
 
-        // Frames until the condition holds, letting real time pass for answers from other threads.
-        public static bool Wait(Func<bool> condition)
-        {
-            for (int i = 0; i < 300 && !TestScene.RunUntil(condition, 10); i++) System.Threading.Thread.Sleep(10);
-            return condition();
-        }
+        // Without the simulator, a controller's auto-tune goes out on the event the player's radio tunes by.
+        protected override string Key(string key) => key.Replace("ontrytuneradio", "ontrytunefrequency");
 
-        public T Part<T>() where T : Component => (T)Part(typeof(T));
-
-        Component Part(Type t)
-        {
-            if (parts.TryGetValue(t, out var c)) return c;
-            var go = new GameObject(t.Name);
-            go.SetActive(false);
-            made.Add(go);
-            parts[t] = c = go.AddComponent(t);
-            Fill(c);
-            return c;
-        }
-
-        ScriptableObject Asset(Type t, string field)
-        {
-            string key = PerName.Contains(t.Name) ? t.Name + ":" + field.Trim('<', '_').Replace(">k__BackingField", "").ToLowerInvariant() : t.Name;
-            // Without the simulator, a controller's auto-tune goes out on the event the player's radio tunes by.
-            key = key.Replace("ontrytuneradio", "ontrytunefrequency");
-            if (assets.TryGetValue(key, out var a)) return a;
-            assets[key] = a = ScriptableObject.CreateInstance(t);
-            Fill(a);
-            // A data asset holds what its editor loader reads from the raw data files.
-            var load = t.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).FirstOrDefault(m => m.Name.StartsWith("Load") && m.Name.EndsWith("DB") && m.GetParameters().Length == 0);
-            if (load != null)
-            {
-                load.Invoke(a, null);
-                t.GetMethod("OnValidate", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(a, null);
-            }
-            return a;
-        }
-
-        public void Value(string field, bool value) => ((BoolValue)Asset(typeof(BoolValue), field)).SetValue(value);
-
-        // Fills the serialized references still empty, as the scene's references would be.
-        void Fill(object o, int depth = 0, GameObject owner = null)
+        protected override void Fill(object o, int depth = 0, GameObject owner = null)
         {
             for (var t = o.GetType(); t != null && t.Assembly != typeof(Object).Assembly && depth < 4; t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -202,18 +121,13 @@ public class IfrTests
                     else if (typeof(Component).IsAssignableFrom(ft)) f.SetValue(o, parts.Values.FirstOrDefault(ft.IsInstanceOfType));
                     else if (typeof(Object).IsAssignableFrom(ft) && ft.GetConstructor(Type.EmptyTypes) != null) f.SetValue(o, Activator.CreateInstance(ft));
                 }
-        }
-
-        public static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
-
-        public static void Set(object o, string field, object value)
-        {
-            for (var t = o.GetType(); t != null; t = t.BaseType)
+            // A data asset holds what its editor loader reads from the raw data files.
+            var load = o is ScriptableObject ? o.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).FirstOrDefault(m => m.Name.StartsWith("Load") && m.Name.EndsWith("DB") && m.GetParameters().Length == 0) : null;
+            if (load != null)
             {
-                var f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (f != null) { f.SetValue(o, value); return; }
+                load.Invoke(o, null);
+                o.GetType().GetMethod("OnValidate", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(o, null);
             }
-            throw new MissingFieldException(o.GetType().Name, field);
         }
 
         // The pilot types a call; true once the controller has answered it (or the frames ran out).
@@ -221,7 +135,7 @@ public class IfrTests
         {
             // The pilot talks once the microphone is free and the controller waits for him (or is not in an exchange).
             TestScene.RunUntil(() => Data.SpeechState.State == Speech.SpeechInputState.MicReady && (Player.TunedControllerAI.State == ControllerAI.AIState.Evaluating
-                || Get<object>(Player.TunedControllerAI.StateMachine, "stateMachine") is PilotSpeakState));
+                || Wire.Get(Player.TunedControllerAI.StateMachine, "stateMachine") is PilotSpeakState));
             text ??= Reply;
             Log.Add("PILOT " + text);
             mark = Log.Count;

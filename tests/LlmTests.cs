@@ -17,10 +17,10 @@ public class LlmTests
     {
         var rig = new RadioRig();
         using var services = new LocalServices();
-        RadioRig.Set(rig.Data.LLMRagDataAsset, "ragScenarios", new List<LLMRagDataAsset.LLMRagScenario>
+        Wire.Set(rig.Data.LLMRagDataAsset, "ragScenarios", new List<LLMRagDataAsset.LLMRagScenario>
             { new LLMRagDataAsset.LLMRagScenario { pilotPrompt = "What is the weather at my destination", atcPrompt = "Check the ATIS." } });
         RalroFen.RalroFen.main.Initialize();
-        ((BoolValue)rig.Asset(typeof(BoolValue), "IsRalroFenEnabled")).SetValue(true);
+        rig.Value("IsRalroFenEnabled", true);
         bool Answered(string text) => TestScene.RunUntil(() => rig.Atc(text), 100000);
 
         Say(rig, "check my radio");  // no keyword of the radio check: the model matches it
@@ -43,8 +43,8 @@ public class LlmTests
     {
         var rig = new RadioRig();
         using var service = new LocalServices((name, body) => name == "commandMatch" && command != null ? Match(command, confidence, question) : null);
-        ((BoolValue)rig.Asset(typeof(BoolValue), "IsRalroFenEnabled")).SetValue(true);
-        var submitted = (StringValue)rig.Asset(typeof(StringValue), "requestSubmitted");
+        rig.Value("IsRalroFenEnabled", true);
+        var submitted = rig.Asset<StringValue>("requestSubmitted");
         Say(rig, "how do you read");
         Assert.True(TestScene.RunUntil(() => submitted.Value != "Processing Response", 100000));
         Assert.Equal(requested, submitted.Value);

@@ -18,43 +18,34 @@ using Object = UnityEngine.Object;
 /// player aircraft tuned to it, the controller, the speech state handler, the action controller, the speech engines (voices off),
 /// the LLM controller and the given UI parts, with the few asset contents the code cannot do without.
 /// </summary>
-sealed class RadioRig
+sealed class RadioRig : SceneRig
 {
-    static readonly string[] PerName = { "BoolValue", "IntValue", "FloatValue", "StringValue", "VoidEvent", "StringEvent", "BoolEvent",
-        "IntEvent", "FloatEvent", "AudioSFXEvent", "VoiceQualityValue", "TransmissionValue", "CommDetailsValue" };
-    readonly Dictionary<string, ScriptableObject> assets = new Dictionary<string, ScriptableObject>();
-    readonly Dictionary<Type, Component> parts = new Dictionary<Type, Component>();
-    readonly List<GameObject> made = new List<GameObject>();
-    public readonly List<string> Log = new List<string>();
-    public readonly CommonData Data;
-    public readonly PlayerAircraft Player;
-
     public RadioRig(params Type[] ui)
     {
         TestScene.Clear();
-        Data = (CommonData)Asset(typeof(CommonData), "commonData");
+        Data = Asset<CommonData>("commonData");
         Player = Part<PlayerAircraft>();
         foreach (var t in new[] { typeof(PlayerActionController), typeof(SpeechEngine.SpeechGenerator), typeof(Speech.SpeechStateHandler),
             typeof(ControllerVoices.ControllerCharacterManager), typeof(RalroFen.RalroFen), typeof(ToolbarServer), typeof(SpeechEngine.SpeechRecognitionEngine) }.Concat(ui))
             Part(t);
-        var voice = (ControllerVoices.ControllerCharacter)Asset(typeof(ControllerVoices.ControllerCharacter), "c");
-        ((ControllerVoices.ControllerCharacterSet)Asset(typeof(ControllerVoices.ControllerCharacterSet), "set")).Controllers.Add(voice);
+        var voice = Asset<ControllerVoices.ControllerCharacter>("c");
+        Asset<ControllerVoices.ControllerCharacterSet>("set").Controllers.Add(voice);
         Data.AutoRespondCharacterSet.AutoRespondCharacters.Add(new ControllerVoices.AutoRespondCharacterSet.AutoRespondCharacter { character = voice });
-        ((VoiceQualityValue)Asset(typeof(VoiceQualityValue), "controllerVoiceQuality")).speechVoiceQuality = SpeechEngine.SpeechGenerator.SpeechVoiceQuality.Off;
-        Set(Part<AccentLookup>(), "accentMap", new Texture2D(360, 180));
-        Set(Data.LLMControllerPersonalityPromptPool, "personalityPrompts", new List<RalroFen.LLMControllerPersonalityPromptPool.LLMPersonalityPrompt>
+        Asset<VoiceQualityValue>("controllerVoiceQuality").speechVoiceQuality = SpeechEngine.SpeechGenerator.SpeechVoiceQuality.Off;
+        Wire.Set(Part<AccentLookup>(), "accentMap", new Texture2D(360, 180));
+        Wire.Set(Data.LLMControllerPersonalityPromptPool, "personalityPrompts", new List<RalroFen.LLMControllerPersonalityPromptPool.LLMPersonalityPrompt>
             { new RalroFen.LLMControllerPersonalityPromptPool.LLMPersonalityPrompt { personalityPrompt = "Calm and brief." } });
-        Set(Part<SpeechEngine.SpeechGenerator>(), "staticClips", Enumerable.Range(0, 6).Select(i => AudioClip.Create("static" + i, 100, 1, 8000, false)).ToList());
+        Wire.Set(Part<SpeechEngine.SpeechGenerator>(), "staticClips", Enumerable.Range(0, 6).Select(i => AudioClip.Create("static" + i, 100, 1, 8000, false)).ToList());
         Value("voicesEnabledSetting", true);
         Value("ApplicationReady", true);
         var prefab = PlayerLoop.CreatePrefab("Ground", typeof(ControllerAI), typeof(ControllerAICommunicator));
         var ai = prefab.GetComponent<ControllerAI>();
-        Set(ai, "<StateMachine>k__BackingField", prefab.GetComponent<ControllerAICommunicator>());
-        Set(prefab.GetComponent<ControllerAICommunicator>(), "atcAI", ai);
-        Set(ai, "aiTasks", new List<AITaskBase> { ScriptableObject.CreateInstance<RadioCheckRequestListener>(), ScriptableObject.CreateInstance<SystemListener>() });
+        Wire.Set(ai, "<StateMachine>k__BackingField", prefab.GetComponent<ControllerAICommunicator>());
+        Wire.Set(prefab.GetComponent<ControllerAICommunicator>(), "atcAI", ai);
+        Wire.Set(ai, "aiTasks", new List<AITaskBase> { ScriptableObject.CreateInstance<RadioCheckRequestListener>(), ScriptableObject.CreateInstance<SystemListener>() });
         Fill(ai);
-        Set(Part<FrequencyManager>(), "controllerAIs", new List<FrequencyManager.ControllerFrequency> { new FrequencyManager.ControllerFrequency(Frequency.Ground, ai) });
-        ((LogEvent)Asset(typeof(LogEvent), "onLogCommunication")).OnEvent += (text, type, toPlayer) => Log.Add(type + ": " + text);
+        Wire.Set(Part<FrequencyManager>(), "controllerAIs", new List<FrequencyManager.ControllerFrequency> { new FrequencyManager.ControllerFrequency(Frequency.Ground, ai) });
+        Asset<LogEvent>("onLogCommunication").OnEvent += (text, type, toPlayer) => Log.Add(type + ": " + text);
         var airport = JsonConvert.DeserializeObject<Airport>(@"{icaoId:'EGKK',name:'London Gatwick',latitude:51.148056,longitude:-0.190278,
             elevationFeet:202,transitionLevel:6000,hasGroundFrequency:true,runways:[],gates:[],comms:[{frequency:5,commValue:'121.800',commName:'GATWICK GROUND'}]}");
         airport.SetAreaCodeAndRegion();
@@ -71,32 +62,9 @@ sealed class RadioRig
         TestScene.Frames(2);
     }
 
-    public T Part<T>() where T : Component => (T)Part(typeof(T));
+    protected override string Key(string key) => key.Replace("submittedvalue", "submitted");
 
-    Component Part(Type t)
-    {
-        if (parts.TryGetValue(t, out var c)) return c;
-        var go = new GameObject(t.Name);
-        go.SetActive(false);
-        made.Add(go);
-        parts[t] = c = go.AddComponent(t);
-        Fill(c);
-        return c;
-    }
-
-    public ScriptableObject Asset(Type t, string field)
-    {
-        string key = PerName.Contains(t.Name) ? t.Name + ":" + field.Trim('<', '_').Replace(">k__BackingField", "").Replace("SubmittedValue", "Submitted").ToLowerInvariant() : t.Name;
-        if (assets.TryGetValue(key, out var a)) return a;
-        assets[key] = a = ScriptableObject.CreateInstance(t);
-        Fill(a);
-        return a;
-    }
-
-    public void Value(string field, bool value) => ((BoolValue)Asset(typeof(BoolValue), field)).SetValue(value);
-
-    // Fills the serialized references still empty, as the scene's references would be.
-    public void Fill(object o, int depth = 0)
+    protected override void Fill(object o, int depth = 0, GameObject owner = null)
     {
         for (var t = o.GetType(); t != null && t.Assembly != typeof(Object).Assembly && depth < 4; t = t.BaseType)
             foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -106,10 +74,10 @@ sealed class RadioRig
                 if (v != null && !(v is Object uo && !uo)) continue;
                 var ft = f.FieldType;
                 // A GameObject or a UI part of a component is its own child object, named after the field.
-                if (o is Component owner && (ft == typeof(GameObject) || typeof(Component).IsAssignableFrom(ft) && ft.Assembly != typeof(PlayerAircraft).Assembly))
+                if (o is Component c && (ft == typeof(GameObject) || typeof(Component).IsAssignableFrom(ft) && ft.Assembly != typeof(PlayerAircraft).Assembly))
                 {
                     var child = new GameObject(f.Name, ft == typeof(GameObject) ? Type.EmptyTypes : new[] { ft });
-                    child.transform.SetParent(owner.transform);
+                    child.transform.SetParent(c.transform);
                     f.SetValue(o, ft == typeof(GameObject) ? child : child.GetComponent(ft));
                     if (ft != typeof(GameObject)) Fill(child.GetComponent(ft), depth + 1);
                     continue;
@@ -125,16 +93,6 @@ sealed class RadioRig
                     Fill(n, depth + 1);
                 }
             }
-    }
-
-    public static void Set(object o, string field, object value)
-    {
-        for (var t = o.GetType(); t != null; t = t.BaseType)
-        {
-            var f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-            if (f != null) { f.SetValue(o, value); return; }
-        }
-        throw new MissingFieldException(o.GetType().Name, field);
     }
 
     public bool Atc(string part) => Log.Any(l => l.StartsWith("ATC") && l.Contains(part));
@@ -156,10 +114,7 @@ sealed class LocalServices : IDisposable
     public LocalServices(Func<string, string, string> answer = null)
     {
         this.answer = answer;
-        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = TestScene.FreePort();
         string url = "http://127.0.0.1:" + port + "/";
         Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", url);
         Environment.SetEnvironmentVariable(UnityEngine.Networking.UnityWebRequest.RedirectSetting, url.TrimEnd('/'));
@@ -228,8 +183,8 @@ public class SpeechTests
         string wav = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "speech-tests.wav");
         System.IO.File.WriteAllBytes(wav, SaveWav.Save("tone", tone));
         Environment.SetEnvironmentVariable(Microphone.WavSetting, wav);
-        ((StringValue)rig.Asset(typeof(StringValue), "micInputSelection")).SetValue(Microphone.devices[0]);
-        var pushToTalk = (BoolEvent)rig.Asset(typeof(BoolEvent), "onPushToTalk");
+        rig.Asset<StringValue>("micInputSelection").SetValue(Microphone.devices[0]);
+        var pushToTalk = rig.Asset<BoolEvent>("onPushToTalk");
         pushToTalk.Invoke(true);
         var clock = System.Diagnostics.Stopwatch.StartNew();
         TestScene.RunUntil(() => clock.ElapsedMilliseconds > milliseconds, 1000000);
@@ -292,7 +247,7 @@ public class SpeechTests
         var keyboard = rig.Part<UI.MoveableKeyboardController>();
         keyboard.OnSetKeyboardState(true);
         keyboard.OnControllerButton();
-        var input = (Michsky.MUIP.CustomInputField)typeof(UI.MoveableKeyboardController).GetField("messageInput", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(keyboard);
+        var input = (Michsky.MUIP.CustomInputField)Wire.Get(keyboard, "messageInput");
         input.inputText.text += "radio check";
         keyboard.OnSendButton();
         Assert.Equal("", input.inputText.text);

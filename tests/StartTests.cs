@@ -7,8 +7,6 @@ using Xunit;
 /// <summary>J1: the program starts from host/'s scene; ProjectMaster sets the culture and frame rate and instantiates its prefabs.</summary>
 public class StartTests
 {
-    const BindingFlags Fields = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-
     [Fact]
     public void ProjectMaster_starts_the_program()
     {
@@ -30,8 +28,8 @@ public class StartTests
             Assert.Equal(0, QualitySettings.vSyncCount);
             Assert.True(Application.runInBackground);
 
-            var prefabs = (List<GameObject>)type.GetField("instantiatePrefabs", Fields).GetValue(master);
-            var instanced = (List<GameObject>)type.GetField("instancedObjects", Fields).GetValue(master);
+            var prefabs = (List<GameObject>)Wire.Get(master, "instantiatePrefabs");
+            var instanced = (List<GameObject>)Wire.Get(master, "instancedObjects");
             Assert.NotEmpty(prefabs);
             Assert.Equal(prefabs.Count, instanced.Count);
             for (int i = 0; i < prefabs.Count; i++)
@@ -51,11 +49,11 @@ public class StartTests
             Assert.Same(instanced[0].transform, live.transform.root);
 
             // the scene joins what one part raises and another hears under another name, and its data assets hold their data
-            var data = (CommonData)type.GetField("commonData", Fields).GetValue(master);
-            var player = (PlayerAircraft)typeof(ObjectLoader).GetField("playerAircraftPrefab", Fields).GetValue(Object.FindObjectOfType<ObjectLoader>());
-            Assert.Same(data.OnTryTuneRadio, typeof(PlayerAircraft).GetField("onTryTuneFrequency", Fields).GetValue(player));
+            var data = (CommonData)Wire.Get(master, "commonData");
+            var player = (PlayerAircraft)Wire.Get(Object.FindObjectOfType<ObjectLoader>(), "playerAircraftPrefab");
+            Assert.Same(data.OnTryTuneRadio, Wire.Get(player, "onTryTuneFrequency"));
             Assert.Same(Object.FindObjectOfType<Speech.SpeechStateHandler>().RequestSubmittedValue,
-                typeof(PlayerActionController).GetField("requestSubmitted", Fields).GetValue(player.GetComponent<PlayerActionController>()));
+                Wire.Get(player.GetComponent<PlayerActionController>(), "requestSubmitted"));
             Assert.Equal("Alfa", data.PhoneticAlphabet.Alphabet["A"]);
             Assert.NotEmpty(data.AirlineCodes.CallsignData);
             Assert.StartsWith("London", data.OnControllerVoiceRequest.Invoke("EG", new WorldCoordinate(51.15, -0.19), "EGKK").name);
@@ -69,7 +67,7 @@ public class StartTests
             Assert.Equal("en-US", CultureInfo.CurrentCulture.Name);
 
             // the frame-rate option picks by index, out-of-range indices snap to the ends
-            var fps = (IntValue)type.GetField("targetFpsSetting", Fields).GetValue(master);
+            var fps = (IntValue)Wire.Get(master, "targetFpsSetting");
             fps.SetValue(5);
             Assert.Equal(90, Application.targetFrameRate);
             fps.SetValue(99);
@@ -91,16 +89,16 @@ public class StartTests
         TestScene.Clear();
         var version = ScriptableObject.CreateInstance<VersionMasterAsset>();
         var data = ScriptableObject.CreateInstance<CommonData>();
-        typeof(CommonData).GetField("<VersionMaster>k__BackingField", Fields).SetValue(data, version);
+        Wire.Set(data, "VersionMaster", version);
         void Start(string v)
         {
             version.BuildVersion.Version = v;
             var go = new GameObject("ProjectMaster");
             go.SetActive(false);
             var pm = go.AddComponent<ProjectMaster>();
-            typeof(ProjectMaster).GetField("commonData", Fields).SetValue(pm, data);
-            typeof(ProjectMaster).GetField("targetFpsSetting", Fields).SetValue(pm, ScriptableObject.CreateInstance<IntValue>());
-            typeof(ProjectMaster).GetField("restoreAllDefaults", Fields).SetValue(pm, ScriptableObject.CreateInstance<VoidEvent>());
+            Wire.Set(pm, "commonData", data);
+            Wire.Set(pm, "targetFpsSetting", ScriptableObject.CreateInstance<IntValue>());
+            Wire.Set(pm, "restoreAllDefaults", ScriptableObject.CreateInstance<VoidEvent>());
             go.SetActive(true);
             Object.DestroyImmediate(go);
         }

@@ -11,9 +11,7 @@ public class UiTests
 {
     const BindingFlags F = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
-    static object Get(object o, string field) => o.GetType().GetField(field, F).GetValue(o);
-    static T Get<T>(object o, string field) => (T)Get(o, field);
-    static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, F).Invoke(o, args);
+    static T Get<T>(object o, string field) => (T)Wire.Get(o, field);
 
     /// <summary>The loaded scene; with <c>services</c>, the account service stand-in on a free loopback port, where the program's settings point.</summary>
     sealed class Ui : IDisposable
@@ -27,10 +25,7 @@ public class UiTests
             if (services)
             {
                 Environment.SetEnvironmentVariable("SERVICES_DATA_PATH", Temp("services"));
-                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                int port = TestScene.FreePort();
                 this.services = Services.Program.Start(port);
                 Environment.SetEnvironmentVariable("UNITY_WEBREQUEST_REDIRECT", $"http://127.0.0.1:{port}");
                 Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", $"http://127.0.0.1:{port}/");
@@ -294,15 +289,16 @@ public class UiTests
         ui.Click("Account/passwordValidator/enterButton");
         Assert.True(ui.Until(() => ui.Modal("passwordUpdatedModal")));
 
-        ui.Click("updateEmailButton");
-        ui.Type("emailBase", "neighbour@example.org");
-        ui.Type("emailConfirm", "neighbour@example.org");
-        ui.Click("EmailValidator/enterButton");
+        void Email(string email)
+        {
+            ui.Click("updateEmailButton");
+            ui.Type("emailBase", email);
+            ui.Type("emailConfirm", email);
+            ui.Click("EmailValidator/enterButton");
+        }
+        Email("neighbour@example.org");
         Assert.StartsWith("Email is already in use!", ui.NextError());
-        ui.Click("updateEmailButton");
-        ui.Type("emailBase", "Counted@Example.org");
-        ui.Type("emailConfirm", "Counted@Example.org");
-        ui.Click("EmailValidator/enterButton");
+        Email("Counted@Example.org");
         Assert.True(ui.Until(() => ui.Modal("emailUpdateConfirmModal")));
         ui.Click("emailUpdateConfirmModal/confirmButton");
 
@@ -313,7 +309,7 @@ public class UiTests
         Assert.Empty(Get<CustomDropdown>(panel, "versionDropdown").items);
         ui.Type("productCodeInput", "GIFT-0001");
         ui.Click("redeemProductButton");
-        Assert.True(ui.Until(() => Get<TMPro.TMP_InputField>(Get(panel, "productCodeInput"), "inputText").text == ""));
+        Assert.True(ui.Until(() => Get<TMPro.TMP_InputField>(Wire.Get(panel, "productCodeInput"), "inputText").text == ""));
         Assert.Empty(ui.Session.ProductOwnedIds);
 
         ui.Click("logoutButton");
@@ -339,7 +335,7 @@ public class UiTests
             Assert.True(ui.Until(() => O<UnityEngine.UI.Slider>("voiceVolumeSlider").value == 100));
             Assert.Equal(5, O<UnityEngine.UI.Slider>("parkedDensitySlider").value);
             Assert.Equal(3, O<CustomDropdown>("targetFpsDropdown").selectedItemIndex);
-            Assert.Equal(SpeechEngine.SpeechGenerator.SpeechVoiceQuality.Local, Get<VoiceQualityValue>(Get(options, "controllerVoiceQualityGroup"), "voiceQualitySetting").speechVoiceQuality);
+            Assert.Equal(SpeechEngine.SpeechGenerator.SpeechVoiceQuality.Local, Get<VoiceQualityValue>(Wire.Get(options, "controllerVoiceQualityGroup"), "voiceQualitySetting").speechVoiceQuality);
 
             ui.Click("optionsButton");
             Assert.Equal("Options", ui.Window);
@@ -348,7 +344,7 @@ public class UiTests
             Assert.Equal("5", O<TMPro.TextMeshProUGUI>("trafficEnrouteDensityValue").text);
             O<CustomDropdown>("targetFpsDropdown").ChangeDropdownInfo(6);
             O<CustomDropdown>("vfrFallbackRegionDropdown").ChangeDropdownInfo(2);
-            Get<CustomDropdown>(Get(options, "controllerVoiceQualityGroup"), "voiceQualityDropdown").ChangeDropdownInfo(2);
+            Get<CustomDropdown>(Wire.Get(options, "controllerVoiceQualityGroup"), "voiceQualityDropdown").ChangeDropdownInfo(2);
             O<CustomDropdown>("autoRespondDropdown").ChangeDropdownInfo(0);
             ui.Click("streamerModeSwitch");
             ui.Click("shareDataAnalyticsSwitch");
@@ -371,7 +367,7 @@ public class UiTests
             Assert.Equal(5, O<UnityEngine.UI.Slider>("enrouteDensitySlider").value);
             Assert.Equal(6, O<CustomDropdown>("targetFpsDropdown").selectedItemIndex);
             Assert.Equal(2, O<CustomDropdown>("vfrFallbackRegionDropdown").selectedItemIndex);
-            Assert.Equal(2, Get<CustomDropdown>(Get(options, "controllerVoiceQualityGroup"), "voiceQualityDropdown").selectedItemIndex);
+            Assert.Equal(2, Get<CustomDropdown>(Wire.Get(options, "controllerVoiceQualityGroup"), "voiceQualityDropdown").selectedItemIndex);
             Assert.True(O<SwitchManager>("streamerModeSwitch").isOn);
             Assert.Equal(TMPro.TMP_InputField.ContentType.Password, O<TMPro.TMP_InputField>("idFieldIFR").contentType);
             Assert.True(O<SwitchManager>("shareDataAnalyticsSwitch").isOn);
@@ -391,25 +387,25 @@ public class UiTests
             var options = ui.Part("UI.OptionsWindowManager");
             Get<UnityEngine.UI.Slider>(options, "voiceVolumeSlider").value = 10;
             ui.Click("uiSoundsSwitch");
-            Call(options, "ResetAudioDefaults");
+            Wire.Call(options, "ResetAudioDefaults");
             Assert.Equal(100, Get<UnityEngine.UI.Slider>(options, "voiceVolumeSlider").value);
             Assert.True(Get<SwitchManager>(options, "uiSoundsSwitch").isOn);
-            Assert.False((bool)Call(options, "ApplyExternalLiveTraffic", true));
+            Assert.False((bool)Wire.Call(options, "ApplyExternalLiveTraffic", true));
             Assert.False(Get<SwitchManager>(options, "liveTrafficSwitch").isOn);
             Get<UnityEngine.UI.Slider>(options, "parkedDensitySlider").value = 9;
-            Call(options, "SaveSettings");
+            Wire.Call(options, "SaveSettings");
             Assert.Equal(0.9f, PlayerPrefs.GetFloat("TrafficParked"), 3);
 
             // the main menu clears what a flight left in the scene, not the program, the camera or the traffic root
             var stray = new GameObject("Stray");
             var traffic = new GameObject("AITraffic");
-            Call(ui.Main, "OpenWindow", "MainMenu");
+            Wire.Call(ui.Main, "OpenWindow", "MainMenu");
             ui.Frames(1);
             Assert.True(stray == null);
             Assert.False(traffic == null);
             Assert.False(ui.Main == null);
 
-            Call(ui.Main, "DeletePlayerPrefs");
+            Wire.Call(ui.Main, "DeletePlayerPrefs");
             ui.Dispose();
             ui = new Ui(fresh: false);
             Assert.True(ui.Until(() => PlayerPrefs.HasKey("FirstStartOptions")));
@@ -427,7 +423,7 @@ public class UiTests
             Assert.True(ui.Until(() => PlayerPrefs.HasKey("ControllerVoiceQualityV3")));
             Assert.Equal((int)SpeechEngine.SpeechGenerator.SpeechVoiceQuality.Local, PlayerPrefs.GetInt("ControllerVoiceQualityV3"));
             Assert.Equal((int)SpeechEngine.SpeechGenerator.SpeechVoiceQuality.Premium, PlayerPrefs.GetInt("TrafficVoiceQualityV3"));
-            Assert.Equal(2, Get<CustomDropdown>(Get(options, "trafficVoiceQualityGroup"), "voiceQualityDropdown").selectedItemIndex);
+            Assert.Equal(2, Get<CustomDropdown>(Wire.Get(options, "trafficVoiceQualityGroup"), "voiceQualityDropdown").selectedItemIndex);
         }
         finally { ui.Dispose(); }
     }
@@ -499,7 +495,7 @@ public class UiTests
         Press("<Joystick>/trigger", true);
         Assert.False(down.Value);
         Press("<Joystick>/trigger", false);
-        Call(ui.Main, "OpenWindow", "ATCInterface");
+        Wire.Call(ui.Main, "OpenWindow", "ATCInterface");
         Press("<Joystick>/trigger", true);
         Assert.True(down.Value);
         Press("<Joystick>/trigger", false);
@@ -531,7 +527,7 @@ public class UiTests
         Assert.True(ui.Until(() => ui.Modal("basePackageUpsellModal")));
         ui.Click("basePackageUpsellModal/cancelButton");
         Assert.True(ui.Until(() => Get<bool>(ui.Main, "initializedMessageOfTheDay")));
-        Assert.Equal(0f, Get<CanvasGroup>(Get(ui.Main, "messageOfTheDayBox"), "canvasGroup").alpha);
+        Assert.Equal(0f, Get<CanvasGroup>(Wire.Get(ui.Main, "messageOfTheDayBox"), "canvasGroup").alpha);
 
         ui.Click("storeButton");
         var store = ui.Part("UI.StorePanel");
@@ -553,7 +549,7 @@ public class UiTests
         Assert.True(Get<GameObject>(vfr, "experimentalBadge").activeSelf);
         Assert.True(Get<GameObject>(Of(holder.GetChild(0), "UI.RoadmapItem"), "completedCheck").activeSelf);
         Get<UnityEngine.UI.Toggle>(vfr, "selectionToggle").isOn = true;
-        var text = Get<TMPro.TextMeshProUGUI>(Get(roadmap, "description"), "description");
+        var text = Get<TMPro.TextMeshProUGUI>(Wire.Get(roadmap, "description"), "description");
         Assert.True(ui.Until(() => text.text == "Circuits, joins and en-route services."));
     }
 
@@ -565,7 +561,7 @@ public class UiTests
         var logs = Get<Transform>(log, "logHolder");
         Get<LogEvent>(log, "onLogCommunication").Invoke("Speedbird 12, climb FL120", UI.TransmissionLogType.ATC, true);
         Assert.Equal("Speedbird 12, climb FL120", Get<TMPro.TextMeshProUGUI>(Of(logs.GetChild(0), "UI.MessageLog"), "text").text);
-        Call(log, "ClearAllLogs");
+        Wire.Call(log, "ClearAllLogs");
         ui.Frames(1);
         Assert.Equal(0, Live(logs));
 
@@ -589,17 +585,17 @@ public class UiTests
         Assert.Equal(0, Live(shown));
         Assert.True(Get<GameObject>(boxes, "title").activeSelf);
 
-        var box = Get(ui.Main, "messageOfTheDayBox");
+        var box = Wire.Get(ui.Main, "messageOfTheDayBox");
         MOTD.MOTDHandler.AddMessageOfTheDayObject(new MOTD.MOTDObject("Maintenance", "Servers down at 02:00Z"));
         MOTD.MOTDHandler.AddMessageOfTheDayObject(new MOTD.MOTDObject("New", "VFR circuits"));
         try
         {
-            Call(box, "OnInitialize");
+            Wire.Call(box, "OnInitialize");
             Assert.Equal(1f, Get<CanvasGroup>(box, "canvasGroup").alpha);
             Assert.Equal("1/2", Get<TMPro.TextMeshProUGUI>(box, "countText").text);
             Assert.False(Get<UnityEngine.UI.Button>(box, "scrollArrowLeft").interactable);
-            Call(box, "TryScrollRight");
-            Call(box, "TryScrollRight");
+            Wire.Call(box, "TryScrollRight");
+            Wire.Call(box, "TryScrollRight");
             Assert.Equal("VFR circuits", Get<TMPro.TextMeshProUGUI>(box, "messageText").text);
             Assert.Equal("2/2", Get<TMPro.TextMeshProUGUI>(box, "countText").text);
             Assert.False(Get<UnityEngine.UI.Button>(box, "scrollArrowRight").interactable);
@@ -618,7 +614,7 @@ public class UiTests
                 new CommDetails("121.955") { frequency = Frequency.Ground },
             },
         });
-        Call(radios, "OnAirportButtonClicked", 0);
+        Wire.Call(radios, "OnAirportButtonClicked", 0);
         var sets = Get<Transform>(radios, "commSetHolder");
         Assert.Equal(2, sets.childCount);
         Assert.Equal("Ground", Get<TMPro.TextMeshProUGUI>(Of(sets.GetChild(1), "UI.RadioCommSet"), "titleText").text);
@@ -651,7 +647,7 @@ public class UiTests
     static T Step<T>(Tutorial.TutorialStepBase.StepType type) where T : Tutorial.TutorialStepBase
     {
         var step = ScriptableObject.CreateInstance<T>();
-        typeof(Tutorial.TutorialStepBase).GetField("<Type>k__BackingField", F).SetValue(step, type);
+        Wire.Set(step, "Type", type);
         return step;
     }
 
@@ -666,11 +662,11 @@ public class UiTests
             // the tutorial asset's chapter: a one-second voice-over, a recording, its playback
             var chapter = new Tutorial.TutorialMasterAsset.TutorialChapter();
             var vo = Step<Tutorial.TutorialStepVO>(Tutorial.TutorialStepBase.StepType.TutorialVO);
-            vo.GetType().GetField("voClip", F).SetValue(vo, AudioClip.Create("vo", 8000, 1, 8000, false));
+            Wire.Set(vo, "voClip", AudioClip.Create("vo", 8000, 1, 8000, false));
             var read = Step<Tutorial.TutorialUserRecordingStep>(Tutorial.TutorialStepBase.StepType.UserRecording);
-            typeof(Tutorial.TutorialUserRecordingStep).GetField("<TextToRead>k__BackingField", F).SetValue(read, "Radio check");
+            Wire.Set(read, "TextToRead", "Radio check");
             Get<List<Tutorial.TutorialStepBase>>(chapter, "tutorialSteps").AddRange(new Tutorial.TutorialStepBase[] { vo, read, Step<Tutorial.TutorialUserPlaybackStep>(Tutorial.TutorialStepBase.StepType.UserPlayback) });
-            Get<List<Tutorial.TutorialMasterAsset.TutorialChapter>>(Get(tutorial, "tutorialMasterAsset"), "tutorialChaptersByIndex").Add(chapter);
+            Get<List<Tutorial.TutorialMasterAsset.TutorialChapter>>(Wire.Get(tutorial, "tutorialMasterAsset"), "tutorialChaptersByIndex").Add(chapter);
             var next = Get<ButtonManager>(tutorial, "nextButton");
             var voice = Get<AudioSource>(tutorial, "voPlaybackSource");
 
@@ -755,7 +751,7 @@ public class UiTests
         Get<EasterEggs.DonutDataAsset>(spawner, "donutDataAsset").DonutDataEntires.Add(new EasterEggs.DonutDataAsset.DonutData { donutSprites = bites });
         var chomp = Get<AudioSource>(spawner, "audioSource");
         chomp.clip = AudioClip.Create("chomp", 4000, 1, 8000, false);
-        Call(spawner, "OnSpawnDonut");
+        Wire.Call(spawner, "OnSpawnDonut");
         var donut = Of(Get<Transform>(spawner, "donutHolder").GetChild(0), "EasterEggs.DonutController");
         var image = Get<UnityEngine.UI.Image>(donut, "donutImage");
         Assert.Same(bites[0], image.sprite);

@@ -74,7 +74,7 @@ public class VfrTests
         s.Fly(1.5f, 77, 400, 257);
         s.Run(() => f.blockedRunwayOnLanding);
         s.Fly(0, 77, 202, 257);
-        s.Common.PlayerData.isOnGround = true;
+        s.Data.PlayerData.isOnGround = true;
         Assert.True(s.Run(() => f.hasLanded));
         s.Click("Report Clear of Runway");
         s.Hear("contact ground 121.8");
@@ -127,7 +127,7 @@ public class VfrTests
         s.Click("Report Final (Touch and Go)");
         s.Hear("surface wind");
         s.Fly(0, 90, 300, 270);
-        s.Common.PlayerData.isOnGround = true;
+        s.Data.PlayerData.isOnGround = true;
         s.Run(() => false, 100);
         s.Fly(1, 270, 800);
         Assert.True(s.Run(() => s.Actions.Any(a => a.actionName == "Report Downwind")));
@@ -143,7 +143,7 @@ public class VfrTests
         u.Fly(6, 90, 2000, 270);
         u.Run(() => false, 300);
         u.Fly(0, 90, 300, 270);
-        u.Common.PlayerData.isOnGround = true;
+        u.Data.PlayerData.isOnGround = true;
         u.Click("Announce Clear of Runway");
         u.Hear("clear of runway");
         Assert.True(u.Run(() => u.Player.AircraftStateFlags.unicomPostLanding));
@@ -272,14 +272,9 @@ public class VfrTests
 
 // The scene a VFR flow needs: shared assets, the player aircraft, a frequency manager whose controller prefabs carry the listeners,
 // the airport loaded through the program's own loader, and a radio that plays each transmission for a frame.
-sealed class VfrScene
+sealed class VfrScene : SceneRig
 {
-    static readonly HashSet<string> perField = new HashSet<string> { "BoolValue", "IntValue", "FloatValue", "StringValue", "VoidEvent",
-        "StringEvent", "BoolEvent", "IntEvent", "FloatEvent", "AudioSFXEvent", "VoiceQualityValue", "ModelPriorityValue", "TransmissionValue", "CommDetailsValue" };
-    readonly Dictionary<string, ScriptableObject> assets = new Dictionary<string, ScriptableObject>();
     public readonly List<string> Errors = new List<string>();
-    public readonly CommonData Common;
-    public readonly PlayerAircraft Player;
     public readonly Airport Airport;
     public readonly VfrRadio Radio;
 
@@ -287,23 +282,23 @@ sealed class VfrScene
     {
         TestScene.Clear();
         Application.logMessageReceived += (c, st, t) => { if (t == LogType.Exception) Errors.Add(c + st); };
-        Common = Asset<CommonData>(null);
-        Common.AutoRespond.SetValue(true);
-        Common.ApplicationReady.SetValue(true);
-        Common.OnControllerVoiceRequest.OnEvent += (a, c, i) => Asset<ControllerVoices.ControllerCharacter>(null);
-        Field<List<RalroFen.LLMControllerPersonalityPromptPool.LLMPersonalityPrompt>>(Common.LLMControllerPersonalityPromptPool, "personalityPrompts")
+        Data = Asset<CommonData>();
+        Data.AutoRespond.SetValue(true);
+        Data.ApplicationReady.SetValue(true);
+        Data.OnControllerVoiceRequest.OnEvent += (a, c, i) => Asset<ControllerVoices.ControllerCharacter>();
+        ((List<RalroFen.LLMControllerPersonalityPromptPool.LLMPersonalityPrompt>)Wire.Get(Data.LLMControllerPersonalityPromptPool, "personalityPrompts"))
             .Add(new RalroFen.LLMControllerPersonalityPromptPool.LLMPersonalityPrompt());
-        Common.AutoRespondCharacterSet.AutoRespondCharacters.Add(new ControllerVoices.AutoRespondCharacterSet.AutoRespondCharacter { character = Common.ApplicationCharacter });
+        Data.AutoRespondCharacterSet.AutoRespondCharacters.Add(new ControllerVoices.AutoRespondCharacterSet.AutoRespondCharacter { character = Data.ApplicationCharacter });
 
         foreach (var w in "Alpha Bravo Charlie Delta Echo Foxtrot Golf Hotel India Juliett Kilo Lima Mike November Oscar Papa Quebec Romeo Sierra Tango Uniform Victor Whiskey X-ray Yankee Zulu".Split(' '))
-            Common.PhoneticAlphabet.Alphabet[w.Substring(0, 1)] = w;
+            Data.PhoneticAlphabet.Alphabet[w.Substring(0, 1)] = w;
         Component<ServerCommunicator>();
         var instance = PlayerLoop.CreatePrefab("AirportInstance", typeof(AirportInstance), typeof(Pathing.AirportPathing), typeof(Pathing.TaxiPathCalculator),
             typeof(AirportAtisController), typeof(AirportGateController), typeof(TaxiReservationSystem), typeof(AirportRunwayController),
             typeof(AirportTaxiManager), typeof(CircuitManager), typeof(IntersectionManager));
-        foreach (var c in instance.GetComponents<Component>()) Fill(c, instance);
+        foreach (var c in instance.GetComponents<Component>()) Fill(c, 0, instance);
         var loader = Component<AirportLoader>(inactive: true);
-        typeof(AirportLoader).GetField("airportInstancePrefab", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(loader, instance.GetComponent<AirportInstance>());
+        Wire.Set(loader, "airportInstancePrefab", instance.GetComponent<AirportInstance>());
         loader.gameObject.SetActive(true);
         string metar = icao + " 131220Z 25008KT 9999 FEW030 12/06 Q1013", data = Path.Combine(AppContext.BaseDirectory, "../../../data/"),
             file = data + (File.Exists(data + icao + ".json") ? icao : "vfr-field") + ".json";
@@ -312,21 +307,21 @@ sealed class VfrScene
             // A small field near the player, loaded as the loader loads a traffic airport (a US one by its FAA id) before readying its VFR data.
             Airport = new AirportDataExtractorSim().ExtractTrafficAirportDataFromFile(icao, icao[0] == 'K' ? icao.Substring(1) : "", file);
             Airport.metar = metar;
-            Airport.DefineRunwaysFromMetar(Common);
-            Airport.SetExtraRunwayDetails(Common);
+            Airport.DefineRunwaysFromMetar(Data);
+            Airport.SetExtraRunwayDetails(Data);
             Airport.DefineRunwaysById();
-            Common.AirportData.AddAirport(Airport);
+            Data.AirportData.AddAirport(Airport);
         }
         else
         {
             loader.LoadAirport(icao, true);
-            TestScene.RunUntil(() => Common.AirportData.ReturnAirportByIcao(icao)?.PathTreeReady == true, 2000);
-            Airport = Common.AirportData.ReturnAirportByIcao(icao);
+            TestScene.RunUntil(() => Data.AirportData.ReturnAirportByIcao(icao)?.PathTreeReady == true, 2000);
+            Airport = Data.AirportData.ReturnAirportByIcao(icao);
             Airport.metar = metar;
         }
         loader.EnsureVfrDataReady(Airport);
 
-        var pd = Common.PlayerData;
+        var pd = Data.PlayerData;
         pd.playerLatitude = Airport.latitude;
         pd.playerLongitude = Airport.longitude;
         pd.altitude = pd.pressureAltitude = pd.trueAltitude = Airport.elevationFeet;
@@ -336,10 +331,10 @@ sealed class VfrScene
         Player = Component<PlayerAircraft>();
         Player.FlightPlan.planDepartureIcao = Player.FlightPlan.planDestinationIcao = icao;
         Player.FlightPlan.planDepartRunway = Player.FlightPlan.planDestRunway = Airport.runways.First(r => r.isActiveDeparture).runwayIdentifier;
-        ProcedureDataExtractor.GenerateSidBasedOnFlightPlan(Player.FlightPlan, Common, Player.AircraftPerformanceData);
-        ProcedureDataExtractor.GenerateStarBasedOnFlightPlan(Player.FlightPlan, Common, true);
-        Player.AircraftData.SetCallsign("GABCD", Common);
-        Player.AircraftData.SetRegion(Airport.region, Common);
+        ProcedureDataExtractor.GenerateSidBasedOnFlightPlan(Player.FlightPlan, Data, Player.AircraftPerformanceData);
+        ProcedureDataExtractor.GenerateStarBasedOnFlightPlan(Player.FlightPlan, Data, true);
+        Player.AircraftData.SetCallsign("GABCD", Data);
+        Player.AircraftData.SetRegion(Airport.region, Data);
         Player.AircraftStateFlags.isVfr = Player.AircraftStateFlags.hasFlightPlan = true;
         Component<PlayerActionController>();
         Radio = Component<VfrRadio>();
@@ -349,26 +344,26 @@ sealed class VfrScene
         {
             var prefab = PlayerLoop.CreatePrefab(frequency + "Controller", typeof(ControllerAICommunicator), typeof(ControllerAI));
             var ai = prefab.GetComponent<ControllerAI>();
-            Fill(ai, prefab);
-            Fill(prefab.GetComponent<ControllerAICommunicator>(), prefab);
-            foreach (var t in listeners) Field<List<AITaskBase>>(ai, "aiTasks").Add((AITaskBase)ScriptableObject.CreateInstance(t));
-            Field<List<FrequencyManager.ControllerFrequency>>(fm, "controllerAIs").Add(new FrequencyManager.ControllerFrequency(frequency, ai));
+            Fill(ai, 0, prefab);
+            Fill(prefab.GetComponent<ControllerAICommunicator>(), 0, prefab);
+            foreach (var t in listeners) ((List<AITaskBase>)Wire.Get(ai, "aiTasks")).Add((AITaskBase)ScriptableObject.CreateInstance(t));
+            ((List<FrequencyManager.ControllerFrequency>)Wire.Get(fm, "controllerAIs")).Add(new FrequencyManager.ControllerFrequency(frequency, ai));
         }
         fm.gameObject.SetActive(true);
         TestScene.Frames(150); // the airport's periodic work (circuit geometry) settles
     }
 
-    public List<PlayerAction> Actions => Common.ActionStack.RequestActions.ToList();
+    public List<PlayerAction> Actions => Data.ActionStack.RequestActions.ToList();
 
-    public void Tune(string frequency) { Common.PlayerData.SetComm1(frequency); TestScene.Frames(2); }
+    public void Tune(string frequency) { Data.PlayerData.SetComm1(frequency); TestScene.Frames(2); }
 
     // The pilot clicks an action of the menu or of the controller's pending exchange.
     public void Click(string name)
     {
         Radio.Lines.Clear();
-        PlayerAction Find() => Common.ActionStack.ResponseActions.Concat(Common.ActionStack.RequestActions).FirstOrDefault(a => a.actionName == name);
+        PlayerAction Find() => Data.ActionStack.ResponseActions.Concat(Data.ActionStack.RequestActions).FirstOrDefault(a => a.actionName == name);
         TestScene.RunUntil(() => Find() != null);
-        Asset<PlayerActionEvent>(null).Invoke(Find() ?? throw new Exception("no action " + name));
+        Asset<PlayerActionEvent>().Invoke(Find() ?? throw new Exception("no action " + name));
         TestScene.Frames(2);
     }
 
@@ -376,17 +371,15 @@ sealed class VfrScene
     public void Say(string text)
     {
         Radio.Lines.Clear();
-        Common.SpeechTranscription.PostTranscription(text, text.Split(' ').ToList(), false);
+        Data.SpeechTranscription.PostTranscription(text, text.Split(' ').ToList(), false);
         TestScene.Frames(2);
     }
-
-    public static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
 
     // The simulator moves the player: distance (nm) and bearing from the field, altitude (ft), airborne.
     public void Fly(float nm, float bearing, float altitude, float heading = -1)
     {
         var c = TransformUtilities.WorldCoordProjectionByBearingMeters(Airport.WorldCoord, bearing, nm * 1852f);
-        var pd = Common.PlayerData;
+        var pd = Data.PlayerData;
         Radio.Lines.Clear();
         (pd.playerLatitude, pd.playerLongitude, pd.trueHeading, pd.isOnGround) = (c.latitude, c.longitude, heading < 0 ? bearing : heading, false);
         pd.altitude = pd.pressureAltitude = pd.trueAltitude = altitude;
@@ -397,7 +390,7 @@ sealed class VfrScene
 
     public void Place(Aircraft a, float nm, float bearing, float altitude, float heading)
     {
-        a.transform.position = TransformUtilities.TransformCoord(TransformUtilities.WorldCoordProjectionByBearingMeters(Airport.WorldCoord, bearing, nm * 1852f), Common.PlayerData);
+        a.transform.position = TransformUtilities.TransformCoord(TransformUtilities.WorldCoordProjectionByBearingMeters(Airport.WorldCoord, bearing, nm * 1852f), Data.PlayerData);
         a.AircraftData.SetAltitude(altitude);
         a.AircraftData.SetHeadingTrue(heading);
     }
@@ -416,26 +409,13 @@ sealed class VfrScene
         var go = new GameObject(typeof(T).Name);
         go.SetActive(false);
         var c = go.AddComponent<T>();
-        Fill(c, go);
+        Fill(c, 0, go);
         if (!inactive) go.SetActive(true);
         return c;
     }
 
-    T Asset<T>(string field) where T : ScriptableObject => (T)Asset(typeof(T), field);
-
-    ScriptableObject Asset(Type t, string field)
-    {
-        string key = perField.Contains(t.Name) ? t.Name + ":" + field.Trim('<', '_').Split('>')[0].ToLowerInvariant() : t.FullName;
-        if (!assets.TryGetValue(key, out var a))
-        {
-            assets[key] = a = ScriptableObject.CreateInstance(t);
-            Fill(a, null);
-        }
-        return a;
-    }
-
     // Fills the serialized references the scene would: assets by type, and components of this object.
-    void Fill(object o, GameObject owner, int depth = 0)
+    protected override void Fill(object o, int depth = 0, GameObject owner = null)
     {
         for (var t = o.GetType(); t != null && t.Assembly != typeof(UnityEngine.Object).Assembly; t = t.BaseType)
             foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -449,7 +429,7 @@ sealed class VfrScene
                     && ft.Assembly != typeof(object).Assembly && (v != null || ft.GetConstructor(Type.EmptyTypes) != null))
                 {
                     if (v == null) f.SetValue(o, v = Activator.CreateInstance(ft));
-                    Fill(v, null, depth + 1);
+                    Fill(v, depth + 1);
                 }
             }
     }

@@ -14,20 +14,9 @@ public class WorldTests
     // ---- the scene's part: objects made inactive, their serialized references filled, then woken ----
     static readonly Dictionary<string, ScriptableObject> assets = new Dictionary<string, ScriptableObject>();
 
-    // The program's data as it ships (src/Data), copied to a temp folder the program may write in, with the world
-    // DB built from its SQL text as the services' stand-in builds it.
+    // The world DB built from its SQL text as the services' stand-in builds it, where build.sh has not.
     static WorldTests()
     {
-        string temp = Path.Combine(Path.GetTempPath(), "world-tests-" + Environment.ProcessId);
-        if (Environment.GetEnvironmentVariable("UNITY_DATA_PATH") == null) Environment.SetEnvironmentVariable("UNITY_DATA_PATH", temp + "/Data");
-        if (Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH") == null) Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", temp + "/Persistent");
-        string shipped = Repo("src/Data");
-        foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
-        {
-            string target = Path.Combine(Constants.assetsPath, Path.GetRelativePath(shipped, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target));
-            if (!File.Exists(target)) File.Copy(file, target);
-        }
         Directory.CreateDirectory(Constants.terrainDonwloadPath);   // as the program's start makes it for the bridge's downloads
         if (!File.Exists(Constants.databaseFile)) Services.WorldDb.Build(Path.ChangeExtension(Constants.databaseFile, ".sql"), Constants.databaseFile);
     }
@@ -84,13 +73,6 @@ public class WorldTests
         FillAll(go);
         go.SetActive(true);
         return c;
-    }
-
-    // Frames until the condition holds, letting real time pass for replies from other threads.
-    static bool Wait(Func<bool> condition)
-    {
-        for (int i = 0; i < 200 && !TestScene.RunUntil(condition, 10); i++) System.Threading.Thread.Sleep(10);
-        return condition();
     }
 
     // A prefab as the project holds it: its script and the components it names on one object, filled, outside the scene.
@@ -160,10 +142,7 @@ public class WorldTests
 
         // EGJJ from the simulator's facility data: its bridge, started in the folder the program starts it in, writes the airport
         // JSON the loader polls for, gates with the airlines they serve
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        KeyBindingMapper.UpdatePortInConfigFile(((System.Net.IPEndPoint)probe.LocalEndpoint).Port);
-        probe.Stop();
+        KeyBindingMapper.UpdatePortInConfigFile(TestScene.FreePort());
         string bridgeExe = Repo($"stubs/SimBridge/bin/{new DirectoryInfo(AppContext.BaseDirectory).Parent.Name}/net10.0/simconnect_ws");
         using var bridge = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(bridgeExe, "token")
             { WorkingDirectory = Application.streamingAssetsPath, RedirectStandardError = true });
@@ -174,58 +153,13 @@ public class WorldTests
             Asset<CommonData>().IsSimconnectEnababled.SetValue(true);
             server.ConnectToSimconnectDLL();
             server.ConnectToSimConnectWS();
-            Assert.True(Wait(() => server.IsSimConnected));
+            Assert.True(Wire.Wait(() => server.IsSimConnected));
             Asset<LoadAirportEvent>("onLoadAirport").Invoke("EGJJ", false, "");
             Airport jersey = null;
-            Assert.True(Wait(() => (jersey = Asset<AirportData>().ReturnAirportByIcao("EGJJ")) != null && jersey.PathTreeReady));
+            Assert.True(Wire.Wait(() => (jersey = Asset<AirportData>().ReturnAirportByIcao("EGJJ")) != null && jersey.PathTreeReady));
             Assert.Equal(new[] { "AUR", "BAW", "EZY" }, jersey.airportInstance.GateController.existsAirlineGateMapping.OrderBy(a => a));
         }
         finally { bridge.Kill(); }
-    }
-
-    /// <summary>
-    /// The services' stand-in for a test: answers http requests by path (the gateway and redirected hosts point here while it
-    /// lives) and holds websockets open (the bridge's port is written to its config the way the program writes it).
-    /// </summary>
-    sealed class Serve : IDisposable
-    {
-        readonly System.Net.HttpListener http = new System.Net.HttpListener();
-
-        public Serve(Func<string, string> answer)
-        {
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            http.Prefixes.Add($"http://127.0.0.1:{port}/");
-            http.Start();
-            Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", $"http://127.0.0.1:{port}/");
-            Environment.SetEnvironmentVariable("UNITY_WEBREQUEST_REDIRECT", $"http://127.0.0.1:{port}");
-            KeyBindingMapper.UpdatePortInConfigFile(port);
-            System.Threading.Tasks.Task.Run(async () =>
-            {
-                while (http.IsListening)
-                {
-                    var ctx = await http.GetContextAsync();
-                    if (ctx.Request.IsWebSocketRequest)
-                    {
-                        _ = (await ctx.AcceptWebSocketAsync(null)).WebSocket.ReceiveAsync(new byte[4096], default);
-                        continue;
-                    }
-                    string text = answer(ctx.Request.Url.PathAndQuery);
-                    ctx.Response.StatusCode = text == null ? 404 : 200;
-                    ctx.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(text ?? ""));
-                    ctx.Response.Close();
-                }
-            });
-        }
-
-        public void Dispose()
-        {
-            http.Close();
-            Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", null);
-            Environment.SetEnvironmentVariable("UNITY_WEBREQUEST_REDIRECT", null);
-        }
     }
 
     [Fact]
@@ -239,7 +173,7 @@ public class WorldTests
         AirportAtisController atis = airport.airportInstance.AtisController;
         int index = airport.atisInformationIndex;
         atis.CreateNewAtis(airport);
-        Assert.True(Wait(() => airport.airportInstance.NewAtisReady));
+        Assert.True(Wire.Wait(() => airport.airportInstance.NewAtisReady));
         Assert.Equal((metar, (index + 1) % 26), (airport.metar, airport.atisInformationIndex));
         Assert.True(airport.runwaysById["26L"].isActiveArrival && !airport.runwaysById["08R"].isActiveArrival);
         Assert.StartsWith("EGKK ATIS " + airport.atisInformationLetter, airport.atis.text);
@@ -247,16 +181,16 @@ public class WorldTests
 
         // the AWOS broadcast: the ATIS generator speaks its text into the WAV that the engine waits for, loads and plays
         var broadcast = Make<AtisSpeechEngine>();
-        typeof(AtisSpeechEngine).GetField("comm1AtisGroup", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(broadcast, new UnityEngine.Audio.AudioMixerGroup());
+        Wire.Set(broadcast, "comm1AtisGroup", new UnityEngine.Audio.AudioMixerGroup());
         broadcast.GenerateAtis("EGKK", airport.WorldCoord, Asset<CommonData>(), true, TransmissionValue.TransmissionType.Awos);
-        Assert.True(Wait(() => broadcast.IsPlayingAtis));
+        Assert.True(Wire.Wait(() => broadcast.IsPlayingAtis));
         Assert.True(broadcast.GetComponent<AudioSource>().clip.length > 2 && File.Exists(Constants.generatedWavPath));
 
         // the letter wraps after Zulu; the wind now favours 08R
         airport.atisInformationIndex = 25;
         metar = "EGKK 121320Z 07015KT 9999 FEW035 14/07 Q1012";
         atis.CreateNewAtis(airport);
-        Assert.True(Wait(() => airport.atis.text.Contains("Q1012")));
+        Assert.True(Wire.Wait(() => airport.atis.text.Contains("Q1012")));
         Assert.Equal("A", airport.atisInformationLetter);
         Assert.True(airport.runwaysById["08R"].isActiveArrival);
 
@@ -264,7 +198,7 @@ public class WorldTests
         metar = null;
         atis.CreateNewAtis(airport);
         TestScene.Frames(5);
-        Assert.True(Wait(() => !airport.metarUpdating));
+        Assert.True(Wire.Wait(() => !airport.metarUpdating));
         TestScene.Frames(2);
         Assert.Equal(("EGKK 121320Z 07015KT 9999 FEW035 14/07 Q1012", "A"), (airport.metar, airport.atisInformationLetter));
     }
@@ -273,19 +207,18 @@ public class WorldTests
     public void J8_DownloadFlightPlan_BuildsRouteAndApproach()
     {
         NewScene();
-        using var service = new Serve(path => path.StartsWith("/metar") ? File.ReadAllText(Repo("stubs/Services/data/metars.txt"))
-            : path.StartsWith("/api/xml.fetcher.php") ? File.ReadAllText(Repo("stubs/Services/data/flightplans/default.json")) : null);
+        using var service = new Serve(Serve.Stubs);
         Make<MetarDownloader>();
         Make<FlightPlanningUtilities>();
         AirportLoader();
         Singleton<ServerCommunicator>.main.ConnectToSimConnectWS();
-        Assert.True(Wait(() => Singleton<ServerCommunicator>.main.IsConnected));
+        Assert.True(Wire.Wait(() => Singleton<ServerCommunicator>.main.IsConnected));
         Make<ObjectLoader>();
         Asset<VoidEvent>("onLoadObjects").Invoke();
         Assert.Null(Object.FindObjectOfType<PlayerAircraft>().ReturnClosestAirport());   // no plan yet (the simulator tunes COM1 before it comes)
         Asset<CommonData>().SimbriefId.SetValue("1");
         Asset<VoidEvent>("onLoadSimbriefDownloader").Invoke();
-        Assert.True(Wait(() => Asset<BoolValue>("isFlightplanDownloaded").Value));
+        Assert.True(Wire.Wait(() => Asset<BoolValue>("isFlightplanDownloaded").Value));
         FlightPlan plan = Asset<PlayerData>().playerAircraft.FlightPlan;
         Assert.Equal(("EGKK", "EGJJ", "26L", "26"), (plan.planDepartureIcao, plan.planDestinationIcao, plan.planDepartRunway, plan.planDestRunway));
         Assert.Contains(plan.route.Waypoints, w => w.nameId == "SAM");
@@ -327,8 +260,8 @@ public class WorldTests
         var arrows = Make<PlayerTaxiArrowController>();
         Asset<CommonData>().PlayerData.playerAircraft.SetTaxiReadback(readback, true);
         arrows.Toggle();
-        var placed = ((System.Collections.IList)typeof(PlayerTaxiArrowController).GetField("arrows", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(arrows)).Cast<object>();
-        Assert.True(Wait(() => placed.Count() > 5 && placed.All(m => (int)m.GetType().GetField("simId").GetValue(m) > 0)));
+        var placed = ((System.Collections.IList)Wire.Get(arrows, "arrows")).Cast<object>();
+        Assert.True(Wire.Wait(() => placed.Count() > 5 && placed.All(m => (int)Wire.Get(m, "simId") > 0)));
         arrows.Toggle();
         Assert.Empty(placed);
     }
@@ -441,7 +374,7 @@ public class WorldTests
         Player(new WorldCoordinate(51.148056, -0.190278), 2000, 0, true);
         Asset<PlayerData>().comm1Value = "119.855";
         Make<DynamicAirportManager>();
-        Assert.True(Wait(() => !airports.ReturnHasAirportLoaded("EGJJ")));
+        Assert.True(Wire.Wait(() => !airports.ReturnHasAirportLoaded("EGJJ")));
         Assert.True(airports.ReturnHasAirportLoaded("EGJB") && airports.ReturnHasAirportLoaded("EGLL"));
     }
 
