@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -158,4 +160,140 @@ sealed class Serve : IDisposable
         Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", null);
         Environment.SetEnvironmentVariable("UNITY_WEBREQUEST_REDIRECT", null);
     }
+}
+
+/// <summary>Builds objects as the scene does: inactive, serialized asset fields filled (one shared asset a type, the small value and
+/// event assets one a field name), then woken.</summary>
+static class Wire
+{
+    static readonly Dictionary<string, ScriptableObject> assets = new Dictionary<string, ScriptableObject>();
+    static readonly HashSet<string> perName = new HashSet<string> { "BoolValue", "IntValue", "FloatValue", "StringValue", "VoidEvent",
+        "StringEvent", "BoolEvent", "IntEvent", "VoiceQualityValue", "TransmissionValue", "CommDetailsValue", "ModelPriorityValue" };
+    const BindingFlags All = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+    public static void Reset() { TestScene.Clear(); assets.Clear(); }
+
+    public static T Asset<T>(string field = null) where T : ScriptableObject => (T)Asset(typeof(T), field);
+
+    static ScriptableObject Asset(Type t, string field)
+    {
+        string key = perName.Contains(t.Name) ? t.Name + ":" + field?.Replace("k__BackingField", "").Trim('<', '>', '_').ToLowerInvariant() : t.Name;
+        if (!assets.TryGetValue(key, out var so)) { assets[key] = so = ScriptableObject.CreateInstance(t); Fill(so); }
+        return so;
+    }
+
+    public static void Fill(object o, params object[] refs) => Fill(o, 0, refs, false);
+
+    /// <summary>Fills a prefab's components: component fields get the prefab's own component of that type, added if missing.</summary>
+    public static void FillPrefab(GameObject prefab, params object[] refs)
+    {
+        foreach (Component c in prefab.GetComponents<Component>()) Fill(c, 0, refs, true);
+    }
+
+    static void Fill(object o, int depth, object[] refs, bool own)
+    {
+        for (Type t = o.GetType(); t != null && t.Assembly.GetName().Name == "Program"; t = t.BaseType)
+            foreach (FieldInfo f in t.GetFields(All))
+            {
+                Type ft = f.FieldType;
+                object given = Array.Find(refs, r => ft.IsInstanceOfType(r)), value = f.GetValue(o);
+                if (given != null) f.SetValue(o, given);
+                else if (f.IsNotSerialized || ft.IsAbstract || !(f.IsPublic || f.IsDefined(typeof(SerializeField))) || value is UnityEngine.Object) { }
+                else if (typeof(ScriptableObject).IsAssignableFrom(ft)) f.SetValue(o, Asset(ft, f.Name));
+                else if (own && o is Component owner && typeof(MonoBehaviour).IsAssignableFrom(ft) && !f.Name.Contains("refab"))
+                {
+                    Component part = owner.GetComponent(ft);
+                    if (part == null) Fill(part = owner.gameObject.AddComponent(ft), depth + 1, refs, own);
+                    f.SetValue(o, part);
+                }
+                else if (value == null && ft == typeof(string)) f.SetValue(o, "");
+                else if (value == null && ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(o, Activator.CreateInstance(ft));
+                else if (depth < 5 && ft.IsClass && ft.IsSerializable && ft.Assembly == t.Assembly)
+                {
+                    // the engine deserializes every serialized plain class, making those it finds missing
+                    if (value == null) f.SetValue(o, value = ft.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(ft) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(ft));
+                    Fill(value, depth + 1, refs, own);
+                }
+            }
+    }
+
+    public static T Make<T>(params object[] refs) where T : Component => Make<T>(null, refs);
+
+    /// <summary>The component on a new object of its name; `before` sets what the scene holds before the object wakes.</summary>
+    public static T Make<T>(Action<T> before, params object[] refs) where T : Component
+    {
+        var go = new GameObject(typeof(T).Name);
+        go.SetActive(false);
+        T c = go.AddComponent<T>();
+        Fill(c, refs);
+        before?.Invoke(c);
+        go.SetActive(true);
+        return c;
+    }
+
+    /// <summary>A stand-in web service on a free loopback port, answering each request with the handler's (status, body); the
+    /// program's outside addresses are pointed at it (the Unity stand-in's redirect setting) until it is disposed.</summary>
+    public sealed class Service : IDisposable
+    {
+        readonly System.Net.HttpListener listener = new System.Net.HttpListener();
+        public readonly List<(string path, string tag, string body)> Requests = new List<(string, string, string)>();
+        public readonly string Url;
+
+        public Service(Func<string, string, string, (int, byte[])> handler)
+        {
+            Url = $"http://127.0.0.1:{TestScene.FreePort()}";
+            listener.Prefixes.Add(Url + "/");
+            listener.Start();
+            Environment.SetEnvironmentVariable("UNITY_WEBREQUEST_REDIRECT", Url);
+            System.Threading.Tasks.Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = await listener.GetContextAsync();
+                    if (context.Request.IsWebSocketRequest)   // the bridge's socket: held open
+                    {
+                        _ = (await context.AcceptWebSocketAsync(null)).WebSocket.ReceiveAsync(new byte[4096], default);
+                        continue;
+                    }
+                    string body = new System.IO.StreamReader(context.Request.InputStream).ReadToEnd();
+                    string path = context.Request.Url.PathAndQuery, tag = context.Request.Headers["TALTAREX-Service"] ?? context.Request.Headers["Authorization"];
+                    lock (Requests) Requests.Add((path, tag, body));
+                    var (status, answer) = handler(path, tag, body);
+                    context.Response.StatusCode = status;
+                    context.Response.OutputStream.Write(answer);
+                    context.Response.Close();
+                }
+            });
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("UNITY_WEBREQUEST_REDIRECT", null);
+            listener.Close();
+        }
+    }
+
+    public static byte[] Text(string s) => System.Text.Encoding.UTF8.GetBytes(s);
+
+    /// <summary>Frames until the condition holds, letting real time pass for work on other threads and processes.</summary>
+    public static bool Wait(Func<bool> condition, float seconds = 10)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!TestScene.RunUntil(condition, 5) && DateTime.UtcNow < until) System.Threading.Thread.Sleep(5);
+        return condition();
+    }
+
+    static FieldInfo Field(object o, string name)
+    {
+        for (Type t = o.GetType(); t != null; t = t.BaseType)
+            if ((t.GetField(name, All) ?? t.GetField($"<{name}>k__BackingField", All)) is FieldInfo f) return f;
+        throw new MissingFieldException(o.GetType().Name, name);
+    }
+
+    public static void Set(object o, string field, object value) => Field(o, field).SetValue(o, value);
+
+    public static object Get(object o, string field) => Field(o, field).GetValue(o);
+
+    public static object Call(object o, string method, params object[] args) =>
+        o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(o, args);
 }
