@@ -18,7 +18,7 @@ public class DatalinkTests
     static string Get(string path, out int status)
     {
         var task = http.GetAsync("http://localhost:57700" + path);
-        TestScene.RunUntil(() => task.IsCompleted, 1000);
+        Wire.Wait(() => task.IsCompleted, 15);   // the relay answers in the frames, as real time passes
         status = (int)task.Result.StatusCode;
         return task.Result.Content.ReadAsStringAsync().Result;
     }
@@ -109,7 +109,7 @@ public class DatalinkTests
         foreach (string text in new[] { "REQUEST DIRECT TO LAM", "REQUEST LOGON" })
             relay.AddCPDLCMessage(new CPDLCMessage.Message("GST01", "EGKK", CPDLCMessage.MESSAGE_TYPE.CPDLC, text));
 
-        Assert.True(TestScene.RunUntil(() => relay.GetCPDLCMessagesFromStation("EGKK").Length == 1, 2000));
+        Assert.True(Wire.Wait(() => relay.GetCPDLCMessagesFromStation("EGKK").Length == 1));
         CPDLCMessage.Message reply = relay.GetCPDLCMessagesForStation("GST01")[0];
         Assert.Equal(("NO MESSAGE HANDLING AVAILABLE FOR THIS REQUEST", hello.ID.ToString()), (reply.content, reply.header.MRN));
         Assert.Equal(new[] { "CPDLC_Pilot:WHEN CAN WE EXPECT LOWER", "CPDLC_ATC:NO MESSAGE HANDLING AVAILABLE FOR THIS REQUEST" }, log);

@@ -20,16 +20,20 @@ public class FlightTests
 
     static FlightTests()
     {
-        string shipped = Root + "src/Data/StreamingAssets";
-        foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
-        {
-            string target = Path.Combine(Streaming, Path.GetRelativePath(shipped, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target));
-            if (!File.Exists(target)) File.Copy(file, target);
-        }
+        Copy(Root + "src/Data/StreamingAssets", Streaming);
         File.Copy(Root + "stubs/SimBridge/run.bat", Streaming + "/run.bat", true);
         string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
         Environment.SetEnvironmentVariable("SIM_BRIDGE_EXE", Root + $"stubs/SimBridge/bin/{config}/net10.0/simconnect_ws");
+    }
+
+    static void Copy(string from, string to)
+    {
+        foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(to, Path.GetRelativePath(from, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            if (!File.Exists(target)) File.Copy(file, target);
+        }
     }
 
     // The bridge's config as it was (the flight and the port choice write it).
@@ -51,6 +55,10 @@ public class FlightTests
         // the bridge starts in the streaming assets folder the program writes its config to
         string streaming = Environment.GetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH");
         Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", Streaming);
+        // the services stand-in with its data (the plan service answers flightplans/default.json), in the folder it first started with
+        Environment.SetEnvironmentVariable("SERVICES_DATA_PATH", Path.Combine(Path.GetTempPath(), "flight-tests-" + Environment.ProcessId));
+        using var services = new LocalServices();
+        Copy(Root + "stubs/Services/data", Services.Program.DataPath);
         try
         {
             Host.Scene.Build();
@@ -79,6 +87,13 @@ public class FlightTests
             // with a flight running, closing the window asks first
             Assert.False((bool)ui.GetType().GetMethod("OnWantsToQuit", Fields).Invoke(ui, null));
             Assert.True(ApplicationQuitGuard.QuitBlocked);
+            // the player's plan downloads during the flight, which stays on the ATC screen
+            var downloaded = ((CommonData)Get(ui, "commonData")).IsFlightplanDownloaded;
+            Assert.True(TestScene.RunUntil(() => { Thread.Sleep(20); return downloaded.Value || error != null; }, 1500));
+            Assert.Null(error);
+            var plan = player.playerAircraft.FlightPlan;
+            Assert.Equal(("EGKK", "EGJJ", "MID1X", "ORTAC1J"), (plan.planDepartureIcao, plan.planDestinationIcao, plan.plannedSid, plan.plannedStar));
+            Assert.Equal(UI.MainInterface.windowNameAtc, windows.windows[windows.currentWindowIndex].windowName);
         }
         finally
         {

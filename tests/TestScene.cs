@@ -52,7 +52,6 @@ public static class TestScene
 
     public static void Clear()
     {
-        PlayerLoop.Initialize();
         var roots = new List<GameObject>();
         SceneManager.GetActiveScene().GetRootGameObjects(roots);
         foreach (GameObject root in roots) UnityEngine.Object.DestroyImmediate(root);

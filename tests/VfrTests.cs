@@ -315,7 +315,7 @@ sealed class VfrScene : SceneRig
         else
         {
             loader.LoadAirport(icao, true);
-            TestScene.RunUntil(() => Data.AirportData.ReturnAirportByIcao(icao)?.PathTreeReady == true, 2000);
+            Wire.Wait(() => Data.AirportData.ReturnAirportByIcao(icao)?.PathTreeReady == true, 20);
             Airport = Data.AirportData.ReturnAirportByIcao(icao);
             Airport.metar = metar;
         }

@@ -118,7 +118,7 @@ public class WorldTests
         AirportLoader();
         Asset<LoadAirportEvent>("onLoadAirport").Invoke("EGKK", true, "");
         Airport airport = null;
-        Assert.True(TestScene.RunUntil(() => (airport = Asset<AirportData>().ReturnAirportByIcao("EGKK")) != null && airport.PathTreeReady));
+        Assert.True(Wire.Wait(() => (airport = Asset<AirportData>().ReturnAirportByIcao("EGKK")) != null && airport.PathTreeReady, 20));
         return airport;
     }
 
