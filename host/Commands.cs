@@ -1,4 +1,4 @@
-// What the player's mouse and keyboard would deliver, from lines of standard input: click, type, key, wait, quit.
+// What the player's mouse and keyboard would deliver, from lines of standard input: click, type, slide, choose, key, wait, quit.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,7 +14,8 @@ namespace Host
 {
     public static class Commands
     {
-        public const string Help = "commands: click <object>, type <object> <text>, key <action | Map/Action | <Device>/control | KeyCode>, wait <seconds>, quit";
+        public const string Help = "commands: click <object>, type <object> <text>, slide <slider> <value>, choose <dropdown> <item>, "
+            + "key <action | Map/Action | <Device>/control | KeyCode>, wait <seconds>, quit";
 
         static readonly System.Collections.Concurrent.ConcurrentQueue<string> s_Lines = new System.Collections.Concurrent.ConcurrentQueue<string>();
         static System.Collections.IEnumerator s_Current;
@@ -76,9 +77,21 @@ namespace Host
                 case "click": Click(rest); break;
                 case "type":
                     {
-                        int s2 = rest.IndexOf(' ');
-                        var steps = Type(s2 < 0 ? rest : rest.Substring(0, s2), s2 < 0 ? "" : rest.Substring(s2 + 1));
+                        var (name, text) = NameAndRest(rest);
+                        var steps = Type(name, text);
                         while (steps.MoveNext()) yield return null;
+                        break;
+                    }
+                case "slide":
+                    {
+                        var (name, value) = NameAndRest(rest);
+                        Slide(name, value);
+                        break;
+                    }
+                case "choose":
+                    {
+                        var (name, item) = NameAndRest(rest);
+                        Choose(name, item);
                         break;
                     }
                 case "key":
@@ -97,7 +110,17 @@ namespace Host
             }
         }
 
-        // The live object of that name (or path ending "parent/child"), shown ones first.
+        // The object's name (in quotes when it holds spaces), then the rest of the line.
+        static (string name, string rest) NameAndRest(string line)
+        {
+            int end = line.StartsWith("\"") ? line.IndexOf('"', 1) : -1;
+            if (end > 0) return (line.Substring(1, end - 1), line.Substring(end + 1).Trim());
+            int sp = line.IndexOf(' ');
+            return sp < 0 ? (line, "") : (line.Substring(0, sp), line.Substring(sp + 1));
+        }
+
+        // The live object of that name (or path ending "parent/child"), shown ones first; "Owner.field.field" is the part an
+        // object's script holds in that field (two parts of one name, such as the options' two voice-quality dropdowns).
         public static GameObject Find(string name, out bool hidden)
         {
             hidden = false;
@@ -111,7 +134,27 @@ namespace Host
                 hiddenMatch ??= go;
             }
             hidden = hiddenMatch != null;
+            if (hiddenMatch == null && name.Contains('.')) return Part(name, out hidden);
             return hiddenMatch;
+        }
+
+        static GameObject Part(string name, out bool hidden)
+        {
+            string[] fields = name.Split('.');
+            var owner = Find(fields[0], out hidden);
+            if (owner == null) return null;
+            foreach (var script in owner.GetComponents<MonoBehaviour>())
+            {
+                object o = script;
+                for (int i = 1; i < fields.Length && o != null; i++)
+                    o = o.GetType().GetField(fields[i], System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(o);
+                if (o is Component part && part != null)
+                {
+                    hidden = !part.gameObject.activeInHierarchy;
+                    return part.gameObject;
+                }
+            }
+            return null;
         }
 
         static bool Matches(Transform t, string[] parts)
@@ -147,6 +190,36 @@ namespace Host
             ExecuteEvents.Execute(go, data, ExecuteEvents.pointerUpHandler);
             if (!ExecuteEvents.Execute(go, data, ExecuteEvents.pointerClickHandler))
                 Scene.Say($"'{name}' takes no clicks");
+        }
+
+        // Drags the slider to the value (kept to its range, as a drag is); the slider raises onValueChanged as in Unity.
+        public static void Slide(string name, string value)
+        {
+            var go = Target(name);
+            if (go == null) return;
+            var slider = go.GetComponent<UnityEngine.UI.Slider>();
+            if (slider == null) { Scene.Say($"'{name}' is not a slider"); return; }
+            if (!float.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v))
+            {
+                Scene.Say($"'{value}' is not a number");
+                return;
+            }
+            if (!slider.IsInteractable()) { Scene.Say($"'{name}' is not interactable"); return; }
+            Scene.Say($"slide {name} {value}");
+            slider.value = v;
+        }
+
+        // Opens the dropdown and clicks the item of that name: the dropdown selects it and raises the item's and its own events.
+        public static void Choose(string name, string item)
+        {
+            var go = Target(name);
+            if (go == null) return;
+            var dropdown = go.GetComponent<CustomDropdown>();
+            if (dropdown == null) { Scene.Say($"'{name}' is not a dropdown"); return; }
+            int index = dropdown.items.FindIndex(i => string.Equals(i.itemName, item, StringComparison.OrdinalIgnoreCase));
+            if (index < 0) { Scene.Say($"'{name}' has no item '{item}' (items: {string.Join(", ", dropdown.items.Select(i => i.itemName))})"); return; }
+            Scene.Say($"choose {name} {dropdown.items[index].itemName}");
+            dropdown.ChangeDropdownInfo(index);
         }
 
         // Focuses the field as a click would, types the text over what it holds (over the next frames, as keys arrive), then moves
