@@ -201,6 +201,9 @@ namespace Host
                 Drain();
                 foreach (var (mb, c) in m_EventOwners) OwnerEvents(mb, c);
                 FinishAssets();
+                // a button that raises an event asset raises the loaded asset
+                foreach (var call in main.Calls.calls)
+                    if (call.target is ScriptableObject so && m_Finals.TryGetValue(so, out var loaded)) call.target = loaded;
                 roots.AddRange(m_SceneRoots);
 
                 Say($"scene: roots {string.Join(", ", roots.Select(r => r.name))}; prefab {prefab.name} with {main.Components.Count} components; "
@@ -817,7 +820,9 @@ namespace Host
                         var p = string.IsNullOrEmpty(parent) ? w.transform : w.transform.Find(parent);
                         if (p == null) continue;
                         var b = NewChild(p.gameObject, button, true).AddComponent<Button>();
-                        c.Calls.calls.Add(new PersistentCalls.Call { source = b, member = "onClick", target = mi, method = method });
+                        int dot = method.LastIndexOf('.');
+                        var target = dot < 0 ? mi : (Walk(mi, method.Substring(0, dot)) ?? c.Find(FindType(method.Substring(0, dot)))) as Object;
+                        c.Calls.calls.Add(new PersistentCalls.Call { source = b, member = "onClick", target = target, method = method.Substring(dot + 1) });
                     }
                 });
             }

@@ -88,8 +88,8 @@ namespace Host
             ("ATCInterface", new[] { "CommunicationActionPanel", "UI.MoveableKeyboardController", "UI.ActionOverlay", "MicInputIcon", "UI.MicrophoneIcon", "UI.MidAirFlightPanel" }),
         };
 
-        // Buttons of the main windows that no field or "...Button" method names: (window, button, MainInterface method, parent object
-        // below the window).
+        // Buttons of the main windows that no field or "...Button" method names: (window, button, MainInterface method, or "field.Method"
+        // of a part or asset it holds, or "Type.Method" of the scene's script of that type; parent object below the window).
         public static readonly (string window, string button, string method, string parent)[] WindowButtons =
         {
             ("TermsOfUse", "acceptButton", "ContinueFromTermsOfUse", "group2"),
@@ -98,6 +98,9 @@ namespace Host
             ("PrivacyPolicy", "acceptButton", "ContinueFromPrivacyPolicy", "group2"),
             ("PrivacyPolicy", "declineButton", "DeclineAgreements", "group2"),
             ("PrivacyPolicy", "backButton", "ContinueFromPrivacyPolicy", "group1"),
+            ("Options", "deletePlayerPrefsButton", "DeletePlayerPrefs", null),
+            ("Options", "resetAudioDefaultsButton", "optionsWindow.ResetAudioDefaults", null),
+            ("Options", "restoreAllDefaultsButton", "restoreAllDefaults.Invoke", null),
         };
 
         // The scene's persistent calls from a part's event to its owner: (owner type, path of the event from the owner through its fields,

@@ -71,6 +71,18 @@ public class UiTests
             while (steps.MoveNext()) PlayerLoop.RunFrame();
         }
 
+        public void Slide(string name, string value)
+        {
+            Host.Commands.Slide(name, value);
+            PlayerLoop.RunFrame();
+        }
+
+        public void Choose(string name, string item)
+        {
+            Host.Commands.Choose(name, item);
+            PlayerLoop.RunFrame();
+        }
+
         public void Key(string name)
         {
             var steps = Host.Commands.Key(name);
@@ -339,17 +351,17 @@ public class UiTests
 
             ui.Click("optionsButton");
             Assert.Equal("Options", ui.Window);
-            O<UnityEngine.UI.Slider>("voiceVolumeSlider").value = 40;
-            O<UnityEngine.UI.Slider>("enrouteDensitySlider").value = 4.6f;
+            ui.Slide("voiceVolumeSlider", "40");
+            ui.Slide("enrouteDensitySlider", "4.6");
             Assert.Equal("5", O<TMPro.TextMeshProUGUI>("trafficEnrouteDensityValue").text);
-            O<CustomDropdown>("targetFpsDropdown").ChangeDropdownInfo(6);
-            O<CustomDropdown>("vfrFallbackRegionDropdown").ChangeDropdownInfo(2);
-            Get<CustomDropdown>(Wire.Get(options, "controllerVoiceQualityGroup"), "voiceQualityDropdown").ChangeDropdownInfo(2);
-            O<CustomDropdown>("autoRespondDropdown").ChangeDropdownInfo(0);
+            ui.Choose("targetFpsDropdown", "120");
+            ui.Choose("vfrFallbackRegionDropdown", "UK");
+            ui.Choose("OptionsWindowManager.controllerVoiceQualityGroup.voiceQualityDropdown", "Premium");
+            ui.Choose("autoRespondDropdown", "Copilot");
             ui.Click("streamerModeSwitch");
             ui.Click("shareDataAnalyticsSwitch");
             ui.Click("dynamicCopilotVoiceSwitch");
-            O<CustomDropdown>("dynamicCopilotGenderDropdown").ChangeDropdownInfo(1);
+            ui.Choose("dynamicCopilotGenderDropdown", "Female");
             ui.Click("activeTrafficSwitch");
             Assert.True(O<GameObject>("inactiveTrafficCover").activeSelf);
             ui.Click("closeOptionsButton");
@@ -385,27 +397,32 @@ public class UiTests
         try
         {
             var options = ui.Part("UI.OptionsWindowManager");
-            Get<UnityEngine.UI.Slider>(options, "voiceVolumeSlider").value = 10;
+            ui.Click("optionsButton");
+            ui.Slide("voiceVolumeSlider", "10");
             ui.Click("uiSoundsSwitch");
-            Wire.Call(options, "ResetAudioDefaults");
+            Assert.Equal(0.1f, PlayerPrefs.GetFloat("VoiceVolume"), 3);
+            ui.Click("resetAudioDefaultsButton");
             Assert.Equal(100, Get<UnityEngine.UI.Slider>(options, "voiceVolumeSlider").value);
+            Assert.Equal(1f, PlayerPrefs.GetFloat("VoiceVolume"));
             Assert.True(Get<SwitchManager>(options, "uiSoundsSwitch").isOn);
             Assert.False((bool)Wire.Call(options, "ApplyExternalLiveTraffic", true));
             Assert.False(Get<SwitchManager>(options, "liveTrafficSwitch").isOn);
-            Get<UnityEngine.UI.Slider>(options, "parkedDensitySlider").value = 9;
+            ui.Slide("parkedDensitySlider", "9");
             Wire.Call(options, "SaveSettings");
             Assert.Equal(0.9f, PlayerPrefs.GetFloat("TrafficParked"), 3);
 
-            // the main menu clears what a flight left in the scene, not the program, the camera or the traffic root
+            // restoring all defaults (as the main menu does each time it opens) clears what a flight left in the scene, not the
+            // program, the camera or the traffic root
             var stray = new GameObject("Stray");
             var traffic = new GameObject("AITraffic");
-            Wire.Call(ui.Main, "OpenWindow", "MainMenu");
+            ui.Click("restoreAllDefaultsButton");
             ui.Frames(1);
             Assert.True(stray == null);
             Assert.False(traffic == null);
             Assert.False(ui.Main == null);
 
-            Wire.Call(ui.Main, "DeletePlayerPrefs");
+            ui.Click("deletePlayerPrefsButton");
+            Assert.False(PlayerPrefs.HasKey("TrafficParked"));
             ui.Dispose();
             ui = new Ui(fresh: false);
             Assert.True(ui.Until(() => PlayerPrefs.HasKey("FirstStartOptions")));
