@@ -1,4 +1,4 @@
-// The screen, as lines: which window each window manager shows, and the modals and notifications as they open.
+// The screen, as lines: which window each window manager shows, and the modals and notifications as they open and close.
 using System.Collections.Generic;
 using Michsky.MUIP;
 using UnityEngine;
@@ -22,14 +22,15 @@ namespace Host
                 s_Windows[id] = index;
                 if (index >= 0 && index < wm.windows.Count) Scene.Say($"screen: {wm.name} shows {wm.windows[index].windowName}");
             }
-            foreach (var m in Object.FindObjectsByType<ModalWindowManager>(FindObjectsSortMode.None))
+            // a closed modal or notification is hidden, so hidden ones are looked at too
+            foreach (var m in Object.FindObjectsByType<ModalWindowManager>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             {
                 int id = m.GetInstanceID();
                 if (m.isOn && s_Open.Add(id))
                     Scene.Say($"screen: modal {m.name} opens: {Text(m.windowTitle?.text ?? m.titleText)} | {Text(m.windowDescription?.text ?? m.descriptionText)}");
                 else if (!m.isOn && s_Open.Remove(id)) Scene.Say($"screen: modal {m.name} closes");
             }
-            foreach (var n in Object.FindObjectsByType<NotificationManager>(FindObjectsSortMode.None))
+            foreach (var n in Object.FindObjectsByType<NotificationManager>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             {
                 int id = n.GetInstanceID();
                 if (n.isOn && s_Open.Add(id)) Scene.Say($"screen: notification {n.name}: {Text(n.title)} | {Text(n.description)}");
