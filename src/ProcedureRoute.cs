@@ -59,7 +59,8 @@ public class ProcedureRoute
     /// Heading legs (isManual) with RNAV fixes (isRandom) make a hybrid, heading legs alone a
     /// vectors procedure, RNAV fixes alone an RNAV one, and neither a pilot-nav one; no
     /// waypoints is None. The top altitude comes from the user top-altitude table, SIDs only.
-    /// The transition is spoken only when the procedure offers more than one.
+    /// The transition is spoken only when the procedure offers more than one; without one its
+    /// name is empty text, as the serializer leaves a route.
     /// </summary>
     public ProcedureRoute(string airportIcao, TextSpeakPhrase procedureName, string transition,
         System.Collections.Generic.List<Waypoint> waypoints, CommonData commonData,
@@ -79,6 +80,7 @@ public class ProcedureRoute
                 ? WordConverter.ConvertAsWaypoint(transition, commonData)
                 : WordConverter.ConvertWaypoint(transitionFix, commonData));
         }
+        else TransitionName = new TextSpeakPhrase(string.Empty);
         ShouldSpeakTransition = HasTransition && enrouteTransitionCount > 1;
 
         TopAltitude = isSid && !string.IsNullOrEmpty(airportIcao) && !string.IsNullOrEmpty(procedureName.text)

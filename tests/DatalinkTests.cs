@@ -116,6 +116,22 @@ public class DatalinkTests
         Assert.Empty(relay.GetCPDLCMessagesFromStation("GST01"));
     }
 
+    // A predeparture clearance lists the SID's transition in its info box; a SID flown without one lists it empty (null text
+    // threw there, and the station never answered again).
+    [Fact]
+    public void SidWithoutTransitionIsListedEmpty()
+    {
+        Wire.Reset();
+        var sid = new ProcedureRoute("EGKK", new TextSpeakPhrase("MID1X"), string.Empty, new List<Waypoint>(), Wire.Asset<CommonData>(), true);
+        var item = Wire.Make<UI.InfoBoxItem>();
+        var info = new GameObject("info").AddComponent<TMPro.TextMeshProUGUI>();
+        Wire.Set(item, "titleText", new GameObject("title").AddComponent<TMPro.TextMeshProUGUI>());
+        Wire.Set(item, "infoText", info);
+        Wire.Set(item, "backgroundImage", new GameObject("background").AddComponent<UnityEngine.UI.Image>());
+        item.Sync("Transition", sid.TransitionName.text, 1, 1);
+        Assert.Equal("", info.text);
+    }
+
     /// <summary>A websocket client of a local server: what it has received, in order.</summary>
     internal sealed class Client : IDisposable
     {
