@@ -2,7 +2,7 @@ using System;
 
 /// <summary>
 /// Where the program's service gateway lives. Requests name the service they want in the
-/// TALTAREX-Service header, so one address serves them all. The TALTAREX_SERVER_URL environment
+/// TALTAREX-Service header, so one address serves them all. The SERVER_URL environment
 /// setting overrides the default.
 /// </summary>
 public static class ServerDirectory
@@ -13,7 +13,7 @@ public static class ServerDirectory
     {
         get
         {
-            string configured = Environment.GetEnvironmentVariable("TALTAREX_SERVER_URL");
+            string configured = Environment.GetEnvironmentVariable("SERVER_URL");
             return string.IsNullOrWhiteSpace(configured) ? defaultServerUrl : configured.Trim();
         }
     }

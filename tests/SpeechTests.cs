@@ -116,7 +116,7 @@ sealed class LocalServices : IDisposable
         this.answer = answer;
         int port = TestScene.FreePort();
         string url = "http://127.0.0.1:" + port + "/";
-        Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", url);
+        Environment.SetEnvironmentVariable("SERVER_URL", url);
         Environment.SetEnvironmentVariable(UnityEngine.Networking.UnityWebRequest.RedirectSetting, url.TrimEnd('/'));
         if (answer == null)
         {
@@ -163,7 +163,7 @@ sealed class LocalServices : IDisposable
     public void Dispose()
     {
         listener.Close();
-        Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", null);
+        Environment.SetEnvironmentVariable("SERVER_URL", null);
         Environment.SetEnvironmentVariable(UnityEngine.Networking.UnityWebRequest.RedirectSetting, null);
     }
 }

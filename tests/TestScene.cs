@@ -148,7 +148,7 @@ sealed class Serve : IDisposable
 
     public void Point()
     {
-        Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", $"http://127.0.0.1:{port}/");
+        Environment.SetEnvironmentVariable("SERVER_URL", $"http://127.0.0.1:{port}/");
         Environment.SetEnvironmentVariable("UNITY_WEBREQUEST_REDIRECT", $"http://127.0.0.1:{port}");
         KeyBindingMapper.UpdatePortInConfigFile(port);
     }
@@ -156,7 +156,7 @@ sealed class Serve : IDisposable
     public void Dispose()
     {
         http.Close();
-        Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", null);
+        Environment.SetEnvironmentVariable("SERVER_URL", null);
         Environment.SetEnvironmentVariable("UNITY_WEBREQUEST_REDIRECT", null);
     }
 }

@@ -236,7 +236,7 @@ public class TrafficTests
             System.Threading.Thread.Sleep(500);   // the week's schedule takes longer than the short list
             return (200, Wire.Text(flights));
         });
-        Environment.SetEnvironmentVariable("TALTAREX_TRAFFIC_DATA_URL", service.Url);
+        Environment.SetEnvironmentVariable("TRAFFIC_DATA_URL", service.Url);
         var models = Wire.Make<TrafficAI.TrafficModelManager>();
         var feeder = Wire.Make<TrafficAI.TrafficDataFeeder>(manager, models);
         Wire.Asset<IntValue>("activeTrafficGroundDensitySetting").SetValue(3);
@@ -260,7 +260,7 @@ public class TrafficTests
                 Assert.Equal((f.Operator, f.Type), (livery?.airline, livery?.icaoType));
             }
         }
-        finally { Environment.SetEnvironmentVariable("TALTAREX_TRAFFIC_DATA_URL", null); }
+        finally { Environment.SetEnvironmentVariable("TRAFFIC_DATA_URL", null); }
     }
 
     // Traffic states: a parked aircraft sent to depart plans its flight and asks for clearance, waiting on the clearance frequency

@@ -28,7 +28,7 @@ public class UiTests
                 int port = TestScene.FreePort();
                 this.services = Services.Program.Start(port);
                 Environment.SetEnvironmentVariable("UNITY_WEBREQUEST_REDIRECT", $"http://127.0.0.1:{port}");
-                Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", $"http://127.0.0.1:{port}/");
+                Environment.SetEnvironmentVariable("SERVER_URL", $"http://127.0.0.1:{port}/");
             }
             // the bridge's key-binding file is put back as it was when the scene goes
             if (System.IO.File.Exists(Constants.serverConfigFilePath)) keyFile = System.IO.File.ReadAllText(Constants.serverConfigFilePath);
@@ -132,7 +132,7 @@ public class UiTests
             if (services == null) return;
             services.Close();
             Environment.SetEnvironmentVariable("UNITY_WEBREQUEST_REDIRECT", null);
-            Environment.SetEnvironmentVariable("TALTAREX_SERVER_URL", null);
+            Environment.SetEnvironmentVariable("SERVER_URL", null);
         }
     }
 

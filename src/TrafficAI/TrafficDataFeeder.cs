@@ -1126,7 +1126,7 @@ namespace TrafficAI
             sb.Append(",\"high_end_player\":" + (doAppendUpperPlayer ? 604800 : upperSimZuluSecondsPlayer) );
             sb.Append("}");
             
-            var dsUrl = (Environment.GetEnvironmentVariable("TALTAREX_TRAFFIC_DATA_URL") ?? "https://traffic-data.example") + "/ds/api/v4/range";
+            var dsUrl = (Environment.GetEnvironmentVariable("TRAFFIC_DATA_URL") ?? "https://traffic-data.example") + "/ds/api/v4/range";
 
             EventLogger.Log($"[Traffic] Data load Player Airports - {lowerSimZuluSecondsPlayer} to {upperSimZuluSecondsPlayer}");
             EventLogger.Log($"[Traffic] Data load Non-Player Airports - {lowerSimZuluSeconds} to {upperSimZuluSeconds}");
