@@ -55,7 +55,7 @@ public class FlightTests
         // the bridge starts in the streaming assets folder the program writes its config to
         string streaming = Environment.GetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH");
         Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", Streaming);
-        // the services stand-in with its data (the plan service answers flightplans/default.json), in the folder it first started with
+        // the services stand-in with its data (the plan service answers flightplans/123456.json), in the folder it first started with
         Environment.SetEnvironmentVariable("SERVICES_DATA_PATH", Path.Combine(Path.GetTempPath(), "flight-tests-" + Environment.ProcessId));
         using var services = new LocalServices();
         Copy(Root + "stubs/Services/data", Services.Program.DataPath);

@@ -71,7 +71,7 @@ public class IfrTests
             Part<ServerCommunicator>().ConnectToSimConnectWS();
             Check(Wire.Wait(() => Part<ServerCommunicator>().IsConnected));
             Asset<VoidEvent>("onLoadObjects").Invoke();
-            Data.SimbriefId.SetValue("1");
+            Data.SimbriefId.SetValue("123456");
             Asset<VoidEvent>("onLoadSimbriefDownloader").Invoke();
             Check(Wire.Wait(() => Asset<BoolValue>("isFlightplanDownloaded").Value));
             Player = Data.PlayerData.playerAircraft;

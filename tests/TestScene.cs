@@ -117,7 +117,7 @@ sealed class Serve : IDisposable
     readonly List<System.Net.WebSockets.WebSocket> sockets = new List<System.Net.WebSockets.WebSocket>();
 
     // The flight-planning and METAR services, answering from the service stand-in's data.
-    public static string Stubs(string path) => path.StartsWith("/metar") ? Data("metars.txt") : path.StartsWith("/api/xml.fetcher.php") ? Data("flightplans/default.json") : null;
+    public static string Stubs(string path) => path.StartsWith("/metar") ? Data("metars.txt") : path.StartsWith("/api/xml.fetcher.php") ? Data("flightplans/123456.json") : null;
     static string Data(string file) => System.IO.File.ReadAllText(AppContext.BaseDirectory + "../../../../stubs/Services/data/" + file);
 
     public Serve(Func<string, string> answer)

@@ -216,7 +216,7 @@ public class WorldTests
         Make<ObjectLoader>();
         Asset<VoidEvent>("onLoadObjects").Invoke();
         Assert.Null(Object.FindObjectOfType<PlayerAircraft>().ReturnClosestAirport());   // no plan yet (the simulator tunes COM1 before it comes)
-        Asset<CommonData>().SimbriefId.SetValue("1");
+        Asset<CommonData>().SimbriefId.SetValue("123456");
         Asset<VoidEvent>("onLoadSimbriefDownloader").Invoke();
         Assert.True(Wire.Wait(() => Asset<BoolValue>("isFlightplanDownloaded").Value));
         FlightPlan plan = Asset<PlayerData>().playerAircraft.FlightPlan;

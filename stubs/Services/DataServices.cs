@@ -1,7 +1,7 @@
 // Stand-in for the program's data services and the flight-planning service, answering from files under data/:
 // real-world parking (parking.json), the traffic schedule by time window (traffic_flights.json), airport exclusions
-// (exclusions.json), flight plans by user id (flightplans/<id>.json, else flightplans/default.json) and METARs
-// (metars.txt, one report a line, issued at the current half hour).
+// (exclusions.json), flight plans by user id (flightplans/<id>.json) and METARs (metars.txt, one report a line,
+// issued at :20 and :50 past the hour).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -68,18 +68,17 @@ namespace Services
 
         public static void Exclusions(Exchange x) => x.SendJson(200, Clean(DataFile("exclusions.json")));
 
-        /// <summary>GET ?json=1&amp;userid=N → the flight plan kept for that user (the sample plan for any other id).</summary>
+        /// <summary>GET ?json=1&amp;userid=N → the flight plan filed under that user id.</summary>
         public static void FlightPlan(Exchange x)
         {
             string id = x.Query("userid") ?? "";
             if (!long.TryParse(id, NumberStyles.None, CultureInfo.InvariantCulture, out _)) { x.SendText(400, "Error: no user id given."); return; }
             string file = DataFile(Path.Combine("flightplans", id + ".json"));
-            if (!File.Exists(file)) file = DataFile(Path.Combine("flightplans", "default.json"));
             if (!File.Exists(file)) { x.SendText(400, "Error: no flight plan for this user."); return; }
             x.SendJson(200, Clean(file));
         }
 
-        /// <summary>GET ?ids=EGKK,EGJJ → the reports for those stations, one a line, as issued at the last half hour.</summary>
+        /// <summary>GET ?ids=EGKK,EGJJ → the reports for those stations, one a line, as issued at the last :20 or :50.</summary>
         public static void Metar(Exchange x)
         {
             var ids = (x.Query("ids") ?? "").ToUpperInvariant().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
