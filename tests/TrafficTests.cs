@@ -73,7 +73,7 @@ public class TrafficTests
     public void ParkedFlightIsInjectedAndDocked()
     {
         var manager = TrafficScene();
-        manager.OnInjectAircraftFromTrafficFlight(Flight("BAW123", "G-EUPT", 51.15575, -0.16615), a320, 0, isParked: true);
+        manager.OnInjectAircraftFromTrafficFlight(Flight("BAW123", "G-EUPT", 51.15575, -0.16634), a320, 0, isParked: true);
         Assert.True(Wire.Wait(() => manager.ActiveAircraftCount == 1));
         Aircraft parked = manager.ActiveAircraft[0];
         Assert.Equal((TrafficAI.FlightState.Parked, "GEUPT"), (parked.AILogicController.CurrentFlightState, parked.AircraftData.TailNumber));
@@ -195,7 +195,7 @@ public class TrafficTests
     public void TrafficMapShowsAndRemovesAircraft()
     {
         var manager = TrafficScene();
-        manager.OnInjectAircraftFromTrafficFlight(Flight("BAW456", "G-EUPU", 51.15575, -0.16615), a320, 0, isParked: true);
+        manager.OnInjectAircraftFromTrafficFlight(Flight("BAW456", "G-EUPU", 51.15575, -0.16634), a320, 0, isParked: true);
         Assert.True(Wire.Wait(() => manager.ActiveAircraftCount == 1));
         var map = (TrafficMapHandler)Wire.Get(manager, "trafficMapHandler");
         Wire.Call(map, "StartTrafficMapServer");   // as StartMapServerUpdater, without the network discovery of the map relay
@@ -227,7 +227,7 @@ public class TrafficTests
         TrafficAI.TrafficFlightDB Ryanair(string callsign, string reg, string to) => new TrafficAI.TrafficFlightDB
         {
             Callsign = callsign, Flight = "FR" + callsign.Substring(3), Operator = "RYR", Type = "B738", Registration = reg, OrigIcao = "EGKK",
-            OrigLat = 51.15575, OrigLon = -0.16495, DestIcao = to, DestLat = 49.2079, DestLon = -2.1955, OrigZuluSecs = now + 10800, DestZuluSecs = now + 14400,
+            OrigLat = 51.15575, OrigLon = -0.16476, DestIcao = to, DestLat = 49.2079, DestLon = -2.1955, OrigZuluSecs = now + 10800, DestZuluSecs = now + 14400,
         };
         string flights = Newtonsoft.Json.JsonConvert.SerializeObject(new[] { Ryanair("RYR1AB", "EI-DCL", "EGJJ"), Ryanair("GST01", "EI-DCM", "EGJJ"), Ryanair("RYR2CD", "EI-DCN", "LFPG") });
         using var service = new Wire.Service((path, tag, body) =>
@@ -270,7 +270,7 @@ public class TrafficTests
     public void DepartingTrafficWaitsForClearanceThenLeavesJetway()
     {
         var manager = TrafficScene();
-        manager.OnInjectAircraftFromTrafficFlight(Flight("BAW789", "G-EUPV", 51.15575, -0.16615), a320, 0, isParked: true);
+        manager.OnInjectAircraftFromTrafficFlight(Flight("BAW789", "G-EUPV", 51.15575, -0.16634), a320, 0, isParked: true);
         Assert.True(Wire.Wait(() => manager.ActiveAircraftCount == 1));
         Aircraft aircraft = manager.ActiveAircraft[0];
         aircraft.AircraftData.TrafficInjector.TryInjectAircraftFromFeeder(aircraft, true, null);
@@ -310,7 +310,7 @@ public class TrafficTests
         Application.logMessageReceivedThreaded += listen;
         Aircraft AtStand3(string callsign, string type)
         {
-            var flight = Flight(callsign, "G-" + callsign.Substring(3), 51.15575, -0.16495);
+            var flight = Flight(callsign, "G-" + callsign.Substring(3), 51.15575, -0.16476);
             flight.Type = type;
             manager.OnInjectAircraftFromTrafficFlight(flight, a320, 0, isParked: true);
             Assert.True(Wire.Wait(() => manager.ActiveAircraftCount == 1));
@@ -342,7 +342,7 @@ public class TrafficTests
     public void LiveAircraftMatchesParkedTraffic()
     {
         var manager = TrafficScene();
-        foreach (var (callsign, reg, lon) in new[] { ("BAW123", "G-EUPT", -0.16615), ("BAW456", "G-EUPU", -0.16495) })
+        foreach (var (callsign, reg, lon) in new[] { ("BAW123", "G-EUPT", -0.16634), ("BAW456", "G-EUPU", -0.16476) })
             manager.OnInjectAircraftFromTrafficFlight(Flight(callsign, reg, 51.15575, lon), a320, 0, isParked: true);
         Assert.True(Wire.Wait(() => manager.ActiveAircraftCount == 2));
         Aircraft a1 = manager.ActiveAircraft.First(a => a.FlightPlan.planCallsign == "BAW123"), a3 = manager.ActiveAircraft.First(a => a != a1);
