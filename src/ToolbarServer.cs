@@ -1313,7 +1313,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
     {
         try
         {
-            wss = new WebSocketServer(System.Net.IPAddress.Loopback, 41716);
+            wss = new WebSocketServer(41716);
             wss.AddWebSocketService<Echo>("/");
 
             wss.Start();
