@@ -47,8 +47,7 @@ namespace Tutorial
             micRecognition.loop = true;
             micRecognition.clip = audioClip;
 
-            while (Microphone.GetPosition(activeMic) <= 0) { }
-            micRecognition.Play();
+            while (Microphone.GetPosition(activeMic) <= 0) micRecognition.Play();
 
             // Sampling starts only after the microphone has produced its first sample.
             audioWaveformDrawer.StartSampling();

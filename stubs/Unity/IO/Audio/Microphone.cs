@@ -20,12 +20,13 @@ namespace UnityEngine
             public Stopwatch clock;
             public bool recording;
 
-            // Brings the clip up to the frames that real time says have been recorded.
+            // Brings the clip up to the frames that real time says have been recorded. A device hands
+            // its samples on in whole buffers (10 ms), so the position stays 0 until the first is in.
             public void Fill()
             {
                 if (!recording) return;
                 long total = clip.samples;
-                long target = (long)(clock.Elapsed.TotalSeconds * frequency);
+                long target = (long)(clock.Elapsed.TotalSeconds * 100) * frequency / 100;
                 if (!loop && target >= total) { target = total; }
                 if (target <= written) return;
                 float[] data = clip.RawData;
