@@ -92,10 +92,13 @@ public class SessionInformationAsset : ScriptableObject
     /// </summary>
     public bool InvokeSwitchToNewVersion => !string.IsNullOrEmpty(SwitchToVersionClass);
 
+    [SerializeField]
     public bool HasTaltarexProduct => productsOwnedIds.Contains("taltarex_base") || productsOwnedIds.Contains("taltarex_support");
 
+    [SerializeField]
     public bool HasSupportPack => productsOwnedIds.Contains("taltarex_support") || productsOwnedIds.Contains("taltarex_upgrade");
 
+    [SerializeField]
     public bool HasUnviewedProductConfirmations => productConfirmations.Count > 0;
 
     /// <summary>
