@@ -89,8 +89,8 @@ namespace AICommunicationSystem
                 evaluator = action.parseEntry.NewEvaluator();
             }
 
-            // Evaluated on the cached transcription: "cancel" is checked first. Anything else,
-            // including a fix name, falls to the evaluator script, which reads it as well.
+            // With orderImportance set, "cancel" is evaluated first. Anything else, including a
+            // fix name, falls to the evaluator script, which reads the cached transcription.
             EvaluatorCommunication evalComm = script.NewEvaluatorCommunication(true);
             evaluator = evalComm.NewEvaluator(appendRule:ElementAppendRule.Join);
             evaluator.NewKeyword("cancel", KeywordParseRule.Exact);
