@@ -1,78 +1,34 @@
-using System.Collections.Generic;
-
 namespace AICommunicationSystem.VFR
 {
     /// <summary>
     /// VFR Aerodrome Service frequency change. The pilot tells the station it is leaving the
     /// frequency; when built as the sub-menu opener it expands into the nearby stations instead.
     /// </summary>
-    public class AerodromeServiceChangingFrequencyAction : VFRPlayerAction
+    public class AerodromeServiceChangingFrequencyAction : UK_VFR_ChangingFrequencyAction
     {
-        private readonly bool startingSubMenu;
-
         public AerodromeServiceChangingFrequencyAction(Aircraft aircraft, CommonData commonData, bool startingSubMenu, int priority)
-            : base(aircraft, commonData)
+            : base(aircraft, commonData, startingSubMenu, priority)
         {
-            this.startingSubMenu = startingSubMenu;
             // Inside the station list this is the generic "other station" choice.
             actionName = startingSubMenu ? "Report Changing Frequency" : "Changing Frequency";
             actionLlmHint = "The pilot announces to the uncontrolled field's station that they are leaving the frequency. Phrases: 'changing frequency', 'changing to', 'leaving frequency'.";
-            this.priority = priority;
-            passIfAnyEvaluatorsFound = true;
-            if (startingSubMenu)
-            {
-                // An opener shows the station list instead of standing as a final choice.
-                isSubMenuExpander = true;
-            }
-            else if (aircraft.AircraftStateFlags.showChangingFrequencySubMenu)
-            {
-                isExclusiveSubMenu = true;
-            }
-
-            RegenerateAction();
-        }
-
-        /// <summary>
-        /// Only the opener shows the station sub-menu.
-        /// </summary>
-        public override void OnSubMenuExpand()
-        {
+            // It stands in the exclusive station list while that list is shown, whatever its priority.
             if (!startingSubMenu)
             {
-                return;
+                isExclusiveSubMenu = aircraft.AircraftStateFlags.showChangingFrequencySubMenu;
             }
-
-            aircraft.AircraftStateFlags.showChangingFrequencySubMenu = true;
         }
 
-        public override void RegenerateAction()
-        {
-            transmission = new Transmission
-            {
-                textSpeakPhrases = new List<TextSpeakPhrase>()
-                {
-                    new TextSpeakPhrase(
-                        aircraft.AircraftData.CallsignText + ", changing frequency.",
-                        aircraft.AircraftData.CallsignSpoken + ", changing frequency.")
-                }
-            };
+        protected override string CallWords => "changing frequency";
+        protected override string CallKeyword => "frequency change";
 
-            ParseEvaluator parseEvaluator = new ParseEvaluator();
-            parseEvaluator.keywords.Add(new ParseKeyword("changing frequency", KeywordParseRule.Exact));
-            parseEvaluator.keywords.Add(new ParseKeyword("changing to", KeywordParseRule.Exact));
-            parseEvaluator.keywords.Add(new ParseKeyword("leaving frequency", KeywordParseRule.Exact));
-            parseEvaluator.keywords.Add(new ParseKeyword("frequency change", KeywordParseRule.Exact));
-            parseEntry.parseEvaluators.Add(parseEvaluator);
-        }
-
+        /// <summary>
+        /// The sub-menu is closed and no station is recorded, as for the UK change; the request
+        /// goes to the aerodrome service.
+        /// </summary>
         public override AtcRequestBase ReturnRequest()
         {
-            // The sub-menu is closed and no station is recorded, so the request carries none from
-            // an earlier choice.
-            AircraftStateFlags flags = aircraft.AircraftStateFlags;
-            flags.showChangingFrequencySubMenu = false;
-            flags.requestedFrequencyChangeStation = string.Empty;
-            flags.requestedFrequencyChangeComm = string.Empty;
+            base.ReturnRequest();
             return new AerodromeServiceChangingFrequencyRequest(aircraft);
         }
     }

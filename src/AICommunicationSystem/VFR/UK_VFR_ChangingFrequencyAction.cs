@@ -47,6 +47,12 @@ namespace AICommunicationSystem.VFR
             aircraft.AircraftStateFlags.showChangingFrequencySubMenu = true;
         }
 
+        /// <summary>
+        /// The words of the call after the callsign, and the keyword that hears them.
+        /// </summary>
+        protected virtual string CallWords => "request frequency change";
+        protected virtual string CallKeyword => "request frequency change";
+
         public override void RegenerateAction()
         {
             string userCommName = aircraft.AircraftData.CallsignText;
@@ -57,8 +63,8 @@ namespace AICommunicationSystem.VFR
                 textSpeakPhrases = new List<TextSpeakPhrase>()
                 {
                     new TextSpeakPhrase(
-                        userCommName + ", request frequency change.",
-                        userCommNameSpeak + ", request frequency change.")
+                        userCommName + ", " + CallWords + ".",
+                        userCommNameSpeak + ", " + CallWords + ".")
                 }
             };
 
@@ -66,7 +72,7 @@ namespace AICommunicationSystem.VFR
             parseEvaluator.keywords.Add(new ParseKeyword("changing to", KeywordParseRule.Exact));
             parseEvaluator.keywords.Add(new ParseKeyword("changing frequency", KeywordParseRule.Exact));
             parseEvaluator.keywords.Add(new ParseKeyword("leaving frequency", KeywordParseRule.Exact));
-            parseEvaluator.keywords.Add(new ParseKeyword("request frequency change", KeywordParseRule.Exact));
+            parseEvaluator.keywords.Add(new ParseKeyword(CallKeyword, KeywordParseRule.Exact));
             parseEntry.parseEvaluators.Add(parseEvaluator);
         }
 

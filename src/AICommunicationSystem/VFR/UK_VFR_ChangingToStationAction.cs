@@ -29,6 +29,12 @@ namespace AICommunicationSystem.VFR
             RegenerateAction();
         }
 
+        /// <summary>
+        /// The words of the call before the station name, and the keyword that hears them.
+        /// </summary>
+        protected virtual string CallWords => "request change to";
+        protected virtual string CallKeyword => "change to";
+
         public override void RegenerateAction()
         {
             // The frequency is added after the station name only when given; the text and speech
@@ -41,13 +47,13 @@ namespace AICommunicationSystem.VFR
                 textSpeakPhrases = new List<TextSpeakPhrase>()
                 {
                     new TextSpeakPhrase(
-                        aircraft.AircraftData.CallsignText + ", request change to " + stationName + nameText + ".",
-                        aircraft.AircraftData.CallsignSpoken + ", request change to " + stationName + nameSpeak + ".")
+                        aircraft.AircraftData.CallsignText + ", " + CallWords + " " + stationName + nameText + ".",
+                        aircraft.AircraftData.CallsignSpoken + ", " + CallWords + " " + stationName + nameSpeak + ".")
                 }
             };
 
             ParseEvaluator parseEvaluator = new ParseEvaluator();
-            parseEvaluator.keywords.Add(new ParseKeyword("change to", KeywordParseRule.Exact));
+            parseEvaluator.keywords.Add(new ParseKeyword(CallKeyword, KeywordParseRule.Exact));
             // Each word of the station name becomes its own lower-cased keyword; splitting on
             // repeated spaces yields empty tokens, which are skipped.
             string[] nameTokens = stationName.Split(' ');
