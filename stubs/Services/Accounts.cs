@@ -96,6 +96,9 @@ namespace Services
         static Account Find(string userName) =>
             store.accounts.FirstOrDefault(a => string.Equals(a.user_name, userName, StringComparison.OrdinalIgnoreCase));
 
+        // The one products answer, in a session and on its own: nothing owned, nothing to confirm.
+        static readonly string[] NoProducts = new string[0];
+
         static object SessionResponse(string sessionId, Account account) => new
         {
             session = sessionId,
@@ -104,7 +107,7 @@ namespace Services
             user_email = account.email,
             max_units = 0,
             units_remaining = 0,
-            owned_products = new string[0],
+            owned_products = NoProducts,
             discord_user_name = "",
             discord_id = "",
         };
@@ -190,7 +193,7 @@ namespace Services
         }
 
         static void Products(Exchange x) =>
-            WithSession(x, "session_id", _ => x.SendJson(200, new { owned_products = new string[0], product_confirmations = new string[0] }));
+            WithSession(x, "session_id", _ => x.SendJson(200, new { owned_products = NoProducts, product_confirmations = NoProducts }));
 
         static void Logout(Exchange x)
         {
