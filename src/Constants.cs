@@ -81,6 +81,6 @@ public static class Constants
     public static readonly int[] fpsTargets = { 24, 30, 45, 60, 75, 90, 120, 144 };
 
     // Build versions whose first start clears the saved preferences.
-    public static readonly List<string> resetPlayerPrefsOnVersion = new List<string>();
+    public static readonly List<string> resetPlayerPrefsOnVersion = new List<string> { "1.0.0" };
     #endregion
 }

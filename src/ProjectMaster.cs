@@ -125,7 +125,7 @@ public class ProjectMaster : MonoBehaviour
     {
         // Read before the version check so these values exist to restore after DeleteAll.
         int rememberMe = PlayerPrefs.GetInt("rememberMe");
-        int sessionId = PlayerPrefs.GetInt("sessionId");
+        string sessionId = PlayerPrefs.GetString("sessionId");
         
         if (!Constants.resetPlayerPrefsOnVersion.Contains(commonData.VersionMaster.BuildVersion.Version))
         {
@@ -143,7 +143,7 @@ public class ProjectMaster : MonoBehaviour
         
         // Preserve account identity across the prefs wipe.
         PlayerPrefs.SetInt("rememberMe", rememberMe);
-        PlayerPrefs.SetInt("sessionId", sessionId);
+        PlayerPrefs.SetString("sessionId", sessionId);
         
         EventLogger.Log("DELETE ALL PREFS");
     }

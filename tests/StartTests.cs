@@ -81,8 +81,8 @@ public class StartTests
         }
     }
 
-    // A listed version wipes the saved preferences once (the marker is written after the wipe), keeping the account's rememberMe and
-    // sessionId; a later start of that version, and any unlisted version, keep them.
+    // The version the program ships with is listed: its first start wipes the saved preferences once (the marker is written after the
+    // wipe), keeping the account's rememberMe and remembered session; a later start of that version, and an unlisted version, keep them.
     [Fact]
     public void PlayerPrefs_reset_once_per_listed_version()
     {
@@ -102,30 +102,30 @@ public class StartTests
             go.SetActive(true);
             Object.DestroyImmediate(go);
         }
-        Constants.resetPlayerPrefsOnVersion.Add("9.9.9");
+        string shipped = (string)Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(
+            System.IO.Path.Combine(Host.Scene.AssetsDirectory, "VersionMasterAsset.json")))["BuildVersion"]["Version"];
         try
         {
             PlayerPrefs.DeleteAll();
             PlayerPrefs.SetInt("rememberMe", 1);
-            PlayerPrefs.SetInt("sessionId", 42);
+            PlayerPrefs.SetString("sessionId", "session-42");
             PlayerPrefs.SetInt("autoTune", 1);
-            Start("9.9.8");
+            Start("0.0.1");
             Assert.Equal(1, PlayerPrefs.GetInt("autoTune"));
-            Assert.False(PlayerPrefs.HasKey("ResetPrefs_9.9.8"));
+            Assert.False(PlayerPrefs.HasKey("ResetPrefs_0.0.1"));
 
-            Start("9.9.9");
+            Start(shipped);
             Assert.False(PlayerPrefs.HasKey("autoTune"));
             Assert.Equal(1, PlayerPrefs.GetInt("rememberMe"));
-            Assert.Equal(42, PlayerPrefs.GetInt("sessionId"));
-            Assert.Equal(1, PlayerPrefs.GetInt("ResetPrefs_9.9.9"));
+            Assert.Equal("session-42", PlayerPrefs.GetString("sessionId"));
+            Assert.Equal(1, PlayerPrefs.GetInt("ResetPrefs_" + shipped));
 
             PlayerPrefs.SetInt("autoTune", 1);
-            Start("9.9.9");
+            Start(shipped);
             Assert.Equal(1, PlayerPrefs.GetInt("autoTune"));
         }
         finally
         {
-            Constants.resetPlayerPrefsOnVersion.Remove("9.9.9");
             PlayerPrefs.DeleteAll();
         }
     }

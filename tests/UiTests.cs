@@ -34,11 +34,18 @@ public class UiTests
             if (System.IO.File.Exists(Constants.serverConfigFilePath)) keyFile = System.IO.File.ReadAllText(Constants.serverConfigFilePath);
             TestScene.Clear();
             if (fresh) PlayerPrefs.DeleteAll();
+            if (fresh) Updated();
             // a returning player has seen the agreements and the first-run modals
             if (fresh && agreed) foreach (var key in new[] { "agreementsSeen", "firststart", "mainMenuIntro", "dontShowDataAnalyticsModal" }) PlayerPrefs.SetInt(key, 1);
             PlayerLoop.Initialize();
             Host.Scene.Build();
             Main = (Component)UnityEngine.Object.FindObjectOfType(Host.Scene.FindType("UI.MainInterface"));
+        }
+
+        /// <summary>The shipped version's one reset of the preferences is behind the player.</summary>
+        public static void Updated()
+        {
+            foreach (var version in Constants.resetPlayerPrefsOnVersion) PlayerPrefs.SetInt("ResetPrefs_" + version, 1);
         }
 
         static string Temp(string name) => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ui-tests-" + Environment.ProcessId, name);
@@ -432,6 +439,7 @@ public class UiTests
             // a version-1 install's voice choices (2 Basic, 3 Premium) load as Local and Premium
             ui.Dispose();
             PlayerPrefs.DeleteAll();
+            Ui.Updated();
             PlayerPrefs.SetInt("FirstStartOptions", 1);
             PlayerPrefs.SetInt("ControllerVoiceQuality", 2);
             PlayerPrefs.SetInt("TrafficVoiceQuality", 3);
