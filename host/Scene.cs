@@ -436,7 +436,7 @@ namespace Host
                     {
                         var f = fields.FirstOrDefault(x => string.Equals(DisplayName(x), p.Name, StringComparison.OrdinalIgnoreCase));
                         if (f == null) { Say($"{file}: {target.GetType().Name} has no field {p.Name}"); continue; }
-                        f.SetValue(target, p.Value.ToObject(f.FieldType, m_Data ??= Newtonsoft.Json.JsonSerializer.Create(new Newtonsoft.Json.JsonSerializerSettings { ContractResolver = new DataResolver(this) })));
+                        f.SetValue(target, p.Value.ToObject(f.FieldType, m_Data ??= Newtonsoft.Json.JsonSerializer.Create(new Newtonsoft.Json.JsonSerializerSettings { ContractResolver = new DataResolver(this), TypeNameHandling = Newtonsoft.Json.TypeNameHandling.Auto })));
                     }
                 }
                 catch (Exception e) { Say($"{file}: {e.Message}"); }
@@ -445,7 +445,8 @@ namespace Host
             Newtonsoft.Json.JsonSerializer m_Data;
 
             // Unity's deserializer: an object's serialized fields (public or [SerializeField]) by name, its plain classes made as in New,
-            // and an asset inside the data an asset of its own, with its name.
+            // and an asset inside the data an asset of its own, with its name (of the type its "$type" names where the field's type is
+            // abstract); a sound is a blank second of silence (the scene's sounds are missing).
             sealed class DataResolver : Newtonsoft.Json.Serialization.DefaultContractResolver
             {
                 readonly Builder m_Builder;
@@ -471,7 +472,8 @@ namespace Host
                     var c = base.CreateObjectContract(type);
                     c.OverrideCreator = null;
                     c.CreatorParameters.Clear();
-                    c.DefaultCreator = () => typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type) : New(type);
+                    c.DefaultCreator = () => typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type)
+                        : type == typeof(AudioClip) ? AudioClip.Create("Blank", 8000, 1, 8000, false) : New(type);
                     c.DefaultCreatorNonPublic = false;
                     return c;
                 }

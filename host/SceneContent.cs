@@ -143,10 +143,11 @@ namespace Host
         };
 
         // "...Button" methods that the scene's buttons of other names call: the fly buttons start the flight, and they are
-        // interactable only when the product is owned.
+        // interactable only when the product is owned; the tutorial's next button goes on once a step allows it.
         public static readonly Dictionary<string, string[]> ButtonsOfMethod = new Dictionary<string, string[]>
         {
             ["OnStartProgramButton"] = new[] { "ifrFlyButton", "vfrFlyButton" },
+            ["OnNextStepButton"] = new[] { "nextButton" },
         };
 
         // Buttons of the scene that call a method of their owner with a fixed argument (or none), besides the "...Button" methods:

@@ -669,13 +669,6 @@ public class UiTests
         return wav;
     }
 
-    static T Step<T>(Tutorial.TutorialStepBase.StepType type) where T : Tutorial.TutorialStepBase
-    {
-        var step = ScriptableObject.CreateInstance<T>();
-        Wire.Set(step, "Type", type);
-        return step;
-    }
-
     [Fact]
     public void Tutorial_plays_the_voice_over_records_the_player_with_a_waveform_and_plays_it_back()
     {
@@ -684,14 +677,7 @@ public class UiTests
         {
             using var ui = new Ui();
             var tutorial = ui.Part("Tutorial.InteractiveTutorialController");
-            // the tutorial asset's chapter: a one-second voice-over, a recording, its playback
-            var chapter = new Tutorial.TutorialMasterAsset.TutorialChapter();
-            var vo = Step<Tutorial.TutorialStepVO>(Tutorial.TutorialStepBase.StepType.TutorialVO);
-            Wire.Set(vo, "voClip", AudioClip.Create("vo", 8000, 1, 8000, false));
-            var read = Step<Tutorial.TutorialUserRecordingStep>(Tutorial.TutorialStepBase.StepType.UserRecording);
-            Wire.Set(read, "TextToRead", "Radio check");
-            Get<List<Tutorial.TutorialStepBase>>(chapter, "tutorialSteps").AddRange(new Tutorial.TutorialStepBase[] { vo, read, Step<Tutorial.TutorialUserPlaybackStep>(Tutorial.TutorialStepBase.StepType.UserPlayback) });
-            Get<List<Tutorial.TutorialMasterAsset.TutorialChapter>>(Wire.Get(tutorial, "tutorialMasterAsset"), "tutorialChaptersByIndex").Add(chapter);
+            // the shipped chapter: a voice-over (a blank second), a recording, its playback
             var next = Get<ButtonManager>(tutorial, "nextButton");
             var voice = Get<AudioSource>(tutorial, "voPlaybackSource");
 
@@ -702,8 +688,8 @@ public class UiTests
             Assert.True(ui.Until(() => next.isInteractable, 40));
             Assert.Equal(1f, Get<UnityEngine.UI.Image>(tutorial, "voFillbar").fillAmount);
 
-            ui.Click("nextStepButton");
-            Assert.Equal("Radio check", Get<TMPro.TextMeshProUGUI>(tutorial, "recordingTextToRead").text);
+            ui.Click("nextButton");
+            Assert.Equal("Ground, radio check.", Get<TMPro.TextMeshProUGUI>(tutorial, "recordingTextToRead").text);
             Assert.False(next.isInteractable);
             ui.Click("clickStartRecordingButton");
             Assert.True(Get<GameObject>(tutorial, "stopRecordingButton").activeSelf);
@@ -717,7 +703,7 @@ public class UiTests
             Assert.InRange(recording.length, 0.2f, 2f);
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(Application.persistentDataPath, "TutorialSpeechCapture.wav")));
 
-            ui.Click("nextStepButton");
+            ui.Click("nextButton");
             Assert.Same(recording, voice.clip);
             Assert.True(voice.isPlaying);
             Assert.True(next.isInteractable);
