@@ -200,6 +200,12 @@ namespace Host
                 foreach (var a in m_After) a();
                 Drain();
                 foreach (var (mb, c) in m_EventOwners) OwnerEvents(mb, c);
+                foreach (var (owner, list, path) in SceneContent.ListedObjects)
+                {
+                    var holder = FindType(owner) is Type ot ? main.Find(ot) : null;
+                    var item = prefab.GetComponentsInChildren<Transform>(true).FirstOrDefault(x => path == x.name || path == x.parent?.name + "/" + x.name);
+                    if (holder != null && item != null && Walk(holder, list) is IList items) items.Add(item.gameObject);
+                }
                 FinishAssets();
                 // a button that raises an event asset raises the loaded asset
                 foreach (var call in main.Calls.calls)
@@ -689,6 +695,8 @@ namespace Host
                     }
                     else if (f?.GetValue(part) is List<AudioClip> clips && clips.Count == 0)
                         for (int i = 0; i < width; i++) clips.Add(AudioClip.Create(Title(field) + i, 800, 1, 8000, false));
+                    else if (f?.GetValue(part) is List<Sprite> sprites && sprites.Count == 0)
+                        for (int i = 0; i < width; i++) sprites.Add(Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero));
                     else if (f?.GetValue(part) is List<AudioSource> sources && sources.Count == 0)
                         for (int i = 0; i < width; i++) sources.Add(NewChild(mb.gameObject, Title(path.Substring(0, Math.Max(dot, 0))) + i).AddComponent<AudioSource>());
                 }

@@ -46,7 +46,7 @@ namespace Host
             "UI.MainInterface", "InputSystemHandler", "ObjectLoader", "FrequencyManagement.FrequencyManager", "DynamicAirportManager",
             "FisRangeManager", "SpeechEngine.SpeechGenerator", "ATC.AudioManager", "ATC.ChimeTrigger",
             "Speech.SpeechStateHandler", "ControllerVoices.ControllerCharacterManager", "MetarDownloader", "RunwayBacktrackGenerator", "VectorPathGenerator", "AccentLookup", "Tutorial.TutorialPanel", "UI.DonutSpawner",
-            "EasterEggs.SnowController", "Debugging.FpsDisplay",
+            "EasterEggs.SnowController", "EasterEggs.ChristmasOrnamentController", "Debugging.FpsDisplay",
         };
 
         // Program components each owner has its own of (a validator or typewriter per panel); other program components are one in
@@ -82,6 +82,12 @@ namespace Host
             ("MicrophoneTest", "microphoneTest"),
         };
 
+        // Objects of the scene that an owner's list of objects holds: (owner type, list field, object or "parent/object").
+        public static readonly (string owner, string list, string path)[] ListedObjects =
+        {
+            ("UI.MainInterface", "donutButtons", "MainMenu/donutButton"),
+        };
+
         // Scripts of the main windows that the interface does not refer to: they live on that window.
         public static readonly (string window, string[] scripts)[] WindowScripts =
         {
@@ -101,6 +107,7 @@ namespace Host
             ("Options", "deletePlayerPrefsButton", "DeletePlayerPrefs", null),
             ("Options", "resetAudioDefaultsButton", "optionsWindow.ResetAudioDefaults", null),
             ("Options", "restoreAllDefaultsButton", "restoreAllDefaults.Invoke", null),
+            ("MainMenu", "donutButton", "UI.DonutSpawner.OnSpawnDonut", null),
         };
 
         // The scene's persistent calls from a part's event to its owner: (owner type, path of the event from the owner through its fields,
@@ -259,8 +266,9 @@ namespace Host
         };
 
         // Placeholders for the scene's media that nothing here can play or show: (owner type, field or path, count of blank clips or of
-        // audio sources, or width and height of a blank texture). The static noise clips (by the intensity index 0-5), the background
-        // chatter sources (by the controller's chatter index 0-3) and engine sources, and the accent map (every place index 0).
+        // audio sources or of blank sprites, or width and height of a blank texture). The static noise clips (by the intensity index
+        // 0-5), the background chatter sources (by the controller's chatter index 0-3) and engine sources, the accent map (every place
+        // index 0), and the ornaments' baubles.
         public static readonly (string owner, string field, int width, int height)[] BlankMedia =
         {
             ("SpeechEngine.SpeechGenerator", "staticClips", 6, 0),
@@ -269,6 +277,7 @@ namespace Host
             ("SpeechEngine.SpeechGenerator", "turboPropBucket.sfxSources", 1, 0),
             ("SpeechEngine.SpeechGenerator", "jetBucket.sfxSources", 1, 0),
             ("AccentLookup", "accentMap", 360, 180),
+            ("EasterEggs.ChristmasOrnamentController", "ornamentSprites", 3, 0),
         };
 
         // The input actions asset the PlayerInput of InputManager uses; each action calls InputManager.On<Action>.

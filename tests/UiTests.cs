@@ -757,15 +757,18 @@ public class UiTests
         using var ui = new Ui();
         float start = Time.time;
         var spawner = ui.Part("UI.DonutSpawner");
-        Sprite Picture() => Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), Vector2.zero);
-        var bites = new List<Sprite> { Picture(), Picture(), Picture() };
-        Get<EasterEggs.DonutDataAsset>(spawner, "donutDataAsset").DonutDataEntires.Add(new EasterEggs.DonutDataAsset.DonutData { donutSprites = bites });
         var chomp = Get<AudioSource>(spawner, "audioSource");
         chomp.clip = AudioClip.Create("chomp", 4000, 1, 8000, false);
-        Wire.Call(spawner, "OnSpawnDonut");
+        // the main menu's donut button shows only with the support pack, which no account here has; a try begins behind that check
+        Wire.Call(ui.Main, "OpenWindow", "MainMenu");
+        ui.Frames(1);
+        var button = ui.Find("donutButton");
+        Assert.False(button.activeSelf);
+        button.SetActive(true);
+        ui.Click("donutButton");
         var donut = Of(Get<Transform>(spawner, "donutHolder").GetChild(0), "EasterEggs.DonutController");
         var image = Get<UnityEngine.UI.Image>(donut, "donutImage");
-        Assert.Same(bites[0], image.sprite);
+        var bites = Get<EasterEggs.DonutDataAsset>(spawner, "donutDataAsset").DonutDataEntires.Single(d => d.donutSprites[0] == image.sprite).donutSprites;
         Assert.True(donut.transform.position.y > Screen.height);
         ui.Click("DonutPrefab");
         Assert.Same(bites[1], image.sprite);
@@ -786,14 +789,8 @@ public class UiTests
         Assert.InRange(Time.time - start, 10f, 11f);
         Assert.True(ui.Until(() => snow == null, 200));
 
-        var ornament = new GameObject("Ornament", typeof(RectTransform));
-        var bauble = ornament.AddComponent<UnityEngine.UI.Image>();
-        var tree = ornament.AddComponent(Host.Scene.FindType("EasterEggs.ChristmasOrnamentController"));
-        foreach (var (field, value) in new (string, object)[] { ("rect", ornament.transform), ("rb", ornament.AddComponent<Rigidbody2D>()), ("ornamentImage", bauble), ("ornamentSprites", new List<Sprite> { bites[2] }) })
-            typeof(EasterEggs.ChristmasOrnamentController).BaseType.GetField(field, F)?.SetValue(tree, value);
-        foreach (var (field, value) in new (string, object)[] { ("ornamentImage", bauble), ("ornamentSprites", new List<Sprite> { bites[2] }) })
-            tree.GetType().GetField(field, F).SetValue(tree, value);
-        ui.Frames(1);
-        Assert.Same(bites[2], bauble.sprite);
+        // the scene's ornament hangs one of its baubles
+        var ornament = ui.Part("EasterEggs.ChristmasOrnamentController");
+        Assert.Contains(Get<UnityEngine.UI.Image>(ornament, "ornamentImage").sprite, Get<List<Sprite>>(ornament, "ornamentSprites"));
     }
 }
