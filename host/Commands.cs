@@ -74,10 +74,26 @@ namespace Host
             string rest = sp < 0 ? "" : line.Substring(sp + 1).Trim();
             switch (verb)
             {
-                case "click": Click(rest); break;
+                case "click":
+                    if (Find(rest, out _) != null) { Click(rest); break; }
+                    // no object of that name: the immediate-mode button of that label, pressed in the next GUI pass
+                    Scene.Say("click " + rest);
+                    GUI.pressedButton = rest;
+                    yield return null;
+                    if (GUI.pressedButton == rest) { GUI.pressedButton = null; Scene.Say($"no object or button named '{rest}'"); }
+                    break;
                 case "type":
                     {
                         var (name, text) = NameAndRest(rest);
+                        if (Find(name, out _) == null)
+                        {
+                            // the immediate-mode text field after the caption of that name takes the text in the next GUI pass
+                            Scene.Say($"type {name} \"{text}\"");
+                            (GUI.typedCaption, GUI.typedText) = (name, text);
+                            yield return null;
+                            if (GUI.typedCaption == name) { GUI.typedCaption = null; Scene.Say($"no object or text field named '{name}'"); }
+                            break;
+                        }
                         var steps = Type(name, text);
                         while (steps.MoveNext()) yield return null;
                         break;

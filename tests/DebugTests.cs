@@ -67,6 +67,42 @@ public class DebugTests
         }
     }
 
+    // From the player's input: with telemetry on (F8), the overlay's track field takes a callsign and its arm button starts a capture file.
+    [Fact]
+    public void Jitter_overlay_arm_button_captures_the_typed_callsign()
+    {
+        TestScene.Clear();
+        InjectionTelemetry.Gate = false;
+        PlayerLoop.RuntimeInitialize(RuntimeInitializeLoadType.AfterSceneLoad);
+        var spawned = new[] { Object.FindObjectOfType<JitterOverlay>().gameObject, Object.FindObjectOfType<FrameBudgetPump>().gameObject };
+        void Enter(string line)
+        {
+            var steps = Host.Commands.Run(line);
+            while (steps.MoveNext()) TestScene.Frames(1);
+            TestScene.Frames(1);
+        }
+        try
+        {
+            Enter("click Arm Frame Capture");
+            Assert.Equal("off", AircraftTrackCapture.CaptureState);
+            Enter("key F8");
+            Enter("type \"Track AC:\" DAL12");
+            Enter("type Duration: 5");
+            Enter("click Arm Frame Capture");
+            Assert.StartsWith("tracking 'DAL12' — 5s left", AircraftTrackCapture.CaptureState);
+            TestScene.Frames(260);
+            Assert.Equal("idle, will track 'DAL12'", AircraftTrackCapture.CaptureState);
+            Assert.Equal("t,dtMs,deltaM,impliedMps,impliedKts,acSpeedKts,altFt,lat,lon", File.ReadAllLines(AircraftTrackCapture.LastPath)[0]);
+        }
+        finally
+        {
+            InjectionTelemetry.Gate = false;
+            AircraftTrackCapture.TrackedCallsign = "";
+            foreach (var go in spawned) Object.DestroyImmediate(go);
+            TestScene.Clear();
+        }
+    }
+
     // A frame over the threshold gates the next drains, at most MaxConsecutiveSkips frames in a row; the capped frame counts as
     // starvation and ends the streak; a frame of exactly the threshold is within budget.
     [Fact]

@@ -9,9 +9,9 @@ namespace UnityEngine
     // Life-cycle messages of one script type, found once by reflection (private methods of base classes included).
     internal sealed class ScriptMessages
     {
-        public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable, OnDestroy, OnApplicationQuit, OnApplicationFocus, OnApplicationPause;
+        public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnGUI, OnDisable, OnDestroy, OnApplicationQuit, OnApplicationFocus, OnApplicationPause;
         public int ExecutionOrder;
-        public bool HasFrameMessages => Start != null || Update != null || LateUpdate != null || FixedUpdate != null;
+        public bool HasFrameMessages => Start != null || Update != null || LateUpdate != null || FixedUpdate != null || OnGUI != null;
 
         static readonly Dictionary<Type, ScriptMessages> s_Cache = new Dictionary<Type, ScriptMessages>();
 
@@ -27,6 +27,7 @@ namespace UnityEngine
                 m.Update = Find(type, "Update");
                 m.LateUpdate = Find(type, "LateUpdate");
                 m.FixedUpdate = Find(type, "FixedUpdate");
+                m.OnGUI = Find(type, "OnGUI");
                 m.OnDisable = Find(type, "OnDisable");
                 m.OnDestroy = Find(type, "OnDestroy");
                 m.OnApplicationQuit = Find(type, "OnApplicationQuit");
@@ -97,7 +98,7 @@ namespace UnityEngine
             }
         }
 
-        // Scripts with Start/Update/LateUpdate/FixedUpdate, kept in execution order.
+        // Scripts with Start/Update/LateUpdate/FixedUpdate/OnGUI, kept in execution order.
         public static Component[] ScriptsSnapshot()
         {
             lock (s_Lock) return s_Scripts.ToArray();

@@ -1,4 +1,4 @@
-// Stand-in for Unity's player loop: the frame loop that host/ drives (Start, Update, coroutines, Invoke, LateUpdate, destruction, quit).
+// Stand-in for Unity's player loop: the frame loop that host/ drives (Start, Update, coroutines, Invoke, LateUpdate, OnGUI, destruction, quit).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -181,6 +181,10 @@ namespace UnityEngine
                 // LateUpdate
                 foreach (var c in scripts)
                     if (Runs(c) && c.m_Started) LifeCycle.Call(c, ScriptMessages.Get(c.GetType()).LateUpdate);
+
+                // OnGUI (one repaint event a frame)
+                foreach (var c in scripts)
+                    if (Runs(c) && c.m_Started) LifeCycle.Call(c, ScriptMessages.Get(c.GetType()).OnGUI);
 
                 // end of frame
                 IsInEndOfFrame = true;

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine's immediate-mode GUI (GUI, GUIStyle, GUIContent, Event): calls keep their state and draw nothing; with no device no button is ever pressed.
+// Stand-in for UnityEngine's immediate-mode GUI (GUI, GUIStyle, GUIContent, Event): calls keep their state and draw nothing; with no device
+// a button is pressed, or a text field typed into, when the host names it (by the button's label, by the caption drawn before the field).
 namespace UnityEngine
 {
     public enum ScaleMode { StretchToFill = 0, ScaleAndCrop = 1, ScaleToFit = 2 }
@@ -131,28 +132,49 @@ namespace UnityEngine
         public static bool changed { get; set; }
         public static int depth { get; set; }
 
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Label(Rect position, GUIContent content) { }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
+        // What the host's pointer and keys deliver to the next GUI pass: the button of that label is pressed, and the text field drawn
+        // after a label of that caption takes the text; each is taken once (what no pass took stays set).
+        public static string pressedButton { get; set; }
+        public static string typedCaption { get; set; }
+        public static string typedText { get; set; }
+        private static string s_Caption;
+
+        public static void Label(Rect position, string text) => s_Caption = text;
+        public static void Label(Rect position, string text, GUIStyle style) => s_Caption = text;
+        public static void Label(Rect position, GUIContent content) => s_Caption = content?.text;
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => s_Caption = content?.text;
         public static void Box(Rect position, string text) { }
         public static void Box(Rect position, string text, GUIStyle style) { }
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
 
-        /// <summary>True when the button was clicked in this event; no pointer device here, so never.</summary>
-        public static bool Button(Rect position, string text) => false;
-        public static bool Button(Rect position, string text, GUIStyle style) => false;
-        public static bool Button(Rect position, GUIContent content) => false;
+        /// <summary>True when the button was clicked in this event: when the host pressed the button of this label.</summary>
+        public static bool Button(Rect position, string text) => Pressed(text);
+        public static bool Button(Rect position, string text, GUIStyle style) => Pressed(text);
+        public static bool Button(Rect position, GUIContent content) => Pressed(content?.text);
 
-        /// <summary>The field's text after this event's typing; nothing is typed here, so the text comes back (cut to the limit).</summary>
-        public static string TextField(Rect position, string text) => text ?? "";
-        public static string TextField(Rect position, string text, int maxLength) => ClampLength(text, maxLength);
-        public static string TextField(Rect position, string text, GUIStyle style) => text ?? "";
-        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => ClampLength(text, maxLength);
+        /// <summary>The field's text after this event's typing (cut to the limit): what the host typed into the field of this caption.</summary>
+        public static string TextField(Rect position, string text) => Typed(text) ?? "";
+        public static string TextField(Rect position, string text, int maxLength) => ClampLength(Typed(text), maxLength);
+        public static string TextField(Rect position, string text, GUIStyle style) => Typed(text) ?? "";
+        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => ClampLength(Typed(text), maxLength);
 
         public static bool Toggle(Rect position, bool value, string text) => value;
+
+        private static bool Pressed(string label)
+        {
+            if (label == null || label != pressedButton) return false;
+            pressedButton = null;
+            return true;
+        }
+
+        private static string Typed(string text)
+        {
+            if (typedCaption == null || typedCaption != s_Caption) return text;
+            typedCaption = null;
+            return typedText;
+        }
 
         private static string ClampLength(string text, int maxLength)
         {
