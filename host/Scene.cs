@@ -200,6 +200,7 @@ namespace Host
                 foreach (var a in m_After) a();
                 Drain();
                 foreach (var (mb, c) in m_EventOwners) OwnerEvents(mb, c);
+                // the objects an owner's list holds (the donut buttons)
                 foreach (var (owner, list, path) in SceneContent.ListedObjects)
                 {
                     var holder = FindType(owner) is Type ot ? main.Find(ot) : null;
