@@ -200,6 +200,13 @@ namespace Host
                 foreach (var a in m_After) a();
                 Drain();
                 foreach (var (mb, c) in m_EventOwners) OwnerEvents(mb, c);
+                // the objects an owner's list holds (the donut buttons)
+                foreach (var (owner, list, path) in SceneContent.ListedObjects)
+                {
+                    var holder = FindType(owner) is Type ot ? main.Find(ot) : null;
+                    var item = prefab.GetComponentsInChildren<Transform>(true).FirstOrDefault(x => path == x.name || path == x.parent?.name + "/" + x.name);
+                    if (holder != null && item != null && Walk(holder, list) is IList items) items.Add(item.gameObject);
+                }
                 FinishAssets();
                 // a button that raises an event asset raises the loaded asset
                 foreach (var call in main.Calls.calls)
@@ -436,7 +443,7 @@ namespace Host
                     {
                         var f = fields.FirstOrDefault(x => string.Equals(DisplayName(x), p.Name, StringComparison.OrdinalIgnoreCase));
                         if (f == null) { Say($"{file}: {target.GetType().Name} has no field {p.Name}"); continue; }
-                        f.SetValue(target, p.Value.ToObject(f.FieldType, m_Data ??= Newtonsoft.Json.JsonSerializer.Create(new Newtonsoft.Json.JsonSerializerSettings { ContractResolver = new DataResolver(this) })));
+                        f.SetValue(target, p.Value.ToObject(f.FieldType, m_Data ??= Newtonsoft.Json.JsonSerializer.Create(new Newtonsoft.Json.JsonSerializerSettings { ContractResolver = new DataResolver(this), TypeNameHandling = Newtonsoft.Json.TypeNameHandling.Auto })));
                     }
                 }
                 catch (Exception e) { Say($"{file}: {e.Message}"); }
@@ -445,7 +452,8 @@ namespace Host
             Newtonsoft.Json.JsonSerializer m_Data;
 
             // Unity's deserializer: an object's serialized fields (public or [SerializeField]) by name, its plain classes made as in New,
-            // and an asset inside the data an asset of its own, with its name.
+            // and an asset inside the data an asset of its own, with its name (of the type its "$type" names where the field's type is
+            // abstract); a sound is a blank second of silence (the scene's sounds are missing).
             sealed class DataResolver : Newtonsoft.Json.Serialization.DefaultContractResolver
             {
                 readonly Builder m_Builder;
@@ -471,7 +479,8 @@ namespace Host
                     var c = base.CreateObjectContract(type);
                     c.OverrideCreator = null;
                     c.CreatorParameters.Clear();
-                    c.DefaultCreator = () => typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type) : New(type);
+                    c.DefaultCreator = () => typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type)
+                        : type == typeof(AudioClip) ? AudioClip.Create("Blank", 8000, 1, 8000, false) : New(type);
                     c.DefaultCreatorNonPublic = false;
                     return c;
                 }
@@ -687,6 +696,8 @@ namespace Host
                     }
                     else if (f?.GetValue(part) is List<AudioClip> clips && clips.Count == 0)
                         for (int i = 0; i < width; i++) clips.Add(AudioClip.Create(Title(field) + i, 800, 1, 8000, false));
+                    else if (f?.GetValue(part) is List<Sprite> sprites && sprites.Count == 0)
+                        for (int i = 0; i < width; i++) sprites.Add(Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero));
                     else if (f?.GetValue(part) is List<AudioSource> sources && sources.Count == 0)
                         for (int i = 0; i < width; i++) sources.Add(NewChild(mb.gameObject, Title(path.Substring(0, Math.Max(dot, 0))) + i).AddComponent<AudioSource>());
                 }
