@@ -41,6 +41,9 @@ INSERT INTO com (airport_ident, type, frequency, name) VALUES ('EGJJ', 'G', 1219
 INSERT INTO com (airport_ident, type, frequency, name) VALUES ('EGJJ', 'A', 118555, 'JERSEY APPROACH');
 INSERT INTO com (airport_ident, type, frequency, name) VALUES ('EGJB', 'T', 119855, 'GUERNSEY TOWER');
 INSERT INTO com (airport_ident, type, frequency, name) VALUES ('EGJB', 'ATIS', 109400, 'GUERNSEY INFORMATION');
+-- A grass field with an air/ground radio station (no ATC).
+INSERT INTO airport (ident, iata, name, airport_name, laty, lonx, altitude, mag_var, is_closed) VALUES ('EGKH', NULL, 'Headcorn', 'LASHENDEN (HEADCORN)', 51.156667, 0.641667, 72, 0.3, 0);
+INSERT INTO com (airport_ident, type, frequency, name) VALUES ('EGKH', 'RDO', 122005, 'HEADCORN RADIO');
 INSERT INTO vor (ident, name, region, frequency, laty, lonx) VALUES ('MID', 'MIDHURST', 'EG', 114000, 51.053889, -0.625000);
 INSERT INTO vor (ident, name, region, frequency, laty, lonx) VALUES ('OCK', 'OCKHAM', 'EG', 115300, 51.305000, -0.447222);
 INSERT INTO vor (ident, name, region, frequency, laty, lonx) VALUES ('BIG', 'BIGGIN', 'EG', 115100, 51.331111, 0.034722);
