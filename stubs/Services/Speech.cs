@@ -1,5 +1,5 @@
 // Stand-in for the program's speech services: speech-to-text (WAV posted to the gateway, or PCM streamed over a
-// WebSocket) through Debian's pocketsphinx with its US English model (held to the radio words of data/atc.gram), and the speech relay (voice key and text in,
+// WebSocket and recognised as it arrives) through Debian's pocketsphinx with its US English model (held to the radio words of data/atc.gram), and the speech relay (voice key and text in,
 // audio out) through Debian's espeak-ng, answering WAV.
 using System;
 using System.Collections.Generic;
@@ -37,8 +37,9 @@ namespace Services
         }
 
         /// <summary>
-        /// The streaming session: binary frames are 16-bit mono PCM at 16 kHz; {"type":"CloseStream"} ends the stream and
-        /// is answered with the final transcript.
+        /// The streaming session: binary frames are 16-bit mono PCM at 16 kHz, recognised as they arrive; each utterance heard
+        /// is sent as a final result as soon as the speaker pauses, and {"type":"CloseStream"} is answered with the final
+        /// result for the rest of the audio.
         /// </summary>
         public static async Task StreamAsync(HttpListenerContext context)
         {
@@ -50,7 +51,23 @@ namespace Services
             }
             HttpListenerWebSocketContext wsContext = await context.AcceptWebSocketAsync(null);
             WebSocket ws = wsContext.WebSocket;
-            var audio = new MemoryStream();
+            using Process recognizer = StartRecognizer();
+            var closing = new CancellationTokenSource();
+            var heard = new List<string>();
+            var tail = new List<string>();
+            long bytes = 0;
+            // The recognizer's lines: sent while the stream is open, kept for the final result once it is closing.
+            Task reader = Task.Run(async () =>
+            {
+                string line;
+                while ((line = await recognizer.StandardOutput.ReadLineAsync()) != null)
+                {
+                    if (line.Trim().Length == 0) continue;
+                    heard.Add(line.Trim());
+                    if (closing.IsCancellationRequested) tail.Add(line.Trim());
+                    else await SendResultAsync(ws, line.Trim());
+                }
+            });
             var message = new MemoryStream();
             var buffer = new byte[16 * 1024];
             try
@@ -70,26 +87,20 @@ namespace Services
 
                     if (result.MessageType == WebSocketMessageType.Binary)
                     {
-                        audio.Write(data, 0, data.Length);
+                        bytes += data.Length;
+                        await recognizer.StandardInput.BaseStream.WriteAsync(data);
+                        await recognizer.StandardInput.BaseStream.FlushAsync();
                         continue;
                     }
                     string type = null;
                     try { type = (string)JObject.Parse(Encoding.UTF8.GetString(data))["type"]; } catch (JsonException) { }
                     if (type != "CloseStream") continue;
 
-                    byte[] bytes = audio.ToArray();
-                    var pcm = new short[bytes.Length / 2];
-                    Buffer.BlockCopy(bytes, 0, pcm, 0, pcm.Length * 2);
-                    string transcript = Recognize(pcm);
-                    Program.Log($"recognized (stream) \"{transcript}\" from {pcm.Length / (double)RecognitionRate:F1}s");
-                    string answer = JsonConvert.SerializeObject(new
-                    {
-                        type = "Results",
-                        is_final = true,
-                        speech_final = true,
-                        channel = new { alternatives = new[] { new { transcript } } },
-                    });
-                    await ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(answer)), WebSocketMessageType.Text, true, CancellationToken.None);
+                    closing.Cancel();
+                    recognizer.StandardInput.Close();
+                    await reader;
+                    Program.Log($"recognized (stream) \"{string.Join(" ", heard)}\" from {bytes / 2 / (double)RecognitionRate:F1}s");
+                    await SendResultAsync(ws, string.Join(" ", tail));
                     await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None);
                     break;
                 }
@@ -100,36 +111,57 @@ namespace Services
             }
             finally
             {
+                if (!recognizer.HasExited) recognizer.Kill();
                 ws.Dispose();
             }
         }
 
-        /// <summary>Runs pocketsphinx over 16 kHz mono PCM and returns the words it heard, lower case.</summary>
+        static Task SendResultAsync(WebSocket ws, string transcript)
+        {
+            string answer = JsonConvert.SerializeObject(new
+            {
+                type = "Results",
+                is_final = true,
+                speech_final = true,
+                channel = new { alternatives = new[] { new { transcript } } },
+            });
+            return ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(answer)), WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+
+        /// <summary>
+        /// Starts pocketsphinx on 16 kHz 16-bit mono PCM written to its standard input; it writes the words of each utterance,
+        /// lower case, as a line as soon as the speaker pauses, and the last one when its input ends.
+        /// </summary>
+        static Process StartRecognizer()
+        {
+            var info = new ProcessStartInfo(Recognizer) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            foreach (string arg in new[] { "-infile", "/dev/stdin", "-samprate", RecognitionRate.ToString(), "-logfn", "/dev/null" })
+                info.ArgumentList.Add(arg);
+            if (File.Exists(Grammar))
+            {
+                info.ArgumentList.Add("-jsgf");
+                info.ArgumentList.Add(Grammar);
+            }
+            Process process = Process.Start(info);
+            _ = process.StandardError.ReadToEndAsync();
+            return process;
+        }
+
+        /// <summary>The words pocketsphinx heard in 16 kHz mono PCM, lower case.</summary>
         static string Recognize(short[] pcm)
         {
             if (pcm.Length < RecognitionRate / 10) return string.Empty;
-            string file = Path.Combine(Path.GetTempPath(), "services-stt-" + Guid.NewGuid().ToString("N") + ".wav");
-            try
-            {
-                File.WriteAllBytes(file, Wav.Write(pcm, RecognitionRate));
-                var info = new ProcessStartInfo(Recognizer) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-                foreach (string arg in new[] { "-infile", file, "-samprate", RecognitionRate.ToString(), "-logfn", "/dev/null" })
-                    info.ArgumentList.Add(arg);
-                if (File.Exists(Grammar))
-                {
-                    info.ArgumentList.Add("-jsgf");
-                    info.ArgumentList.Add(Grammar);
-                }
-                string output = Run(info, null, out _);
-                var words = new List<string>();
-                foreach (string line in output.Split('\n'))
-                    if (line.Trim().Length > 0) words.Add(line.Trim());
-                return string.Join(" ", words);
-            }
-            finally
-            {
-                File.Delete(file);
-            }
+            using Process process = StartRecognizer();
+            Task<string> output = process.StandardOutput.ReadToEndAsync();
+            var bytes = new byte[pcm.Length * 2];
+            Buffer.BlockCopy(pcm, 0, bytes, 0, bytes.Length);
+            process.StandardInput.BaseStream.Write(bytes);
+            process.StandardInput.Close();
+            process.WaitForExit();
+            var words = new List<string>();
+            foreach (string line in output.Result.Split('\n'))
+                if (line.Trim().Length > 0) words.Add(line.Trim());
+            return string.Join(" ", words);
         }
 
         // ---- speech relay ----
@@ -172,18 +204,6 @@ namespace Services
         }
 
         // ---- processes ----
-
-        static string Run(ProcessStartInfo info, string input, out int exit)
-        {
-            using var process = Process.Start(info);
-            Task<string> error = process.StandardError.ReadToEndAsync();
-            if (input != null) { process.StandardInput.Write(input); process.StandardInput.Close(); }
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            error.Wait();
-            exit = process.ExitCode;
-            return output;
-        }
 
         static byte[] RunBinary(ProcessStartInfo info, string input, out int exit)
         {
