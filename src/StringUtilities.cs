@@ -3000,8 +3000,8 @@ public static string NumberToWords(int number)
         // There may be cases where the AI hyphenates, for example "F-18" - As we've just parsed this out, we need to remove the hyphen if it exists
         response = response.Replace("-", " ");
         // Spaced decimal words become '.', joining numbers already converted on each side.
-        response = response.Replace(" decimal ", ".", StringComparison.OrdinalIgnoreCase);
-        response = response.Replace(" point ", ".", StringComparison.OrdinalIgnoreCase);
+        response = Regex.Replace(response, @"(?<=\d) decimal (?=\d)", ".", RegexOptions.IgnoreCase);
+        response = Regex.Replace(response, @"(?<=\d) point (?=\d)", ".", RegexOptions.IgnoreCase);
         response = WordConverter.ConvertRunwayFullToShorthand(response);
         response = WordConverter.ConvertPhoneticToLettersExcludingCallSigns(response, false, allAircraftCallsigns);
         

@@ -54,4 +54,17 @@ public class SemanticTests
         // A typed readback writes the letters; "A" is taxiway Alfa, not the article.
         Assert.Empty(Failed(new List<ParseEvaluator> { Expect("Alfa, Bravo", KeywordParseRule.TaxiExact) }, "via A, B"));
     }
+
+    [Fact]
+    public void TypedTextKeepsItsWordsAndJoinsDecimals()
+    {
+        // A typed call is written as the controller's text is: runways and letters short, "point" a decimal only between digits.
+        Wire.Reset();
+        var commonData = Wire.Asset<CommonData>();
+        Wire.Make<PlayerAircraft>().AircraftData.SetCallsign("EZY8401", commonData);
+        TestScene.Frames(1);   // the player aircraft registers itself
+        Assert.Equal("Taxi to holding point B, 26L, via A, B",
+            StringUtilities.ParseLLMResponse("Taxi to holding point Bravo, runway 26 Left, via Alpha, Bravo", false, Phraseology.ICAO, commonData).text);
+        Assert.Equal("Contact ground 121.8", StringUtilities.ParseLLMResponse("Contact ground 121 point 8", false, Phraseology.ICAO, commonData).text);
+    }
 }
