@@ -655,6 +655,12 @@ namespace Host
                     var b = NewChild(mb.gameObject, button, true).AddComponent<Button>();
                     c.Calls.calls.Add(new PersistentCalls.Call { source = b, member = "onClick", target = mb, method = method, argument = argument });
                 }
+                foreach (var (owner, toggle, method) in SceneContent.Toggles)
+                {
+                    if (owner != type) continue;
+                    var t = NewChild(mb.gameObject, toggle, true).AddComponent<Toggle>();
+                    c.Calls.calls.Add(new PersistentCalls.Call { source = t, member = "onValueChanged", target = mb, method = method });
+                }
                 foreach (var (owner, field, from, fromField) in SceneContent.SharedFields)
                 {
                     var other = owner == type && FindType(from) is Type ft ? c.Find(ft) : null;
@@ -686,6 +692,8 @@ namespace Host
                         for (int i = 0; i < width; i++) clips.Add(AudioClip.Create(Title(field) + i, 800, 1, 8000, false));
                     else if (f?.GetValue(part) is List<AudioSource> sources && sources.Count == 0)
                         for (int i = 0; i < width; i++) sources.Add(NewChild(mb.gameObject, Title(path.Substring(0, Math.Max(dot, 0))) + i).AddComponent<AudioSource>());
+                    else if (f?.GetValue(part) is List<UnityEngine.Audio.AudioMixerSnapshot> snapshots && snapshots.Count == 0)
+                        for (int i = 0; i < width; i++) snapshots.Add(new UnityEngine.Audio.AudioMixerSnapshot(Mixer, Title(field) + i));
                 }
                 foreach (var (owner, field, min, max) in SceneContent.Sliders)
                 {
@@ -753,7 +761,7 @@ namespace Host
                     return;
                 }
                 // A list of UI elements (a tab order, say) holds the owner's own fields of that type, in order.
-                if (IsProgram(et) || typeof(ScriptableObject).IsAssignableFrom(et) || et == typeof(GameObject)) return;
+                if (IsProgram(et) || !typeof(Component).IsAssignableFrom(et)) return;
                 var items = new List<Object>();
                 foreach (var other in SerializedFields(obj.GetType()))
                     if (other.FieldType == et && other.GetValue(obj) is Object o && o != null) items.Add(o);

@@ -137,6 +137,7 @@ namespace Host
             ("UI.OptionsWindowManager", "trafficVoiceQualityGroup.voiceQualityDropdown.onValueChanged", "OnTrafficQualityChanged"),
             ("UI.ProductItem", "selectionToggle.onValueChanged", "OnProductSelected"),
             ("UI.RoadmapItem", "selectionToggle.onValueChanged", "OnProductSelected"),
+            ("UI.CommunicationAction", "button.onClick", "OnButtonPress"),
         };
 
         // "...Button" methods that the scene's buttons of other names call: the fly buttons start the flight, and they are
@@ -161,6 +162,13 @@ namespace Host
             ("UI.MicrophoneTest", "startTestButton", "StartTest", null),
             ("UI.MicrophoneTest", "concludeTestButton", "ConcludeTest", null),
             ("Tutorial.TutorialPanel", "startTutorialButton", "OnStartInteractiveTutorial", "0"),
+        };
+
+        // Toggles of the scene that call a method of their owner with their state: (owner type, toggle made under the owner, method).
+        // The ATC window's keyboard button shows and hides the typed-request keyboard.
+        public static readonly (string owner, string toggle, string method)[] Toggles =
+        {
+            ("UI.MoveableKeyboardController", "keyboardButton", "OnSetKeyboardState"),
         };
 
         // Slider ranges the scene sets: (owner type, slider field, min, max).
@@ -207,11 +215,12 @@ namespace Host
         };
 
         // FrequencyManager.controllerAIs: a controller prefab per frequency (AWOS shares ATIS's), each with the listener assets it
-        // answers by, besides the common ones every talking controller holds.
+        // answers by, besides the common ones every talking controller holds (the wind check reads the controller's airport, so only
+        // the airport's ground and tower hold it).
         public static readonly string[] CommonListeners =
         {
             "RadioCheckRequestListener", "AircraftPirepListener", "ExtrasRequestListener", "SystemListener", "AcknowledgmentListener",
-            "SimilarCallsignListener", "WindCheckRequestListener",
+            "SimilarCallsignListener",
         };
         static readonly string[] Radar =
         {
@@ -235,14 +244,14 @@ namespace Host
             ("Ground", true, new[] { "GroundPushbackRequestHandlerListener", "GroundTaxiDepartureRequestsListener", "GroundRunwayCrossingClerance",
                 "GroundTaxiSituationHandler", "GroundToTowerHandoff", "GroundTaxiArrivalRequestsListener", "FlightChangeRequestListener",
                 "VFR_StartupRequestListener", "VFR_TaxiRequestListener", "VFR_ArrivalTaxiRequestListener", "VFR_IntersectionDepartureRequestListener",
-                "VFR_GroundToTowerHandoff", "VFR_GroundFlightFollowingListener" }),
+                "VFR_GroundToTowerHandoff", "VFR_GroundFlightFollowingListener", "WindCheckRequestListener" }),
             ("Tower", true, new[] { "TowerDepartureRequestHandlerListener", "TowerTakeoffHandler", "TowerArrivalRequestListener", "TowerLandingHandlerListener",
                 "HoldForReleaseHandlerListener", "IfrVfrTrafficAdvisoryListener", "VFR_DepartureRequestListener", "VFR_IntersectionDepartureRequestListener",
                 "VFR_FrequencyChangeHandlerListener", "VFR_RequestJoinRequestListener", "VFR_ReportJoinVrpListener", "VFR_ReportOverheadRequestListener",
                 "VFR_ReportDeadsideRequestListener", "VFR_ReportCircuitIntentionsHandlerListener", "VFR_ChangeCircuitIntentionHandlerListener",
                 "VFR_CircuitDirectionChangeRequestListener", "VFR_CircuitHoldListener", "VFR_ReportFinalRequestListener", "VFR_TowerLandingHandlerListener",
                 "VFR_GoAroundRequestListener", "VFR_RunwayChangeRequestListener", "VFR_ReportTrafficInSightListener", "VFR_RequestTransitListener",
-                "VFR_ReportTransitVrpListener", "VFR_TrafficInformationListener" }),
+                "VFR_ReportTransitVrpListener", "VFR_TrafficInformationListener", "WindCheckRequestListener" }),
             ("Approach", true, Radar),
             ("Departure", true, Radar),
             ("ApproachDeparture", true, Radar),
@@ -254,9 +263,10 @@ namespace Host
             ("UNICOM", false, new[] { "VFR_SelfAnnounceListener" }),
         };
 
-        // Placeholders for the scene's media that nothing here can play or show: (owner type, field or path, count of blank clips or of
-        // audio sources, or width and height of a blank texture). The static noise clips (by the intensity index 0-5), the background
-        // chatter sources (by the controller's chatter index 0-3) and engine sources, and the accent map (every place index 0).
+        // Placeholders for the scene's media that nothing here can play or show: (owner type, field or path, count of blank clips, audio
+        // sources or mixer snapshots, or width and height of a blank texture). The static noise clips (by the intensity index 0-5), the
+        // background chatter sources (by the controller's chatter index 0-3) and engine sources, the accent map (every place index 0),
+        // and the radio's mixer snapshots (by a controller's or aircraft's snapshot index 0-4).
         public static readonly (string owner, string field, int width, int height)[] BlankMedia =
         {
             ("SpeechEngine.SpeechGenerator", "staticClips", 6, 0),
@@ -265,6 +275,7 @@ namespace Host
             ("SpeechEngine.SpeechGenerator", "turboPropBucket.sfxSources", 1, 0),
             ("SpeechEngine.SpeechGenerator", "jetBucket.sfxSources", 1, 0),
             ("AccentLookup", "accentMap", 360, 180),
+            ("ATC.AudioManager", "standardSnapshots", 5, 0),
         };
 
         // The input actions asset the PlayerInput of InputManager uses; each action calls InputManager.On<Action>.
