@@ -46,7 +46,7 @@ namespace Host
             "UI.MainInterface", "InputSystemHandler", "ObjectLoader", "FrequencyManagement.FrequencyManager", "DynamicAirportManager",
             "FisRangeManager", "SpeechEngine.SpeechGenerator", "ATC.AudioManager", "ATC.ChimeTrigger",
             "Speech.SpeechStateHandler", "ControllerVoices.ControllerCharacterManager", "MetarDownloader", "RunwayBacktrackGenerator", "VectorPathGenerator", "AccentLookup", "Tutorial.TutorialPanel", "UI.DonutSpawner",
-            "EasterEggs.SnowController", "Debugging.FpsDisplay",
+            "EasterEggs.SnowController", "Debugging.FpsDisplay", "TaxiMap.TaxiMapCameraController",
         };
 
         // Program components each owner has its own of (a validator or typewriter per panel); other program components are one in
@@ -162,6 +162,8 @@ namespace Host
             ("UI.MicrophoneTest", "startTestButton", "StartTest", null),
             ("UI.MicrophoneTest", "concludeTestButton", "ConcludeTest", null),
             ("Tutorial.TutorialPanel", "startTutorialButton", "OnStartInteractiveTutorial", "0"),
+            ("UI.TaxiMap.TaxiMapPanel", "taxiMapButton", "TogglePanelState", null),
+            ("UI.AirportRadioListPanel", "radioListButton", "TogglePanelState", null),
         };
 
         // Toggles of the scene that call a method of their owner with their state: (owner type, toggle made under the owner, method).
