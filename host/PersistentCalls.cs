@@ -1,4 +1,5 @@
-// The scene's persistent event wiring (what Unity serializes as a UnityEvent's persistent calls and a PlayerInput's action events).
+// The scene's persistent event wiring (what Unity serializes as a UnityEvent's persistent calls and a PlayerInput's action events, and
+// what the scene's listener scripts hear of event assets).
 // It sits first on a root or prefab root, so its Awake wires the events of that hierarchy (and of every clone of it) before the
 // other scripts there wake.
 using System;
@@ -86,16 +87,18 @@ namespace Host
             }
         }
 
-        // The event named member (field or property) of source gets a listener calling target.method; the method takes the event's
-        // arguments, or the one fixed argument, or none.
+        // The event named member (a UnityEvent field or property, or an event asset's C# event, as a listener script of the scene would
+        // hear it) of source gets a listener calling target.method; the method takes the event's arguments, or the one fixed argument,
+        // or none.
         public static void Bind(UnityEngine.Object source, string member, UnityEngine.Object target, string method, string argument)
         {
             if (source == null || target == null) throw new ArgumentException("source or target missing");
             object ev = source.GetType().GetField(member, Members)?.GetValue(source) ?? source.GetType().GetProperty(member, Members)?.GetValue(source);
-            if (!(ev is UnityEventBase)) throw new ArgumentException("no UnityEvent named " + member);
-            var add = ev.GetType().GetMethod("AddListener");
-            var actionType = add.GetParameters()[0].ParameterType;
-            var eventArgs = actionType.IsGenericType ? actionType.GetGenericArguments() : Type.EmptyTypes;
+            var csEvent = ev is UnityEventBase ? null : source.GetType().GetEvent(member, Members);
+            if (!(ev is UnityEventBase) && csEvent == null) throw new ArgumentException("no event named " + member);
+            var add = ev?.GetType().GetMethod("AddListener");
+            var actionType = csEvent?.EventHandlerType ?? add.GetParameters()[0].ParameterType;
+            var eventArgs = Array.ConvertAll(actionType.GetMethod("Invoke").GetParameters(), p => p.ParameterType);
 
             MethodInfo exact = null, none = null, one = null;
             foreach (var mi in target.GetType().GetMethods(Members))
@@ -125,7 +128,8 @@ namespace Host
                 relay.args = args;
                 d = Delegate.CreateDelegate(actionType, relay, "Invoke");
             }
-            add.Invoke(ev, new object[] { d });
+            if (csEvent != null) csEvent.AddEventHandler(source, d);
+            else add.Invoke(ev, new object[] { d });
         }
 
         static object Convert(string value, Type type)

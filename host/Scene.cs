@@ -201,6 +201,13 @@ namespace Host
                 Drain();
                 foreach (var (mb, c) in m_EventOwners) OwnerEvents(mb, c);
                 FinishAssets();
+                // calls from or to an asset name the loaded asset
+                foreach (var calls in m_ItemPrefabs.Values.Concat(m_Prefabs).Append(prefab).Select(p => p.GetComponent<PersistentCalls>()))
+                    foreach (var call in calls.calls)
+                    {
+                        if (call.source is ScriptableObject s && m_Finals.TryGetValue(s, out var loaded)) call.source = loaded;
+                        if (call.target is ScriptableObject t && m_Finals.TryGetValue(t, out loaded)) call.target = loaded;
+                    }
                 roots.AddRange(m_SceneRoots);
 
                 Say($"scene: roots {string.Join(", ", roots.Select(r => r.name))}; prefab {prefab.name} with {main.Components.Count} components; "
@@ -654,6 +661,14 @@ namespace Host
                     if (owner != type) continue;
                     var b = NewChild(mb.gameObject, button, true).AddComponent<Button>();
                     c.Calls.calls.Add(new PersistentCalls.Call { source = b, member = "onClick", target = mb, method = method, argument = argument });
+                }
+                foreach (var (owner, field, value, ev, report) in SceneContent.SettingToggles)
+                {
+                    var toolbar = owner == type && FindType("ToolbarServer") is Type tt ? c.Find(tt) : null;
+                    if (toolbar == null || !(Walk(mb, field) is Toggle toggle) || toggle == null) continue;
+                    c.Calls.calls.Add(new PersistentCalls.Call { source = toggle, member = "onValueChanged", target = Asset(FindType("BoolValue"), value), method = "SetValue" });
+                    c.Calls.calls.Add(new PersistentCalls.Call { source = toggle, member = "onValueChanged", target = toolbar, method = report });
+                    c.Calls.calls.Add(new PersistentCalls.Call { source = Asset(FindType("BoolEvent"), ev), member = "OnEvent", target = toggle, method = "set_isOn" });
                 }
                 foreach (var (owner, toggle, method) in SceneContent.Toggles)
                 {

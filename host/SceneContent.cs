@@ -173,6 +173,14 @@ namespace Host
             ("UI.MoveableKeyboardController", "keyboardButton", "OnSetKeyboardState"),
         };
 
+        // Toggles of the ATC screen that hold a setting the toolbar shares: (owner type, toggle field, the value asset the toggle sets, the
+        // ToolbarServer event asset through which the toolbar sets the toggle, the ToolbarServer method that tells the toolbar of a change).
+        public static readonly (string owner, string toggle, string value, string @event, string report)[] SettingToggles =
+        {
+            ("UI.MainInterface", "autoTuneToggle", "AutoTuneRadio", "onSetAutoTuneRadioToggle", "SendAutoTune"),
+            ("UI.MainInterface", "autoRespondToggle", "AutoRespond", "onSetAutoRespondToggle", "SendAutoRespond"),
+        };
+
         // Slider ranges the scene sets: (owner type, slider field, min, max).
         public static readonly (string owner, string slider, float min, float max)[] Sliders =
         {
