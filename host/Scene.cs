@@ -372,11 +372,13 @@ namespace Host
                 m_ItemPrefabs[key] = prefab;
                 var c = new Container { Name = prefab.name, Root = prefab, Calls = prefab.GetComponent<PersistentCalls>() };
                 var types = component != null ? new List<Type> { component } : new List<Type>(CodeScan.TakenFromClone(field));
-                // scripts that refer to the made component (and that the scene does not hold) sit beside it on the prefab
+                // scripts that refer to the made component (and that the scene does not hold) sit beside it on the prefab; the developer's
+                // debug testers that refer to it (Debug..., the Debugging namespace) are tools of a test scene, never parts of the prefab
                 if (component != null && IsProgram(component))
                     foreach (var t in Scene.ProgramTypes)
                         if (typeof(MonoBehaviour).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters && t != component
                             && !CodeScan.FoundTypes.Contains(t) && !CodeScan.IsMadeByCode(t) && !IsSeed(t) && !t.IsAssignableFrom(field.DeclaringType)
+                            && !t.Name.StartsWith("Debug") && t.Namespace != "Debugging"
                             && SerializedFields(t).Any(x => x.FieldType == component)) types.Add(t);
                 foreach (var t in types)
                 {
