@@ -208,9 +208,13 @@ namespace Host
                     if (holder != null && item != null && Walk(holder, list) is IList items) items.Add(item.gameObject);
                 }
                 FinishAssets();
-                // a button that raises an event asset raises the loaded asset
-                foreach (var call in main.Calls.calls)
-                    if (call.target is ScriptableObject so && m_Finals.TryGetValue(so, out var loaded)) call.target = loaded;
+                // calls from or to an asset name the loaded asset
+                foreach (var calls in m_ItemPrefabs.Values.Concat(m_Prefabs).Append(prefab).Select(p => p.GetComponent<PersistentCalls>()))
+                    foreach (var call in calls.calls)
+                    {
+                        if (call.source is ScriptableObject s && m_Finals.TryGetValue(s, out var loaded)) call.source = loaded;
+                        if (call.target is ScriptableObject t && m_Finals.TryGetValue(t, out loaded)) call.target = loaded;
+                    }
                 roots.AddRange(m_SceneRoots);
 
                 Say($"scene: roots {string.Join(", ", roots.Select(r => r.name))}; prefab {prefab.name} with {main.Components.Count} components; "
@@ -375,11 +379,13 @@ namespace Host
                 m_ItemPrefabs[key] = prefab;
                 var c = new Container { Name = prefab.name, Root = prefab, Calls = prefab.GetComponent<PersistentCalls>() };
                 var types = component != null ? new List<Type> { component } : new List<Type>(CodeScan.TakenFromClone(field));
-                // scripts that refer to the made component (and that the scene does not hold) sit beside it on the prefab
+                // scripts that refer to the made component (and that the scene does not hold) sit beside it on the prefab; the developer's
+                // debug testers that refer to it (Debug..., the Debugging namespace) are tools of a test scene, never parts of the prefab
                 if (component != null && IsProgram(component))
                     foreach (var t in Scene.ProgramTypes)
                         if (typeof(MonoBehaviour).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters && t != component
                             && !CodeScan.FoundTypes.Contains(t) && !CodeScan.IsMadeByCode(t) && !IsSeed(t) && !t.IsAssignableFrom(field.DeclaringType)
+                            && !t.Name.StartsWith("Debug") && t.Namespace != "Debugging"
                             && SerializedFields(t).Any(x => x.FieldType == component)) types.Add(t);
                 foreach (var t in types)
                 {
@@ -667,6 +673,20 @@ namespace Host
                     var b = NewChild(mb.gameObject, button, true).AddComponent<Button>();
                     c.Calls.calls.Add(new PersistentCalls.Call { source = b, member = "onClick", target = mb, method = method, argument = argument });
                 }
+                foreach (var (owner, field, value, ev, report) in SceneContent.SettingToggles)
+                {
+                    var toolbar = owner == type && FindType("ToolbarServer") is Type tt ? c.Find(tt) : null;
+                    if (toolbar == null || !(Walk(mb, field) is Toggle toggle) || toggle == null) continue;
+                    c.Calls.calls.Add(new PersistentCalls.Call { source = toggle, member = "onValueChanged", target = Asset(FindType("BoolValue"), value), method = "SetValue" });
+                    c.Calls.calls.Add(new PersistentCalls.Call { source = toggle, member = "onValueChanged", target = toolbar, method = report });
+                    c.Calls.calls.Add(new PersistentCalls.Call { source = Asset(FindType("BoolEvent"), ev), member = "OnEvent", target = toggle, method = "set_isOn" });
+                }
+                foreach (var (owner, toggle, method) in SceneContent.Toggles)
+                {
+                    if (owner != type) continue;
+                    var t = NewChild(mb.gameObject, toggle, true).AddComponent<Toggle>();
+                    c.Calls.calls.Add(new PersistentCalls.Call { source = t, member = "onValueChanged", target = mb, method = method });
+                }
                 foreach (var (owner, field, from, fromField) in SceneContent.SharedFields)
                 {
                     var other = owner == type && FindType(from) is Type ft ? c.Find(ft) : null;
@@ -700,6 +720,8 @@ namespace Host
                         for (int i = 0; i < width; i++) sprites.Add(Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero));
                     else if (f?.GetValue(part) is List<AudioSource> sources && sources.Count == 0)
                         for (int i = 0; i < width; i++) sources.Add(NewChild(mb.gameObject, Title(path.Substring(0, Math.Max(dot, 0))) + i).AddComponent<AudioSource>());
+                    else if (f?.GetValue(part) is List<UnityEngine.Audio.AudioMixerSnapshot> snapshots && snapshots.Count == 0)
+                        for (int i = 0; i < width; i++) snapshots.Add(new UnityEngine.Audio.AudioMixerSnapshot(Mixer, Title(field) + i));
                 }
                 foreach (var (owner, field, min, max) in SceneContent.Sliders)
                 {
@@ -767,7 +789,7 @@ namespace Host
                     return;
                 }
                 // A list of UI elements (a tab order, say) holds the owner's own fields of that type, in order.
-                if (IsProgram(et) || typeof(ScriptableObject).IsAssignableFrom(et) || et == typeof(GameObject)) return;
+                if (IsProgram(et) || !typeof(Component).IsAssignableFrom(et)) return;
                 var items = new List<Object>();
                 foreach (var other in SerializedFields(obj.GetType()))
                     if (other.FieldType == et && other.GetValue(obj) is Object o && o != null) items.Add(o);
