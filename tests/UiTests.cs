@@ -13,6 +13,13 @@ public class UiTests
 
     static T Get<T>(object o, string field) => (T)Wire.Get(o, field);
 
+    // What picking an item of a dropdown does: it shows the item and raises onValueChanged.
+    static void Choose(CustomDropdown dropdown, int item)
+    {
+        dropdown.SetDropdownIndex(item);
+        dropdown.onValueChanged.Invoke(item);
+    }
+
     /// <summary>The loaded scene; with <c>services</c>, the account service stand-in on a free loopback port, where the program's settings point.</summary>
     sealed class Ui : IDisposable
     {
@@ -342,14 +349,14 @@ public class UiTests
             O<UnityEngine.UI.Slider>("voiceVolumeSlider").value = 40;
             O<UnityEngine.UI.Slider>("enrouteDensitySlider").value = 4.6f;
             Assert.Equal("5", O<TMPro.TextMeshProUGUI>("trafficEnrouteDensityValue").text);
-            O<CustomDropdown>("targetFpsDropdown").ChangeDropdownInfo(6);
-            O<CustomDropdown>("vfrFallbackRegionDropdown").ChangeDropdownInfo(2);
-            Get<CustomDropdown>(Wire.Get(options, "controllerVoiceQualityGroup"), "voiceQualityDropdown").ChangeDropdownInfo(2);
-            O<CustomDropdown>("autoRespondDropdown").ChangeDropdownInfo(0);
+            Choose(O<CustomDropdown>("targetFpsDropdown"), 6);
+            Choose(O<CustomDropdown>("vfrFallbackRegionDropdown"), 2);
+            Choose(Get<CustomDropdown>(Wire.Get(options, "controllerVoiceQualityGroup"), "voiceQualityDropdown"), 2);
+            Choose(O<CustomDropdown>("autoRespondDropdown"), 0);
             ui.Click("streamerModeSwitch");
             ui.Click("shareDataAnalyticsSwitch");
             ui.Click("dynamicCopilotVoiceSwitch");
-            O<CustomDropdown>("dynamicCopilotGenderDropdown").ChangeDropdownInfo(1);
+            Choose(O<CustomDropdown>("dynamicCopilotGenderDropdown"), 1);
             ui.Click("activeTrafficSwitch");
             Assert.True(O<GameObject>("inactiveTrafficCover").activeSelf);
             ui.Click("closeOptionsButton");

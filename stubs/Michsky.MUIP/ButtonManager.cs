@@ -36,18 +36,6 @@ namespace Michsky.MUIP
             if (buttonVar != null) buttonVar.interactable = value;
         }
 
-        public void SetText(string text)
-        {
-            buttonText = text;
-            UpdateUI();
-        }
-
-        public void SetIcon(Sprite icon)
-        {
-            buttonIcon = icon;
-            UpdateUI();
-        }
-
         /// <summary>Shows buttonText, buttonIcon and isInteractable on the button.</summary>
         public void UpdateUI()
         {

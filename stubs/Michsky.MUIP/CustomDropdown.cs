@@ -15,7 +15,6 @@ namespace Michsky.MUIP
         {
             public string itemName = "Dropdown Item";
             public Sprite itemIcon;
-            public UnityEvent OnItemSelection = new UnityEvent();
         }
 
         [Serializable]
@@ -50,16 +49,6 @@ namespace Michsky.MUIP
         {
             selectedItemIndex = itemIndex;
             ShowSelected();
-        }
-
-        /// <summary>What choosing an item does: selects it, then raises its OnItemSelection and onValueChanged.</summary>
-        public void ChangeDropdownInfo(int itemIndex)
-        {
-            if (itemIndex < 0 || itemIndex >= items.Count) return;
-            selectedItemIndex = itemIndex;
-            ShowSelected();
-            items[itemIndex].OnItemSelection.Invoke();
-            onValueChanged.Invoke(itemIndex);
         }
 
         private void ShowSelected()

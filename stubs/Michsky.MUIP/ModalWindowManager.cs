@@ -84,12 +84,6 @@ namespace Michsky.MUIP
             gameObject.SetActive(false);
         }
 
-        public void AnimateWindow()
-        {
-            if (isOn) Close();
-            else Open();
-        }
-
         /// <summary>What the confirm button does: raises onConfirm, then closes when closeOnConfirm.</summary>
         public void Confirm()
         {

@@ -13,8 +13,6 @@ namespace Michsky.MUIP
         {
             public string windowName = "My Window";
             public GameObject windowObject;
-            public GameObject buttonObject;
-            public GameObject firstSelected;
         }
 
         [Serializable]
@@ -57,11 +55,6 @@ namespace Michsky.MUIP
         public void NextWindow()
         {
             if (currentWindowIndex < windows.Count - 1) OpenWindowByIndex(currentWindowIndex + 1);
-        }
-
-        public void PrevWindow()
-        {
-            if (currentWindowIndex > 0) OpenWindowByIndex(currentWindowIndex - 1);
         }
     }
 }

@@ -10,21 +10,9 @@ namespace Mono.Data.Sqlite
         private SqliteConnection connection;
         private SqliteTransaction transaction;
 
-        public SqliteCommand() { }
-
-        public SqliteCommand(string commandText)
-        {
-            CommandText = commandText;
-        }
-
         public SqliteCommand(SqliteConnection connection)
         {
             Connection = connection;
-        }
-
-        public SqliteCommand(string commandText, SqliteConnection connection) : this(connection)
-        {
-            CommandText = commandText;
         }
 
         public override string CommandText
@@ -85,8 +73,6 @@ namespace Mono.Data.Sqlite
             set => Transaction = (SqliteTransaction)value;
         }
 
-        public new Microsoft.Data.Sqlite.SqliteParameterCollection Parameters => Inner.Parameters;
-
         protected override DbParameterCollection DbParameterCollection => Inner.Parameters;
 
         public new SqliteParameter CreateParameter()
@@ -112,11 +98,6 @@ namespace Mono.Data.Sqlite
         public override object ExecuteScalar()
         {
             return SqliteException.Run(() => Inner.ExecuteScalar());
-        }
-
-        public new SqliteDataReader ExecuteReader()
-        {
-            return ExecuteReader(CommandBehavior.Default);
         }
 
         public new SqliteDataReader ExecuteReader(CommandBehavior behavior)

@@ -2,7 +2,6 @@
 using System;
 using System.Data;
 using System.Data.Common;
-using System.Text;
 
 namespace Mono.Data.Sqlite
 {
@@ -14,8 +13,6 @@ namespace Mono.Data.Sqlite
         /// <summary>The key given by SetPassword or the connection string's Password; kept, not applied.</summary>
         public string Password { get; private set; }
 
-        public SqliteConnection() { }
-
         public SqliteConnection(string connectionString)
         {
             ConnectionString = connectionString;
@@ -24,11 +21,6 @@ namespace Mono.Data.Sqlite
         public void SetPassword(string password)
         {
             Password = password;
-        }
-
-        public void SetPassword(byte[] password)
-        {
-            Password = password == null ? null : Encoding.UTF8.GetString(password);
         }
 
         public override string ConnectionString
@@ -110,11 +102,6 @@ namespace Mono.Data.Sqlite
         protected override DbCommand CreateDbCommand()
         {
             return CreateCommand();
-        }
-
-        public new SqliteTransaction BeginTransaction()
-        {
-            return (SqliteTransaction)BeginDbTransaction(IsolationLevel.Unspecified);
         }
 
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)

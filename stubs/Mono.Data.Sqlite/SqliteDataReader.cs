@@ -1,7 +1,6 @@
 // Stand-in for Mono.Data.Sqlite.SqliteDataReader: hands on to Microsoft.Data.Sqlite's reader.
 using System;
 using System.Collections;
-using System.Data;
 using System.Data.Common;
 
 namespace Mono.Data.Sqlite
@@ -48,7 +47,6 @@ namespace Mono.Data.Sqlite
         public override object GetValue(int ordinal) => inner.GetValue(ordinal);
         public override int GetValues(object[] values) => inner.GetValues(values);
         public override bool IsDBNull(int ordinal) => inner.IsDBNull(ordinal);
-        public override DataTable GetSchemaTable() => inner.GetSchemaTable();
         public override IEnumerator GetEnumerator() => new DbEnumerator(this);
 
         protected override void Dispose(bool disposing)

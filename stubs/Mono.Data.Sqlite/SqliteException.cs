@@ -8,15 +8,11 @@ namespace Mono.Data.Sqlite
     {
         public int ResultCode { get; }
 
-        public SqliteException(string message) : base(message) { }
-
         public SqliteException(int resultCode, string message, Exception inner) : base(message, inner)
         {
             ResultCode = resultCode;
             HResult = resultCode;
         }
-
-        public override int ErrorCode => ResultCode;
 
         internal static void Run(Action action)
         {

@@ -15,7 +15,6 @@ namespace Mono.Data.Sqlite
             Inner = inner;
         }
 
-        public new SqliteConnection Connection => connection;
         protected override DbConnection DbConnection => connection;
         public override IsolationLevel IsolationLevel => Inner.IsolationLevel;
 

@@ -60,9 +60,6 @@ namespace NativeWebSocket
         public WebSocket(string url, Dictionary<string, string> headers = null)
             : this(url, new List<string>(), headers) { }
 
-        public WebSocket(string url, string subprotocol, Dictionary<string, string> headers = null)
-            : this(url, new List<string> { subprotocol }, headers) { }
-
         public WebSocket(string url, List<string> subprotocols, Dictionary<string, string> headers = null)
         {
             uri = new Uri(url);
@@ -127,19 +124,6 @@ namespace NativeWebSocket
                     socket.Dispose();
                 }
             }
-        }
-
-        public void CancelConnection()
-        {
-            if (State == WebSocketState.Open)
-                _ = Close();
-            else
-                cancellation?.Cancel();
-        }
-
-        public Task Send(byte[] bytes)
-        {
-            return SendMessage(WebSocketMessageType.Binary, bytes);
         }
 
         public Task SendText(string message)

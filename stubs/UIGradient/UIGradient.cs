@@ -3,8 +3,6 @@ using UnityEngine;
 
 public class UIGradient : MonoBehaviour
 {
-    public Gradient EffectGradient = new Gradient();
-
     [SerializeField] [Range(-1f, 1f)] private float offset;
 
     /// <summary>Where the gradient sits across the graphic, from -1 to 1.</summary>
