@@ -753,7 +753,8 @@ public class UiTests
         using var ui = new Ui();
         float start = Time.time;
         var spawner = ui.Part("UI.DonutSpawner");
-        Sprite Picture() => Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), Vector2.zero);
+        // blank sprite assets, as the scene's art is here
+        Sprite Picture() => (Sprite)Activator.CreateInstance(typeof(Sprite), true);
         var bites = new List<Sprite> { Picture(), Picture(), Picture() };
         Get<EasterEggs.DonutDataAsset>(spawner, "donutDataAsset").DonutDataEntires.Add(new EasterEggs.DonutDataAsset.DonutData { donutSprites = bites });
         var chomp = Get<AudioSource>(spawner, "audioSource");

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.EventSystems.EventSystem: the current selection, raycasts over the UI, and the pointer-over test.
+// Stand-in for UnityEngine.EventSystems.EventSystem: the current selection and the input modules it updates.
 using System;
 using System.Collections.Generic;
 
@@ -7,10 +7,6 @@ namespace UnityEngine.EventSystems
     public class EventSystem : UIBehaviour
     {
         private static readonly List<EventSystem> m_EventSystems = new List<EventSystem>();
-
-        [SerializeField] private GameObject m_FirstSelected;
-        [SerializeField] private bool m_sendNavigationEvents = true;
-        [SerializeField] private int m_DragThreshold = 10;
 
         [NonSerialized] private GameObject m_CurrentSelected;
         [NonSerialized] private bool m_SelectionGuard;
@@ -58,13 +54,8 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        public bool sendNavigationEvents { get => m_sendNavigationEvents; set => m_sendNavigationEvents = value; }
-        public int pixelDragThreshold { get => m_DragThreshold; set => m_DragThreshold = value; }
-        public BaseInputModule currentInputModule => m_CurrentInputModule;
-        public GameObject firstSelectedGameObject { get => m_FirstSelected; set => m_FirstSelected = value; }
         public GameObject currentSelectedGameObject => m_CurrentSelected;
         public bool alreadySelecting => m_SelectionGuard;
-        public bool isFocused => true;
 
         public void UpdateModules()
         {
@@ -103,49 +94,6 @@ namespace UnityEngine.EventSystems
         }
 
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, baseEventDataCache);
-
-        private static int RaycastComparer(RaycastResult lhs, RaycastResult rhs)
-        {
-            if (lhs.module != rhs.module)
-            {
-                if (lhs.module.sortOrderPriority != rhs.module.sortOrderPriority)
-                    return rhs.module.sortOrderPriority.CompareTo(lhs.module.sortOrderPriority);
-                if (lhs.module.renderOrderPriority != rhs.module.renderOrderPriority)
-                    return rhs.module.renderOrderPriority.CompareTo(lhs.module.renderOrderPriority);
-            }
-            if (lhs.sortingLayer != rhs.sortingLayer) return rhs.sortingLayer.CompareTo(lhs.sortingLayer);
-            if (lhs.sortingOrder != rhs.sortingOrder) return rhs.sortingOrder.CompareTo(lhs.sortingOrder);
-            if (lhs.depth != rhs.depth && lhs.module != null && rhs.module != null && lhs.module.rootRaycaster == rhs.module.rootRaycaster)
-                return rhs.depth.CompareTo(lhs.depth);
-            if (lhs.distance != rhs.distance) return lhs.distance.CompareTo(rhs.distance);
-            return lhs.index.CompareTo(rhs.index);
-        }
-
-        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
-        {
-            raycastResults.Clear();
-            foreach (BaseRaycaster module in RaycasterManager.GetRaycasters())
-            {
-                if (module == null || !module.IsActive()) continue;
-                module.Raycast(eventData, raycastResults);
-            }
-            raycastResults.Sort(RaycastComparer);
-        }
-
-        /// <summary>
-        /// True when the pointer is over a raycast target of the UI. The input module answers when there is one;
-        /// otherwise the UI is raycast at the last pointer position the system was given.
-        /// </summary>
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
-
-        public bool IsPointerOverGameObject(int pointerId)
-        {
-            if (m_CurrentInputModule != null) return m_CurrentInputModule.IsPointerOverGameObject(pointerId);
-            var data = new PointerEventData(this) { pointerId = pointerId, position = BaseInput.current.mousePosition };
-            var results = new List<RaycastResult>();
-            RaycastAll(data, results);
-            return results.Count > 0;
-        }
 
         protected override void OnEnable()
         {

@@ -5,9 +5,6 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
 
-    [System.Flags]
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
-
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
@@ -24,16 +21,7 @@ namespace UnityEngine
         public RenderMode renderMode { get => m_RenderMode; set { m_RenderMode = value; FitToScreen(); } }
         public Camera worldCamera { get; set; }
         public float planeDistance { get; set; } = 100f;
-        public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public int targetDisplay { get; set; }
-        public bool pixelPerfect { get; set; }
-        public bool overridePixelPerfect { get; set; }
-        public float normalizedSortingGridSize { get; set; } = 0.1f;
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
-        public bool vertexColorAlwaysGammaSpace { get; set; }
 
         public float scaleFactor
         {
@@ -111,8 +99,6 @@ namespace UnityEngine
             }
         }
 
-        public int cachedSortingLayerValue => sortingLayerID;
-
         public Rect pixelRect
         {
             get
@@ -121,8 +107,6 @@ namespace UnityEngine
                 return new Rect(0, 0, Screen.width, Screen.height);
             }
         }
-
-        public Rect renderingDisplaySize => new Rect(0, 0, Screen.width, Screen.height);
 
         /// <summary>Runs the pending layout and graphic rebuilds, as Unity does before drawing.</summary>
         public static void ForceUpdateCanvases()
@@ -139,13 +123,9 @@ namespace UnityEngine
             if (s_DefaultMaterial == null) s_DefaultMaterial = new Material(Shader.Find("UI/Default")) { name = "Default UI Material" };
             return s_DefaultMaterial;
         }
-
-        public static Material GetETC1SupportedCanvasMaterial() => GetDefaultCanvasMaterial();
     }
 
-    public interface ICanvasRaycastFilter { bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera); }
-
-    public sealed class CanvasGroup : Behaviour, ICanvasRaycastFilter
+    public sealed class CanvasGroup : Behaviour
     {
         private float m_Alpha = 1f;
         private bool m_Interactable = true;
@@ -156,8 +136,6 @@ namespace UnityEngine
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         public bool blocksRaycasts { get => m_BlocksRaycasts; set => m_BlocksRaycasts = value; }
         public bool ignoreParentGroups { get => m_IgnoreParentGroups; set => m_IgnoreParentGroups = value; }
-
-        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => blocksRaycasts;
 
         /// <summary>Walks the groups above <paramref name="t"/> as Unity does: the nearest enabled groups, until one ignores its parents.</summary>
         internal static IEnumerable<CanvasGroup> GroupsAbove(Transform t)
@@ -182,20 +160,6 @@ namespace UnityEngine
                 if (!g.interactable) return false;
             return true;
         }
-
-        internal static bool BlocksRaycastsAt(Transform t)
-        {
-            foreach (var g in GroupsAbove(t))
-                if (!g.blocksRaycasts) return false;
-            return true;
-        }
-
-        internal static float InheritedAlpha(Transform t)
-        {
-            float a = 1f;
-            foreach (var g in GroupsAbove(t)) a *= g.alpha;
-            return a;
-        }
     }
 
     public sealed class CanvasRenderer : Component
@@ -205,18 +169,8 @@ namespace UnityEngine
         private readonly List<Material> m_Materials = new List<Material>();
         private Texture m_Texture;
         private Texture m_AlphaTexture;
-        private Material m_PopMaterial;
-        private Rect m_ClipRect;
-        private bool m_ClipEnabled;
 
         public bool cull { get; set; }
-        public bool cullTransparentMesh { get; set; }
-        public bool hasMoved { get; internal set; }
-        public bool hasRectClipping => m_ClipEnabled;
-        public bool hasPopInstruction { get; set; }
-        public int absoluteDepth { get; internal set; } = -1;
-        public int relativeDepth { get; internal set; } = -1;
-        public Vector2 clippingSoftness { get; set; }
 
         public int materialCount
         {
@@ -228,16 +182,10 @@ namespace UnityEngine
             }
         }
 
-        public int popMaterialCount { get; set; }
-
         public void SetColor(Color color) => m_Color = color;
         public Color GetColor() => m_Color;
-        public void SetAlpha(float alpha) => m_Color.a = alpha;
-        public float GetAlpha() => m_Color.a;
-        public float GetInheritedAlpha() => m_Color.a * CanvasGroup.InheritedAlpha(transform);
 
         public void SetMesh(Mesh mesh) => m_Mesh = mesh;
-        public Mesh GetMesh() => m_Mesh;
 
         public void SetMaterial(Material material, int index)
         {
@@ -245,21 +193,7 @@ namespace UnityEngine
             m_Materials[index] = material;
         }
 
-        public void SetMaterial(Material material, Texture texture)
-        {
-            SetMaterial(material, 0);
-            SetTexture(texture);
-        }
-
-        public Material GetMaterial() => GetMaterial(0);
-        public Material GetMaterial(int index) => index >= 0 && index < m_Materials.Count ? m_Materials[index] : null;
-        public void SetPopMaterial(Material material, int index) => m_PopMaterial = material;
-        public Material GetPopMaterial(int index) => m_PopMaterial;
         public void SetTexture(Texture texture) => m_Texture = texture;
-        public void SetAlphaTexture(Texture texture) => m_AlphaTexture = texture;
-
-        public void EnableRectClipping(Rect rect) { m_ClipRect = rect; m_ClipEnabled = true; }
-        public void DisableRectClipping() => m_ClipEnabled = false;
 
         public void Clear()
         {

@@ -2,16 +2,8 @@
 using System;
 using System.Collections.Generic;
 
-namespace UnityEngine.Rendering
-{
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-}
-
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-
     public sealed class Mesh : Object
     {
         private Vector3[] m_Vertices = Array.Empty<Vector3>();
@@ -24,11 +16,6 @@ namespace UnityEngine
         private Bounds m_Bounds;
 
         public Mesh() { name = ""; }
-
-        public Rendering.IndexFormat indexFormat { get; set; } = Rendering.IndexFormat.UInt16;
-        public bool isReadable => true;
-        public int vertexCount => m_Vertices.Length;
-        public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
 
         public int subMeshCount
         {
@@ -50,23 +37,11 @@ namespace UnityEngine
         public Vector4[] tangents { get => (Vector4[])m_Tangents.Clone(); set => m_Tangents = Checked(value); }
         public Vector2[] uv { get => (Vector2[])m_UV.Clone(); set => m_UV = Checked(value); }
         public Vector2[] uv2 { get => (Vector2[])m_UV2.Clone(); set => m_UV2 = Checked(value); }
-        public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = Checked(value); }
 
         public Color32[] colors32
         {
             get { var a = new Color32[m_Colors.Length]; for (int i = 0; i < a.Length; i++) a[i] = m_Colors[i]; return a; }
             set { if (value == null) { m_Colors = Array.Empty<Color>(); return; } var a = new Color[value.Length]; for (int i = 0; i < a.Length; i++) a[i] = value[i]; m_Colors = Checked(a); }
-        }
-
-        public int[] triangles
-        {
-            get
-            {
-                var all = new List<int>();
-                foreach (var s in m_SubMeshes) all.AddRange(s);
-                return all.ToArray();
-            }
-            set => SetTriangles(value, 0);
         }
 
         private T[] Checked<T>(T[] value)
@@ -94,14 +69,9 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(m_Vertices); }
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
-        public void GetNormals(List<Vector3> result) { result.Clear(); result.AddRange(m_Normals); }
         public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
-        public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
         public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
-        public void GetColors(List<Color> result) { result.Clear(); result.AddRange(m_Colors); }
 
         public void SetUVs(int channel, List<Vector2> uvs)
         {
@@ -117,13 +87,6 @@ namespace UnityEngine
             SetUVs(channel, l);
         }
 
-        public void GetUVs(int channel, List<Vector2> result)
-        {
-            result.Clear();
-            result.AddRange(channel == 0 ? m_UV : channel == 1 ? m_UV2 : Array.Empty<Vector2>());
-        }
-
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
         {
             if (submesh < 0 || submesh >= subMeshCount)
@@ -143,11 +106,6 @@ namespace UnityEngine
         }
 
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles?.ToArray(), submesh, true);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh, true);
-        public int[] GetTriangles(int submesh) => submesh >= 0 && submesh < m_SubMeshes.Count ? (int[])m_SubMeshes[submesh].Clone() : Array.Empty<int>();
-        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
 
         public void RecalculateBounds()
         {
@@ -156,24 +114,5 @@ namespace UnityEngine
             foreach (var v in m_Vertices) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
             m_Bounds = new Bounds((min + max) * 0.5f, max - min);
         }
-
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[m_Vertices.Length];
-            foreach (var tris in m_SubMeshes)
-                for (int i = 0; i + 2 < tris.Length; i += 3)
-                {
-                    Vector3 a = m_Vertices[tris[i]], b = m_Vertices[tris[i + 1]], c = m_Vertices[tris[i + 2]];
-                    Vector3 face = Vector3.Cross(b - a, c - a);
-                    n[tris[i]] += face; n[tris[i + 1]] += face; n[tris[i + 2]] += face;
-                }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            m_Normals = n;
-        }
-
-        public void RecalculateTangents() { }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
     }
 }

@@ -1,7 +1,6 @@
-// Stand-in for TextMeshPro's text components (TMP_Text, TextMeshProUGUI, TextMeshPro) and TMP_TextInfo: text with rich-text parsing, auto-sizing and layout estimated from the font size.
+// Stand-in for TextMeshPro's text components (TMP_Text, TextMeshProUGUI) and TMP_TextInfo: text with rich-text parsing, auto-sizing and layout estimated from the font size.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -118,14 +117,6 @@ namespace TMPro
         public int firstCharacterIndex;
         public int lastCharacterIndex;
         public int characterCount;
-
-        public string GetWord()
-        {
-            var sb = new StringBuilder();
-            var infos = textComponent.textInfo.characterInfo;
-            for (int i = firstCharacterIndex; i < lastCharacterIndex + 1 && i < infos.Length; i++) sb.Append(infos[i].character);
-            return sb.ToString();
-        }
     }
 
     public struct TMP_LinkInfo
@@ -138,9 +129,6 @@ namespace TMPro
         public int linkTextLength;
         internal string linkID;
         internal string linkText;
-
-        public string GetLinkText() => linkText ?? "";
-        public string GetLinkID() => linkID ?? "";
     }
 
     public class TMP_TextInfo
@@ -153,13 +141,11 @@ namespace TMPro
         public int linkCount;
         public int lineCount;
         public int pageCount;
-        public int materialCount;
         public TMP_CharacterInfo[] characterInfo = Array.Empty<TMP_CharacterInfo>();
         public TMP_WordInfo[] wordInfo = Array.Empty<TMP_WordInfo>();
         public TMP_LinkInfo[] linkInfo = Array.Empty<TMP_LinkInfo>();
         public TMP_LineInfo[] lineInfo = Array.Empty<TMP_LineInfo>();
 
-        public TMP_TextInfo() { }
         public TMP_TextInfo(TMP_Text textComponent) { this.textComponent = textComponent; }
 
         public void Clear()
@@ -187,20 +173,10 @@ namespace TMPro
         [SerializeField] protected bool m_parseCtrlCharacters = true;
         [SerializeField] protected Vector4 m_margin;
         [SerializeField] protected float m_characterSpacing;
-        [SerializeField] protected float m_wordSpacing;
         [SerializeField] protected float m_lineSpacing;
-        [SerializeField] protected float m_paragraphSpacing;
-        [SerializeField] protected Color32 m_faceColor = new Color32(255, 255, 255, 255);
-        [SerializeField] protected Color32 m_outlineColor = new Color32(0, 0, 0, 255);
-        [SerializeField] protected float m_outlineWidth;
         [SerializeField] protected int m_maxVisibleCharacters = 99999;
-        [SerializeField] protected int m_maxVisibleWords = 99999;
         [SerializeField] protected int m_maxVisibleLines = 99999;
         [SerializeField] protected int m_firstVisibleCharacter;
-        [SerializeField] protected int m_pageToDisplay = 1;
-        [SerializeField] protected bool m_isRightToLeft;
-        [SerializeField] protected bool m_autoSizeTextContainer;
-        [SerializeField] protected TMP_SpriteAsset m_spriteAsset;
 
         protected bool m_havePropertiesChanged = true;
         protected bool m_isTextOverflowing;
@@ -219,31 +195,6 @@ namespace TMPro
                 m_text = value;
                 MarkChanged();
             }
-        }
-
-        public void SetText(string sourceText) => text = sourceText;
-        public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
-        public void SetText(string sourceText, float arg0) => text = FormatArgs(sourceText, arg0);
-        public void SetText(string sourceText, float arg0, float arg1) => text = FormatArgs(sourceText, arg0, arg1);
-        public void SetText(string sourceText, float arg0, float arg1, float arg2) => text = FormatArgs(sourceText, arg0, arg1, arg2);
-        public void SetText(string sourceText, float arg0, float arg1, float arg2, float arg3) => text = FormatArgs(sourceText, arg0, arg1, arg2, arg3);
-        public void SetText(StringBuilder sourceText) => text = sourceText?.ToString();
-        public void SetText(char[] sourceText) => text = sourceText == null ? "" : new string(sourceText);
-        public void SetText(char[] sourceText, int start, int length) => text = sourceText == null ? "" : new string(sourceText, start, length);
-        public void SetCharArray(char[] sourceText) => SetText(sourceText);
-        public void SetCharArray(char[] sourceText, int start, int length) => SetText(sourceText, start, length);
-
-        /// <summary>TextMeshPro's format: {n} is argument n, {n:d} shows it with d decimals.</summary>
-        private static string FormatArgs(string format, params float[] args)
-        {
-            if (format == null) return "";
-            return Regex.Replace(format, @"\{(\d+)(?::(\d+))?\}", m =>
-            {
-                int index = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
-                if (index >= args.Length) return m.Value;
-                int decimals = m.Groups[2].Success ? int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) : 0;
-                return args[index].ToString("F" + decimals, CultureInfo.InvariantCulture);
-            });
         }
 
         protected void MarkChanged()
@@ -269,16 +220,6 @@ namespace TMPro
         public virtual Material fontSharedMaterial
         {
             get => m_sharedMaterial != null ? m_sharedMaterial : font.material;
-            set { m_sharedMaterial = value; SetMaterialDirty(); }
-        }
-
-        public virtual Material fontMaterial
-        {
-            get
-            {
-                if (m_sharedMaterial == null || m_sharedMaterial == font.material) m_sharedMaterial = new Material(font.material);
-                return m_sharedMaterial;
-            }
             set { m_sharedMaterial = value; SetMaterialDirty(); }
         }
 
@@ -316,9 +257,7 @@ namespace TMPro
             }
         }
 
-        public FontStyles fontStyle { get => m_fontStyle; set => SetProp(ref m_fontStyle, value); }
         public bool isUsingBold => (m_fontStyle & FontStyles.Bold) != 0 || m_fontWeight >= FontWeight.Bold;
-        public FontWeight fontWeight { get => m_fontWeight; set => SetProp(ref m_fontWeight, value); }
         public TextAlignmentOptions alignment { get => m_textAlignment; set => SetProp(ref m_textAlignment, value); }
 
         public HorizontalAlignmentOptions horizontalAlignment
@@ -342,49 +281,6 @@ namespace TMPro
         }
 
         public TextOverflowModes overflowMode { get => m_overflowMode; set => SetProp(ref m_overflowMode, value); }
-        public bool richText { get => m_isRichText; set => SetProp(ref m_isRichText, value); }
-        public bool parseCtrlCharacters { get => m_parseCtrlCharacters; set => SetProp(ref m_parseCtrlCharacters, value); }
-        public virtual Vector4 margin { get => m_margin; set => SetProp(ref m_margin, value); }
-        public float characterSpacing { get => m_characterSpacing; set => SetProp(ref m_characterSpacing, value); }
-        public float wordSpacing { get => m_wordSpacing; set => SetProp(ref m_wordSpacing, value); }
-        public float lineSpacing { get => m_lineSpacing; set => SetProp(ref m_lineSpacing, value); }
-        public float paragraphSpacing { get => m_paragraphSpacing; set => SetProp(ref m_paragraphSpacing, value); }
-        public int maxVisibleCharacters { get => m_maxVisibleCharacters; set => SetProp(ref m_maxVisibleCharacters, value); }
-        public int maxVisibleWords { get => m_maxVisibleWords; set => SetProp(ref m_maxVisibleWords, value); }
-        public int maxVisibleLines { get => m_maxVisibleLines; set => SetProp(ref m_maxVisibleLines, value); }
-        public int firstVisibleCharacter { get => m_firstVisibleCharacter; set => SetProp(ref m_firstVisibleCharacter, value); }
-        public int pageToDisplay { get => m_pageToDisplay; set => SetProp(ref m_pageToDisplay, value); }
-        public bool isRightToLeftText { get => m_isRightToLeft; set => SetProp(ref m_isRightToLeft, value); }
-        public TMP_SpriteAsset spriteAsset { get => m_spriteAsset; set => SetProp(ref m_spriteAsset, value); }
-        public Color32 faceColor { get => m_faceColor; set => SetProp(ref m_faceColor, value); }
-        public Color32 outlineColor { get => m_outlineColor; set => SetProp(ref m_outlineColor, value); }
-        public float outlineWidth { get => m_outlineWidth; set => SetProp(ref m_outlineWidth, value); }
-        public bool havePropertiesChanged { get => m_havePropertiesChanged; set { if (value) MarkChanged(); else m_havePropertiesChanged = false; } }
-
-        public float alpha
-        {
-            get => color.a;
-            set { var c = color; c.a = value; color = c; }
-        }
-
-        public bool autoSizeTextContainer
-        {
-            get => m_autoSizeTextContainer;
-            set
-            {
-                if (m_autoSizeTextContainer == value) return;
-                m_autoSizeTextContainer = value;
-                if (value) rectTransform.sizeDelta = GetPreferredValues(float.PositiveInfinity, float.PositiveInfinity);
-                MarkChanged();
-            }
-        }
-
-        public bool isTextOverflowing { get { EnsureUpdated(); return m_isTextOverflowing; } }
-        public TMP_TextInfo textInfo { get { EnsureUpdated(); return m_textInfo; } }
-        public float renderedWidth { get { EnsureUpdated(); return m_RenderedSize.x; } }
-        public float renderedHeight { get { EnsureUpdated(); return m_RenderedSize.y; } }
-        public Bounds textBounds { get { EnsureUpdated(); return new Bounds(Vector3.zero, new Vector3(m_RenderedSize.x, m_RenderedSize.y, 0f)); } }
-        public Bounds bounds => textBounds;
 
         private float ContentWidth => Mathf.Max(0f, rectTransform.rect.width - m_margin.x - m_margin.z);
         private float ContentHeight => Mathf.Max(0f, rectTransform.rect.height - m_margin.y - m_margin.w);
@@ -405,46 +301,8 @@ namespace TMPro
             return TextMetrics.Measure(visible, size, isUsingBold, m_characterSpacing * size * 0.01f, LineSpacingFactor, wrapWidth, out lines);
         }
 
-        /// <summary>The text without its rich-text tags.</summary>
-        public string GetParsedText()
-        {
-            EnsureUpdated();
-            return m_ParsedText;
-        }
-
-        public virtual float preferredWidth => GetPreferredValues(m_text, float.PositiveInfinity, float.PositiveInfinity).x;
-        public virtual float preferredHeight => GetPreferredValues(m_text, enableWordWrapping ? ContentWidth + m_margin.x + m_margin.z : float.PositiveInfinity, float.PositiveInfinity).y;
-        public virtual float minWidth => 0;
-        public virtual float minHeight => 0;
-        public virtual float flexibleWidth => -1;
-        public virtual float flexibleHeight => -1;
-        public virtual int layoutPriority => 0;
         public virtual void CalculateLayoutInputHorizontal() { }
         public virtual void CalculateLayoutInputVertical() { }
-
-        public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(m_text, width, height);
-        public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity);
-
-        public Vector2 GetPreferredValues(string text, float width, float height)
-        {
-            string visible = DisplayText(text ?? "", out _);
-            float size = m_enableAutoSizing ? m_fontSizeMax : m_fontSizeBase;
-            float wrap = enableWordWrapping && !float.IsInfinity(width) ? Mathf.Max(0f, width - m_margin.x - m_margin.z) : 0f;
-            Vector2 s = Measure(visible, size, wrap, out _);
-            return new Vector2(s.x + m_margin.x + m_margin.z, s.y + m_margin.y + m_margin.w);
-        }
-
-        public TMP_TextInfo GetTextInfo(string text)
-        {
-            string old = m_text;
-            m_text = text ?? "";
-            ForceMeshUpdate(true, true);
-            var info = m_textInfo;
-            m_text = old;
-            m_havePropertiesChanged = true;
-            return info;
-        }
 
         private void EnsureUpdated()
         {
@@ -583,11 +441,6 @@ namespace TMPro
             info.linkCount = links.Count;
         }
 
-        public virtual void ClearMesh() => canvasRenderer.SetMesh(null);
-        public virtual void UpdateMeshPadding() { }
-        public virtual void UpdateVertexData() { }
-        public virtual void SetVerticesDirty(bool force) => SetVerticesDirty();
-
         protected override void OnEnable()
         {
             base.OnEnable();
@@ -600,16 +453,5 @@ namespace TMPro
     [RequireComponent(typeof(CanvasRenderer))]
     public class TextMeshProUGUI : TMP_Text, ILayoutElement
     {
-    }
-
-    [DisallowMultipleComponent]
-    [RequireComponent(typeof(MeshRenderer))]
-    public class TextMeshPro : TMP_Text
-    {
-        private MeshRenderer m_Renderer;
-
-        public Renderer renderer => m_Renderer != null ? m_Renderer : (m_Renderer = GetComponent<MeshRenderer>());
-        public int sortingOrder { get => renderer.sortingOrder; set => renderer.sortingOrder = value; }
-        public string sortingLayerName { get => renderer.sortingLayerName; set => renderer.sortingLayerName = value; }
     }
 }

@@ -1,6 +1,5 @@
-// Stand-in for UnityEngine.UI.CanvasScaler and GraphicRaycaster: the canvas scale from the screen size, and raycasts against the UI's rectangles.
+// Stand-in for UnityEngine.UI.CanvasScaler and GraphicRaycaster: the canvas scale from the screen size, and the raycaster's camera and order.
 using System;
-using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -29,27 +28,6 @@ namespace UnityEngine.UI
         private const float kLogBase = 2;
 
         protected CanvasScaler() { }
-
-        public ScaleMode uiScaleMode { get => m_UiScaleMode; set => m_UiScaleMode = value; }
-        public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
-        public float scaleFactor { get => m_ScaleFactor; set => m_ScaleFactor = Mathf.Max(0.01f, value); }
-        public Vector2 referenceResolution
-        {
-            get => m_ReferenceResolution;
-            set
-            {
-                const float k_MinimumResolution = 0.00001f;
-                if (value.x > -k_MinimumResolution && value.x < k_MinimumResolution) value.x = k_MinimumResolution * Mathf.Sign(value.x);
-                if (value.y > -k_MinimumResolution && value.y < k_MinimumResolution) value.y = k_MinimumResolution * Mathf.Sign(value.y);
-                m_ReferenceResolution = value;
-            }
-        }
-        public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set => m_ScreenMatchMode = value; }
-        public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set => m_MatchWidthOrHeight = value; }
-        public Unit physicalUnit { get => m_PhysicalUnit; set => m_PhysicalUnit = value; }
-        public float fallbackScreenDPI { get => m_FallbackScreenDPI; set => m_FallbackScreenDPI = value; }
-        public float defaultSpriteDPI { get => m_DefaultSpriteDPI; set => m_DefaultSpriteDPI = Mathf.Max(1, value); }
-        public float dynamicPixelsPerUnit { get => m_DynamicPixelsPerUnit; set => m_DynamicPixelsPerUnit = value; }
 
         protected override void OnEnable()
         {
@@ -147,16 +125,9 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
-
-        [SerializeField] private bool m_IgnoreReversedGraphics = true;
-        [SerializeField] private BlockingObjects m_BlockingObjects = BlockingObjects.None;
         private Canvas m_Canvas;
 
         protected GraphicRaycaster() { }
-
-        public bool ignoreReversedGraphics { get => m_IgnoreReversedGraphics; set => m_IgnoreReversedGraphics = value; }
-        public BlockingObjects blockingObjects { get => m_BlockingObjects; set => m_BlockingObjects = value; }
 
         private Canvas canvas
         {
@@ -177,53 +148,6 @@ namespace UnityEngine.UI
                 var c = canvas;
                 if (c.renderMode == RenderMode.ScreenSpaceOverlay || (c.renderMode == RenderMode.ScreenSpaceCamera && c.worldCamera == null)) return null;
                 return c.worldCamera != null ? c.worldCamera : Camera.main;
-            }
-        }
-
-        /// <summary>Every active raycast target of this canvas under the pointer, topmost (last drawn) first.</summary>
-        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
-        {
-            if (canvas == null) return;
-            Camera cam = eventCamera;
-            Vector2 pointerPosition = eventData.position;
-            var graphics = canvas.GetComponentsInChildren<Graphic>();
-            var hits = new List<(Graphic g, int depth)>();
-            for (int i = 0; i < graphics.Length; i++)
-            {
-                Graphic g = graphics[i];
-                if (!g.raycastTarget || g.canvasRenderer.cull || !g.isActiveAndEnabled) continue;
-                if (g.canvas != canvas && g.canvas != null && g.canvas.GetComponent<GraphicRaycaster>() != null) continue;
-                if (!RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, pointerPosition, cam, g.raycastPadding)) continue;
-                if (cam != null && cam.WorldToScreenPoint(g.rectTransform.position).z > cam.farClipPlane) continue;
-                if (!g.Raycast(pointerPosition, cam)) continue;
-                if (m_IgnoreReversedGraphics)
-                {
-                    Vector3 forward = cam == null ? Vector3.forward : cam.transform.forward;
-                    if (Vector3.Dot(forward, g.transform.rotation * Vector3.forward) <= 0) continue;
-                }
-                hits.Add((g, i));
-            }
-            hits.Sort((a, b) => b.depth.CompareTo(a.depth));
-            foreach (var (g, depth) in hits)
-            {
-                float distance = 0;
-                Vector3 worldPos = g.rectTransform.position;
-                if (cam != null) distance = Vector3.Dot(cam.transform.forward, worldPos - cam.transform.position);
-                if (distance < 0) continue;
-                resultAppendList.Add(new RaycastResult
-                {
-                    gameObject = g.gameObject,
-                    module = this,
-                    distance = distance,
-                    screenPosition = pointerPosition,
-                    displayIndex = 0,
-                    index = resultAppendList.Count,
-                    depth = depth,
-                    sortingLayer = canvas.sortingLayerID,
-                    sortingOrder = canvas.sortingOrder,
-                    worldPosition = worldPos,
-                    worldNormal = -(g.transform.rotation * Vector3.forward)
-                });
             }
         }
     }

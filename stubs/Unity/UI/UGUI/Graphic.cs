@@ -27,8 +27,6 @@ namespace UnityEngine.UI
         private bool m_PerformingLayoutUpdate;
         private bool m_PerformingGraphicUpdate;
 
-        public static CanvasUpdateRegistry instance => s_Instance;
-
         public static bool RegisterCanvasElementForLayoutRebuild(ICanvasElement element) => TryRegisterCanvasElementForLayoutRebuild(element);
 
         public static bool TryRegisterCanvasElementForLayoutRebuild(ICanvasElement element)
@@ -56,7 +54,6 @@ namespace UnityEngine.UI
         }
 
         public static bool IsRebuildingLayout() => s_Instance.m_PerformingLayoutUpdate;
-        public static bool IsRebuildingGraphics() => s_Instance.m_PerformingGraphicUpdate;
 
         private static bool ObjectValidForUpdate(ICanvasElement element)
         {
@@ -114,13 +111,10 @@ namespace UnityEngine.UI
     public abstract class Graphic : UIBehaviour, ICanvasElement
     {
         private static Material s_DefaultUI;
-        protected static Mesh s_Mesh;
         protected static readonly VertexHelper s_VertexHelper = new VertexHelper();
 
         [SerializeField] protected Material m_Material;
         [SerializeField] private Color m_Color = Color.white;
-        [SerializeField] private bool m_RaycastTarget = true;
-        [SerializeField] private Vector4 m_RaycastPadding;
 
         [NonSerialized] private RectTransform m_RectTransform;
         [NonSerialized] private CanvasRenderer m_CanvasRenderer;
@@ -154,11 +148,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
-        public Vector4 raycastPadding { get => m_RaycastPadding; set => m_RaycastPadding = value; }
         protected bool useLegacyMeshGeneration { get; set; } = true;
-
-        public int depth => canvasRenderer.absoluteDepth;
 
         public RectTransform rectTransform
         {
@@ -249,30 +239,6 @@ namespace UnityEngine.UI
             m_OnDirtyMaterialCallback?.Invoke();
         }
 
-        protected override void OnRectTransformDimensionsChange()
-        {
-            if (gameObject.activeInHierarchy)
-            {
-                if (CanvasUpdateRegistry.IsRebuildingLayout()) SetVerticesDirty();
-                else { SetVerticesDirty(); SetLayoutDirty(); }
-            }
-        }
-
-        protected override void OnBeforeTransformParentChanged() => LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
-
-        protected override void OnTransformParentChanged()
-        {
-            base.OnTransformParentChanged();
-            m_Canvas = null;
-            if (!IsActive()) return;
-            SetAllDirty();
-        }
-
-        protected override void OnCanvasHierarchyChanged()
-        {
-            m_Canvas = null;
-        }
-
         public virtual void Rebuild(CanvasUpdate update)
         {
             if (canvasRenderer == null || canvasRenderer.cull) return;
@@ -298,15 +264,6 @@ namespace UnityEngine.UI
             canvasRenderer.materialCount = 1;
             canvasRenderer.SetMaterial(materialForRendering, 0);
             canvasRenderer.SetTexture(mainTexture);
-        }
-
-        protected static Mesh workerMesh
-        {
-            get
-            {
-                if (s_Mesh == null) s_Mesh = new Mesh { name = "Shared UI Mesh" };
-                return s_Mesh;
-            }
         }
 
         /// <summary>Builds the element's mesh, lets the mesh modifiers on the object change it, and hands it to the canvas renderer.</summary>
@@ -341,35 +298,6 @@ namespace UnityEngine.UI
         }
 
         public virtual void SetNativeSize() { }
-
-        /// <summary>True when the screen point falls on this element and no group or filter above it blocks raycasts.</summary>
-        public virtual bool Raycast(Vector2 sp, Camera eventCamera)
-        {
-            if (!isActiveAndEnabled) return false;
-            Transform t = transform;
-            bool continueTraversal = true;
-            while (t != null && continueTraversal)
-            {
-                foreach (var c in t.GetComponents<Component>())
-                {
-                    if (c is Canvas canvas && canvas.overrideSorting) continueTraversal = false;
-                    if (c is ICanvasRaycastFilter filter)
-                    {
-                        if (c is Behaviour b && !b.enabled) continue;
-                        if (c is CanvasGroup group && group.ignoreParentGroups) continueTraversal = false;
-                        if (!filter.IsRaycastLocationValid(sp, eventCamera)) return false;
-                    }
-                }
-                t = t.parent;
-            }
-            return true;
-        }
-
-        public Vector2 PixelAdjustPoint(Vector2 point)
-        {
-            if (canvas == null || canvas.renderMode == RenderMode.WorldSpace || canvas.scaleFactor == 0f || !canvas.pixelPerfect) return point;
-            return new Vector2(Mathf.Round(point.x), Mathf.Round(point.y));
-        }
 
         public Rect GetPixelAdjustedRect() => rectTransform.rect;
 
@@ -436,96 +364,12 @@ namespace UnityEngine.UI
         }
 
         public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => CrossFadeColor(new Color(1f, 1f, 1f, alpha), duration, ignoreTimeScale, true, false);
-
-        public void RegisterDirtyLayoutCallback(UnityAction action) => m_OnDirtyLayoutCallback += action;
-        public void UnregisterDirtyLayoutCallback(UnityAction action) => m_OnDirtyLayoutCallback -= action;
-        public void RegisterDirtyVerticesCallback(UnityAction action) => m_OnDirtyVertsCallback += action;
-        public void UnregisterDirtyVerticesCallback(UnityAction action) => m_OnDirtyVertsCallback -= action;
-        public void RegisterDirtyMaterialCallback(UnityAction action) => m_OnDirtyMaterialCallback += action;
-        public void UnregisterDirtyMaterialCallback(UnityAction action) => m_OnDirtyMaterialCallback -= action;
     }
 
     public interface IMaterialModifier { Material GetModifiedMaterial(Material baseMaterial); }
-    public interface IClippable
+
+    public abstract class MaskableGraphic : Graphic, IMaterialModifier
     {
-        GameObject gameObject { get; }
-        void RecalculateClipping();
-        RectTransform rectTransform { get; }
-        void Cull(Rect clipRect, bool validRect);
-        void SetClipRect(Rect value, bool validRect);
-    }
-    public interface IMaskable { void RecalculateMasking(); }
-
-    public abstract class MaskableGraphic : Graphic, IClippable, IMaskable, IMaterialModifier
-    {
-        [Serializable] public class CullStateChangedEvent : UnityEvent<bool> { }
-
-        [SerializeField] private bool m_Maskable = true;
-        [SerializeField] private CullStateChangedEvent m_OnCullStateChanged = new CullStateChangedEvent();
-        protected bool m_ShouldRecalculateStencil = true;
-        protected Material m_MaskMaterial;
-        protected bool m_IncludeForMasking;
-        private bool m_IsMaskingGraphic;
-
-        public CullStateChangedEvent onCullStateChanged { get => m_OnCullStateChanged; set => m_OnCullStateChanged = value; }
-
-        public bool maskable
-        {
-            get => m_Maskable;
-            set
-            {
-                if (value == m_Maskable) return;
-                m_Maskable = value;
-                m_ShouldRecalculateStencil = true;
-                SetMaterialDirty();
-            }
-        }
-
-        public bool isMaskingGraphic { get => m_IsMaskingGraphic; set { if (value == m_IsMaskingGraphic) return; m_IsMaskingGraphic = value; } }
-
         public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
-
-        public virtual void Cull(Rect clipRect, bool validRect)
-        {
-            bool cull = !validRect || !clipRect.Overlaps(RootCanvasRect(), true);
-            UpdateCull(cull);
-        }
-
-        private Rect RootCanvasRect()
-        {
-            var corners = new Vector3[4];
-            rectTransform.GetWorldCorners(corners);
-            var c = canvas;
-            if (c != null)
-            {
-                var root = c.rootCanvas;
-                for (int i = 0; i < 4; i++) corners[i] = root.transform.InverseTransformPoint(corners[i]);
-            }
-            Vector2 min = corners[0], max = corners[0];
-            for (int i = 1; i < 4; i++) { min = Vector2.Min(corners[i], min); max = Vector2.Max(corners[i], max); }
-            return new Rect(min, max - min);
-        }
-
-        private void UpdateCull(bool cull)
-        {
-            if (canvasRenderer.cull != cull)
-            {
-                canvasRenderer.cull = cull;
-                m_OnCullStateChanged.Invoke(cull);
-                OnCullingChanged();
-            }
-        }
-
-        public virtual void OnCullingChanged() { if (!canvasRenderer.cull) SetVerticesDirty(); }
-
-        public virtual void SetClipRect(Rect clipRect, bool validRect)
-        {
-            if (validRect) canvasRenderer.EnableRectClipping(clipRect);
-            else canvasRenderer.DisableRectClipping();
-        }
-
-        public virtual void SetClipSoftness(Vector2 clipSoftness) => canvasRenderer.clippingSoftness = clipSoftness;
-        public virtual void RecalculateClipping() { }
-        public virtual void RecalculateMasking() { m_ShouldRecalculateStencil = true; SetMaterialDirty(); }
     }
 }

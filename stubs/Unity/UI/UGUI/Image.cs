@@ -3,28 +3,18 @@ using System;
 
 namespace UnityEngine.UI
 {
-    public class Image : MaskableGraphic, ILayoutElement, ICanvasRaycastFilter
+    public class Image : MaskableGraphic, ILayoutElement
     {
         public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
         public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
-        public enum OriginHorizontal { Left = 0, Right = 1 }
-        public enum OriginVertical { Bottom = 0, Top = 1 }
-        public enum Origin90 { BottomLeft = 0, TopLeft = 1, TopRight = 2, BottomRight = 3 }
-        public enum Origin180 { Bottom = 0, Left = 1, Top = 2, Right = 3 }
-        public enum Origin360 { Bottom = 0, Right = 1, Top = 2, Left = 3 }
 
         [SerializeField] private Sprite m_Sprite;
         [NonSerialized] private Sprite m_OverrideSprite;
         [SerializeField] private Type m_Type = Type.Simple;
         [SerializeField] private bool m_PreserveAspect;
-        [SerializeField] private bool m_FillCenter = true;
         [SerializeField] private FillMethod m_FillMethod = FillMethod.Radial360;
         [Range(0, 1)] [SerializeField] private float m_FillAmount = 1.0f;
-        [SerializeField] private bool m_FillClockwise = true;
         [SerializeField] private int m_FillOrigin;
-        [SerializeField] private bool m_UseSpriteMesh;
-        [SerializeField] private float m_PixelsPerUnitMultiplier = 1.0f;
-        private float m_AlphaHitTestMinimumThreshold;
 
         protected Image() { useLegacyMeshGeneration = false; }
 
@@ -38,8 +28,6 @@ namespace UnityEngine.UI
                 SetAllDirty();
             }
         }
-
-        public void DisableSpriteOptimizations() { }
 
         public Sprite overrideSprite
         {
@@ -55,8 +43,6 @@ namespace UnityEngine.UI
         private Sprite activeSprite => m_OverrideSprite != null ? m_OverrideSprite : sprite;
 
         public Type type { get => m_Type; set { if (m_Type == value) return; m_Type = value; SetVerticesDirty(); } }
-        public bool preserveAspect { get => m_PreserveAspect; set { if (m_PreserveAspect == value) return; m_PreserveAspect = value; SetVerticesDirty(); } }
-        public bool fillCenter { get => m_FillCenter; set { if (m_FillCenter == value) return; m_FillCenter = value; SetVerticesDirty(); } }
         public FillMethod fillMethod { get => m_FillMethod; set { if (m_FillMethod == value) return; m_FillMethod = value; SetVerticesDirty(); m_FillOrigin = 0; } }
 
         public float fillAmount
@@ -71,12 +57,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public bool fillClockwise { get => m_FillClockwise; set { if (m_FillClockwise == value) return; m_FillClockwise = value; SetVerticesDirty(); } }
-        public int fillOrigin { get => m_FillOrigin; set { if (m_FillOrigin == value) return; m_FillOrigin = value; SetVerticesDirty(); } }
-        public bool useSpriteMesh { get => m_UseSpriteMesh; set { if (m_UseSpriteMesh == value) return; m_UseSpriteMesh = value; SetVerticesDirty(); } }
-        public float alphaHitTestMinimumThreshold { get => m_AlphaHitTestMinimumThreshold; set => m_AlphaHitTestMinimumThreshold = value; }
-        public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); }
-
         public override Texture mainTexture
         {
             get
@@ -86,8 +66,6 @@ namespace UnityEngine.UI
                 return Texture2D.whiteTexture;
             }
         }
-
-        public bool hasBorder => activeSprite != null && activeSprite.border.sqrMagnitude > 0f;
 
         public float pixelsPerUnit
         {
@@ -99,8 +77,6 @@ namespace UnityEngine.UI
                 return spritePixelsPerUnit / referencePixelsPerUnit;
             }
         }
-
-        protected float multipliedPixelsPerUnit => pixelsPerUnit * m_PixelsPerUnitMultiplier;
 
         /// <summary>Sizes the element to its sprite's pixel size.</summary>
         public override void SetNativeSize()
@@ -177,35 +153,6 @@ namespace UnityEngine.UI
 
         public virtual void CalculateLayoutInputHorizontal() { }
         public virtual void CalculateLayoutInputVertical() { }
-        public virtual float minWidth => 0;
-        public virtual float preferredWidth => activeSprite == null ? 0 : activeSprite.rect.width / pixelsPerUnit;
-        public virtual float flexibleWidth => -1;
-        public virtual float minHeight => 0;
-        public virtual float preferredHeight => activeSprite == null ? 0 : activeSprite.rect.height / pixelsPerUnit;
-        public virtual float flexibleHeight => -1;
-        public virtual int layoutPriority => 0;
-
-        /// <summary>With a hit threshold set, the sprite's alpha at the point must reach it.</summary>
-        public virtual bool IsRaycastLocationValid(Vector2 screenPoint, Camera eventCamera)
-        {
-            if (m_AlphaHitTestMinimumThreshold <= 0) return true;
-            if (m_AlphaHitTestMinimumThreshold > 1) return false;
-            if (activeSprite == null) return true;
-            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(rectTransform, screenPoint, eventCamera, out Vector2 local)) return false;
-            Rect rect = GetPixelAdjustedRect();
-            float u = rect.width > 0 ? (local.x - rect.x) / rect.width : 0f;
-            float v = rect.height > 0 ? (local.y - rect.y) / rect.height : 0f;
-            Rect sr = activeSprite.textureRect;
-            try
-            {
-                return activeSprite.texture.GetPixelBilinear((sr.x + sr.width * u) / activeSprite.texture.width, (sr.y + sr.height * v) / activeSprite.texture.height).a >= m_AlphaHitTestMinimumThreshold;
-            }
-            catch (UnityException e)
-            {
-                Debug.LogError("Using alphaHitTestMinimumThreshold greater than 0 on Image whose sprite texture cannot be read. " + e.Message, this);
-                return true;
-            }
-        }
     }
 
     public class RawImage : MaskableGraphic

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI's auto layout (layout groups, LayoutElement, ContentSizeFitter, LayoutRebuilder, LayoutUtility): sizes and places child rectangles.
+// Stand-in for UnityEngine.UI's auto layout (the grid layout group and LayoutRebuilder): sizes and places child rectangles.
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -22,8 +22,6 @@ namespace UnityEngine
         public int horizontal => m_Left + m_Right;
         public int vertical => m_Top + m_Bottom;
 
-        public Rect Add(Rect rect) => new Rect(rect.x - m_Left, rect.y - m_Top, rect.width + horizontal, rect.height + vertical);
-        public Rect Remove(Rect rect) => new Rect(rect.x + m_Left, rect.y + m_Top, rect.width - horizontal, rect.height - vertical);
         public override string ToString() => string.Format("RectOffset (l:{0} r:{1} t:{2} b:{3})", m_Left, m_Right, m_Top, m_Bottom);
     }
 }
@@ -34,13 +32,6 @@ namespace UnityEngine.UI
     {
         void CalculateLayoutInputHorizontal();
         void CalculateLayoutInputVertical();
-        float minWidth { get; }
-        float preferredWidth { get; }
-        float flexibleWidth { get; }
-        float minHeight { get; }
-        float preferredHeight { get; }
-        float flexibleHeight { get; }
-        int layoutPriority { get; }
     }
 
     public interface ILayoutController
@@ -64,134 +55,6 @@ namespace UnityEngine.UI
             foreach (var c in rect.GetComponents<Component>())
                 if (c is T t && Enabled(c)) result.Add(t);
             return result;
-        }
-    }
-
-    public static class LayoutUtility
-    {
-        public static float GetMinSize(RectTransform rect, int axis) => axis == 0 ? GetMinWidth(rect) : GetMinHeight(rect);
-        public static float GetPreferredSize(RectTransform rect, int axis) => axis == 0 ? GetPreferredWidth(rect) : GetPreferredHeight(rect);
-        public static float GetFlexibleSize(RectTransform rect, int axis) => axis == 0 ? GetFlexibleWidth(rect) : GetFlexibleHeight(rect);
-
-        public static float GetMinWidth(RectTransform rect) => GetLayoutProperty(rect, e => e.minWidth, 0);
-        public static float GetPreferredWidth(RectTransform rect) => Mathf.Max(GetLayoutProperty(rect, e => e.minWidth, 0), GetLayoutProperty(rect, e => e.preferredWidth, 0));
-        public static float GetFlexibleWidth(RectTransform rect) => GetLayoutProperty(rect, e => e.flexibleWidth, 0);
-        public static float GetMinHeight(RectTransform rect) => GetLayoutProperty(rect, e => e.minHeight, 0);
-        public static float GetPreferredHeight(RectTransform rect) => Mathf.Max(GetLayoutProperty(rect, e => e.minHeight, 0), GetLayoutProperty(rect, e => e.preferredHeight, 0));
-        public static float GetFlexibleHeight(RectTransform rect) => GetLayoutProperty(rect, e => e.flexibleHeight, 0);
-
-        public static float GetLayoutProperty(RectTransform rect, Func<ILayoutElement, float> property, float defaultValue) => GetLayoutProperty(rect, property, defaultValue, out _);
-
-        /// <summary>The value from the highest-priority layout element on the object (negative values mean "not set").</summary>
-        public static float GetLayoutProperty(RectTransform rect, Func<ILayoutElement, float> property, float defaultValue, out ILayoutElement source)
-        {
-            source = null;
-            if (rect == null) return 0;
-            float min = defaultValue;
-            int maxPriority = int.MinValue;
-            foreach (var layoutComp in LayoutComponents.Get<ILayoutElement>(rect))
-            {
-                int priority = layoutComp.layoutPriority;
-                if (priority < maxPriority) continue;
-                float prop = property(layoutComp);
-                if (prop < 0) continue;
-                if (priority > maxPriority)
-                {
-                    min = prop;
-                    maxPriority = priority;
-                    source = layoutComp;
-                }
-                else if (prop > min)
-                {
-                    min = prop;
-                    source = layoutComp;
-                }
-            }
-            return min;
-        }
-    }
-
-    [RequireComponent(typeof(RectTransform))]
-    public class LayoutElement : UIBehaviour, ILayoutElement, ILayoutIgnorer
-    {
-        [SerializeField] private bool m_IgnoreLayout;
-        [SerializeField] private float m_MinWidth = -1;
-        [SerializeField] private float m_MinHeight = -1;
-        [SerializeField] private float m_PreferredWidth = -1;
-        [SerializeField] private float m_PreferredHeight = -1;
-        [SerializeField] private float m_FlexibleWidth = -1;
-        [SerializeField] private float m_FlexibleHeight = -1;
-        [SerializeField] private int m_LayoutPriority = 1;
-
-        protected LayoutElement() { }
-
-        public virtual bool ignoreLayout { get => m_IgnoreLayout; set { if (m_IgnoreLayout == value) return; m_IgnoreLayout = value; SetDirty(); } }
-        public virtual void CalculateLayoutInputHorizontal() { }
-        public virtual void CalculateLayoutInputVertical() { }
-        public virtual float minWidth { get => m_MinWidth; set { if (m_MinWidth == value) return; m_MinWidth = value; SetDirty(); } }
-        public virtual float minHeight { get => m_MinHeight; set { if (m_MinHeight == value) return; m_MinHeight = value; SetDirty(); } }
-        public virtual float preferredWidth { get => m_PreferredWidth; set { if (m_PreferredWidth == value) return; m_PreferredWidth = value; SetDirty(); } }
-        public virtual float preferredHeight { get => m_PreferredHeight; set { if (m_PreferredHeight == value) return; m_PreferredHeight = value; SetDirty(); } }
-        public virtual float flexibleWidth { get => m_FlexibleWidth; set { if (m_FlexibleWidth == value) return; m_FlexibleWidth = value; SetDirty(); } }
-        public virtual float flexibleHeight { get => m_FlexibleHeight; set { if (m_FlexibleHeight == value) return; m_FlexibleHeight = value; SetDirty(); } }
-        public virtual int layoutPriority { get => m_LayoutPriority; set { if (m_LayoutPriority == value) return; m_LayoutPriority = value; SetDirty(); } }
-
-        protected override void OnEnable() { base.OnEnable(); SetDirty(); }
-        protected override void OnTransformParentChanged() => SetDirty();
-        protected override void OnDisable() { SetDirty(); base.OnDisable(); }
-        protected override void OnDidApplyAnimationProperties() => SetDirty();
-        protected override void OnBeforeTransformParentChanged() => SetDirty();
-
-        protected void SetDirty()
-        {
-            if (!IsActive()) return;
-            LayoutRebuilder.MarkLayoutForRebuild(transform as RectTransform);
-        }
-    }
-
-    [ExecuteAlways]
-    [RequireComponent(typeof(RectTransform))]
-    public class ContentSizeFitter : UIBehaviour, ILayoutSelfController
-    {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-
-        [SerializeField] protected FitMode m_HorizontalFit = FitMode.Unconstrained;
-        [SerializeField] protected FitMode m_VerticalFit = FitMode.Unconstrained;
-        private RectTransform m_Rect;
-
-        protected ContentSizeFitter() { }
-
-        public FitMode horizontalFit { get => m_HorizontalFit; set { if (m_HorizontalFit == value) return; m_HorizontalFit = value; SetDirty(); } }
-        public FitMode verticalFit { get => m_VerticalFit; set { if (m_VerticalFit == value) return; m_VerticalFit = value; SetDirty(); } }
-
-        private RectTransform rectTransform
-        {
-            get
-            {
-                if (m_Rect == null) m_Rect = GetComponent<RectTransform>();
-                return m_Rect;
-            }
-        }
-
-        protected override void OnEnable() { base.OnEnable(); SetDirty(); }
-        protected override void OnDisable() { LayoutRebuilder.MarkLayoutForRebuild(rectTransform); base.OnDisable(); }
-        protected override void OnRectTransformDimensionsChange() => SetDirty();
-
-        private void HandleSelfFittingAlongAxis(int axis)
-        {
-            FitMode fitting = axis == 0 ? horizontalFit : verticalFit;
-            if (fitting == FitMode.Unconstrained) return;
-            if (fitting == FitMode.MinSize) rectTransform.SetSizeWithCurrentAnchors((RectTransform.Axis)axis, LayoutUtility.GetMinSize(m_Rect, axis));
-            else rectTransform.SetSizeWithCurrentAnchors((RectTransform.Axis)axis, LayoutUtility.GetPreferredSize(m_Rect, axis));
-        }
-
-        public virtual void SetLayoutHorizontal() => HandleSelfFittingAlongAxis(0);
-        public virtual void SetLayoutVertical() => HandleSelfFittingAlongAxis(1);
-
-        protected void SetDirty()
-        {
-            if (!IsActive()) return;
-            LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
         }
     }
 
@@ -245,20 +108,8 @@ namespace UnityEngine.UI
 
         public abstract void CalculateLayoutInputVertical();
 
-        public virtual float minWidth => GetTotalMinSize(0);
-        public virtual float preferredWidth => GetTotalPreferredSize(0);
-        public virtual float flexibleWidth => GetTotalFlexibleSize(0);
-        public virtual float minHeight => GetTotalMinSize(1);
-        public virtual float preferredHeight => GetTotalPreferredSize(1);
-        public virtual float flexibleHeight => GetTotalFlexibleSize(1);
-        public virtual int layoutPriority => 0;
-
         public abstract void SetLayoutHorizontal();
         public abstract void SetLayoutVertical();
-
-        protected float GetTotalMinSize(int axis) => m_TotalMinSize[axis];
-        protected float GetTotalPreferredSize(int axis) => m_TotalPreferredSize[axis];
-        protected float GetTotalFlexibleSize(int axis) => m_TotalFlexibleSize[axis];
 
         protected float GetStartOffset(int axis, float requiredSpaceWithoutPadding)
         {
@@ -280,17 +131,6 @@ namespace UnityEngine.UI
             m_TotalMinSize[axis] = totalMin;
             m_TotalPreferredSize[axis] = totalPreferred;
             m_TotalFlexibleSize[axis] = totalFlexible;
-        }
-
-        protected void SetChildAlongAxis(RectTransform rect, int axis, float pos) => SetChildAlongAxisWithScale(rect, axis, pos, 1.0f);
-
-        protected void SetChildAlongAxisWithScale(RectTransform rect, int axis, float pos, float scaleFactor)
-        {
-            if (rect == null) return;
-            SetAnchorsForLayout(rect);
-            Vector2 anchoredPosition = rect.anchoredPosition;
-            anchoredPosition[axis] = axis == 0 ? (pos + rect.sizeDelta[axis] * rect.pivot[axis] * scaleFactor) : (-pos - rect.sizeDelta[axis] * (1f - rect.pivot[axis]) * scaleFactor);
-            rect.anchoredPosition = anchoredPosition;
         }
 
         protected void SetChildAlongAxis(RectTransform rect, int axis, float pos, float size) => SetChildAlongAxisWithScale(rect, axis, pos, size, 1.0f);
@@ -316,18 +156,6 @@ namespace UnityEngine.UI
 
         protected override void OnEnable() { base.OnEnable(); SetDirty(); }
         protected override void OnDisable() { LayoutRebuilder.MarkLayoutForRebuild(rectTransform); base.OnDisable(); }
-        protected override void OnDidApplyAnimationProperties() => SetDirty();
-        protected override void OnRectTransformDimensionsChange() { base.OnRectTransformDimensionsChange(); if (isRootLayoutGroup) SetDirty(); }
-        protected virtual void OnTransformChildrenChanged() => SetDirty();
-
-        private bool isRootLayoutGroup
-        {
-            get
-            {
-                Transform parent = transform.parent;
-                return parent == null || LayoutComponents.Get<ILayoutGroup>(parent).Count == 0;
-            }
-        }
 
         protected void SetProperty<T>(ref T currentValue, T newValue)
         {
@@ -341,177 +169,6 @@ namespace UnityEngine.UI
             if (!IsActive()) return;
             LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
         }
-    }
-
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
-    {
-        [SerializeField] protected float m_Spacing;
-        [SerializeField] protected bool m_ChildForceExpandWidth = true;
-        [SerializeField] protected bool m_ChildForceExpandHeight = true;
-        [SerializeField] protected bool m_ChildControlWidth = true;
-        [SerializeField] protected bool m_ChildControlHeight = true;
-        [SerializeField] protected bool m_ChildScaleWidth;
-        [SerializeField] protected bool m_ChildScaleHeight;
-        [SerializeField] protected bool m_ReverseArrangement;
-
-        public float spacing { get => m_Spacing; set => SetProperty(ref m_Spacing, value); }
-        public bool childForceExpandWidth { get => m_ChildForceExpandWidth; set => SetProperty(ref m_ChildForceExpandWidth, value); }
-        public bool childForceExpandHeight { get => m_ChildForceExpandHeight; set => SetProperty(ref m_ChildForceExpandHeight, value); }
-        public bool childControlWidth { get => m_ChildControlWidth; set => SetProperty(ref m_ChildControlWidth, value); }
-        public bool childControlHeight { get => m_ChildControlHeight; set => SetProperty(ref m_ChildControlHeight, value); }
-        public bool childScaleWidth { get => m_ChildScaleWidth; set => SetProperty(ref m_ChildScaleWidth, value); }
-        public bool childScaleHeight { get => m_ChildScaleHeight; set => SetProperty(ref m_ChildScaleHeight, value); }
-        public bool reverseArrangement { get => m_ReverseArrangement; set => SetProperty(ref m_ReverseArrangement, value); }
-
-        protected void CalcAlongAxis(int axis, bool isVertical)
-        {
-            float combinedPadding = axis == 0 ? padding.horizontal : padding.vertical;
-            bool controlSize = axis == 0 ? m_ChildControlWidth : m_ChildControlHeight;
-            bool useScale = axis == 0 ? m_ChildScaleWidth : m_ChildScaleHeight;
-            bool childForceExpandSize = axis == 0 ? m_ChildForceExpandWidth : m_ChildForceExpandHeight;
-
-            float totalMin = combinedPadding, totalPreferred = combinedPadding, totalFlexible = 0;
-            bool alongOtherAxis = isVertical ^ (axis == 1);
-            int rectChildrenCount = rectChildren.Count;
-            for (int i = 0; i < rectChildrenCount; i++)
-            {
-                RectTransform child = rectChildren[i];
-                GetChildSizes(child, axis, controlSize, childForceExpandSize, out float min, out float preferred, out float flexible);
-                if (useScale)
-                {
-                    float scaleFactor = child.localScale[axis];
-                    min *= scaleFactor;
-                    preferred *= scaleFactor;
-                    flexible *= scaleFactor;
-                }
-                if (alongOtherAxis)
-                {
-                    totalMin = Mathf.Max(min + combinedPadding, totalMin);
-                    totalPreferred = Mathf.Max(preferred + combinedPadding, totalPreferred);
-                    totalFlexible = Mathf.Max(flexible, totalFlexible);
-                }
-                else
-                {
-                    totalMin += min + spacing;
-                    totalPreferred += preferred + spacing;
-                    totalFlexible += flexible;
-                }
-            }
-            if (!alongOtherAxis && rectChildren.Count > 0)
-            {
-                totalMin -= spacing;
-                totalPreferred -= spacing;
-            }
-            totalPreferred = Mathf.Max(totalMin, totalPreferred);
-            SetLayoutInputForAxis(totalMin, totalPreferred, totalFlexible, axis);
-        }
-
-        protected void SetChildrenAlongAxis(int axis, bool isVertical)
-        {
-            float size = rectTransform.rect.size[axis];
-            bool controlSize = axis == 0 ? m_ChildControlWidth : m_ChildControlHeight;
-            bool useScale = axis == 0 ? m_ChildScaleWidth : m_ChildScaleHeight;
-            bool childForceExpandSize = axis == 0 ? m_ChildForceExpandWidth : m_ChildForceExpandHeight;
-            float alignmentOnAxis = GetAlignmentOnAxis(axis);
-            bool alongOtherAxis = isVertical ^ (axis == 1);
-            int startIndex = m_ReverseArrangement ? rectChildren.Count - 1 : 0;
-            int endIndex = m_ReverseArrangement ? 0 : rectChildren.Count;
-            int increment = m_ReverseArrangement ? -1 : 1;
-            if (alongOtherAxis)
-            {
-                float innerSize = size - (axis == 0 ? padding.horizontal : padding.vertical);
-                for (int i = startIndex; m_ReverseArrangement ? i >= endIndex : i < endIndex; i += increment)
-                {
-                    RectTransform child = rectChildren[i];
-                    GetChildSizes(child, axis, controlSize, childForceExpandSize, out float min, out float preferred, out float flexible);
-                    float scaleFactor = useScale ? child.localScale[axis] : 1f;
-                    float requiredSpace = Mathf.Clamp(innerSize, min, flexible > 0 ? size : preferred);
-                    float startOffset = GetStartOffset(axis, requiredSpace * scaleFactor);
-                    if (controlSize) SetChildAlongAxisWithScale(child, axis, startOffset, requiredSpace, scaleFactor);
-                    else
-                    {
-                        float offsetInCell = (requiredSpace - child.sizeDelta[axis]) * alignmentOnAxis;
-                        SetChildAlongAxisWithScale(child, axis, startOffset + offsetInCell, scaleFactor);
-                    }
-                }
-            }
-            else
-            {
-                float pos = axis == 0 ? padding.left : padding.top;
-                float itemFlexibleMultiplier = 0;
-                float surplusSpace = size - GetTotalPreferredSize(axis);
-                if (surplusSpace > 0)
-                {
-                    if (GetTotalFlexibleSize(axis) == 0) pos = GetStartOffset(axis, GetTotalPreferredSize(axis) - (axis == 0 ? padding.horizontal : padding.vertical));
-                    else if (GetTotalFlexibleSize(axis) > 0) itemFlexibleMultiplier = surplusSpace / GetTotalFlexibleSize(axis);
-                }
-                float minMaxLerp = 0;
-                if (GetTotalMinSize(axis) != GetTotalPreferredSize(axis))
-                    minMaxLerp = Mathf.Clamp01((size - GetTotalMinSize(axis)) / (GetTotalPreferredSize(axis) - GetTotalMinSize(axis)));
-                for (int i = startIndex; m_ReverseArrangement ? i >= endIndex : i < endIndex; i += increment)
-                {
-                    RectTransform child = rectChildren[i];
-                    GetChildSizes(child, axis, controlSize, childForceExpandSize, out float min, out float preferred, out float flexible);
-                    float scaleFactor = useScale ? child.localScale[axis] : 1f;
-                    float childSize = Mathf.Lerp(min, preferred, minMaxLerp);
-                    childSize += flexible * itemFlexibleMultiplier;
-                    if (controlSize) SetChildAlongAxisWithScale(child, axis, pos, childSize, scaleFactor);
-                    else
-                    {
-                        float offsetInCell = (childSize - child.sizeDelta[axis]) * alignmentOnAxis;
-                        SetChildAlongAxisWithScale(child, axis, pos + offsetInCell, scaleFactor);
-                    }
-                    pos += childSize * scaleFactor + spacing;
-                }
-            }
-        }
-
-        private void GetChildSizes(RectTransform child, int axis, bool controlSize, bool childForceExpand, out float min, out float preferred, out float flexible)
-        {
-            if (!controlSize)
-            {
-                min = child.sizeDelta[axis];
-                preferred = min;
-                flexible = 0;
-            }
-            else
-            {
-                min = LayoutUtility.GetMinSize(child, axis);
-                preferred = LayoutUtility.GetPreferredSize(child, axis);
-                flexible = LayoutUtility.GetFlexibleSize(child, axis);
-            }
-            if (childForceExpand) flexible = Mathf.Max(flexible, 1);
-        }
-    }
-
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
-    {
-        protected HorizontalLayoutGroup() { }
-
-        public override void CalculateLayoutInputHorizontal()
-        {
-            base.CalculateLayoutInputHorizontal();
-            CalcAlongAxis(0, false);
-        }
-
-        public override void CalculateLayoutInputVertical() => CalcAlongAxis(1, false);
-        public override void SetLayoutHorizontal() => SetChildrenAlongAxis(0, false);
-        public override void SetLayoutVertical() => SetChildrenAlongAxis(1, false);
-    }
-
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
-    {
-        protected VerticalLayoutGroup() { }
-
-        public override void CalculateLayoutInputHorizontal()
-        {
-            base.CalculateLayoutInputHorizontal();
-            CalcAlongAxis(0, true);
-        }
-
-        public override void CalculateLayoutInputVertical() => CalcAlongAxis(1, true);
-        public override void SetLayoutHorizontal() => SetChildrenAlongAxis(0, true);
-        public override void SetLayoutVertical() => SetChildrenAlongAxis(1, true);
     }
 
     public class GridLayoutGroup : LayoutGroup
@@ -533,8 +190,6 @@ namespace UnityEngine.UI
         public Axis startAxis { get => m_StartAxis; set => SetProperty(ref m_StartAxis, value); }
         public Vector2 cellSize { get => m_CellSize; set => SetProperty(ref m_CellSize, value); }
         public Vector2 spacing { get => m_Spacing; set => SetProperty(ref m_Spacing, value); }
-        public Constraint constraint { get => m_Constraint; set => SetProperty(ref m_Constraint, value); }
-        public int constraintCount { get => m_ConstraintCount; set => SetProperty(ref m_ConstraintCount, Mathf.Max(1, value)); }
 
         public override void CalculateLayoutInputHorizontal()
         {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.ScrollRect, Mask and RectMask2D: content scrolled inside a viewport (with scrollbars and inertia) and clipping areas.
+// Stand-in for UnityEngine.UI.ScrollRect: content scrolled inside a viewport (with scrollbars and inertia).
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -8,10 +8,9 @@ namespace UnityEngine.UI
     [ExecuteAlways]
     [DisallowMultipleComponent]
     [RequireComponent(typeof(RectTransform))]
-    public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IEndDragHandler, IDragHandler, IScrollHandler, ICanvasElement, ILayoutElement, ILayoutGroup
+    public class ScrollRect : UIBehaviour, ICanvasElement, ILayoutElement, ILayoutGroup
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
 
         [Serializable]
         public class ScrollRectEvent : UnityEvent<Vector2> { }
@@ -23,18 +22,11 @@ namespace UnityEngine.UI
         [SerializeField] private float m_Elasticity = 0.1f;
         [SerializeField] private bool m_Inertia = true;
         [SerializeField] private float m_DecelerationRate = 0.135f;
-        [SerializeField] private float m_ScrollSensitivity = 1.0f;
         [SerializeField] private RectTransform m_Viewport;
         [SerializeField] private Scrollbar m_HorizontalScrollbar;
         [SerializeField] private Scrollbar m_VerticalScrollbar;
-        [SerializeField] private ScrollbarVisibility m_HorizontalScrollbarVisibility;
-        [SerializeField] private ScrollbarVisibility m_VerticalScrollbarVisibility;
-        [SerializeField] private float m_HorizontalScrollbarSpacing;
-        [SerializeField] private float m_VerticalScrollbarSpacing;
         [SerializeField] private ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
 
-        private Vector2 m_PointerStartLocalCursor = Vector2.zero;
-        protected Vector2 m_ContentStartPosition = Vector2.zero;
         private RectTransform m_ViewRect;
         protected Bounds m_ContentBounds;
         private Bounds m_ViewBounds;
@@ -49,44 +41,6 @@ namespace UnityEngine.UI
         private readonly Vector3[] m_Corners = new Vector3[4];
 
         protected ScrollRect() { }
-
-        public RectTransform content { get => m_Content; set => m_Content = value; }
-        public bool horizontal { get => m_Horizontal; set => m_Horizontal = value; }
-        public bool vertical { get => m_Vertical; set => m_Vertical = value; }
-        public MovementType movementType { get => m_MovementType; set => m_MovementType = value; }
-        public float elasticity { get => m_Elasticity; set => m_Elasticity = value; }
-        public bool inertia { get => m_Inertia; set => m_Inertia = value; }
-        public float decelerationRate { get => m_DecelerationRate; set => m_DecelerationRate = value; }
-        public float scrollSensitivity { get => m_ScrollSensitivity; set => m_ScrollSensitivity = value; }
-        public RectTransform viewport { get => m_Viewport; set { m_Viewport = value; m_ViewRect = null; } }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get => m_HorizontalScrollbarVisibility; set => m_HorizontalScrollbarVisibility = value; }
-        public ScrollbarVisibility verticalScrollbarVisibility { get => m_VerticalScrollbarVisibility; set => m_VerticalScrollbarVisibility = value; }
-        public float horizontalScrollbarSpacing { get => m_HorizontalScrollbarSpacing; set => m_HorizontalScrollbarSpacing = value; }
-        public float verticalScrollbarSpacing { get => m_VerticalScrollbarSpacing; set => m_VerticalScrollbarSpacing = value; }
-        public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public Vector2 velocity { get => m_Velocity; set => m_Velocity = value; }
-
-        public Scrollbar horizontalScrollbar
-        {
-            get => m_HorizontalScrollbar;
-            set
-            {
-                if (m_HorizontalScrollbar) m_HorizontalScrollbar.onValueChanged.RemoveListener(SetHorizontalNormalizedPosition);
-                m_HorizontalScrollbar = value;
-                if (m_Horizontal && m_HorizontalScrollbar) m_HorizontalScrollbar.onValueChanged.AddListener(SetHorizontalNormalizedPosition);
-            }
-        }
-
-        public Scrollbar verticalScrollbar
-        {
-            get => m_VerticalScrollbar;
-            set
-            {
-                if (m_VerticalScrollbar) m_VerticalScrollbar.onValueChanged.RemoveListener(SetVerticalNormalizedPosition);
-                m_VerticalScrollbar = value;
-                if (m_Vertical && m_VerticalScrollbar) m_VerticalScrollbar.onValueChanged.AddListener(SetVerticalNormalizedPosition);
-            }
-        }
 
         protected RectTransform viewRect
         {
@@ -148,72 +102,6 @@ namespace UnityEngine.UI
         private void EnsureLayoutHasRebuilt()
         {
             if (!m_HasRebuiltLayout && !CanvasUpdateRegistry.IsRebuildingLayout()) Canvas.ForceUpdateCanvases();
-        }
-
-        public virtual void StopMovement() => m_Velocity = Vector2.zero;
-
-        public virtual void OnScroll(PointerEventData data)
-        {
-            if (!IsActive()) return;
-            EnsureLayoutHasRebuilt();
-            UpdateBounds();
-            Vector2 delta = data.scrollDelta;
-            delta.y *= -1;
-            if (vertical && !horizontal)
-            {
-                if (Mathf.Abs(delta.x) > Mathf.Abs(delta.y)) delta.y = delta.x;
-                delta.x = 0;
-            }
-            if (horizontal && !vertical)
-            {
-                if (Mathf.Abs(delta.y) > Mathf.Abs(delta.x)) delta.x = delta.y;
-                delta.y = 0;
-            }
-            if (data.IsScrolling()) m_Scrolling = true;
-            Vector2 position = m_Content.anchoredPosition;
-            position += delta * m_ScrollSensitivity;
-            if (m_MovementType == MovementType.Clamped) position += CalculateOffset(position - m_Content.anchoredPosition);
-            SetContentAnchoredPosition(position);
-            UpdateBounds();
-        }
-
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            m_Velocity = Vector2.zero;
-        }
-
-        public virtual void OnBeginDrag(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left || !IsActive()) return;
-            UpdateBounds();
-            m_PointerStartLocalCursor = Vector2.zero;
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(viewRect, eventData.position, eventData.pressEventCamera, out m_PointerStartLocalCursor);
-            m_ContentStartPosition = m_Content.anchoredPosition;
-            m_Dragging = true;
-        }
-
-        public virtual void OnEndDrag(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            m_Dragging = false;
-        }
-
-        public virtual void OnDrag(PointerEventData eventData)
-        {
-            if (!m_Dragging || eventData.button != PointerEventData.InputButton.Left || !IsActive()) return;
-            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(viewRect, eventData.position, eventData.pressEventCamera, out Vector2 localCursor)) return;
-            UpdateBounds();
-            var pointerDelta = localCursor - m_PointerStartLocalCursor;
-            Vector2 position = m_ContentStartPosition + pointerDelta;
-            Vector2 offset = CalculateOffset(position - m_Content.anchoredPosition);
-            position += offset;
-            if (m_MovementType == MovementType.Elastic)
-            {
-                if (offset.x != 0) position.x = position.x - RubberDelta(offset.x, m_ViewBounds.size.x);
-                if (offset.y != 0) position.y = position.y - RubberDelta(offset.y, m_ViewBounds.size.y);
-            }
-            SetContentAnchoredPosition(position);
         }
 
         protected virtual void SetContentAnchoredPosition(Vector2 position)
@@ -375,19 +263,8 @@ namespace UnityEngine.UI
             }
         }
 
-        private static float RubberDelta(float overStretching, float viewSize) => (1 - (1 / ((Mathf.Abs(overStretching) * 0.55f / viewSize) + 1))) * viewSize * Mathf.Sign(overStretching);
-
-        protected override void OnRectTransformDimensionsChange() => SetDirty();
-
         public virtual void CalculateLayoutInputHorizontal() { }
         public virtual void CalculateLayoutInputVertical() { }
-        public virtual float minWidth => -1;
-        public virtual float preferredWidth => -1;
-        public virtual float flexibleWidth => -1;
-        public virtual float minHeight => -1;
-        public virtual float preferredHeight => -1;
-        public virtual float flexibleHeight => -1;
-        public virtual int layoutPriority => -1;
         public virtual void SetLayoutHorizontal() { }
         public virtual void SetLayoutVertical() { }
 
@@ -464,118 +341,6 @@ namespace UnityEngine.UI
         {
             if (!IsActive()) return;
             LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
-        }
-    }
-
-    [ExecuteAlways]
-    [RequireComponent(typeof(RectTransform))]
-    [DisallowMultipleComponent]
-    public class Mask : UIBehaviour, ICanvasRaycastFilter, IMaterialModifier
-    {
-        [SerializeField] private bool m_ShowMaskGraphic = true;
-        private RectTransform m_RectTransform;
-        private Graphic m_Graphic;
-
-        protected Mask() { }
-
-        public RectTransform rectTransform => m_RectTransform ?? (m_RectTransform = GetComponent<RectTransform>());
-        public Graphic graphic => m_Graphic ?? (m_Graphic = GetComponent<Graphic>());
-
-        public bool showMaskGraphic
-        {
-            get => m_ShowMaskGraphic;
-            set
-            {
-                if (m_ShowMaskGraphic == value) return;
-                m_ShowMaskGraphic = value;
-                if (graphic != null) graphic.SetMaterialDirty();
-            }
-        }
-
-        public virtual bool MaskEnabled() => IsActive() && graphic != null;
-
-        protected override void OnEnable()
-        {
-            base.OnEnable();
-            if (graphic != null)
-            {
-                graphic.canvasRenderer.hasPopInstruction = true;
-                graphic.SetMaterialDirty();
-                if (graphic is MaskableGraphic mg) mg.isMaskingGraphic = true;
-            }
-        }
-
-        protected override void OnDisable()
-        {
-            base.OnDisable();
-            if (graphic != null)
-            {
-                graphic.SetMaterialDirty();
-                graphic.canvasRenderer.hasPopInstruction = false;
-                graphic.canvasRenderer.popMaterialCount = 0;
-                if (graphic is MaskableGraphic mg) mg.isMaskingGraphic = false;
-            }
-        }
-
-        /// <summary>Children of a mask only take raycasts that fall inside it.</summary>
-        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera)
-        {
-            if (!isActiveAndEnabled) return true;
-            return RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera);
-        }
-
-        public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
-    }
-
-    [ExecuteAlways]
-    [DisallowMultipleComponent]
-    [RequireComponent(typeof(RectTransform))]
-    public class RectMask2D : UIBehaviour, ICanvasRaycastFilter
-    {
-        [SerializeField] private Vector4 m_Padding;
-        [SerializeField] private Vector2Int m_Softness;
-        private RectTransform m_RectTransform;
-
-        protected RectMask2D() { }
-
-        public Vector4 padding { get => m_Padding; set => m_Padding = value; }
-        public Vector2Int softness { get => m_Softness; set => m_Softness = new Vector2Int(Mathf.Max(0, value.x), Mathf.Max(0, value.y)); }
-        public RectTransform rectTransform => m_RectTransform ?? (m_RectTransform = GetComponent<RectTransform>());
-
-        /// <summary>The clipping rectangle in the root canvas's space.</summary>
-        public Rect canvasRect
-        {
-            get
-            {
-                var corners = new Vector3[4];
-                rectTransform.GetWorldCorners(corners);
-                var canvas = GetComponentInParent<Canvas>();
-                if (canvas != null)
-                {
-                    var root = canvas.rootCanvas.transform;
-                    for (int i = 0; i < 4; i++) corners[i] = root.InverseTransformPoint(corners[i]);
-                }
-                Vector2 min = corners[0], max = corners[0];
-                for (int i = 1; i < 4; i++) { min = Vector2.Min(corners[i], min); max = Vector2.Max(corners[i], max); }
-                return new Rect(min.x + m_Padding.x, min.y + m_Padding.y, max.x - min.x - m_Padding.x - m_Padding.z, max.y - min.y - m_Padding.y - m_Padding.w);
-            }
-        }
-
-        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera)
-        {
-            if (!isActiveAndEnabled) return true;
-            return RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera, m_Padding);
-        }
-
-        public void PerformClipping()
-        {
-            Rect clip = canvasRect;
-            foreach (var clippable in GetComponentsInChildren<MaskableGraphic>())
-            {
-                if (clippable.gameObject == gameObject) continue;
-                clippable.SetClipRect(clip, true);
-                clippable.Cull(clip, true);
-            }
         }
     }
 }

@@ -38,8 +38,6 @@ namespace UnityEngine.UI
         public override bool Equals(object obj) => obj is ColorBlock b && Equals(b);
         public bool Equals(ColorBlock other) => normalColor == other.normalColor && highlightedColor == other.highlightedColor && pressedColor == other.pressedColor &&
                                                 selectedColor == other.selectedColor && disabledColor == other.disabledColor && colorMultiplier == other.colorMultiplier && fadeDuration == other.fadeDuration;
-        public static bool operator ==(ColorBlock point1, ColorBlock point2) => point1.Equals(point2);
-        public static bool operator !=(ColorBlock point1, ColorBlock point2) => !point1.Equals(point2);
         public override int GetHashCode() => normalColor.GetHashCode() ^ pressedColor.GetHashCode() ^ fadeDuration.GetHashCode();
     }
 
@@ -57,7 +55,6 @@ namespace UnityEngine.UI
         [SerializeField] private Selectable m_SelectOnRight;
 
         public Mode mode { get => m_Mode; set => m_Mode = value; }
-        public bool wrapAround { get => m_WrapAround; set => m_WrapAround = value; }
         public Selectable selectOnUp { get => m_SelectOnUp; set => m_SelectOnUp = value; }
         public Selectable selectOnDown { get => m_SelectOnDown; set => m_SelectOnDown = value; }
         public Selectable selectOnLeft { get => m_SelectOnLeft; set => m_SelectOnLeft = value; }
@@ -106,7 +103,7 @@ namespace UnityEngine.UI
 
     [ExecuteAlways]
     [DisallowMultipleComponent]
-    public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
 
@@ -126,31 +123,8 @@ namespace UnityEngine.UI
         [NonSerialized] private bool m_EnableCalled;
         [NonSerialized] private int m_CurrentIndex = -1;
 
-        public static Selectable[] allSelectablesArray
-        {
-            get
-            {
-                var temp = new Selectable[s_SelectableCount];
-                Array.Copy(s_Selectables, temp, s_SelectableCount);
-                return temp;
-            }
-        }
-
-        public static int allSelectableCount => s_SelectableCount;
-
-        public static int AllSelectablesNoAlloc(Selectable[] selectables)
-        {
-            int copyCount = Math.Min(selectables.Length, s_SelectableCount);
-            Array.Copy(s_Selectables, selectables, copyCount);
-            return copyCount;
-        }
-
         public Navigation navigation { get => m_Navigation; set { m_Navigation = value; OnSetProperty(); } }
         public Transition transition { get => m_Transition; set { m_Transition = value; OnSetProperty(); } }
-        public ColorBlock colors { get => m_Colors; set { m_Colors = value; OnSetProperty(); } }
-        public SpriteState spriteState { get => m_SpriteState; set { m_SpriteState = value; OnSetProperty(); } }
-        public AnimationTriggers animationTriggers { get => m_AnimationTriggers; set { m_AnimationTriggers = value; OnSetProperty(); } }
-        public Graphic targetGraphic { get => m_TargetGraphic; set { m_TargetGraphic = value; OnSetProperty(); } }
 
         public bool interactable
         {
@@ -182,8 +156,6 @@ namespace UnityEngine.UI
         /// <summary>Interactable when its own flag is set and every CanvasGroup above allows interaction.</summary>
         public virtual bool IsInteractable() => m_Interactable && CanvasGroup.AllowsInteraction(transform);
 
-        protected override void OnDidApplyAnimationProperties() => OnSetProperty();
-
         protected override void OnEnable()
         {
             if (m_EnableCalled) return;
@@ -203,14 +175,6 @@ namespace UnityEngine.UI
             DoStateTransition(currentSelectionState, true);
             m_EnableCalled = true;
         }
-
-        protected override void OnTransformParentChanged()
-        {
-            base.OnTransformParentChanged();
-            OnCanvasGroupChanged();
-        }
-
-        protected override void OnCanvasGroupChanged() => OnSetProperty();
 
         private void OnSetProperty()
         {
@@ -283,86 +247,6 @@ namespace UnityEngine.UI
             }
         }
 
-        /// <summary>The nearest interactable selectable in <paramref name="dir"/> (world space), scored by distance and alignment.</summary>
-        public Selectable FindSelectable(Vector3 dir)
-        {
-            dir = dir.normalized;
-            Vector3 localDir = Quaternion.Inverse(transform.rotation) * dir;
-            Vector3 pos = transform.TransformPoint(GetPointOnRectEdge(transform as RectTransform, localDir));
-            float maxScore = float.NegativeInfinity;
-            Selectable bestPick = null;
-            for (int i = 0; i < s_SelectableCount; ++i)
-            {
-                Selectable sel = s_Selectables[i];
-                if (sel == this || sel == null) continue;
-                if (!sel.IsInteractable() || sel.navigation.mode == Navigation.Mode.None) continue;
-                var selRect = sel.transform as RectTransform;
-                Vector3 selCenter = selRect != null ? (Vector3)selRect.rect.center : Vector3.zero;
-                Vector3 myVector = sel.transform.TransformPoint(selCenter) - pos;
-                float dot = Vector3.Dot(dir, myVector);
-                if (dot <= 0) continue;
-                float score = dot / myVector.sqrMagnitude;
-                if (score > maxScore)
-                {
-                    maxScore = score;
-                    bestPick = sel;
-                }
-            }
-            return bestPick;
-        }
-
-        private static Vector3 GetPointOnRectEdge(RectTransform rect, Vector2 dir)
-        {
-            if (rect == null) return Vector3.zero;
-            if (dir != Vector2.zero) dir /= Mathf.Max(Mathf.Abs(dir.x), Mathf.Abs(dir.y));
-            dir = rect.rect.center + Vector2.Scale(rect.rect.size, dir * 0.5f);
-            return dir;
-        }
-
-        private void Navigate(AxisEventData eventData, Selectable sel)
-        {
-            if (sel != null && sel.IsActive()) eventData.selectedObject = sel.gameObject;
-        }
-
-        public virtual Selectable FindSelectableOnLeft()
-        {
-            if (m_Navigation.mode == Navigation.Mode.Explicit) return m_Navigation.selectOnLeft;
-            if ((m_Navigation.mode & Navigation.Mode.Horizontal) != 0) return FindSelectable(transform.rotation * Vector3.left);
-            return null;
-        }
-
-        public virtual Selectable FindSelectableOnRight()
-        {
-            if (m_Navigation.mode == Navigation.Mode.Explicit) return m_Navigation.selectOnRight;
-            if ((m_Navigation.mode & Navigation.Mode.Horizontal) != 0) return FindSelectable(transform.rotation * Vector3.right);
-            return null;
-        }
-
-        public virtual Selectable FindSelectableOnUp()
-        {
-            if (m_Navigation.mode == Navigation.Mode.Explicit) return m_Navigation.selectOnUp;
-            if ((m_Navigation.mode & Navigation.Mode.Vertical) != 0) return FindSelectable(transform.rotation * Vector3.up);
-            return null;
-        }
-
-        public virtual Selectable FindSelectableOnDown()
-        {
-            if (m_Navigation.mode == Navigation.Mode.Explicit) return m_Navigation.selectOnDown;
-            if ((m_Navigation.mode & Navigation.Mode.Vertical) != 0) return FindSelectable(transform.rotation * Vector3.down);
-            return null;
-        }
-
-        public virtual void OnMove(AxisEventData eventData)
-        {
-            switch (eventData.moveDir)
-            {
-                case MoveDirection.Right: Navigate(eventData, FindSelectableOnRight()); break;
-                case MoveDirection.Up: Navigate(eventData, FindSelectableOnUp()); break;
-                case MoveDirection.Left: Navigate(eventData, FindSelectableOnLeft()); break;
-                case MoveDirection.Down: Navigate(eventData, FindSelectableOnDown()); break;
-            }
-        }
-
         private void StartColorTween(Color targetColor, bool instant)
         {
             if (m_TargetGraphic == null) return;
@@ -384,18 +268,6 @@ namespace UnityEngine.UI
             animator.ResetTrigger(m_AnimationTriggers.selectedTrigger);
             animator.ResetTrigger(m_AnimationTriggers.disabledTrigger);
             animator.SetTrigger(triggername);
-        }
-
-        protected bool IsHighlighted()
-        {
-            if (!IsActive() || !IsInteractable()) return false;
-            return isPointerInside && !isPointerDown && !hasSelection;
-        }
-
-        protected bool IsPressed()
-        {
-            if (!IsActive() || !IsInteractable()) return false;
-            return isPointerDown;
         }
 
         private void EvaluateAndTransitionToSelectionState()

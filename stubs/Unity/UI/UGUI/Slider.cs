@@ -6,7 +6,7 @@ using UnityEngine.EventSystems;
 namespace UnityEngine.UI
 {
     [RequireComponent(typeof(RectTransform))]
-    public class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler, ICanvasElement
+    public class Slider : Selectable, ICanvasElement
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
 
@@ -31,9 +31,6 @@ namespace UnityEngine.UI
 
         protected Slider() { }
 
-        public RectTransform fillRect { get => m_FillRect; set { m_FillRect = value; UpdateCachedReferences(); UpdateVisuals(); } }
-        public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateCachedReferences(); UpdateVisuals(); } }
-        public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
         public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value); UpdateVisuals(); } }
         public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value); UpdateVisuals(); } }
         public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value); UpdateVisuals(); } }
@@ -43,8 +40,6 @@ namespace UnityEngine.UI
             get => wholeNumbers ? Mathf.Round(m_Value) : m_Value;
             set => Set(value);
         }
-
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
         public float normalizedValue
         {
@@ -58,8 +53,6 @@ namespace UnityEngine.UI
 
         public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
-        protected float stepSize => wholeNumbers ? 1 : (maxValue - minValue) * 0.1f;
-
         public virtual void Rebuild(CanvasUpdate executing) { }
         public virtual void LayoutComplete() { }
         public virtual void GraphicUpdateComplete() { }
@@ -70,13 +63,6 @@ namespace UnityEngine.UI
             UpdateCachedReferences();
             Set(m_Value, false);
             UpdateVisuals();
-        }
-
-        protected override void OnDidApplyAnimationProperties()
-        {
-            m_Value = ClampValue(m_Value);
-            UpdateVisuals();
-            base.OnDidApplyAnimationProperties();
         }
 
         private void UpdateCachedReferences()
@@ -176,46 +162,10 @@ namespace UnityEngine.UI
                 UpdateDrag(eventData, eventData.pressEventCamera);
             }
         }
-
-        public virtual void OnDrag(PointerEventData eventData)
-        {
-            if (!MayDrag(eventData)) return;
-            UpdateDrag(eventData, eventData.pressEventCamera);
-        }
-
-        public override void OnMove(AxisEventData eventData)
-        {
-            if (!IsActive() || !IsInteractable())
-            {
-                base.OnMove(eventData);
-                return;
-            }
-            switch (eventData.moveDir)
-            {
-                case MoveDirection.Left:
-                    if (axis == Axis.Horizontal && FindSelectableOnLeft() == null) Set(reverseValue ? value + stepSize : value - stepSize);
-                    else base.OnMove(eventData);
-                    break;
-                case MoveDirection.Right:
-                    if (axis == Axis.Horizontal && FindSelectableOnRight() == null) Set(reverseValue ? value - stepSize : value + stepSize);
-                    else base.OnMove(eventData);
-                    break;
-                case MoveDirection.Up:
-                    if (axis == Axis.Vertical && FindSelectableOnUp() == null) Set(reverseValue ? value - stepSize : value + stepSize);
-                    else base.OnMove(eventData);
-                    break;
-                case MoveDirection.Down:
-                    if (axis == Axis.Vertical && FindSelectableOnDown() == null) Set(reverseValue ? value + stepSize : value - stepSize);
-                    else base.OnMove(eventData);
-                    break;
-            }
-        }
-
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData) => eventData.useDragThreshold = false;
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class Scrollbar : Selectable, IBeginDragHandler, IDragHandler, IInitializePotentialDragHandler, ICanvasElement
+    public class Scrollbar : Selectable, ICanvasElement
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
 
@@ -232,12 +182,8 @@ namespace UnityEngine.UI
         [SerializeField] private ScrollEvent m_OnValueChanged = new ScrollEvent();
 
         private RectTransform m_ContainerRect;
-        private Vector2 m_Offset = Vector2.zero;
 
         protected Scrollbar() { }
-
-        public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateCachedReferences(); UpdateVisuals(); } }
-        public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
 
         public float value
         {
@@ -249,8 +195,6 @@ namespace UnityEngine.UI
             }
             set => Set(value);
         }
-
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
         public float size
         {
@@ -264,10 +208,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public int numberOfSteps { get => m_NumberOfSteps; set { if (m_NumberOfSteps == value) return; m_NumberOfSteps = value; Set(m_Value); UpdateVisuals(); } }
         public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-
-        private float stepSize => (m_NumberOfSteps > 1) ? 1f / (m_NumberOfSteps - 1) : 0.1f;
 
         public virtual void Rebuild(CanvasUpdate executing) { }
         public virtual void LayoutComplete() { }
@@ -318,42 +259,7 @@ namespace UnityEngine.UI
             m_HandleRect.anchorMax = anchorMax;
         }
 
-        private void UpdateDrag(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left || m_ContainerRect == null) return;
-            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(m_ContainerRect, eventData.position, eventData.pressEventCamera, out Vector2 localCursor)) return;
-            Vector2 handleCenterRelativeToContainerCorner = localCursor - m_Offset - m_ContainerRect.rect.position;
-            Vector2 handleCorner = handleCenterRelativeToContainerCorner - (m_HandleRect.rect.size - m_HandleRect.sizeDelta) * 0.5f;
-            float parentSize = axis == 0 ? m_ContainerRect.rect.width : m_ContainerRect.rect.height;
-            float remainingSize = parentSize * (1 - size);
-            if (remainingSize <= 0) return;
-            switch (m_Direction)
-            {
-                case Direction.LeftToRight: Set(handleCorner.x / remainingSize); break;
-                case Direction.RightToLeft: Set(1f - (handleCorner.x / remainingSize)); break;
-                case Direction.BottomToTop: Set(handleCorner.y / remainingSize); break;
-                case Direction.TopToBottom: Set(1f - (handleCorner.y / remainingSize)); break;
-            }
-        }
-
         private bool MayDrag(PointerEventData eventData) => IsActive() && IsInteractable() && eventData.button == PointerEventData.InputButton.Left;
-
-        public virtual void OnBeginDrag(PointerEventData eventData)
-        {
-            if (!MayDrag(eventData) || m_ContainerRect == null) return;
-            m_Offset = Vector2.zero;
-            if (RectTransformUtility.RectangleContainsScreenPoint(m_HandleRect, eventData.position, eventData.enterEventCamera))
-            {
-                if (RectTransformUtility.ScreenPointToLocalPointInRectangle(m_HandleRect, eventData.position, eventData.pressEventCamera, out Vector2 localMousePos))
-                    m_Offset = localMousePos - m_HandleRect.rect.center;
-            }
-        }
-
-        public virtual void OnDrag(PointerEventData eventData)
-        {
-            if (!MayDrag(eventData)) return;
-            if (m_ContainerRect != null) UpdateDrag(eventData);
-        }
 
         public override void OnPointerDown(PointerEventData eventData)
         {
@@ -366,35 +272,5 @@ namespace UnityEngine.UI
             float change = axisCoordinate < 0 ? size : -size;
             value += reverseValue ? change : -change;
         }
-
-        public override void OnMove(AxisEventData eventData)
-        {
-            if (!IsActive() || !IsInteractable())
-            {
-                base.OnMove(eventData);
-                return;
-            }
-            switch (eventData.moveDir)
-            {
-                case MoveDirection.Left:
-                    if (axis == Axis.Horizontal && FindSelectableOnLeft() == null) Set(Mathf.Clamp01(reverseValue ? value + stepSize : value - stepSize));
-                    else base.OnMove(eventData);
-                    break;
-                case MoveDirection.Right:
-                    if (axis == Axis.Horizontal && FindSelectableOnRight() == null) Set(Mathf.Clamp01(reverseValue ? value - stepSize : value + stepSize));
-                    else base.OnMove(eventData);
-                    break;
-                case MoveDirection.Up:
-                    if (axis == Axis.Vertical && FindSelectableOnUp() == null) Set(Mathf.Clamp01(reverseValue ? value - stepSize : value + stepSize));
-                    else base.OnMove(eventData);
-                    break;
-                case MoveDirection.Down:
-                    if (axis == Axis.Vertical && FindSelectableOnDown() == null) Set(Mathf.Clamp01(reverseValue ? value + stepSize : value - stepSize));
-                    else base.OnMove(eventData);
-                    break;
-            }
-        }
-
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData) => eventData.useDragThreshold = false;
     }
 }

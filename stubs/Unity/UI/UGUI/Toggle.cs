@@ -8,7 +8,7 @@ using UnityEngine.EventSystems;
 namespace UnityEngine.UI
 {
     [RequireComponent(typeof(RectTransform))]
-    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler, ICanvasElement
+    public class Toggle : Selectable, IPointerClickHandler, ICanvasElement
     {
         public enum ToggleTransition { None, Fade }
 
@@ -54,20 +54,6 @@ namespace UnityEngine.UI
         {
             SetToggleGroup(null, false);
             base.OnDisable();
-        }
-
-        protected override void OnDidApplyAnimationProperties()
-        {
-            if (graphic != null)
-            {
-                bool oldValue = !Mathf.Approximately(graphic.canvasRenderer.GetColor().a, 0);
-                if (m_IsOn != oldValue)
-                {
-                    m_IsOn = oldValue;
-                    Set(!oldValue);
-                }
-            }
-            base.OnDidApplyAnimationProperties();
         }
 
         private void SetToggleGroup(ToggleGroup newGroup, bool setMemberValue)
@@ -121,8 +107,6 @@ namespace UnityEngine.UI
             if (eventData.button != PointerEventData.InputButton.Left) return;
             InternalToggle();
         }
-
-        public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
     }
 
     [DisallowMultipleComponent]
@@ -200,21 +184,6 @@ namespace UnityEngine.UI
         {
             foreach (var t in ActiveToggles()) return t;
             return null;
-        }
-
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool oldAllowSwitchOff = m_AllowSwitchOff;
-            m_AllowSwitchOff = true;
-            if (sendCallback)
-            {
-                for (var i = 0; i < m_Toggles.Count; i++) m_Toggles[i].isOn = false;
-            }
-            else
-            {
-                for (var i = 0; i < m_Toggles.Count; i++) m_Toggles[i].SetIsOnWithoutNotify(false);
-            }
-            m_AllowSwitchOff = oldAllowSwitchOff;
         }
     }
 }
