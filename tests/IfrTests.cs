@@ -107,7 +107,7 @@ public class IfrTests
                     }
                     if (v != null && !(v is Object uo && !uo) || ft.IsAbstract) continue;
                     // A prefab the code instantiates: an object outside the scene holding the component.
-                    if (f.Name.Contains("refab") && typeof(Component).IsAssignableFrom(ft)) f.SetValue(o, Prefab<Component>(PlayerLoop.CreatePrefab(f.Name, ft)).GetComponent(ft));
+                    if (f.Name.Contains("refab") && typeof(Component).IsAssignableFrom(ft)) f.SetValue(o, Prefab<Component>(PlayerLoop.CreatePrefab(f.Name, ft)).gameObject.GetComponent(ft));
                     if (f.Name.Contains("refab") && ft == typeof(GameObject)) f.SetValue(o, PlayerLoop.CreatePrefab(f.Name));
                     if (f.Name.Contains("refab") || ft == typeof(GameObject)) continue;
                     if (typeof(ScriptableObject).IsAssignableFrom(ft)) f.SetValue(o, Asset(ft, f.Name));

@@ -237,8 +237,8 @@ public class SpeechTests
     public void ClickedAndTypedCallsReachTheController()
     {
         var rig = new RadioRig(typeof(CommunicationActionPanel), typeof(UI.MoveableKeyboardController));
-        var menu = rig.Part<CommunicationActionPanel>().GetComponentsInChildren<UI.CommunicationAction>();
-        Assert.Equal("Radio Check", Assert.Single(menu).GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+        var menu = rig.Part<CommunicationActionPanel>().gameObject.GetComponentsInChildren<UI.CommunicationAction>();
+        Assert.Equal("Radio Check", Assert.Single(menu).GetComponentInChildren<TMPro.TextMeshProUGUI>(false).text);
         menu[0].OnButtonPress();
         Assert.True(TestScene.RunUntil(() => rig.Atc("BAW 123, ") && rig.RadioChecked, 1500), string.Join("\n", rig.Log));
 

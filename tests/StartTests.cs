@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
@@ -17,7 +18,7 @@ public class StartTests
         {
             var type = Host.Scene.FindType("ProjectMaster");
             Assert.True(type != null, "ProjectMaster is not in the build");
-            var master = (Component)Object.FindObjectOfType(type);
+            var master = Object.FindObjectsOfType<Component>().FirstOrDefault(type.IsInstanceOfType);
             Assert.NotNull(master);
             Assert.Same(roots[0], master.gameObject);
 
@@ -44,7 +45,7 @@ public class StartTests
             // the clone holds the live interface (the prefab's copy does not wake)
             var mainInterface = Host.Scene.FindType("UI.MainInterface");
             Assert.NotNull(mainInterface);
-            var live = (Behaviour)Object.FindObjectOfType(mainInterface);
+            var live = (Behaviour)Object.FindObjectsOfType<Component>().FirstOrDefault(mainInterface.IsInstanceOfType);
             Assert.NotNull(live);
             Assert.Same(instanced[0].transform, live.transform.root);
 

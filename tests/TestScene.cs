@@ -201,7 +201,7 @@ static class Wire
                 else if (typeof(ScriptableObject).IsAssignableFrom(ft)) f.SetValue(o, Asset(ft, f.Name));
                 else if (own && o is Component owner && typeof(MonoBehaviour).IsAssignableFrom(ft) && !f.Name.Contains("refab"))
                 {
-                    Component part = owner.GetComponent(ft);
+                    Component part = owner.gameObject.GetComponent(ft);
                     if (part == null) Fill(part = owner.gameObject.AddComponent(ft), depth + 1, refs, own);
                     f.SetValue(o, part);
                 }

@@ -45,7 +45,7 @@ public class UiTests
             if (fresh && agreed) foreach (var key in new[] { "agreementsSeen", "firststart", "mainMenuIntro", "dontShowDataAnalyticsModal" }) PlayerPrefs.SetInt(key, 1);
             PlayerLoop.Initialize();
             Host.Scene.Build();
-            Main = (Component)UnityEngine.Object.FindObjectOfType(Host.Scene.FindType("UI.MainInterface"));
+            Main = Part("UI.MainInterface");
         }
 
         static string Temp(string name) => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ui-tests-" + Environment.ProcessId, name);
@@ -64,7 +64,7 @@ public class UiTests
         public void Frames(int count) => TestScene.Frames(count, 20);
         public GameObject Find(string name) => Host.Commands.Find(name, out _);
         public T Find<T>(string name) => Find(name).GetComponent<T>();
-        public Component Part(string type) => (Component)UnityEngine.Object.FindObjectOfType(Host.Scene.FindType(type));
+        public Component Part(string type) => UnityEngine.Object.FindObjectsOfType<Component>().FirstOrDefault(Host.Scene.FindType(type).IsInstanceOfType);
 
         public void Click(string name)
         {
@@ -519,7 +519,7 @@ public class UiTests
 
     // ---- J31 ----
 
-    static Component Of(Transform t, string type) => t.GetComponent(Host.Scene.FindType(type));
+    static Component Of(Transform t, string type) => t.gameObject.GetComponent(Host.Scene.FindType(type));
     static int Live(Transform t) => t.Cast<Transform>().Count(c => c != null);
 
     [Fact]
@@ -628,7 +628,7 @@ public class UiTests
         var entry = Get<Transform>(Of(sets.GetChild(1), "UI.RadioCommSet"), "commHolder").GetChild(1);
         var tuned = new List<string>();
         Get<StringEvent>(Of(entry, "UI.RadioCommEntry"), "onTryTuneFrequency").OnEvent += tuned.Add;
-        var button = entry.GetComponentInChildren<UnityEngine.UI.Button>().gameObject;
+        var button = entry.GetComponentInChildren<UnityEngine.UI.Button>(false).gameObject;
         void Press(UnityEngine.EventSystems.PointerEventData.InputButton which) => UnityEngine.EventSystems.ExecuteEvents.Execute(button,
             new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = which }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
         Press(UnityEngine.EventSystems.PointerEventData.InputButton.Right);

@@ -423,7 +423,7 @@ sealed class VfrScene : SceneRig
                 if (!(f.IsPublic && !f.IsNotSerialized || f.IsDefined(typeof(SerializeField)))) continue;
                 var (v, ft) = (f.GetValue(o), f.FieldType);
                 if (v == null && typeof(ScriptableObject).IsAssignableFrom(ft) && !ft.IsAbstract) f.SetValue(o, Asset(ft, f.Name));
-                else if (v == null && owner != null && typeof(Component).IsAssignableFrom(ft)) f.SetValue(o, owner.GetComponent(ft) ?? UnityEngine.Object.FindObjectOfType(ft));
+                else if (v == null && owner != null && typeof(Component).IsAssignableFrom(ft)) f.SetValue(o, owner.gameObject.GetComponent(ft) ?? UnityEngine.Object.FindObjectsOfType<Component>().FirstOrDefault(ft.IsInstanceOfType));
                 // Unity's serializer makes every serializable plain class field.
                 else if (depth < 4 && ft.IsSerializable && ft.IsClass && !ft.IsAbstract && !typeof(UnityEngine.Object).IsAssignableFrom(ft)
                     && ft.Assembly != typeof(object).Assembly && (v != null || ft.GetConstructor(Type.EmptyTypes) != null))

@@ -248,7 +248,7 @@ public class WorldTests
         var map = Make<UI.TaxiMap.TaxiMapPanel>();
         TestScene.Frames(1);
         map.TogglePanelState();
-        string[] labels = map.GetComponentsInChildren<UI.TaxiMap.TaxiMapIcao>().Select(l => l.TextValue).ToArray();
+        string[] labels = map.gameObject.GetComponentsInChildren<UI.TaxiMap.TaxiMapIcao>().Select(l => l.TextValue).ToArray();
         Assert.True(Asset<BoolValue>("isTaxiMapActive").Value);
         Assert.Contains("A", labels);
         Assert.Contains("B", labels);

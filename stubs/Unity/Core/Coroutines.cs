@@ -141,38 +141,11 @@ namespace UnityEngine
         public virtual void Reset() { }
     }
 
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        double m_WaitUntil = -1;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_WaitUntil < 0) m_WaitUntil = Time.realtimeSinceStartupAsDouble + waitTime;
-                bool wait = Time.realtimeSinceStartupAsDouble < m_WaitUntil;
-                if (!wait) Reset();
-                return wait;
-            }
-        }
-
-        public override void Reset() { m_WaitUntil = -1; }
-    }
-
     public sealed class WaitUntil : CustomYieldInstruction
     {
         readonly Func<bool> m_Predicate;
         public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
         public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
     }
 
     public class AsyncOperation : YieldInstruction
@@ -183,20 +156,6 @@ namespace UnityEngine
         bool m_CompletedSent;
 
         public bool isDone => m_IsDone;
-        public float progress => m_IsDone ? 1f : m_Progress;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
-
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                bool now;
-                lock (this) { now = m_CompletedSent; if (!now) m_Completed += value; }
-                if (now) value?.Invoke(this);
-            }
-            remove { lock (this) m_Completed -= value; }
-        }
 
         internal void SetProgress(float value) { m_Progress = value; }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.GameObject: components, activity, tags and layers, finding by name.
+// Stand-in for UnityEngine.GameObject: components, activity, tags and layers.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -39,7 +39,6 @@ namespace UnityEngine
         public Scene scene => m_Scene;
         internal void SetScene(Scene s) { m_Scene = s; if (m_Transform != null) foreach (var c in m_Transform.ChildrenSnapshot()) c.gameObject.SetScene(s); }
         public bool isStatic { get; set; }
-        public ulong sceneCullingMask => 0;
 
         public int layer
         {
@@ -65,9 +64,6 @@ namespace UnityEngine
                 return p == null || p.gameObject.activeInHierarchy;
             }
         }
-
-        [Obsolete("GameObject.active is obsolete. Use GameObject.SetActive(), GameObject.activeSelf or GameObject.activeInHierarchy.")]
-        public bool active { get => activeInHierarchy; set => SetActive(value); }
 
         public void SetActive(bool value)
         {
@@ -160,21 +156,7 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (var c in m_Components) if (!c.m_Destroyed && c.GetType().Name == type) return c;
-            return null;
-        }
-
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
-
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (var c in m_Components) if (!c.m_Destroyed && type.IsInstanceOfType(c)) list.Add(c);
-            return list.ToArray();
-        }
 
         public T[] GetComponents<T>() { var list = new List<T>(); GetComponents(list); return list.ToArray(); }
         public void GetComponents<T>(List<T> results)
@@ -197,23 +179,8 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            if (!includeInactive && !activeInHierarchy) return null;
-            var own = GetComponent(type);
-            if (own != null) return own;
-            for (int i = 0; i < m_Transform.childCount; i++)
-            {
-                var found = m_Transform.GetChild(i).gameObject.GetComponentInChildren(type, includeInactive);
-                if (found != null) return found;
-            }
-            return null;
-        }
-
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var list = new List<T>(); GetComponentsInChildren(includeInactive, list); return list.ToArray(); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); CollectInChildren(includeInactive, results); }
 
         void CollectInChildren<T>(bool includeInactive, List<T> results)
@@ -221,13 +188,6 @@ namespace UnityEngine
             if (!includeInactive && !activeInHierarchy) return;
             foreach (var c in m_Components) if (!c.m_Destroyed && c is T t) results.Add(t);
             for (int i = 0; i < m_Transform.childCount; i++) m_Transform.GetChild(i).gameObject.CollectInChildren(includeInactive, results);
-        }
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            CollectInChildren(includeInactive, list);
-            return list.FindAll(type.IsInstanceOfType).ToArray();
         }
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
@@ -243,35 +203,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-        public Component GetComponentInParent(Type type, bool includeInactive)
-        {
-            for (var t = m_Transform; t != null; t = t.parent)
-            {
-                var go = t.gameObject;
-                if (!includeInactive && !go.activeInHierarchy) continue;
-                var c = go.GetComponent(type);
-                if (c != null) return c;
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var list = new List<T>();
-            for (var t = m_Transform; t != null; t = t.parent)
-            {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-                foreach (var c in t.gameObject.m_Components) if (!c.m_Destroyed && c is T x) list.Add(x);
-            }
-            return list.ToArray();
-        }
-
-        // ---- messages ----
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {
             bool received = false;
@@ -281,15 +212,6 @@ namespace UnityEngine
                 Debug.LogError($"SendMessage {methodName} has no receiver!");
         }
 
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            bool received = false;
-            for (var t = m_Transform; t != null; t = t.parent)
-                foreach (var c in t.gameObject.ComponentsSnapshot())
-                    if (c is MonoBehaviour mb && !mb.m_Destroyed) received |= Messaging.Send(mb, methodName, value);
-            if (!received && options == SendMessageOptions.RequireReceiver) Debug.LogError($"SendMessage {methodName} has no receiver!");
-        }
-
         public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
             var list = new List<MonoBehaviour>();
@@ -297,42 +219,6 @@ namespace UnityEngine
             bool received = false;
             foreach (var mb in list) received |= Messaging.Send(mb, methodName, parameter);
             if (!received && options == SendMessageOptions.RequireReceiver) Debug.LogError($"BroadcastMessage {methodName} has no receiver!");
-        }
-
-        // ---- finding ----
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            string path = name.TrimStart('/');
-            bool rooted = name.StartsWith("/");
-            string first = path.Split('/')[0];
-            string rest = path.Contains("/") ? path.Substring(path.IndexOf('/') + 1) : null;
-            foreach (var o in LifeCycle.LiveObjects())
-            {
-                if (!(o is GameObject go) || !go.activeInHierarchy) continue;
-                if (rooted && go.transform.parent != null) continue;
-                if (go.name != first) continue;
-                if (rest == null) return go;
-                var t = go.transform.Find(rest);
-                if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-            }
-            return null;
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (var o in LifeCycle.LiveObjects())
-                if (o is GameObject go && go.activeInHierarchy && go.m_Tag == tag) return go;
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            foreach (var o in LifeCycle.LiveObjects())
-                if (o is GameObject go && go.activeInHierarchy && go.m_Tag == tag) list.Add(go);
-            return list.ToArray();
         }
     }
 

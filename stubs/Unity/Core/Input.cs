@@ -37,21 +37,12 @@ namespace UnityEngine
         public static Vector3 mousePosition => s_MousePosition;
         public static Vector2 mouseScrollDelta { get; private set; }
         public static string inputString { get; private set; } = "";
-        public static bool anyKey => s_Held.Count > 0;
-        public static bool anyKeyDown => s_Down.Count > 0;
-        public static bool mousePresent => true;
 
-        public static bool GetKey(KeyCode key) => s_Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         // Host side: a key goes down or up; it shows in the next frame.
         public static void SetKey(KeyCode key, bool down) { lock (s_Pending) s_Pending.Add(new KeyValuePair<KeyCode, bool>(key, down)); }
         public static void PressKey(KeyCode key) { SetKey(key, true); SetKey(key, false); }
-        public static void SetMousePosition(Vector3 position) { s_MousePosition = position; }
         public static void TypeText(string text) { lock (s_Pending) s_PendingText += text; }
 
         // Called by the PlayerLoop at the start of each frame; a press and release in one go spans two frames.

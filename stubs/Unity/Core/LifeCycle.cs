@@ -259,11 +259,5 @@ namespace UnityEngine
             foreach (var o in LiveObjects())
                 if (o is ScriptableObject so && !so.m_Destroyed && so.m_EnabledCalled) { so.m_EnabledCalled = false; Call(so, ScriptMessages.Get(so.GetType()).OnDisable); }
         }
-
-        public static void SendToAllScripts(Func<ScriptMessages, MethodInfo> pick, params object[] args)
-        {
-            foreach (var o in LiveObjects())
-                if (o is MonoBehaviour mb && !mb.m_Destroyed && mb.m_Awoken) Call(mb, pick(ScriptMessages.Get(mb.GetType())), args);
-        }
     }
 }

@@ -45,7 +45,6 @@ namespace UnityEngine
         public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
         public Vector2 velocity { get; set; }
-        public Vector2 linearVelocity { get => velocity; set => velocity = value; }
         public float angularVelocity { get; set; }
 
         public Vector2 position
@@ -64,7 +63,6 @@ namespace UnityEngine
         void OnDisable() { Physics2D.s_Bodies.Remove(this); }
         void OnDestroy() { Physics2D.s_Bodies.Remove(this); }
 
-        public void AddForce(Vector2 force) => AddForce(force, ForceMode2D.Force);
         public void AddForce(Vector2 force, ForceMode2D mode)
         {
             if (bodyType != RigidbodyType2D.Dynamic) return;
@@ -80,11 +78,6 @@ namespace UnityEngine
             if (mode == ForceMode2D.Impulse) angularVelocity += torque / Math.Max(inertia, 1e-6f) * (180f / (float)Math.PI);
             else m_Torque += torque;
         }
-
-        public void MovePosition(Vector2 position) => this.position = position;
-        public void MoveRotation(float angle) => rotation = angle;
-        public void Sleep() { velocity = Vector2.zero; angularVelocity = 0f; }
-        public void WakeUp() { }
 
         internal void Step(float dt)
         {

@@ -1,4 +1,4 @@
-// Stand-in for Unity's player loop: the frame loop that host/ drives (Start, Update, coroutines, Invoke, LateUpdate, destruction, quit).
+// Stand-in for Unity's player loop: the frame loop that host/ drives (Start, Update, coroutines, LateUpdate, destruction, quit).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -12,7 +12,6 @@ namespace UnityEngine
         static Thread s_MainThread;
         static readonly ConcurrentQueue<Action> s_Posted = new ConcurrentQueue<Action>();
         static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
-        static readonly List<MonoBehaviour> s_Invokers = new List<MonoBehaviour>();
         static readonly List<Object> s_DestroyQueue = new List<Object>();
         static readonly List<KeyValuePair<double, Object>> s_TimedDestroy = new List<KeyValuePair<double, Object>>();
         static readonly Stopwatch s_FrameClock = new Stopwatch();
@@ -51,20 +50,9 @@ namespace UnityEngine
         sealed class MainThreadContext : SynchronizationContext
         {
             public override void Post(SendOrPostCallback d, object state) => s_Posted.Enqueue(() => d(state));
-            public override void Send(SendOrPostCallback d, object state)
-            {
-                if (IsMainThread) { d(state); return; }
-                using var done = new ManualResetEventSlim();
-                Exception error = null;
-                s_Posted.Enqueue(() => { try { d(state); } catch (Exception e) { error = e; } finally { done.Set(); } });
-                done.Wait();
-                if (error != null) throw error;
-            }
-            public override SynchronizationContext CreateCopy() => this;
         }
 
         internal static void RegisterCoroutine(Coroutine co) { if (!co.m_Done) s_Coroutines.Add(co); }
-        internal static void RegisterInvoker(MonoBehaviour mb) { if (!s_Invokers.Contains(mb)) s_Invokers.Add(mb); }
         internal static void QueueDestroy(Object obj)
         {
             if (obj.m_DestroyQueued) return;
@@ -170,13 +158,8 @@ namespace UnityEngine
                 // async continuations and work handed to the main thread
                 RunPosted();
 
-                // coroutines (yield null, WaitForSeconds, WaitUntil/While, AsyncOperation...)
+                // coroutines (yield null, WaitForSeconds, WaitUntil, AsyncOperation...)
                 ResumeCoroutines(Coroutine.Wait.NextFrame);
-
-                // Invoke / InvokeRepeating
-                double now = Time.timeAsDouble;
-                foreach (var mb in s_Invokers.ToArray())
-                    if (!mb.RunDueInvokes(now)) s_Invokers.Remove(mb);
 
                 // LateUpdate
                 foreach (var c in scripts)

@@ -6,11 +6,6 @@ using Newtonsoft.Json;
 
 namespace UnityEngine
 {
-    public class PlayerPrefsException : Exception
-    {
-        public PlayerPrefsException(string error) : base(error) { }
-    }
-
     public static class PlayerPrefs
     {
         sealed class Store
@@ -91,8 +86,5 @@ namespace UnityEngine
         {
             if (s_Dirty) Save();
         }
-
-        // Forgets what was loaded (after the persistent data path changes).
-        internal static void Reload() { lock (s_Lock) { s_Store = null; s_Dirty = false; } }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Random: a seedable xorshift128 generator with Unity's ranges and shapes.
+// Stand-in for UnityEngine.Random: a xorshift128 generator seeded at start-up, with Unity's ranges.
 using System;
 
 namespace UnityEngine
@@ -37,13 +37,6 @@ namespace UnityEngine
             }
         }
 
-        public static void InitState(int seed) { lock (s_Lock) s_State = Seeded(seed); }
-
-        [Obsolete("Deprecated. Use InitState() function or Random.state property instead.")]
-        public static int seed { get { lock (s_Lock) return (int)s_State.s0; } set => InitState(value); }
-
-        public static State state { get { lock (s_Lock) return s_State; } set { lock (s_Lock) s_State = value; } }
-
         // [0, 1] inclusive, as Unity's.
         public static float value => (Next() & 0x7FFFFFu) / 8388607f;
 
@@ -63,53 +56,6 @@ namespace UnityEngine
             }
             ulong back = (ulong)((long)minInclusive - maxExclusive);
             return (int)(minInclusive - (long)(Next() % back));
-        }
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                float angle = value * 2f * (float)Math.PI;
-                float r = (float)Math.Sqrt(value);
-                return new Vector2(r * (float)Math.Cos(angle), r * (float)Math.Sin(angle));
-            }
-        }
-
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                float z = Range(-1f, 1f);
-                float a = value * 2f * (float)Math.PI;
-                float r = (float)Math.Sqrt(1f - z * z);
-                return new Vector3(r * (float)Math.Cos(a), r * (float)Math.Sin(a), z);
-            }
-        }
-
-        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(value, 1.0 / 3.0);
-
-        public static Quaternion rotationUniform
-        {
-            get
-            {
-                float u1 = value, u2 = value * 2f * (float)Math.PI, u3 = value * 2f * (float)Math.PI;
-                float a = (float)Math.Sqrt(1 - u1), b = (float)Math.Sqrt(u1);
-                return new Quaternion(a * (float)Math.Sin(u2), a * (float)Math.Cos(u2), b * (float)Math.Sin(u3), b * (float)Math.Cos(u3));
-            }
-        }
-
-        public static Quaternion rotation => rotationUniform;
-
-        public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax) => ColorHSV(hueMin, hueMax, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax) => ColorHSV(hueMin, hueMax, saturationMin, saturationMax, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax) => ColorHSV(hueMin, hueMax, saturationMin, saturationMax, valueMin, valueMax, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax, float alphaMin, float alphaMax)
-        {
-            float h = Range(hueMin, hueMax), s = Range(saturationMin, saturationMax), v = Range(valueMin, valueMax);
-            var c = Color.HSVToRGB(h, s, v, true);
-            c.a = Range(alphaMin, alphaMax);
-            return c;
         }
     }
 }

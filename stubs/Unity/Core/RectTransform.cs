@@ -1,19 +1,12 @@
 // Stand-in for UnityEngine.RectTransform: the 2D layout rectangle of a UI element (anchors, pivot, size).
-using System;
-
 namespace UnityEngine
 {
     public sealed class RectTransform : Transform
     {
-        public enum Axis { Horizontal = 0, Vertical = 1 }
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
-
         Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
         Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
         Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
         Vector2 m_SizeDelta = new Vector2(100f, 100f);
-
-        public static event Action<RectTransform> reapplyDrivenProperties;
 
         internal override void CopyPose(Transform other)
         {
@@ -46,12 +39,6 @@ namespace UnityEngine
             set { var r = AnchorReference; localPosition = new Vector3(value.x + r.x, value.y + r.y, localPosition.z); }
         }
 
-        public Vector3 anchoredPosition3D
-        {
-            get { var a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); }
-            set { anchoredPosition = new Vector2(value.x, value.y); var lp = localPosition; localPosition = new Vector3(lp.x, lp.y, value.z); }
-        }
-
         public Rect rect
         {
             get
@@ -61,52 +48,6 @@ namespace UnityEngine
                 float h = pr.height * (m_AnchorMax.y - m_AnchorMin.y) + m_SizeDelta.y;
                 return new Rect(-m_Pivot.x * w, -m_Pivot.y * h, w, h);
             }
-        }
-
-        public Vector2 offsetMin
-        {
-            get => anchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot);
-            set
-            {
-                var offset = value - (anchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot));
-                sizeDelta -= offset;
-                anchoredPosition += Vector2.Scale(offset, Vector2.one - m_Pivot);
-            }
-        }
-
-        public Vector2 offsetMax
-        {
-            get => anchoredPosition + Vector2.Scale(m_SizeDelta, Vector2.one - m_Pivot);
-            set
-            {
-                var offset = value - (anchoredPosition + Vector2.Scale(m_SizeDelta, Vector2.one - m_Pivot));
-                sizeDelta += offset;
-                anchoredPosition += Vector2.Scale(offset, m_Pivot);
-            }
-        }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var pr = ParentRect;
-            var s = m_SizeDelta;
-            if (axis == Axis.Horizontal) s.x = size - pr.width * (m_AnchorMax.x - m_AnchorMin.x);
-            else s.y = size - pr.height * (m_AnchorMax.y - m_AnchorMin.y);
-            sizeDelta = s;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = (edge == Edge.Top || edge == Edge.Bottom) ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float anchor = end ? 1 : 0;
-            var min = m_AnchorMin; var max = m_AnchorMax; var sd = m_SizeDelta;
-            if (axis == 0) { min.x = max.x = anchor; sd.x = size; } else { min.y = max.y = anchor; sd.y = size; }
-            m_AnchorMin = min; m_AnchorMax = max; m_SizeDelta = sd;
-            var ap = anchoredPosition;
-            float pv = axis == 0 ? m_Pivot.x : m_Pivot.y;
-            float v = end ? -inset - size * (1 - pv) : inset + size * pv;
-            if (axis == 0) ap.x = v; else ap.y = v;
-            anchoredPosition = ap;
         }
 
         public void GetLocalCorners(Vector3[] fourCornersArray)
@@ -125,7 +66,5 @@ namespace UnityEngine
             if (fourCornersArray == null || fourCornersArray.Length < 4) return;
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
         }
-
-        public void ForceUpdateRectTransforms() { reapplyDrivenProperties?.Invoke(this); }
     }
 }

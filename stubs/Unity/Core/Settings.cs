@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.QualitySettings, Cursor, SystemInfo and Physics settings: values the program sets and reads back.
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -12,13 +11,6 @@ namespace UnityEngine
         // Unity's desktop default quality level syncs to the display; the program sets 0 to let targetFrameRate rule.
         static int s_VSyncCount = 1;
         public static int vSyncCount { get => s_VSyncCount; set => s_VSyncCount = Math.Max(0, Math.Min(4, value)); }
-        public static int antiAliasing { get; set; }
-        public static int maxQueuedFrames { get; set; } = 2;
-        public static string[] names => new[] { "Low", "Medium", "High" };
-        static int s_Level = 2;
-        public static int GetQualityLevel() => s_Level;
-        public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges) { if (index >= 0 && index < names.Length) s_Level = index; }
     }
 
     public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
@@ -38,12 +30,8 @@ namespace UnityEngine
         }
     }
 
-    public enum DeviceType { Unknown = 0, Handheld = 1, Console = 2, Desktop = 3 }
-    public enum OperatingSystemFamily { Other = 0, MacOSX = 1, Windows = 2, Linux = 3 }
-
     public static class SystemInfo
     {
-        public const string unsupportedIdentifier = "n/a";
         static string s_DeviceId;
 
         // A stable identifier of this machine (a setting may give it), hashed as Unity's is.
@@ -65,25 +53,6 @@ namespace UnityEngine
                 return s_DeviceId = sb.ToString();
             }
         }
-
-        public static string deviceName => Environment.MachineName;
-        public static string deviceModel => RuntimeInformation.OSArchitecture + " " + RuntimeInformation.OSDescription;
-        public static DeviceType deviceType => DeviceType.Desktop;
-        public static string operatingSystem => RuntimeInformation.OSDescription;
-        public static OperatingSystemFamily operatingSystemFamily =>
-            RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? OperatingSystemFamily.Windows :
-            RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? OperatingSystemFamily.MacOSX :
-            RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? OperatingSystemFamily.Linux : OperatingSystemFamily.Other;
-        public static string processorType => RuntimeInformation.ProcessArchitecture.ToString();
-        public static int processorCount => Environment.ProcessorCount;
-        public static int processorFrequency => 0;
-        public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
-        public static string graphicsDeviceName => "None";
-        public static string graphicsDeviceVendor => "None";
-        public static string graphicsDeviceVersion => "None";
-        public static int graphicsMemorySize => 0;
-        public static float batteryLevel => -1f;
-        public static bool supportsAudio => true;
     }
 
     public enum SimulationMode { FixedUpdate = 0, Update = 1, Script = 2 }
@@ -91,7 +60,5 @@ namespace UnityEngine
     public static class Physics
     {
         public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool autoSyncTransforms { get; set; }
     }
 }

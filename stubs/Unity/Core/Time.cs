@@ -12,7 +12,6 @@ namespace UnityEngine
         internal static float s_DeltaTime, s_UnscaledDeltaTime, s_SmoothDeltaTime;
         internal static int s_FrameCount;
         internal static bool s_InFixedStep;
-        internal static double s_TimeSinceLevelLoadStart;
 
         public static float time => s_InFixedStep ? (float)s_FixedTime : (float)s_Time;
         public static double timeAsDouble => s_InFixedStep ? s_FixedTime : s_Time;
@@ -20,22 +19,11 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble => s_UnscaledTime;
         public static float deltaTime => s_InFixedStep ? fixedDeltaTime : s_DeltaTime;
         public static float unscaledDeltaTime => s_InFixedStep ? fixedUnscaledDeltaTime : s_UnscaledDeltaTime;
-        public static float smoothDeltaTime => s_SmoothDeltaTime;
-        public static float fixedTime => (float)s_FixedTime;
-        public static double fixedTimeAsDouble => s_FixedTime;
-        public static float fixedUnscaledTime => (float)s_FixedUnscaledTime;
-        public static double fixedUnscaledTimeAsDouble => s_FixedUnscaledTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedUnscaledDeltaTime => s_TimeScale > 0 ? fixedDeltaTime / s_TimeScale : fixedDeltaTime;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static float maximumParticleDeltaTime { get; set; } = 0.03f;
         public static int frameCount => s_FrameCount;
-        public static int renderedFrameCount => s_FrameCount;
-        public static bool inFixedTimeStep => s_InFixedStep;
         public static int captureFramerate { get; set; }
-        public static float captureDeltaTime { get => captureFramerate > 0 ? 1f / captureFramerate : 0f; set => captureFramerate = value > 0 ? (int)System.Math.Round(1f / value) : 0; }
-        public static float timeSinceLevelLoad => (float)(s_Time - s_TimeSinceLevelLoadStart);
-        public static double timeSinceLevelLoadAsDouble => s_Time - s_TimeSinceLevelLoadStart;
 
         public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;

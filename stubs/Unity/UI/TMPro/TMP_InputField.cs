@@ -57,6 +57,7 @@ namespace TMPro
 
         protected TMP_InputField() { }
 
+        // ---- behaviour ----
         public bool isFocused => m_AllowInput;
 
         public ContentType contentType
