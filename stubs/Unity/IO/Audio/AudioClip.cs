@@ -35,29 +35,9 @@ namespace UnityEngine
         public float length => m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f;
         public AudioDataLoadState loadState => m_LoadState;
         public AudioClipLoadType loadType { get; private set; } = AudioClipLoadType.DecompressOnLoad;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
-        public bool ambisonic => false;
-        public bool isReadyToPlay => m_LoadState == AudioDataLoadState.Loaded;
-
-        public bool LoadAudioData()
-        {
-            if (m_LoadState == AudioDataLoadState.Unloaded) m_LoadState = AudioDataLoadState.Loaded;
-            return m_LoadState == AudioDataLoadState.Loaded;
-        }
-
-        public bool UnloadAudioData()
-        {
-            // The samples stay in memory; only the state changes, as a reload would give the same data.
-            m_LoadState = AudioDataLoadState.Unloaded;
-            return true;
-        }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => Create(name, lengthSamples, channels, frequency, stream, null, null);
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback)
-            => Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
         {

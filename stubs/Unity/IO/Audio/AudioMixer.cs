@@ -1,11 +1,8 @@
 // Stand-in for UnityEngine.Audio's mixer assets: exposed parameters keep the values they are set to, snapshots record which is active.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.Audio
 {
-    public enum AudioMixerUpdateMode { Normal, UnscaledTime }
-
     public class AudioMixer : Object
     {
         readonly Dictionary<string, float> m_Values = new Dictionary<string, float>();
@@ -21,9 +18,6 @@ namespace UnityEngine.Audio
             activeSnapshot = new AudioMixerSnapshot(this, "Snapshot");
         }
 
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public AudioMixerUpdateMode updateMode { get; set; }
-
         // The snapshot the last TransitionTo moved to.
         public AudioMixerSnapshot activeSnapshot { get; internal set; }
 
@@ -32,32 +26,6 @@ namespace UnityEngine.Audio
             if (string.IsNullOrEmpty(name)) return false;
             m_Values[name] = value;
             return true;
-        }
-
-        public bool GetFloat(string name, out float value)
-        {
-            if (name != null && m_Values.TryGetValue(name, out value)) return true;
-            value = 0f;
-            return false;
-        }
-
-        public bool ClearFloat(string name) => name != null && m_Values.Remove(name);
-
-        public AudioMixerSnapshot FindSnapshot(string name) => m_Snapshots.Find(s => s.name == name);
-
-        public AudioMixerGroup[] FindMatchingGroups(string subPath)
-        {
-            if (string.IsNullOrEmpty(subPath)) return m_Groups.ToArray();
-            return m_Groups.FindAll(g => g.name.IndexOf(subPath, StringComparison.OrdinalIgnoreCase) >= 0).ToArray();
-        }
-
-        public void TransitionToSnapshots(AudioMixerSnapshot[] snapshots, float[] weights, float timeToReach)
-        {
-            if (snapshots == null || snapshots.Length == 0) return;
-            int best = 0;
-            for (int i = 1; i < snapshots.Length && weights != null && i < weights.Length; i++)
-                if (weights[i] > weights[best]) best = i;
-            snapshots[best]?.TransitionTo(timeToReach);
         }
     }
 

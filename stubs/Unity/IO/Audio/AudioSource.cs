@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.AudioSource: keeps its settings and a play position that runs with Time (no audio device here).
 using System;
 using System.Collections.Generic;
-using UnityEngine.Audio;
 
 namespace UnityEngine
 {
@@ -21,13 +20,6 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool ignoreListenerPause { get; set; }
-        public bool ignoreListenerVolume { get; set; }
-        public bool bypassEffects { get; set; }
-        public int priority { get; set; } = 128;
-        public float panStereo { get; set; }
-        public float spatialBlend { get; set; }
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         static double Now => Time.unscaledTime;
 
@@ -84,12 +76,6 @@ namespace UnityEngine
             }
         }
 
-        public int timeSamples
-        {
-            get => m_Clip != null ? (int)Math.Min((double)time * m_Clip.frequency, Math.Max(0, m_Clip.samples - 1)) : 0;
-            set { if (m_Clip != null && m_Clip.frequency > 0) time = (float)value / m_Clip.frequency; }
-        }
-
         public void Play()
         {
             if (m_Clip == null || !Object.IsAlive(m_Clip)) return;
@@ -101,48 +87,12 @@ namespace UnityEngine
             m_Paused = false;
         }
 
-        public void Play(ulong delay) => PlayDelayed(delay / 44100f);
-
-        public void PlayDelayed(float delay)
-        {
-            Play();
-            if (m_Playing) m_Anchor = Now + Math.Max(0f, delay);
-        }
-
-        public void PlayScheduled(double time) => PlayDelayed((float)(time - AudioSettings.dspTime));
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-            if (clip == null || !Object.IsAlive(clip)) return;
-            double rate = Math.Abs(m_Pitch) > 1e-6 ? Math.Abs(m_Pitch) : 1.0;
-            m_OneShotEnds.Add(Now + clip.length / rate);
-        }
-
         public void Stop()
         {
             m_Playing = false;
             m_Paused = false;
             m_Position = 0;
             m_OneShotEnds.Clear();
-        }
-
-        public void Pause()
-        {
-            Advance();
-            if (!m_Playing) return;
-            m_Position = Position();
-            m_Playing = false;
-            m_Paused = true;
-        }
-
-        public void UnPause()
-        {
-            if (!m_Paused) return;
-            m_Anchor = Now;
-            m_Playing = true;
-            m_Paused = false;
         }
 
         // The most recent samples.Length values of the given channel that the source has played, scaled by its volume.
@@ -164,20 +114,6 @@ namespace UnityEngine
                 else if (frame < 0 || frame >= total) continue;
                 samples[i] = m_Clip.SampleAt(frame, channel) * m_Volume;
             }
-        }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
-        {
-            if (clip == null) return;
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            var source = go.AddComponent<AudioSource>();
-            source.clip = clip;
-            source.volume = volume;
-            source.Play();
-            Object.Destroy(go, clip.length);
         }
 
         // ---- play position ----

@@ -81,11 +81,5 @@ namespace UnityEngine
                 default: throw new InvalidDataException("unsupported PCM sample size " + bits);
             }
         }
-
-        public static AudioClip DecodeClip(byte[] data, string name)
-        {
-            var samples = Decode(data, out int channels, out int frequency);
-            return AudioClip.FromSamples(name, samples, channels, frequency);
-        }
     }
 }

@@ -1,8 +1,8 @@
 // Stand-in for UnityEngine.InputSystem.InputSystem: the devices (a keyboard and a mouse, plus any the host adds), the event
 // stream (each change goes through onEvent as a state event before it is applied) and the actions listening to controls.
-// No device is read here: the host presses controls or actions by name (PressAction/ReleaseAction/TriggerAction,
-// PressControl/ReleaseControl/SetControlValue, MoveMouse/ScrollMouse), from any thread; the changes are applied at the
-// next input update, which runs at the start of each frame's Update.
+// No device is read here: the host presses controls or actions by name (TriggerAction, PressControl/ReleaseControl/
+// SetControlValue), from any thread; the changes are applied at the next input update, which runs at the start of each
+// frame's Update.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -46,8 +46,6 @@ namespace UnityEngine.InputSystem
             get { lock (s_Lock) return s_Devices.ToArray(); }
         }
 
-        public static Version version => new Version(1, 7, 0);
-
         // ---- devices ----
         public static TDevice AddDevice<TDevice>(string name = null) where TDevice : InputDevice, new()
         {
@@ -55,27 +53,6 @@ namespace UnityEngine.InputSystem
             AddDevice(device, name);
             return device;
         }
-
-        public static InputDevice AddDevice(string layout, string name = null, string variants = null)
-        {
-            InputDevice device = CreateDevice(layout);
-            if (device == null) throw new ArgumentException($"Cannot find layout '{layout}'", nameof(layout));
-            AddDevice(device, name);
-            return device;
-        }
-
-        // A device described as a native backend would report it: HID interfaces become HID devices, classes
-        // "Keyboard"/"Mouse"/"Joystick" those devices.
-        public static InputDevice AddDevice(InputDeviceDescription description)
-        {
-            InputDevice device = CreateDevice(description.deviceClass)
-                                 ?? (string.Equals(description.interfaceName, HID.HID.kHIDInterface, StringComparison.OrdinalIgnoreCase) ? new HID.HID() : new Joystick());
-            device.m_Description = description;
-            AddDevice(device, null);
-            return device;
-        }
-
-        public static void AddDevice(InputDevice device) => AddDevice(device, null);
 
         static void AddDevice(InputDevice device, string name)
         {
@@ -96,41 +73,9 @@ namespace UnityEngine.InputSystem
             RaiseDeviceChange(device, InputDeviceChange.Added);
         }
 
-        public static void RemoveDevice(InputDevice device)
-        {
-            if (device == null) throw new ArgumentNullException(nameof(device));
-            lock (s_Lock)
-            {
-                if (!s_Devices.Remove(device)) return;
-            }
-            // Actions driven by the device's controls are canceled, as when a device is unplugged.
-            foreach (var leaf in device.m_Leaves)
-                if (leaf.m_Value != 0f) ApplyValue(leaf, 0f);
-            device.NotifyRemoved();
-            RaiseDeviceChange(device, InputDeviceChange.Removed);
-        }
-
         public static InputDevice GetDeviceById(int deviceId)
         {
             lock (s_Lock) return s_Devices.Find(d => d.m_DeviceId == deviceId);
-        }
-
-        public static InputDevice GetDevice(string nameOrLayout)
-        {
-            lock (s_Lock)
-                return s_Devices.Find(d => string.Equals(d.m_Name, nameOrLayout, StringComparison.OrdinalIgnoreCase))
-                       ?? s_Devices.Find(d => d.MatchesLayout(nameOrLayout));
-        }
-
-        public static TDevice GetDevice<TDevice>() where TDevice : InputDevice
-        {
-            lock (s_Lock)
-            {
-                TDevice best = null;
-                foreach (var d in s_Devices)
-                    if (d is TDevice t && (best == null || t.m_LastUpdateTime > best.m_LastUpdateTime)) best = t;
-                return best;
-            }
         }
 
         public static InputControl FindControl(string path)
@@ -200,12 +145,6 @@ namespace UnityEngine.InputSystem
 
         // ---- what the host feeds in ----
 
-        // Presses the first control bound to the enabled action named "Action" or "Map/Action" (a device of the
-        // binding's layout is added when none is present); logs a warning when no enabled action has that name.
-        public static void PressAction(string actionName) => Queue(() => SetAction(actionName, true));
-
-        public static void ReleaseAction(string actionName) => Queue(() => SetAction(actionName, false));
-
         // A press and release in one input update: started, performed, then canceled.
         public static void TriggerAction(string actionName) => Queue(() => { if (SetAction(actionName, true)) SetAction(actionName, false); });
 
@@ -222,43 +161,14 @@ namespace UnityEngine.InputSystem
             });
         }
 
-        public static void MoveMouse(Vector2 delta)
-        {
-            Queue(() =>
-            {
-                var mouse = Mouse.current ?? AddDevice<Mouse>();
-                ApplyValue(mouse.delta.x, mouse.delta.x.m_Value + delta.x);
-                ApplyValue(mouse.delta.y, mouse.delta.y.m_Value + delta.y);
-                ApplyValue(mouse.position.x, mouse.position.x.m_Value + delta.x);
-                ApplyValue(mouse.position.y, mouse.position.y.m_Value + delta.y);
-            });
-        }
-
-        public static void SetMousePosition(Vector2 position)
-        {
-            Queue(() =>
-            {
-                var mouse = Mouse.current ?? AddDevice<Mouse>();
-                ApplyValue(mouse.position.x, position.x);
-                ApplyValue(mouse.position.y, position.y);
-            });
-        }
-
-        public static void ScrollMouse(float scrollY)
-        {
-            Queue(() =>
-            {
-                var mouse = Mouse.current ?? AddDevice<Mouse>();
-                ApplyValue(mouse.scroll.y, mouse.scroll.y.m_Value + scrollY);
-            });
-        }
-
         static void Queue(Action change)
         {
             s_Pending.Enqueue(change);
             EnsureUpdater();
         }
 
+        // Presses (or releases) the first control bound to the enabled action named "Action" or "Map/Action" (a device of the
+        // binding's layout is added when none is present); logs a warning when no enabled action has that name.
         static bool SetAction(string actionName, bool down)
         {
             InputAction action = FindEnabledAction(actionName);

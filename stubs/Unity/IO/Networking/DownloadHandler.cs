@@ -12,8 +12,6 @@ namespace UnityEngine.Networking
         volatile bool m_Done;
         string m_Error;
 
-        public bool isDone => m_Done;
-        public string error => m_Error;
         public byte[] data => GetData();
         public string text => GetText();
 
@@ -29,7 +27,6 @@ namespace UnityEngine.Networking
 
         protected virtual bool ReceiveData(byte[] data, int dataLength) => true;
         protected virtual void CompleteContent() { }
-        protected virtual float GetProgress() => m_Done ? 1f : 0f;
 
         // Sets the handler's error; the request then ends with DataProcessingError.
         protected void SetError(string message) { m_Error = message; }
@@ -81,8 +78,6 @@ namespace UnityEngine.Networking
         {
             lock (m_Stream) return m_Stream.ToArray();
         }
-
-        public static string GetContent(UnityWebRequest www) => www?.downloadHandler?.text;
     }
 
     public sealed class DownloadHandlerAudioClip : DownloadHandler
@@ -99,11 +94,7 @@ namespace UnityEngine.Networking
             this.audioType = audioType;
         }
 
-        public DownloadHandlerAudioClip(Uri uri, AudioType audioType) : this(uri?.OriginalString, audioType) { }
-
         public AudioType audioType { get; }
-        public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
 
         protected override bool ReceiveData(byte[] data, int dataLength)
         {

@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -22,8 +21,6 @@ namespace UnityEngine.Networking
         public const string kHttpVerbGET = "GET";
         public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbCREATE = "CREATE";
         public const string kHttpVerbDELETE = "DELETE";
 
         public const string RedirectSetting = "UNITY_WEBREQUEST_REDIRECT";
@@ -53,18 +50,10 @@ namespace UnityEngine.Networking
         long m_ExpectedBytes = -1;
         volatile bool m_UploadDone;
 
-        public UnityWebRequest() { }
-        public UnityWebRequest(string url) { this.url = url; }
-        public UnityWebRequest(Uri uri) { this.uri = uri; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
-        public UnityWebRequest(Uri uri, string method) { this.uri = uri; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
         {
             this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler;
-        }
-        public UnityWebRequest(Uri uri, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
-        {
-            this.uri = uri; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler;
         }
 
         // ---- request ----
@@ -72,12 +61,6 @@ namespace UnityEngine.Networking
         {
             get => m_Url;
             set { CheckNotSent(); m_Url = value; }
-        }
-
-        public Uri uri
-        {
-            get => string.IsNullOrEmpty(m_Url) ? null : new Uri(m_Url, UriKind.RelativeOrAbsolute);
-            set { CheckNotSent(); m_Url = value?.OriginalString; }
         }
 
         public string method
@@ -96,7 +79,6 @@ namespace UnityEngine.Networking
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
         public bool disposeUploadHandlerOnDispose { get; set; } = true;
         public int timeout { get; set; }
-        public int redirectLimit { get; set; } = 32;
         public bool useHttpContinue { get; set; } = true;
 
         public void SetRequestHeader(string name, string value)
@@ -107,16 +89,11 @@ namespace UnityEngine.Networking
             m_RequestHeaders[name] = value;
         }
 
-        public string GetRequestHeader(string name) => name != null && m_RequestHeaders.TryGetValue(name, out var v) ? v : null;
-
         // ---- response ----
         public bool isDone => m_Done;
         public Result result => m_Done ? m_Result : Result.InProgress;
         public long responseCode => m_ResponseCode;
         public string error => m_Done && m_Result != Result.Success ? m_Error : null;
-        public bool isModifiable => m_Operation == null;
-        public ulong downloadedBytes => (ulong)Interlocked.Read(ref m_DownloadedBytes);
-        public ulong uploadedBytes => m_UploadDone ? (ulong)(uploadHandler?.data?.Length ?? 0) : 0UL;
 
         public float downloadProgress
         {
@@ -127,27 +104,6 @@ namespace UnityEngine.Networking
                 long expected = Interlocked.Read(ref m_ExpectedBytes);
                 return expected > 0 ? Math.Min(1f, (float)Interlocked.Read(ref m_DownloadedBytes) / expected) : 0f;
             }
-        }
-
-        public float uploadProgress
-        {
-            get
-            {
-                if (m_Operation == null) return -1f;
-                return m_Done || m_UploadDone ? 1f : 0f;
-            }
-        }
-
-        public string GetResponseHeader(string name)
-        {
-            var headers = m_ResponseHeaders;
-            return name != null && headers != null && headers.TryGetValue(name, out var v) ? v : null;
-        }
-
-        public Dictionary<string, string> GetResponseHeaders()
-        {
-            var headers = m_ResponseHeaders;
-            return headers == null ? null : new Dictionary<string, string>(headers, StringComparer.OrdinalIgnoreCase);
         }
 
         // ---- sending ----
@@ -359,30 +315,10 @@ namespace UnityEngine.Networking
 
         // ---- factories ----
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        public static UnityWebRequest Get(Uri uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
         public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
-        public static UnityWebRequest Delete(Uri uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
-        public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
-        public static UnityWebRequest Head(Uri uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
-
-        public static UnityWebRequest Put(string uri, byte[] bodyData)
-            => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
-        public static UnityWebRequest Put(Uri uri, byte[] bodyData)
-            => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
-        public static UnityWebRequest Put(string uri, string bodyData)
-            => Put(uri, Encoding.UTF8.GetBytes(bodyData ?? ""));
-        public static UnityWebRequest Put(Uri uri, string bodyData)
-            => Put(uri, Encoding.UTF8.GetBytes(bodyData ?? ""));
 
         public static UnityWebRequest Post(string uri, string postData, string contentType)
             => PostRaw(new UnityWebRequest(uri, kHttpVerbPOST), postData, contentType);
-        public static UnityWebRequest Post(Uri uri, string postData, string contentType)
-            => PostRaw(new UnityWebRequest(uri, kHttpVerbPOST), postData, contentType);
-
-        public static UnityWebRequest Post(string uri, Dictionary<string, string> formFields)
-            => PostRaw(new UnityWebRequest(uri, kHttpVerbPOST), SerializeForm(formFields), "application/x-www-form-urlencoded");
-        public static UnityWebRequest Post(Uri uri, Dictionary<string, string> formFields)
-            => PostRaw(new UnityWebRequest(uri, kHttpVerbPOST), SerializeForm(formFields), "application/x-www-form-urlencoded");
 
         static UnityWebRequest PostRaw(UnityWebRequest request, string postData, string contentType)
         {
@@ -390,29 +326,6 @@ namespace UnityEngine.Networking
             request.uploadHandler = new UploadHandlerRaw(bytes) { contentType = contentType };
             request.downloadHandler = new DownloadHandlerBuffer();
             return request;
-        }
-
-        static string SerializeForm(Dictionary<string, string> fields)
-        {
-            if (fields == null) return "";
-            return string.Join("&", fields.Select(f => EscapeURL(f.Key) + "=" + EscapeURL(f.Value ?? "")));
-        }
-
-        public static string EscapeURL(string s) => EscapeURL(s, Encoding.UTF8);
-        public static string EscapeURL(string s, Encoding e)
-        {
-            if (s == null) return null;
-            if (s.Length == 0) return "";
-            return Encoding.ASCII.GetString(WebUtility.UrlEncodeToBytes(e.GetBytes(s), 0, e.GetByteCount(s)));
-        }
-
-        public static string UnEscapeURL(string s) => UnEscapeURL(s, Encoding.UTF8);
-        public static string UnEscapeURL(string s, Encoding e)
-        {
-            if (s == null) return null;
-            if (s.IndexOf('%') < 0 && s.IndexOf('+') < 0) return s;
-            byte[] bytes = Encoding.ASCII.GetBytes(s);
-            return e.GetString(WebUtility.UrlDecodeToBytes(bytes, 0, bytes.Length));
         }
     }
 

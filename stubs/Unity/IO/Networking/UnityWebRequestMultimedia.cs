@@ -1,14 +1,9 @@
 // Stand-in for UnityEngine.Networking.UnityWebRequestMultimedia: requests that download audio clips.
-using System;
-
 namespace UnityEngine.Networking
 {
     public static class UnityWebRequestMultimedia
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType)
-            => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
-
-        public static UnityWebRequest GetAudioClip(Uri uri, AudioType audioType)
             => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
     }
 }

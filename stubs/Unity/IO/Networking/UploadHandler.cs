@@ -9,7 +9,6 @@ namespace UnityEngine.Networking
 
         public byte[] data => m_Data;
         public string contentType { get; set; }
-        public float progress => 1f;
 
         public virtual void Dispose() { }
     }

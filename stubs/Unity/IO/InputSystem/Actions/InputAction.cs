@@ -51,18 +51,13 @@ namespace UnityEngine.InputSystem
         public event Action<CallbackContext> canceled;
 
         public string name => m_Name;
-        public InputActionType type => m_Type;
         public Guid id => m_Id;
         public string expectedControlType { get => m_ExpectedControlType; set => m_ExpectedControlType = value; }
-        public string processors => m_Processors;
-        public string interactions => m_Interactions;
         public InputActionMap actionMap => m_ActionMap;
         public ReadOnlyArray<InputBinding> bindings => m_Bindings;
         public bool enabled => m_Enabled;
-        public InputActionPhase phase => m_Phase;
         public InputControl activeControl => m_ActiveControl;
         public bool wantsInitialStateCheck { get => m_InitialStateCheck || m_Type == InputActionType.Value; set => m_InitialStateCheck = value; }
-        public bool triggered => m_PerformedFrame == Time.frameCount;
 
         // The controls of the present devices that the bindings resolve to.
         public ReadOnlyArray<InputControl> controls
@@ -108,19 +103,7 @@ namespace UnityEngine.InputSystem
             InputSystem.UnregisterEnabled(this);
         }
 
-        public TValue ReadValue<TValue>() where TValue : struct
-            => m_ActiveControl == null || m_Phase == InputActionPhase.Waiting || m_Phase == InputActionPhase.Disabled
-                ? default
-                : ConvertValue<TValue>(m_ActiveControl, this);
-
-        public object ReadValueAsObject() => m_ActiveControl?.ReadValueAsObject();
-
-        public bool IsPressed() => m_ActiveControl != null && m_Enabled && m_Phase != InputActionPhase.Waiting
-                                   && m_ActiveControl.EvaluateMagnitude() >= ButtonControl.kDefaultButtonPressPoint;
         public bool IsInProgress() => m_Phase == InputActionPhase.Started || m_Phase == InputActionPhase.Performed;
-        public bool WasPressedThisFrame() => m_PressedFrame == Time.frameCount;
-        public bool WasReleasedThisFrame() => m_ReleasedFrame == Time.frameCount;
-        public bool WasPerformedThisFrame() => m_PerformedFrame == Time.frameCount;
 
         public InputAction Clone()
         {
@@ -297,15 +280,9 @@ namespace UnityEngine.InputSystem
 
             public InputAction action => m_Action;
             public InputControl control => m_Control;
-            public InputActionPhase phase => m_Phase;
             public bool started => m_Phase == InputActionPhase.Started;
             public bool performed => m_Phase == InputActionPhase.Performed;
             public bool canceled => m_Phase == InputActionPhase.Canceled;
-            public double time => m_Time;
-            public double startTime => m_StartTime;
-            public double duration => m_Time - m_StartTime;
-            public Type valueType => m_Control?.valueType;
-            public object interaction => null;
 
             public TValue ReadValue<TValue>() where TValue : struct
             {
@@ -315,13 +292,6 @@ namespace UnityEngine.InputSystem
             }
 
             public object ReadValueAsObject() => m_Value;
-
-            public bool ReadValueAsButton()
-            {
-                if (m_Control == null) return false;
-                float magnitude = m_Value is float f ? Math.Abs(f) : m_Control.EvaluateMagnitude();
-                return magnitude >= PressPoint(m_Control);
-            }
 
             public override string ToString() => $"{{ action={m_Action} phase={m_Phase} time={m_Time} control={m_Control} value={m_Value} }}";
         }

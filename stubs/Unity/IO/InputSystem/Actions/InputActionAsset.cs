@@ -3,31 +3,12 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using UnityEngine.InputSystem.Utilities;
 
 namespace UnityEngine.InputSystem
 {
     public class InputActionAsset : ScriptableObject, IInputActionCollection2
     {
-        public const string Extension = "inputactions";
-
         internal readonly List<InputActionMap> m_ActionMaps = new List<InputActionMap>();
-
-        public ReadOnlyArray<InputActionMap> actionMaps => m_ActionMaps.ToArray();
-        public bool enabled => m_ActionMaps.Exists(m => m.enabled);
-
-        public IEnumerable<InputBinding> bindings
-        {
-            get
-            {
-                foreach (var map in m_ActionMaps)
-                    foreach (var b in map.bindings)
-                        yield return b;
-            }
-        }
-
-        public InputAction this[string actionNameOrId]
-            => FindAction(actionNameOrId) ?? throw new KeyNotFoundException($"Cannot find action '{actionNameOrId}' in '{this}'");
 
         // "Map/Action", "Action" (first map that has it) or the action's id.
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
@@ -61,10 +42,6 @@ namespace UnityEngine.InputSystem
             if (throwIfNotFound) throw new ArgumentException($"Cannot find action map '{nameOrId}' in '{this}'", nameof(nameOrId));
             return null;
         }
-
-        public InputActionMap FindActionMap(Guid id) => m_ActionMaps.Find(m => m.id == id);
-
-        public bool Contains(InputAction action) => action?.m_ActionMap != null && action.m_ActionMap.m_Asset == this;
 
         public void Enable()
         {
@@ -139,64 +116,6 @@ namespace UnityEngine.InputSystem
                 }
                 m_ActionMaps.Add(map);
             }
-        }
-
-        public string ToJson()
-        {
-            var jmaps = new JArray();
-            foreach (var map in m_ActionMaps)
-            {
-                var jactions = new JArray();
-                var jbindings = new JArray();
-                foreach (var action in map.m_Actions)
-                {
-                    jactions.Add(new JObject
-                    {
-                        ["name"] = action.name,
-                        ["type"] = action.type.ToString(),
-                        ["id"] = action.id.ToString(),
-                        ["expectedControlType"] = action.expectedControlType ?? "",
-                        ["processors"] = action.processors ?? "",
-                        ["interactions"] = action.interactions ?? "",
-                        ["initialStateCheck"] = action.m_InitialStateCheck
-                    });
-                    foreach (var b in action.m_Bindings)
-                    {
-                        jbindings.Add(new JObject
-                        {
-                            ["name"] = b.name ?? "",
-                            ["id"] = b.id.ToString(),
-                            ["path"] = b.path ?? "",
-                            ["interactions"] = b.interactions ?? "",
-                            ["processors"] = b.processors ?? "",
-                            ["groups"] = b.groups ?? "",
-                            ["action"] = b.action ?? action.name,
-                            ["isComposite"] = b.isComposite,
-                            ["isPartOfComposite"] = b.isPartOfComposite
-                        });
-                    }
-                }
-                jmaps.Add(new JObject
-                {
-                    ["name"] = map.name,
-                    ["id"] = map.id.ToString(),
-                    ["actions"] = jactions,
-                    ["bindings"] = jbindings
-                });
-            }
-            var root = new JObject
-            {
-                ["name"] = name,
-                ["maps"] = jmaps,
-                ["controlSchemes"] = new JArray()
-            };
-            return root.ToString();
-        }
-
-        internal void AddMap(InputActionMap map)
-        {
-            map.m_Asset = this;
-            m_ActionMaps.Add(map);
         }
     }
 }

@@ -2,21 +2,15 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using UnityEngine.InputSystem.Utilities;
 
 namespace UnityEngine.InputSystem
 {
     public interface IInputActionCollection : IEnumerable<InputAction>
     {
-        bool Contains(InputAction action);
-        void Enable();
-        void Disable();
     }
 
     public interface IInputActionCollection2 : IInputActionCollection
     {
-        IEnumerable<InputBinding> bindings { get; }
-        InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false);
     }
 
     [Serializable]
@@ -40,23 +34,6 @@ namespace UnityEngine.InputSystem
         public string name => m_Name;
         public Guid id => m_Id;
         public InputActionAsset asset => m_Asset;
-        public ReadOnlyArray<InputAction> actions => m_Actions.ToArray();
-        public bool enabled => m_Actions.Exists(a => a.enabled);
-
-        public ReadOnlyArray<InputBinding> bindings
-        {
-            get
-            {
-                var all = new List<InputBinding>();
-                foreach (var a in m_Actions) all.AddRange(a.m_Bindings);
-                return all.ToArray();
-            }
-        }
-
-        IEnumerable<InputBinding> IInputActionCollection2.bindings => bindings;
-
-        public InputAction this[string actionNameOrId]
-            => FindAction(actionNameOrId) ?? throw new KeyNotFoundException($"Cannot find action '{actionNameOrId}' in '{this}'");
 
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
@@ -82,8 +59,6 @@ namespace UnityEngine.InputSystem
         }
 
         public InputAction FindAction(Guid id) => m_Actions.Find(a => a.id == id);
-
-        public bool Contains(InputAction action) => action != null && action.m_ActionMap == this;
 
         public void Enable()
         {

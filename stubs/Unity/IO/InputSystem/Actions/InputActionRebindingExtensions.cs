@@ -16,28 +16,6 @@ namespace UnityEngine.InputSystem
             action.m_Bindings[bindingIndex].overridePath = path;
         }
 
-        public static void ApplyBindingOverride(this InputAction action, int bindingIndex, InputBinding bindingOverride)
-        {
-            if (action == null) throw new ArgumentNullException(nameof(action));
-            CheckIndex(action, bindingIndex);
-            action.m_Bindings[bindingIndex].overridePath = bindingOverride.overridePath;
-            action.m_Bindings[bindingIndex].overrideInteractions = bindingOverride.overrideInteractions;
-            action.m_Bindings[bindingIndex].overrideProcessors = bindingOverride.overrideProcessors;
-        }
-
-        // Overrides every binding of the action (or those in the group / with the given path).
-        public static void ApplyBindingOverride(this InputAction action, string newPath, string group = null, string path = null)
-        {
-            if (action == null) throw new ArgumentNullException(nameof(action));
-            for (int i = 0; i < action.m_Bindings.Length; i++)
-            {
-                var b = action.m_Bindings[i];
-                if (group != null && !GroupsContain(b.groups, group)) continue;
-                if (path != null && !string.Equals(b.path, path, StringComparison.OrdinalIgnoreCase)) continue;
-                action.m_Bindings[i].overridePath = newPath;
-            }
-        }
-
         public static void RemoveBindingOverride(this InputAction action, int bindingIndex)
         {
             if (action == null) throw new ArgumentNullException(nameof(action));
@@ -59,54 +37,12 @@ namespace UnityEngine.InputSystem
             foreach (var action in actions) action.RemoveAllBindingOverrides();
         }
 
-        public static int GetBindingIndex(this InputAction action, string group = null, string path = null)
-        {
-            if (action == null) throw new ArgumentNullException(nameof(action));
-            for (int i = 0; i < action.m_Bindings.Length; i++)
-            {
-                var b = action.m_Bindings[i];
-                if (group != null && !GroupsContain(b.groups, group)) continue;
-                if (path != null && !string.Equals(b.path, path, StringComparison.OrdinalIgnoreCase)) continue;
-                return i;
-            }
-            return -1;
-        }
-
-        public static string GetBindingDisplayString(this InputAction action, int bindingIndex, InputBinding.DisplayStringOptions options = default)
-        {
-            if (action == null) throw new ArgumentNullException(nameof(action));
-            CheckIndex(action, bindingIndex);
-            return action.m_Bindings[bindingIndex].ToDisplayString(options);
-        }
-
-        public static string GetBindingDisplayString(this InputAction action, InputBinding.DisplayStringOptions options = default, string group = null)
-        {
-            if (action == null) throw new ArgumentNullException(nameof(action));
-            var texts = new List<string>();
-            foreach (var b in action.m_Bindings)
-            {
-                if (b.isComposite) continue;
-                if (group != null && !GroupsContain(b.groups, group)) continue;
-                string text = b.ToDisplayString(options);
-                if (!string.IsNullOrEmpty(text)) texts.Add(text);
-            }
-            return string.Join(" | ", texts);
-        }
-
         // The overrides in the engine's JSON form: {"bindings":[{"action":"Map/Action","id":"...","path":"...","interactions":"","processors":""}]}.
         public static string SaveBindingOverridesAsJson(this IInputActionCollection2 actions)
         {
             if (actions == null) throw new ArgumentNullException(nameof(actions));
             var list = new JArray();
             foreach (var action in actions) AddOverrides(action, list);
-            return new JObject { ["bindings"] = list }.ToString(Newtonsoft.Json.Formatting.None);
-        }
-
-        public static string SaveBindingOverridesAsJson(this InputAction action)
-        {
-            if (action == null) throw new ArgumentNullException(nameof(action));
-            var list = new JArray();
-            AddOverrides(action, list);
             return new JObject { ["bindings"] = list }.ToString(Newtonsoft.Json.Formatting.None);
         }
 
@@ -134,13 +70,6 @@ namespace UnityEngine.InputSystem
             if (actions == null) throw new ArgumentNullException(nameof(actions));
             if (removeExisting) actions.RemoveAllBindingOverrides();
             ApplyOverridesJson(actions, json);
-        }
-
-        public static void LoadBindingOverridesFromJson(this InputAction action, string json, bool removeExisting = true)
-        {
-            if (action == null) throw new ArgumentNullException(nameof(action));
-            if (removeExisting) action.RemoveAllBindingOverrides();
-            ApplyOverridesJson(new[] { action }, json);
         }
 
         static void ApplyOverridesJson(IEnumerable<InputAction> actions, string json)
@@ -174,14 +103,6 @@ namespace UnityEngine.InputSystem
             int slash = actionName.LastIndexOf('/');
             string bare = slash >= 0 ? actionName.Substring(slash + 1) : actionName;
             return string.Equals(action.name, bare, StringComparison.OrdinalIgnoreCase);
-        }
-
-        static bool GroupsContain(string groups, string group)
-        {
-            if (string.IsNullOrEmpty(groups)) return false;
-            foreach (var g in groups.Split(InputBinding.Separator))
-                if (string.Equals(g.Trim(), group, StringComparison.OrdinalIgnoreCase)) return true;
-            return false;
         }
 
         static void CheckIndex(InputAction action, int bindingIndex)
@@ -219,17 +140,11 @@ namespace UnityEngine.InputSystem
             Action<RebindingOperation> m_OnCancel;
             Action<RebindingOperation, string> m_OnApplyBinding;
 
-            public InputAction action => m_Action;
-            public Type expectedControlType => m_ExpectedControlType;
             public InputControlList<InputControl> candidates => m_Candidates;
-            public Utilities.ReadOnlyArray<float> scores => m_Scores.ToArray();
             public InputControl selectedControl { get; private set; }
             public bool started { get; private set; }
             public bool completed { get; private set; }
             public bool canceled { get; private set; }
-            public double startTime => m_StartTime;
-            public float timeout => m_Timeout;
-            public float magnitudeThreshold => m_Threshold;
 
             public RebindingOperation WithAction(InputAction action)
             {
@@ -266,13 +181,6 @@ namespace UnityEngine.InputSystem
                 return this;
             }
 
-            public RebindingOperation WithControlsHavingToMatchPath(string path)
-            {
-                ThrowIfStarted();
-                if (!string.IsNullOrEmpty(path)) m_IncludePaths.Add(path);
-                return this;
-            }
-
             public RebindingOperation WithControlsExcluding(string path)
             {
                 ThrowIfStarted();
@@ -287,32 +195,9 @@ namespace UnityEngine.InputSystem
                 return this;
             }
 
-            public RebindingOperation WithCancelingThrough(InputControl control)
-            {
-                ThrowIfStarted();
-                if (control != null) m_CancelPaths.Add(control.path);
-                return this;
-            }
-
-            public RebindingOperation WithMagnitudeHavingToBeGreaterThan(float magnitude)
-            {
-                ThrowIfStarted();
-                m_Threshold = magnitude;
-                return this;
-            }
-
-            public RebindingOperation WithTimeout(float timeInSeconds)
-            {
-                m_Timeout = timeInSeconds;
-                return this;
-            }
-
-            public RebindingOperation WithMatchingEventsBeingSuppressed(bool value = true) => this;
-
             public RebindingOperation OnPotentialMatch(Action<RebindingOperation> callback) { m_OnPotentialMatch = callback; return this; }
             public RebindingOperation OnComplete(Action<RebindingOperation> callback) { m_OnComplete = callback; return this; }
             public RebindingOperation OnCancel(Action<RebindingOperation> callback) { m_OnCancel = callback; return this; }
-            public RebindingOperation OnApplyBinding(Action<RebindingOperation, string> callback) { m_OnApplyBinding = callback; return this; }
 
             public RebindingOperation Start()
             {
@@ -372,24 +257,6 @@ namespace UnityEngine.InputSystem
                 m_Scores.RemoveAt(index);
             }
 
-            public RebindingOperation Reset()
-            {
-                InputSystem.UnregisterRebind(this);
-                started = completed = canceled = false;
-                selectedControl = null;
-                m_Candidates.Clear();
-                m_Scores.Clear();
-                m_IncludePaths.Clear();
-                m_ExcludePaths.Clear();
-                m_CancelPaths.Clear();
-                m_ExpectedControlType = null;
-                m_Action = null;
-                m_TargetBindingIndex = -1;
-                m_Threshold = kDefaultMagnitudeThreshold;
-                m_Timeout = 0;
-                return this;
-            }
-
             public void Dispose()
             {
                 InputSystem.UnregisterRebind(this);
@@ -446,67 +313,6 @@ namespace UnityEngine.InputSystem
                 if (!started || completed || canceled) return;
                 if (m_Candidates.Count > 0) Complete();
             }
-        }
-    }
-
-    // Stand-in for UnityEngine.InputSystem.InputActionSetupExtensions: building actions in code.
-    public static class InputActionSetupExtensions
-    {
-        public static InputActionMap AddActionMap(this InputActionAsset asset, string name)
-        {
-            if (asset == null) throw new ArgumentNullException(nameof(asset));
-            if (string.IsNullOrEmpty(name)) throw new ArgumentNullException(nameof(name));
-            if (asset.FindActionMap(name) != null) throw new InvalidOperationException($"An action map called '{name}' already exists in the asset");
-            var map = new InputActionMap(name);
-            asset.AddMap(map);
-            return map;
-        }
-
-        public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = default, string binding = null,
-            string interactions = null, string processors = null, string groups = null, string expectedControlLayout = null)
-        {
-            if (map == null) throw new ArgumentNullException(nameof(map));
-            if (string.IsNullOrEmpty(name)) throw new ArgumentException("Action must have name", nameof(name));
-            if (map.FindAction(name) != null) throw new InvalidOperationException($"Cannot add action with duplicate name '{name}' to set '{map.name}'");
-            var action = new InputAction(name, type, null, interactions, processors, expectedControlLayout) { m_ActionMap = map };
-            if (!string.IsNullOrEmpty(binding)) action.AddBindingInternal(new InputBinding(binding, name, groups));
-            map.m_Actions.Add(action);
-            return action;
-        }
-
-        public static BindingSyntax AddBinding(this InputAction action, string path, string interactions = null, string processors = null, string groups = null)
-        {
-            if (action == null) throw new ArgumentNullException(nameof(action));
-            int index = action.AddBindingInternal(new InputBinding(path, action.name, groups, processors, interactions));
-            return new BindingSyntax(action, index);
-        }
-
-        public static BindingSyntax AddBinding(this InputAction action, InputBinding binding)
-        {
-            if (action == null) throw new ArgumentNullException(nameof(action));
-            int index = action.AddBindingInternal(binding);
-            return new BindingSyntax(action, index);
-        }
-
-        public struct BindingSyntax
-        {
-            readonly InputAction m_Action;
-
-            internal BindingSyntax(InputAction action, int bindingIndex)
-            {
-                m_Action = action;
-                this.bindingIndex = bindingIndex;
-            }
-
-            public int bindingIndex { get; }
-            public bool valid => m_Action != null && bindingIndex >= 0 && bindingIndex < m_Action.m_Bindings.Length;
-            public InputBinding binding => m_Action.m_Bindings[bindingIndex];
-
-            public BindingSyntax WithName(string name) { m_Action.m_Bindings[bindingIndex].name = name; return this; }
-            public BindingSyntax WithPath(string path) { m_Action.m_Bindings[bindingIndex].path = path; return this; }
-            public BindingSyntax WithGroups(string groups) { m_Action.m_Bindings[bindingIndex].groups = groups; return this; }
-            public BindingSyntax WithInteractions(string interactions) { m_Action.m_Bindings[bindingIndex].interactions = interactions; return this; }
-            public BindingSyntax WithProcessors(string processors) { m_Action.m_Bindings[bindingIndex].processors = processors; return this; }
         }
     }
 }

@@ -9,8 +9,6 @@ namespace UnityEngine.InputSystem
         Guid m_ActionId;
         InputAction m_Action;
 
-        public InputActionAsset asset => m_Asset;
-
         public InputAction action
         {
             get
@@ -29,23 +27,12 @@ namespace UnityEngine.InputSystem
             name = action.actionMap != null ? action.actionMap.name + "/" + action.name : action.name;
         }
 
-        public void Set(InputActionAsset asset, string mapName, string actionName)
-        {
-            if (asset == null) throw new ArgumentNullException(nameof(asset));
-            var map = asset.FindActionMap(mapName, true);
-            Set(map.FindAction(actionName, true));
-        }
-
         public static InputActionReference Create(InputAction action)
         {
             var reference = CreateInstance<InputActionReference>();
             reference.Set(action);
             return reference;
         }
-
-        public InputAction ToInputAction() => action;
-
-        public static implicit operator InputAction(InputActionReference reference) => reference?.action;
 
         public override string ToString() => m_Asset != null && action != null ? m_Asset.name + ":" + action : base.ToString();
     }

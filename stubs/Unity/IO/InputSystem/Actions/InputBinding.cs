@@ -6,17 +6,6 @@ namespace UnityEngine.InputSystem
     [Serializable]
     public struct InputBinding : IEquatable<InputBinding>
     {
-        public const char Separator = ';';
-
-        [Flags]
-        public enum DisplayStringOptions
-        {
-            DontUseShortDisplayNames = 1 << 0,
-            DontOmitDevice = 1 << 1,
-            DontIncludeInteractions = 1 << 2,
-            IgnoreBindingOverrides = 1 << 3,
-        }
-
         string m_Id;
 
         public InputBinding(string path, string action = null, string groups = null, string processors = null,
@@ -59,15 +48,6 @@ namespace UnityEngine.InputSystem
         public string effectiveProcessors => overrideProcessors ?? processors;
         public bool hasOverrides => overridePath != null || overrideInteractions != null || overrideProcessors != null;
 
-        public string ToDisplayString(DisplayStringOptions options = default)
-        {
-            string p = (options & DisplayStringOptions.IgnoreBindingOverrides) != 0 ? path : effectivePath;
-            var humanOptions = InputControlPath.HumanReadableStringOptions.None;
-            if ((options & DisplayStringOptions.DontOmitDevice) == 0) humanOptions |= InputControlPath.HumanReadableStringOptions.OmitDevice;
-            if ((options & DisplayStringOptions.DontUseShortDisplayNames) == 0) humanOptions |= InputControlPath.HumanReadableStringOptions.UseShortNames;
-            return InputControlPath.ToHumanReadableString(p, humanOptions);
-        }
-
         public override string ToString()
         {
             string text = string.IsNullOrEmpty(action) ? effectivePath : action + ":" + effectivePath;
@@ -83,7 +63,5 @@ namespace UnityEngine.InputSystem
 
         public override bool Equals(object obj) => obj is InputBinding other && Equals(other);
         public override int GetHashCode() => HashCode.Combine(effectivePath?.ToLowerInvariant(), action?.ToLowerInvariant());
-        public static bool operator ==(InputBinding left, InputBinding right) => left.Equals(right);
-        public static bool operator !=(InputBinding left, InputBinding right) => !left.Equals(right);
     }
 }

@@ -24,8 +24,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool IsValueConsideredPressed(float value) => value >= pressPointOrDefault;
         public bool isPressed => IsValueConsideredPressed(m_Value);
-        public bool wasPressedThisFrame => m_PressedFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => m_ReleasedFrame == Time.frameCount;
         public override float EvaluateMagnitude() => Math.Min(1f, Math.Abs(m_Value));
     }
 

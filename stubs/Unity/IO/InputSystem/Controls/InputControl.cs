@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using UnityEngine.InputSystem.Utilities;
 
 namespace UnityEngine.InputSystem
 {
@@ -26,7 +25,6 @@ namespace UnityEngine.InputSystem
         public string layout => m_Layout;
         public InputDevice device => m_Device;
         public InputControl parent => m_Parent;
-        public ReadOnlyArray<InputControl> children => m_Children.ToArray();
         public bool synthetic => m_Synthetic;
         public bool noisy => m_Noisy;
 
@@ -45,34 +43,6 @@ namespace UnityEngine.InputSystem
             if (Mathf.Approximately(threshold, 0f)) return magnitude > 0f;
             return magnitude >= threshold;
         }
-
-        public InputControl this[string path]
-        {
-            get
-            {
-                var control = TryGetChildControl(path);
-                if (control == null) throw new KeyNotFoundException($"Cannot find control '{path}' as child of '{this}'");
-                return control;
-            }
-        }
-
-        public InputControl TryGetChildControl(string path)
-        {
-            if (string.IsNullOrEmpty(path)) return null;
-            InputControl current = this;
-            foreach (string part in path.Split('/'))
-            {
-                if (part.Length == 0) continue;
-                InputControl next = null;
-                foreach (var child in current.m_Children)
-                    if (string.Equals(child.m_Name, part, StringComparison.OrdinalIgnoreCase)) { next = child; break; }
-                if (next == null) return null;
-                current = next;
-            }
-            return current == this ? null : current;
-        }
-
-        public TControl TryGetChildControl<TControl>(string path) where TControl : InputControl => TryGetChildControl(path) as TControl;
 
         public override string ToString() => $"{layout}:{path}";
 
@@ -121,9 +91,7 @@ namespace UnityEngine.InputSystem
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
         public override Type valueType => typeof(TValue);
-        public TValue value => ReadValue();
         public abstract TValue ReadValue();
-        public TValue ReadDefaultValue() => default;
         public override object ReadValueAsObject() => ReadValue();
     }
 }

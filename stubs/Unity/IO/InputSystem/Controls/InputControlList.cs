@@ -8,13 +8,11 @@ namespace UnityEngine.InputSystem
     {
         List<TControl> m_List;
 
-        public InputControlList(IEnumerable<TControl> values) { m_List = new List<TControl>(values ?? Array.Empty<TControl>()); }
         public InputControlList(params TControl[] values) { m_List = new List<TControl>(values ?? Array.Empty<TControl>()); }
 
         List<TControl> List => m_List ??= new List<TControl>();
 
         public int Count => m_List?.Count ?? 0;
-        public int Capacity { get => List.Capacity; set => List.Capacity = value; }
         public bool IsReadOnly => false;
 
         public TControl this[int index]
@@ -28,7 +26,6 @@ namespace UnityEngine.InputSystem
         }
 
         public void Add(TControl item) => List.Add(item);
-        public void AddRange(IEnumerable<TControl> list) => List.AddRange(list);
         public bool Remove(TControl item) => m_List != null && m_List.Remove(item);
         public void RemoveAt(int index) => List.RemoveAt(index);
         public void Insert(int index, TControl item) => List.Insert(index, item);

@@ -147,9 +147,6 @@ namespace UnityEngine.InputSystem
             return Descend(control, parts, indexInPath);
         }
 
-        public static TControl TryFindControl<TControl>(InputControl control, string path, int indexInPath = 0) where TControl : InputControl
-            => TryFindControl(control, path, indexInPath) as TControl;
-
         public static InputControl[] TryFindControls(InputControl control, string path, int indexInPath = 0)
         {
             var found = new List<InputControl>();
@@ -175,12 +172,6 @@ namespace UnityEngine.InputSystem
             if (!parts[index].Matches(control)) return;
             if (index == parts.Count - 1) { found.Add(control); return; }
             foreach (var child in control.m_Children) DescendAll(child, parts, index + 1, found);
-        }
-
-        public static string TryGetDeviceLayout(string path)
-        {
-            var parts = Parse(path);
-            return parts?[0].layout;
         }
 
         public static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None, InputControl control = null)

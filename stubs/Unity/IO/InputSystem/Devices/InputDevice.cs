@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.InputSystem.InputDevice and its description: a device the input system knows, with its controls.
 using System;
 using System.Collections.Generic;
-using Newtonsoft.Json;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.Utilities;
 
@@ -23,21 +22,11 @@ namespace UnityEngine.InputSystem
         public string version { get; set; }
         public string capabilities { get; set; }
 
-        [JsonIgnore]
-        public bool empty => string.IsNullOrEmpty(interfaceName) && string.IsNullOrEmpty(deviceClass) && string.IsNullOrEmpty(manufacturer)
-                             && string.IsNullOrEmpty(product) && string.IsNullOrEmpty(serial) && string.IsNullOrEmpty(version)
-                             && string.IsNullOrEmpty(capabilities);
-
-        public string ToJson() => JsonConvert.SerializeObject(this);
-        public static InputDeviceDescription FromJson(string json) => JsonConvert.DeserializeObject<InputDeviceDescription>(json);
-
         public bool Equals(InputDeviceDescription other)
             => interfaceName == other.interfaceName && deviceClass == other.deviceClass && manufacturer == other.manufacturer
                && product == other.product && serial == other.serial && version == other.version && capabilities == other.capabilities;
         public override bool Equals(object obj) => obj is InputDeviceDescription other && Equals(other);
         public override int GetHashCode() => HashCode.Combine(interfaceName, deviceClass, manufacturer, product, serial, version, capabilities);
-        public static bool operator ==(InputDeviceDescription left, InputDeviceDescription right) => left.Equals(right);
-        public static bool operator !=(InputDeviceDescription left, InputDeviceDescription right) => !left.Equals(right);
 
         public override string ToString()
         {
@@ -54,7 +43,6 @@ namespace UnityEngine.InputSystem
         internal int m_DeviceId = InvalidDeviceId;
         internal InputDeviceDescription m_Description;
         internal bool m_Added;
-        internal bool m_Enabled = true;
         internal double m_LastUpdateTime;
         internal int m_LastUpdateFrame = -1;
         internal InputControl[] m_AllControls = Array.Empty<InputControl>();
@@ -72,13 +60,6 @@ namespace UnityEngine.InputSystem
 
         public int deviceId => m_DeviceId;
         public InputDeviceDescription description => m_Description;
-        public bool added => m_Added;
-        public bool enabled => m_Enabled;
-        public bool native => false;
-        public bool remote => false;
-        public bool canRunInBackground => true;
-        public double lastUpdateTime => m_LastUpdateTime;
-        public bool wasUpdatedThisFrame => m_LastUpdateFrame == Time.frameCount;
         public ReadOnlyArray<InputControl> allControls => m_AllControls;
         public new string displayName => !string.IsNullOrEmpty(m_Description.product) ? m_Description.product : m_DisplayName ?? m_Layout;
 
@@ -95,7 +76,6 @@ namespace UnityEngine.InputSystem
 
         public virtual void MakeCurrent() { }
         protected virtual void OnAdded() { }
-        protected virtual void OnRemoved() { }
 
         public override string ToString() => $"{layout}:{path}";
 
@@ -113,7 +93,6 @@ namespace UnityEngine.InputSystem
         }
 
         internal void NotifyAdded() { m_Added = true; OnAdded(); }
-        internal void NotifyRemoved() { m_Added = false; OnRemoved(); }
 
         // Layouts this device answers to in a binding path: its own and those of its base classes.
         internal bool MatchesLayout(string layoutName)

@@ -53,41 +53,8 @@ namespace UnityEngine.InputSystem
         }
 
         public AnyKeyControl anyKey { get; }
-        public ReadOnlyArray<KeyControl> allKeys
-        {
-            get
-            {
-                var list = new List<KeyControl>();
-                foreach (var k in m_Keys) if (k != null) list.Add(k);
-                return list.ToArray();
-            }
-        }
-
-        public KeyControl this[Key key]
-        {
-            get
-            {
-                int index = (int)key;
-                if (index <= 0 || index >= m_Keys.Length || m_Keys[index] == null) throw new ArgumentOutOfRangeException(nameof(key));
-                return m_Keys[index];
-            }
-        }
-
-        public KeyControl spaceKey => this[Key.Space];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl tabKey => this[Key.Tab];
-        public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl backspaceKey => this[Key.Backspace];
-        public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-        public KeyControl leftAltKey => this[Key.LeftAlt];
 
         public override void MakeCurrent() { current = this; }
-
-        protected override void OnRemoved()
-        {
-            if (s_Current == this) s_Current = null;
-        }
 
         internal override void OnStateChanged(AxisControl control)
         {

@@ -9,12 +9,6 @@ namespace UnityEngine.InputSystem
     {
         static Pointer s_Current;
 
-        public static Pointer current
-        {
-            get { InputSystem.EnsureInitialized(); return s_Current; }
-            internal set => s_Current = value;
-        }
-
         public Pointer() : this("Pointer") { }
 
         protected Pointer(string layout) : base(layout)
@@ -30,11 +24,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl press { get; }
 
         public override void MakeCurrent() { s_Current = this; }
-
-        protected override void OnRemoved()
-        {
-            if (s_Current == this) s_Current = null;
-        }
     }
 
     public class Mouse : Pointer
@@ -67,12 +56,6 @@ namespace UnityEngine.InputSystem
 
         public override void MakeCurrent() { base.MakeCurrent(); s_CurrentMouse = this; }
 
-        protected override void OnRemoved()
-        {
-            base.OnRemoved();
-            if (s_CurrentMouse == this) s_CurrentMouse = null;
-        }
-
         internal override void OnStateChanged(AxisControl control)
         {
             if (control == press) return;
@@ -89,14 +72,6 @@ namespace UnityEngine.InputSystem
         readonly ButtonControl[] m_Buttons;
 
         static Joystick s_Current;
-
-        public static Joystick current
-        {
-            get { InputSystem.EnsureInitialized(); return s_Current; }
-            private set => s_Current = value;
-        }
-
-        public static ReadOnlyArray<Joystick> all { get { InputSystem.EnsureInitialized(); return s_All.ToArray(); } }
 
         public Joystick() : this("Joystick") { }
 
@@ -116,17 +91,8 @@ namespace UnityEngine.InputSystem
         public Vector2Control stick { get; }
         public AxisControl twist { get; }
 
-        // Button n (the trigger is button 1).
-        public ButtonControl GetButton(int number) => number >= 1 && number <= ButtonCount ? m_Buttons[number] : null;
-
         public override void MakeCurrent() { s_Current = this; }
 
         protected override void OnAdded() { s_All.Add(this); }
-
-        protected override void OnRemoved()
-        {
-            s_All.Remove(this);
-            if (s_Current == this) s_Current = null;
-        }
     }
 }

@@ -55,7 +55,6 @@ namespace UnityEngine.InputSystem.LowLevel
         public InputEventPtr(InputEvent* eventPtr) { m_EventPtr = eventPtr; }
 
         public bool valid => m_EventPtr != null;
-        public InputEvent* data => m_EventPtr;
 
         public bool handled
         {
@@ -67,22 +66,7 @@ namespace UnityEngine.InputSystem.LowLevel
             }
         }
 
-        public int id { get => valid ? m_EventPtr->eventId : 0; set { if (valid) m_EventPtr->eventId = value; } }
         public FourCC type => valid ? m_EventPtr->type : new FourCC();
-        public uint sizeInBytes => valid ? m_EventPtr->sizeInBytes : 0;
-        public int deviceId { get => valid ? m_EventPtr->deviceId : 0; set { if (valid) m_EventPtr->deviceId = value; } }
-        public double time { get => valid ? m_EventPtr->time : 0.0; set { if (valid) m_EventPtr->time = value; } }
-
-        public FourCC stateFormat
-        {
-            get
-            {
-                var t = type;
-                if ((int)t == StateEvent.Type) return StateEvent.FromUnchecked(this)->stateFormat;
-                if ((int)t == DeltaStateEvent.Type) return DeltaStateEvent.FromUnchecked(this)->stateFormat;
-                throw new InvalidOperationException("Event must be a StateEvent or DeltaStateEvent but is " + t);
-            }
-        }
 
         public bool IsA<TOtherEvent>() where TOtherEvent : struct, IInputEventTypeInfo
         {
@@ -92,15 +76,11 @@ namespace UnityEngine.InputSystem.LowLevel
 
         public InputEvent* ToPointer() => m_EventPtr;
 
-        public static implicit operator InputEventPtr(InputEvent* eventPtr) => new InputEventPtr(eventPtr);
         public static implicit operator InputEvent*(InputEventPtr eventPtr) => eventPtr.m_EventPtr;
-        public static InputEventPtr From(InputEvent* eventPtr) => new InputEventPtr(eventPtr);
 
         public bool Equals(InputEventPtr other) => m_EventPtr == other.m_EventPtr;
         public override bool Equals(object obj) => obj is InputEventPtr other && Equals(other);
         public override int GetHashCode() => unchecked((int)(long)m_EventPtr);
-        public static bool operator ==(InputEventPtr left, InputEventPtr right) => left.m_EventPtr == right.m_EventPtr;
-        public static bool operator !=(InputEventPtr left, InputEventPtr right) => left.m_EventPtr != right.m_EventPtr;
         public override string ToString() => valid ? m_EventPtr->ToString() : "null";
     }
 
@@ -108,13 +88,10 @@ namespace UnityEngine.InputSystem.LowLevel
     public unsafe struct StateEvent : IInputEventTypeInfo
     {
         public const int Type = 0x53544154; // 'STAT'
-        internal const int kStateDataOffset = InputEvent.kBaseEventSize + 4;
 
         [FieldOffset(0)] public InputEvent baseEvent;
         [FieldOffset(InputEvent.kBaseEventSize)] public FourCC stateFormat;
         [FieldOffset(InputEvent.kBaseEventSize + 4)] internal fixed byte stateData[1];
-
-        public uint stateSizeInBytes => baseEvent.sizeInBytes - (uint)kStateDataOffset;
 
         public void* state
         {
@@ -143,8 +120,6 @@ namespace UnityEngine.InputSystem.LowLevel
         [FieldOffset(InputEvent.kBaseEventSize)] public FourCC stateFormat;
         [FieldOffset(InputEvent.kBaseEventSize + 4)] public uint stateOffset;
         [FieldOffset(InputEvent.kBaseEventSize + 8)] internal fixed byte stateData[1];
-
-        public uint deltaStateSizeInBytes => baseEvent.sizeInBytes - (uint)kStateDataOffset;
 
         public void* deltaState
         {

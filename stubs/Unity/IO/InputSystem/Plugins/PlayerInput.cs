@@ -11,8 +11,6 @@ namespace UnityEngine.InputSystem
 
     public class PlayerInput : MonoBehaviour
     {
-        public const string ActionEventName = "ActionEvent";
-
         static readonly List<PlayerInput> s_All = new List<PlayerInput>();
 
         InputActionAsset m_Actions;
@@ -43,28 +41,11 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public string defaultActionMap { get => m_DefaultActionMap; set => m_DefaultActionMap = value; }
-
-        public InputActionMap currentActionMap
-        {
-            get => m_CurrentActionMap;
-            set
-            {
-                m_CurrentActionMap?.Disable();
-                m_CurrentActionMap = value;
-                if (m_Active) m_CurrentActionMap?.Enable();
-            }
-        }
-
         public ReadOnlyArray<ActionEvent> actionEvents
         {
             get => m_ActionEvents;
             set => m_ActionEvents = value.ToArray();
         }
-
-        public bool inputIsActive => m_Active;
-        public int playerIndex => s_All.IndexOf(this);
-        public ReadOnlyArray<InputDevice> devices => InputSystem.devices;
 
         public void ActivateInput()
         {
@@ -81,12 +62,6 @@ namespace UnityEngine.InputSystem
             if (m_CurrentActionMap != null) m_CurrentActionMap.Disable();
             else m_Actions?.Disable();
             m_Active = false;
-        }
-
-        public void SwitchCurrentActionMap(string mapNameOrId)
-        {
-            if (m_Actions == null) throw new InvalidOperationException("Cannot switch action maps: no actions set on PlayerInput");
-            currentActionMap = m_Actions.FindActionMap(mapNameOrId, true);
         }
 
         void OnEnable()
@@ -175,12 +150,6 @@ namespace UnityEngine.InputSystem
                 if (action == null) throw new ArgumentNullException(nameof(action));
                 actionId = action.id.ToString();
                 actionName = action.actionMap != null ? action.actionMap.name + "/" + action.name : action.name;
-            }
-
-            public ActionEvent(Guid actionGUID, string name = null)
-            {
-                actionId = actionGUID.ToString();
-                actionName = name;
             }
 
             public string actionId { get; set; }
