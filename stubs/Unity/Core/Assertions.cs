@@ -11,5 +11,5 @@ namespace UnityEngine.Assertions
 
 namespace UnityEngine.Diagnostics
 {
-    public enum ForcedCrashCategory { AccessViolation = 0, FatalError = 1, Abort = 2, PureVirtualFunction = 3, MonoAbort = 4 }
+    public enum ForcedCrashCategory { }
 }

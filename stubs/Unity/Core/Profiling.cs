@@ -1,4 +1,5 @@
-// Stand-in for Unity.Profiling and UnityEngine.Profiling: markers that really time their scopes, and recorders that read them per frame.
+// Stand-in for Unity.Profiling and UnityEngine.Profiling: markers that really time their scopes, and recorders that read them per frame
+// (src only imports UnityEngine.Profiling: it holds its Profiler so that it exists).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -65,7 +65,6 @@ namespace UnityEngine
             }
         }
         public int length => m_Keys.Count;
-        public Keyframe this[int index] => m_Keys[index];
 
         public int AddKey(float time, float value)
         {
@@ -86,22 +85,6 @@ namespace UnityEngine
             }
             m_Keys.Add(key);
             return m_Keys.Count - 1;
-        }
-        public int MoveKey(int index, Keyframe key)
-        {
-            m_Keys.RemoveAt(index);
-            int i = 0;
-            while (i < m_Keys.Count && m_Keys[i].time < key.time) i++;
-            m_Keys.Insert(i, key);
-            return i;
-        }
-        public void RemoveKey(int index) { m_Keys.RemoveAt(index); }
-        public void ClearKeys() { m_Keys.Clear(); }
-        public void CopyFrom(AnimationCurve other)
-        {
-            keys = other.keys;
-            preWrapMode = other.preWrapMode;
-            postWrapMode = other.postWrapMode;
         }
 
         // Sets both tangents of a key from its neighbours (Catmull-Rom style slope), blended towards flat by weight.
@@ -136,7 +119,6 @@ namespace UnityEngine
             m_Keys[index] = k;
         }
 
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));

@@ -31,33 +31,6 @@ namespace UnityEngine
 
         public GradientMode mode { get => m_Mode; set => m_Mode = value; }
 
-        public GradientColorKey[] colorKeys
-        {
-            get => (GradientColorKey[])m_ColorKeys.Clone();
-            set
-            {
-                var keys = value == null || value.Length == 0 ? new[] { new GradientColorKey(Color.white, 0f) } : (GradientColorKey[])value.Clone();
-                Array.Sort(keys, (a, b) => a.time.CompareTo(b.time));
-                m_ColorKeys = keys;
-            }
-        }
-        public GradientAlphaKey[] alphaKeys
-        {
-            get => (GradientAlphaKey[])m_AlphaKeys.Clone();
-            set
-            {
-                var keys = value == null || value.Length == 0 ? new[] { new GradientAlphaKey(1f, 0f) } : (GradientAlphaKey[])value.Clone();
-                Array.Sort(keys, (a, b) => a.time.CompareTo(b.time));
-                m_AlphaKeys = keys;
-            }
-        }
-
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
-        {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
-        }
-
         public Color Evaluate(float time)
         {
             time = Mathf.Clamp01(time);

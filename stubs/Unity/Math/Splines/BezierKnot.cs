@@ -48,9 +48,6 @@ namespace UnityEngine.Splines
                 rotation);
         }
 
-        public static BezierKnot operator +(BezierKnot knot, float3 rhs) => new BezierKnot(knot.Position + rhs, knot.TangentIn, knot.TangentOut, knot.Rotation);
-        public static BezierKnot operator -(BezierKnot knot, float3 rhs) => new BezierKnot(knot.Position - rhs, knot.TangentIn, knot.TangentOut, knot.Rotation);
-
         // Turns the tangents into +/- z of a rotation that points along the main tangent.
         internal BezierKnot BakeTangentDirectionToRotation(bool mirrored, BezierTangent main = BezierTangent.Out)
         {
@@ -86,26 +83,13 @@ namespace UnityEngine.Splines
         public float3 Tangent0 { get => P1 - P0; set => P1 = P0 + value; }
         public float3 Tangent1 { get => P2 - P3; set => P2 = P3 + value; }
 
-        public BezierCurve(float3 p0, float3 p1) { P0 = P2 = p0; P3 = P1 = p1; }
-        public BezierCurve(float3 p0, float3 p1, float3 p2) { P0 = p0; P1 = p0 + (2f / 3f) * (p1 - p0); P2 = p2 + (2f / 3f) * (p1 - p2); P3 = p2; }
         public BezierCurve(float3 p0, float3 p1, float3 p2, float3 p3) { P0 = p0; P1 = p1; P2 = p2; P3 = p3; }
         public BezierCurve(BezierKnot a, BezierKnot b)
             : this(a.Position, a.Position + math.rotate(a.Rotation, a.TangentOut), b.Position + math.rotate(b.Rotation, b.TangentIn), b.Position) { }
 
-        public BezierCurve Transform(float4x4 matrix)
-            => new BezierCurve(math.transform(matrix, P0), math.transform(matrix, P1), math.transform(matrix, P2), math.transform(matrix, P3));
-        public static BezierCurve FromTangent(float3 pointA, float3 tangentOutA, float3 pointB, float3 tangentInB)
-            => new BezierCurve(pointA, pointA + tangentOutA, pointB + tangentInB, pointB);
-        public BezierCurve GetInvertedCurve() => new BezierCurve(P3, P2, P1, P0);
-
-        public static BezierCurve operator +(BezierCurve curve, float3 rhs) => new BezierCurve(curve.P0 + rhs, curve.P1 + rhs, curve.P2 + rhs, curve.P3 + rhs);
-        public static BezierCurve operator -(BezierCurve curve, float3 rhs) => new BezierCurve(curve.P0 - rhs, curve.P1 - rhs, curve.P2 - rhs, curve.P3 - rhs);
-
         public bool Equals(BezierCurve other) => P0.Equals(other.P0) && P1.Equals(other.P1) && P2.Equals(other.P2) && P3.Equals(other.P3);
         public override bool Equals(object obj) => obj is BezierCurve other && Equals(other);
         public override int GetHashCode() => HashCode.Combine(P0, P1, P2, P3);
-        public static bool operator ==(BezierCurve left, BezierCurve right) => left.Equals(right);
-        public static bool operator !=(BezierCurve left, BezierCurve right) => !left.Equals(right);
     }
 
     /// <summary>A run of knot indices, forward or backward from Start.</summary>

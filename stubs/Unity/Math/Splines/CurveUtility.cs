@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Splines.CurveUtility: cubic Bezier evaluation, derivatives, arc length and nearest point.
+// Stand-in for UnityEngine.Splines.CurveUtility: cubic Bezier evaluation, derivatives and arc length.
 using System;
 using Unity.Mathematics;
 
@@ -41,27 +41,6 @@ namespace UnityEngine.Splines
             return math.length(math.cross(d1, d2)) / (len * len * len);
         }
 
-        /// <summary>Length as the sum of chords over <paramref name="resolution"/> even steps in t.</summary>
-        public static float CalculateLength(BezierCurve curve, int resolution = 30)
-        {
-            float magnitude = 0f;
-            float3 prev = EvaluatePosition(curve, 0f);
-            for (int i = 1; i < resolution; i++)
-            {
-                float3 point = EvaluatePosition(curve, i / (resolution - 1f));
-                magnitude += math.length(point - prev);
-                prev = point;
-            }
-            return magnitude;
-        }
-
-        public static float ApproximateLength(BezierCurve curve)
-        {
-            float chord = math.length(curve.P3 - curve.P0);
-            float net = math.length(curve.P0 - curve.P1) + math.length(curve.P2 - curve.P1) + math.length(curve.P3 - curve.P2);
-            return (net + chord) / 2f;
-        }
-
         /// <summary>Fills <paramref name="lut"/> with distances at even steps in t (one entry per step, first is 0).</summary>
         public static void CalculateCurveLengths(BezierCurve curve, DistanceToInterpolation[] lut)
         {
@@ -96,58 +75,6 @@ namespace UnityEngine.Splines
             DistanceToInterpolation a = lut[lo], b = lut[hi];
             float span = b.Distance - a.Distance;
             return span > 0f ? math.lerp(a.T, b.T, (distance - a.Distance) / span) : a.T;
-        }
-
-        public static void Split(BezierCurve curve, float t, out BezierCurve left, out BezierCurve right)
-        {
-            t = math.clamp(t, 0f, 1f);
-            float3 split0 = math.lerp(curve.P0, curve.P1, t);
-            float3 split1 = math.lerp(curve.P1, curve.P2, t);
-            float3 split2 = math.lerp(curve.P2, curve.P3, t);
-            float3 split3 = math.lerp(split0, split1, t);
-            float3 split4 = math.lerp(split1, split2, t);
-            float3 split5 = math.lerp(split3, split4, t);
-            left = new BezierCurve(curve.P0, split0, split3, split5);
-            right = new BezierCurve(split5, split4, split2, curve.P3);
-        }
-
-        /// <summary>Nearest point on the curve by coarse sampling then golden-section refinement.</summary>
-        public static float GetNearestPoint(BezierCurve curve, Ray ray, out float3 position, out float interpolation, int resolution = 16)
-        {
-            float3 origin = ray.origin, dir = math.normalizesafe((float3)ray.direction);
-            float DistSq(float t)
-            {
-                float3 p = EvaluatePosition(curve, t);
-                float3 v = p - origin;
-                return math.lengthsq(v - math.dot(v, dir) * dir);
-            }
-            interpolation = NearestT(DistSq, resolution);
-            position = EvaluatePosition(curve, interpolation);
-            return math.sqrt(DistSq(interpolation));
-        }
-
-        internal static float NearestT(Func<float, float> distSq, int resolution)
-        {
-            resolution = Math.Max(2, resolution);
-            float bestT = 0f, best = float.PositiveInfinity;
-            for (int i = 0; i <= resolution; i++)
-            {
-                float t = (float)i / resolution;
-                float d = distSq(t);
-                if (d < best) { best = d; bestT = t; }
-            }
-            float step = 1f / resolution;
-            float lo = math.max(0f, bestT - step), hi = math.min(1f, bestT + step);
-            const float phi = 0.618034f;
-            float a = hi - phi * (hi - lo), b = lo + phi * (hi - lo);
-            float fa = distSq(a), fb = distSq(b);
-            for (int i = 0; i < 40 && hi - lo > 1e-7f; i++)
-            {
-                if (fa < fb) { hi = b; b = a; fb = fa; a = hi - phi * (hi - lo); fa = distSq(a); }
-                else { lo = a; a = b; fa = fb; b = lo + phi * (hi - lo); fb = distSq(b); }
-            }
-            float tRefined = 0.5f * (lo + hi);
-            return distSq(tRefined) <= best ? tRefined : bestT;
         }
 
         // Up vector along one curve of a spline, turning from its start knot's up to its end knot's.

@@ -17,30 +17,10 @@ namespace UnityEngine.Splines
         private bool m_Closed;
         private float m_Length;
 
-        public NativeSpline(ISpline spline, Allocator allocator = Allocator.Temp)
-        {
-            this = default;
-            Build(spline, spline?.Closed ?? false, float4x4.identity);
-        }
         public NativeSpline(ISpline spline, float4x4 transform, Allocator allocator = Allocator.Temp)
         {
             this = default;
             Build(spline, spline?.Closed ?? false, transform);
-        }
-        public NativeSpline(ISpline spline, bool cacheUpVectors, float4x4 transform, Allocator allocator = Allocator.Temp)
-        {
-            this = default;
-            Build(spline, spline?.Closed ?? false, transform);
-        }
-        public NativeSpline(IReadOnlyList<BezierKnot> knots, bool closed, float4x4 transform, Allocator allocator = Allocator.Temp)
-        {
-            this = default;
-            Build(knots, closed, transform);
-        }
-        public NativeSpline(IReadOnlyList<BezierKnot> knots, bool closed, float4x4 transform, bool cacheUpVectors, Allocator allocator = Allocator.Temp)
-        {
-            this = default;
-            Build(knots, closed, transform);
         }
 
         private void Build(IReadOnlyList<BezierKnot> knots, bool closed, float4x4 transform)
@@ -62,9 +42,6 @@ namespace UnityEngine.Splines
                 m_Length += lut[lut.Length - 1].Distance;
             }
         }
-
-        public NativeArray<BezierKnot> Knots => new NativeArray<BezierKnot>(m_Knots ?? Array.Empty<BezierKnot>(), Allocator.Temp);
-        public NativeArray<BezierCurve> Curves => new NativeArray<BezierCurve>(m_Curves ?? Array.Empty<BezierCurve>(), Allocator.Temp);
 
         public bool Closed => m_Closed;
         public int Count => m_Knots?.Length ?? 0;

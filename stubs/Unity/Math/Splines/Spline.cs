@@ -40,43 +40,12 @@ namespace UnityEngine.Splines
         [NonSerialized] private int m_Version;
         private readonly List<DistanceToInterpolation[]> m_CurveLuts = new List<DistanceToInterpolation[]>();
 
-        private readonly Dictionary<string, SplineData<int>> m_IntData = new Dictionary<string, SplineData<int>>();
         private readonly Dictionary<string, SplineData<float>> m_FloatData = new Dictionary<string, SplineData<float>>();
-        private readonly Dictionary<string, SplineData<float4>> m_Float4Data = new Dictionary<string, SplineData<float4>>();
-        private readonly Dictionary<string, SplineData<Object>> m_ObjectData = new Dictionary<string, SplineData<Object>>();
 
         /// <summary>Raised after a spline is changed, with the knot index concerned (-1 for the whole spline).</summary>
         public static event Action<Spline, int, SplineModification> Changed;
 
         public Spline() { }
-        public Spline(int knotCapacity, bool closed = false)
-        {
-            m_Knots = new List<BezierKnot>(knotCapacity);
-            m_MetaData = new List<MetaData>(knotCapacity);
-            m_Closed = closed;
-        }
-        public Spline(IEnumerable<BezierKnot> knots, bool closed = false)
-        {
-            m_Knots = new List<BezierKnot>(knots);
-            m_MetaData = new List<MetaData>(m_Knots.Count);
-            for (int i = 0; i < m_Knots.Count; i++) m_MetaData.Add(DefaultMetaData);
-            m_Closed = closed;
-        }
-        public Spline(IEnumerable<float3> knotPositions, TangentMode tangentMode = TangentMode.AutoSmooth, bool closed = false)
-        {
-            m_Closed = closed;
-            foreach (float3 p in knotPositions) Add(new BezierKnot(p), tangentMode);
-        }
-        public Spline(Spline spline)
-        {
-            m_Knots = new List<BezierKnot>(spline.m_Knots);
-            m_MetaData = new List<MetaData>(spline.m_MetaData);
-            m_Closed = spline.m_Closed;
-            foreach (var kv in spline.m_IntData) m_IntData[kv.Key] = new SplineData<int>(kv.Value);
-            foreach (var kv in spline.m_FloatData) m_FloatData[kv.Key] = new SplineData<float>(kv.Value);
-            foreach (var kv in spline.m_Float4Data) m_Float4Data[kv.Key] = new SplineData<float4>(kv.Value);
-            foreach (var kv in spline.m_ObjectData) m_ObjectData[kv.Key] = new SplineData<Object>(kv.Value);
-        }
 
         public int Count => m_Knots.Count;
         public bool IsReadOnly => false;
@@ -140,12 +109,6 @@ namespace UnityEngine.Splines
 
         public void Add(BezierKnot item) => Add(item, TangentMode.Broken);
         public void Add(BezierKnot item, TangentMode mode) => Insert(Count, item, mode);
-        public void Add(BezierKnot item, TangentMode mode, float tension) => Insert(Count, item, mode, tension);
-        public void Add(float3 knotPosition, TangentMode tangentMode = TangentMode.AutoSmooth) => Add(new BezierKnot(knotPosition), tangentMode);
-        public void Add(Spline spline)
-        {
-            for (int i = 0; i < spline.Count; i++) Insert(Count, spline.m_Knots[i], spline.m_MetaData[i].Mode, spline.m_MetaData[i].Tension);
-        }
 
         public void Insert(int index, BezierKnot knot) => Insert(index, knot, TangentMode.Broken);
         public void Insert(int index, BezierKnot knot, TangentMode mode) => Insert(index, knot, mode, SplineUtility.DefaultTension);
@@ -190,27 +153,6 @@ namespace UnityEngine.Splines
         public int IndexOf(BezierKnot item) => m_Knots.IndexOf(item);
         public bool Contains(BezierKnot item) => m_Knots.Contains(item);
         public void CopyTo(BezierKnot[] array, int arrayIndex) => m_Knots.CopyTo(array, arrayIndex);
-        public BezierKnot[] ToArray() => m_Knots.ToArray();
-        public void Resize(int newSize)
-        {
-            while (Count > newSize) { m_Knots.RemoveAt(Count - 1); m_MetaData.RemoveAt(m_MetaData.Count - 1); }
-            while (Count < newSize) { m_Knots.Add(default(BezierKnot).WithIdentity()); m_MetaData.Add(DefaultMetaData); }
-            SetDirty(SplineModification.Default);
-        }
-        public void Reverse()
-        {
-            m_Knots.Reverse();
-            m_MetaData.Reverse();
-            for (int i = 0; i < m_Knots.Count; i++)
-            {
-                BezierKnot k = m_Knots[i];
-                float3 forward = math.rotate(k.Rotation, math.forward());
-                float3 up = math.rotate(k.Rotation, math.up());
-                quaternion rotation = quaternion.LookRotationSafe(-forward, up);
-                m_Knots[i] = new BezierKnot(k.Position, -k.TangentOut, -k.TangentIn, rotation);
-            }
-            SetDirty(SplineModification.KnotReordered);
-        }
 
         // ---- knots and tangent modes ----
 
@@ -263,8 +205,6 @@ namespace UnityEngine.Splines
             ApplyTangentModeNoNotify(index, main);
             SetDirtyNoNotify();
         }
-
-        public float GetAutoSmoothTension(int index) => m_MetaData[index].Tension;
 
         public void SetAutoSmoothTension(int index, float tension)
         {
@@ -369,37 +309,11 @@ namespace UnityEngine.Splines
 
         public float3 GetCurveUpVector(int index, float t) => CurveUtility.GetCurveUpVector(this, index, t);
 
-        public void Warmup()
-        {
-            GetLength();
-        }
-
         // ---- data channels ----
 
-        public bool TryGetIntData(string key, out SplineData<int> data) => m_IntData.TryGetValue(key, out data);
-        public bool TryGetFloatData(string key, out SplineData<float> data) => m_FloatData.TryGetValue(key, out data);
-        public bool TryGetFloat4Data(string key, out SplineData<float4> data) => m_Float4Data.TryGetValue(key, out data);
-        public bool TryGetObjectData(string key, out SplineData<Object> data) => m_ObjectData.TryGetValue(key, out data);
-
-        public SplineData<int> GetOrCreateIntData(string key) => GetOrCreate(m_IntData, key);
         public SplineData<float> GetOrCreateFloatData(string key) => GetOrCreate(m_FloatData, key);
-        public SplineData<float4> GetOrCreateFloat4Data(string key) => GetOrCreate(m_Float4Data, key);
-        public SplineData<Object> GetOrCreateObjectData(string key) => GetOrCreate(m_ObjectData, key);
 
-        public void SetIntData(string key, SplineData<int> value) => m_IntData[key] = value;
         public void SetFloatData(string key, SplineData<float> value) => m_FloatData[key] = value;
-        public void SetFloat4Data(string key, SplineData<float4> value) => m_Float4Data[key] = value;
-        public void SetObjectData(string key, SplineData<Object> value) => m_ObjectData[key] = value;
-
-        public bool RemoveIntData(string key) => m_IntData.Remove(key);
-        public bool RemoveFloatData(string key) => m_FloatData.Remove(key);
-        public bool RemoveFloat4Data(string key) => m_Float4Data.Remove(key);
-        public bool RemoveObjectData(string key) => m_ObjectData.Remove(key);
-
-        public IEnumerable<string> GetIntDataKeys() => m_IntData.Keys;
-        public IEnumerable<string> GetFloatDataKeys() => m_FloatData.Keys;
-        public IEnumerable<string> GetFloat4DataKeys() => m_Float4Data.Keys;
-        public IEnumerable<string> GetObjectDataKeys() => m_ObjectData.Keys;
 
         static SplineData<T> GetOrCreate<T>(Dictionary<string, SplineData<T>> map, string key)
         {
@@ -409,15 +323,6 @@ namespace UnityEngine.Splines
                 map[key] = data;
             }
             return data;
-        }
-    }
-
-    static class BezierKnotDefaults
-    {
-        public static BezierKnot WithIdentity(this BezierKnot knot)
-        {
-            knot.Rotation = quaternion.identity;
-            return knot;
         }
     }
 }

@@ -1,16 +1,10 @@
-// Stand-in for UnityEngine.Splines.SplineContainer and ISplineContainer: a component holding splines, evaluated in world space through its transform.
+// Stand-in for UnityEngine.Splines.SplineContainer: a component holding splines, evaluated in world space through its transform.
 using System;
-using System.Collections.Generic;
 using Unity.Mathematics;
 
 namespace UnityEngine.Splines
 {
-    public interface ISplineContainer
-    {
-        IReadOnlyList<Spline> Splines { get; set; }
-    }
-
-    public class SplineContainer : MonoBehaviour, ISplineContainer
+    public class SplineContainer : MonoBehaviour
     {
         [SerializeField] private Spline[] m_Splines = { new Spline() };
 
@@ -18,26 +12,6 @@ namespace UnityEngine.Splines
         [NonSerialized] private Spline m_WorldSource;
         [NonSerialized] private int m_WorldVersion = -1;
         [NonSerialized] private Matrix4x4 m_WorldMatrix;
-
-        public static event Action<SplineContainer, int> SplineAdded;
-        public static event Action<SplineContainer, int> SplineRemoved;
-
-        public IReadOnlyList<Spline> Splines
-        {
-            get => m_Splines;
-            set
-            {
-                if (value == null)
-                {
-                    m_Splines = Array.Empty<Spline>();
-                    return;
-                }
-                var splines = new Spline[value.Count];
-                for (int i = 0; i < splines.Length; i++) splines[i] = value[i];
-                m_Splines = splines;
-                m_WorldSource = null;
-            }
-        }
 
         public Spline Spline
         {
@@ -51,49 +25,6 @@ namespace UnityEngine.Splines
         }
 
         public Spline this[int index] => m_Splines[index];
-
-        public bool IsNonUniformlyScaled
-        {
-            get
-            {
-                Vector3 scale = transform.lossyScale;
-                return !Mathf.Approximately(scale.x, scale.y) || !Mathf.Approximately(scale.y, scale.z);
-            }
-        }
-
-        public Spline AddSpline()
-        {
-            var spline = new Spline();
-            var list = new List<Spline>(m_Splines) { spline };
-            m_Splines = list.ToArray();
-            SplineAdded?.Invoke(this, m_Splines.Length - 1);
-            return spline;
-        }
-
-        public void AddSpline(Spline spline)
-        {
-            var list = new List<Spline>(m_Splines) { spline };
-            m_Splines = list.ToArray();
-            SplineAdded?.Invoke(this, m_Splines.Length - 1);
-        }
-
-        public bool RemoveSplineAt(int splineIndex)
-        {
-            if (splineIndex < 0 || splineIndex >= m_Splines.Length) return false;
-            var list = new List<Spline>(m_Splines);
-            list.RemoveAt(splineIndex);
-            m_Splines = list.ToArray();
-            m_WorldSource = null;
-            SplineRemoved?.Invoke(this, splineIndex);
-            return true;
-        }
-
-        public bool RemoveSpline(Spline spline) => RemoveSplineAt(Array.IndexOf(m_Splines, spline));
-
-        public void Warmup()
-        {
-            for (int i = 0; i < m_Splines.Length; i++) m_Splines[i]?.Warmup();
-        }
 
         // The spline in world space, rebuilt when the spline or the transform changed.
         NativeSpline WorldSpline(int splineIndex)
@@ -126,40 +57,6 @@ namespace UnityEngine.Splines
             }
             return SplineUtility.Evaluate(WorldSpline(splineIndex), t, out position, out tangent, out upVector);
         }
-
-        public bool Evaluate<T>(T spline, float t, out float3 position, out float3 tangent, out float3 upVector) where T : ISpline
-        {
-            if (spline == null || spline.Count < 1)
-            {
-                position = float3.zero;
-                tangent = new float3(0f, 0f, 1f);
-                upVector = new float3(0f, 1f, 0f);
-                return false;
-            }
-            return SplineUtility.Evaluate(new NativeSpline(spline, transform.localToWorldMatrix), t, out position, out tangent, out upVector);
-        }
-
-        public float3 EvaluatePosition(float t) => EvaluatePosition(0, t);
-        public float3 EvaluatePosition(int splineIndex, float t)
-            => IsValidSplineIndex(splineIndex) ? SplineUtility.EvaluatePosition(WorldSpline(splineIndex), t) : float.PositiveInfinity;
-        public float3 EvaluatePosition<T>(T spline, float t) where T : ISpline
-            => spline == null ? float.PositiveInfinity : SplineUtility.EvaluatePosition(new NativeSpline(spline, transform.localToWorldMatrix), t);
-
-        public float3 EvaluateTangent(float t) => EvaluateTangent(0, t);
-        public float3 EvaluateTangent(int splineIndex, float t)
-            => IsValidSplineIndex(splineIndex) ? SplineUtility.EvaluateTangent(WorldSpline(splineIndex), t) : float.PositiveInfinity;
-        public float3 EvaluateTangent<T>(T spline, float t) where T : ISpline
-            => spline == null ? float.PositiveInfinity : SplineUtility.EvaluateTangent(new NativeSpline(spline, transform.localToWorldMatrix), t);
-
-        public float3 EvaluateUpVector(float t) => EvaluateUpVector(0, t);
-        public float3 EvaluateUpVector(int splineIndex, float t)
-            => IsValidSplineIndex(splineIndex) ? SplineUtility.EvaluateUpVector(WorldSpline(splineIndex), t) : float3.zero;
-        public float3 EvaluateUpVector<T>(T spline, float t) where T : ISpline
-            => spline == null ? float3.zero : SplineUtility.EvaluateUpVector(new NativeSpline(spline, transform.localToWorldMatrix), t);
-
-        public float3 EvaluateAcceleration(float t) => EvaluateAcceleration(0, t);
-        public float3 EvaluateAcceleration(int splineIndex, float t)
-            => IsValidSplineIndex(splineIndex) ? SplineUtility.EvaluateAcceleration(WorldSpline(splineIndex), t) : float3.zero;
 
         public float CalculateLength() => CalculateLength(0);
         public float CalculateLength(int splineIndex)

@@ -11,13 +11,8 @@ namespace UnityEngine.Splines
         T Interpolate(T from, T to, float t);
     }
 
-    public interface IDataPoint
-    {
-        float Index { get; set; }
-    }
-
     [Serializable]
-    public struct DataPoint<TDataType> : IComparable<DataPoint<TDataType>>, IComparable<float>, IDataPoint
+    public struct DataPoint<TDataType> : IComparable<DataPoint<TDataType>>, IComparable<float>
     {
         [SerializeField] private float m_Index;
         [SerializeField] private TDataType m_Value;
@@ -40,25 +35,12 @@ namespace UnityEngine.Splines
     public class SplineData<T> : IEnumerable<DataPoint<T>>
     {
         [SerializeField] private PathIndexUnit m_IndexUnit = PathIndexUnit.Knot;
-        [SerializeField] private T m_DefaultValue;
         [SerializeField] private List<DataPoint<T>> m_DataPoints = new List<DataPoint<T>>();
         [NonSerialized] private bool m_NeedsSort;
 
         public event Action changed;
 
         public SplineData() { }
-        public SplineData(T init) { Add(0f, init); SetDirty(); }
-        public SplineData(IEnumerable<DataPoint<T>> dataPoints)
-        {
-            foreach (var dataPoint in dataPoints) Add(dataPoint);
-            SetDirty();
-        }
-        internal SplineData(SplineData<T> other)
-        {
-            m_IndexUnit = other.m_IndexUnit;
-            m_DefaultValue = other.m_DefaultValue;
-            m_DataPoints.AddRange(other.m_DataPoints);
-        }
 
         public DataPoint<T> this[int index]
         {
@@ -67,15 +49,7 @@ namespace UnityEngine.Splines
         }
 
         public PathIndexUnit PathIndexUnit { get => m_IndexUnit; set { m_IndexUnit = value; SetDirty(); } }
-        public T DefaultValue { get => m_DefaultValue; set => m_DefaultValue = value; }
         public int Count => m_DataPoints.Count;
-        public IEnumerable<float> Indexes
-        {
-            get
-            {
-                for (int i = 0; i < m_DataPoints.Count; i++) yield return m_DataPoints[i].Index;
-            }
-        }
 
         void SetDirty()
         {
@@ -95,51 +69,9 @@ namespace UnityEngine.Splines
             return index;
         }
 
-        public int AddDataPointWithDefaultValue(float t, bool useDefaultValue = false)
-        {
-            var dataPoint = new DataPoint<T> { Index = t };
-            if (Count == 0 || useDefaultValue)
-            {
-                dataPoint.Value = m_DefaultValue;
-                return Add(dataPoint);
-            }
-            if (Count == 1)
-            {
-                dataPoint.Value = m_DataPoints[0].Value;
-                return Add(dataPoint);
-            }
-            int index = m_DataPoints.BinarySearch(0, Count, dataPoint, DataPointComparer.Instance);
-            index = index < 0 ? ~index : index;
-            dataPoint.Value = index == 0 ? m_DataPoints[0].Value : m_DataPoints[index - 1].Value;
-            return Add(dataPoint);
-        }
-
         public void RemoveAt(int index)
         {
             m_DataPoints.RemoveAt(index);
-            SetDirty();
-        }
-
-        public bool RemoveDataPoint(float t)
-        {
-            int index = m_DataPoints.FindIndex(p => Mathf.Approximately(p.Index, t));
-            if (index < 0) return false;
-            RemoveAt(index);
-            return true;
-        }
-
-        public int MoveDataPoint(int index, float newIndex)
-        {
-            DataPoint<T> dataPoint = m_DataPoints[index];
-            if (Mathf.Approximately(newIndex, dataPoint.Index)) return index;
-            RemoveAt(index);
-            dataPoint.Index = newIndex;
-            return Add(dataPoint);
-        }
-
-        public void Clear()
-        {
-            m_DataPoints.Clear();
             SetDirty();
         }
 
@@ -148,12 +80,6 @@ namespace UnityEngine.Splines
             if (index >= Count) throw new ArgumentOutOfRangeException(nameof(index), "Attempting to set a DataPoint outside the range of the collection.");
             RemoveAt(index);
             Add(value);
-        }
-
-        public void SetDataPointNoSort(int index, DataPoint<T> value)
-        {
-            m_NeedsSort = true;
-            m_DataPoints[index] = value;
         }
 
         public void SortIfNecessary()
@@ -200,22 +126,6 @@ namespace UnityEngine.Splines
             if (a == b) return m_DataPoints[a].Value;
             return interpolator.Interpolate(m_DataPoints[a].Value, m_DataPoints[b].Value, blend);
         }
-
-        public void ConvertPathUnit<TSplineType>(TSplineType spline, PathIndexUnit toUnit) where TSplineType : ISpline
-        {
-            if (toUnit == m_IndexUnit) return;
-            for (int i = 0; i < m_DataPoints.Count; i++)
-            {
-                DataPoint<T> dataPoint = m_DataPoints[i];
-                dataPoint.Index = spline.ConvertIndexUnit(dataPoint.Index, m_IndexUnit, toUnit);
-                m_DataPoints[i] = dataPoint;
-            }
-            m_IndexUnit = toUnit;
-            SetDirty();
-        }
-
-        public float GetNormalizedInterpolation<TSplineType>(TSplineType spline, float t) where TSplineType : ISpline
-            => SplineUtility.GetNormalizedInterpolation(spline, t, m_IndexUnit);
 
         public IEnumerator<DataPoint<T>> GetEnumerator()
         {

@@ -1,6 +1,5 @@
-// Stand-in for UnityEngine.Splines.SplineUtility: evaluation over whole splines, unit conversion, auto-smooth tangents and nearest-point search.
+// Stand-in for UnityEngine.Splines.SplineUtility: evaluation over whole splines, unit conversion and auto-smooth tangents.
 using System;
-using System.Collections.Generic;
 using Unity.Mathematics;
 
 namespace UnityEngine.Splines
@@ -8,11 +7,6 @@ namespace UnityEngine.Splines
     public static class SplineUtility
     {
         public const float DefaultTension = 1 / 3f;
-        public const float CatmullRomTension = 1 / 2f;
-        public const int PickResolutionMin = 2;
-        public const int PickResolutionDefault = 4;
-        public const int PickResolutionMax = 64;
-        public const int DrawResolutionDefault = 10;
 
         // ---- evaluation ----
 
@@ -54,42 +48,12 @@ namespace UnityEngine.Splines
             return spline.GetCurveUpVector(curveIndex, curveT);
         }
 
-        public static float3 EvaluateAcceleration<T>(this T spline, float t) where T : ISpline
-        {
-            if (spline.Count < 1) return float3.zero;
-            BezierCurve curve = spline.GetCurve(SplineToCurveT(spline, t, out float curveT));
-            return CurveUtility.EvaluateAcceleration(curve, curveT);
-        }
-
         public static float EvaluateCurvature<T>(this T spline, float t) where T : ISpline
         {
             if (spline.Count < 1) return 0f;
             BezierCurve curve = spline.GetCurve(SplineToCurveT(spline, t, out float curveT));
             return CurveUtility.EvaluateCurvature(curve, curveT);
         }
-
-        public static float3 EvaluateCurvatureCenter<T>(this T spline, float t) where T : ISpline
-        {
-            if (spline.Count < 1) return float3.zero;
-            BezierCurve curve = spline.GetCurve(SplineToCurveT(spline, t, out float curveT));
-            float curvature = CurveUtility.EvaluateCurvature(curve, curveT);
-            if (curvature == 0f) return float3.zero;
-            float3 position = CurveUtility.EvaluatePosition(curve, curveT);
-            float3 velocity = CurveUtility.EvaluateTangent(curve, curveT);
-            float3 acceleration = CurveUtility.EvaluateAcceleration(curve, curveT);
-            float3 curvatureUp = math.normalize(math.cross(acceleration, velocity));
-            float3 curvatureRight = math.normalize(math.cross(velocity, curvatureUp));
-            return position + curvatureRight / curvature;
-        }
-
-        public static float CalculateLength<T>(this T spline, float4x4 transform) where T : ISpline
-        {
-            var native = new NativeSpline(spline, transform);
-            return native.GetLength();
-        }
-
-        public static int GetCurveCount<T>(this T spline) where T : ISpline
-            => Math.Max(0, spline.Count - (spline.Closed ? 0 : 1));
 
         // ---- t conversions ----
 
@@ -138,9 +102,6 @@ namespace UnityEngine.Splines
             return total > 0f ? splineLength / total : 0f;
         }
 
-        public static float ConvertIndexUnit<T>(this T spline, float t, PathIndexUnit targetPathUnit) where T : ISpline
-            => ConvertIndexUnit(spline, t, PathIndexUnit.Normalized, targetPathUnit);
-
         public static float ConvertIndexUnit<T>(this T spline, float t, PathIndexUnit fromPathUnit, PathIndexUnit targetPathUnit) where T : ISpline
         {
             if (fromPathUnit == targetPathUnit) return t;
@@ -187,16 +148,9 @@ namespace UnityEngine.Splines
             => count == 0 ? 0 : (wrap ? (index + (count - 1)) % count : Math.Max(index - 1, 0));
         public static int NextIndex(int index, int count, bool wrap)
             => count == 0 ? 0 : (wrap ? (index + 1) % count : Math.Min(index + 1, count - 1));
-        public static BezierKnot Previous<T>(this T spline, int index) where T : ISpline => spline[PreviousIndex(index, spline.Count, spline.Closed)];
         public static BezierKnot Next<T>(this T spline, int index) where T : ISpline => spline[NextIndex(index, spline.Count, spline.Closed)];
 
         // ---- tangents ----
-
-        public static float3 GetAutoSmoothTangent(float3 previous, float3 next, float tension = DefaultTension)
-        {
-            if (next.Equals(previous)) return float3.zero;
-            return (next - previous) / math.sqrt(math.length(next - previous)) * tension;
-        }
 
         public static float3 GetAutoSmoothTangent(float3 previous, float3 current, float3 next, float tension = DefaultTension)
         {
@@ -211,18 +165,12 @@ namespace UnityEngine.Splines
             return (d1Pow2A * next - d2Pow2A * previous + (d2Pow2A - d1Pow2A) * current) / (3f * d1PowA * (d1PowA + d2PowA));
         }
 
-        public static BezierKnot GetAutoSmoothKnot(float3 position, float3 previous, float3 next)
-            => GetAutoSmoothKnot(position, previous, next, math.up(), DefaultTension);
-        public static BezierKnot GetAutoSmoothKnot(float3 position, float3 previous, float3 next, float3 normal)
-            => GetAutoSmoothKnot(position, previous, next, normal, DefaultTension);
         public static BezierKnot GetAutoSmoothKnot(float3 position, float3 previous, float3 next, float3 normal, float tension)
         {
             float3 tangentIn = GetAutoSmoothTangent(next, position, previous, tension);
             float3 tangentOut = GetAutoSmoothTangent(previous, position, next, tension);
             return new BezierKnot(position, new float3(0, 0, -math.length(tangentIn)), new float3(0, 0, math.length(tangentOut)), GetKnotRotation(tangentOut, normal));
         }
-
-        public static float3 GetCatmullRomTangent(float3 previous, float3 next) => GetAutoSmoothTangent(previous, next, CatmullRomTension);
 
         internal static quaternion GetKnotRotation(float3 tangent, float3 normal)
         {
@@ -237,143 +185,10 @@ namespace UnityEngine.Splines
 
         static quaternion FromTo(float3 from, float3 to) => (quaternion)Quaternion.FromToRotation(from, to);
 
-        public static float3 GetExplicitLinearTangent(float3 point, float3 to) => (to - point) / 3.0f;
-
         internal static float3 GetExplicitLinearTangent(BezierKnot from, BezierKnot to)
         {
             float3 tangent = (to.Position - from.Position) / 3.0f;
             return math.rotate(math.inverse(from.Rotation), tangent);
-        }
-
-        // ---- searching ----
-
-        public static float GetNearestPoint<T>(T spline, float3 point, out float3 nearest, out float t, int resolution = PickResolutionDefault, int iterations = 2) where T : ISpline
-        {
-            return NearestOnSpline(spline, p => math.lengthsq(p - point), out nearest, out t, resolution, iterations);
-        }
-
-        public static float GetNearestPoint<T>(T spline, Ray ray, out float3 nearest, out float t, int resolution = PickResolutionDefault, int iterations = 2) where T : ISpline
-        {
-            float3 origin = ray.origin, dir = math.normalizesafe((float3)ray.direction);
-            return NearestOnSpline(spline, p =>
-            {
-                float3 v = p - origin;
-                return math.lengthsq(v - math.dot(v, dir) * dir);
-            }, out nearest, out t, resolution, iterations);
-        }
-
-        // Samples every curve (more samples for higher resolution/iterations) and refines the best one.
-        static float NearestOnSpline<T>(T spline, Func<float3, float> distSq, out float3 nearest, out float t, int resolution, int iterations) where T : ISpline
-        {
-            nearest = new float3(float.PositiveInfinity);
-            t = 0f;
-            if (spline.Count < 1) return float.PositiveInfinity;
-            if (spline.Count == 1)
-            {
-                nearest = spline[0].Position;
-                return math.sqrt(distSq(nearest));
-            }
-            resolution = math.clamp(resolution, PickResolutionMin, PickResolutionMax);
-            int curveCount = spline.Closed ? spline.Count : spline.Count - 1;
-            int samplesPerCurve = Math.Max(4, resolution * (1 << Math.Max(0, Math.Min(iterations, 4))));
-            float best = float.PositiveInfinity;
-            int bestCurve = 0;
-            float bestCurveT = 0f;
-            for (int c = 0; c < curveCount; c++)
-            {
-                BezierCurve curve = spline.GetCurve(c);
-                float ct = CurveUtility.NearestT(x => distSq(CurveUtility.EvaluatePosition(curve, x)), samplesPerCurve);
-                float d = distSq(CurveUtility.EvaluatePosition(curve, ct));
-                if (d < best)
-                {
-                    best = d;
-                    bestCurve = c;
-                    bestCurveT = ct;
-                }
-            }
-            BezierCurve bestBezier = spline.GetCurve(bestCurve);
-            nearest = CurveUtility.EvaluatePosition(bestBezier, bestCurveT);
-            t = CurveTToSplineT(spline, bestCurve, bestCurveT);
-            return math.sqrt(best);
-        }
-
-        // Normalized spline t of a point given by curve index and curve-local t (through the curve's arc length).
-        static float CurveTToSplineT<T>(T spline, int curveIndex, float curveT) where T : ISpline
-        {
-            float total = spline.GetLength();
-            if (total <= 0f) return 0f;
-            float before = 0f;
-            for (int i = 0; i < curveIndex; i++) before += spline.GetCurveLength(i);
-            float curveLength = spline.GetCurveLength(curveIndex);
-            // Invert the curve's distance-to-t mapping by bisection.
-            float lo = 0f, hi = curveLength;
-            for (int i = 0; i < 30 && hi - lo > 1e-6f * Math.Max(1f, curveLength); i++)
-            {
-                float mid = 0.5f * (lo + hi);
-                if (spline.GetCurveInterpolation(curveIndex, mid) < curveT) lo = mid;
-                else hi = mid;
-            }
-            return math.clamp((before + 0.5f * (lo + hi)) / total, 0f, 1f);
-        }
-
-        public static float3 GetPointAtLinearDistance<T>(this T spline, float fromT, float relativeDistance, out float resultPointT) where T : ISpline
-        {
-            const float epsilon = 0.001f;
-            if (fromT < 0)
-            {
-                resultPointT = 0f;
-                return spline.EvaluatePosition(0f);
-            }
-            float length = spline.GetLength();
-            float lengthAtT = fromT * length;
-            float currentLength = lengthAtT;
-            if (currentLength + relativeDistance >= length)
-            {
-                resultPointT = 1f;
-                return spline.EvaluatePosition(1f);
-            }
-            if (currentLength + relativeDistance <= 0)
-            {
-                resultPointT = 0f;
-                return spline.EvaluatePosition(0f);
-            }
-            float3 currentPos = spline.EvaluatePosition(fromT);
-            resultPointT = fromT;
-            bool forward = relativeDistance >= 0;
-            float residual = math.abs(relativeDistance);
-            float3 point = currentPos;
-            int guard = 0;
-            while (residual > epsilon && (forward ? resultPointT < 1f : resultPointT > 0f) && guard++ < 1000)
-            {
-                currentLength += forward ? residual : -residual;
-                resultPointT = math.clamp(currentLength / length, 0f, 1f);
-                point = spline.EvaluatePosition(resultPointT);
-                residual = math.abs(relativeDistance) - math.distance(currentPos, point);
-            }
-            return point;
-        }
-
-        public static Bounds GetBounds<T>(this T spline) where T : ISpline => GetBounds(spline, float4x4.identity);
-        public static Bounds GetBounds<T>(this T spline, float4x4 transform) where T : ISpline
-        {
-            if (spline.Count < 1) return default;
-            float3 first = math.transform(transform, spline[0].Position);
-            Bounds bounds = new Bounds(first, Vector3.zero);
-            int curveCount = spline.Closed ? spline.Count : spline.Count - 1;
-            for (int c = 0; c < curveCount; c++)
-            {
-                BezierCurve curve = spline.GetCurve(c).Transform(transform);
-                for (int i = 0; i <= 16; i++) bounds.Encapsulate(CurveUtility.EvaluatePosition(curve, i / 16f));
-            }
-            return bounds;
-        }
-
-        public static Spline AddSpline<T>(this T container) where T : ISplineContainer
-        {
-            var spline = new Spline();
-            var list = new List<Spline>(container.Splines) { spline };
-            container.Splines = list;
-            return spline;
         }
     }
 }
