@@ -141,13 +141,6 @@ namespace UnityEngine
             return rec.Position;
         }
 
-        // Zero for both means the device takes any frequency.
-        public static void GetDeviceCaps(string deviceName, out int minFreq, out int maxFreq)
-        {
-            minFreq = 0;
-            maxFreq = 0;
-        }
-
         static float[] ToMono(float[] samples, int channels)
         {
             if (channels <= 1) return samples;

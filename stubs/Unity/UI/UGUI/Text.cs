@@ -1,16 +1,9 @@
-// Stand-in for UnityEngine.Font, and the text size estimated from the font size that the text components use.
+// Stand-in for the engine's text measuring: the text size estimated from the font size, as the TMPro text components use it.
 using System.Collections.Generic;
 using System.Text;
 
 namespace UnityEngine
 {
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
-
-    public sealed class Font : Object
-    {
-        public Font() { }
-    }
-
     /// <summary>Text size estimates with no glyph data: an average advance of half the point size and lines of 1.2 points, wrapped at spaces.</summary>
     internal static class TextMetrics
     {
