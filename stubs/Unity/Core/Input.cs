@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's legacy Input and KeyCode: key and mouse state that the host feeds in, read by scripts per frame.
+// Stand-in for UnityEngine's legacy Input and KeyCode: key state and typed text that the host feeds in, read by scripts per frame.
 using System.Collections.Generic;
 
 namespace UnityEngine

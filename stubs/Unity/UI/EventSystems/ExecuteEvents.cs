@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.EventSystems.ExecuteEvents: sends an event to the handlers on a GameObject (or up its hierarchy).
+// Stand-in for UnityEngine.EventSystems.ExecuteEvents: sends an event to the handlers on a GameObject.
 using System;
 using System.Collections.Generic;
 

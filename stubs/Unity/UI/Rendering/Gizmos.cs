@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Gizmos: editor drawing calls that keep the colour and matrix and draw nothing (no editor here).
+// Stand-in for UnityEngine.Gizmos: editor drawing calls that keep the colour and draw nothing (no editor here).
 namespace UnityEngine
 {
     public static class Gizmos

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Sprite: a rectangle of a texture with a pivot and pixels-per-unit (no atlas packing).
+// Stand-in for UnityEngine.Sprite: a rectangle of a texture with its pixels-per-unit (no atlas packing).
 namespace UnityEngine
 {
     public sealed class Sprite : Object

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.InputSystem.InputActionAsset: action maps read from / written to the engine's .inputactions JSON.
+// Stand-in for UnityEngine.InputSystem.InputActionAsset: action maps read from the engine's .inputactions JSON.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.InputSystem.InputActionRebindingExtensions: binding overrides (apply, save/load as JSON, display text)
+// Stand-in for UnityEngine.InputSystem.InputActionRebindingExtensions: binding overrides (apply, remove, save/load as JSON)
 // and interactive rebinding, which listens to the controls the host actuates.
 using System;
 using System.Collections.Generic;
