@@ -15,7 +15,6 @@ namespace Michsky.MUIP
         {
             public string itemName = "Dropdown Item";
             public Sprite itemIcon;
-            public UnityEvent OnItemSelection = new UnityEvent();
         }
 
         [Serializable]
@@ -52,13 +51,11 @@ namespace Michsky.MUIP
             ShowSelected();
         }
 
-        /// <summary>What choosing an item does: selects it, then raises its OnItemSelection and onValueChanged.</summary>
+        /// <summary>Selects the item as a click on it does: shown, then onValueChanged.</summary>
         public void ChangeDropdownInfo(int itemIndex)
         {
             if (itemIndex < 0 || itemIndex >= items.Count) return;
-            selectedItemIndex = itemIndex;
-            ShowSelected();
-            items[itemIndex].OnItemSelection.Invoke();
+            SetDropdownIndex(itemIndex);
             onValueChanged.Invoke(itemIndex);
         }
 
