@@ -457,9 +457,15 @@ namespace Host
 
             Newtonsoft.Json.JsonSerializer m_Data;
 
+            ScriptableObject Filled(ScriptableObject asset)
+            {
+                Enqueue(asset, null, m_Scene, 0);
+                return asset;
+            }
+
             // Unity's deserializer: an object's serialized fields (public or [SerializeField]) by name, its plain classes made as in New,
             // and an asset inside the data an asset of its own, with its name (of the type its "$type" names where the field's type is
-            // abstract); a sound is a blank second of silence (the scene's sounds are missing).
+            // abstract), its references filled as the scene's assets are; a sound is a blank second of silence (the scene's sounds are missing).
             sealed class DataResolver : Newtonsoft.Json.Serialization.DefaultContractResolver
             {
                 readonly Builder m_Builder;
@@ -485,7 +491,7 @@ namespace Host
                     var c = base.CreateObjectContract(type);
                     c.OverrideCreator = null;
                     c.CreatorParameters.Clear();
-                    c.DefaultCreator = () => typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type)
+                    c.DefaultCreator = () => typeof(ScriptableObject).IsAssignableFrom(type) ? m_Builder.Filled(ScriptableObject.CreateInstance(type))
                         : type == typeof(AudioClip) ? AudioClip.Create("Blank", 8000, 1, 8000, false) : New(type);
                     c.DefaultCreatorNonPublic = false;
                     return c;
