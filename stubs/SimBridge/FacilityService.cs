@@ -1,7 +1,7 @@
 // Stand-in for the simulator bridge's facility requests: reads the simulator's facility data for
-// an airport from the scenery folder, writes it as the program's airport JSON into
-// GeneratedAirports/ (<IDENT>.json, or <IDENT>.traffic.json for traffic), and reports the state
-// the program polls with GetFacilitiesData.
+// an airport from the scenery folder, else makes it from the world database (WorldFacility), writes
+// it as the program's airport JSON into GeneratedAirports/ (<IDENT>.json, or <IDENT>.traffic.json
+// for traffic), and reports the state the program polls with GetFacilitiesData.
 using System;
 using System.IO;
 using System.Text.Json;
@@ -18,6 +18,7 @@ namespace SimBridge
         public const string Bad = "SCENERY_FILE_BAD";
 
         readonly string outputPath;
+        readonly string worldDbPath;
         readonly string mode;
         readonly object sync = new object();
         int generation;
@@ -27,10 +28,11 @@ namespace SimBridge
 
         /// <param name="mode">"true": also keep the facility data as received (<IDENT>_raw.json);
         /// "traffic": also write traffic files into GeneratedAirports/Traffic/.</param>
-        public FacilityService(string sceneryPath, string outputPath, string mode)
+        public FacilityService(string sceneryPath, string outputPath, string worldDbPath, string mode)
         {
             SceneryPath = sceneryPath;
             this.outputPath = outputPath;
+            this.worldDbPath = worldDbPath;
             this.mode = mode ?? string.Empty;
         }
 
@@ -60,22 +62,23 @@ namespace SimBridge
         string Load(string ident, bool traffic)
         {
             string source = FindFacilityFile(ident);
-            if (source == null)
+            JsonObject world = source == null ? WorldFacility.Read(worldDbPath, ident) : null;
+            if (source == null && world == null)
             {
                 // The simulator has no such facility: the request completes with nothing written.
-                Program.Log($"no facility data for {ident} in {SceneryPath}");
+                Program.Log($"no facility data for {ident} in {SceneryPath} or {worldDbPath}");
                 return Ready;
             }
             JsonObject airport;
             string raw;
             try
             {
-                raw = File.ReadAllText(source);
+                raw = source == null ? world.ToJsonString() : File.ReadAllText(source);
                 airport = FacilityConverter.Convert(JsonNode.Parse(raw, null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip }), traffic);
             }
             catch (Exception e)
             {
-                Program.Log($"scenery file {source} is bad: {e.Message}");
+                Program.Log($"scenery file {source ?? worldDbPath} is bad: {e.Message}");
                 return Bad;
             }
             Directory.CreateDirectory(outputPath);

@@ -37,7 +37,7 @@ namespace SimBridge
                 Log("cannot read config.json in " + workDir);
                 return 1;
             }
-            facilities = new FacilityService(FindScenery(workDir), Path.Combine(workDir, "GeneratedAirports"), mode);
+            facilities = new FacilityService(FindScenery(workDir), Path.Combine(workDir, "GeneratedAirports"), Path.Combine(workDir, "Database", "world.db"), mode);
 
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{keys.Port}/");

@@ -1,9 +1,13 @@
 -- Stand-in for the shipped world database: the tables and columns the program's queries read, with a few rows
--- around EGKK and EGJJ. The service builds Database/world.db from this text (stubs/Services/WorldDb.cs).
+-- around EGKK and EGJJ, and the runways (feet, degrees true) of the airports the simulator stand-in has no scenery file
+-- for, which its bridge makes their facility data from (stubs/SimBridge/WorldFacility.cs). The service builds
+-- Database/world.db from this text (stubs/Services/WorldDb.cs).
 
 CREATE TABLE airport (airport_id INTEGER PRIMARY KEY, ident TEXT NOT NULL, iata TEXT, name TEXT, airport_name TEXT,
   laty REAL NOT NULL, lonx REAL NOT NULL, altitude INTEGER, mag_var REAL, is_closed INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE com (com_id INTEGER PRIMARY KEY, airport_ident TEXT NOT NULL, type TEXT NOT NULL, frequency INTEGER NOT NULL, name TEXT);
+CREATE TABLE runway (runway_id INTEGER PRIMARY KEY, airport_ident TEXT NOT NULL, primary_name TEXT NOT NULL, secondary_name TEXT NOT NULL,
+  surface TEXT, length INTEGER NOT NULL, width INTEGER NOT NULL, heading REAL NOT NULL, laty REAL NOT NULL, lonx REAL NOT NULL);
 CREATE TABLE vor (vor_id INTEGER PRIMARY KEY, ident TEXT NOT NULL, name TEXT, region TEXT, frequency INTEGER, laty REAL NOT NULL, lonx REAL NOT NULL);
 CREATE TABLE waypoint (waypoint_id INTEGER PRIMARY KEY, ident TEXT NOT NULL, region TEXT, type TEXT, laty REAL NOT NULL, lonx REAL NOT NULL);
 CREATE TABLE centers (airspace_name TEXT, latitude REAL, longitude REAL, frequency REAL, callsign TEXT, cpdlc_logon_code TEXT);
@@ -14,6 +18,7 @@ CREATE TABLE enroute_sector (region TEXT, sector_id TEXT, group_name TEXT, calls
   min_alt INTEGER, max_alt INTEGER, min_lonx REAL, min_laty REAL, max_lonx REAL, max_laty REAL, geometry BLOB, cpdlc_logon_code TEXT);
 CREATE INDEX airport_ident ON airport(ident);
 CREATE INDEX com_airport ON com(airport_ident);
+CREATE INDEX runway_airport ON runway(airport_ident);
 CREATE INDEX vor_ident ON vor(ident);
 CREATE INDEX waypoint_ident ON waypoint(ident);
 
@@ -44,6 +49,11 @@ INSERT INTO com (airport_ident, type, frequency, name) VALUES ('EGJB', 'ATIS', 1
 -- A grass field with an air/ground radio station (no ATC).
 INSERT INTO airport (ident, iata, name, airport_name, laty, lonx, altitude, mag_var, is_closed) VALUES ('EGKH', NULL, 'Headcorn', 'LASHENDEN (HEADCORN)', 51.156667, 0.641667, 72, 0.3, 0);
 INSERT INTO com (airport_ident, type, frequency, name) VALUES ('EGKH', 'RDO', 122005, 'HEADCORN RADIO');
+INSERT INTO runway (airport_ident, primary_name, secondary_name, surface, length, width, heading, laty, lonx) VALUES ('EGLL', '09L', '27R', 'ASPHALT', 12802, 164, 89.7, 51.477600, -0.459100);
+INSERT INTO runway (airport_ident, primary_name, secondary_name, surface, length, width, heading, laty, lonx) VALUES ('EGLL', '09R', '27L', 'ASPHALT', 12008, 164, 89.7, 51.464800, -0.458200);
+INSERT INTO runway (airport_ident, primary_name, secondary_name, surface, length, width, heading, laty, lonx) VALUES ('EGLC', '09', '27', 'CONCRETE', 4948, 98, 93.0, 51.504800, 0.055300);
+INSERT INTO runway (airport_ident, primary_name, secondary_name, surface, length, width, heading, laty, lonx) VALUES ('EGKB', '03', '21', 'ASPHALT', 5912, 148, 28.0, 51.330833, 0.032500);
+INSERT INTO runway (airport_ident, primary_name, secondary_name, surface, length, width, heading, laty, lonx) VALUES ('EGJB', '09', '27', 'ASPHALT', 5194, 148, 87.0, 49.434956, -2.601969);
 INSERT INTO vor (ident, name, region, frequency, laty, lonx) VALUES ('MID', 'MIDHURST', 'EG', 114000, 51.053889, -0.625000);
 INSERT INTO vor (ident, name, region, frequency, laty, lonx) VALUES ('OCK', 'OCKHAM', 'EG', 115300, 51.305000, -0.447222);
 INSERT INTO vor (ident, name, region, frequency, laty, lonx) VALUES ('BIG', 'BIGGIN', 'EG', 115100, 51.331111, 0.034722);
