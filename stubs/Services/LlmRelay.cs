@@ -1,7 +1,7 @@
 // Stand-in for the program's LLM relay (chat completions). A plain stand-in, no language model: it answers by the
 // simplest rule each request allows. Command matching picks the offered command with the most words in common with
 // the pilot's text; transcription fixing turns spoken numbers into digits; chat calls the offered tool whose name and
-// description share the most words with the pilot's text, answers from a tool's result, repeats the example answer
+// description share the most words with the pilot's text, says a tool's whole result in plain words, repeats the example answer
 // the request carries, or asks the pilot to say again.
 using System;
 using System.Collections.Generic;
@@ -144,10 +144,10 @@ namespace Services
         {
             int maxWords = int.TryParse(Regex.Match(system, "Never use more than (\\d+) words").Groups[1].Value, out int n) ? n : 30;
 
-            // A tool has answered: speak its result.
+            // A tool has answered: speak its result, whole (a model would sum it up; cut, it would lose its values).
             var toolResults = messages.Skip(lastUser + 1).Where(m => (string)m["role"] == "tool").Select(m => (string)m["content"] ?? "").ToList();
             if (toolResults.Count > 0)
-                return Envelope(Limit(string.Join(" ", toolResults.Select(Flatten)), maxWords), null);
+                return Envelope(string.Join(" ", toolResults.Select(Flatten)), null);
 
             // Examples and context the program placed just before the pilot's words.
             var injected = new List<string>();
@@ -187,13 +187,21 @@ namespace Services
             return Envelope("Say again.", null);
         }
 
-        /// <summary>Tool results are JSON-like text: keep the words, drop the brackets and quotes.</summary>
+        /// <summary>Tool results are JSON-like text ({ group: { name: 'value', ... }, ... }): each value is said after its
+        /// name ("winds direction in degrees speed in knots 250 at 13"), a group's name before its values; names without a
+        /// value are left out. Other text is said as it is.</summary>
         static string Flatten(string content)
         {
             Match description = Regex.Match(content, "description:\\s*'([^']*)'");
             if (description.Success) return description.Groups[1].Value.Trim();
-            string text = Regex.Replace(content, "[\\{\\}\\[\\]\"']", " ").Replace('_', ' ');
-            return Regex.Replace(text, "\\s+", " ").Trim();
+            var said = new List<string>();
+            foreach (Match m in Regex.Matches(content, "(\\w+):\\s*(?:'([^']*)'|(?=[\\{\\[]))"))
+            {
+                string name = m.Groups[1].Value.Replace('_', ' '), value = m.Groups[2].Value.Trim();
+                if (!m.Groups[2].Success) said.Add(name + ":");
+                else if (value.Length > 0) said.Add(name + " " + value + ",");
+            }
+            return said.Count == 0 ? content.Trim() : string.Join(" ", said).TrimEnd(',');
         }
 
         static string Limit(string text, int words)
