@@ -109,6 +109,51 @@ public class FlightTests
         }
     }
 
+    // A VFR flight from a plan file: the plan the player chose on the main menu (the path the browse dialog left in the preferences)
+    // is handed to the importer and imported as the flight starts. The VFR start stops at the build's check; the rest runs behind it.
+    [Fact]
+    public void A_vfr_flight_from_a_plan_file_imports_the_chosen_plan()
+    {
+        TestScene.Clear();
+        PlayerLoop.Initialize();
+        using var sim = Process.Start(AppContext.BaseDirectory + "FlightSimulator2024");
+        string streaming = Environment.GetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH");
+        Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", Streaming);
+        Environment.SetEnvironmentVariable("SERVICES_DATA_PATH", Path.Combine(Path.GetTempPath(), "flight-tests-" + Environment.ProcessId));
+        using var services = new LocalServices();
+        Copy(Root + "stubs/Services/data", Services.Program.DataPath);
+        try
+        {
+            Host.Scene.Build();
+            PlayerPrefs.SetString("flightPlanFilePath", Root + "tests/data/vfr-egkk-egjj.pln");
+            var ui = UnityEngine.Object.FindObjectOfType<UI.MainInterface>();
+            ui.OpenWindow(UI.MainInterface.windowNameMainMenu);
+            TestScene.Frames(2);
+            ui.SetUIFlightType(1);
+            ui.SetVFRSource(2);
+            foreach (var name in new[] { "downloadFacilities", "downloadFacilitiesTraffic", "downloadFacilitiesProceduresOnly" }) Switch(ui, name).isOn = false;
+            ui.StartProgram();
+            var data = (CommonData)Get(ui, "commonData");
+            data.PlayerData.simIs2024 = true;
+            ui.StartCoroutine((System.Collections.IEnumerator)Wire.Call(ui, "WaitForSeverRunningAsync"));
+            ui.StartCoroutine((System.Collections.IEnumerator)Wire.Call(ui, "StartProgramAsync"));
+            Assert.True(TestScene.RunUntil(() => { Thread.Sleep(20); return data.IsFlightplanDownloaded.Value; }, 2000));
+            var plan = data.PlayerData.playerAircraft.FlightPlan;
+            Assert.Equal(("EGKK", "EGJJ", "VFR"), (plan.planDepartureIcao, plan.planDestinationIcao, plan.planFlightRules));
+        }
+        finally
+        {
+            if (Singleton<CPDLCSystem.CPDLC_Relay>.exists) Singleton<CPDLCSystem.CPDLC_Relay>.main.StopServer();
+            if (Singleton<ToolbarServer>.exists) Singleton<ToolbarServer>.main.StopServer();
+            KillBridge();
+            sim.Kill();
+            TestScene.Clear();
+            ApplicationQuitGuard.QuitBlocked = false;
+            Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", streaming);
+            File.WriteAllText(Constants.serverConfigFilePath, ConfigBefore);
+        }
+    }
+
     // The bridge's port: the saved one while it is free, else a free one of the fixed candidates, written to the bridge's config
     // with the key bindings kept; a forced new port never repeats the saved one; none free fails the start.
     [Fact]

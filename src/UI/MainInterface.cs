@@ -967,6 +967,7 @@ namespace UI
             if (currentFlightType == UIFlightType.VFR && currentVFRSource == VFRSource.PlanFile)
             {
                 PlayerPrefs.SetString("flightPlanFilePath", vfrPlanFilePath);
+                flightPlanPath.SetValue(vfrPlanFilePath);
             }
 
             OpenWindow(windowNameWaitSimConnection);
@@ -1644,6 +1645,10 @@ namespace UI
             if (wantsSimbrief)
             {
                 simbriefDownloadPanel.OnDownloadSimbriefButton();
+            }
+            else if (currentVFRSource == VFRSource.PlanFile)
+            {
+                simbriefDownloadPanel.OnImportFromMsfsButton();
             }
 
             OpenWindow(windowNameAtc);
