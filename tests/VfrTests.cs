@@ -149,6 +149,21 @@ public class VfrTests
         Assert.True(u.Run(() => u.Player.AircraftStateFlags.unicomPostLanding));
     }
 
+    // After a full stop, a pilot who changes to ground before the tower's ground-arrival reset picks parking from the taxi menu:
+    // the circuit (or departure) intention left from before the landing is dropped, as for a spoken parking request.
+    [Fact]
+    public void ArrivalTaxiToParkingDropsAnIntentionLeftFromBeforeTheLanding()
+    {
+        var s = new VfrScene("EGKK", (Frequency.Ground, ground));
+        var f = s.Player.AircraftStateFlags;
+        f.isLandingPhase = f.hasLanded = f.lookingForVFRCircuits = true;
+        s.Tune("121.800");
+        s.Click("Request Taxi");
+        s.Click("Taxi to Parking");
+        s.Hear("ramp");
+        Assert.False(f.lookingForVFRCircuits || f.lookingForVFRDeparture);
+    }
+
     [Fact]
     public void J17_UsAndAuDeparturesLeaveTheirZones()
     {

@@ -84,15 +84,19 @@ namespace AICommunicationSystem.VFR
         }
 
         /// <summary>
-        /// The intention sets its state flag before the submenu is closed. Parking sets no flag and
-        /// only closes the menu.
+        /// The intention sets its state flag before the submenu is closed. Parking clears both
+        /// flags, as a spoken parking request does (VFRIntentionParser).
         /// </summary>
         public override AtcRequestBase ReturnRequest()
         {
             // Circuits open a circuit session from the ground; departure arms
-            // the VFR departure path.
+            // the VFR departure path; parking drops a circuit or departure left from before the landing.
             switch (intention)
             {
+                case ArrivalIntention.Parking:
+                    aircraft.AircraftStateFlags.SetLookingForVFRCircuits(false);
+                    aircraft.AircraftStateFlags.SetLookingForVFRDeparture(false);
+                    break;
                 case ArrivalIntention.Circuits:
                     aircraft.AircraftStateFlags.BeginCircuitSessionFromGround();
                     break;
