@@ -164,6 +164,25 @@ public class VfrTests
         Assert.False(f.lookingForVFRCircuits || f.lookingForVFRDeparture);
     }
 
+    // A departure handed to approach that never checked in: another airport's approach offers its own requests, not the departure's
+    // check-in; the departure airport's approach still asks for the check-in alone.
+    [Fact]
+    public void DepartureCheckInIsOwedOnlyToTheDepartureAirportsApproach()
+    {
+        var s = new VfrScene("EGKK", (Frequency.ApproachDeparture,
+            new[] { typeof(VFR_DepartureApproachCheckInListener), typeof(VFR_ApproachRequestJoinListener), typeof(VFR_FlightServiceListener) }));
+        var f = s.Player.AircraftStateFlags;
+        (f.vfrDepartureHandedToApproach, f.vfrDepartureAirportIcao) = (true, "EGJJ");
+        s.Fly(15, 90, 2500, 270);
+        s.Tune("126.825");
+        string[] offered = s.Actions.Select(a => a.actionName).ToArray();
+        Assert.True(offered.Contains("Request Join") && offered.Any(a => a.StartsWith("Request") && a.Contains("Service")), string.Join("|", offered));
+        f.vfrDepartureAirportIcao = "EGKK";
+        s.Tune("121.800");
+        s.Tune("126.825");
+        Assert.Equal(new[] { ScriptCommon.announceOnFreq, "Radio Check" }, s.Actions.Select(a => a.actionName));
+    }
+
     [Fact]
     public void J17_UsAndAuDeparturesLeaveTheirZones()
     {

@@ -64,6 +64,8 @@ namespace AICommunicationSystem.VFR
             if (!flags.isVfr) return null;
             if (!flags.vfrDepartureHandedToApproach) return null;
             if (flags.vfrDepartureCheckedInWithApproach) return null;
+            // A departure from another airport is stale here (as the joins treat it), not this unit's check-in.
+            if (!string.IsNullOrEmpty(flags.vfrDepartureAirportIcao) && flags.vfrDepartureAirportIcao != atcAI.Airport?.icaoId) return null;
             // The check-in is offered only in the air after the handoff and before checking in.
             if (aircraft.AircraftData.IsOnGround) return null;
 

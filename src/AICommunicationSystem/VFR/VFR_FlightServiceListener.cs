@@ -725,9 +725,11 @@ namespace AICommunicationSystem.VFR
                 return null;
             if (flags.vfrServiceAwaitingSquawk)
                 return null;
-            // This stays closed until a departure handed to approach has checked in, and for radar
+            // This stays closed until a departure handed to approach has checked in (on its own
+            // airport's units: elsewhere the departure is stale, as the joins treat it), and for radar
             // control.
-            if ((flags.vfrDepartureHandedToApproach && !flags.vfrDepartureCheckedInWithApproach)
+            if ((flags.vfrDepartureHandedToApproach && !flags.vfrDepartureCheckedInWithApproach
+                    && (string.IsNullOrEmpty(flags.vfrDepartureAirportIcao) || flags.vfrDepartureAirportIcao == atcAI.Airport?.icaoId))
                 || flags.flightServiceType == AircraftStateFlags.FlightServiceType.RadarControl)
                 return null;
 
