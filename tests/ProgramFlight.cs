@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using UnityEngine;
+using UI;
+using Xunit;
+
+/// <summary>
+/// A flight started as the program starts one: the host's scene (<c>Host.Scene.Build()</c>), the product check left in force and the
+/// flight begun behind it (<c>UI.MainInterface.StartProgram()</c>, which the fly button calls once it is allowed), with the simulator
+/// (its scenario a copy of stubs/Simulator/simulator.ini with the given [aircraft] keys), the bridge and the services stand-ins.
+/// The player is then reached through the program's own inputs: clicks, typing and keys (Host.Commands), the simulator's scenario
+/// (<see cref="Sim"/>) and the services' data. Tests of one flight phase share one (an xunit class fixture).
+/// </summary>
+public class ProgramFlight : IDisposable
+{
+    static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../"));
+    // The program's data as it ships, where the program reads it (Constants' folders are fixed at first use), the bridge's run.bat beside it.
+    static readonly string Streaming = Path.GetDirectoryName(Constants.serverConfigFilePath);
+    static readonly string Scenario = Path.Combine(Path.GetTempPath(), $"program-flight-{Environment.ProcessId}.ini");
+
+    [System.Runtime.InteropServices.DllImport("TaltarexSimConnect.dll")]
+    static extern int simUseSettingsFile(string path);   // the simulator stand-in's scenario file (its test hook)
+
+    readonly Process sim;
+    readonly LocalServices services;
+    readonly string configBefore, streamingBefore;
+    string scenario;
+
+    public readonly Component Main;
+    public readonly CommonData Data;
+    public PlayerAircraft Player => Data.PlayerData.playerAircraft;
+    /// <summary>The transmissions as the program logs them ("ATC: ...", "Player: ..."), and errors and exceptions of its log.</summary>
+    public readonly List<string> Log = new List<string>(), Errors = new List<string>();
+    int mark;
+
+    /// <summary>At EGKK gate A2 (the scenario as it ships), the flight plan EGKK-EGJJ.</summary>
+    public ProgramFlight() : this("123456") { }
+
+    /// <param name="planId">the id typed in the main menu, which the planning service answers with flightplans/&lt;id&gt;.json (else default.json)</param>
+    /// <param name="aircraft">[aircraft] keys of the simulator's scenario (position, heading, radios...) set before the start</param>
+    protected ProgramFlight(string planId, params (string key, string value)[] aircraft)
+    {
+        Copy(Root + "src/Data/StreamingAssets", Streaming);
+        File.Copy(Root + "stubs/SimBridge/run.bat", Streaming + "/run.bat", true);
+        Environment.SetEnvironmentVariable("SIM_BRIDGE_EXE", Root + $"stubs/SimBridge/bin/{new DirectoryInfo(AppContext.BaseDirectory).Parent.Name}/net10.0/simconnect_ws");
+        configBefore = File.Exists(Constants.serverConfigFilePath) ? File.ReadAllText(Constants.serverConfigFilePath) : "";
+        streamingBefore = Environment.GetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH");
+        Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", Streaming);
+        Directory.CreateDirectory(Constants.terrainDonwloadPath);
+
+        // the services stand-in with its data, in the folder it first started with
+        if (Environment.GetEnvironmentVariable("SERVICES_DATA_PATH") == null)
+            Environment.SetEnvironmentVariable("SERVICES_DATA_PATH", Path.Combine(Path.GetTempPath(), "program-flight-" + Environment.ProcessId));
+        services = new LocalServices();
+        Copy(Root + "stubs/Services/data", Services.Program.DataPath);
+
+        // the simulator on its scenario
+        scenario = File.ReadAllText(AppContext.BaseDirectory + "simulator.ini");
+        Sim(aircraft);
+        new SimConnectBindingWrapper().CloseSimConnect();
+        Assert.Equal(0, simUseSettingsFile(Scenario));
+        sim = Process.Start(AppContext.BaseDirectory + "FlightSimulator2024");
+
+        // a returning player's preferences
+        TestScene.Clear();
+        PlayerPrefs.DeleteAll();
+        foreach (var key in new[] { "agreementsSeen", "firststart", "mainMenuIntro", "dontShowDataAnalyticsModal" }) PlayerPrefs.SetInt(key, 1);
+        PlayerLoop.Initialize();
+        Application.logMessageReceived += OnLog;
+        Host.Scene.Build();
+        TestScene.Frames(1);
+        Main = (Component)UnityEngine.Object.FindObjectOfType(Host.Scene.FindType("UI.MainInterface"));
+        Data = (CommonData)Wire.Get(Main, "commonData");
+        ((LogEvent)Wire.Get(UnityEngine.Object.FindObjectOfType<UI.TransmissionLogController>(), "onLogCommunication")).OnEvent += OnTransmission;
+
+        // the main menu as the player leaves it: the plan's id typed, the simulator connection on, the debug download switches off
+        ((Michsky.MUIP.CustomInputField)Wire.Get(Main, "ifrSimbriefIdInput")).inputText.text = planId;
+        ((Michsky.MUIP.SwitchManager)Wire.Get(Main, "simConnectToggle")).isOn = true;
+        foreach (var name in new[] { "downloadFacilities", "downloadFacilitiesTraffic", "downloadFacilitiesProceduresOnly" })
+            ((Michsky.MUIP.SwitchManager)Wire.Get(Main, name)).isOn = false;
+        ((UI.MainInterface)Main).StartProgram();
+        Check(Until(() => (bool)Wire.Get(Main, "programStarted"), 30));
+        Check(Until(() => Data.IsFlightplanDownloaded.Value, 30));
+        Check(Until(() => Player.FlightPlan.planDepartureIcao is string icao && Data.AirportData.ReturnAirportByIcao(icao)?.PathTreeReady == true, 30));
+    }
+
+    static void Copy(string from, string to)
+    {
+        foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(to, Path.GetRelativePath(from, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            if (!File.Exists(target)) File.Copy(file, target);
+        }
+    }
+
+    void OnLog(string text, string stack, LogType type)
+    {
+        if (type == LogType.Exception || type == LogType.Error || text.StartsWith("ERROR DIALOG")) lock (Errors) Errors.Add(type + ": " + text.Split('\n')[0]);
+    }
+
+    void OnTransmission(string text, TransmissionLogType type, bool toPlayer) => Log.Add(type + ": " + text);
+
+    /// <summary>Sets [aircraft] keys of the simulator's scenario (as a user edits it while it runs) and lets the program see them.</summary>
+    public void Sim(params (string key, string value)[] aircraft)
+    {
+        foreach (var (key, value) in aircraft)
+            scenario = Regex.IsMatch(scenario, $@"(?m)^{key} = .*$") ? Regex.Replace(scenario, $@"(?m)^{key} = .*$", $"{key} = {value}")
+                : scenario.Replace("[aircraft]\n", $"[aircraft]\n{key} = {value}\n");
+        File.WriteAllText(Scenario, scenario);
+        if (sim == null) return;
+        Thread.Sleep(300);   // the simulator looks at its scenario at most four times a second
+        Frames(30);
+    }
+
+    /// <summary>Frames at the program's pace (real time passes too, for the work of other threads and processes) until the condition
+    /// holds or the seconds of game time ran out.</summary>
+    public bool Until(Func<bool> condition, float seconds = 20) =>
+        TestScene.RunUntil(() => { Thread.Sleep(1); return condition(); }, (int)(seconds * 50));
+
+    public void Frames(int count) => TestScene.RunUntil(() => { Thread.Sleep(1); return false; }, count);
+
+    public void Click(string name)
+    {
+        Host.Commands.Click(name);
+        Frames(1);
+    }
+
+    public void Type(string name, string text)
+    {
+        var steps = Host.Commands.Type(name, text);
+        while (steps.MoveNext()) Frames(1);
+    }
+
+    public void Key(string name)
+    {
+        var steps = Host.Commands.Key(name);
+        while (steps.MoveNext()) Frames(1);
+        Frames(2);
+    }
+
+    public T Part<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
+
+    /// <summary>Marks the log: <see cref="Atc"/> looks at what came after.</summary>
+    public void Mark() => mark = Log.Count;
+
+    /// <summary>The controller has said this since the mark.</summary>
+    public bool Atc(string part) => Log.Skip(mark).Any(l => l.StartsWith("ATC") && l.Contains(part));
+
+    /// <summary>Fails with the log when the condition does not hold.</summary>
+    public void Check(bool ok)
+    {
+        if (!ok) Assert.Fail(string.Join("\n", Log.Concat(Errors)));
+    }
+
+    public void Dispose()
+    {
+        Application.logMessageReceived -= OnLog;
+        if (Singleton<CPDLCSystem.CPDLC_Relay>.exists) Singleton<CPDLCSystem.CPDLC_Relay>.main.StopServer();
+        if (Singleton<ToolbarServer>.exists) Singleton<ToolbarServer>.main.StopServer();
+        // the bridge the program started (run.bat hands over to it, so its parent is this process)
+        foreach (var p in Process.GetProcessesByName("simconnect_ws"))
+            try { if (File.ReadAllText($"/proc/{p.Id}/stat").Split(") ")[1].Split(' ')[1] == Environment.ProcessId.ToString()) p.Kill(); } catch { }
+        sim?.Kill();
+        TestScene.Clear();
+        ApplicationQuitGuard.QuitBlocked = false;
+        services.Dispose();
+        new SimConnectBindingWrapper().CloseSimConnect();
+        simUseSettingsFile(AppContext.BaseDirectory + "simulator.ini");
+        Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", streamingBefore);
+        File.WriteAllText(Constants.serverConfigFilePath, configBefore);
+    }
+}
