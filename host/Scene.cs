@@ -840,6 +840,7 @@ namespace Host
                     var controller = prefab.AddComponent(ai);
                     c.Components.Add(controller);
                     c.Components.Add(prefab.AddComponent(FindType("AICommunicationSystem.ControllerAICommunicator")));
+                    if (frequency == "ATIS") c.Components.Add(prefab.AddComponent(FindType("AtisSpeechEngine")));   // the broadcast it plays
                     var tasks = (IList)ai.GetField("aiTasks", Fields).GetValue(controller);
                     foreach (var name in common ? listeners.Concat(SceneContent.CommonListeners) : listeners)
                     {

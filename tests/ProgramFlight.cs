@@ -8,6 +8,7 @@ using System.Threading;
 using UnityEngine;
 using UI;
 using Xunit;
+using Xunit.Abstractions;
 
 /// <summary>
 /// A flight started as the program starts one: the host's scene (<c>Host.Scene.Build()</c>), the product check left in force and the
@@ -118,12 +119,24 @@ public class ProgramFlight : IDisposable
         Frames(30);
     }
 
-    /// <summary>Frames at the program's pace (real time passes too, for the work of other threads and processes) until the condition
-    /// holds or the seconds of game time ran out.</summary>
-    public bool Until(Func<bool> condition, float seconds = 20) =>
-        TestScene.RunUntil(() => { Thread.Sleep(1); return condition(); }, (int)(seconds * 50));
+    /// <summary>How many times faster than real time the program's clock may run (real time passes for the work of other threads
+    /// and processes: the bridge's start, network answers, speech written to files).</summary>
+    public float Pace = 1;
 
-    public void Frames(int count) => TestScene.RunUntil(() => { Thread.Sleep(1); return false; }, count);
+    /// <summary>Frames of 1/50 s until the condition holds; false if it did not within the seconds of the program's clock.</summary>
+    public bool Until(Func<bool> condition, float seconds = 20)
+    {
+        var clock = Stopwatch.StartNew();
+        float start = Time.time;
+        return TestScene.RunUntil(() =>
+        {
+            double ahead = (Time.time - start) / Pace - clock.Elapsed.TotalSeconds;
+            if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
+            return condition();
+        }, (int)(seconds * 50));
+    }
+
+    public void Frames(int count) => Until(() => false, count / 50f);
 
     public void Click(string name)
     {
@@ -175,4 +188,18 @@ public class ProgramFlight : IDisposable
         Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", streamingBefore);
         File.WriteAllText(Constants.serverConfigFilePath, configBefore);
     }
+}
+
+/// <summary>The job tests that share one flight at the gate at EGKK (each sets the radios and position it needs).</summary>
+[CollectionDefinition(Name)]
+public class AtTheGate : ICollectionFixture<ProgramFlight>
+{
+    public const string Name = "A flight at the gate";
+}
+
+/// <summary>Runs a class's tests in the order they are written (the steps of one flight phase).</summary>
+public class InOrder : Xunit.Sdk.ITestCaseOrderer
+{
+    public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> cases) where T : ITestCase =>
+        cases.OrderBy(c => ((Xunit.Sdk.ReflectionMethodInfo)c.TestMethod.Method).MethodInfo.MetadataToken);
 }

@@ -8,20 +8,79 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
-// J7, J8, J9, J25, J26, J29: airports, flight plans, METAR/ATIS, taxi routing, vectoring, airspace.
+// J7, J8, J9: the airports, plan and weather of a flight started at the gate at EGKK.
+[Collection(AtTheGate.Name)]
 public class WorldTests
+{
+    readonly ProgramFlight flight;
+    public WorldTests(ProgramFlight flight) => this.flight = flight;
+
+    Airport Airport(string icao) => flight.Data.AirportData.ReturnAirportByIcao(icao);
+
+    // J7: the departure comes from the program's airport file, the destination from the simulator's facility data (which the
+    // bridge writes); each gets its runways from the METAR wind and its controllers synced to it.
+    [Fact]
+    public void J7_The_flight_loads_its_airports_with_runways_from_the_metar()
+    {
+        Airport gatwick = Airport("EGKK"), jersey = Airport("EGJJ");
+        Assert.True(gatwick.PathTreeReady && jersey.PathTreeReady);
+        Assert.True(File.Exists(Path.Combine(Application.streamingAssetsPath, "GeneratedAirports", "EGJJ.json")));
+        Assert.Equal(new[] { "AUR", "BAW", "EZY" }, jersey.airportInstance.GateController.existsAirlineGateMapping.OrderBy(a => a));
+        // the wind (240 and 250 degrees) favours the westerly runways
+        Assert.Equal(("26L", "26"), (gatwick.runways.Single(r => r.isActiveDeparture).runwayIdentifier, jersey.runways.Single(r => r.isActiveArrival).runwayIdentifier));
+        foreach (var airport in new[] { gatwick, jersey })
+        {
+            var instance = airport.airportInstance;
+            Assert.Equal(airport.icaoId, instance.name);
+            Assert.All(airport.gates, g => Assert.Same(instance, g.airportInstance));
+            Assert.NotEmpty(instance.Pathing.RunwayPaths);
+            Assert.NotNull(airport.atisInformationLetter);
+        }
+    }
+
+    // J8: the plan filed under the typed id comes from the planning service with its route; the SID and STAR are those of the
+    // airports' data for the active runways, entered and left at the route's first and last fixes, and the approach is built.
+    [Fact]
+    public void J8_The_plan_downloads_with_its_procedures()
+    {
+        FlightPlan plan = flight.Player.FlightPlan;
+        Assert.Equal(("EGKK", "EGJJ", "26L", "26"), (plan.planDepartureIcao, plan.planDestinationIcao, plan.planDepartRunway, plan.planDestRunway));
+        Assert.Contains(plan.route.Waypoints, w => w.nameId == "SAM");
+        Assert.Equal(("MID1X", "MID", "ORTAC1J", "ORTAC", 6000), (plan.plannedSid, plan.plannedSidX, plan.plannedStar, plan.plannedStarX, plan.assignedSid.TopAltitude));
+        Assert.Equal(new[] { "CF26", "FF26", "RW26" }, plan.assignedApproach.Waypoints.Skip(1).Select(w => w.nameId));
+        Assert.NotEmpty(plan.goAround.Waypoints);
+    }
+
+    // J9: the ATIS is written from the METAR the service gives; tuned on COM1, its broadcast is spoken into a file and played.
+    [Fact]
+    public void J9_The_atis_follows_the_metar_and_plays_when_tuned()
+    {
+        Airport gatwick = Airport("EGKK");
+        Assert.StartsWith("EGKK ATIS " + gatwick.atisInformationLetter, gatwick.atis.text);
+        Assert.Contains("24012KT 9999 FEW035 14/07 Q1016 RWY 26 LEFT IN USE", gatwick.atis.text);
+        flight.Sim(("com1", "136.525"));
+        var station = flight.Player.TunedControllerAI;
+        Assert.Equal("136.525", station.CommDetails.commValue);
+        var source = (AudioSource)Wire.Get(station.AtisSpeechEngine, "atisSource");
+        flight.Check(flight.Until(() => station.AtisSpeechEngine.IsPlayingAtis && source.isPlaying));
+        Assert.True(source.clip.length > 5, source.clip.length + " " + station.Airport.atis.speak);
+        flight.Sim(("com1", "121.955"));
+        flight.Check(flight.Until(() => !source.isPlaying));
+    }
+}
+
+// Rules and branches of J7, J8, J9, J25, J26, and J29: airports, flight plans, METAR/ATIS, taxi routing, vectoring, airspace.
+public class WorldRules
 {
     // ---- the scene's part: objects made inactive, their serialized references filled, then woken ----
     static readonly Dictionary<string, ScriptableObject> assets = new Dictionary<string, ScriptableObject>();
 
     // The world DB built from its SQL text as the services' stand-in builds it, where build.sh has not.
-    static WorldTests()
+    static WorldRules()
     {
         Directory.CreateDirectory(Constants.terrainDonwloadPath);   // as the program's start makes it for the bridge's downloads
         if (!File.Exists(Constants.databaseFile)) Services.WorldDb.Build(Path.ChangeExtension(Constants.databaseFile, ".sql"), Constants.databaseFile);
     }
-
-    static string Repo(string path, [CallerFilePath] string src = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(src), "..", path));
 
     static void NewScene()
     {
@@ -123,46 +182,6 @@ public class WorldTests
     }
 
     [Fact]
-    public void J7_LoadAirport_FromJson_SyncsControllers()
-    {
-        NewScene();
-        Airport airport = LoadEgkk();
-        Assert.Equal("EGKK", airport.airportInstance.name);
-        Assert.Single(airport.airportInstance.Pathing.RunwayPaths);
-        Assert.Equal(new[] { "08R", "26L" }, airport.runwaysById.Keys.OrderBy(k => k));
-        Assert.True(airport.hasAtisFrequency && airport.hasTowerFrequency);
-        Assert.NotNull(airport.atisInformationLetter);
-        Assert.All(airport.gates, g => Assert.Same(airport.airportInstance, g.airportInstance));
-
-        // loading it again (a new flight plan from the same field) keeps the built airport
-        Asset<LoadAirportEvent>("onLoadAirport").Invoke("EGKK", true, "");
-        TestScene.Frames(5);
-        Assert.Same(airport, Asset<AirportData>().ReturnAirportByIcao("EGKK"));
-        Assert.False(Object.FindObjectOfType<AirportLoader>().IsLoadInFlight("EGKK"));
-
-        // EGJJ from the simulator's facility data: its bridge, started in the folder the program starts it in, writes the airport
-        // JSON the loader polls for, gates with the airlines they serve
-        KeyBindingMapper.UpdatePortInConfigFile(TestScene.FreePort());
-        string bridgeExe = Repo($"stubs/SimBridge/bin/{new DirectoryInfo(AppContext.BaseDirectory).Parent.Name}/net10.0/simconnect_ws");
-        using var bridge = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(bridgeExe, "token")
-            { WorkingDirectory = Application.streamingAssetsPath, RedirectStandardError = true });
-        try
-        {
-            while (!bridge.StandardError.ReadLine().Contains("listening")) { }
-            var server = Singleton<ServerCommunicator>.main;
-            Asset<CommonData>().IsSimconnectEnababled.SetValue(true);
-            server.ConnectToSimconnectDLL();
-            server.ConnectToSimConnectWS();
-            Assert.True(Wire.Wait(() => server.IsSimConnected));
-            Asset<LoadAirportEvent>("onLoadAirport").Invoke("EGJJ", false, "");
-            Airport jersey = null;
-            Assert.True(Wire.Wait(() => (jersey = Asset<AirportData>().ReturnAirportByIcao("EGJJ")) != null && jersey.PathTreeReady));
-            Assert.Equal(new[] { "AUR", "BAW", "EZY" }, jersey.airportInstance.GateController.existsAirlineGateMapping.OrderBy(a => a));
-        }
-        finally { bridge.Kill(); }
-    }
-
-    [Fact]
     public void J9_NewMetar_AdvancesAtisLetter_AndRunways()
     {
         NewScene();
@@ -201,31 +220,6 @@ public class WorldTests
         Assert.True(Wire.Wait(() => !airport.metarUpdating));
         TestScene.Frames(2);
         Assert.Equal(("EGKK 121320Z 07015KT 9999 FEW035 14/07 Q1012", "A"), (airport.metar, airport.atisInformationLetter));
-    }
-
-    [Fact]
-    public void J8_DownloadFlightPlan_BuildsRouteAndApproach()
-    {
-        NewScene();
-        using var service = new Serve(Serve.Stubs);
-        Make<MetarDownloader>();
-        Make<FlightPlanningUtilities>();
-        AirportLoader();
-        Singleton<ServerCommunicator>.main.ConnectToSimConnectWS();
-        Assert.True(Wire.Wait(() => Singleton<ServerCommunicator>.main.IsConnected));
-        Make<ObjectLoader>();
-        Asset<VoidEvent>("onLoadObjects").Invoke();
-        Assert.Null(Object.FindObjectOfType<PlayerAircraft>().ReturnClosestAirport());   // no plan yet (the simulator tunes COM1 before it comes)
-        Asset<CommonData>().SimbriefId.SetValue("123456");
-        Asset<VoidEvent>("onLoadSimbriefDownloader").Invoke();
-        Assert.True(Wire.Wait(() => Asset<BoolValue>("isFlightplanDownloaded").Value));
-        FlightPlan plan = Asset<PlayerData>().playerAircraft.FlightPlan;
-        Assert.Equal(("EGKK", "EGJJ", "26L", "26"), (plan.planDepartureIcao, plan.planDestinationIcao, plan.planDepartRunway, plan.planDestRunway));
-        Assert.Contains(plan.route.Waypoints, w => w.nameId == "SAM");
-        // the route's first and last words name the SID and STAR of the airports' data, entered and left at MID and ORTAC
-        Assert.Equal(("MID1X", "MID", "ORTAC1J", "ORTAC", 6000), (plan.plannedSid, plan.plannedSidX, plan.plannedStar, plan.plannedStarX, plan.assignedSid.TopAltitude));
-        Assert.Equal(new[] { "CF26", "FF26", "RW26" }, plan.assignedApproach.Waypoints.Skip(1).Select(w => w.nameId));
-        Assert.NotEmpty(plan.goAround.Waypoints);
     }
 
     [Fact]
