@@ -23,6 +23,8 @@ public class ProgramFlight : IDisposable
     // The program's data as it ships, where the program reads it (Constants' folders are fixed at first use), the bridge's run.bat beside it.
     static readonly string Streaming = Path.GetDirectoryName(Constants.serverConfigFilePath);
     static readonly string Scenario = Path.Combine(Path.GetTempPath(), $"program-flight-{Environment.ProcessId}.ini");
+    /// <summary>What the microphone hears (a WAV file, read from its start at each push-to-talk).</summary>
+    public static readonly string Microphone = Path.Combine(Path.GetTempPath(), $"program-flight-{Environment.ProcessId}.wav");
 
     [System.Runtime.InteropServices.DllImport("TaltarexSimConnect.dll")]
     static extern int simUseSettingsFile(string path);   // the simulator stand-in's scenario file (its test hook)
@@ -67,7 +69,8 @@ public class ProgramFlight : IDisposable
         Assert.Equal(0, simUseSettingsFile(Scenario));
         sim = Process.Start(AppContext.BaseDirectory + "FlightSimulator2024");
 
-        // a returning player's preferences
+        // the machine's microphone, and a returning player's preferences
+        Environment.SetEnvironmentVariable(UnityEngine.Microphone.WavSetting, Microphone);
         TestScene.Clear();
         PlayerPrefs.DeleteAll();
         foreach (var key in new[] { "agreementsSeen", "firststart", "mainMenuIntro", "dontShowDataAnalyticsModal" }) PlayerPrefs.SetInt(key, 1);
@@ -88,6 +91,8 @@ public class ProgramFlight : IDisposable
         Check(Until(() => (bool)Wire.Get(Main, "programStarted"), 30));
         Check(Until(() => Data.IsFlightplanDownloaded.Value, 30));
         Check(Until(() => Player.FlightPlan.planDepartureIcao is string icao && Data.AirportData.ReturnAirportByIcao(icao)?.PathTreeReady == true, 30));
+        var snapshots = (List<UnityEngine.Audio.AudioMixerSnapshot>)Wire.Get(UnityEngine.Object.FindObjectOfType<ATC.AudioManager>(), "standardSnapshots"); // TODO h14
+        while (snapshots.Count < 5) snapshots.Add(new UnityEngine.Audio.AudioMixerSnapshot(null, "s"));
     }
 
     static void Copy(string from, string to)
@@ -157,6 +162,61 @@ public class ProgramFlight : IDisposable
         Frames(2);
     }
 
+    /// <summary>Holds a control (a joystick button, say) down for the seconds of real time, as a hand holds push-to-talk.</summary>
+    public void Hold(string control, float seconds)
+    {
+        var steps = Host.Commands.Key(control);
+        steps.MoveNext();
+        Until(() => false, seconds);
+        while (steps.MoveNext()) Frames(1);
+    }
+
+    // ---- the radio, as the player works it ----
+
+    Component Keyboard => (Component)UnityEngine.Object.FindObjectOfType<UI.MoveableKeyboardController>();
+    UnityEngine.UI.Button SendButton => Keyboard.transform.Find("sendButton").GetComponent<UnityEngine.UI.Button>();
+
+    /// <summary>The microphone is free and the tuned controller neither talks nor waits to talk.</summary>
+    public bool RadioFree => Data.SpeechState.State == Speech.SpeechInputState.MicReady && UnityEngine.Object.FindObjectsOfType<SpeechEngine.SpeechGenerator>().All(g => !g.IsPlaying)
+        && (!(Player.TunedControllerAI is AICommunicationSystem.ControllerAI ai) || ai.State == AICommunicationSystem.ControllerAI.AIState.Evaluating
+            || Wire.Get(ai.StateMachine, "stateMachine") is AICommunicationSystem.PilotSpeakState);
+
+    /// <summary>Types a call on the ATC screen's keyboard and sends it once the send button takes it (the mic free, the
+    /// controller not in an exchange).</summary>
+    public void Say(string text)
+    {
+        if (!((GameObject)Wire.Get(Keyboard, "content")).activeSelf) ((UI.MoveableKeyboardController)Keyboard).OnSetKeyboardState(true); // TODO h14: its button
+        Check(Until(() => SendButton.interactable && RadioFree, 60));
+        Mark();
+        Type("messageInput", text);
+        Click("sendButton");
+    }
+
+    /// <summary>Speaks a call into the microphone (espeak-ng's voice, written to the WAV the microphone reads) and holds
+    /// push-to-talk while it plays.</summary>
+    public void Speak(string text)
+    {
+        Process.Start("espeak-ng", new[] { "-v", "en-us+klatt2", "-s", "150", "-w", Microphone, text }).WaitForExit();
+        Check(Until(() => RadioFree, 60));
+        Mark();
+        Hold("<Joystick>/trigger", 1 + text.Length / 12f);
+    }
+
+    /// <summary>The entries of the action menu (what the player may say now).</summary>
+    public string[] Actions => Items.Select(a => a.GetComponentInChildren<TMPro.TextMeshProUGUI>().text).ToArray();
+    UI.CommunicationAction[] Items => UnityEngine.Object.FindObjectOfType<CommunicationActionPanel>().GetComponentsInChildren<UI.CommunicationAction>();
+
+    /// <summary>Clicks the action menu's entry once it is offered and the radio is free.</summary>
+    public void Choose(string action)
+    {
+        Check(Until(() => RadioFree && Actions.Contains(action), 60));
+        Mark();
+        Items.First(a => a.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == action).OnButtonPress(); // TODO h14: a click
+    }
+
+    /// <summary>Waits for the controller to say this (since the last call).</summary>
+    public void Hear(string part, float seconds = 60) => Check(Until(() => Atc(part), seconds));
+
     public T Part<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
 
     /// <summary>Marks the log: <see cref="Atc"/> looks at what came after.</summary>
@@ -168,7 +228,7 @@ public class ProgramFlight : IDisposable
     /// <summary>Fails with the log when the condition does not hold.</summary>
     public void Check(bool ok)
     {
-        if (!ok) Assert.Fail(string.Join("\n", Log.Concat(Errors)));
+        if (!ok) Assert.Fail(string.Join("\n", Log.Concat(Errors)) + "\noffered: " + string.Join("|", Actions));
     }
 
     public void Dispose()
@@ -186,6 +246,7 @@ public class ProgramFlight : IDisposable
         new SimConnectBindingWrapper().CloseSimConnect();
         simUseSettingsFile(AppContext.BaseDirectory + "simulator.ini");
         Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", streamingBefore);
+        Environment.SetEnvironmentVariable(UnityEngine.Microphone.WavSetting, null);
         File.WriteAllText(Constants.serverConfigFilePath, configBefore);
     }
 }
