@@ -128,6 +128,8 @@ public class ProgramFlight : IDisposable
     /// and processes: the bridge's start, network answers, speech written to files).</summary>
     public float Pace = 1;
 
+    public static string Number(double value) => value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
     /// <summary>Frames of 1/50 s until the condition holds; false if it did not within the seconds of the program's clock.</summary>
     public bool Until(Func<bool> condition, float seconds = 20)
     {
