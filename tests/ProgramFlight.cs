@@ -216,6 +216,23 @@ public class ProgramFlight : IDisposable
         Items.First(a => a.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == action).OnButtonPress(); // TODO h14: a click
     }
 
+    /// <summary>Clicks the readback the action menu offers first, once the controller waits for it.</summary>
+    public void ReadBack()
+    {
+        Check(Until(() => RadioFree && Data.ActionStack.HasResponses && Actions.FirstOrDefault() == Data.ActionStack.ResponseActions[0].DisplayName, 60));
+        Choose(Actions[0]);
+    }
+
+    /// <summary>Tunes COM1 in the simulator to the station the controller last named (by its frequency, else by its name in the
+    /// airports' data).</summary>
+    public void TuneAsTold()
+    {
+        string said = Log.Last(l => l.StartsWith("ATC"));
+        var numbers = Regex.Matches(said, @"\d{3}\.\d{1,3}");
+        Sim(("com1", numbers.Count > 0 ? numbers.Last().Value
+            : Data.AirportData.AirportsByIcao.Values.SelectMany(a => a.comms).First(c => said.Contains(c.commNameTitle)).commValue));
+    }
+
     /// <summary>Waits for the controller to say this (since the last call).</summary>
     public void Hear(string part, float seconds = 60) => Check(Until(() => Atc(part), seconds));
 

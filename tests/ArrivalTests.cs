@@ -1,0 +1,67 @@
+using Xunit;
+
+/// <summary>The flight EGKK-EGJJ started in the air south-west of Guernsey at FL190.</summary>
+public class JerseyArrival : ProgramFlight
+{
+    public JerseyArrival() : base("123456", ("latitude", "49.7"), ("longitude", "-1.6"), ("on_ground", "0"), ("altitude_ft", "19000"),
+        ("heading_true", "225"), ("airspeed_kt", "250"), ("com1", "122.800"), ("transponder_state", "4")) { }
+}
+
+// J15, J26: the arrival into Jersey flown through the program's inputs (typed calls, clicked readbacks, the aircraft moved in the
+// simulator): descent, the approach controller's vectors to the ILS, the tower's landing clearance, vacating and taxi in.
+[TestCaseOrderer("InOrder", "Tests")]
+public class ArrivalTests : IClassFixture<JerseyArrival>
+{
+    readonly ProgramFlight flight;
+
+    public ArrivalTests(JerseyArrival flight)
+    {
+        this.flight = flight;
+        flight.Pace = 10;
+    }
+
+    [Fact]
+    public void J15_Arrival()
+    {
+        // handed over from London, the pilot tunes Jersey Control and checks in
+        flight.Sim(("transponder", flight.Player.FlightPlan.squawkCode), ("com1", "125.200"));
+        flight.Choose("Announce On Frequency");
+        flight.Hear("identified");
+        flight.Choose("Call Ready for Descent");
+        flight.Hear("descend");
+        flight.ReadBack();
+        flight.Sim(("latitude", "49.35"), ("longitude", "-1.85"), ("altitude_ft", "8000"));
+        flight.Hear("contact");
+        flight.ReadBack();
+        flight.TuneAsTold();
+        flight.Hear("expect the ILS approach runway 26");
+        flight.ReadBack();
+        // on the localiser: cleared for the ILS, the established report hands over to the tower
+        flight.Sim(("latitude", "49.215"), ("longitude", "-2.07"), ("altitude_ft", "2000"), ("heading_true", "257"), ("airspeed_kt", "160"));
+        flight.Hear("cleared ILS approach runway 26");
+        flight.ReadBack();
+        flight.Say("easy 8401, established ILS runway 26");
+        flight.Hear("contact Jersey Tower 119.455");
+        flight.ReadBack();
+        flight.TuneAsTold();
+        flight.Choose("Announce on Frequency");
+        flight.Hear("cleared to land");
+        flight.Choose("Acknowledge Landing Clearance");
+        // touchdown and roll-out, then off the runway
+        var jersey = flight.Data.AirportData.ReturnAirportByIcao("EGJJ");
+        flight.Sim(("latitude", ProgramFlight.Number(jersey.latitude)), ("longitude", ProgramFlight.Number(jersey.longitude)), ("on_ground", "1"), ("airspeed_kt", "40"));
+        flight.Hear("exit");
+        flight.ReadBack();
+        var gate = jersey.gates[0].WorldCoord;
+        flight.Sim(("latitude", ProgramFlight.Number(gate.latitude)), ("longitude", ProgramFlight.Number(gate.longitude)), ("airspeed_kt", "10"));
+        flight.Hear("121.905");
+        flight.ReadBack();
+        flight.TuneAsTold();
+        flight.Say("Jersey ground, easy 8401, request taxi to the gate");
+        flight.Hear("say parking");
+        flight.Choose("Gate A1");
+        flight.Hear("taxi");
+        flight.ReadBack();
+        flight.Check(flight.Errors.Count == 0);
+    }
+}
