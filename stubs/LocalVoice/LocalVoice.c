@@ -172,11 +172,14 @@ EXPORT int LocalVoice_TextToFile(void *handle, const char *text, int sid, float 
     int g = (int)(noiseW * 2.0f);
     snprintf(gap, sizeof gap, "%d", g < 0 ? 0 : g);
 
+    /* Written beside the target and renamed into place, so the program (which waits for the file) never reads half of it. */
+    char part[4112];
+    snprintf(part, sizeof part, "%s.part", path);
     unlink(path);
-    char *argv[] = { (char *)espeak(), "-v", voice_arg, "-s", rate, "-p", pitch, "-g", gap, "-w", path, "--stdin", NULL };
+    char *argv[] = { (char *)espeak(), "-v", voice_arg, "-s", rate, "-p", pitch, "-g", gap, "-w", part, "--stdin", NULL };
     int rc = run(argv, text, NULL, 0);
     struct stat st;
-    if (rc != 0 || stat(path, &st) != 0 || st.st_size <= 44) return ERR_SYNTH_FAILED;
+    if (rc != 0 || stat(part, &st) != 0 || st.st_size <= 44 || rename(part, path) != 0) { unlink(part); return ERR_SYNTH_FAILED; }
     return 0;
 }
 
