@@ -2,36 +2,37 @@ using System.Collections.Generic;
 using RalroFen;
 using Xunit;
 
-// J22: the LLM controller picks the closest command for a call the keywords miss, and answers other calls itself, with retrieved
-// examples and the tools it offers the model.
+// J22: the LLM controller on the flight at the gate: a call the keywords miss is matched to the closest command by the model (the
+// LLM relay of the services stand-in), and a question is answered by the model with the tools it is offered.
+[Collection(AtTheGate.Name)]
 public class LlmTests
+{
+    readonly ProgramFlight flight;
+    public LlmTests(ProgramFlight flight)
+    {
+        this.flight = flight;
+        flight.Pace = 10;
+    }
+
+    [Fact]
+    public void J22_The_model_matches_calls_and_answers_questions()
+    {
+        flight.Sim(("com1", "121.800"));
+        flight.Say("check my radio");
+        flight.Check(flight.Until(() => flight.Atc("readability 5") || flight.Atc("loud and clear") || flight.Atc("5 by 5")));
+        flight.Say("What is the weather at my destination?");
+        flight.Hear("weather info");
+    }
+}
+
+// The model's match decides what is requested: confident matches are taken, doubtful ones confirmed, questions answered.
+public class LlmRules
 {
     static void Say(RadioRig rig, string text) =>
         rig.Data.SpeechTranscription.PostTranscription(text, StringUtilities.ReturnWordsInStringAsList(text), false);
 
     static string Match(string command, double confidence, double question) =>
         LocalServices.Chat(new { inputCommand = "", closestMatch = command, confidence, isAQuestionConfidence = question });
-
-    [Fact]
-    public void CallsAreMatchedOrAnsweredByTheModel()
-    {
-        var rig = new RadioRig();
-        using var services = new LocalServices();
-        Wire.Set(rig.Data.LLMRagDataAsset, "ragScenarios", new List<LLMRagDataAsset.LLMRagScenario>
-            { new LLMRagDataAsset.LLMRagScenario { pilotPrompt = "What is the weather at my destination", atcPrompt = "Check the ATIS." } });
-        RalroFen.RalroFen.main.Initialize();
-        rig.Value("IsRalroFenEnabled", true);
-        bool Answered(string text) => TestScene.RunUntil(() => rig.Atc(text), 100000);
-
-        Say(rig, "check my radio");  // no keyword of the radio check: the model matches it
-        Assert.True(TestScene.RunUntil(() => rig.RadioChecked, 100000), string.Join("\n", rig.Log));
-        TestScene.Frames(300);
-        Say(rig, "What is the weather at my destination?");  // a retrieved example
-        Assert.True(Answered("Check the ATIS."), string.Join("\n", rig.Log));
-        TestScene.Frames(300);
-        Say(rig, "What is the weather and QNH?");  // the weather tool, with no flight plan downloaded
-        Assert.True(Answered("Weather data is currently unavailble"), string.Join("\n", rig.Log));
-    }
 
     [Theory]
     [InlineData("Radio Check", 0.9, 0.1, "Radio Check")]

@@ -82,7 +82,10 @@ public class ProgramFlight : IDisposable
         Data = (CommonData)Wire.Get(Main, "commonData");
         ((LogEvent)Wire.Get(UnityEngine.Object.FindObjectOfType<UI.TransmissionLogController>(), "onLogCommunication")).OnEvent += OnTransmission;
 
-        // the main menu as the player leaves it: the plan's id typed, the simulator connection on, the debug download switches off
+        // the main menu as a signed-in player sees it (its fly button stays off: nothing is owned), left with the plan's id typed,
+        // the simulator connection on and the debug download switches off
+        ((UI.MainInterface)Main).OpenWindow(UI.MainInterface.windowNameMainMenu);
+        Frames(2);
         ((Michsky.MUIP.CustomInputField)Wire.Get(Main, "ifrSimbriefIdInput")).inputText.text = planId;
         ((Michsky.MUIP.SwitchManager)Wire.Get(Main, "simConnectToggle")).isOn = true;
         foreach (var name in new[] { "downloadFacilities", "downloadFacilitiesTraffic", "downloadFacilitiesProceduresOnly" })
@@ -167,7 +170,10 @@ public class ProgramFlight : IDisposable
     {
         var steps = Host.Commands.Key(control);
         steps.MoveNext();
+        float pace = Pace;
+        Pace = 1;
         Until(() => false, seconds);
+        Pace = pace;
         while (steps.MoveNext()) Frames(1);
     }
 

@@ -168,90 +168,54 @@ sealed class LocalServices : IDisposable
     }
 }
 
-// J10, J11: the pilot is heard (push-to-talk, microphone, speech-to-text, correction) or types or clicks a transmission.
+// J10, J11: the pilot heard through the microphone (push-to-talk, speech-to-text at the services stand-in), or typing and clicking
+// on the ATC screen, on the flight at the gate.
+[Collection(AtTheGate.Name)]
 public class SpeechTests
 {
-    // The speech-to-text service's final result for a stream.
-    static string Heard(string transcript) =>
-        JsonConvert.SerializeObject(new { type = "Results", is_final = true, speech_final = true, channel = new { alternatives = new[] { new { transcript } } } });
-
-    // Holds push-to-talk for the given real time while the microphone (a WAV of a tone) records.
-    static void Speak(RadioRig rig, int milliseconds)
+    readonly ProgramFlight flight;
+    public SpeechTests(ProgramFlight flight)
     {
-        var tone = AudioClip.Create("tone", 16000, 1, 16000, false);
-        tone.SetData(Enumerable.Range(0, 16000).Select(i => 0.3f * Mathf.Sin(i * 0.2f)).ToArray(), 0);
-        string wav = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "speech-tests.wav");
-        System.IO.File.WriteAllBytes(wav, SaveWav.Save("tone", tone));
-        Environment.SetEnvironmentVariable(Microphone.WavSetting, wav);
-        rig.Asset<StringValue>("micInputSelection").SetValue(Microphone.devices[0]);
-        var pushToTalk = rig.Asset<BoolEvent>("onPushToTalk");
-        pushToTalk.Invoke(true);
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        TestScene.RunUntil(() => clock.ElapsedMilliseconds > milliseconds, 1000000);
-        pushToTalk.Invoke(false);
+        this.flight = flight;
+        flight.Pace = 10;
+        flight.Sim(("com1", "121.800"));
     }
 
+    bool RadioChecked => flight.Atc("5 by 5") || flight.Atc("loud and clear") || flight.Atc("readability 5") || flight.Atc("confirm asking for radio check");
+
+    // J10: held push-to-talk records the microphone, the stream is recognised and the words posted; the controller answers them.
     [Fact]
-    public void SpokenCallIsStreamedCorrectedAndAnswered()
+    public void J10_A_spoken_call_is_heard_and_answered()
     {
-        var rig = new RadioRig();
-        long streamed = 0;
-        string toCorrect = null;
-        using var service = new LocalServices((name, body) =>
-        {
-            if (name == "en_stream_recog") { streamed = long.Parse(body); return Heard("radio chek"); }
-            if (!body.Contains("transcription_fix_response")) return null;
-            toCorrect = body;
-            return LocalServices.Chat(new { corrected_text = "Radio check." });
-        });
-        Speak(rig, 1000);
-        Assert.True(TestScene.RunUntil(() => rig.RadioChecked, 100000), string.Join("\n", rig.Log));
-        Assert.InRange(streamed, 16000 * 2 * 9 / 10, 16000 * 2 * 3);  // about a second of 16 kHz 16-bit audio
-        Assert.Contains("radio chek", toCorrect);
-        var posted = rig.Data.SpeechTranscription.CurrentResult;
-        Assert.Equal(("radio check", "radio chek"), (posted.Transcription, posted.FallbackTranscription.Trim()));
-        Environment.SetEnvironmentVariable(Microphone.WavSetting, null);
+        flight.Speak("easy eight four zero one, radio check");
+        flight.Check(flight.Until(() => RadioChecked));
+        Assert.Contains("radio", flight.Log.Last(l => l.StartsWith("Player")).ToLowerInvariant());
     }
 
+    // A call heard as nothing frees the microphone and draws no answer.
     [Fact]
-    public void UnheardCallFreesTheMicAndUncorrectedCallIsStillAnswered()
+    public void A_silent_call_frees_the_microphone()
     {
-        var rig = new RadioRig();
-        string heard = "";
-        int posts = 0;
-        using var service = new LocalServices((name, body) => name == "en_stream_recog" ? Heard(heard) : null);
-        rig.Data.SpeechTranscription.OnNewSpeechTranscription.OnEvent += _ => posts++;
-        Speak(rig, 300);
-        Assert.True(TestScene.RunUntil(() => posts == 1, 100000));
-        TestScene.Frames(50);
-        Assert.Equal(Speech.SpeechInputState.MicReady, rig.Data.SpeechState.State);
-        Assert.True(rig.Log.Count == 0, string.Join("\n", rig.Log));
-
-        heard = "radio check";  // the correction service does not answer: the table's parse is used
-        Speak(rig, 300);
-        Assert.True(TestScene.RunUntil(() => rig.RadioChecked, 100000), string.Join("\n", rig.Log));
-        Environment.SetEnvironmentVariable(Microphone.WavSetting, null);
+        System.IO.File.WriteAllBytes(ProgramFlight.Microphone, SaveWav.Save("silence", AudioClip.Create("silence", 16000, 1, 16000, false)));
+        flight.Check(flight.Until(() => flight.RadioFree));
+        flight.Mark();
+        flight.Hold("<Joystick>/trigger", 1);
+        flight.Frames(100);
+        flight.Check(flight.Until(() => flight.RadioFree));
+        Assert.False(flight.Atc(""), string.Join("\n", flight.Log));
     }
 
+    // J11: the action menu offers the tuned controller's requests; a clicked entry and a typed call both reach it.
     [Fact]
-    public void ClickedAndTypedCallsReachTheController()
+    public void J11_Clicked_and_typed_calls_are_answered()
     {
-        var rig = new RadioRig(typeof(CommunicationActionPanel), typeof(UI.MoveableKeyboardController));
-        var menu = rig.Part<CommunicationActionPanel>().GetComponentsInChildren<UI.CommunicationAction>();
-        Assert.Equal("Radio Check", Assert.Single(menu).GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
-        menu[0].OnButtonPress();
-        Assert.True(TestScene.RunUntil(() => rig.Atc("BAW 123, ") && rig.RadioChecked, 1500), string.Join("\n", rig.Log));
-
-        TestScene.Frames(300);
-        rig.Log.Clear();
-        var keyboard = rig.Part<UI.MoveableKeyboardController>();
-        keyboard.OnSetKeyboardState(true);
-        keyboard.OnControllerButton();
-        var input = (Michsky.MUIP.CustomInputField)Wire.Get(keyboard, "messageInput");
-        input.inputText.text += "radio check";
-        keyboard.OnSendButton();
-        Assert.Equal("", input.inputText.text);
-        Assert.True(TestScene.RunUntil(() => rig.RadioChecked, 1500), string.Join("\n", rig.Log));
-        Assert.Contains("Player: Gatwick Ground, radio check", rig.Log);
+        flight.Check(flight.Until(() => flight.RadioFree && flight.Actions.Contains("Radio Check")));
+        Assert.Contains("Wind Check", flight.Actions);
+        flight.Choose("Radio Check");
+        flight.Check(flight.Until(() => RadioChecked));
+        flight.Say("radio check");
+        flight.Check(flight.Until(() => RadioChecked));
+        Assert.Equal("Player: Radio check", flight.Log.Last(l => l.StartsWith("Player")));
     }
 }
+

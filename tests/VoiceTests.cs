@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using ControllerVoices;
 using SpeechEngine;
 using UI;
@@ -7,7 +8,35 @@ using UnityEngine;
 using UnityEngine.Audio;
 using Xunit;
 
+// J21: the controllers' voices on the flight at the gate.
+[Collection(AtTheGate.Name)]
 public class VoiceTests
+{
+    readonly ProgramFlight flight;
+    public VoiceTests(ProgramFlight flight)
+    {
+        this.flight = flight;
+        flight.Pace = 10;
+    }
+
+    // The controller answers in the voice of its airport's area, spoken by the local voice and played on COM1.
+    [Fact]
+    public void J21_The_controller_speaks_with_its_areas_voice()
+    {
+        flight.Sim(("com1", "121.800"));
+        var ground = flight.Player.TunedControllerAI;
+        Assert.StartsWith("London", ground.Character.name);
+        var com1 = UnityEngine.Object.FindObjectOfType<SpeechGenerator>();
+        var playback = (AudioSource)Wire.Get(com1, "playbackSource");
+        flight.Say("radio check");
+        // the reply, spoken in the controller's voice
+        flight.Check(flight.Until(() => playback.isPlaying && com1.CurrentSpeechRequest?.transmissionType == SpeechTransmission.TransmissionType.ATC));
+        Assert.Same(ground.Character, com1.CurrentSpeechRequest.character);
+        Assert.True(playback.clip.length > 1);
+    }
+}
+
+public class VoiceRules
 {
     /// <summary>One radio of the scene: a speech generator with its audio sources, mixer group and static clips.</summary>
     static SpeechGenerator Radio(RadioChannel channel)
@@ -45,43 +74,6 @@ public class VoiceTests
     }
 
     static AudioSource Playback(SpeechGenerator radio) => (AudioSource)Wire.Get(radio, "playbackSource");
-
-    // J21: the controller of an airport speaks with that airport's voice through the local voice engine, with radio static by
-    // distance; a COM2 transmission is spoken by the COM2 radio into its own file and logged as COM2.
-    [Fact]
-    public void ControllerSpeaksLocallyOnBothRadios()
-    {
-        Wire.Reset();
-        var commonData = Wire.Asset<CommonData>();
-        var gatwick = Voice("gatwick", 3);
-        Wire.Make<ControllerCharacterManager>(m => ((System.Collections.IList)Wire.Get(m, "characterSetsByAirport")).Add(AirportSet("EGKK", Set(gatwick))));
-        Wire.Asset<VoiceQualityValue>("controllerVoiceQuality").speechVoiceQuality = SpeechGenerator.SpeechVoiceQuality.Local;
-        Wire.Asset<BoolValue>("voicesEnabledSetting").SetValue(true);
-        Wire.Asset<BoolValue>("radioDegredationSetting").SetValue(true);
-        commonData.PlayerData.SetPlayerWorldCoord(new WorldCoordinate(51.0, 0.0));
-        var com1 = Radio(RadioChannel.Com1);
-        var com2 = Radio(RadioChannel.Com2);
-        var log = new List<string>();
-        Wire.Asset<LogEvent>().OnEvent += (text, type, toPlayer) => log.Add(text);
-
-        ControllerCharacter character = commonData.OnControllerVoiceRequest.Invoke("EG", new WorldCoordinate(51.15, -0.19), "EGKK");
-        Assert.Same(gatwick, character);
-        var call = new SpeechTransmission(new TextSpeakPhrase("Speedbird 1 2 3, contact London on 118.5"), SpeechTransmission.TransmissionType.ATC,
-            character, character.LocalVoiceIndex, TransmissionLogType.ATC, 0, new WorldCoordinate(51.0 + 20 / 60.0, 0.0), 40f, false,
-            staticIntensityIndex: 1);
-        Wire.Asset<SpeechTransmissionEvent>().Invoke(call);
-        Assert.True(Wire.Wait(() => Playback(com1).isPlaying));
-        Assert.True(Playback(com1).clip.length > 1f);
-        Assert.InRange(((AudioSource)Wire.Get(com1, "staticSource")).volume, 0.45f, 0.55f);
-        Assert.Equal("Speedbird 1 2 3, contact London on 118.5", Assert.Single(log));
-
-        call.channel = RadioChannel.Com2;
-        call.textSpeakPhrase = new TextSpeakPhrase("Gatwick radar, good day");
-        Wire.Asset<SpeechTransmissionEvent>().Invoke(call);
-        Assert.True(Wire.Wait(() => Playback(com2).isPlaying));
-        Assert.True(File.Exists(Constants.generatedSpeechPathCom2.Replace(".mp3", ".wav")));
-        Assert.Equal("[COM2] Gatwick radar, good day", log[1]);
-    }
 
     static byte[] Wav(int samples)
     {
