@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 /// <summary>The flight EGKK-EGJJ started in the air south-west of Guernsey at FL190.</summary>
@@ -20,8 +21,9 @@ public class ArrivalTests : IClassFixture<JerseyArrival>
         flight.Pace = 10;
     }
 
+    // J15: checked in with Jersey Control, the descent and the handoff to the approach controller, who gives the approach.
     [Fact]
-    public void J15_Arrival()
+    public void J15_Descent_to_the_approach()
     {
         // handed over from London, the pilot tunes Jersey Control and checks in
         flight.Sim(("transponder", flight.Player.FlightPlan.squawkCode), ("com1", "125.200"));
@@ -36,11 +38,44 @@ public class ArrivalTests : IClassFixture<JerseyArrival>
         flight.TuneAsTold();
         flight.Hear("expect the ILS approach runway 26");
         flight.ReadBack();
-        // on the localiser: cleared for the ILS, the established report hands over to the tower
-        flight.Sim(("latitude", "49.215"), ("longitude", "-2.07"), ("altitude_ft", "2000"), ("heading_true", "257"), ("airspeed_kt", "160"));
-        flight.Hear("cleared ILS approach runway 26");
+        flight.Check(flight.Errors.Count == 0);
+    }
+
+    // J26: found well off the arrival's path, the aircraft is vectored for the approach: a turn toward it, on a heading that the
+    // vectoring clears of terrain, and the path rebuilt from radar vectors to the final approach.
+    [Fact]
+    public void J26_Vectors_for_the_approach()
+    {
+        flight.Sim(("latitude", "49.55"), ("longitude", "-2.6"), ("heading_true", "0"));
+        flight.Hear("turn right, heading 120, vectors for the approach");
+        var vector = flight.Player.AircraftStateFlags.currentVectorInstruction;
+        Assert.Equal((120, PositionUtilities.LeftRight.Right), (vector.VectorHeading, vector.VectorLR));
+        Assert.True(VectorInstructions.TerrainValidator.ValidateHeading(flight.Data.PlayerData.PlayerWorldCoord, 120, 8000, 10).isSafe);
+        Assert.Equal(new[] { "CF26", "FF26", "RW26" }, flight.Player.WaypointPath.Waypoints.TakeLast(3).Select(w => w.nameId));
+        Assert.Contains(flight.Player.WaypointPath.Waypoints, w => w.nameId.StartsWith("Vector_RADAR"));
         flight.ReadBack();
-        flight.Say("easy 8401, established ILS runway 26");
+        flight.Sim(("heading_true", "120"));
+        flight.Hear("descend");
+        flight.ReadBack();
+        flight.Check(flight.Errors.Count == 0);
+    }
+
+    // J15: on the localiser, cleared for the ILS; the established report hands over to the tower, which clears the landing; off
+    // the runway, ground takes over and gives the taxi to the gate.
+    [Fact]
+    public void J15_Landing_and_taxi_in()
+    {
+        // along the vectors to the final approach fix at the level given, reading back each instruction, until the ILS is cleared
+        var path = flight.Player.WaypointPath;
+        for (int i = 0; i < 8 && !flight.Log.Any(l => l.Contains("cleared ILS approach runway 26")); i++)
+        {
+            var fix = path.CurrentWaypoint.worldPos.worldCoord;
+            flight.Sim(("latitude", ProgramFlight.Number(fix.latitude)), ("longitude", ProgramFlight.Number(fix.longitude)), ("altitude_ft", "3000"));
+            flight.Mark();
+            if (flight.Until(() => flight.Atc(""), 30)) flight.ReadBack();
+        }
+        flight.Sim(("latitude", "49.215"), ("longitude", "-2.07"), ("altitude_ft", "2000"), ("heading_true", "257"), ("airspeed_kt", "160"));
+        flight.Choose("Report Established");
         flight.Hear("contact Jersey Tower 119.455");
         flight.ReadBack();
         flight.TuneAsTold();

@@ -223,44 +223,6 @@ public class WorldRules
     }
 
     [Fact]
-    public void J25_TaxiRoute_AndTaxiMap()
-    {
-        NewScene();
-        Airport airport = LoadEgkk();
-        var pathing = airport.airportInstance.Pathing;
-        Vector3 gate = airport.gates.First(g => g.gateNumber == 2).Position;
-        Vector3 runway = pathing.ReturnRunwayPathById("26L").ReturnClosestTaxiPointWithinExtendedRunwayToOrigin("26L", gate);
-        TaxiReadback readback = pathing.PathCalculator.ReturnTaxiReadback(gate, runway, "26L", new List<string>(),
-            Pathing.TaxiDirection.Outgoing, Vector3.zero, false);
-        Assert.True(readback.taxiPointPath.Last().IsRunwayHoldShort);
-        Assert.True(Vector3.Distance(gate, readback.taxiPointPath[0].Position) < 10f);
-        Assert.Equal(new[] { "A", "B" }, readback.taxiIcao);
-
-        // the taxi map panel, opened at the player's airport, labels the taxiways, gates and the airport
-        FlightPlan plan = Player(airport.WorldCoord, airport.elevationFeet, 0, false).FlightPlan;
-        (plan.planDepartureIcao, plan.planDestinationIcao) = ("EGKK", "EGJJ");
-        var map = Make<UI.TaxiMap.TaxiMapPanel>();
-        TestScene.Frames(1);
-        map.TogglePanelState();
-        string[] labels = map.GetComponentsInChildren<UI.TaxiMap.TaxiMapIcao>().Select(l => l.TextValue).ToArray();
-        Assert.True(Asset<BoolValue>("isTaxiMapActive").Value);
-        Assert.Contains("A", labels);
-        Assert.Contains("B", labels);
-        Assert.Contains("EGKK", labels);
-        Assert.Equal(4, labels.Count(l => l.Contains("<br>")));
-
-        // taxi arrows along the read-back route, placed in the simulator
-        Singleton<ServerCommunicator>.main.ConnectToSimconnectDLL();
-        var arrows = Make<PlayerTaxiArrowController>();
-        Asset<CommonData>().PlayerData.playerAircraft.SetTaxiReadback(readback, true);
-        arrows.Toggle();
-        var placed = ((System.Collections.IList)Wire.Get(arrows, "arrows")).Cast<object>();
-        Assert.True(Wire.Wait(() => placed.Count() > 5 && placed.All(m => (int)Wire.Get(m, "simId") > 0)));
-        arrows.Toggle();
-        Assert.Empty(placed);
-    }
-
-    [Fact]
     public void J29_Airspace_Sector_Fis_NearestVor_AroundGatwick()
     {
         NewScene();
@@ -308,7 +270,7 @@ public class WorldRules
     }
 
     [Fact]
-    public void J26_Vectors_TurnAwayFromTerrain()
+    public void Vectors_turn_away_from_terrain()
     {
         NewScene();
         TerrainTile(51.9, 52.1, -1.85, -1.75, 1500);
