@@ -175,7 +175,6 @@ EXPORT int LocalVoice_TextToFile(void *handle, const char *text, int sid, float 
     /* Written beside the target and renamed into place, so the program (which waits for the file) never reads half of it. */
     char part[4112];
     snprintf(part, sizeof part, "%s.part", path);
-    unlink(path);
     char *argv[] = { (char *)espeak(), "-v", voice_arg, "-s", rate, "-p", pitch, "-g", gap, "-w", part, "--stdin", NULL };
     int rc = run(argv, text, NULL, 0);
     struct stat st;
