@@ -36,7 +36,7 @@ public class IfrTests : IClassFixture<ProgramFlight>
     [Fact]
     public void J13_Push_start_and_taxi_clearance()
     {
-        flight.TuneAsTold();
+        flight.TuneFromRadioList("121.800");
         Assert.Equal("Gatwick Ground", flight.Player.TunedControllerAI.CommDetails.commNameTitle);
         flight.Say("Gatwick ground, easy 8401, request pushback and start");
         flight.Hear("approved");
@@ -86,8 +86,11 @@ public class IfrTests : IClassFixture<ProgramFlight>
         flight.Sim(("latitude", "51.14"), ("longitude", "-0.30"), ("on_ground", "0"), ("altitude_ft", "2500"), ("heading_true", "258"),
             ("airspeed_kt", "180"), ("transponder", flight.Player.FlightPlan.squawkCode), ("transponder_state", "4"));
         flight.Hear("contact Gatwick Director");
+        // with auto-tune switched on at the ATC screen, the handoff's readback tunes the radio
+        flight.Click("autoTuneToggle");
         flight.Choose("Acknowledge Handoff");
-        flight.TuneAsTold();
+        flight.Check(flight.Until(() => flight.Data.PlayerData.comm1Value == "126.825"));
+        flight.Click("autoTuneToggle");
         flight.Say("Gatwick director, easy 8401, with you passing 2500");
         flight.Hear("identified, climb FL100");
         flight.Choose("Acknowledge Instruction");

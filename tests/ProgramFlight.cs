@@ -217,11 +217,24 @@ public class ProgramFlight : IDisposable
     {
         Check(Until(() => RadioFree && Actions.Contains(action), 60));
         Mark();
-        // the entries share a name, so the mouse clicks this one's button as Host.Commands.Click clicks a named one
-        var button = ((UnityEngine.UI.Button)Wire.Get(Items.First(a => a.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == action), "button")).gameObject;
+        Press(((UnityEngine.UI.Button)Wire.Get(Items.First(a => a.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == action), "button")).gameObject);
+    }
+
+    // Entries of a list share a name, so the mouse clicks this one as Host.Commands.Click clicks a named one.
+    void Press(GameObject button)
+    {
         var pointer = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left };
         UnityEngine.EventSystems.ExecuteEvents.Execute(button, pointer, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
         Frames(1);
+    }
+
+    /// <summary>Tunes COM1 from the ATC screen's radio list: its button opens the list, the station's frequency is clicked.</summary>
+    public void TuneFromRadioList(string frequency)
+    {
+        Click("radioListButton");
+        var entry = UnityEngine.Object.FindObjectsOfType<UI.RadioCommEntry>().First(e => ((TMPro.TextMeshProUGUI)Wire.Get(e, "radioText")).text == frequency);
+        Press(entry.GetComponentInChildren<UnityEngine.UI.Button>().gameObject);
+        Check(Until(() => Data.PlayerData.comm1Value == frequency));
     }
 
     /// <summary>Clicks the readback the action menu offers first, once the controller waits for it.</summary>
