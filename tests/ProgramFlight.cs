@@ -15,7 +15,7 @@ using Xunit.Abstractions;
 /// flight begun behind it (<c>UI.MainInterface.StartProgram()</c>, which the fly button calls once it is allowed), with the simulator
 /// (its scenario a copy of stubs/Simulator/simulator.ini with the given [aircraft] keys), the bridge and the services stand-ins.
 /// The player is then reached through the program's own inputs: clicks, typing and keys (Host.Commands), the simulator's scenario
-/// (<see cref="Sim"/>) and the services' data. Tests of one flight phase share one (an xunit class fixture).
+/// (<see cref="Sim"/>) and the services' data. Tests of one flight phase share one (an xunit class or collection fixture).
 /// </summary>
 public class ProgramFlight : IDisposable
 {
@@ -44,7 +44,7 @@ public class ProgramFlight : IDisposable
     /// <summary>At EGKK gate A2 (the scenario as it ships), the flight plan EGKK-EGJJ.</summary>
     public ProgramFlight() : this("123456") { }
 
-    /// <param name="planId">the id typed in the main menu, which the planning service answers with flightplans/&lt;id&gt;.json (else default.json)</param>
+    /// <param name="planId">the id typed in the main menu: the planning service answers with the plan filed under it (its data's flightplans/&lt;id&gt;.json)</param>
     /// <param name="aircraft">[aircraft] keys of the simulator's scenario (position, heading, radios...) set before the start</param>
     protected ProgramFlight(string planId, params (string key, string value)[] aircraft)
     {
