@@ -57,6 +57,7 @@ public class ProgramFlight : IDisposable
         if (Environment.GetEnvironmentVariable("SERVICES_DATA_PATH") == null)
             Environment.SetEnvironmentVariable("SERVICES_DATA_PATH", Path.Combine(Path.GetTempPath(), "program-flight-" + Environment.ProcessId));
         services = new LocalServices();
+        Environment.SetEnvironmentVariable("TRAFFIC_DATA_URL", Environment.GetEnvironmentVariable("SERVER_URL").TrimEnd('/'));   // the schedule's range queries
         Copy(Root + "stubs/Services/data", Services.Program.DataPath);
 
         // the simulator on its scenario
@@ -170,6 +171,7 @@ public class ProgramFlight : IDisposable
         TestScene.Clear();
         ApplicationQuitGuard.QuitBlocked = false;
         services.Dispose();
+        Environment.SetEnvironmentVariable("TRAFFIC_DATA_URL", null);
         new SimConnectBindingWrapper().CloseSimConnect();
         simUseSettingsFile(AppContext.BaseDirectory + "simulator.ini");
         Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", streamingBefore);
