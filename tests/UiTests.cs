@@ -34,11 +34,18 @@ public class UiTests
             if (System.IO.File.Exists(Constants.serverConfigFilePath)) keyFile = System.IO.File.ReadAllText(Constants.serverConfigFilePath);
             TestScene.Clear();
             if (fresh) PlayerPrefs.DeleteAll();
+            if (fresh) Updated();
             // a returning player has seen the agreements and the first-run modals
             if (fresh && agreed) foreach (var key in new[] { "agreementsSeen", "firststart", "mainMenuIntro", "dontShowDataAnalyticsModal" }) PlayerPrefs.SetInt(key, 1);
             PlayerLoop.Initialize();
             Host.Scene.Build();
             Main = (Component)UnityEngine.Object.FindObjectOfType(Host.Scene.FindType("UI.MainInterface"));
+        }
+
+        /// <summary>The shipped version's one reset of the preferences is behind the player.</summary>
+        public static void Updated()
+        {
+            foreach (var version in Constants.resetPlayerPrefsOnVersion) PlayerPrefs.SetInt("ResetPrefs_" + version, 1);
         }
 
         static string Temp(string name) => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ui-tests-" + Environment.ProcessId, name);
@@ -432,6 +439,7 @@ public class UiTests
             // a version-1 install's voice choices (2 Basic, 3 Premium) load as Local and Premium
             ui.Dispose();
             PlayerPrefs.DeleteAll();
+            Ui.Updated();
             PlayerPrefs.SetInt("FirstStartOptions", 1);
             PlayerPrefs.SetInt("ControllerVoiceQuality", 2);
             PlayerPrefs.SetInt("TrafficVoiceQuality", 3);
@@ -661,13 +669,6 @@ public class UiTests
         return wav;
     }
 
-    static T Step<T>(Tutorial.TutorialStepBase.StepType type) where T : Tutorial.TutorialStepBase
-    {
-        var step = ScriptableObject.CreateInstance<T>();
-        Wire.Set(step, "Type", type);
-        return step;
-    }
-
     [Fact]
     public void Tutorial_plays_the_voice_over_records_the_player_with_a_waveform_and_plays_it_back()
     {
@@ -676,14 +677,7 @@ public class UiTests
         {
             using var ui = new Ui();
             var tutorial = ui.Part("Tutorial.InteractiveTutorialController");
-            // the tutorial asset's chapter: a one-second voice-over, a recording, its playback
-            var chapter = new Tutorial.TutorialMasterAsset.TutorialChapter();
-            var vo = Step<Tutorial.TutorialStepVO>(Tutorial.TutorialStepBase.StepType.TutorialVO);
-            Wire.Set(vo, "voClip", AudioClip.Create("vo", 8000, 1, 8000, false));
-            var read = Step<Tutorial.TutorialUserRecordingStep>(Tutorial.TutorialStepBase.StepType.UserRecording);
-            Wire.Set(read, "TextToRead", "Radio check");
-            Get<List<Tutorial.TutorialStepBase>>(chapter, "tutorialSteps").AddRange(new Tutorial.TutorialStepBase[] { vo, read, Step<Tutorial.TutorialUserPlaybackStep>(Tutorial.TutorialStepBase.StepType.UserPlayback) });
-            Get<List<Tutorial.TutorialMasterAsset.TutorialChapter>>(Wire.Get(tutorial, "tutorialMasterAsset"), "tutorialChaptersByIndex").Add(chapter);
+            // the shipped chapter: a voice-over (a blank second), a recording, its playback
             var next = Get<ButtonManager>(tutorial, "nextButton");
             var voice = Get<AudioSource>(tutorial, "voPlaybackSource");
 
@@ -694,8 +688,8 @@ public class UiTests
             Assert.True(ui.Until(() => next.isInteractable, 40));
             Assert.Equal(1f, Get<UnityEngine.UI.Image>(tutorial, "voFillbar").fillAmount);
 
-            ui.Click("nextStepButton");
-            Assert.Equal("Radio check", Get<TMPro.TextMeshProUGUI>(tutorial, "recordingTextToRead").text);
+            ui.Click("nextButton");
+            Assert.Equal("Ground, radio check.", Get<TMPro.TextMeshProUGUI>(tutorial, "recordingTextToRead").text);
             Assert.False(next.isInteractable);
             ui.Click("clickStartRecordingButton");
             Assert.True(Get<GameObject>(tutorial, "stopRecordingButton").activeSelf);
@@ -709,7 +703,7 @@ public class UiTests
             Assert.InRange(recording.length, 0.2f, 2f);
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(Application.persistentDataPath, "TutorialSpeechCapture.wav")));
 
-            ui.Click("nextStepButton");
+            ui.Click("nextButton");
             Assert.Same(recording, voice.clip);
             Assert.True(voice.isPlaying);
             Assert.True(next.isInteractable);
@@ -763,15 +757,18 @@ public class UiTests
         using var ui = new Ui();
         float start = Time.time;
         var spawner = ui.Part("UI.DonutSpawner");
-        Sprite Picture() => Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), Vector2.zero);
-        var bites = new List<Sprite> { Picture(), Picture(), Picture() };
-        Get<EasterEggs.DonutDataAsset>(spawner, "donutDataAsset").DonutDataEntires.Add(new EasterEggs.DonutDataAsset.DonutData { donutSprites = bites });
         var chomp = Get<AudioSource>(spawner, "audioSource");
         chomp.clip = AudioClip.Create("chomp", 4000, 1, 8000, false);
-        Wire.Call(spawner, "OnSpawnDonut");
+        // the main menu's donut button shows only with the support pack, which no account here has; a try begins behind that check
+        Wire.Call(ui.Main, "OpenWindow", "MainMenu");
+        ui.Frames(1);
+        var button = ui.Find("donutButton");
+        Assert.False(button.activeSelf);
+        button.SetActive(true);
+        ui.Click("donutButton");
         var donut = Of(Get<Transform>(spawner, "donutHolder").GetChild(0), "EasterEggs.DonutController");
         var image = Get<UnityEngine.UI.Image>(donut, "donutImage");
-        Assert.Same(bites[0], image.sprite);
+        var bites = Get<EasterEggs.DonutDataAsset>(spawner, "donutDataAsset").DonutDataEntires.Single(d => d.donutSprites[0] == image.sprite).donutSprites;
         Assert.True(donut.transform.position.y > Screen.height);
         ui.Click("DonutPrefab");
         Assert.Same(bites[1], image.sprite);
@@ -792,14 +789,8 @@ public class UiTests
         Assert.InRange(Time.time - start, 10f, 11f);
         Assert.True(ui.Until(() => snow == null, 200));
 
-        var ornament = new GameObject("Ornament", typeof(RectTransform));
-        var bauble = ornament.AddComponent<UnityEngine.UI.Image>();
-        var tree = ornament.AddComponent(Host.Scene.FindType("EasterEggs.ChristmasOrnamentController"));
-        foreach (var (field, value) in new (string, object)[] { ("rect", ornament.transform), ("rb", ornament.AddComponent<Rigidbody2D>()), ("ornamentImage", bauble), ("ornamentSprites", new List<Sprite> { bites[2] }) })
-            typeof(EasterEggs.ChristmasOrnamentController).BaseType.GetField(field, F)?.SetValue(tree, value);
-        foreach (var (field, value) in new (string, object)[] { ("ornamentImage", bauble), ("ornamentSprites", new List<Sprite> { bites[2] }) })
-            tree.GetType().GetField(field, F).SetValue(tree, value);
-        ui.Frames(1);
-        Assert.Same(bites[2], bauble.sprite);
+        // the scene's ornament hangs one of its baubles
+        var ornament = ui.Part("EasterEggs.ChristmasOrnamentController");
+        Assert.Contains(Get<UnityEngine.UI.Image>(ornament, "ornamentImage").sprite, Get<List<Sprite>>(ornament, "ornamentSprites"));
     }
 }
