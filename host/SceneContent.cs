@@ -218,11 +218,11 @@ namespace Host
         };
 
         // FrequencyManager.controllerAIs: a controller prefab per frequency (AWOS shares ATIS's), each with the listener assets it
-        // answers by, besides the common ones every talking controller holds.
+        // answers by, besides the common ones every talking controller holds (a wind check only where the controller has a field).
         public static readonly string[] CommonListeners =
         {
             "RadioCheckRequestListener", "AircraftPirepListener", "ExtrasRequestListener", "SystemListener", "AcknowledgmentListener",
-            "SimilarCallsignListener", "WindCheckRequestListener",
+            "SimilarCallsignListener",
         };
         static readonly string[] Radar =
         {
@@ -242,18 +242,18 @@ namespace Host
         public static readonly (string frequency, bool common, string[] listeners)[] ControllerPrefabs =
         {
             ("ATIS", false, new[] { "AtisUpdateHandler" }),
-            ("Clearance", true, new[] { "IfrCleranceRequestListener", "FlightChangeRequestListener" }),
+            ("Clearance", true, new[] { "IfrCleranceRequestListener", "FlightChangeRequestListener", "WindCheckRequestListener" }),
             ("Ground", true, new[] { "GroundPushbackRequestHandlerListener", "GroundTaxiDepartureRequestsListener", "GroundRunwayCrossingClerance",
                 "GroundTaxiSituationHandler", "GroundToTowerHandoff", "GroundTaxiArrivalRequestsListener", "FlightChangeRequestListener",
                 "VFR_StartupRequestListener", "VFR_TaxiRequestListener", "VFR_ArrivalTaxiRequestListener", "VFR_IntersectionDepartureRequestListener",
-                "VFR_GroundToTowerHandoff", "VFR_GroundFlightFollowingListener" }),
+                "VFR_GroundToTowerHandoff", "VFR_GroundFlightFollowingListener", "WindCheckRequestListener" }),
             ("Tower", true, new[] { "TowerDepartureRequestHandlerListener", "TowerTakeoffHandler", "TowerArrivalRequestListener", "TowerLandingHandlerListener",
                 "HoldForReleaseHandlerListener", "IfrVfrTrafficAdvisoryListener", "VFR_DepartureRequestListener", "VFR_IntersectionDepartureRequestListener",
                 "VFR_FrequencyChangeHandlerListener", "VFR_RequestJoinRequestListener", "VFR_ReportJoinVrpListener", "VFR_ReportOverheadRequestListener",
                 "VFR_ReportDeadsideRequestListener", "VFR_ReportCircuitIntentionsHandlerListener", "VFR_ChangeCircuitIntentionHandlerListener",
                 "VFR_CircuitDirectionChangeRequestListener", "VFR_CircuitHoldListener", "VFR_ReportFinalRequestListener", "VFR_TowerLandingHandlerListener",
                 "VFR_GoAroundRequestListener", "VFR_RunwayChangeRequestListener", "VFR_ReportTrafficInSightListener", "VFR_RequestTransitListener",
-                "VFR_ReportTransitVrpListener", "VFR_TrafficInformationListener" }),
+                "VFR_ReportTransitVrpListener", "VFR_TrafficInformationListener", "WindCheckRequestListener" }),
             ("Approach", true, Radar),
             ("Departure", true, Radar),
             ("ApproachDeparture", true, Radar),

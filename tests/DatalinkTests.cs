@@ -23,37 +23,6 @@ public class DatalinkTests
         return task.Result.Content.ReadAsStringAsync().Result;
     }
 
-    // J27: the flight computer's datalink goes through the local relay: a downlink is queued for the station with its header
-    // read, an uplink is handed out once to the aircraft it is for, and ACARS answers METARs of the plan's airports.
-    [Fact]
-    public void RelayCarriesDownlinksUplinksAndMetars()
-    {
-        Wire.Reset();
-        var commonData = Wire.Asset<CommonData>();
-        commonData.AirportData.AddAirport(new Airport { icaoId = "EGKK", name = "Gatwick", metar = "EGKK 011200Z 25008KT 9999 FEW030 18/10 Q1013" });
-        var relay = Wire.Make<CPDLC_Relay>();
-        relay.StartServer();
-        try
-        {
-            Assert.Equal("ok", Get("/connect.html?from=gst01&to=EGKK&type=cpdlc&packet=/data2/7//y/request logon", out _));
-            CPDLCMessage.Message down = Assert.Single(relay.GetCPDLCMessagesFromStation("GST01"));
-            Assert.Equal((7, "REQUEST LOGON", CPDLCHeader.ResponseRequired.Y), (down.ID, down.content, down.header.ResponseCode));
-
-            relay.AddCPDLCMessage(new CPDLCMessage.Message("EGKK", "GST01", CPDLCMessage.MESSAGE_TYPE.CPDLC, "logon accepted",
-                new CPDLCHeader("7", CPDLCHeader.ResponseRequired.NE)));
-            string poll = Get("/connect.html?from=GST01&to=EGKK&type=POLL", out _);
-            Assert.Matches(@"^ok \{EGKK cpdlc \{/data2/\d+/7/NE/LOGON ACCEPTED\}\}\n$", poll);
-            Assert.Equal("ok", Get("/connect.html?from=GST01&to=EGKK&type=POLL", out _).Trim());
-
-            Assert.Equal(commonData.AirportData.Airports[0].metar, Get("/acars/metar/egkk", out int ok));
-            Assert.Equal("no_airport_found", Get("/acars/metar/LFPG", out int missing));
-            Assert.Equal((200, 404), (ok, missing));
-            Get("/connect.html?from=GST01&to=EGKK&type=SELCAL", out int bad);
-            Assert.Equal(400, bad);
-        }
-        finally { relay.StopServer(); }
-    }
-
     // A CPDLC packet carries "/data2/{min}/{mrn}/{response}/" before its text: the message number becomes the message's id and the
     // header is cut from the text, a telex has none; a predeparture clearance request is read word by word; replies, standbys
     // and the requests that need a logon are told apart by their words.
@@ -160,35 +129,65 @@ public class DatalinkTests
 
         public void Dispose() => ws.Abort();
     }
+}
 
-    // J28: the companion toolbar connects to the program's websocket server, gets the current state at once, and drives the
-    // program: its heartbeat is answered, a toggle reaches the program's setting event, and the radio log reaches it.
-    [Fact]
-    public void ToolbarGetsStateAndDrivesProgram()
+/// <summary>J27, J28: the flight's outside clients at the gate - the flight computer's datalink through the local relay, the companion
+/// toolbar on its websocket server and a traffic-map viewer.</summary>
+public class DatalinkFlightTests : IClassFixture<ProgramFlight>
+{
+    static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+    readonly ProgramFlight flight;
+
+    public DatalinkFlightTests(ProgramFlight flight) => this.flight = flight;
+
+    // The flight computer's request to the relay, as its datalink client sends it.
+    string Relay(string type, string packet = "")
     {
-        Wire.Reset();
-        var commonData = Wire.Asset<CommonData>();
-        commonData.AutoTuneRadio.SetValue(true);
-        var kk = new Airport { icaoId = "EGKK", isPlayerAirport = true, atisInformationLetter = "C", atis = new AirportATIS("GATWICK INFORMATION CHARLIE", "") };
-        commonData.AirportData.AddAirport(kk);
-        var toolbar = Wire.Make<ToolbarServer>();
-        bool? autoRespond = null;
-        Wire.Asset<BoolEvent>("onSetAutoRespondToggle").OnEvent += v => autoRespond = v;
-        Assert.True(Wire.Wait(() => toolbar.IsToolbarServerRunning));
-        try
-        {
-            using var client = new Client("ws://127.0.0.1:41716/");
-            Assert.Equal("AutoTune: true", client.WaitFor("AutoTune:"));
-            Assert.Equal("Facility: Nothing Tuned", client.WaitFor("Facility:"));
-            Assert.Equal("DATIS: EGKK|C|GATWICK INFORMATION CHARLIE", client.WaitFor("DATIS:"));
+        var task = http.GetStringAsync($"http://localhost:57700/connect.html?from={flight.Player.FlightPlan.planCallsign}&to=EGKK&type={type}&packet={Uri.EscapeDataString(packet)}");
+        flight.Until(() => task.IsCompleted, 10);
+        return task.Result;
+    }
 
-            client.Send("ping");
-            Assert.NotNull(client.WaitFor("Pong:"));
-            client.Send("set_autorespond:TRUE");
-            Assert.True(Wire.Wait(() => autoRespond == true));
-            toolbar.AddLogMessage("ATC", "GST01 contact tower", false);
-            Assert.Equal("ATCTraffic: GST01 contact tower", client.WaitFor("ATCTraffic:"));
-        }
-        finally { UnityEngine.Object.DestroyImmediate(toolbar.gameObject); }
+    // J27: the pilot asks for a predeparture clearance by datalink; the station at the airport sends the plan's clearance after a
+    // controller's delay, and the pilot's WILCO to that uplink clears the flight.
+    [Fact]
+    public void Predeparture_clearance_by_datalink_and_its_wilco_clear_the_flight()
+    {
+        var plan = flight.Player.FlightPlan;
+        Assert.Equal("ok", Relay("telex", $"REQUEST PREDEP CLEARANCE {plan.planCallsign} {plan.planAircraftType} TO EGJJ AT EGKK STAND 2 ATIS A"));
+        string uplink = "";
+        flight.Pace = 10;   // the controller's delay
+        flight.Check(flight.Until(() => (uplink = Relay("poll")).Contains("CLRD"), 40));
+        flight.Pace = 1;
+        var clearance = System.Text.RegularExpressions.Regex.Match(uplink, @"^ok \{EGKK cpdlc \{/data2/(\d+)/\d*/WU/CLRD TO @EGJJ@ RWY @26L@ DEP @MID1X@ .*SQUAWK @(\d{4})@");
+        Assert.True(clearance.Success, uplink);
+        Assert.False(flight.Player.AircraftStateFlags.hasIfrClearance);
+
+        Assert.Equal("ok", Relay("cpdlc", $"/data2/1/{clearance.Groups[1].Value}/N/WILCO"));
+        flight.Check(flight.Until(() => flight.Player.AircraftStateFlags.hasIfrClearance, 20));
+        Assert.Equal(clearance.Groups[2].Value, flight.Player.AircraftStateFlags.assignedSquawk.ToString());
+        Assert.Contains("CPDLC_ATC: CLRD TO EGJJ RWY 26L DEP MID1X", string.Join("\n", flight.Log));
+    }
+
+    // J28: the companion toolbar gets the flight's state on connecting, tunes COM1 in the simulator, and chooses an action that the
+    // tuned controller answers on its log; a traffic-map viewer gets the player's aircraft.
+    [Fact]
+    public void Toolbar_tunes_and_acts_and_the_traffic_map_shows_the_player()
+    {
+        using var toolbar = new DatalinkTests.Client("ws://127.0.0.1:41716/");
+        flight.Check(toolbar.WaitFor("Facility:") != null);
+        Assert.StartsWith("DATIS: EGKK|" + flight.Data.AirportData.ReturnAirportByIcao("EGKK").atisInformationLetter + "|EGKK ATIS", toolbar.WaitFor("DATIS: EGKK"));
+
+        toolbar.Send("set_frequency:121.800");
+        flight.Check(flight.Until(() => toolbar.Got.Contains("Facility: Gatwick Ground|121.800")));
+        Assert.Equal("121.800", flight.Data.PlayerData.comm1Value);   // as the simulator reports its radio back
+        flight.Mark();
+        toolbar.Send("set_action:Radio Check");
+        flight.Check(flight.Until(() => flight.Atc("EASY 8401") && toolbar.Got.Contains(flight.Log.Last(l => l.StartsWith("ATC: ")))));
+
+        using var map = new DatalinkTests.Client("ws://127.0.0.1:41717/");
+        var update = Newtonsoft.Json.Linq.JObject.Parse(map.WaitFor("{\"type\":\"aircraft-update\"") ?? "{}");
+        var player = update["data"]?.FirstOrDefault(a => (bool)a["isPlayer"]);
+        Assert.Equal(("EZY8401", "EGKK", "EGJJ", true), ((string)player?["callsign"], (string)player?["icaoFrom"], (string)player?["icaoTo"], (bool?)player?["onGround"] ?? false));
     }
 }
