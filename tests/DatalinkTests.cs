@@ -114,10 +114,14 @@ public class DatalinkTests
             Task.Run(async () =>
             {
                 var buffer = new byte[1 << 16];
+                var message = new System.IO.MemoryStream();
                 while (ws.State == WebSocketState.Open)
                 {
                     var r = await ws.ReceiveAsync(buffer, CancellationToken.None);
-                    if (r.MessageType != WebSocketMessageType.Close) Got.Enqueue(Encoding.UTF8.GetString(buffer, 0, r.Count));
+                    message.Write(buffer, 0, r.Count);
+                    if (!r.EndOfMessage) continue;   // a long message comes in frames
+                    if (r.MessageType != WebSocketMessageType.Close) Got.Enqueue(Encoding.UTF8.GetString(message.ToArray()));
+                    message.SetLength(0);
                 }
             });
         }
@@ -131,8 +135,9 @@ public class DatalinkTests
     }
 }
 
-/// <summary>J27, J28: the flight's outside clients at the gate - the flight computer's datalink through the local relay, the companion
-/// toolbar on its websocket server and a traffic-map viewer.</summary>
+/// <summary>J27, J28, J29: the flight's outside clients at the gate - the flight computer's datalink through the local relay, the companion
+/// toolbar on its websocket server and a traffic-map viewer; then, airborne, the airspace the toolbar lists.</summary>
+[TestCaseOrderer("InOrder", "Tests")]
 public class DatalinkFlightTests : IClassFixture<ProgramFlight>
 {
     static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
@@ -189,5 +194,22 @@ public class DatalinkFlightTests : IClassFixture<ProgramFlight>
         var update = Newtonsoft.Json.Linq.JObject.Parse(map.WaitFor("{\"type\":\"aircraft-update\"") ?? "{}");
         var player = update["data"]?.FirstOrDefault(a => (bool)a["isPlayer"]);
         Assert.Equal(("EZY8401", "EGKK", "EGJJ", true), ((string)player?["callsign"], (string)player?["icaoFrom"], (string)player?["icaoTo"], (bool?)player?["onGround"] ?? false));
+    }
+
+    // J29: climbing away, the toolbar lists the centre that controls the en-route sector of the world database at the aircraft's
+    // position, with its datalink logon code; tuned, it is the controller the player talks to.
+    [Fact]
+    public void Airborne_the_sector_centre_is_listed_with_its_logon_and_tunes()
+    {
+        using var toolbar = new DatalinkTests.Client("ws://127.0.0.1:41716/");
+        flight.Sim(("latitude", "51.0"), ("longitude", "-0.9"), ("altitude_ft", "10000"), ("on_ground", "0"), ("airspeed_kt", "250"), ("heading_true", "250"));
+        flight.Check(flight.Until(() => !flight.Data.PlayerData.isOnGround));
+        toolbar.Send("frequencies");
+        var listed = Newtonsoft.Json.Linq.JArray.Parse(toolbar.WaitFor("Frequencies: ")?.Substring("Frequencies: ".Length) ?? "[]");
+        var centre = listed.FirstOrDefault(f => (string)f["frequencyType"] == "Center");
+        Assert.Equal(("London Control", "127.430", "EGTT"), ((string)centre?["commName"], (string)centre?["frequencyValue"], (string)centre?["logonCode"]));
+
+        toolbar.Send("set_frequency:127.430");
+        flight.Check(flight.Until(() => flight.Player.TunedControllerAI?.CommDetails.commName == "London Control"));
     }
 }
