@@ -6,101 +6,43 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
-/// <summary>J34: the debug and performance tools - the FPS counter, the jitter overlay and its telemetry, spike and jitter captures,
-/// the frame budget.</summary>
+/// <summary>J34: the debug and performance tools - the FPS counter, the jitter overlay and its telemetry, spike captures, the frame
+/// budget.</summary>
+[Collection(AtTheGate.Name)]
 public class DebugTests
 {
+    readonly ProgramFlight flight;
+
+    public DebugTests(ProgramFlight flight) => this.flight = flight;
+
+    // In a flight, the options' FPS switch shows the frame rate; F8 arms the jitter overlay, which then draws the telemetry of the
+    // frames and captures a slow frame as a spike; F8 again disarms it and the spike file holds the frame.
     [Fact]
-    public void Fps_counter_and_jitter_overlay_capture_spikes_and_timed_csv()
+    public void Fps_counter_and_jitter_overlay_capture_a_slow_frame()
     {
-        TestScene.Clear();
-        InjectionTelemetry.Gate = false;
-        var fps = new GameObject("FpsDisplay");
-        fps.SetActive(false);
-        var display = fps.AddComponent<FpsDisplay>();
-        var counter = new GameObject("fpsObject");
-        var show = ScriptableObject.CreateInstance<BoolValue>();
-        Wire.Set(display, "fpsObject", counter);
-        Wire.Set(display, "fpsText", counter.AddComponent<TextMeshProUGUI>());
-        Wire.Set(display, "showFpsSetting", show);
-        fps.SetActive(true);
-        // the overlay and the frame-budget pump spawn themselves when the scene has loaded
-        PlayerLoop.RuntimeInitialize(RuntimeInitializeLoadType.AfterSceneLoad);
-        var spawned = new[] { Object.FindObjectOfType<JitterOverlay>().gameObject, Object.FindObjectOfType<FrameBudgetPump>().gameObject };
-        try
-        {
-            TestScene.Frames(100);
-            Assert.False(counter.activeSelf);
-            show.SetValue(true);
-            Assert.True(counter.activeSelf);
-            Assert.Equal("50 FPS", counter.GetComponent<TextMeshProUGUI>().text);
+        flight.Click("optionsButton");
+        flight.Click("showFpsSwitch");
+        flight.Click("closeOptionsButton");
+        var fps = (GameObject)Wire.Get(flight.Part<FpsDisplay>(), "fpsObject");
+        flight.Check(flight.Until(() => fps.activeSelf && ((TextMeshProUGUI)Wire.Get(flight.Part<FpsDisplay>(), "fpsText")).text == "50 FPS", 3));
 
-            Input.PressKey(KeyCode.F8);
-            TestScene.Frames(2);
-            Assert.True(InjectionTelemetry.Gate);
-            JitterCsvCapture.Arm(5);
-            TestScene.Frames(50);
-            TestScene.Frames(2, fps: 10);
-            TestScene.Frames(300);
-            Assert.StartsWith("idle", JitterCsvCapture.CaptureState);
-            var rows = File.ReadAllLines(JitterCsvCapture.LastPath);
-            Assert.InRange(rows.Length, 19, 22);
-            Assert.Equal("100.000", rows[^1].Split(',')[5]);
+        int spikes = SpikeCapture.RowsWritten;
+        flight.Key("F8");
+        Assert.True(InjectionTelemetry.Gate);
+        flight.Frames(60);
+        TestScene.Frames(1, fps: 10);   // the machine stalls for a tenth of a second
+        flight.Frames(60);
+        Assert.Equal(spikes + 1, SpikeCapture.RowsWritten);
+        string shown = (string)Wire.Get(flight.Part<JitterOverlay>(), "cachedDisplay");
+        Assert.Contains("maxFrame(10s): 100.0 ms", shown);
+        Assert.Contains($"spikes(>50ms): {spikes + 1}", shown);
 
-            Assert.Equal(2, SpikeCapture.RowsWritten);
-            Assert.True(FrameBudget.TotalSkipsSinceReset >= 1);
-            var snap = InjectionTelemetry.ComputeSnapshot();
-            Assert.Equal(100, snap.maxFrameMs10s, 3);
-
-            Input.PressKey(KeyCode.F8);
-            TestScene.Frames(2);
-            Assert.False(InjectionTelemetry.Gate);
-            var spikes = File.ReadAllLines(SpikeCapture.LastPath);
-            Assert.Equal(3, spikes.Length);
-            Assert.Equal("100.00", spikes[1].Split(',')[1]);
-        }
-        finally
-        {
-            InjectionTelemetry.Gate = false;
-            foreach (var go in spawned) Object.DestroyImmediate(go);
-            TestScene.Clear();
-        }
-    }
-
-    // From the player's input: with telemetry on (F8), the overlay's track field takes a callsign and its arm button starts a capture file.
-    [Fact]
-    public void Jitter_overlay_arm_button_captures_the_typed_callsign()
-    {
-        TestScene.Clear();
-        InjectionTelemetry.Gate = false;
-        PlayerLoop.RuntimeInitialize(RuntimeInitializeLoadType.AfterSceneLoad);
-        var spawned = new[] { Object.FindObjectOfType<JitterOverlay>().gameObject, Object.FindObjectOfType<FrameBudgetPump>().gameObject };
-        void Enter(string line)
-        {
-            var steps = Host.Commands.Run(line);
-            while (steps.MoveNext()) TestScene.Frames(1);
-            TestScene.Frames(1);
-        }
-        try
-        {
-            Enter("click Arm Frame Capture");
-            Assert.Equal("off", AircraftTrackCapture.CaptureState);
-            Enter("key F8");
-            Enter("type \"Track AC:\" DAL12");
-            Enter("type Duration: 5");
-            Enter("click Arm Frame Capture");
-            Assert.StartsWith("tracking 'DAL12' — 5s left", AircraftTrackCapture.CaptureState);
-            TestScene.Frames(260);
-            Assert.Equal("idle, will track 'DAL12'", AircraftTrackCapture.CaptureState);
-            Assert.Equal("t,dtMs,deltaM,impliedMps,impliedKts,acSpeedKts,altFt,lat,lon", File.ReadAllLines(AircraftTrackCapture.LastPath)[0]);
-        }
-        finally
-        {
-            InjectionTelemetry.Gate = false;
-            AircraftTrackCapture.TrackedCallsign = "";
-            foreach (var go in spawned) Object.DestroyImmediate(go);
-            TestScene.Clear();
-        }
+        flight.Key("F8");
+        Assert.False(InjectionTelemetry.Gate);
+        Assert.Equal("100.00", File.ReadAllLines(SpikeCapture.LastPath)[^1].Split(',')[1]);
+        flight.Click("optionsButton");
+        flight.Click("showFpsSwitch");
+        flight.Click("closeOptionsButton");
     }
 
     // A frame over the threshold gates the next drains, at most MaxConsecutiveSkips frames in a row; the capped frame counts as

@@ -74,7 +74,11 @@ public class ProgramFlight : IDisposable
         foreach (var key in new[] { "agreementsSeen", "firststart", "mainMenuIntro", "dontShowDataAnalyticsModal" }) PlayerPrefs.SetInt(key, 1);
         PlayerLoop.Initialize();
         Application.logMessageReceived += OnLog;
+        foreach (var stage in new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
+                                      RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad })
+            PlayerLoop.RuntimeInitialize(stage);
         Host.Scene.Build();
+        PlayerLoop.RuntimeInitialize(RuntimeInitializeLoadType.AfterSceneLoad);   // as host/Program.cs loads the scene
         TestScene.Frames(1);
         Main = (Component)UnityEngine.Object.FindObjectOfType(Host.Scene.FindType("UI.MainInterface"));
         Data = (CommonData)Wire.Get(Main, "commonData");
