@@ -62,6 +62,7 @@ public class ProgramFlight : IDisposable
         services = new LocalServices();
         Environment.SetEnvironmentVariable("TRAFFIC_DATA_URL", Environment.GetEnvironmentVariable("SERVER_URL").TrimEnd('/'));   // the schedule's range queries
         Copy(Root + "stubs/Services/data", Services.Program.DataPath);
+        Copy(Root + "tests/data/flightplans", Services.Program.DataPath + "/flightplans");   // the tests' plans besides
 
         // the simulator on its scenario
         scenario = File.ReadAllText(AppContext.BaseDirectory + "simulator.ini");
@@ -93,12 +94,18 @@ public class ProgramFlight : IDisposable
         foreach (var name in new[] { "downloadFacilities", "downloadFacilitiesTraffic", "downloadFacilitiesProceduresOnly" })
             ((Michsky.MUIP.SwitchManager)Wire.Get(Main, name)).isOn = false;
         ((UI.MainInterface)Main).StartProgram();
+        // A VFR start stops at the check that VFR is this build's experimental branch's; a VFR flight begins behind it: started as
+        // the fly button starts one, with the VFR tab's flag that the plan download checks.
+        if (Vfr) ((BoolValue)Wire.Get(Main, "isVfrFlightTabSelected")).SetValue(true);
         Check(Until(() => (bool)Wire.Get(Main, "programStarted"), 30));
         Check(Until(() => Data.IsFlightplanDownloaded.Value, 30));
         Check(Until(() => Player.FlightPlan.planDepartureIcao is string icao && Data.AirportData.ReturnAirportByIcao(icao)?.PathTreeReady == true, 30));
         var snapshots = (List<UnityEngine.Audio.AudioMixerSnapshot>)Wire.Get(UnityEngine.Object.FindObjectOfType<ATC.AudioManager>(), "standardSnapshots"); // TODO h14
         while (snapshots.Count < 5) snapshots.Add(new UnityEngine.Audio.AudioMixerSnapshot(null, "s"));
     }
+
+    /// <summary>The flight is a VFR one.</summary>
+    protected virtual bool Vfr => false;
 
     static void Copy(string from, string to)
     {

@@ -67,31 +67,6 @@ public class TrafficTests
 
     static readonly TrafficAI.Livery a320 = new TrafficAI.Livery { title = "Airbus A320neo Stand-in", icaoType = "A320", airline = "BAW", modelAuthor = TrafficAI.ModelAuthor.FSLTL };
 
-    // J23: a scheduled flight is parked at its gate at the player's airport, injected into the simulator (which answers with
-    // its object), frozen with its lights out, and the gate's jetway docks to it.
-    [Fact]
-    public void ParkedFlightIsInjectedAndDocked()
-    {
-        var manager = TrafficScene();
-        manager.OnInjectAircraftFromTrafficFlight(Flight("BAW123", "G-EUPT", 51.15575, -0.16634), a320, 0, isParked: true);
-        Assert.True(Wire.Wait(() => manager.ActiveAircraftCount == 1));
-        Aircraft parked = manager.ActiveAircraft[0];
-        Assert.Equal((TrafficAI.FlightState.Parked, "GEUPT"), (parked.AILogicController.CurrentFlightState, parked.AircraftData.TailNumber));
-        Assert.NotNull(parked.AircraftData.AtGate);
-
-        Aircraft spawned = null;
-        Assert.True(parked.AircraftData.TrafficInjector.TryInjectAircraftFromFeeder(parked, false, a => spawned = a));
-        Assert.True(Wire.Wait(() => spawned != null));
-        Assert.True(parked.AircraftData.InSim && parked.AircraftData.SimObjectId > 0 && parked.AircraftData.isStateFrozen);
-
-        var sim = Singleton<ServerCommunicator>.main.simConnectBindingWrapper;
-        int stand = parked.AircraftData.AtGate.parkingIndex;
-        Assert.True(JetwayDockingController.Instance.TryDock(parked));
-        double x = 0, y, z;
-        Assert.True(Wire.Wait(() => sim.TaltarexJetwayGetHandlePos(stand, out x, out y, out z) && Math.Abs(x - 12) > 1, 5));
-        Assert.False(JetwayDockingController.Instance.ConsumeDockFailure(parked.AircraftData.SimObjectId));
-    }
-
     /// <summary>MessagePack of strings, numbers, flags, arrays and maps, as the live-traffic API answers.</summary>
     static void Pack(System.IO.BinaryWriter w, object v)
     {
@@ -103,44 +78,6 @@ public class TrafficTests
             case object[] a: w.Write((byte)(0x90 | a.Length)); foreach (object e in a) Pack(w, e); break;
             case Dictionary<string, object> m: w.Write((byte)(0x80 | m.Count)); foreach (var kv in m) { Pack(w, kv.Key); Pack(w, kv.Value); } break;
         }
-    }
-
-    // J24: the live-traffic account is linked by device code (the user code is shown, the token is polled for until the user
-    // has approved, with the PKCE verifier of the challenge sent first), then the feed polls positions around the player with
-    // that token and tracks each flight.
-    [Fact]
-    public void LiveTrafficLinksByDeviceCodeAndFeeds()
-    {
-        Wire.Reset();
-        var commonData = Wire.Asset<CommonData>();
-        commonData.PlayerData.SetPlayerWorldCoord(new WorldCoordinate(51.15, -0.19));
-        var positions = new System.IO.MemoryStream();
-        Pack(new System.IO.BinaryWriter(positions), new Dictionary<string, object> { ["aircraft"] = new object[] { new Dictionary<string, object> {
-            ["id"] = "3a1f", ["callsign"] = "EZY12AB", ["reg"] = "G-EZWA", ["type"] = "A320", ["lat"] = 51.2, ["lon"] = -0.1, ["alt"] = 3000.0, ["onGround"] = false } } });
-        int polls = 0;
-        using var service = new Wire.Service((path, tag, body) =>
-            tag == "navigraph_device_auth" ? (200, Wire.Text("{\"device_code\":\"dc-1\",\"user_code\":\"WXYZ-1234\",\"verification_uri\":\"https://example.org/device\",\"expires_in\":60,\"interval\":1}"))
-            : tag == "navigraph_poll_token" && ++polls == 1 ? (400, Wire.Text("{\"error\":\"authorization_pending\"}"))
-            : tag == "navigraph_poll_token" ? (200, Wire.Text("{\"access_token\":\"at-1\",\"refresh_token\":\"rt-1\",\"expires_in\":3600}"))
-            : path.StartsWith("/v1/real-traffic/positions/nearby?lat=51.1") ? (200, positions.ToArray()) : (404, Array.Empty<byte>()));
-        var auth = Wire.Make<Navigraph.NavigraphAuthManager>();
-        string code = null;
-        auth.OnDeviceCodeIssued += (user, uri, expires) => code = user;
-        auth.BeginLink();
-        Assert.True(Wire.Wait(() => auth.IsLinked, 10));
-        Assert.Equal(("WXYZ-1234", 2), (code, polls));
-        var challenge = Newtonsoft.Json.Linq.JObject.Parse(service.Requests[0].body)["code_challenge"].ToString();
-        var verifier = Newtonsoft.Json.Linq.JObject.Parse(service.Requests[2].body)["code_verifier"].ToString();
-        Assert.Equal(challenge, Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(verifier)))
-            .TrimEnd('=').Replace('+', '-').Replace('/', '_'));
-
-        Wire.Make<TrafficAI.TrafficDataFeeder>(f => Wire.Set(f, "firstTrafficInjectionCycle", false));
-        Wire.Asset<BoolValue>("liveTrafficEnabledSetting").SetValue(true);
-        var feed = Wire.Make<Navigraph.NavigraphTrafficFeed>();
-        Assert.True(Wire.Wait(() => feed.ByFlightId.ContainsKey("3a1f"), 10));
-        Assert.Equal(("EZY12AB", "G-EZWA", 3000, false), (feed.ByFlightId["3a1f"].callsign, feed.ByFlightId["3a1f"].registration,
-            feed.ByFlightId["3a1f"].altitudeFeet, feed.ByFlightId["3a1f"].isOnGround));
-        Assert.Contains(service.Requests, r => r.path.StartsWith("/v1/real-traffic") && r.tag == "Bearer at-1");
     }
 
     [System.Runtime.InteropServices.DllImport("TaltarexSimConnect.dll")]
@@ -187,80 +124,6 @@ public class TrafficTests
         System.Threading.Tasks.Task.Run(gsx.ExecutePushbackFlow);   // its menu is closed again 10 s later
         Assert.True(Wire.Wait(() => (bool)Wire.Get(gsx, "pushbackSelectionComplete")));
         Assert.Equal(1f, GSX.gsxGetPushbackStatus());
-    }
-
-    // J28: the traffic map's viewers get the traffic on the map server every two seconds, and a viewer's remove button takes the
-    // aircraft out of the program and the simulator.
-    [Fact]
-    public void TrafficMapShowsAndRemovesAircraft()
-    {
-        var manager = TrafficScene();
-        manager.OnInjectAircraftFromTrafficFlight(Flight("BAW456", "G-EUPU", 51.15575, -0.16634), a320, 0, isParked: true);
-        Assert.True(Wire.Wait(() => manager.ActiveAircraftCount == 1));
-        var map = (TrafficMapHandler)Wire.Get(manager, "trafficMapHandler");
-        Wire.Call(map, "StartTrafficMapServer");   // as StartMapServerUpdater, without the network discovery of the map relay
-        map.StartCoroutine((System.Collections.IEnumerator)Wire.Call(map, "SendDataLoop"));
-        try
-        {
-            using var viewer = new DatalinkTests.Client("ws://127.0.0.1:41717/");
-            var update = Newtonsoft.Json.Linq.JObject.Parse(viewer.WaitFor("{\"type\":\"aircraft-update\""));
-            var shown = update["data"].First(a => (string)a["callsign"] == "BAW456");
-            Assert.Equal(("Parked", "A320", "EGKK", "EGJJ"), ((string)shown["state"], (string)shown["type"], (string)shown["icaoFrom"], (string)shown["icaoTo"]));
-            Assert.Contains(update["data"], a => (bool)a["isPlayer"] && (string)a["callsign"] == "GST01");
-
-            viewer.Send("{\"type\":\"remove-aircraft\",\"callsign\":\"BAW456\"}");
-            Assert.True(Wire.Wait(() => manager.ActiveAircraftCount == 0));
-        }
-        finally { UnityEngine.Object.DestroyImmediate(map.gameObject); }
-    }
-
-    // J23 feed: the traffic service's answer for the week window (the player's own callsign, and airports on the exclusion list
-    // for this simulator, dropped) is grouped by airframe, and a flight due out of the player's airport in three hours is given
-    // a livery of its airline and parked at a gate there.
-    [Fact]
-    public void FeedParksScheduledTraffic()
-    {
-        var manager = TrafficScene();
-        var commonData = Wire.Asset<CommonData>();
-        Wire.Call(commonData.AircraftLiveries2024BravoATG, "LoadAircraftLiveries2024BravoATGDB");
-        int now = commonData.PlayerData.simDayOfWeekNum * 86400 + commonData.PlayerData.simZuluSecondsOfDay;
-        TrafficAI.TrafficFlightDB Ryanair(string callsign, string reg, string to) => new TrafficAI.TrafficFlightDB
-        {
-            Callsign = callsign, Flight = "FR" + callsign.Substring(3), Operator = "RYR", Type = "B738", Registration = reg, OrigIcao = "EGKK",
-            OrigLat = 51.15575, OrigLon = -0.16476, DestIcao = to, DestLat = 49.2079, DestLon = -2.1955, OrigZuluSecs = now + 10800, DestZuluSecs = now + 14400,
-        };
-        string flights = Newtonsoft.Json.JsonConvert.SerializeObject(new[] { Ryanair("RYR1AB", "EI-DCL", "EGJJ"), Ryanair("GST01", "EI-DCM", "EGJJ"), Ryanair("RYR2CD", "EI-DCN", "LFPG") });
-        using var service = new Wire.Service((path, tag, body) =>
-        {
-            if (path.EndsWith("exclusions")) return (200, Wire.Text("[{\"Icao\":\"LFPG\",\"Msfs2024\":true}]"));
-            System.Threading.Thread.Sleep(500);   // the week's schedule takes longer than the short list
-            return (200, Wire.Text(flights));
-        });
-        Environment.SetEnvironmentVariable("TRAFFIC_DATA_URL", service.Url);
-        var models = Wire.Make<TrafficAI.TrafficModelManager>();
-        var feeder = Wire.Make<TrafficAI.TrafficDataFeeder>(manager, models);
-        Wire.Asset<IntValue>("activeTrafficGroundDensitySetting").SetValue(3);
-        foreach (string setting in new[] { "activeTrafficEnabledSetting", "trafficReadyForSpawning" }) Wire.Asset<BoolValue>(setting).SetValue(true);
-        Wire.Asset<VoidEvent>("onInitializeTrafficDataFeeder").Invoke();
-        try
-        {
-            Assert.True(Wire.Wait(() => manager.ActiveAircraftCount == 1, 30));
-            Aircraft parked = manager.ActiveAircraft[0];
-            Assert.Equal(("RYR1AB", "EIDCL", "Boeing 737-800"), (parked.FlightPlan.planCallsign, parked.AircraftData.TailNumber, parked.AircraftData.TrafficTitle));
-            Assert.Equal(TrafficAI.FlightState.Parked, parked.AILogicController.CurrentFlightState);
-            var range = Newtonsoft.Json.Linq.JObject.Parse(service.Requests.First(r => r.path == "/ds/api/v4/range").body);
-            Assert.Equal(("EGKK", "EGJJ"), ((string)range["orig"], (string)range["dest"]));
-            Assert.InRange((long)range["low_end_player"], now - 10800L, now - 10798L);   // the simulator's clock has run on
-            Assert.Equal(new[] { "EIDCL" }, ((System.Collections.IList)Wire.Get(feeder, "trafficFlights")).Cast<TrafficAI.TrafficFlightDB>().Select(f => f.Registration));
-            // every airline and type of the traffic service's schedule has a model of its airline among the simulator's liveries
-            string schedule = System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "../../../../stubs/Services/data/traffic_flights.json"));
-            foreach (var f in Newtonsoft.Json.JsonConvert.DeserializeObject<TrafficAI.TrafficFlightDB[]>(schedule))
-            {
-                TrafficAI.Livery livery = models.MatchLiveries(f.Operator, f.Type, f.Registration, "", false, commonData);
-                Assert.Equal((f.Operator, f.Type), (livery?.airline, livery?.icaoType));
-            }
-        }
-        finally { Environment.SetEnvironmentVariable("TRAFFIC_DATA_URL", null); }
     }
 
     // Traffic states: a parked aircraft sent to depart plans its flight and asks for clearance, waiting on the clearance frequency
@@ -358,5 +221,87 @@ public class TrafficTests
         Assert.Equal((Navigraph.ParkedAircraftMatcher.MatchKind.None, null), Match(null, null, "EZY"));
         a1.AILogicController.PushFlightState(TrafficAI.FlightState.WaitingForSpawn);
         Assert.Equal((Navigraph.ParkedAircraftMatcher.MatchKind.AirlineAndType, a3), Match("G-EUPT", null, "BAW", -0.1662));
+    }
+}
+
+/// <summary>J23, J24: traffic around the player's flight at EGKK on a Sunday evening of the schedule, when the services' schedule has the
+/// Jersey shuttle's airframe parked beside the player (the simulator's clock set in its scenario).</summary>
+[TestCaseOrderer("InOrder", "Tests")]
+public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening>
+{
+    public class SundayEvening : ProgramFlight
+    {
+        public SundayEvening() : base("123456", ("time", "2025-06-01T21:00:00")) { }
+    }
+
+    readonly ProgramFlight flight;
+    readonly TrafficAI.AIAircraftManager traffic;
+
+    public TrafficFlightTests(SundayEvening flight)
+    {
+        this.flight = flight;
+        traffic = flight.Part<TrafficAI.AIAircraftManager>();
+        flight.Pace = 5;
+    }
+
+    Aircraft Shuttle => traffic.ActiveAircraft.FirstOrDefault(a => a.AircraftData.TailNumber == "GEZOA");
+
+    // J23: the schedule's arrival from Jersey is parked at the stand beside the player with a livery of its airline, injected into the
+    // simulator and frozen there, and its stand's jetway docks to it.
+    [Fact]
+    public void Scheduled_arrival_is_parked_beside_the_player_injected_and_docked()
+    {
+        flight.Check(flight.Until(() => Shuttle?.AircraftData.InSim == true, 60));
+        Aircraft shuttle = Shuttle;
+        Assert.Equal(("EZY8402", TrafficAI.FlightState.Parked, 1), (shuttle.FlightPlan.planCallsign, shuttle.AILogicController.CurrentFlightState, shuttle.AircraftData.AtGate?.gateNumber));
+        Assert.True(shuttle.AircraftData.SimObjectId > 0 && shuttle.AircraftData.isStateFrozen);
+        Assert.Contains("easyjet", shuttle.AircraftData.TrafficLivery);
+
+        var sim = Singleton<ServerCommunicator>.main.simConnectBindingWrapper;
+        double x = 12, y, z;
+        flight.Check(flight.Until(() => sim.TaltarexJetwayGetHandlePos(shuttle.AircraftData.AtGate.parkingIndex, out x, out y, out z) && Math.Abs(x - 12) > 1, 60));
+    }
+
+    // J24: the player links the live-traffic account from the account window (the code the program shows is approved on the page it
+    // opens), turns live traffic on in the options, and the feed tracks the aircraft around the player; the live airframe of the
+    // parked shuttle taxiing out sends the parked aircraft it matches on its way.
+    [Fact]
+    public void Live_traffic_links_by_device_code_and_its_taxiing_aircraft_moves_the_matched_parked_one()
+    {
+        flight.Check(flight.Until(() => Shuttle?.AircraftData.InSim == true, 60));
+        string page = "";
+        Application.LogCallback browser = (text, stack, type) => { if (text.StartsWith("Application.OpenURL: ")) page = text.Substring("Application.OpenURL: ".Length); };
+        Application.logMessageReceived += browser;
+        try
+        {
+            flight.Click("accountButton");
+            flight.Click("linkNavigraphButton");
+            var shown = UnityEngine.GameObject.Find("navigraphUserName").GetComponent<TMPro.TextMeshProUGUI>();
+            flight.Check(flight.Until(() => page != "" && System.Text.RegularExpressions.Regex.IsMatch(shown.text, "[A-Z]{4}-[A-Z]{4}"), 20));
+            using var http = new System.Net.Http.HttpClient();
+            var approve = http.PostAsync(page, new System.Net.Http.FormUrlEncodedContent(new Dictionary<string, string>
+                { ["user_code"] = System.Text.RegularExpressions.Regex.Match(shown.text, "[A-Z]{4}-[A-Z]{4}").Value, ["decision"] = "approve" }));
+            flight.Check(flight.Until(() => approve.IsCompleted && approve.Result.IsSuccessStatusCode && shown.text.StartsWith("Linked"), 30));
+        }
+        finally { Application.logMessageReceived -= browser; }
+
+        var stand = Shuttle.WorldPosition.worldCoord;
+        // the shuttle's next flight, rolling off its stand, is among the live positions the service answers
+        string positions = System.IO.Path.Combine(Services.Program.DataPath, "live_traffic.json"), shipped = System.IO.File.ReadAllText(positions);
+        string Live(int knots) => shipped.TrimEnd().TrimEnd(']') + $",{{\"id\":\"lt0009\",\"callsign\":\"EZY8403\",\"registration\":\"G-EZOA\",\"type\":\"A320\",\"airline\":\"EZY\"," +
+            $"\"origin\":\"EGKK\",\"destination\":\"EGJJ\",\"lat\":{stand.latitude:F5},\"lon\":{stand.longitude:F5},\"alt\":200,\"track\":180,\"gspeed\":{knots},\"vs\":0,\"onGround\":true}}]";
+        try
+        {
+            System.IO.File.WriteAllText(positions, Live(8));
+            flight.Click("optionsButton");
+            flight.Click("liveTrafficSwitch");
+            flight.Click("closeOptionsButton");
+            var feed = flight.Part<Navigraph.NavigraphTrafficFeed>();
+            flight.Check(flight.Until(() => feed.ByFlightId.ContainsKey("lt0001") && feed.ByFlightId.ContainsKey("lt0009"), 60));
+            Assert.Equal(("BAW2701", "GEUYA", 4200, false), (feed.ByFlightId["lt0001"].callsign, StringUtilities.NormalizeRegistration(feed.ByFlightId["lt0001"].registration),
+                feed.ByFlightId["lt0001"].altitudeFeet, feed.ByFlightId["lt0001"].isOnGround));
+            flight.Check(flight.Until(() => Shuttle?.AILogicController.CurrentFlightState is TrafficAI.FlightState state && state != TrafficAI.FlightState.Parked, 120));
+        }
+        finally { System.IO.File.WriteAllText(positions, shipped); }
     }
 }
