@@ -140,6 +140,8 @@ public class ProgramFlight : IDisposable
     /// and processes: the bridge's start, network answers, speech written to files).</summary>
     public float Pace = 1;
 
+    public static string Number(double value) => value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
     /// <summary>Frames of 1/50 s until the condition holds; false if it did not within the seconds of the program's clock.</summary>
     public bool Until(Func<bool> condition, float seconds = 20)
     {
@@ -224,6 +226,23 @@ public class ProgramFlight : IDisposable
         Check(Until(() => RadioFree && Actions.Contains(action), 60));
         Mark();
         Items.First(a => a.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == action).OnButtonPress(); // TODO h14: a click
+    }
+
+    /// <summary>Clicks the readback the action menu offers first, once the controller waits for it.</summary>
+    public void ReadBack()
+    {
+        Check(Until(() => RadioFree && Data.ActionStack.HasResponses && Actions.FirstOrDefault() == Data.ActionStack.ResponseActions[0].DisplayName, 60));
+        Choose(Actions[0]);
+    }
+
+    /// <summary>Tunes COM1 in the simulator to the station the controller last named (by its frequency, else by its name in the
+    /// airports' data).</summary>
+    public void TuneAsTold()
+    {
+        string said = Log.Last(l => l.StartsWith("ATC"));
+        var numbers = Regex.Matches(said, @"\d{3}\.\d{1,3}");
+        Sim(("com1", numbers.Count > 0 ? numbers.Last().Value
+            : Data.AirportData.AirportsByIcao.Values.SelectMany(a => a.comms).First(c => said.Contains(c.commNameTitle)).commValue));
     }
 
     /// <summary>Waits for the controller to say this (since the last call).</summary>
