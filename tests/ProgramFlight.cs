@@ -272,6 +272,8 @@ public class ProgramFlight : IDisposable
             try { if (File.ReadAllText($"/proc/{p.Id}/stat").Split(") ")[1].Split(' ')[1] == Environment.ProcessId.ToString()) p.Kill(); } catch { }
         sim?.Kill();
         TestScene.Clear();
+        foreach (var kept in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None))   // those kept across loads
+            if (kept != null && kept.transform.parent == null) UnityEngine.Object.DestroyImmediate(kept);
         ApplicationQuitGuard.QuitBlocked = false;
         services.Dispose();
         Environment.SetEnvironmentVariable("TRAFFIC_DATA_URL", null);

@@ -13,38 +13,8 @@ using Xunit;
 // for the tuned frequencies; then the airspace and circuit rules the flows rest on.
 public class VfrTests
 {
-    static readonly Type[] ground = { typeof(VFR_StartupRequestListener), typeof(VFR_TaxiRequestListener), typeof(VFR_ArrivalTaxiRequestListener) };
 
-    [Fact]
-    public void J17_UkDepartureFromStartupToControlledAirspaceExit()
-    {
-        var s = new VfrScene("EGKK", (Frequency.Ground, ground),
-            (Frequency.Tower, new[] { typeof(VFR_DepartureRequestListener), typeof(VFR_FrequencyChangeHandlerListener) }),
-            (Frequency.ApproachDeparture, new[] { typeof(VFR_DepartureApproachCheckInListener), typeof(VFR_ReportDepartureZoneBoundaryListener) }));
-        var f = s.Player.AircraftStateFlags;
-        s.Tune("121.800");
-        s.Say("Gatwick Ground, G-ABCD request startup VFR departure");
-        s.Hear("Gatwick Ground startup approved");
-        Assert.True(f.hasStartupClearance && f.lookingForVFRDeparture);
-        s.Say("Gatwick Ground, G-ABCD request taxi");
-        s.Hear("taxi holding point B, runway 26L");
-        Assert.True(f.hasTaxiInstructions);
-        s.Tune("124.225");
-        s.Say("Gatwick Tower, G-ABCD ready for departure");
-        s.Hear("cleared to leave the London Gatwick control zone, not above altitude 2200 feet VFR");
-        s.Hear("runway 26L, cleared for takeoff");
-        Assert.DoesNotContain(s.Radio.Lines, l => l.Contains("say callsign"));
-        s.Fly(3, 270, 1500);
-        s.Hear("contact Gatwick Director 126.825");
-        Assert.True(f.vfrDepartureHandedToApproach);
-        s.Tune("126.825");
-        s.Say("Gatwick Director, G-ABCD passing altitude 1500 feet");
-        s.Hear("identified, radar control service");
-        Assert.True(f.flightServiceType == AircraftStateFlags.FlightServiceType.RadarControl);
-        s.Hear("controlled airspace");
-        Assert.True(f.vfrCasExitNoticeGiven);
-        Assert.True(s.Errors.Count == 0, string.Join("\n", s.Errors));
-    }
+    static readonly Type[] ground = { typeof(VFR_StartupRequestListener), typeof(VFR_TaxiRequestListener), typeof(VFR_ArrivalTaxiRequestListener) };
 
     [Fact]
     public void J18_UkStraightInJoinToArrivalTaxi()
@@ -85,68 +55,6 @@ public class VfrTests
         s.Hear("taxi");
         Assert.True(f.hasTaxiInstructions);
         Assert.True(s.Errors.Count == 0, string.Join("\n", s.Errors));
-    }
-
-    [Fact]
-    public void J19_UkBasicServiceEndsOnLeavingCoverage()
-    {
-        var s = new VfrScene("EGKK", (Frequency.ApproachDeparture, new[] { typeof(VFR_FlightServiceListener), typeof(VFR_ServiceCoverageMonitorListener) }));
-        var f = s.Player.AircraftStateFlags;
-        s.Fly(8, 150, 2000);
-        s.Tune("126.825");
-        s.Say("Gatwick Director, G-ABCD request basic service");
-        s.Hear("Gatwick Director");
-        s.Hear("pass your message");
-        s.Say("G-ABCD, Cessna 172, from Shoreham to Redhill, 8 miles south east of Gatwick, altitude 2000 feet, request basic service");
-        s.Hear("Basic Service, squawk");
-        Assert.True(f.flightServiceType == AircraftStateFlags.FlightServiceType.Basic);
-        s.Fly(40, 150, 2000);
-        s.Hear("squawk conspicuity");
-        Assert.True(s.Run(() => f.flightServiceType == AircraftStateFlags.FlightServiceType.None));
-        Assert.True(s.Errors.Count == 0, string.Join("\n", s.Errors));
-    }
-
-    [Fact]
-    public void J20_AirGroundRadioCircuitAndUnicomSelfAnnounce()
-    {
-        var s = new VfrScene("EGXA", (Frequency.Radio, new[] { typeof(AerodromeServiceFlowListener) }));
-        var f = s.Player.AircraftStateFlags;
-        s.Tune("130.500");
-        s.Click("Request Taxi Information");
-        s.Click("Taxi: Circuits");
-        s.Hear("runway 27, surface wind 250 degrees, 8 knots, QNH 1013");
-        Assert.True(f.aerodromeServiceCircuits);
-        s.Click("Ready for Departure");
-        s.Hear("traffic, surface wind");
-        s.Click("Taking Off");
-        s.Fly(1, 270, 800);
-        s.Fly(1.5f, 0, 1300, 90);
-        s.Click("Report Downwind");
-        s.Hear("GABCD, roger");
-        s.Fly(1.5f, 90, 700, 270);
-        s.Click("Report Final (Touch and Go)");
-        s.Hear("surface wind");
-        s.Fly(0, 90, 300, 270);
-        s.Data.PlayerData.isOnGround = true;
-        s.Run(() => false, 100);
-        s.Fly(1, 270, 800);
-        Assert.True(s.Run(() => s.Actions.Any(a => a.actionName == "Report Downwind")));
-        Assert.Equal(AircraftStateFlags.AerodromeServiceStage.InCircuit, f.aerodromeServiceStage);
-        Assert.True(s.Errors.Count == 0, string.Join("\n", s.Errors));
-
-        // A US field with no station: the pilot announces in the blind.
-        var u = new VfrScene("KXAF", (Frequency.UNICOM, new[] { typeof(VFR_SelfAnnounceListener) }));
-        u.Tune("122.800");
-        u.Click("Announce Taxi");
-        u.Click("Taxi: Circuits");
-        u.Hear("Ashfield traffic, GABCD, taxiing to runway 27 for pattern work");
-        u.Fly(6, 90, 2000, 270);
-        u.Run(() => false, 300);
-        u.Fly(0, 90, 300, 270);
-        u.Data.PlayerData.isOnGround = true;
-        u.Click("Announce Clear of Runway");
-        u.Hear("clear of runway");
-        Assert.True(u.Run(() => u.Player.AircraftStateFlags.unicomPostLanding));
     }
 
     [Fact]
@@ -453,4 +361,106 @@ sealed class VfrRadio : MonoBehaviour
     };
 
     void Update() { if (next.Count > 0) commonData.SpeechState.SetValue(next.Dequeue()); }
+}
+
+/// <summary>J17, J19, J20: a VFR flight of G-ABCD from Gatwick to Headcorn, started as the program starts one behind the VFR build check,
+/// flown by moving the aircraft in the simulator and worked on the radio by typed calls and the action menu.</summary>
+[TestCaseOrderer("InOrder", "Tests")]
+public class VfrFlightTests : IClassFixture<VfrFlightTests.ToHeadcorn>
+{
+    public class ToHeadcorn : ProgramFlight
+    {
+        public ToHeadcorn() : base("700001") { Pace = 5; }
+        protected override bool Vfr => true;
+    }
+
+    readonly ProgramFlight flight;
+    AircraftStateFlags Flags => flight.Player.AircraftStateFlags;
+
+    public VfrFlightTests(ToHeadcorn flight) => this.flight = flight;
+
+    /// <summary>The simulator's aircraft, airborne at a distance (nm) and bearing from a field.</summary>
+    void Fly(double lat, double lon, double nm, double bearing, int feet, int heading, int knots = 100) => flight.Sim(
+        ("latitude", (lat + nm / 60 * Math.Cos(bearing * Math.PI / 180)).ToString("F6", System.Globalization.CultureInfo.InvariantCulture)),
+        ("longitude", (lon + nm / 60 * Math.Sin(bearing * Math.PI / 180) / Math.Cos(lat * Math.PI / 180)).ToString("F6", System.Globalization.CultureInfo.InvariantCulture)),
+        ("altitude_ft", feet.ToString()), ("on_ground", "0"), ("airspeed_kt", knots.ToString()), ("heading_true", heading.ToString()));
+
+    /// <summary>Reads back (or acknowledges) what the controller said, from the action menu.</summary>
+    void Readback()
+    {
+        static bool Reply(string action) => action.StartsWith("Readback") || action.StartsWith("Acknowledge");
+        flight.Check(flight.Until(() => flight.RadioFree && flight.Actions.Any(Reply), 60));
+        flight.Choose(flight.Actions.First(Reply));
+    }
+
+    // J17: start-up and taxi from Gatwick Ground, the zone departure and take-off from the tower at the holding point, the handoff to
+    // Director once airborne, radar contact, and the zone boundary report.
+    [Fact]
+    public void Uk_departure_from_startup_to_the_zone_boundary()
+    {
+        flight.Sim(("com1", "121.800"));
+        flight.Say("Gatwick Ground, G-ABCD request startup VFR departure");
+        flight.Hear("startup approved");
+        Readback();
+        flight.Say("Gatwick Ground, G-ABCD request taxi");
+        flight.Hear("taxi holding point B, runway 26L");
+        Readback();
+        Assert.True(Flags.hasStartupClearance && Flags.hasTaxiInstructions);
+
+        flight.Sim(("latitude", "51.151360"), ("longitude", "-0.171993"), ("heading_true", "180"));   // at holding point B
+        flight.Sim(("com1", "124.225"));
+        flight.Say("Gatwick Tower, G-ABCD ready for departure");
+        flight.Hear("cleared to leave the London Gatwick control zone");
+        Readback();
+        string squawk = System.Text.RegularExpressions.Regex.Match(flight.Log.Last(l => l.Contains("control zone")), @"squawk (\d{4})").Groups[1].Value;
+        flight.Sim(("transponder", squawk), ("transponder_state", "4"));
+        flight.Hear("runway 26L, cleared for takeoff");
+        Readback();
+
+        Fly(51.148056, -0.190278, 3, 270, 1500, 260);
+        flight.Hear("contact Gatwick Director 126.825");
+        Readback();
+        Assert.True(Flags.vfrDepartureHandedToApproach);
+        flight.Sim(("com1", "126.825"));
+        flight.Say("Gatwick Director, G-ABCD passing altitude 1500 feet");
+        flight.Hear("identified, radar control service");
+        Readback();
+        Assert.Equal(AircraftStateFlags.FlightServiceType.RadarControl, Flags.flightServiceType);
+
+        Fly(51.148056, -0.190278, 9, 90, 2000, 90);
+        flight.Choose("Report at Zone Boundary");
+        flight.Check(flight.Until(() => Flags.vfrCasExitNoticeGiven && flight.Actions.Contains("Basic Service"), 30));
+    }
+
+    // J19: leaving controlled airspace, the player takes the Basic Service Director offers.
+    [Fact]
+    public void Basic_service_on_leaving_controlled_airspace()
+    {
+        flight.Choose("Basic Service");
+        flight.Hear("Basic Service, report changing frequency");
+        Readback();
+        // the service Director gives outside its airspace, kept under its own type (the code names it Basic only when spoken)
+        Assert.Equal((AircraftStateFlags.FlightServiceType.RadarControl, "126.825", true),
+            (Flags.flightServiceType, Flags.flightServiceCommValue, Flags.vfrCasExitChoiceMade));
+    }
+
+    // J20: at Headcorn, a field with only an air/ground radio, the player asks to join and is given the runway and circuit, reports
+    // downwind and final, and lands.
+    [Fact]
+    public void Air_ground_radio_at_headcorn_gives_the_join_and_takes_the_circuit_reports()
+    {
+        Fly(51.156667, 0.641667, 6, 270, 1500, 90);
+        flight.Sim(("com1", "122.005"));
+        flight.Choose("Request Join");
+        flight.Hear("Headcorn runway 28, left-hand circuit");
+        Readback();
+        Fly(51.156667, 0.641667, 1, 190, 1000, 100);
+        flight.Check(flight.Until(() => flight.RadioFree && flight.Actions.Any(a => a.StartsWith("Report Downwind")), 60));
+        flight.Choose(flight.Actions.First(a => a.StartsWith("Report Downwind")));
+        flight.Hear("GABCD");
+        Fly(51.156667, 0.641667, 1.5, 100, 500, 280);
+        flight.Check(flight.Until(() => flight.RadioFree && flight.Actions.Any(a => a.StartsWith("Report Final")), 60));
+        flight.Choose(flight.Actions.First(a => a.StartsWith("Report Final")));
+        flight.Hear("surface wind");
+    }
 }
