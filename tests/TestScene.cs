@@ -116,10 +116,6 @@ sealed class Serve : IDisposable
     readonly int port;
     readonly List<System.Net.WebSockets.WebSocket> sockets = new List<System.Net.WebSockets.WebSocket>();
 
-    // The flight-planning and METAR services, answering from the service stand-in's data.
-    public static string Stubs(string path) => path.StartsWith("/metar") ? Data("metars.txt") : path.StartsWith("/api/xml.fetcher.php") ? Data("flightplans/123456.json") : null;
-    static string Data(string file) => System.IO.File.ReadAllText(AppContext.BaseDirectory + "../../../../stubs/Services/data/" + file);
-
     public Serve(Func<string, string> answer)
     {
         port = TestScene.FreePort();
@@ -271,8 +267,6 @@ static class Wire
             listener.Close();
         }
     }
-
-    public static byte[] Text(string s) => System.Text.Encoding.UTF8.GetBytes(s);
 
     /// <summary>Frames until the condition holds, letting real time pass for work on other threads and processes.</summary>
     public static bool Wait(Func<bool> condition, float seconds = 10)

@@ -67,19 +67,6 @@ public class TrafficTests
 
     static readonly TrafficAI.Livery a320 = new TrafficAI.Livery { title = "Airbus A320neo Stand-in", icaoType = "A320", airline = "BAW", modelAuthor = TrafficAI.ModelAuthor.FSLTL };
 
-    /// <summary>MessagePack of strings, numbers, flags, arrays and maps, as the live-traffic API answers.</summary>
-    static void Pack(System.IO.BinaryWriter w, object v)
-    {
-        switch (v)
-        {
-            case string s: w.Write((byte)0xd9); w.Write((byte)s.Length); w.Write(System.Text.Encoding.ASCII.GetBytes(s)); break;
-            case double d: w.Write((byte)0xcb); w.Write(BitConverter.GetBytes(BitConverter.DoubleToInt64Bits(d)).Reverse().ToArray()); break;
-            case bool b: w.Write((byte)(b ? 0xc3 : 0xc2)); break;
-            case object[] a: w.Write((byte)(0x90 | a.Length)); foreach (object e in a) Pack(w, e); break;
-            case Dictionary<string, object> m: w.Write((byte)(0x80 | m.Count)); foreach (var kv in m) { Pack(w, kv.Key); Pack(w, kv.Value); } break;
-        }
-    }
-
     [System.Runtime.InteropServices.DllImport("TaltarexSimConnect.dll")]
     static extern int simUseSettingsFile(string path);   // the simulator stand-in's scenario file (its test hook)
 
