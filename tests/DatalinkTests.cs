@@ -143,7 +143,11 @@ public class DatalinkFlightTests : IClassFixture<ProgramFlight>
     static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
     readonly ProgramFlight flight;
 
-    public DatalinkFlightTests(ProgramFlight flight) => this.flight = flight;
+    public DatalinkFlightTests(ProgramFlight flight)
+    {
+        this.flight = flight;
+        flight.Pace = 5;
+    }
 
     // The flight computer's request to the relay, as its datalink client sends it.
     string Relay(string type, string packet = "")
@@ -161,9 +165,7 @@ public class DatalinkFlightTests : IClassFixture<ProgramFlight>
         var plan = flight.Player.FlightPlan;
         Assert.Equal("ok", Relay("telex", $"REQUEST PREDEP CLEARANCE {plan.planCallsign} {plan.planAircraftType} TO EGJJ AT EGKK STAND 2 ATIS A"));
         string uplink = "";
-        flight.Pace = 10;   // the controller's delay
-        flight.Check(flight.Until(() => (uplink = Relay("poll")).Contains("CLRD"), 40));
-        flight.Pace = 1;
+        flight.Check(flight.Until(() => (uplink = Relay("poll")).Contains("CLRD"), 40));   // after the controller's delay
         var clearance = System.Text.RegularExpressions.Regex.Match(uplink, @"^ok \{EGKK cpdlc \{/data2/(\d+)/\d*/WU/CLRD TO @EGJJ@ RWY @26L@ DEP @MID1X@ .*SQUAWK @(\d{4})@");
         Assert.True(clearance.Success, uplink);
         Assert.False(flight.Player.AircraftStateFlags.hasIfrClearance);
