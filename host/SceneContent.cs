@@ -285,9 +285,9 @@ namespace Host
         };
 
         // Placeholders for the scene's media that nothing here can play or show: (owner type, field or path, count of blank clips, audio
-        // sources, mixer snapshots or sprites, or width and height of a blank texture). The static noise clips (by the intensity index 0-5),
-        // the background chatter sources (by the controller's chatter index 0-3) and engine sources, the accent map (every place index 0),
-        // the radio's mixer snapshots (by a controller's or aircraft's snapshot index 0-4), and the ornaments' baubles.
+        // sources, sprites or mixer snapshots, or width and height of a blank texture). The static noise clips (by the intensity index
+        // 0-5), the background chatter sources (by the controller's chatter index 0-3) and engine sources, the accent map (every place
+        // index 0), the ornaments' baubles, and the radio's mixer snapshots (by a controller's or aircraft's snapshot index 0-4).
         public static readonly (string owner, string field, int width, int height)[] BlankMedia =
         {
             ("SpeechEngine.SpeechGenerator", "staticClips", 6, 0),

@@ -15,15 +15,6 @@ public class IfrTests : IClassFixture<ProgramFlight>
         flight.Pace = 10;
     }
 
-    // The pilot tunes COM1 to the station the controller named (by its frequency, else by its name in the airports' data).
-    void TuneAsTold()
-    {
-        string said = flight.Log.Last(l => l.StartsWith("ATC"));
-        var numbers = System.Text.RegularExpressions.Regex.Matches(said, @"\d{3}\.\d{1,3}");
-        flight.Sim(("com1", numbers.Count > 0 ? numbers.Last().Value
-            : flight.Data.AirportData.AirportsByIcao.Values.SelectMany(a => a.comms).First(c => said.Contains(c.commNameTitle)).commValue));
-    }
-
     // J12: asked for his callsign first, the pilot gets the clearance; his spoken readback is checked and what it missed is said
     // again; the readback the menu offers is taken.
     [Fact]
@@ -45,7 +36,7 @@ public class IfrTests : IClassFixture<ProgramFlight>
     [Fact]
     public void J13_Push_start_and_taxi_clearance()
     {
-        TuneAsTold();
+        flight.TuneAsTold();
         Assert.Equal("Gatwick Ground", flight.Player.TunedControllerAI.CommDetails.commNameTitle);
         flight.Say("Gatwick ground, easy 8401, request pushback and start");
         flight.Hear("approved");
@@ -62,13 +53,13 @@ public class IfrTests : IClassFixture<ProgramFlight>
     public void J25_Taxi_map_and_arrows_along_the_route()
     {
         var map = flight.Part<UI.TaxiMap.TaxiMapPanel>();
-        map.TogglePanelState(); // TODO h14: its button
+        flight.Click("taxiMapButton");
         flight.Frames(5);
         string[] labels = map.GetComponentsInChildren<UI.TaxiMap.TaxiMapIcao>().Select(l => l.TextValue).ToArray();
         Assert.Contains("A", labels);
         Assert.Contains("B", labels);
         Assert.Contains("EGKK", labels);
-        map.TogglePanelState();
+        flight.Click("taxiMapButton");
 
         var arrows = (System.Collections.IList)Wire.Get(flight.Part<PlayerTaxiArrowController>(), "arrows");
         flight.Key("<Joystick>/button4");
@@ -87,7 +78,7 @@ public class IfrTests : IClassFixture<ProgramFlight>
     [Fact]
     public void J14_Departure_and_en_route()
     {
-        TuneAsTold();
+        flight.TuneAsTold();
         flight.Say("Gatwick tower, easy 8401, ready for departure");
         flight.Hear("runway 26L, cleared for takeoff");
         flight.Choose("Acknowledge Takeoff Clearance");
@@ -96,14 +87,14 @@ public class IfrTests : IClassFixture<ProgramFlight>
             ("airspeed_kt", "180"), ("transponder", flight.Player.FlightPlan.squawkCode), ("transponder_state", "4"));
         flight.Hear("contact Gatwick Director");
         flight.Choose("Acknowledge Handoff");
-        TuneAsTold();
+        flight.TuneAsTold();
         flight.Say("Gatwick director, easy 8401, with you passing 2500");
         flight.Hear("identified, climb FL100");
         flight.Choose("Acknowledge Instruction");
         flight.Sim(("altitude_ft", "5000"));
         flight.Hear("contact London Control");
         flight.Choose("Acknowledge Handoff");
-        TuneAsTold();
+        flight.TuneAsTold();
         flight.Say("London control, easy 8401, passing 5000");
         flight.Hear("continue climb to FL100");
         flight.Choose("Acknowledge Instruction");

@@ -88,7 +88,10 @@ public class ProgramFlight : IDisposable
         Data = (CommonData)Wire.Get(Main, "commonData");
         ((LogEvent)Wire.Get(UnityEngine.Object.FindObjectOfType<UI.TransmissionLogController>(), "onLogCommunication")).OnEvent += OnTransmission;
 
-        // the main menu as the player leaves it: the plan's id typed, the simulator connection on, the debug download switches off
+        // the main menu as a signed-in player sees it (its fly button stays off: nothing is owned), left with the plan's id typed,
+        // the simulator connection on and the debug download switches off
+        ((UI.MainInterface)Main).OpenWindow(UI.MainInterface.windowNameMainMenu);
+        Frames(2);
         ((Michsky.MUIP.CustomInputField)Wire.Get(Main, "ifrSimbriefIdInput")).inputText.text = planId;
         ((Michsky.MUIP.SwitchManager)Wire.Get(Main, "simConnectToggle")).isOn = true;
         foreach (var name in new[] { "downloadFacilities", "downloadFacilitiesTraffic", "downloadFacilitiesProceduresOnly" })
@@ -100,8 +103,6 @@ public class ProgramFlight : IDisposable
         Check(Until(() => (bool)Wire.Get(Main, "programStarted"), 30));
         Check(Until(() => Data.IsFlightplanDownloaded.Value, 30));
         Check(Until(() => Player.FlightPlan.planDepartureIcao is string icao && Data.AirportData.ReturnAirportByIcao(icao)?.PathTreeReady == true, 30));
-        var snapshots = (List<UnityEngine.Audio.AudioMixerSnapshot>)Wire.Get(UnityEngine.Object.FindObjectOfType<ATC.AudioManager>(), "standardSnapshots"); // TODO h14
-        while (snapshots.Count < 5) snapshots.Add(new UnityEngine.Audio.AudioMixerSnapshot(null, "s"));
     }
 
     /// <summary>The flight is a VFR one.</summary>
@@ -181,7 +182,10 @@ public class ProgramFlight : IDisposable
     {
         var steps = Host.Commands.Key(control);
         steps.MoveNext();
+        float pace = Pace;
+        Pace = 1;
         Until(() => false, seconds);
+        Pace = pace;
         while (steps.MoveNext()) Frames(1);
     }
 
@@ -199,7 +203,7 @@ public class ProgramFlight : IDisposable
     /// controller not in an exchange).</summary>
     public void Say(string text)
     {
-        if (!((GameObject)Wire.Get(Keyboard, "content")).activeSelf) ((UI.MoveableKeyboardController)Keyboard).OnSetKeyboardState(true); // TODO h14: its button
+        if (!((GameObject)Wire.Get(Keyboard, "content")).activeSelf) Click("keyboardButton");
         Check(Until(() => SendButton.interactable && RadioFree, 60));
         Mark();
         Type("messageInput", text);
@@ -225,7 +229,11 @@ public class ProgramFlight : IDisposable
     {
         Check(Until(() => RadioFree && Actions.Contains(action), 60));
         Mark();
-        Items.First(a => a.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == action).OnButtonPress(); // TODO h14: a click
+        // the entries share a name, so the mouse clicks this one's button as Host.Commands.Click clicks a named one
+        var button = ((UnityEngine.UI.Button)Wire.Get(Items.First(a => a.GetComponentInChildren<TMPro.TextMeshProUGUI>().text == action), "button")).gameObject;
+        var pointer = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left };
+        UnityEngine.EventSystems.ExecuteEvents.Execute(button, pointer, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+        Frames(1);
     }
 
     /// <summary>Clicks the readback the action menu offers first, once the controller waits for it.</summary>
