@@ -9,54 +9,10 @@ using FrequencyManagement;
 using UnityEngine;
 using Xunit;
 
-// J17-J20: VFR flows at a loaded airport, spoken or clicked by the pilot and answered by the controllers the frequency manager makes
-// for the tuned frequencies; then the airspace and circuit rules the flows rest on.
+// J17 in the US and Australia at a field loaded beside the rig's controllers (the UK flows run from the program's scene below); then
+// the airspace and circuit rules the flows rest on.
 public class VfrTests
 {
-
-    static readonly Type[] ground = { typeof(VFR_StartupRequestListener), typeof(VFR_TaxiRequestListener), typeof(VFR_ArrivalTaxiRequestListener) };
-
-    [Fact]
-    public void J18_UkStraightInJoinToArrivalTaxi()
-    {
-        var s = new VfrScene("EGKK", (Frequency.Ground, ground),
-            (Frequency.Tower, new[] { typeof(VFR_RequestJoinRequestListener), typeof(VFR_ReportFinalRequestListener), typeof(VFR_TowerLandingHandlerListener) }),
-            (Frequency.ApproachDeparture, new[] { typeof(VFR_ApproachRequestJoinListener), typeof(VFR_ReportAerodromeInSightListener) }));
-        var f = s.Player.AircraftStateFlags;
-        s.Fly(12, 90, 2000, 270);
-        s.Tune("126.825");
-        s.Say("Gatwick Director, G-ABCD request join");
-        s.Hear("pass your message");
-        s.Say("G-ABCD, Cessna 172, 12 miles east of Gatwick, 2000 feet, request join for landing");
-        s.Hear("cleared to enter the London Gatwick control zone VFR, make straight-in approach, runway 26L");
-        s.Click("Readback");
-        s.Fly(6, 80, 1500, 257);
-        s.Click("Aerodrome in Sight");
-        s.Hear("contact London Gatwick Tower 124.225");
-        s.Tune("124.225");
-        s.Click("Announce On Frequency");
-        s.Hear("straight-in approach, runway 26L, to land");
-        s.Hear("report final, runway 26L");
-        s.Fly(3, 77, 1000, 257);
-        s.Click("Report Final");
-        s.Hear("runway 26L, cleared to land");
-        Assert.True(f.hasLandingClearance);
-        s.Fly(1.5f, 77, 400, 257);
-        s.Run(() => f.blockedRunwayOnLanding);
-        s.Fly(0, 77, 202, 257);
-        s.Data.PlayerData.isOnGround = true;
-        Assert.True(s.Run(() => f.hasLanded));
-        s.Click("Report Clear of Runway");
-        s.Hear("contact ground 121.8");
-        s.Tune("121.800");
-        s.Say("Gatwick Ground, G-ABCD request taxi to parking");
-        s.Hear("ramp");
-        s.Click("Any Ramp");
-        s.Hear("taxi");
-        Assert.True(f.hasTaxiInstructions);
-        Assert.True(s.Errors.Count == 0, string.Join("\n", s.Errors));
-    }
-
     [Fact]
     public void J17_UsAndAuDeparturesLeaveTheirZones()
     {
@@ -462,5 +418,79 @@ public class VfrFlightTests : IClassFixture<VfrFlightTests.ToHeadcorn>
         flight.Check(flight.Until(() => flight.RadioFree && flight.Actions.Any(a => a.StartsWith("Report Final")), 60));
         flight.Choose(flight.Actions.First(a => a.StartsWith("Report Final")));
         flight.Hear("surface wind");
+    }
+}
+
+/// <summary>J18: a VFR flight of G-ABCD from Headcorn to Gatwick, joining Gatwick's zone through Director, landing on the tower's
+/// clearance and taxiing in on Ground's.</summary>
+public class VfrArrivalTests : IClassFixture<VfrArrivalTests.ToGatwick>
+{
+    public class ToGatwick : ProgramFlight
+    {
+        public ToGatwick() : base("700003", ("latitude", "51.155452"), ("longitude", "0.641107"), ("heading_true", "10"), ("com1", "122.005")) { Pace = 5; }
+        protected override bool Vfr => true;
+    }
+
+    readonly ProgramFlight flight;
+    AircraftStateFlags Flags => flight.Player.AircraftStateFlags;
+
+    public VfrArrivalTests(ToGatwick flight) => this.flight = flight;
+
+    void Fly(double nm, double bearing, int feet, int heading, int knots = 100) => flight.Sim(
+        ("latitude", (51.148056 + nm / 60 * Math.Cos(bearing * Math.PI / 180)).ToString("F6", System.Globalization.CultureInfo.InvariantCulture)),
+        ("longitude", (-0.190278 + nm / 60 * Math.Sin(bearing * Math.PI / 180) / Math.Cos(51.148 * Math.PI / 180)).ToString("F6", System.Globalization.CultureInfo.InvariantCulture)),
+        ("altitude_ft", feet.ToString()), ("on_ground", feet < 300 ? "1" : "0"), ("airspeed_kt", knots.ToString()), ("heading_true", heading.ToString()));
+
+    /// <summary>Reads back (or acknowledges) what the controller said when the menu asks for it.</summary>
+    void ReadbackIfAsked()
+    {
+        static bool Reply(string action) => action.StartsWith("Readback") || action.StartsWith("Acknowledge");
+        if (flight.Until(() => flight.RadioFree && flight.Actions.Any(Reply), 10)) flight.Choose(flight.Actions.First(Reply));
+    }
+
+    void Choose(string prefix)
+    {
+        flight.Check(flight.Until(() => flight.RadioFree && flight.Actions.Any(a => a.StartsWith(prefix)), 60));
+        flight.Choose(flight.Actions.First(a => a.StartsWith(prefix)));
+    }
+
+    // J18: the join from Director (a straight-in approach cleared into the zone), the tower's landing clearance on final, the landing,
+    // and the taxi to parking from Ground.
+    [Fact]
+    public void Uk_join_landing_and_taxi_in_at_gatwick()
+    {
+        Fly(12, 90, 2000, 270);
+        flight.Sim(("com1", "126.825"));
+        flight.Say("Gatwick Director, G-ABCD request join");
+        flight.Hear("pass your message");
+        string squawk = System.Text.RegularExpressions.Regex.Match(flight.Log.Last(l => l.Contains("pass your message")), @"squawk (\d{4})").Groups[1].Value;
+        flight.Sim(("transponder", squawk), ("transponder_state", "4"));
+        Choose("Inbound for Landing");
+        flight.Hear("cleared to enter the London Gatwick control zone VFR");
+        Choose("Readback");
+        Fly(6, 80, 1500, 257);
+        Choose("Aerodrome in Sight");
+        flight.Hear("contact London Gatwick Tower 124.225");
+        flight.Sim(("com1", "124.225"));
+        Choose("Announce On Frequency");
+        flight.Hear("report final");
+        ReadbackIfAsked();
+        Fly(3, 77, 1000, 257);
+        Choose("Report Final");
+        flight.Hear("cleared to land");
+        ReadbackIfAsked();
+        Assert.True(Flags.hasLandingClearance);
+        Fly(0, 77, 202, 257, 40);
+        flight.Check(flight.Until(() => Flags.hasLanded, 60));
+        flight.Hear("vacate");
+        ReadbackIfAsked();
+        Choose("Report Clear of Runway");
+        flight.Hear("contact ground 121.8");
+        ReadbackIfAsked();
+        flight.Sim(("com1", "121.800"));
+        flight.Say("Gatwick Ground, G-ABCD request taxi to parking");
+        flight.Hear("taxi to Ramp");
+        ReadbackIfAsked();
+        flight.Check(flight.Until(() => Flags.hasTaxiInstructions));
     }
 }
