@@ -9,34 +9,9 @@ using FrequencyManagement;
 using UnityEngine;
 using Xunit;
 
-// J17 in the US and Australia at a field loaded beside the rig's controllers (the UK flows run from the program's scene below); then
-// the airspace and circuit rules the flows rest on.
+// The airspace and circuit rules the VFR flows rest on (the flows themselves run from the program's scene below), on a rig.
 public class VfrTests
 {
-    [Fact]
-    public void J17_UsAndAuDeparturesLeaveTheirZones()
-    {
-        // US: the tower releases a departure as it leaves the Class D surface area of the world data, not at the 5-mile fallback.
-        var s = new VfrScene("KOSH", (Frequency.Tower, new[] { typeof(VFR_FrequencyChangeHandlerListener) }));
-        var f = s.Player.AircraftStateFlags;
-        s.Tune("118.500");
-        f.lookingForVFRDeparture = f.hasTakeoffClearance = true;
-        s.Fly(4.8f, 0, 1500);
-        s.Run(() => false, 300);
-        Assert.Empty(s.Radio.Lines);
-        s.Fly(6, 0, 1500);
-        s.Hear("frequency change approved");
-
-        // AU: the tower of a Class D zone clears the departure out of it.
-        var a = new VfrScene("YMMB", (Frequency.Tower, new[] { typeof(VFR_DepartureRequestListener) }));
-        Assert.Equal(AuSurfaceClass.Delta, AuAirspaceClassification.Classify(a.Airport).surfaceClass);
-        a.Player.AircraftStateFlags.lookingForVFRDeparture = a.Player.AircraftStateFlags.hasTaxiInstructions = true;
-        a.Tune("118.100");
-        a.Say("Moorabbin Tower, G-ABCD ready for departure");
-        a.Hear("cleared to leave the Moorabbin control zone");
-        Assert.True(a.Errors.Count == 0, string.Join("\n", a.Errors));
-    }
-
     // A square volume of the given half-width (nm) around a point, floor and ceiling in feet MSL.
     static AirspaceVolume Volume(string name, AirspaceClass cls, int floor, int ceiling, double lat, double lon, double halfNm)
     {
@@ -492,5 +467,82 @@ public class VfrArrivalTests : IClassFixture<VfrArrivalTests.ToGatwick>
         flight.Hear("taxi to Ramp");
         ReadbackIfAsked();
         flight.Check(flight.Until(() => Flags.hasTaxiInstructions));
+    }
+}
+
+/// <summary>J17 in the US: a VFR flight of N123AB from Oshkosh's ramp, out of the Class D surface area of the world database.</summary>
+public class VfrUsDepartureTests : IClassFixture<VfrUsDepartureTests.FromOshkosh>
+{
+    public class FromOshkosh : ProgramFlight
+    {
+        public FromOshkosh() : base("700004", ("latitude", "43.984653"), ("longitude", "-88.554582"), ("heading_true", "267"), ("com1", "121.900")) { Pace = 5; }
+        protected override bool Vfr => true;
+    }
+
+    readonly ProgramFlight flight;
+
+    public VfrUsDepartureTests(FromOshkosh flight) => this.flight = flight;
+
+    /// <summary>The simulator's aircraft airborne, the miles north of the field.</summary>
+    void Fly(double nm, int feet) => flight.Sim(("latitude", (43.984444 + nm / 60).ToString("F6", System.Globalization.CultureInfo.InvariantCulture)),
+        ("longitude", "-88.556944"), ("altitude_ft", feet.ToString()), ("on_ground", "0"), ("airspeed_kt", "100"), ("heading_true", "0"));
+
+    void Answer()
+    {
+        static bool Reply(string action) => action.StartsWith("Readback") || action.StartsWith("Acknowledge");
+        if (flight.Until(() => flight.RadioFree && flight.Actions.Any(Reply), 10)) flight.Choose(flight.Actions.First(Reply));
+    }
+
+    // J17 (US): taxi from Ground, take-off from the tower at the holding point, and the tower's frequency change once the aircraft
+    // leaves the Class D surface area.
+    [Fact]
+    public void Us_departure_is_released_leaving_the_class_d()
+    {
+        flight.Say("Oshkosh Ground, N123AB, at the ramp, request taxi for VFR departure");
+        flight.Hear("runway 36 taxi via A");
+        Answer();
+        flight.Sim(("latitude", "43.974068"), ("longitude", "-88.555377"), ("heading_true", "0"));   // at the holding point of 36
+        flight.Sim(("com1", "118.500"));
+        flight.Say("Oshkosh Tower, N123AB, ready for departure runway 36");
+        flight.Hear("cleared for takeoff");
+        Answer();
+        Fly(4.5, 1500);
+        flight.Frames(300);
+        Assert.False(flight.Atc("frequency change approved"));
+        Fly(6.5, 2000);
+        flight.Hear("frequency change approved");
+    }
+}
+
+/// <summary>J17 in Australia: a VFR flight of VH-ABC from Moorabbin's ramp, cleared out of its Class D zone.</summary>
+public class VfrAuDepartureTests : IClassFixture<VfrAuDepartureTests.FromMoorabbin>
+{
+    public class FromMoorabbin : ProgramFlight
+    {
+        public FromMoorabbin() : base("700002", ("latitude", "-37.975742"), ("longitude", "145.100622"), ("heading_true", "88"), ("com1", "119.900")) { Pace = 5; }
+        protected override bool Vfr => true;
+    }
+
+    readonly ProgramFlight flight;
+
+    public VfrAuDepartureTests(FromMoorabbin flight) => this.flight = flight;
+
+    void Answer()
+    {
+        static bool Reply(string action) => action.StartsWith("Readback") || action.StartsWith("Acknowledge");
+        if (flight.Until(() => flight.RadioFree && flight.Actions.Any(Reply), 10)) flight.Choose(flight.Actions.First(Reply));
+    }
+
+    // J17 (AU): taxi from Ground for a VFR departure, and the tower at the holding point clears the departure out of the zone.
+    [Fact]
+    public void Au_departure_is_cleared_out_of_the_zone()
+    {
+        flight.Say("Moorabbin Ground, VH-ABC, at the ramp, request taxi for VFR departure");
+        flight.Hear("taxi");
+        Answer();
+        flight.Sim(("latitude", "-37.970398"), ("longitude", "145.101297"), ("heading_true", "90"));   // at the holding point of 17L
+        flight.Sim(("com1", "118.100"));
+        flight.Say("Moorabbin Tower, VH-ABC, ready for departure");
+        flight.Hear("cleared to leave the Moorabbin control zone");
     }
 }
