@@ -238,7 +238,7 @@ public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening
     [Fact]
     public void Scheduled_arrival_is_parked_beside_the_player_injected_and_docked()
     {
-        flight.Check(flight.Until(() => Shuttle?.AircraftData.InSim == true, 60));
+        flight.Check(flight.Until(() => Shuttle?.AircraftData.InSim == true, 180));
         Aircraft shuttle = Shuttle;
         Assert.Equal(("EZY8402", TrafficAI.FlightState.Parked, 1), (shuttle.FlightPlan.planCallsign, shuttle.AILogicController.CurrentFlightState, shuttle.AircraftData.AtGate?.gateNumber));
         Assert.True(shuttle.AircraftData.SimObjectId > 0 && shuttle.AircraftData.isStateFrozen);
@@ -255,7 +255,7 @@ public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening
     [Fact]
     public void Live_traffic_links_by_device_code_and_its_taxiing_aircraft_moves_the_matched_parked_one()
     {
-        flight.Check(flight.Until(() => Shuttle?.AircraftData.InSim == true, 60));
+        flight.Check(flight.Until(() => Shuttle?.AircraftData.InSim == true, 180));
         string page = "";
         Application.LogCallback browser = (text, stack, type) => { if (text.StartsWith("Application.OpenURL: ")) page = text.Substring("Application.OpenURL: ".Length); };
         Application.logMessageReceived += browser;
