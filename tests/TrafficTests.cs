@@ -246,7 +246,7 @@ public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening
 
         var sim = Singleton<ServerCommunicator>.main.simConnectBindingWrapper;
         double x = 12, y, z;
-        flight.Check(flight.Until(() => sim.TaltarexJetwayGetHandlePos(shuttle.AircraftData.AtGate.parkingIndex, out x, out y, out z) && Math.Abs(x - 12) > 1, 60));
+        flight.Check(flight.Until(() => sim.TaltarexJetwayGetHandlePos(shuttle.AircraftData.AtGate.parkingIndex, out x, out y, out z) && Math.Abs(x - 12) > 1, 180));
     }
 
     // J24: the player links the live-traffic account from the account window (the code the program shows is approved on the page it

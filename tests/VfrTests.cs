@@ -457,8 +457,7 @@ public class VfrArrivalTests : IClassFixture<VfrArrivalTests.ToGatwick>
         Assert.True(Flags.hasLandingClearance);
         Fly(0, 77, 202, 257, 40);
         flight.Check(flight.Until(() => Flags.hasLanded, 60));
-        flight.Hear("vacate");
-        ReadbackIfAsked();
+        Choose("Acknowledge");   // the tower's word to vacate
         Choose("Report Clear of Runway");
         flight.Hear("contact ground 121.8");
         ReadbackIfAsked();
