@@ -60,7 +60,9 @@ public class ProgramFlight : IDisposable
         if (Environment.GetEnvironmentVariable("SERVICES_DATA_PATH") == null)
             Environment.SetEnvironmentVariable("SERVICES_DATA_PATH", Path.Combine(Path.GetTempPath(), "program-flight-" + Environment.ProcessId));
         services = new LocalServices();
+        Environment.SetEnvironmentVariable("TRAFFIC_DATA_URL", Environment.GetEnvironmentVariable("SERVER_URL").TrimEnd('/'));   // the schedule's range queries
         Copy(Root + "stubs/Services/data", Services.Program.DataPath);
+        Copy(Root + "tests/data/flightplans", Services.Program.DataPath + "/flightplans");   // the tests' plans besides
 
         // the simulator on its scenario
         scenario = File.ReadAllText(AppContext.BaseDirectory + "simulator.ini");
@@ -78,7 +80,11 @@ public class ProgramFlight : IDisposable
         Prefer();
         PlayerLoop.Initialize();
         Application.logMessageReceived += OnLog;
+        foreach (var stage in new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
+                                      RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad })
+            PlayerLoop.RuntimeInitialize(stage);
         Host.Scene.Build();
+        PlayerLoop.RuntimeInitialize(RuntimeInitializeLoadType.AfterSceneLoad);   // as host/Program.cs loads the scene
         TestScene.Frames(1);
         Main = UnityEngine.Object.FindObjectOfType<UI.MainInterface>();
         Data = (CommonData)Wire.Get(Main, "commonData");
@@ -93,10 +99,16 @@ public class ProgramFlight : IDisposable
         foreach (var name in new[] { "downloadFacilities", "downloadFacilitiesTraffic", "downloadFacilitiesProceduresOnly" })
             ((Michsky.MUIP.SwitchManager)Wire.Get(Main, name)).isOn = false;
         Start((UI.MainInterface)Main);
+        // A VFR start stops at the check that VFR is this build's experimental branch's; a VFR flight begins behind it: started as
+        // the fly button starts one, with the VFR tab's flag that the plan download checks.
+        if (Vfr) ((BoolValue)Wire.Get(Main, "isVfrFlightTabSelected")).SetValue(true);
         Check(Until(() => (bool)Wire.Get(Main, "programStarted"), 30));
         Check(Until(() => Data.IsFlightplanDownloaded.Value, 30));
         Check(Until(() => Player.FlightPlan.planDepartureIcao is string icao && Data.AirportData.ReturnAirportByIcao(icao)?.PathTreeReady == true, 30));
     }
+
+    /// <summary>The flight is a VFR one.</summary>
+    protected virtual bool Vfr => false;
 
     /// <summary>What the player chose at an earlier start (the preferences the program reads as it starts).</summary>
     protected virtual void Prefer() { }
@@ -289,8 +301,11 @@ public class ProgramFlight : IDisposable
             try { if (File.ReadAllText($"/proc/{p.Id}/stat").Split(") ")[1].Split(' ')[1] == Environment.ProcessId.ToString()) p.Kill(); } catch { }
         sim?.Kill();
         TestScene.Clear();
+        foreach (var kept in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None))   // those kept across loads
+            if (kept != null && kept.transform.parent == null) UnityEngine.Object.DestroyImmediate(kept);
         ApplicationQuitGuard.QuitBlocked = false;
         services.Dispose();
+        Environment.SetEnvironmentVariable("TRAFFIC_DATA_URL", null);
         new SimConnectBindingWrapper().CloseSimConnect();
         simUseSettingsFile(AppContext.BaseDirectory + "simulator.ini");
         Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", streamingBefore);

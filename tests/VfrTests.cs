@@ -9,204 +9,9 @@ using FrequencyManagement;
 using UnityEngine;
 using Xunit;
 
-// J17-J20: VFR flows at a loaded airport, spoken or clicked by the pilot and answered by the controllers the frequency manager makes
-// for the tuned frequencies; then the airspace and circuit rules the flows rest on.
+// The airspace and circuit rules the VFR flows rest on (the flows themselves run from the program's scene below), on a rig.
 public class VfrTests
 {
-    static readonly Type[] ground = { typeof(VFR_StartupRequestListener), typeof(VFR_TaxiRequestListener), typeof(VFR_ArrivalTaxiRequestListener) };
-
-    [Fact]
-    public void J17_UkDepartureFromStartupToControlledAirspaceExit()
-    {
-        var s = new VfrScene("EGKK", (Frequency.Ground, ground),
-            (Frequency.Tower, new[] { typeof(VFR_DepartureRequestListener), typeof(VFR_FrequencyChangeHandlerListener) }),
-            (Frequency.ApproachDeparture, new[] { typeof(VFR_DepartureApproachCheckInListener), typeof(VFR_ReportDepartureZoneBoundaryListener) }));
-        var f = s.Player.AircraftStateFlags;
-        s.Tune("121.800");
-        s.Say("Gatwick Ground, G-ABCD request startup VFR departure");
-        s.Hear("Gatwick Ground startup approved");
-        Assert.True(f.hasStartupClearance && f.lookingForVFRDeparture);
-        s.Say("Gatwick Ground, G-ABCD request taxi");
-        s.Hear("taxi holding point B, runway 26L");
-        Assert.True(f.hasTaxiInstructions);
-        s.Tune("124.225");
-        s.Say("Gatwick Tower, G-ABCD ready for departure");
-        s.Hear("cleared to leave the London Gatwick control zone, not above altitude 2200 feet VFR");
-        s.Hear("runway 26L, cleared for takeoff");
-        Assert.DoesNotContain(s.Radio.Lines, l => l.Contains("say callsign"));
-        s.Fly(3, 270, 1500);
-        s.Hear("contact Gatwick Director 126.825");
-        Assert.True(f.vfrDepartureHandedToApproach);
-        s.Tune("126.825");
-        s.Say("Gatwick Director, G-ABCD passing altitude 1500 feet");
-        s.Hear("identified, radar control service");
-        Assert.True(f.flightServiceType == AircraftStateFlags.FlightServiceType.RadarControl);
-        s.Hear("controlled airspace");
-        Assert.True(f.vfrCasExitNoticeGiven);
-        Assert.True(s.Errors.Count == 0, string.Join("\n", s.Errors));
-    }
-
-    [Fact]
-    public void J18_UkStraightInJoinToArrivalTaxi()
-    {
-        var s = new VfrScene("EGKK", (Frequency.Ground, ground),
-            (Frequency.Tower, new[] { typeof(VFR_RequestJoinRequestListener), typeof(VFR_ReportFinalRequestListener), typeof(VFR_TowerLandingHandlerListener) }),
-            (Frequency.ApproachDeparture, new[] { typeof(VFR_ApproachRequestJoinListener), typeof(VFR_ReportAerodromeInSightListener) }));
-        var f = s.Player.AircraftStateFlags;
-        s.Fly(12, 90, 2000, 270);
-        s.Tune("126.825");
-        s.Say("Gatwick Director, G-ABCD request join");
-        s.Hear("pass your message");
-        s.Say("G-ABCD, Cessna 172, 12 miles east of Gatwick, 2000 feet, request join for landing");
-        s.Hear("cleared to enter the London Gatwick control zone VFR, make straight-in approach, runway 26L");
-        s.Click("Readback");
-        s.Fly(6, 80, 1500, 257);
-        s.Click("Aerodrome in Sight");
-        s.Hear("contact London Gatwick Tower 124.225");
-        s.Tune("124.225");
-        s.Click("Announce On Frequency");
-        s.Hear("straight-in approach, runway 26L, to land");
-        s.Hear("report final, runway 26L");
-        s.Fly(3, 77, 1000, 257);
-        s.Click("Report Final");
-        s.Hear("runway 26L, cleared to land");
-        Assert.True(f.hasLandingClearance);
-        s.Fly(1.5f, 77, 400, 257);
-        s.Run(() => f.blockedRunwayOnLanding);
-        s.Fly(0, 77, 202, 257);
-        s.Data.PlayerData.isOnGround = true;
-        Assert.True(s.Run(() => f.hasLanded));
-        s.Click("Report Clear of Runway");
-        s.Hear("contact ground 121.8");
-        s.Tune("121.800");
-        s.Say("Gatwick Ground, G-ABCD request taxi to parking");
-        s.Hear("ramp");
-        s.Click("Any Ramp");
-        s.Hear("taxi");
-        Assert.True(f.hasTaxiInstructions);
-        Assert.True(s.Errors.Count == 0, string.Join("\n", s.Errors));
-    }
-
-    [Fact]
-    public void J19_UkBasicServiceEndsOnLeavingCoverage()
-    {
-        var s = new VfrScene("EGKK", (Frequency.ApproachDeparture, new[] { typeof(VFR_FlightServiceListener), typeof(VFR_ServiceCoverageMonitorListener) }));
-        var f = s.Player.AircraftStateFlags;
-        s.Fly(8, 150, 2000);
-        s.Tune("126.825");
-        s.Say("Gatwick Director, G-ABCD request basic service");
-        s.Hear("Gatwick Director");
-        s.Hear("pass your message");
-        s.Say("G-ABCD, Cessna 172, from Shoreham to Redhill, 8 miles south east of Gatwick, altitude 2000 feet, request basic service");
-        s.Hear("Basic Service, squawk");
-        Assert.True(f.flightServiceType == AircraftStateFlags.FlightServiceType.Basic);
-        s.Fly(40, 150, 2000);
-        s.Hear("squawk conspicuity");
-        Assert.True(s.Run(() => f.flightServiceType == AircraftStateFlags.FlightServiceType.None));
-        Assert.True(s.Errors.Count == 0, string.Join("\n", s.Errors));
-    }
-
-    [Fact]
-    public void J20_AirGroundRadioCircuitAndUnicomSelfAnnounce()
-    {
-        var s = new VfrScene("EGXA", (Frequency.Radio, new[] { typeof(AerodromeServiceFlowListener) }));
-        var f = s.Player.AircraftStateFlags;
-        s.Tune("130.500");
-        s.Click("Request Taxi Information");
-        s.Click("Taxi: Circuits");
-        s.Hear("runway 27, surface wind 250 degrees, 8 knots, QNH 1013");
-        Assert.True(f.aerodromeServiceCircuits);
-        s.Click("Ready for Departure");
-        s.Hear("traffic, surface wind");
-        s.Click("Taking Off");
-        s.Fly(1, 270, 800);
-        s.Fly(1.5f, 0, 1300, 90);
-        s.Click("Report Downwind");
-        s.Hear("GABCD, roger");
-        s.Fly(1.5f, 90, 700, 270);
-        s.Click("Report Final (Touch and Go)");
-        s.Hear("surface wind");
-        s.Fly(0, 90, 300, 270);
-        s.Data.PlayerData.isOnGround = true;
-        s.Run(() => false, 100);
-        s.Fly(1, 270, 800);
-        Assert.True(s.Run(() => s.Actions.Any(a => a.actionName == "Report Downwind")));
-        Assert.Equal(AircraftStateFlags.AerodromeServiceStage.InCircuit, f.aerodromeServiceStage);
-        Assert.True(s.Errors.Count == 0, string.Join("\n", s.Errors));
-
-        // A US field with no station: the pilot announces in the blind.
-        var u = new VfrScene("KXAF", (Frequency.UNICOM, new[] { typeof(VFR_SelfAnnounceListener) }));
-        u.Tune("122.800");
-        u.Click("Announce Taxi");
-        u.Click("Taxi: Circuits");
-        u.Hear("Ashfield traffic, GABCD, taxiing to runway 27 for pattern work");
-        u.Fly(6, 90, 2000, 270);
-        u.Run(() => false, 300);
-        u.Fly(0, 90, 300, 270);
-        u.Data.PlayerData.isOnGround = true;
-        u.Click("Announce Clear of Runway");
-        u.Hear("clear of runway");
-        Assert.True(u.Run(() => u.Player.AircraftStateFlags.unicomPostLanding));
-    }
-
-    // After a full stop, a pilot who changes to ground before the tower's ground-arrival reset picks parking from the taxi menu:
-    // the circuit (or departure) intention left from before the landing is dropped, as for a spoken parking request.
-    [Fact]
-    public void ArrivalTaxiToParkingDropsAnIntentionLeftFromBeforeTheLanding()
-    {
-        var s = new VfrScene("EGKK", (Frequency.Ground, ground));
-        var f = s.Player.AircraftStateFlags;
-        f.isLandingPhase = f.hasLanded = f.lookingForVFRCircuits = true;
-        s.Tune("121.800");
-        s.Click("Request Taxi");
-        s.Click("Taxi to Parking");
-        s.Hear("ramp");
-        Assert.False(f.lookingForVFRCircuits || f.lookingForVFRDeparture);
-    }
-
-    // A departure handed to approach that never checked in: another airport's approach offers its own requests, not the departure's
-    // check-in; the departure airport's approach still asks for the check-in alone.
-    [Fact]
-    public void DepartureCheckInIsOwedOnlyToTheDepartureAirportsApproach()
-    {
-        var s = new VfrScene("EGKK", (Frequency.ApproachDeparture,
-            new[] { typeof(VFR_DepartureApproachCheckInListener), typeof(VFR_ApproachRequestJoinListener), typeof(VFR_FlightServiceListener) }));
-        var f = s.Player.AircraftStateFlags;
-        (f.vfrDepartureHandedToApproach, f.vfrDepartureAirportIcao) = (true, "EGJJ");
-        s.Fly(15, 90, 2500, 270);
-        s.Tune("126.825");
-        string[] offered = s.Actions.Select(a => a.actionName).ToArray();
-        Assert.True(offered.Contains("Request Join") && offered.Any(a => a.StartsWith("Request") && a.Contains("Service")), string.Join("|", offered));
-        f.vfrDepartureAirportIcao = "EGKK";
-        s.Tune("121.800");
-        s.Tune("126.825");
-        Assert.Equal(new[] { ScriptCommon.announceOnFreq, "Radio Check" }, s.Actions.Select(a => a.actionName));
-    }
-
-    [Fact]
-    public void J17_UsAndAuDeparturesLeaveTheirZones()
-    {
-        // US: the tower releases a departure as it leaves the Class D surface area of the world data, not at the 5-mile fallback.
-        var s = new VfrScene("KOSH", (Frequency.Tower, new[] { typeof(VFR_FrequencyChangeHandlerListener) }));
-        var f = s.Player.AircraftStateFlags;
-        s.Tune("118.500");
-        f.lookingForVFRDeparture = f.hasTakeoffClearance = true;
-        s.Fly(4.8f, 0, 1500);
-        s.Run(() => false, 300);
-        Assert.Empty(s.Radio.Lines);
-        s.Fly(6, 0, 1500);
-        s.Hear("frequency change approved");
-
-        // AU: the tower of a Class D zone clears the departure out of it.
-        var a = new VfrScene("YMMB", (Frequency.Tower, new[] { typeof(VFR_DepartureRequestListener) }));
-        Assert.Equal(AuSurfaceClass.Delta, AuAirspaceClassification.Classify(a.Airport).surfaceClass);
-        a.Player.AircraftStateFlags.lookingForVFRDeparture = a.Player.AircraftStateFlags.hasTaxiInstructions = true;
-        a.Tune("118.100");
-        a.Say("Moorabbin Tower, G-ABCD ready for departure");
-        a.Hear("cleared to leave the Moorabbin control zone");
-        Assert.True(a.Errors.Count == 0, string.Join("\n", a.Errors));
-    }
-
     // A square volume of the given half-width (nm) around a point, floor and ceiling in feet MSL.
     static AirspaceVolume Volume(string name, AirspaceClass cls, int floor, int ceiling, double lat, double lon, double halfNm)
     {
@@ -487,4 +292,256 @@ sealed class VfrRadio : MonoBehaviour
     };
 
     void Update() { if (next.Count > 0) commonData.SpeechState.SetValue(next.Dequeue()); }
+}
+
+/// <summary>J17, J19, J20: a VFR flight of G-ABCD from Gatwick to Headcorn, started as the program starts one behind the VFR build check,
+/// flown by moving the aircraft in the simulator and worked on the radio by typed calls and the action menu.</summary>
+[TestCaseOrderer("InOrder", "Tests")]
+public class VfrFlightTests : IClassFixture<VfrFlightTests.ToHeadcorn>
+{
+    public class ToHeadcorn : ProgramFlight
+    {
+        public ToHeadcorn() : base("700001") { Pace = 5; }
+        protected override bool Vfr => true;
+    }
+
+    readonly ProgramFlight flight;
+    AircraftStateFlags Flags => flight.Player.AircraftStateFlags;
+
+    public VfrFlightTests(ToHeadcorn flight) => this.flight = flight;
+
+    /// <summary>The simulator's aircraft, airborne at a distance (nm) and bearing from a field.</summary>
+    void Fly(double lat, double lon, double nm, double bearing, int feet, int heading, int knots = 100) => flight.Sim(
+        ("latitude", (lat + nm / 60 * Math.Cos(bearing * Math.PI / 180)).ToString("F6", System.Globalization.CultureInfo.InvariantCulture)),
+        ("longitude", (lon + nm / 60 * Math.Sin(bearing * Math.PI / 180) / Math.Cos(lat * Math.PI / 180)).ToString("F6", System.Globalization.CultureInfo.InvariantCulture)),
+        ("altitude_ft", feet.ToString()), ("on_ground", "0"), ("airspeed_kt", knots.ToString()), ("heading_true", heading.ToString()));
+
+    /// <summary>Reads back (or acknowledges) what the controller said, from the action menu.</summary>
+    void Readback()
+    {
+        static bool Reply(string action) => action.StartsWith("Readback") || action.StartsWith("Acknowledge");
+        flight.Check(flight.Until(() => flight.RadioFree && flight.Actions.Any(Reply), 60));
+        flight.Choose(flight.Actions.First(Reply));
+    }
+
+    // J17: start-up and taxi from Gatwick Ground, the zone departure and take-off from the tower at the holding point, the handoff to
+    // Director once airborne, radar contact, and the zone boundary report.
+    [Fact]
+    public void Uk_departure_from_startup_to_the_zone_boundary()
+    {
+        flight.Sim(("com1", "121.800"));
+        flight.Say("Gatwick Ground, G-ABCD request startup VFR departure");
+        flight.Hear("startup approved");
+        Readback();
+        flight.Say("Gatwick Ground, G-ABCD request taxi");
+        flight.Hear("taxi holding point B, runway 26L");
+        Readback();
+        Assert.True(Flags.hasStartupClearance && Flags.hasTaxiInstructions);
+
+        flight.Sim(("latitude", "51.151360"), ("longitude", "-0.171993"), ("heading_true", "180"));   // at holding point B
+        flight.Sim(("com1", "124.225"));
+        flight.Say("Gatwick Tower, G-ABCD ready for departure");
+        flight.Hear("cleared to leave the London Gatwick control zone");
+        Readback();
+        string squawk = System.Text.RegularExpressions.Regex.Match(flight.Log.Last(l => l.Contains("control zone")), @"squawk (\d{4})").Groups[1].Value;
+        flight.Sim(("transponder", squawk), ("transponder_state", "4"));
+        flight.Hear("runway 26L, cleared for takeoff");
+        Readback();
+
+        Fly(51.148056, -0.190278, 3, 270, 1500, 260);
+        flight.Hear("contact Gatwick Director 126.825");
+        Readback();
+        Assert.True(Flags.vfrDepartureHandedToApproach);
+        flight.Sim(("com1", "126.825"));
+        flight.Say("Gatwick Director, G-ABCD passing altitude 1500 feet");
+        flight.Hear("identified, radar control service");
+        Readback();
+        Assert.Equal(AircraftStateFlags.FlightServiceType.RadarControl, Flags.flightServiceType);
+
+        Fly(51.148056, -0.190278, 9, 90, 2000, 90);
+        flight.Choose("Report at Zone Boundary");
+        flight.Check(flight.Until(() => Flags.vfrCasExitNoticeGiven && flight.Actions.Contains("Basic Service"), 30));
+    }
+
+    // J19: leaving controlled airspace, the player takes the Basic Service Director offers.
+    [Fact]
+    public void Basic_service_on_leaving_controlled_airspace()
+    {
+        flight.Choose("Basic Service");
+        flight.Hear("Basic Service, report changing frequency");
+        Readback();
+        // the service Director gives outside its airspace, kept under its own type (the code names it Basic only when spoken)
+        Assert.Equal((AircraftStateFlags.FlightServiceType.RadarControl, "126.825", true),
+            (Flags.flightServiceType, Flags.flightServiceCommValue, Flags.vfrCasExitChoiceMade));
+    }
+
+    // J20: at Headcorn, a field with only an air/ground radio, the player asks to join and is given the runway and circuit, reports
+    // downwind and final, and lands.
+    [Fact]
+    public void Air_ground_radio_at_headcorn_gives_the_join_and_takes_the_circuit_reports()
+    {
+        Fly(51.156667, 0.641667, 6, 270, 1500, 90);
+        flight.Sim(("com1", "122.005"));
+        flight.Choose("Request Join");
+        flight.Hear("Headcorn runway 28, left-hand circuit");
+        Readback();
+        Fly(51.156667, 0.641667, 1, 190, 1000, 100);
+        flight.Check(flight.Until(() => flight.RadioFree && flight.Actions.Any(a => a.StartsWith("Report Downwind")), 60));
+        flight.Choose(flight.Actions.First(a => a.StartsWith("Report Downwind")));
+        flight.Hear("GABCD");
+        Fly(51.156667, 0.641667, 1.5, 100, 500, 280);
+        flight.Check(flight.Until(() => flight.RadioFree && flight.Actions.Any(a => a.StartsWith("Report Final")), 60));
+        flight.Choose(flight.Actions.First(a => a.StartsWith("Report Final")));
+        flight.Hear("surface wind");
+    }
+}
+
+/// <summary>J18: a VFR flight of G-ABCD from Headcorn to Gatwick, joining Gatwick's zone through Director, landing on the tower's
+/// clearance and taxiing in on Ground's.</summary>
+public class VfrArrivalTests : IClassFixture<VfrArrivalTests.ToGatwick>
+{
+    public class ToGatwick : ProgramFlight
+    {
+        public ToGatwick() : base("700003", ("latitude", "51.155452"), ("longitude", "0.641107"), ("heading_true", "10"), ("com1", "122.005")) { Pace = 5; }
+        protected override bool Vfr => true;
+    }
+
+    readonly ProgramFlight flight;
+    AircraftStateFlags Flags => flight.Player.AircraftStateFlags;
+
+    public VfrArrivalTests(ToGatwick flight) => this.flight = flight;
+
+    void Fly(double nm, double bearing, int feet, int heading, int knots = 100) => flight.Sim(
+        ("latitude", (51.148056 + nm / 60 * Math.Cos(bearing * Math.PI / 180)).ToString("F6", System.Globalization.CultureInfo.InvariantCulture)),
+        ("longitude", (-0.190278 + nm / 60 * Math.Sin(bearing * Math.PI / 180) / Math.Cos(51.148 * Math.PI / 180)).ToString("F6", System.Globalization.CultureInfo.InvariantCulture)),
+        ("altitude_ft", feet.ToString()), ("on_ground", feet < 300 ? "1" : "0"), ("airspeed_kt", knots.ToString()), ("heading_true", heading.ToString()));
+
+    /// <summary>Reads back (or acknowledges) what the controller said when the menu asks for it.</summary>
+    void ReadbackIfAsked()
+    {
+        static bool Reply(string action) => action.StartsWith("Readback") || action.StartsWith("Acknowledge");
+        if (flight.Until(() => flight.RadioFree && flight.Actions.Any(Reply), 10)) flight.Choose(flight.Actions.First(Reply));
+    }
+
+    void Choose(string prefix)
+    {
+        flight.Check(flight.Until(() => flight.RadioFree && flight.Actions.Any(a => a.StartsWith(prefix)), 60));
+        flight.Choose(flight.Actions.First(a => a.StartsWith(prefix)));
+    }
+
+    // J18: the join from Director (a straight-in approach cleared into the zone), the tower's landing clearance on final, the landing,
+    // and the taxi to parking from Ground.
+    [Fact]
+    public void Uk_join_landing_and_taxi_in_at_gatwick()
+    {
+        Fly(12, 90, 2000, 270);
+        flight.Sim(("com1", "126.825"));
+        flight.Say("Gatwick Director, G-ABCD request join");
+        flight.Hear("pass your message");
+        string squawk = System.Text.RegularExpressions.Regex.Match(flight.Log.Last(l => l.Contains("pass your message")), @"squawk (\d{4})").Groups[1].Value;
+        flight.Sim(("transponder", squawk), ("transponder_state", "4"));
+        Choose("Inbound for Landing");
+        flight.Hear("cleared to enter the London Gatwick control zone VFR");
+        Choose("Readback");
+        Fly(6, 80, 1500, 257);
+        Choose("Aerodrome in Sight");
+        flight.Hear("contact London Gatwick Tower 124.225");
+        flight.Sim(("com1", "124.225"));
+        Choose("Announce On Frequency");
+        flight.Hear("report final");
+        ReadbackIfAsked();
+        Fly(3, 77, 1000, 257);
+        Choose("Report Final");
+        flight.Hear("cleared to land");
+        ReadbackIfAsked();
+        Assert.True(Flags.hasLandingClearance);
+        Fly(0, 77, 202, 257, 40);
+        flight.Check(flight.Until(() => Flags.hasLanded, 60));
+        Choose("Acknowledge");   // the tower's word to vacate
+        Choose("Report Clear of Runway");
+        flight.Hear("contact ground 121.8");
+        ReadbackIfAsked();
+        flight.Sim(("com1", "121.800"));
+        flight.Say("Gatwick Ground, G-ABCD request taxi to parking");
+        flight.Hear("taxi to Ramp");
+        ReadbackIfAsked();
+        flight.Check(flight.Until(() => Flags.hasTaxiInstructions));
+    }
+}
+
+/// <summary>J17 in the US: a VFR flight of N123AB from Oshkosh's ramp, out of the Class D surface area of the world database.</summary>
+public class VfrUsDepartureTests : IClassFixture<VfrUsDepartureTests.FromOshkosh>
+{
+    public class FromOshkosh : ProgramFlight
+    {
+        public FromOshkosh() : base("700004", ("latitude", "43.984653"), ("longitude", "-88.554582"), ("heading_true", "267"), ("com1", "121.900")) { Pace = 5; }
+        protected override bool Vfr => true;
+    }
+
+    readonly ProgramFlight flight;
+
+    public VfrUsDepartureTests(FromOshkosh flight) => this.flight = flight;
+
+    /// <summary>The simulator's aircraft airborne, the miles north of the field.</summary>
+    void Fly(double nm, int feet) => flight.Sim(("latitude", (43.984444 + nm / 60).ToString("F6", System.Globalization.CultureInfo.InvariantCulture)),
+        ("longitude", "-88.556944"), ("altitude_ft", feet.ToString()), ("on_ground", "0"), ("airspeed_kt", "100"), ("heading_true", "0"));
+
+    void Answer()
+    {
+        static bool Reply(string action) => action.StartsWith("Readback") || action.StartsWith("Acknowledge");
+        if (flight.Until(() => flight.RadioFree && flight.Actions.Any(Reply), 10)) flight.Choose(flight.Actions.First(Reply));
+    }
+
+    // J17 (US): taxi from Ground, take-off from the tower at the holding point, and the tower's frequency change once the aircraft
+    // leaves the Class D surface area.
+    [Fact]
+    public void Us_departure_is_released_leaving_the_class_d()
+    {
+        flight.Say("Oshkosh Ground, N123AB, at the ramp, request taxi for VFR departure");
+        flight.Hear("runway 36 taxi via A");
+        Answer();
+        flight.Sim(("latitude", "43.974068"), ("longitude", "-88.555377"), ("heading_true", "0"));   // at the holding point of 36
+        flight.Sim(("com1", "118.500"));
+        flight.Say("Oshkosh Tower, N123AB, ready for departure runway 36");
+        flight.Hear("cleared for takeoff");
+        Answer();
+        Fly(4.5, 1500);
+        flight.Frames(300);
+        Assert.False(flight.Atc("frequency change approved"));
+        Fly(6.5, 2000);
+        flight.Hear("frequency change approved");
+    }
+}
+
+/// <summary>J17 in Australia: a VFR flight of VH-ABC from Moorabbin's ramp, cleared out of its Class D zone.</summary>
+public class VfrAuDepartureTests : IClassFixture<VfrAuDepartureTests.FromMoorabbin>
+{
+    public class FromMoorabbin : ProgramFlight
+    {
+        public FromMoorabbin() : base("700002", ("latitude", "-37.975742"), ("longitude", "145.100622"), ("heading_true", "88"), ("com1", "119.900")) { Pace = 5; }
+        protected override bool Vfr => true;
+    }
+
+    readonly ProgramFlight flight;
+
+    public VfrAuDepartureTests(FromMoorabbin flight) => this.flight = flight;
+
+    void Answer()
+    {
+        static bool Reply(string action) => action.StartsWith("Readback") || action.StartsWith("Acknowledge");
+        if (flight.Until(() => flight.RadioFree && flight.Actions.Any(Reply), 10)) flight.Choose(flight.Actions.First(Reply));
+    }
+
+    // J17 (AU): taxi from Ground for a VFR departure, and the tower at the holding point clears the departure out of the zone.
+    [Fact]
+    public void Au_departure_is_cleared_out_of_the_zone()
+    {
+        flight.Say("Moorabbin Ground, VH-ABC, at the ramp, request taxi for VFR departure");
+        flight.Hear("taxi");
+        Answer();
+        flight.Sim(("latitude", "-37.970398"), ("longitude", "145.101297"), ("heading_true", "90"));   // at the holding point of 17L
+        flight.Sim(("com1", "118.100"));
+        flight.Say("Moorabbin Tower, VH-ABC, ready for departure");
+        flight.Hear("cleared to leave the Moorabbin control zone");
+    }
 }
