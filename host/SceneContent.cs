@@ -1,6 +1,7 @@
 // What of the scene cannot be read from the code: which prefabs ProjectMaster instantiates, the main window manager's windows and the
 // panels on them, the buttons nothing names, the input actions asset, and which small assets are one per field name.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Host
 {
@@ -236,8 +237,11 @@ namespace Host
         };
 
         // FrequencyManager.controllerAIs: a controller prefab per frequency (AWOS shares ATIS's), each with the listener assets it
-        // answers by, besides the common ones every talking controller holds (the wind check reads the controller's airport, so only
-        // the airport's ground and tower hold it).
+        // answers by, besides the common ones every talking controller holds. A listener sits where its own conditions let it act:
+        // those that read the controller's airport (the wind check, taxi, circuits, zones, the new ATIS letter) on the airport's units
+        // only, as Center and FIS have none; the terminal radar's approach and VFR zone work on approach and departure units; the
+        // center's clearance and hold for release (untowered fields) on Center; flight information service on FIS; the aerodrome
+        // service flow on the aerodrome's information, flight service and radio stations. The ATIS only broadcasts.
         public static readonly string[] CommonListeners =
         {
             "RadioCheckRequestListener", "AircraftPirepListener", "ExtrasRequestListener", "SystemListener", "AcknowledgmentListener",
@@ -250,37 +254,41 @@ namespace Host
             "AircraftOffCourseHandlerListener", "CenterDirectToAirportHandler", "IfrVfrTrafficAdvisoryListener", "SquawkVerificationListener",
             "VFR_DepartureApproachCheckInListener", "VFR_ReportDepartureZoneBoundaryListener", "VFR_ApproachRequestJoinListener",
             "VFR_ReportAerodromeInSightListener", "VFR_FlightServiceListener", "VFR_ServiceCoverageMonitorListener", "VFR_RequestTransitListener",
-            "VFR_ReportTransitVrpListener", "VFR_PassMessageRequestListener", "VFR_USDepartureRadarContactListener", "VFR_FrequencyChangeHandlerListener",
-            "VFR_TrafficInformationListener", "VFR_FlightInfoBroadcastListener",
+            "VFR_ReportTransitVrpListener", "VFR_USDepartureRadarContactListener", "VFR_FrequencyChangeHandlerListener",
+            "VFR_TrafficInformationListener", "VFR_FlightInfoBroadcastListener", "AtisUpdateHandler",
         };
-        static readonly string[] FlightInformation =
+        // Of the radar's listeners, those of the terminal (approach and departure) units only.
+        static readonly string[] TerminalOnly =
         {
-            "VFR_FlightServiceListener", "VFR_ServiceCoverageMonitorListener", "VFR_FisHandoffListener", "VFR_PassMessageRequestListener",
-            "VFR_RequestTransitListener", "VFR_FrequencyChangeHandlerListener", "VFR_TrafficInformationListener", "VFR_FlightInfoBroadcastListener",
+            "TraconRadarContact", "IfrVfrTrafficAdvisoryListener", "VFR_DepartureApproachCheckInListener", "VFR_ReportDepartureZoneBoundaryListener",
+            "VFR_ApproachRequestJoinListener", "VFR_ReportAerodromeInSightListener", "VFR_RequestTransitListener", "VFR_ReportTransitVrpListener",
+            "VFR_USDepartureRadarContactListener", "VFR_FrequencyChangeHandlerListener", "VFR_FlightInfoBroadcastListener", "AtisUpdateHandler",
         };
+        static readonly string[] AerodromeService = { "AerodromeServiceFlowListener", "AtisUpdateHandler" };
         public static readonly (string frequency, bool common, string[] listeners)[] ControllerPrefabs =
         {
-            ("ATIS", false, new[] { "AtisUpdateHandler" }),
-            ("Clearance", true, new[] { "IfrCleranceRequestListener", "FlightChangeRequestListener" }),
+            ("ATIS", false, new string[0]),
+            ("Clearance", true, new[] { "IfrCleranceRequestListener", "FlightChangeRequestListener", "AtisUpdateHandler" }),
             ("Ground", true, new[] { "GroundPushbackRequestHandlerListener", "GroundTaxiDepartureRequestsListener", "GroundRunwayCrossingClerance",
                 "GroundTaxiSituationHandler", "GroundToTowerHandoff", "GroundTaxiArrivalRequestsListener", "FlightChangeRequestListener",
                 "VFR_StartupRequestListener", "VFR_TaxiRequestListener", "VFR_ArrivalTaxiRequestListener", "VFR_IntersectionDepartureRequestListener",
-                "VFR_GroundToTowerHandoff", "VFR_GroundFlightFollowingListener", "WindCheckRequestListener" }),
+                "VFR_GroundToTowerHandoff", "VFR_GroundFlightFollowingListener", "WindCheckRequestListener", "AtisUpdateHandler" }),
             ("Tower", true, new[] { "TowerDepartureRequestHandlerListener", "TowerTakeoffHandler", "TowerArrivalRequestListener", "TowerLandingHandlerListener",
-                "HoldForReleaseHandlerListener", "IfrVfrTrafficAdvisoryListener", "VFR_DepartureRequestListener", "VFR_IntersectionDepartureRequestListener",
+                "IfrVfrTrafficAdvisoryListener", "VFR_DepartureRequestListener", "VFR_IntersectionDepartureRequestListener",
                 "VFR_FrequencyChangeHandlerListener", "VFR_RequestJoinRequestListener", "VFR_ReportJoinVrpListener", "VFR_ReportOverheadRequestListener",
                 "VFR_ReportDeadsideRequestListener", "VFR_ReportCircuitIntentionsHandlerListener", "VFR_ChangeCircuitIntentionHandlerListener",
                 "VFR_CircuitDirectionChangeRequestListener", "VFR_CircuitHoldListener", "VFR_ReportFinalRequestListener", "VFR_TowerLandingHandlerListener",
                 "VFR_GoAroundRequestListener", "VFR_RunwayChangeRequestListener", "VFR_ReportTrafficInSightListener", "VFR_RequestTransitListener",
-                "VFR_ReportTransitVrpListener", "VFR_TrafficInformationListener", "WindCheckRequestListener" }),
+                "VFR_ReportTransitVrpListener", "WindCheckRequestListener", "AtisUpdateHandler" }),
             ("Approach", true, Radar),
             ("Departure", true, Radar),
             ("ApproachDeparture", true, Radar),
-            ("Center", true, Radar),
-            ("FIS", true, FlightInformation),
-            ("Information", true, FlightInformation),
-            ("FlightService", true, FlightInformation),
-            ("Radio", true, new[] { "AerodromeServiceFlowListener" }),
+            ("Center", true, Radar.Except(TerminalOnly).Concat(new[] { "IfrCleranceRequestListener", "HoldForReleaseHandlerListener" }).ToArray()),
+            ("FIS", true, new[] { "VFR_FlightServiceListener", "VFR_FisHandoffListener", "VFR_PassMessageRequestListener", "VFR_TrafficInformationListener",
+                "SquawkVerificationListener" }),
+            ("Information", true, AerodromeService),
+            ("FlightService", true, AerodromeService),
+            ("Radio", true, AerodromeService),
             ("UNICOM", false, new[] { "VFR_SelfAnnounceListener" }),
         };
 
