@@ -191,7 +191,11 @@ namespace Host
                     var pm = pmGo.AddComponent(pmType);
                     m_Scene.Components.Add(pm);
                     var list = pmType.GetField("instantiatePrefabs", Fields);
-                    if (list != null && list.GetValue(pm) is List<GameObject> prefabs) prefabs.Add(prefab);
+                    if (list != null && list.GetValue(pm) is List<GameObject> prefabs)
+                    {
+                        prefabs.Add(prefab);
+                        prefabs.AddRange(SpawnedPrefabs());
+                    }
                     Enqueue(pm, pmGo, m_Scene, 0);
                 }
                 else NotInBuild("ProjectMaster");
@@ -223,12 +227,56 @@ namespace Host
 
                 // load: the roots wake in order
                 foreach (var r in roots) r.SetActive(true);
+                // a prefab's script that refers to a prefab ProjectMaster spawns holds the spawned instance's
+                if (pmType != null && pmType.GetField("instancedObjects", Fields)?.GetValue(pmGo.GetComponent(pmType)) is List<GameObject> spawned)
+                    foreach (var (owner, field, template) in m_SpawnedRefs)
+                    {
+                        var live = spawned.FirstOrDefault(g => g.name == template.gameObject.name + "(Clone)")?.GetComponent(template.GetType());
+                        if (live != null) field.SetValue(owner, live);
+                    }
                 if (pmType == null)
                 {
                     // nothing instantiates the prefab without ProjectMaster; the scene still shows the program
                     roots.Add(Object.Instantiate(prefab));
                 }
                 return roots;
+            }
+
+            // SceneContent.SpawnedPrefabs: the prefabs ProjectMaster instantiates besides the program's, each a script with its inspector values.
+            readonly Dictionary<string, Component> m_Spawned = new Dictionary<string, Component>();
+            readonly List<(Component owner, FieldInfo field, Component template)> m_SpawnedRefs = new List<(Component, FieldInfo, Component)>();
+
+            List<GameObject> SpawnedPrefabs()
+            {
+                var made = new List<GameObject>();
+                foreach (var (name, script, values) in SceneContent.SpawnedPrefabs)
+                {
+                    var t = FindType(script);
+                    if (t == null) { NotInBuild(script); continue; }
+                    var prefab = PlayerLoop.CreatePrefab(name, typeof(PersistentCalls));
+                    var c = new Container { Name = name, Root = prefab, Calls = prefab.GetComponent<PersistentCalls>() };
+                    var comp = prefab.AddComponent(t);
+                    foreach (var (field, value) in values) SetValue(comp, field, value);
+                    c.Components.Add(comp);
+                    Enqueue(comp, prefab, c, 0);
+                    m_Spawned[name] = comp;
+                    m_Prefabs.Add(prefab);
+                    made.Add(prefab);
+                }
+                return made;
+            }
+
+            // An inspector value: a bool, number or enum member from its text, or the script of a spawned prefab by the prefab's name.
+            void SetValue(Component comp, string field, string value)
+            {
+                var f = comp.GetType().GetField(field, Fields);
+                if (f == null) { Say($"{comp.GetType().Name} has no field {field}"); return; }
+                if (m_Spawned.TryGetValue(value, out var spawned))
+                {
+                    f.SetValue(comp, spawned);
+                    m_SpawnedRefs.Add((comp, f, spawned));
+                }
+                else f.SetValue(comp, f.FieldType.IsEnum ? Enum.Parse(f.FieldType, value) : Convert.ChangeType(value, f.FieldType, System.Globalization.CultureInfo.InvariantCulture));
             }
 
             void NotInBuild(string name)
@@ -393,6 +441,9 @@ namespace Host
                     if (concrete == null || typeof(Transform).IsAssignableFrom(concrete)) continue;
                     var comp = prefab.GetComponent(concrete) ?? prefab.AddComponent(concrete);
                     if (comp == null) continue;
+                    if (t == component)
+                        foreach (var (holder, name, value) in SceneContent.PrefabValues)
+                            if (holder == key.DeclaringType.FullName + "." + key.Name) SetValue(comp, name, value);
                     foreach (var other in prefab.GetComponents<Component>())
                         if (!(other is Transform) && !(other is PersistentCalls) && !c.Components.Contains(other)) { c.Components.Add(other); Enqueue(other, prefab, c, 0); }
                 }

@@ -61,6 +61,21 @@ namespace Host
         // destroys the other scene roots, keeps them).
         public const string ProgramPrefab = "Program";
 
+        // The prefabs ProjectMaster instantiates besides the program's, each a script set apart by its inspector values: the COM2 radio's
+        // speech generator (SpeechGenerator.Com2Instance), which voices COM2 and writes no shared speech state.
+        public static readonly (string prefab, string script, (string field, string value)[] values)[] SpawnedPrefabs =
+        {
+            ("SpeechEngine_Com2", "SpeechEngine.SpeechGenerator", new[] { ("channel", "Com2"), ("isProxy", "true") }),
+        };
+
+        // Inspector values of prefabs the code instantiates: (the field that holds the prefab, a field of its script, the value or the
+        // spawned prefab whose script it refers to). The ATIS that PlayerAircraft plays on COM2 is the proxy, and the COM2 generator voices it.
+        public static readonly (string prefab, string field, string value)[] PrefabValues =
+        {
+            ("PlayerAircraft.atisProxyPrefab", "isProxy", "true"),
+            ("PlayerAircraft.atisProxyPrefab", "speechGenerator", "SpeechEngine_Com2"),
+        };
+
         // The main window manager (MainInterface.windowManger): window names in the order OnWindowOpenEvent indexes them, each with the
         // MainInterface field whose component lives on that window (null: a plain window).
         public static readonly (string window, string field)[] MainWindows =
