@@ -662,6 +662,7 @@ namespace Host
                     if (typeof(Object).IsAssignableFrom(ft))
                     {
                         if (v is Object o && o != null) continue;
+                        if (SceneContent.EmptyFields.Contains(type.FullName + "." + f.Name)) continue;
                         object value;
                         if (own)
                         {

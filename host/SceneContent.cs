@@ -76,6 +76,10 @@ namespace Host
             ("PlayerAircraft.atisProxyPrefab", "speechGenerator", "SpeechEngine_Com2"),
         };
 
+        // Fields the scene leaves empty: the ATIS controller's broadcast engine voices nothing itself (only the proxy's engine, given
+        // its generator above, hands its broadcast on), and a prefab holds no object of the scene.
+        public static readonly HashSet<string> EmptyFields = new HashSet<string> { "AtisSpeechEngine.speechGenerator" };
+
         // The main window manager (MainInterface.windowManger): window names in the order OnWindowOpenEvent indexes them, each with the
         // MainInterface field whose component lives on that window (null: a plain window).
         public static readonly (string window, string field)[] MainWindows =
