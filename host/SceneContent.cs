@@ -38,6 +38,7 @@ namespace Host
             ["applicationVoiceQualitySetting"] = "controllerVoiceQuality",
             ["controllerVoiceQualityGroup.voiceQualitySetting"] = "controllerVoiceQuality",
             ["trafficVoiceQualityGroup.voiceQualitySetting"] = "trafficVoiceQuality",
+            ["gsxIntegrationSetting"] = "gsxDepartureSetting",
         };
 
         // The scene's scripts that nothing finds or refers to (they listen to event assets), besides what the code finds (CodeScan).

@@ -61,9 +61,9 @@ public class ArrivalTests : IClassFixture<JerseyArrival>
     }
 
     // J15: on the localiser, cleared for the ILS; the established report hands over to the tower, which clears the landing; off
-    // the runway, ground takes over and gives the taxi to the gate.
+    // the runway, ground takes over.
     [Fact]
-    public void J15_Landing_and_taxi_in()
+    public void J15_Landing_and_vacating()
     {
         // along the vectors to the final approach fix at the level given, reading back each instruction, until the ILS is cleared
         var path = flight.Player.WaypointPath;
@@ -91,12 +91,25 @@ public class ArrivalTests : IClassFixture<JerseyArrival>
         flight.Sim(("latitude", ProgramFlight.Number(gate.latitude)), ("longitude", ProgramFlight.Number(gate.longitude)), ("airspeed_kt", "10"));
         flight.Hear("121.905");
         flight.ReadBack();
+        flight.Check(flight.Errors.Count == 0);
+    }
+
+    // J30 (and J15's taxi in): with the options' arrival ground-handling switch on, ground's taxi to the gate has the add-on's
+    // parking menu in the simulator walked to that gate (its number among the add-on's parking names), with no follow-me car.
+    [Fact]
+    public void J30_Taxi_in_to_the_gate_with_ground_handling()
+    {
+        flight.GroundHandlingOn("gsxArrivalSwitch");
         flight.TuneAsTold();
         flight.Say("Jersey ground, easy 8401, request taxi to the gate");
         flight.Hear("say parking");
         flight.Choose("Gate A1");
         flight.Hear("taxi");
         flight.ReadBack();
+        var gsx = flight.Part<GSX>();
+        flight.Check(flight.Until(() => gsx.gateSelectionComplete && System.IO.File.ReadLines("gsx-menu").First() == "Select handling operator"));
+        GSX.gsxSetMenuOpen(1);   // the add-on's menu opened again in the simulator
+        Assert.Equal(new[] { "Change parking?", "Gate 1 (Stand 1)" }, System.IO.File.ReadLines("gsx-menu").Take(2));
         flight.Check(flight.Errors.Count == 0);
     }
 }

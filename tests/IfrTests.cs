@@ -32,15 +32,28 @@ public class IfrTests : IClassFixture<ProgramFlight>
         flight.Check(flight.Errors.Count == 0);
     }
 
-    // J13: push and start, then the taxi clearance to the runway's holding point.
+    // J30 (and J13's push and start): with the options' ground-handling switches on, ground's pushback approval has the add-on's
+    // services menu in the simulator walked to the pushback request.
     [Fact]
-    public void J13_Push_start_and_taxi_clearance()
+    public void J30_Push_and_start_with_ground_handling()
     {
+        flight.GroundHandlingOn("gsxDepartureSwitch", "gsxArrivalSwitch");
+        var options = flight.Part<UI.OptionsWindowManager>();
+        Assert.True(((Michsky.MUIP.SwitchManager)Wire.Get(options, "gsxDepartureSwitch")).isOn && ((Michsky.MUIP.SwitchManager)Wire.Get(options, "gsxArrivalSwitch")).isOn);
         flight.TuneFromRadioList("121.800");
         Assert.Equal("Gatwick Ground", flight.Player.TunedControllerAI.CommDetails.commNameTitle);
         flight.Say("Gatwick ground, easy 8401, request pushback and start");
         flight.Hear("approved");
+        flight.Check(flight.Until(() => GSX.gsxGetPushbackStatus() == 1 && (bool)Wire.Get(flight.Part<GSX>(), "pushbackSelectionComplete")));
+        Assert.Equal("Select handling operator", System.IO.File.ReadLines("gsx-menu").First());
         flight.Choose("Acknowledge Instruction");
+        flight.Check(flight.Errors.Count == 0);
+    }
+
+    // J13: the taxi clearance to the runway's holding point.
+    [Fact]
+    public void J13_Taxi_clearance()
+    {
         flight.Say("easy 8401, request taxi");
         flight.Hear("taxi to holding point B, runway 26L, via A, B");
         flight.Choose("Readback Taxi Instruction");

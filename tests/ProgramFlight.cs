@@ -151,9 +151,12 @@ public class ProgramFlight : IDisposable
 
     public static string Number(double value) => value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
-    /// <summary>Frames of 1/50 s until the condition holds; false if it did not within the seconds of the program's clock.</summary>
+    /// <summary>Frames of 1/50 s until the condition holds; false if it did not within the seconds of the program's clock. The test's
+    /// thread runs them with the engine's synchronization context (the program's awaits go on in its frames, as in the engine, and not on
+    /// the test runner's context, which holds the test until they end).</summary>
     public bool Until(Func<bool> condition, float seconds = 20)
     {
+        PlayerLoop.Initialize();
         var clock = Stopwatch.StartNew();
         float start = Time.time;
         return TestScene.RunUntil(() =>
@@ -272,6 +275,24 @@ public class ProgramFlight : IDisposable
         var numbers = Regex.Matches(said, @"\d{3}\.\d{1,3}");
         Sim(("com1", numbers.Count > 0 ? numbers.Last().Value
             : Data.AirportData.AirportsByIcao.Values.SelectMany(a => a.comms).First(c => said.Contains(c.commNameTitle)).commValue));
+    }
+
+    /// <summary>Switches the options' ground-handling switches on (closing the options saves them): the add-on's setup then looks up its
+    /// install in the registry, which can't be read here (README), and says so. What it takes once the registry names the install
+    /// stands in for that: the menu file the add-on writes there (the simulator stand-in's, its scenario's [gsx] menu_file) and the
+    /// handling the switches chose.</summary>
+    public void GroundHandlingOn(params string[] switches)
+    {
+        Click("optionsButton");
+        foreach (string name in switches) Click(name);
+        Click("closeOptionsButton");
+        var error = (Michsky.MUIP.ModalWindowManager)Wire.Get(Part<UI.MainInterfaceErrorHandler>(), "fatalErrorModal");
+        Check(Until(() => error.isOn && error.windowDescription.text.StartsWith("Could not find GSX install location!"), 5));
+        error.Close();
+        var gsx = Part<GSX>();
+        Wire.Set(gsx, "menuFile", "gsx-menu");
+        Wire.Set(gsx, "gsxArrivalEnabled", Data.GsxArrivalSetting.Value);
+        Wire.Set(gsx, "gsxDepartureEnabled", Data.GsxDepartureSetting.Value);
     }
 
     /// <summary>Waits for the controller to say this (since the last call).</summary>

@@ -30,7 +30,7 @@ public class TrafficTests
         player.FlightPlan.planCallsign = "GST01";
         (player.FlightPlan.planDepartureIcao, player.FlightPlan.planDestinationIcao) = ("EGKK", "EGJJ");
         commonData.PlayerData.SetPlayerWorldCoord(new WorldCoordinate(51.1556, -0.1658));
-        Scenario(0);   // a new session: the simulator drops what an earlier one injected, and the jetway controller starts anew
+        Scenario();   // a new session: the simulator drops what an earlier one injected, and the jetway controller starts anew
         typeof(JetwayDockingController).GetField("s_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         GameObject airportPrefab = PlayerLoop.CreatePrefab("Airport");
         var instance = airportPrefab.AddComponent<AirportInstance>();
@@ -70,47 +70,12 @@ public class TrafficTests
     [System.Runtime.InteropServices.DllImport("TaltarexSimConnect.dll")]
     static extern int simUseSettingsFile(string path);   // the simulator stand-in's scenario file (its test hook)
 
-    /// <summary>Reopens the simulator on a copy of its scenario with the player's airspeed set; returns the copy's path.</summary>
-    static string Scenario(int airspeedKnots, string path = null)
+    /// <summary>Reopens the simulator on its scenario (a new session).</summary>
+    static void Scenario()
     {
-        string ini = System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "simulator.ini"));
-        ini = System.Text.RegularExpressions.Regex.Replace(ini, @"airspeed_kt = \d+", "airspeed_kt = " + airspeedKnots);
-        if (path != null)
-        {
-            System.IO.File.WriteAllText(path, ini);
-            System.IO.File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddSeconds(5));
-            return path;
-        }
         new SimConnectBindingWrapper().CloseSimConnect();
-        path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"simulator-{Environment.ProcessId}.ini");
-        System.IO.File.WriteAllText(path, ini);
-        Assert.Equal(0, simUseSettingsFile(path));
+        Assert.Equal(0, simUseSettingsFile(System.IO.Path.Combine(AppContext.BaseDirectory, "simulator.ini")));
         Wire.Make<ServerCommunicator>().ConnectToSimconnectDLL();
-        return path;
-    }
-
-    // J30: arriving, the ground-handling add-on's menu is walked to the gate ATC assigned (its number found among the add-on's
-    // parking names) with no follow-me; stopped at the gate, its services menu is walked to request the pushback.
-    [Fact]
-    public void GroundHandlingTakesGateAndPushback()
-    {
-        Wire.Reset();
-        string scenario = Scenario(15);
-        var gsx = Wire.Make<GSX>();
-        Wire.Set(gsx, "menuFile", "gsx-menu");   // where the install root from the (Windows) registry leads
-        Wire.Set(gsx, "gsxArrivalEnabled", true);
-        Wire.Set(gsx, "gsxDepartureEnabled", true);
-
-        gsx.ExecuteGateAssignmentFlow("GATE_A", "2", "NONE");
-        Assert.True(Wire.Wait(() => gsx.gateSelectionComplete && System.IO.File.ReadAllLines("gsx-menu").FirstOrDefault() == "Select handling operator"));
-        GSX.gsxSetMenuOpen(1);
-        Assert.Equal(new[] { "Change parking?", "Gate 2 (Stand 2)" }, System.IO.File.ReadAllLines("gsx-menu").Take(2));
-
-        Scenario(0, scenario);
-        System.Threading.Thread.Sleep(300);   // the simulator looks at its scenario file at most four times a second
-        System.Threading.Tasks.Task.Run(gsx.ExecutePushbackFlow);   // its menu is closed again 10 s later
-        Assert.True(Wire.Wait(() => (bool)Wire.Get(gsx, "pushbackSelectionComplete")));
-        Assert.Equal(1f, GSX.gsxGetPushbackStatus());
     }
 
     // Traffic states: a parked aircraft sent to depart plans its flight and asks for clearance, waiting on the clearance frequency

@@ -370,6 +370,7 @@ public class UiTests
             ui.Click("dynamicCopilotVoiceSwitch");
             ui.Choose("dynamicCopilotGenderDropdown", "Female");
             ui.Click("activeTrafficSwitch");
+            ui.Click("gsxDepartureSwitch");
             Assert.True(O<GameObject>("inactiveTrafficCover").activeSelf);
             ui.Click("closeOptionsButton");
             Assert.Equal("MainMenu", ui.Window);
@@ -393,6 +394,7 @@ public class UiTests
             Assert.True(O<SwitchManager>("dynamicCopilotVoiceSwitch").isOn);
             Assert.Equal(1, O<CustomDropdown>("dynamicCopilotGenderDropdown").selectedItemIndex);
             Assert.False(O<SwitchManager>("activeTrafficSwitch").isOn);
+            Assert.Equal((true, false), (O<SwitchManager>("gsxDepartureSwitch").isOn, O<SwitchManager>("gsxArrivalSwitch").isOn));
         }
         finally { ui.Dispose(); }
     }
