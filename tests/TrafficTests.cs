@@ -177,7 +177,8 @@ public class TrafficTests
 }
 
 /// <summary>J23, J24: traffic around the player's flight at EGKK on a Sunday evening of the schedule, when the services' schedule has the
-/// Jersey shuttle's airframe parked beside the player (the simulator's clock set in its scenario).</summary>
+/// Jersey shuttle's airframe parked beside the player and a Jersey departure at 21:05 parked on the player's other side (the simulator's
+/// clock set in its scenario).</summary>
 [TestCaseOrderer("InOrder", "Tests")]
 public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening>
 {
@@ -212,6 +213,23 @@ public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening
         var sim = Singleton<ServerCommunicator>.main.simConnectBindingWrapper;
         double x = 12, y, z;
         flight.Check(flight.Until(() => sim.TaltarexJetwayGetHandlePos(shuttle.AircraftData.AtGate.parkingIndex, out x, out y, out z) && Math.Abs(x - 12) > 1, 180));
+    }
+
+    // J23: at its departure time by the schedule (the simulator's clock set on to just before it), the aircraft parked at the stand on
+    // the player's other side calls the airport's delivery, is cleared, and pushes back off its stand.
+    [Fact]
+    public void Scheduled_departure_calls_for_its_clearance_and_leaves_its_stand()
+    {
+        Aircraft Departing() => traffic.ActiveAircraft.FirstOrDefault(a => a.FlightPlan.planCallsign == "RYR4271");
+        flight.Check(flight.Until(() => Departing()?.AircraftData.InSim == true, 60));
+        Aircraft aircraft = Departing();
+        Assert.Equal((TrafficAI.FlightState.Parked, 3), (aircraft.AILogicController.CurrentFlightState, aircraft.AircraftData.AtGate?.gateNumber));
+        Vector3 stand = aircraft.transform.position;
+        int heard = flight.Log.Count;
+        flight.Sim(("time", "2025-06-01T21:04:50"));
+        flight.Check(flight.Until(() => flight.Log.Skip(heard).Any(l => l.StartsWith("Traffic: Gatwick Delivery, RYANAIR 4271") && l.Contains("request IFR clearance")), 30));
+        flight.Check(flight.Until(() => flight.Log.Skip(heard).Any(l => l.StartsWith("ATC: RYANAIR 4271, Gatwick Delivery, cleared to Jersey")) && aircraft.AircraftStateFlags.hasIfrClearance, 30));
+        flight.Check(flight.Until(() => aircraft.AILogicController.CurrentFlightState == TrafficAI.FlightState.Pushback && Vector3.Distance(stand, aircraft.transform.position) > 1, 60));
     }
 
     // J24: the player links the live-traffic account from the account window (the code the program shows is approved on the page it
