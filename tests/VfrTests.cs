@@ -363,10 +363,11 @@ public class VfrFlightTests : IClassFixture<VfrFlightTests.ToHeadcorn>
         flight.Check(flight.Until(() => Flags.vfrCasExitNoticeGiven && flight.Actions.Contains("Basic Service"), 30));
     }
 
-    // J19: leaving controlled airspace, the player takes the Basic Service Director offers.
+    // J19: leaving controlled airspace, in the London FIS's coverage, the player takes the Basic Service Director offers.
     [Fact]
     public void Basic_service_on_leaving_controlled_airspace()
     {
+        Assert.Contains(flight.Data.FisUnitData.InRangeUnits, u => u.radioCallsign == "London Information");
         flight.Choose("Basic Service");
         flight.Hear("Basic Service, report changing frequency");
         Readback();
