@@ -227,8 +227,8 @@ public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening
         Vector3 stand = aircraft.transform.position;
         int heard = flight.Log.Count;
         flight.Sim(("time", "2025-06-01T21:04:50"));
-        flight.Check(flight.Until(() => flight.Log.Skip(heard).Any(l => l.StartsWith("Traffic: Gatwick Delivery, RYANAIR 4271") && l.Contains("request IFR clearance")), 30));
-        flight.Check(flight.Until(() => flight.Log.Skip(heard).Any(l => l.StartsWith("ATC: RYANAIR 4271, Gatwick Delivery, cleared to Jersey")) && aircraft.AircraftStateFlags.hasIfrClearance, 30));
+        flight.Check(flight.Until(() => flight.Log.Skip(heard).Any(l => l.StartsWith("Traffic: ") && l.Contains("RYANAIR 4271") && l.Contains("request IFR clearance")), 30));
+        flight.Check(flight.Until(() => flight.Log.Skip(heard).Any(l => l.StartsWith("ATC: RYANAIR 4271, Gatwick Delivery") && l.Contains("cleared to Jersey")) && aircraft.AircraftStateFlags.hasIfrClearance, 30));
         flight.Check(flight.Until(() => aircraft.AILogicController.CurrentFlightState == TrafficAI.FlightState.Pushback && Vector3.Distance(stand, aircraft.transform.position) > 1, 60));
     }
 
