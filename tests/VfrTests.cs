@@ -533,12 +533,15 @@ public class VfrAuDepartureTests : IClassFixture<VfrAuDepartureTests.FromMoorabb
         if (flight.Until(() => flight.RadioFree && flight.Actions.Any(Reply), 10)) flight.Choose(flight.Actions.First(Reply));
     }
 
-    // J17 (AU): taxi from Ground for a VFR departure, and the tower at the holding point clears the departure out of the zone.
+    // J17 (AU): taxi from Ground for a VFR departure (the intention Ground asks for, from the action menu), and the tower at the
+    // holding point clears the departure out of the zone.
     [Fact]
     public void Au_departure_is_cleared_out_of_the_zone()
     {
-        flight.Say("Moorabbin Ground, VH-ABC, at the ramp, request taxi for VFR departure");
-        flight.Hear("taxi");
+        flight.Say("Moorabbin Ground, VH-ABC, at the ramp, request taxi");
+        flight.Hear("say intentions");
+        flight.Choose("VFR Departure");
+        flight.Hear("taxi to holding point");
         Answer();
         flight.Sim(("latitude", "-37.970398"), ("longitude", "145.101297"), ("heading_true", "90"));   // at the holding point of 17L
         flight.Sim(("com1", "118.100"));

@@ -35,9 +35,8 @@ namespace AICommunicationSystem.VFR
 
         protected override ScriptGenerator CreateRequestStartupScript()
         {
-            // The check flag is passed as false, so a player may be asked for a callsign again on
-            // the repeat.
-            return new AU_VFR_RequestStartupScript(TargetAircraft, ControllerAI, IsProxy, false, true);
+            // The callsign check is skipped on the repeat: the callsign is known in this exchange.
+            return new AU_VFR_RequestStartupScript(TargetAircraft, ControllerAI, IsProxy, true, true);
         }
     }
 }

@@ -74,9 +74,9 @@ namespace AICommunicationSystem.VFR
 
         protected override ScriptGenerator CreateRequestTaxiScript()
         {
-            // The final false leaves the callsign check in place. A player aircraft is asked for
-            // its callsign again before its intention is checked.
-            return new AU_VFR_RequestTaxiScript(TargetAircraft, this.ControllerAI, IsProxy, false);
+            // The final true skips the callsign check: the callsign is known in this exchange, and the
+            // answer's words are gone from the transcription a new check would read.
+            return new AU_VFR_RequestTaxiScript(TargetAircraft, this.ControllerAI, IsProxy, true);
         }
     }
 }

@@ -127,8 +127,8 @@ namespace AICommunicationSystem.VFR
 
         protected override ScriptGenerator CreateRequestTaxiScript()
         {
-            // The false leaves the callsign check in place, as in the AU flow.
-            return new UK_VFR_RequestTaxiScript(TargetAircraft, ControllerAI, IsProxy, false);
+            // The true skips the callsign check, as in the AU flow.
+            return new UK_VFR_RequestTaxiScript(TargetAircraft, ControllerAI, IsProxy, true);
         }
     }
 }

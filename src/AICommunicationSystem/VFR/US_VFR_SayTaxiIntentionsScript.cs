@@ -67,7 +67,7 @@ namespace AICommunicationSystem.VFR
         protected override ScriptGenerator CreateRequestTaxiScript()
         {
             // Here true skips the callsign check on the way back into the taxi-request flow,
-            // unlike the UK and AU versions, because the callsign has already been established in
+            // as in the UK and AU versions, because the callsign has already been established in
             // this exchange.
             return new US_VFR_RequestTaxiScript(TargetAircraft, this.ControllerAI, this.IsProxy, true);
         }
