@@ -35,8 +35,9 @@ namespace AICommunicationSystem.VFR
 
         protected override ScriptGenerator CreateRequestStartupScript()
         {
-            // The callsign check is skipped on the repeat: the callsign is known in this exchange.
-            return new AU_VFR_RequestStartupScript(TargetAircraft, ControllerAI, IsProxy, true, true);
+            // The check flag is passed as false, so a player may be asked for a callsign again on
+            // the repeat.
+            return new AU_VFR_RequestStartupScript(TargetAircraft, ControllerAI, IsProxy, false, true);
         }
     }
 }

@@ -30,7 +30,7 @@ namespace AICommunicationSystem.VFR
 
         protected override ScriptGenerator CreateRequestStartupScript()
         {
-            // As the Australian version, this skips the callsign check on the repeat request.
+            // Unlike the Australian version, this skips the callsign check on the repeat request.
             return new UK_VFR_RequestStartupScript(TargetAircraft, ControllerAI, IsProxy, true, true);
         }
     }
