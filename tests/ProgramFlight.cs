@@ -68,6 +68,7 @@ public class ProgramFlight : IDisposable
         scenario = File.ReadAllText(AppContext.BaseDirectory + "simulator.ini");
         Sim(aircraft);
         new SimConnectBindingWrapper().CloseSimConnect();
+        typeof(JetwayDockingController).GetField("s_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);   // the simulator's jetway data went with its session: the program's jetway controller starts anew, as at a start
         Assert.Equal(0, simUseSettingsFile(Scenario));
         sim = Process.Start(AppContext.BaseDirectory + "FlightSimulator2024");
 

@@ -58,6 +58,8 @@ public class WorldTests
         Airport gatwick = Airport("EGKK");
         Assert.StartsWith("EGKK ATIS " + gatwick.atisInformationLetter, gatwick.atis.text);
         Assert.Contains("24012KT 9999 FEW035 14/07 Q1016 RWY 26 LEFT IN USE", gatwick.atis.text);
+        // tuned once no transmission is being spoken: one the tune cuts off still writes the speech file that the ATIS waits for
+        flight.Check(flight.Until(() => flight.RadioFree && Object.FindObjectsOfType<SpeechEngine.SpeechGenerator>().All(g => !g.IsRunningSpeechRoutine), 60));
         flight.Sim(("com1", "136.525"));
         var station = flight.Player.TunedControllerAI;
         Assert.Equal("136.525", station.CommDetails.commValue);
