@@ -29,8 +29,9 @@ public class PlayerAircraftFlightSpline : MonoBehaviour, IAircraftFlightSpline
             {
                 // distToSplinePoint keeps its last value while the path is empty, so the rebuild
                 // test below reads a stale distance until a path exists.
+                // The player's object stays at the origin; the path is sampled at its altitude, as the path was built.
                 playerSplinePos = flightSpline.SetSplineTFromPosition(
-                    playerAircraft.AnchorCoord, playerAircraft.transform.position, out distToSplinePoint);
+                    playerAircraft.AnchorCoord, GizmoUtilities.ReturnGizmoDrawPosition(playerAircraft.transform.position, playerAircraft.AircraftData.Altitude), out distToSplinePoint);
             }
 
             // Without takeoff clearance the path is taken out of the database and no rebuild is

@@ -33,7 +33,7 @@ public class ArrivalTests : IClassFixture<JerseyArrival>
         flight.Hear("descend");
         flight.ReadBack();
         flight.Sim(("latitude", "49.35"), ("longitude", "-1.85"), ("altitude_ft", "8000"));
-        flight.Hear("contact");
+        flight.Hear("contact Jersey Approach 118.555");
         flight.ReadBack();
         flight.TuneAsTold();
         flight.Hear("expect the ILS approach runway 26");

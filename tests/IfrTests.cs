@@ -119,11 +119,19 @@ public class IfrTests : IClassFixture<ProgramFlight>
         flight.Choose("Affirm");
         flight.Hear("cleared direct to SAM");
         flight.Choose("Acknowledge Instruction");
+        flight.Sim(("altitude_ft", "7000"));
         flight.Say("easy 8401, request new altitude flight level 230");
         flight.Hear("pick an even altitude");
         flight.Choose("FL240");
         flight.Hear("new cruise altitude FL240");
         Assert.Equal("24000", flight.Player.FlightPlan.planCruiseLevelFeet);
+        // the path rebuilt at 7000 ft for the new cruise level is not rebuilt again frame after frame
+        int rebuilds = 0;
+        UnityEngine.Application.LogCallback count = (text, _, _) => rebuilds += text.Contains("Rebuilding Player Spline") ? 1 : 0;
+        UnityEngine.Application.logMessageReceived += count;
+        flight.Frames(50);
+        UnityEngine.Application.logMessageReceived -= count;
+        Assert.InRange(rebuilds, 0, 2);
         flight.Check(flight.Errors.Count == 0);
     }
 

@@ -37,7 +37,7 @@ namespace AICommunicationSystem.IFR
 
       // Infobox uses a Ts type in the infobox handler so must trim whitespace at start.
       string handoffTitle = StringUtilities.CapitalizeFirstInSentence(suffix.Trim()) + " Frequency";
-      string primaryHandoffText = WordConverter.ConvertFrequencyName(targetDetails.commName, targetAirport, targetDetails, targetAirport.region, false) + suffix;
+      string primaryHandoffText = WordConverter.RemoveNameAnomalies(WordConverter.ConvertFrequencyName(targetDetails.commName, targetAirport, targetDetails, targetAirport.region, false) + suffix);
 
       Script script = new(OnScriptComplete);
 

@@ -102,7 +102,7 @@ namespace AICommunicationSystem.IFR
                 CommDetails commDetails = airport.ReturnCommDetailsByFrequency(airport.GetApproachFrequencyType(), 
                     TargetAircraft.AircraftStateFlags.assignedRunway);
                 string commNameSuffix = airport.hasSpecificApproachFrequency ? "" : " Approach";
-                var verifyApproachCommName = WordConverter.ConvertFrequencyName(commDetails.commName, airport, commDetails, region, false) + commNameSuffix;
+                var verifyApproachCommName = WordConverter.RemoveNameAnomalies(WordConverter.ConvertFrequencyName(commDetails.commName, airport, commDetails, region, false) + commNameSuffix);
 
 
                 string approachName = verifyApproachCommName;

@@ -121,7 +121,7 @@ namespace AICommunicationSystem.IFR
             // Airports with their own approach frequency name have the word "Approach" left out.
             string approach         = airport != null && airport.hasSpecificApproachFrequency ? "" : " Approach";
             // Center calls omit the station name and greeting.
-            commName                = isCenter ? string.Empty : " " + ControllerAI.CommDetails.commName + approach + ",";
+            commName                = isCenter ? string.Empty : " " + WordConverter.RemoveNameAnomalies(ControllerAI.CommDetails.commName + approach) + ",";
             greeting                = isCenter ? string.Empty : ScriptCommon.Greeting(commonData);            
             Airport.ApproachType approachType = TargetAircraft.ReturnApproachType(airport, TargetAircraft.AircraftStateFlags.assignedRunway);
             tsRunway                = ScriptCommon.ReturnTextSpeakRunway(TargetAircraft.AircraftStateFlags.assignedRunway, region);
