@@ -191,6 +191,9 @@ public class DatalinkFlightTests : IClassFixture<ProgramFlight>
         flight.Mark();
         toolbar.Send("set_action:Radio Check");
         flight.Check(flight.Until(() => flight.Atc("EASY 8401") && toolbar.Got.Contains(flight.Log.Last(l => l.StartsWith("ATC: ")))));
+        toolbar.Send("set_autotune:true");   // the ATC screen's auto-tune switch, as the toolbar sets it
+        flight.Check(flight.Until(() => flight.Data.AutoTuneRadio.Value));
+        toolbar.Send("set_autotune:false");
 
         using var map = new DatalinkTests.Client("ws://127.0.0.1:41717/");
         var update = Newtonsoft.Json.Linq.JObject.Parse(map.WaitFor("{\"type\":\"aircraft-update\"") ?? "{}");
