@@ -41,7 +41,7 @@ namespace UnityEngine
         public float speed { get; set; } = 1f;
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 
-        public static int StringToHash(string name) => (int)Crc32.Compute(name);
+        public static int StringToHash(string name) => (int)System.IO.Hashing.Crc32.HashToUInt32(System.Text.Encoding.UTF8.GetBytes(name ?? ""));   // the CRC-32 of the name
 
         private int Hash(string name)
         {
