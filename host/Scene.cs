@@ -939,6 +939,18 @@ namespace Host
                         if (t == null) NotInBuild(name);
                         else if (Asset(t, name) is ScriptableObject task && !tasks.Contains(task)) tasks.Add(task);
                     }
+                    var groups = (IList)ai.GetField("proxyTaskGroups", Fields).GetValue(controller);
+                    var held = tasks.Cast<object>().ToList();
+                    foreach (var covered in SceneContent.ProxyGroups.Where(p => p.controller == frequency).SelectMany(p => p.covers))
+                    {
+                        var group = Activator.CreateInstance(ElementType(groups.GetType()));
+                        var proxied = (IList)Activator.CreateInstance(group.GetType().GetField("proxyTasks").FieldType);
+                        foreach (var name in SceneContent.ControllerPrefabs.First(p => p.frequency == covered).listeners)
+                            if (FindType(name) is Type t && Asset(t, name) is ScriptableObject task && !held.Contains(task)) { proxied.Add(task); held.Add(task); }
+                        group.GetType().GetField("frequency").SetValue(group, Enum.Parse(FindType("Frequency"), covered));
+                        group.GetType().GetField("proxyTasks").SetValue(group, proxied);
+                        groups.Add(group);
+                    }
                     foreach (var comp in c.Components) Enqueue(comp, prefab, c, 0);
                     list.Add(Activator.CreateInstance(ElementType(f.FieldType), Enum.Parse(FindType("Frequency"), frequency), controller));
                     m_Prefabs.Add(prefab);

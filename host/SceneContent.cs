@@ -311,6 +311,11 @@ namespace Host
             ("Radio", true, AerodromeService),
             ("UNICOM", false, new[] { "VFR_SelfAnnounceListener" }),
         };
+        // ControllerAI.proxyTaskGroups: the duties a unit takes on where its airport lacks the unit that owns them, as the traffic falls
+        // back (delivery's to ground, then tower; ground's to tower; none takes a missing tower's: "no tower services available"). A group
+        // holds the listeners of the missing unit's prefab that the covering unit holds in no other way (a task is a proxy by instance).
+        public static readonly (string controller, string[] covers)[] ProxyGroups =
+            { ("Ground", new[] { "Clearance" }), ("Tower", new[] { "Ground", "Clearance" }) };
 
         // Placeholders for the scene's media that nothing here can play or show: (owner type, field or path, count of blank clips, audio
         // sources, mixer snapshots or sprites, or width and height of a blank texture). The static noise clips (by the intensity index

@@ -148,3 +148,26 @@ public class IfrTests : IClassFixture<ProgramFlight>
         flight.Check(flight.Errors.Count == 0);
     }
 }
+
+/// <summary>J13 at a field without a delivery frequency: an IFR flight from the gate at Jersey (plan 700005, to Gatwick).</summary>
+public class JerseyDepartureTests : IClassFixture<JerseyDepartureTests.FromJersey>
+{
+    public class FromJersey : ProgramFlight
+    {
+        public FromJersey() : base("700005", ("latitude", "49.209654"), ("longitude", "-2.193858"), ("heading_true", "353"), ("com1", "121.905")) { Pace = 10; }
+    }
+
+    readonly ProgramFlight flight;
+
+    public JerseyDepartureTests(FromJersey flight) => this.flight = flight;
+
+    // J13: ground covers delivery (its proxy tasks): its menu offers the clearance, which it gives with the pushback kept on its frequency.
+    [Fact]
+    public void J13_Ground_gives_the_clearance_where_there_is_no_delivery()
+    {
+        flight.Check(flight.Until(() => flight.Actions.Contains("Request IFR Clearance")));
+        flight.Say("Jersey ground, easy 8402, request IFR clearance to Gatwick");
+        flight.Hear("ORTAC1E departure");
+        flight.Check(flight.Errors.Count == 0);
+    }
+}
