@@ -23,7 +23,6 @@ namespace Host
                 return 1;
             }
 
-            if (Environment.GetEnvironmentVariable("HOST_SHOW_SCENE") == "1") Scene.Show();
             Scene.Say(Commands.Help);
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; Commands.Enqueue("quit"); };
             Commands.StartReading(Console.In);

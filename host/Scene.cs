@@ -68,27 +68,6 @@ namespace Host
             return s_ByName.TryGetValue(name, out t) ? t : null;
         }
 
-        // Prints the loaded scene's hierarchy with each object's components.
-        public static void Show()
-        {
-            foreach (var root in UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects()) Show(root.transform, 0);
-            Say("prefabs:");
-            foreach (var p in ItemPrefabs) Show(p.transform, 1);
-            var present = new HashSet<Type>();
-            foreach (var c in Object.FindObjectsByType<Component>(FindObjectsInactive.Include, FindObjectsSortMode.None)) present.Add(c.GetType());
-            foreach (var p in ItemPrefabs) foreach (var c in p.GetComponentsInChildren<Component>(true)) present.Add(c.GetType());
-            var absent = ProgramTypes.Where(t => typeof(MonoBehaviour).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters
-                                                 && !present.Contains(t) && !CodeScan.IsMadeByCode(t)).Select(t => t.FullName).OrderBy(n => n);
-            Say("program scripts in no scene object or prefab: " + string.Join(", ", absent));
-        }
-
-        static void Show(Transform t, int depth)
-        {
-            var comps = t.GetComponents<Component>().Where(c => !(c is Transform)).Select(c => c.GetType().Name);
-            Say(new string(' ', depth * 2) + t.name + (t.gameObject.activeSelf ? "" : " (hidden)") + " [" + string.Join(", ", comps) + "]");
-            for (int i = 0; i < t.childCount; i++) Show(t.GetChild(i), depth + 1);
-        }
-
         // Unity's element type of a serialized list or array; the type itself otherwise.
         public static Type ElementType(Type t)
         {
