@@ -183,6 +183,7 @@ namespace Host
                 foreach (var a in m_After) a();
                 Drain();
                 foreach (var (mb, c) in m_EventOwners) OwnerEvents(mb, c);
+                OwnerWindows(main);
                 // the objects an owner's list holds (the donut buttons)
                 foreach (var (owner, list, path) in SceneContent.ListedObjects)
                 {
@@ -678,6 +679,39 @@ namespace Host
                 }
             }
 
+            // SceneContent.Windows and PartsWithin: the windows of the owners' window managers (a window's name its index in the owner's
+            // list of pages), and the parts moved within the part or window that holds them.
+            void OwnerWindows(Container main)
+            {
+                foreach (var (owner, manager, windows, pages) in SceneContent.Windows)
+                {
+                    var holder = FindType(owner) is Type ot ? main.Find(ot) : null;
+                    if (holder == null || !(Walk(holder, manager) is WindowManager wm) || wm.windows.Count > 0) continue;
+                    var list = pages == null ? null : Walk(holder, pages) as IList;
+                    for (int i = 0; i < windows.Length; i++)
+                    {
+                        var w = NewChild(wm.gameObject, windows[i], true);
+                        w.SetActive(i == 0);
+                        wm.windows.Add(new WindowManager.WindowItem { windowName = windows[i], windowObject = w });
+                        if (list == null) continue;
+                        var page = Activator.CreateInstance(ElementType(list.GetType()));
+                        foreach (var pf in page.GetType().GetFields()) pf.SetValue(page, pf.FieldType.IsEnum ? Enum.Parse(pf.FieldType, windows[i]) : i);
+                        list.Add(page);
+                    }
+                }
+                foreach (var (owner, parent, parts) in SceneContent.PartsWithin)
+                {
+                    var holder = FindType(owner) is Type ot ? main.Find(ot) : null;
+                    string[] path = parent.Split('/', 2);
+                    var within = Place(Walk(holder, path[0]), null);
+                    if (path.Length > 1) within = within?.Find(path[1]);
+                    if (within == null) continue;
+                    foreach (var part in parts) Place(Walk(holder, part), ((Component)holder).transform.Find(part))?.SetParent(within, false);
+                }
+            }
+
+            static Transform Place(object o, Transform otherwise) => o is GameObject g ? g.transform : o is Component k ? k.transform : otherwise;
+
             // The value at the end of a path of fields ("group.dropdown") from obj; null where a field is missing or empty.
             static object Walk(object obj, string path)
             {
@@ -883,16 +917,16 @@ namespace Host
 
                 m_After.Add(() =>
                 {
-                    foreach (var (window, button, method, parent) in SceneContent.WindowButtons)
+                    foreach (var (window, button, method, argument, parent) in SceneContent.WindowButtons)
                     {
                         var w = wm.windows.Find(x => x.windowName == window)?.windowObject;
                         if (w == null) continue;
                         var p = string.IsNullOrEmpty(parent) ? w.transform : w.transform.Find(parent);
                         if (p == null) continue;
-                        var b = NewChild(p.gameObject, button, true).AddComponent<Button>();
+                        var b = p.Find(button)?.GetComponent<Button>() ?? NewChild(p.gameObject, button, true).AddComponent<Button>();
                         int dot = method.LastIndexOf('.');
                         var target = dot < 0 ? mi : (Walk(mi, method.Substring(0, dot)) ?? c.Find(FindType(method.Substring(0, dot)))) as Object;
-                        c.Calls.calls.Add(new PersistentCalls.Call { source = b, member = "onClick", target = target, method = method.Substring(dot + 1) });
+                        c.Calls.calls.Add(new PersistentCalls.Call { source = b, member = "onClick", target = target, method = method.Substring(dot + 1), argument = argument });
                     }
                 });
             }

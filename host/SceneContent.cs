@@ -103,6 +103,30 @@ namespace Host
             ("MicrophoneTest", "microphoneTest"),
         };
 
+        // Windows of the scene's other window managers: (owner type, window manager field, window names in order, the owner's list that
+        // names each window's index by the enum value of the window's name, or null). The tutorial panel's menus and chapter window, and
+        // the chapter's page per step type.
+        public static readonly (string owner, string manager, string[] windows, string pages)[] Windows =
+        {
+            ("Tutorial.TutorialPanel", "windowManager", new[] { "Selection", "TutorialChapterSelection", "TrafficTutorial", "InteractiveTutorial" }, null),
+            ("Tutorial.InteractiveTutorialController", "pageWindowManager", new[] { "TutorialVO", "UserRecording", "UserPlayback" }, "pagesPerStepType"),
+        };
+
+        // Parts that sit within another part of their owner, shown and hidden with it: (owner type, the other part, or a window of its
+        // window manager field, "field/window"; the parts, fields or buttons made under the owner).
+        public static readonly (string owner, string parent, string[] parts)[] PartsWithin =
+        {
+            ("Tutorial.TutorialPanel", "windowManager/Selection", new[] { "interactiveTutorialButton", "wikiButton", "fbwInstallerButton", "trafficTutorialButton" }),
+            ("Tutorial.TutorialPanel", "windowManager/TutorialChapterSelection", new[] { "startTutorialButton" }),
+            ("Tutorial.TutorialPanel", "windowManager/TrafficTutorial", new[] { "trafficBackButton" }),
+            ("Tutorial.TutorialPanel", "windowManager/InteractiveTutorial", new[] { "interactiveTutorialController" }),
+            ("Tutorial.InteractiveTutorialController", "pageWindowManager/TutorialVO", new[] { "voFillbar", "exampleImage", "exampleImageCanvas" }),
+            ("Tutorial.InteractiveTutorialController", "pageWindowManager/UserRecording", new[] { "recordingTextToRead", "microphoneIconAnimator",
+                "startRecordingButton", "stopRecordingButton", "recordingSavedCover", "clickStartRecordingButton", "clickStopRecordingButton" }),
+            ("Tutorial.InteractiveTutorialController", "pageWindowManager/UserPlayback", new[] { "playbackFillbar", "replayRecordingButton", "retryRecordingButton" }),
+            ("Debugging.FpsDisplay", "fpsObject", new[] { "fpsText" }),
+        };
+
         // Objects of the scene that an owner's list of objects holds: (owner type, list field, object or "parent/object").
         public static readonly (string owner, string list, string path)[] ListedObjects =
         {
@@ -116,19 +140,24 @@ namespace Host
         };
 
         // Buttons of the main windows that no field or "...Button" method names: (window, button, MainInterface method, or "field.Method"
-        // of a part or asset it holds, or "Type.Method" of the scene's script of that type; parent object below the window).
-        public static readonly (string window, string button, string method, string parent)[] WindowButtons =
+        // of a part or asset it holds, or "Type.Method" of the scene's script of that type; its argument; parent object below the
+        // window). A button named twice calls both, in order: the account's legal buttons open a page to return to the account.
+        public static readonly (string window, string button, string method, string argument, string parent)[] WindowButtons =
         {
-            ("TermsOfUse", "acceptButton", "ContinueFromTermsOfUse", "group2"),
-            ("TermsOfUse", "declineButton", "DeclineAgreements", "group2"),
-            ("TermsOfUse", "backButton", "ContinueFromTermsOfUse", "group1"),
-            ("PrivacyPolicy", "acceptButton", "ContinueFromPrivacyPolicy", "group2"),
-            ("PrivacyPolicy", "declineButton", "DeclineAgreements", "group2"),
-            ("PrivacyPolicy", "backButton", "ContinueFromPrivacyPolicy", "group1"),
-            ("Options", "deletePlayerPrefsButton", "DeletePlayerPrefs", null),
-            ("Options", "resetAudioDefaultsButton", "optionsWindow.ResetAudioDefaults", null),
-            ("Options", "restoreAllDefaultsButton", "restoreAllDefaults.Invoke", null),
-            ("MainMenu", "donutButton", "UI.DonutSpawner.OnSpawnDonut", null),
+            ("TermsOfUse", "acceptButton", "ContinueFromTermsOfUse", null, "group2"),
+            ("TermsOfUse", "declineButton", "DeclineAgreements", null, "group2"),
+            ("TermsOfUse", "backButton", "ContinueFromTermsOfUse", null, "group1"),
+            ("PrivacyPolicy", "acceptButton", "ContinueFromPrivacyPolicy", null, "group2"),
+            ("PrivacyPolicy", "declineButton", "DeclineAgreements", null, "group2"),
+            ("PrivacyPolicy", "backButton", "ContinueFromPrivacyPolicy", null, "group1"),
+            ("Options", "deletePlayerPrefsButton", "DeletePlayerPrefs", null, null),
+            ("Options", "resetAudioDefaultsButton", "optionsWindow.ResetAudioDefaults", null, null),
+            ("Options", "restoreAllDefaultsButton", "restoreAllDefaults.Invoke", null, null),
+            ("MainMenu", "donutButton", "UI.DonutSpawner.OnSpawnDonut", null, null),
+            ("Account", "termsOfUseButton", "OpenLegal", null, null),
+            ("Account", "termsOfUseButton", "OpenWindow", "TermsOfUse", null),
+            ("Account", "privacyPolicyButton", "OpenLegal", null, null),
+            ("Account", "privacyPolicyButton", "OpenWindow", "PrivacyPolicy", null),
         };
 
         // The scene's persistent calls from a part's event to its owner: (owner type, path of the event from the owner through its fields,

@@ -197,6 +197,14 @@ public class UiTests
 
         ui.Click("accountButton");
         Assert.Equal("Signed in as newpilot1", Get<TMPro.TextMeshProUGUI>(ui.Part("UI.AccountManagementPanel"), "signedInAs").text);
+        // the legal pages open from the account and go back to it
+        foreach (var page in new[] { "TermsOfUse", "PrivacyPolicy" })
+        {
+            ui.Click(char.ToLower(page[0]) + page.Substring(1) + "Button");
+            Assert.Equal(page, ui.Window);
+            ui.Click(page + "/group1/backButton");
+            Assert.Equal("Account", ui.Window);
+        }
         ui.Click("logoutButton");
         Assert.Equal("Login", ui.Window);
         Assert.False(ui.Session.IsLoggedIn);
@@ -678,12 +686,18 @@ public class UiTests
         try
         {
             using var ui = new Ui();
+            var panel = ui.Part("Tutorial.TutorialPanel");
+            string Shown(object owner, string manager) { var wm = Get<WindowManager>(owner, manager); return wm.windows[wm.currentWindowIndex].windowName; }
+            ui.Frames(2);
+            ui.Click("interactiveTutorialButton");
+            Assert.Equal("TutorialChapterSelection", Shown(panel, "windowManager"));
+            ui.Click("startTutorialButton");
+            Assert.Equal("InteractiveTutorial", Shown(panel, "windowManager"));
+            // the shipped chapter: a voice-over (a blank second), a recording, its playback, each on its page
             var tutorial = ui.Part("Tutorial.InteractiveTutorialController");
-            // the shipped chapter: a voice-over (a blank second), a recording, its playback
             var next = Get<ButtonManager>(tutorial, "nextButton");
             var voice = Get<AudioSource>(tutorial, "voPlaybackSource");
-
-            ui.Click("startTutorialButton");
+            Assert.True(Get<UnityEngine.UI.Image>(tutorial, "voFillbar").gameObject.activeInHierarchy);
             Assert.Equal("STEP 1/3", Get<TMPro.TextMeshProUGUI>(tutorial, "stepHeaderText").text);
             Assert.True(voice.isPlaying);
             Assert.False(next.isInteractable);
@@ -691,6 +705,7 @@ public class UiTests
             Assert.Equal(1f, Get<UnityEngine.UI.Image>(tutorial, "voFillbar").fillAmount);
 
             ui.Click("nextButton");
+            Assert.Equal("UserRecording", Shown(tutorial, "pageWindowManager"));
             Assert.Equal("Ground, radio check.", Get<TMPro.TextMeshProUGUI>(tutorial, "recordingTextToRead").text);
             Assert.False(next.isInteractable);
             ui.Click("clickStartRecordingButton");
@@ -706,6 +721,7 @@ public class UiTests
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(Application.persistentDataPath, "TutorialSpeechCapture.wav")));
 
             ui.Click("nextButton");
+            Assert.Equal("UserPlayback", Shown(tutorial, "pageWindowManager"));
             Assert.Same(recording, voice.clip);
             Assert.True(voice.isPlaying);
             Assert.True(next.isInteractable);
