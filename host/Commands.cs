@@ -75,6 +75,7 @@ namespace Host
             switch (verb)
             {
                 case "click":
+                    if (rest.StartsWith("\"")) rest = NameAndRest(rest).name;
                     if (Find(rest, out _) != null) { Click(rest); break; }
                     // no object of that name: the immediate-mode button of that label, pressed in the next GUI pass
                     Scene.Say("click " + rest);
@@ -298,7 +299,9 @@ namespace Host
             if (!isKey && code == KeyCode.None) { Scene.Say($"no action or key named '{name}'"); yield break; }
             if (code != KeyCode.None) Input.PressKey(code);
             if (!isKey) yield break;
-            string path = "<Keyboard>/" + char.ToLowerInvariant(key.ToString()[0]) + key.ToString().Substring(1);
+            // the keyboard's control of the key: its name in camel case, a digit's by its number
+            string n = key.ToString();
+            string path = "<Keyboard>/" + (n.StartsWith("Digit") ? n.Substring(5) : char.ToLowerInvariant(n[0]) + n.Substring(1));
             InputSystem.PressControl(path);
             yield return null;
             InputSystem.ReleaseControl(path);

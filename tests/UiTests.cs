@@ -508,7 +508,9 @@ public class UiTests
         Assert.False(ui.Modal(row + "/keyRebindModal"));
         ui.Click(row + "/rebindButton");
         ui.Key("PageUp");
-        Assert.Equal(new[] { 0, 32, 0, 33, 0 }, KeyFile());
+        ui.Click("KeyRebindElement ToggleTaxiArrows/rebindButton");
+        ui.Key("Digit7");
+        Assert.Equal(new[] { 0, 32, 0, 33, 55 }, KeyFile());
         ui.Click(row + "/clearBindingButton");
         Assert.Equal(0, KeyFile()[3]);
         Assert.Equal("", ui.Find<TMPro.TMP_Text>(row + "/bindingDisplayNameText").text);
