@@ -68,27 +68,6 @@ namespace Host
             return s_ByName.TryGetValue(name, out t) ? t : null;
         }
 
-        // Prints the loaded scene's hierarchy with each object's components.
-        public static void Show()
-        {
-            foreach (var root in UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects()) Show(root.transform, 0);
-            Say("prefabs:");
-            foreach (var p in ItemPrefabs) Show(p.transform, 1);
-            var present = new HashSet<Type>();
-            foreach (var c in Object.FindObjectsByType<Component>(FindObjectsInactive.Include, FindObjectsSortMode.None)) present.Add(c.GetType());
-            foreach (var p in ItemPrefabs) foreach (var c in p.GetComponentsInChildren<Component>(true)) present.Add(c.GetType());
-            var absent = ProgramTypes.Where(t => typeof(MonoBehaviour).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters
-                                                 && !present.Contains(t) && !CodeScan.IsMadeByCode(t)).Select(t => t.FullName).OrderBy(n => n);
-            Say("program scripts in no scene object or prefab: " + string.Join(", ", absent));
-        }
-
-        static void Show(Transform t, int depth)
-        {
-            var comps = t.GetComponents<Component>().Where(c => !(c is Transform)).Select(c => c.GetType().Name);
-            Say(new string(' ', depth * 2) + t.name + (t.gameObject.activeSelf ? "" : " (hidden)") + " [" + string.Join(", ", comps) + "]");
-            for (int i = 0; i < t.childCount; i++) Show(t.GetChild(i), depth + 1);
-        }
-
         // Unity's element type of a serialized list or array; the type itself otherwise.
         public static Type ElementType(Type t)
         {
@@ -204,6 +183,7 @@ namespace Host
                 foreach (var a in m_After) a();
                 Drain();
                 foreach (var (mb, c) in m_EventOwners) OwnerEvents(mb, c);
+                OwnerWindows(main);
                 // the objects an owner's list holds (the donut buttons)
                 foreach (var (owner, list, path) in SceneContent.ListedObjects)
                 {
@@ -699,6 +679,39 @@ namespace Host
                 }
             }
 
+            // SceneContent.Windows and PartsWithin: the windows of the owners' window managers (a window's name its index in the owner's
+            // list of pages), and the parts moved within the part or window that holds them.
+            void OwnerWindows(Container main)
+            {
+                foreach (var (owner, manager, windows, pages) in SceneContent.Windows)
+                {
+                    var holder = FindType(owner) is Type ot ? main.Find(ot) : null;
+                    if (holder == null || !(Walk(holder, manager) is WindowManager wm) || wm.windows.Count > 0) continue;
+                    var list = pages == null ? null : Walk(holder, pages) as IList;
+                    for (int i = 0; i < windows.Length; i++)
+                    {
+                        var w = NewChild(wm.gameObject, windows[i], true);
+                        w.SetActive(i == 0);
+                        wm.windows.Add(new WindowManager.WindowItem { windowName = windows[i], windowObject = w });
+                        if (list == null) continue;
+                        var page = Activator.CreateInstance(ElementType(list.GetType()));
+                        foreach (var pf in page.GetType().GetFields()) pf.SetValue(page, pf.FieldType.IsEnum ? Enum.Parse(pf.FieldType, windows[i]) : i);
+                        list.Add(page);
+                    }
+                }
+                foreach (var (owner, parent, parts) in SceneContent.PartsWithin)
+                {
+                    var holder = FindType(owner) is Type ot ? main.Find(ot) : null;
+                    string[] path = parent.Split('/', 2);
+                    var within = Place(Walk(holder, path[0]), null);
+                    if (path.Length > 1) within = within?.Find(path[1]);
+                    if (within == null) continue;
+                    foreach (var part in parts) Place(Walk(holder, part), ((Component)holder).transform.Find(part))?.SetParent(within, false);
+                }
+            }
+
+            static Transform Place(object o, Transform otherwise) => o is GameObject g ? g.transform : o is Component k ? k.transform : otherwise;
+
             // The value at the end of a path of fields ("group.dropdown") from obj; null where a field is missing or empty.
             static object Walk(object obj, string path)
             {
@@ -904,16 +917,16 @@ namespace Host
 
                 m_After.Add(() =>
                 {
-                    foreach (var (window, button, method, parent) in SceneContent.WindowButtons)
+                    foreach (var (window, button, method, argument, parent) in SceneContent.WindowButtons)
                     {
                         var w = wm.windows.Find(x => x.windowName == window)?.windowObject;
                         if (w == null) continue;
                         var p = string.IsNullOrEmpty(parent) ? w.transform : w.transform.Find(parent);
                         if (p == null) continue;
-                        var b = NewChild(p.gameObject, button, true).AddComponent<Button>();
+                        var b = p.Find(button)?.GetComponent<Button>() ?? NewChild(p.gameObject, button, true).AddComponent<Button>();
                         int dot = method.LastIndexOf('.');
                         var target = dot < 0 ? mi : (Walk(mi, method.Substring(0, dot)) ?? c.Find(FindType(method.Substring(0, dot)))) as Object;
-                        c.Calls.calls.Add(new PersistentCalls.Call { source = b, member = "onClick", target = target, method = method.Substring(dot + 1) });
+                        c.Calls.calls.Add(new PersistentCalls.Call { source = b, member = "onClick", target = target, method = method.Substring(dot + 1), argument = argument });
                     }
                 });
             }
