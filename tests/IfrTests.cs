@@ -23,9 +23,9 @@ public class IfrTests : IClassFixture<ProgramFlight>
         flight.Say("Gatwick delivery, request IFR clearance to Jersey");
         flight.Hear("say callsign");
         flight.Choose("Say Callsign");
-        flight.Hear("MID1X departure, runway 26L, climb via SID to FL060, squawk");
+        flight.Hear("MID1X departure, runway 26L, climb via SID to 6000 feet, squawk");
         flight.Speak("cleared to jersey, easy eight four zero one");
-        flight.Hear("Negative, climb via SID to FL060 and squawk " + flight.Player.FlightPlan.squawkCode);
+        flight.Hear("Negative, climb via SID to 6000 feet and squawk " + flight.Player.FlightPlan.squawkCode);
         flight.Choose("Readback IFR Clearance");
         flight.Hear("readback correct. Contact ground 121.8");
         flight.Choose("Acknowledge Instruction");
