@@ -177,8 +177,8 @@ public class TrafficTests
 }
 
 /// <summary>J23, J24: traffic around the player's flight at EGKK on a Sunday evening of the schedule, when the services' schedule has the
-/// Jersey shuttle's airframe parked beside the player and a Jersey departure at 21:05 parked on the player's other side (the simulator's
-/// clock set in its scenario).</summary>
+/// Jersey shuttle's airframe parked beside the player, a Jersey departure at 21:05 parked on the player's other side and a flight from
+/// Guernsey on its approach (the simulator's clock set in its scenario).</summary>
 [TestCaseOrderer("InOrder", "Tests")]
 public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening>
 {
@@ -230,6 +230,22 @@ public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening
         flight.Check(flight.Until(() => flight.Log.Skip(heard).Any(l => l.StartsWith("Traffic: ") && l.Contains("RYANAIR 4271") && l.Contains("request IFR clearance")), 30));
         flight.Check(flight.Until(() => flight.Log.Skip(heard).Any(l => l.StartsWith("ATC: RYANAIR 4271, Gatwick Delivery") && l.Contains("cleared to Jersey")) && aircraft.AircraftStateFlags.hasIfrClearance, 30));
         flight.Check(flight.Until(() => aircraft.AILogicController.CurrentFlightState == TrafficAI.FlightState.Pushback && Vector3.Distance(stand, aircraft.transform.position) > 1, 60));
+    }
+
+    // J23: the schedule's Aurigny flight from Guernsey, on its approach as the session starts, comes down to the runway (the simulator
+    // answering its height above the ground), lands on 26L, leaves by the runway's exit beyond the displaced landing threshold and taxis
+    // to its stand.
+    [Fact]
+    public void Scheduled_arrival_lands_turns_off_and_parks()
+    {
+        flight.Pace = 20;
+        Aircraft aircraft = null;
+        flight.Check(flight.Until(() => (aircraft = traffic.ActiveAircraft.FirstOrDefault(a => a.FlightPlan.planCallsign == "AUR670"))?.AircraftData.InSim == true, 120));
+        Assert.False(aircraft.AircraftData.IsOnGround || aircraft.AircraftStateFlags.destroyAtRunwayTurnoff);
+        flight.Check(flight.Until(() => aircraft.AircraftData.Altitude < 201 || aircraft.AILogicController.CurrentFlightState == TrafficAI.FlightState.Taxi, 600));
+        Assert.True(aircraft.AircraftData.Altitude >= 201, $"at {aircraft.AircraftData.Altitude} ft, below the runway at 202 ft");
+        flight.Check(flight.Until(() => aircraft.AILogicController.CurrentFlightState == TrafficAI.FlightState.Parked, 600));
+        Assert.Equal((40, aircraft), (aircraft.AircraftData.AtGate?.gateNumber, traffic.ActiveAircraft.FirstOrDefault(a => a.FlightPlan.planCallsign == "AUR670")));
     }
 
     // J24: the player links the live-traffic account from the account window (the code the program shows is approved on the page it

@@ -276,14 +276,14 @@ EXPORT SimObjectData getTrafficData(int objectId)
     return d;
 }
 
-/* Object 0 is the user's aircraft, as in the simulator. */
+/* The object's height above the ground below it, in feet. Object 0 is the user's aircraft, as in the simulator. */
 EXPORT double getGroundAlt(int objectId)
 {
     ENTER();
     if (!g_sim.open) LEAVE(0.0);
-    if (objectId == 0) LEAVE(sim_ground_elevation(g_sim.p.lat, g_sim.p.lon));
+    if (objectId == 0) LEAVE(g_sim.p.alt_ft - sim_ground_elevation(g_sim.p.lat, g_sim.p.lon));
     simobj_t *o = sim_find_object(objectId);
-    LEAVE(o ? sim_ground_elevation(o->lat, o->lon) : 0.0);
+    LEAVE(o ? o->alt_ft - sim_ground_elevation(o->lat, o->lon) : 0.0);
 }
 
 EXPORT double getPlaneAlt(int objectId)
