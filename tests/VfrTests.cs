@@ -530,11 +530,11 @@ public class VfrAuDepartureTests : IClassFixture<VfrAuDepartureTests.FromMoorabb
     void Answer()
     {
         static bool Reply(string action) => action.StartsWith("Readback") || action.StartsWith("Acknowledge");
-        if (flight.Until(() => flight.RadioFree && flight.Actions.Any(Reply), 10)) flight.Choose(flight.Actions.First(Reply));
+        if (flight.Until(() => flight.RadioFree && flight.Actions.Any(Reply), 60)) flight.Choose(flight.Actions.First(Reply));
     }
 
     // J17 (AU): taxi from Ground for a VFR departure (the intention Ground asks for, from the action menu), and the tower at the
-    // holding point clears the departure out of the zone.
+    // holding point clears the departure out of the zone, then lines it up behind a medium's wake.
     [Fact]
     public void Au_departure_is_cleared_out_of_the_zone()
     {
@@ -547,5 +547,8 @@ public class VfrAuDepartureTests : IClassFixture<VfrAuDepartureTests.FromMoorabb
         flight.Sim(("com1", "118.100"));
         flight.Say("Moorabbin Tower, VH-ABC, ready for departure");
         flight.Hear("cleared to leave the Moorabbin control zone");
+        flight.Player.ReturnClosestAirport().airportInstance.RunwayController.AddWakeToRunwayById("17L", AircraftData.WakeDesignation.Medium);   // a medium just departed
+        Answer();
+        flight.Hear("lineup and wait");
     }
 }

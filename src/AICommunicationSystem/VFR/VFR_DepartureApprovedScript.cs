@@ -44,8 +44,8 @@ namespace AICommunicationSystem.VFR
 
                 case DepartureEvaluationService.DepartureAction.LineupAndWait:
                 {
-                    // The pilot's callsign was checked on the ready-for-departure readback, so the
-                    // controller's instruction here is a command.
+                    // The callsign was checked on the ready-for-departure readback, which consumed the
+                    // transcription a check here would read, so the instruction is a command.
                     bool lawIsCommand = true;
                     DepartureEvaluationService.ApplyLineupAndWaitFlags(
                         TargetAircraft, ControllerAI, runwayId);
