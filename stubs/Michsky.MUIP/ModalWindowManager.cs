@@ -24,9 +24,6 @@ namespace Michsky.MUIP
         public UnityEvent onConfirm = new UnityEvent();
         public UnityEvent onCancel = new UnityEvent();
 
-        public bool useCustomContent;
-        public bool closeOnConfirm = true;
-        public bool closeOnCancel = true;
         public bool isOn;
 
         private string shownTitle;
@@ -44,7 +41,7 @@ namespace Michsky.MUIP
 
         private void Start()
         {
-            if (!useCustomContent) UpdateUI();
+            UpdateUI();
         }
 
         private TextMeshProUGUI CreateText(string part)
@@ -71,7 +68,7 @@ namespace Michsky.MUIP
             isOn = true;
             // Text set through titleText/descriptionText since the last UpdateUI is shown; text
             // written straight into the window's text objects is left as it is.
-            if (!useCustomContent && (!string.Equals(shownTitle, titleText) || !string.Equals(shownDescription, descriptionText)))
+            if (!string.Equals(shownTitle, titleText) || !string.Equals(shownDescription, descriptionText))
                 UpdateUI();
             onOpen.Invoke();
         }
@@ -84,18 +81,18 @@ namespace Michsky.MUIP
             gameObject.SetActive(false);
         }
 
-        /// <summary>What the confirm button does: raises onConfirm, then closes when closeOnConfirm.</summary>
+        /// <summary>What the confirm button does: raises onConfirm, then closes.</summary>
         public void Confirm()
         {
             onConfirm.Invoke();
-            if (closeOnConfirm) Close();
+            Close();
         }
 
-        /// <summary>What the cancel button does: raises onCancel, then closes when closeOnCancel.</summary>
+        /// <summary>What the cancel button does: raises onCancel, then closes.</summary>
         public void Cancel()
         {
             onCancel.Invoke();
-            if (closeOnCancel) Close();
+            Close();
         }
     }
 }

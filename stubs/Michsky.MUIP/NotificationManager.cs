@@ -16,7 +16,6 @@ namespace Michsky.MUIP
         public TextMeshProUGUI titleObj;
         public TextMeshProUGUI descriptionObj;
 
-        public bool enableTimer = true;
         public float timer = 3f;
         public bool isOn;
 
@@ -30,7 +29,7 @@ namespace Michsky.MUIP
             isOn = true;
             UpdateUI();
             onOpen.Invoke();
-            if (enableTimer) StartCoroutine(CloseAfterTimer());
+            StartCoroutine(CloseAfterTimer());
         }
 
         public void Close()

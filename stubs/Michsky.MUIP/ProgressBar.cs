@@ -1,6 +1,5 @@
 // Stand-in for Michsky.MUIP.ProgressBar (a progress bar of the Michsky UI kit): holds its percent, runs on its own at speed while isOn.
 using System;
-using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
@@ -13,11 +12,9 @@ namespace Michsky.MUIP
         public class ProgressBarEvent : UnityEvent<float> { }
 
         public Image loadingBar;
-        public TextMeshProUGUI textPercent;
 
         public bool isOn;
         public bool restart;
-        public bool invert;
         public float currentPercent;
         public float speed;
         public float minValue = 0;
@@ -27,7 +24,7 @@ namespace Michsky.MUIP
         private void Update()
         {
             if (!isOn) return;
-            currentPercent += (invert ? -speed : speed) * Time.deltaTime;
+            currentPercent += speed * Time.deltaTime;
             if (currentPercent >= maxValue) currentPercent = restart ? minValue : maxValue;
             else if (currentPercent <= minValue) currentPercent = restart ? maxValue : minValue;
             UpdateUI();
@@ -40,11 +37,10 @@ namespace Michsky.MUIP
             onValueChanged.Invoke(currentPercent);
         }
 
-        /// <summary>Shows currentPercent on the bar's fill and text.</summary>
+        /// <summary>Shows currentPercent on the bar's fill.</summary>
         public void UpdateUI()
         {
             if (loadingBar != null) loadingBar.fillAmount = Mathf.InverseLerp(minValue, maxValue, currentPercent);
-            if (textPercent != null) textPercent.text = Mathf.RoundToInt(currentPercent) + "%";
         }
     }
 }

@@ -15,8 +15,6 @@ namespace Michsky.MUIP
         public Button switchButton;
 
         public SwitchEvent onValueChanged = new SwitchEvent();
-        public UnityEvent OnEvents = new UnityEvent();
-        public UnityEvent OffEvents = new UnityEvent();
 
         private void Awake()
         {
@@ -35,14 +33,12 @@ namespace Michsky.MUIP
         public void SetOn()
         {
             isOn = true;
-            OnEvents.Invoke();
             onValueChanged.Invoke(true);
         }
 
         public void SetOff()
         {
             isOn = false;
-            OffEvents.Invoke();
             onValueChanged.Invoke(false);
         }
 

@@ -546,37 +546,3 @@ EXPORT int dumpInstalledLiveries(const char *filePath)
     fclose(f);
     LEAVE(g_sim.livery_count);
 }
-
-/* ---- stand-in only: what the simulator holds, for tests ------------------------------------ */
-
-EXPORT int simObjectCount(void)
-{
-    sim_lock();
-    LEAVE(g_sim.object_count);
-}
-
-/* Fills ids with up to max object ids and returns how many objects there are. */
-EXPORT int simObjectIds(int *ids, int max)
-{
-    sim_lock();
-    for (int i = 0; i < g_sim.object_count && i < max; i++) ids[i] = g_sim.objects[i].id;
-    LEAVE(g_sim.object_count);
-}
-
-/* One object as a JSON line; returns the length written or -1 for an unknown id. */
-EXPORT int simDescribeObject(int objectId, char *buf, int len)
-{
-    ENTER();
-    simobj_t *o = sim_find_object(objectId);
-    if (!o || !buf || len <= 0) LEAVE(-1);
-    int n = snprintf(buf, len,
-        "{\"id\":%d,\"kind\":%d,\"type\":\"%s\",\"livery\":\"%s\",\"tail\":\"%s\",\"callsign\":\"%s\","
-        "\"latitude\":%.7f,\"longitude\":%.7f,\"altitude\":%.2f,\"heading\":%.2f,\"pitch\":%.2f,\"bank\":%.2f,"
-        "\"speed\":%.2f,\"onGround\":%d,\"lights\":%d,\"freezeControl\":%d,\"freezeAltitude\":%d,\"freezeAttitude\":%d,"
-        "\"gearDown\":%d,\"spoilers\":%d,\"flaps\":%d,\"reversers\":%d,\"throttle\":%d,"
-        "\"engines\":[%d,%d,%d,%d],\"transponder\":\"%s\",\"transponderOn\":%d}",
-        o->id, o->kind, o->type, o->livery, o->tail, o->callsign, o->lat, o->lon, o->alt_ft, o->heading, o->pitch, o->bank,
-        o->speed_kt, o->on_ground, o->lights, o->freeze_control, o->freeze_alt, o->freeze_att, o->gear_down, o->spoilers,
-        o->flaps, o->reversers, o->throttle_pct, o->engines[0], o->engines[1], o->engines[2], o->engines[3], o->xpndr, o->xpndr_on);
-    LEAVE(n < len ? n : len - 1);
-}

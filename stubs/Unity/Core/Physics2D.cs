@@ -5,7 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ForceMode2D { Force = 0, Impulse = 1 }
-    public enum RigidbodyType2D { Dynamic = 0, Kinematic = 1, Static = 2 }
     public enum SimulationMode2D { FixedUpdate = 0, Update = 1, Script = 2 }
 
     public static class Physics2D
@@ -34,16 +33,10 @@ namespace UnityEngine
         Vector2 m_Force;
         float m_Torque;
 
-        public RigidbodyType2D bodyType { get; set; } = RigidbodyType2D.Dynamic;
-        public bool isKinematic { get => bodyType == RigidbodyType2D.Kinematic; set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
+        public bool isKinematic { get; set; }
         public bool simulated { get; set; } = true;
         public bool useFullKinematicContacts { get; set; }
-        public bool freezeRotation { get; set; }
-        public float mass { get; set; } = 1f;
-        public float inertia { get; set; } = 1f;
         public float gravityScale { get; set; } = 1f;
-        public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
         public Vector2 velocity { get; set; }
         public float angularVelocity { get; set; }
 
@@ -65,35 +58,33 @@ namespace UnityEngine
 
         public void AddForce(Vector2 force, ForceMode2D mode)
         {
-            if (bodyType != RigidbodyType2D.Dynamic) return;
-            if (mode == ForceMode2D.Impulse) velocity += force / Math.Max(mass, 1e-6f);
+            if (isKinematic) return;
+            if (mode == ForceMode2D.Impulse) velocity += force;
             else m_Force += force;
         }
 
         public void AddTorque(float torque) => AddTorque(torque, ForceMode2D.Force);
         public void AddTorque(float torque, ForceMode2D mode)
         {
-            if (bodyType != RigidbodyType2D.Dynamic || freezeRotation) return;
-            // Torque works in radians; angularVelocity is in degrees per second.
-            if (mode == ForceMode2D.Impulse) angularVelocity += torque / Math.Max(inertia, 1e-6f) * (180f / (float)Math.PI);
+            if (isKinematic) return;
+            // Torque works in radians; angularVelocity is in degrees per second (a body of unit mass and inertia).
+            if (mode == ForceMode2D.Impulse) angularVelocity += torque * (180f / (float)Math.PI);
             else m_Torque += torque;
         }
 
         internal void Step(float dt)
         {
             if (m_Destroyed || !simulated || gameObject == null || !gameObject.activeInHierarchy) return;
-            if (bodyType == RigidbodyType2D.Static) { m_Force = Vector2.zero; m_Torque = 0f; return; }
-            if (bodyType == RigidbodyType2D.Dynamic)
+            if (!isKinematic)
             {
-                velocity += (Physics2D.gravity * gravityScale + m_Force / Math.Max(mass, 1e-6f)) * dt;
-                if (!freezeRotation) angularVelocity += m_Torque / Math.Max(inertia, 1e-6f) * (180f / (float)Math.PI) * dt;
-                velocity *= 1f / (1f + dt * drag);
-                angularVelocity *= 1f / (1f + dt * angularDrag);
+                velocity += (Physics2D.gravity * gravityScale + m_Force) * dt;
+                angularVelocity += m_Torque * (180f / (float)Math.PI) * dt;
+                angularVelocity *= 1f / (1f + dt * 0.05f);   // the engine's default angular drag
             }
             m_Force = Vector2.zero;
             m_Torque = 0f;
             position += velocity * dt;
-            if (!freezeRotation && angularVelocity != 0f) rotation += angularVelocity * dt;
+            if (angularVelocity != 0f) rotation += angularVelocity * dt;
         }
     }
 }

@@ -126,14 +126,6 @@ namespace UnityEngine
             s_Recording = null;
         }
 
-        public static bool IsRecording(string deviceName)
-        {
-            var rec = s_Recording;
-            if (rec == null || !IsDevice(deviceName)) return false;
-            rec.Fill();
-            return rec.recording;
-        }
-
         public static int GetPosition(string deviceName)
         {
             var rec = s_Recording;

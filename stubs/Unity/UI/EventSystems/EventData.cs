@@ -88,14 +88,6 @@ namespace UnityEngine.EventSystems
         public float distance;
         public float index;
         public int depth;
-        public int sortingGroupID;
-        public int sortingGroupOrder;
-        public int sortingLayer;
-        public int sortingOrder;
-        public Vector3 worldPosition;
-        public Vector3 worldNormal;
-        public Vector2 screenPosition;
-        public int displayIndex;
 
         public GameObject gameObject { get => m_GameObject; set => m_GameObject = value; }
         public bool isValid => module != null && gameObject != null;
@@ -103,9 +95,7 @@ namespace UnityEngine.EventSystems
         public override string ToString()
         {
             if (!isValid) return "";
-            return "Name: " + gameObject + "\nmodule: " + module + "\ndistance: " + distance + "\nindex: " + index +
-                   "\ndepth: " + depth + "\nworldNormal: " + worldNormal + "\nworldPosition: " + worldPosition +
-                   "\nscreenPosition: " + screenPosition + "\nsortingLayer: " + sortingLayer + "\nsortingOrder: " + sortingOrder;
+            return "Name: " + gameObject + "\nmodule: " + module + "\ndistance: " + distance + "\nindex: " + index + "\ndepth: " + depth;
         }
     }
 }

@@ -165,7 +165,6 @@ namespace UnityEngine
     public sealed class CanvasRenderer : Component
     {
         private Color m_Color = Color.white;
-        private Mesh m_Mesh;
         private readonly List<Material> m_Materials = new List<Material>();
         private Texture m_Texture;
         private Texture m_AlphaTexture;
@@ -185,8 +184,6 @@ namespace UnityEngine
         public void SetColor(Color color) => m_Color = color;
         public Color GetColor() => m_Color;
 
-        public void SetMesh(Mesh mesh) => m_Mesh = mesh;
-
         public void SetMaterial(Material material, int index)
         {
             if (materialCount <= index) materialCount = index + 1;
@@ -197,7 +194,6 @@ namespace UnityEngine
 
         public void Clear()
         {
-            m_Mesh = null;
             m_Materials.Clear();
             m_Texture = null;
             m_AlphaTexture = null;

@@ -1,4 +1,4 @@
-// Stand-in for TextMeshPro's text components (TMP_Text, TextMeshProUGUI) and TMP_TextInfo: text with rich-text parsing, auto-sizing and layout estimated from the font size.
+// Stand-in for TextMeshPro's text components (TMP_Text, TextMeshProUGUI): text with rich-text parsing, auto-sizing and layout estimated from the font size.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -8,11 +8,9 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    /// <summary>Rich-text tag handling: strips TextMeshPro tags, turns &lt;br&gt; into a newline and records &lt;link&gt; spans.</summary>
+    /// <summary>Rich-text tag handling: strips TextMeshPro tags and turns &lt;br&gt; into a newline.</summary>
     internal static class RichText
     {
-        internal struct LinkSpan { public string Id; public int First; public int Length; }
-
         private static readonly HashSet<string> s_Tags = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "align", "allcaps", "alpha", "b", "br", "color", "cspace", "font", "font-weight", "gradient", "i", "indent", "line-height",
@@ -23,12 +21,10 @@ namespace TMPro
 
         private static readonly Regex s_Tag = new Regex(@"<(/?)([#a-zA-Z][a-zA-Z0-9\-]*)(?:\s*=\s*(""[^""]*""|'[^']*'|[^\s>]*))?[^<>]*>", RegexOptions.Compiled);
 
-        public static string Strip(string text, out List<LinkSpan> links)
+        public static string Strip(string text)
         {
-            links = new List<LinkSpan>();
             if (string.IsNullOrEmpty(text)) return text ?? "";
             var sb = new StringBuilder(text.Length);
-            var openLinks = new Stack<(string id, int start)>();
             bool noParse = false;
             int i = 0;
             while (i < text.Length)
@@ -46,18 +42,8 @@ namespace TMPro
                         }
                         else if (name.StartsWith("#") || s_Tags.Contains(name))
                         {
-                            string value = m.Groups[3].Value.Trim('"', '\'');
                             if (name.Equals("br", StringComparison.OrdinalIgnoreCase)) sb.Append('\n');
                             else if (name.Equals("noparse", StringComparison.OrdinalIgnoreCase) && !closing) noParse = true;
-                            else if (name.Equals("link", StringComparison.OrdinalIgnoreCase))
-                            {
-                                if (!closing) openLinks.Push((value, sb.Length));
-                                else if (openLinks.Count > 0)
-                                {
-                                    var (id, start) = openLinks.Pop();
-                                    links.Add(new LinkSpan { Id = id, First = start, Length = sb.Length - start });
-                                }
-                            }
                             i += m.Length;
                             continue;
                         }
@@ -67,90 +53,6 @@ namespace TMPro
                 i++;
             }
             return sb.ToString();
-        }
-    }
-
-    public struct TMP_CharacterInfo
-    {
-        public char character;
-        public int index;
-        public int stringLength;
-        public int lineNumber;
-        public int pageNumber;
-        public float pointSize;
-        public bool isVisible;
-        public FontStyles style;
-        public Color32 color;
-        public float origin;
-        public float xAdvance;
-        public float ascender;
-        public float descender;
-        public float baseLine;
-        public Vector3 bottomLeft;
-        public Vector3 topLeft;
-        public Vector3 topRight;
-        public Vector3 bottomRight;
-    }
-
-    public struct TMP_LineInfo
-    {
-        public int characterCount;
-        public int visibleCharacterCount;
-        public int spaceCount;
-        public int wordCount;
-        public int firstCharacterIndex;
-        public int firstVisibleCharacterIndex;
-        public int lastCharacterIndex;
-        public int lastVisibleCharacterIndex;
-        public float length;
-        public float lineHeight;
-        public float ascender;
-        public float baseline;
-        public float descender;
-        public float width;
-        public TextAlignmentOptions alignment;
-    }
-
-    public struct TMP_WordInfo
-    {
-        public TMP_Text textComponent;
-        public int firstCharacterIndex;
-        public int lastCharacterIndex;
-        public int characterCount;
-    }
-
-    public struct TMP_LinkInfo
-    {
-        public TMP_Text textComponent;
-        public int hashCode;
-        public int linkIdFirstCharacterIndex;
-        public int linkIdLength;
-        public int linkTextfirstCharacterIndex;
-        public int linkTextLength;
-        internal string linkID;
-        internal string linkText;
-    }
-
-    public class TMP_TextInfo
-    {
-        public TMP_Text textComponent;
-        public int characterCount;
-        public int spriteCount;
-        public int spaceCount;
-        public int wordCount;
-        public int linkCount;
-        public int lineCount;
-        public int pageCount;
-        public TMP_CharacterInfo[] characterInfo = Array.Empty<TMP_CharacterInfo>();
-        public TMP_WordInfo[] wordInfo = Array.Empty<TMP_WordInfo>();
-        public TMP_LinkInfo[] linkInfo = Array.Empty<TMP_LinkInfo>();
-        public TMP_LineInfo[] lineInfo = Array.Empty<TMP_LineInfo>();
-
-        public TMP_TextInfo(TMP_Text textComponent) { this.textComponent = textComponent; }
-
-        public void Clear()
-        {
-            characterCount = spriteCount = spaceCount = wordCount = linkCount = lineCount = pageCount = 0;
         }
     }
 
@@ -174,13 +76,9 @@ namespace TMPro
         [SerializeField] protected Vector4 m_margin;
         [SerializeField] protected float m_characterSpacing;
         [SerializeField] protected float m_lineSpacing;
-        [SerializeField] protected int m_maxVisibleCharacters = 99999;
-        [SerializeField] protected int m_maxVisibleLines = 99999;
-        [SerializeField] protected int m_firstVisibleCharacter;
 
         protected bool m_havePropertiesChanged = true;
         protected bool m_isTextOverflowing;
-        [NonSerialized] protected TMP_TextInfo m_textInfo;
         private Vector2 m_LastRectSize = new Vector2(-1, -1);
         private string m_ParsedText = "";
         private Vector2 m_RenderedSize;
@@ -260,18 +158,6 @@ namespace TMPro
         public bool isUsingBold => (m_fontStyle & FontStyles.Bold) != 0 || m_fontWeight >= FontWeight.Bold;
         public TextAlignmentOptions alignment { get => m_textAlignment; set => SetProp(ref m_textAlignment, value); }
 
-        public HorizontalAlignmentOptions horizontalAlignment
-        {
-            get => (HorizontalAlignmentOptions)((int)m_textAlignment & 0xFF);
-            set => alignment = (TextAlignmentOptions)(((int)m_textAlignment & 0xFF00) | (int)value);
-        }
-
-        public VerticalAlignmentOptions verticalAlignment
-        {
-            get => (VerticalAlignmentOptions)((int)m_textAlignment & 0xFF00);
-            set => alignment = (TextAlignmentOptions)(((int)m_textAlignment & 0xFF) | (int)value);
-        }
-
         public TextWrappingModes textWrappingMode { get => m_TextWrappingMode; set => SetProp(ref m_TextWrappingMode, value); }
 
         public bool enableWordWrapping
@@ -286,10 +172,9 @@ namespace TMPro
         private float ContentHeight => Mathf.Max(0f, rectTransform.rect.height - m_margin.y - m_margin.w);
         private float LineSpacingFactor => 1f + m_lineSpacing * 0.01f;
 
-        private string DisplayText(string source, out List<RichText.LinkSpan> links)
+        private string DisplayText(string source)
         {
-            links = new List<RichText.LinkSpan>();
-            string s = m_isRichText ? RichText.Strip(source, out links) : source;
+            string s = m_isRichText ? RichText.Strip(source) : source;
             if (m_parseCtrlCharacters) s = s.Replace("\\n", "\n").Replace("\\t", "\t");
             if ((m_fontStyle & FontStyles.UpperCase) != 0) s = s.ToUpperInvariant();
             else if ((m_fontStyle & FontStyles.LowerCase) != 0) s = s.ToLowerInvariant();
@@ -307,15 +192,15 @@ namespace TMPro
         private void EnsureUpdated()
         {
             Vector2 size = rectTransform != null ? rectTransform.rect.size : Vector2.zero;
-            if (m_havePropertiesChanged || m_textInfo == null || size != m_LastRectSize) ForceMeshUpdate(true, false);
+            if (m_havePropertiesChanged || size != m_LastRectSize) ForceMeshUpdate(true, false);
         }
 
-        /// <summary>Parses the text, picks the auto-size, breaks it into lines and fills <see cref="textInfo"/>.</summary>
+        /// <summary>Parses the text and picks the auto-size.</summary>
         public virtual void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
         {
             m_LastRectSize = rectTransform != null ? rectTransform.rect.size : Vector2.zero;
             m_havePropertiesChanged = false;
-            string visible = DisplayText(m_text ?? "", out var links);
+            string visible = DisplayText(m_text ?? "");
             m_ParsedText = visible;
             float width = ContentWidth, height = ContentHeight;
             float wrap = enableWordWrapping ? width : 0f;
@@ -337,108 +222,14 @@ namespace TMPro
             }
             m_fontSize = size;
 
-            var lines = TextMetrics.Wrap(visible, size, isUsingBold, m_characterSpacing * size * 0.01f, wrap);
             m_RenderedSize = Measure(visible, size, wrap, out _);
             m_isTextOverflowing = (height > 0f && m_RenderedSize.y > height + 0.01f) || (!enableWordWrapping && width > 0f && m_RenderedSize.x > width + 0.01f);
-            FillTextInfo(visible, lines, size, links);
         }
 
         private bool Fits(string visible, float size, float width, float height, float wrap)
         {
             Vector2 s = Measure(visible, size, wrap, out _);
             return (height <= 0f || s.y <= height) && (wrap > 0f || width <= 0f || s.x <= width);
-        }
-
-        private void FillTextInfo(string visible, List<string> lines, float size, List<RichText.LinkSpan> links)
-        {
-            m_textInfo ??= new TMP_TextInfo(this);
-            var info = m_textInfo;
-            info.Clear();
-            info.textComponent = this;
-            int n = visible.Length;
-            if (info.characterInfo.Length < n) info.characterInfo = new TMP_CharacterInfo[n];
-            info.lineInfo = new TMP_LineInfo[lines.Count];
-            info.lineCount = lines.Count;
-            info.pageCount = 1;
-            info.characterCount = n;
-
-            float lineHeight = size * TextMetrics.LineHeightFactor * LineSpacingFactor;
-            Rect r = rectTransform.rect;
-            float left = r.xMin + m_margin.x, right = r.xMax - m_margin.z, top = r.yMax - m_margin.y, bottom = r.yMin + m_margin.w;
-            float blockHeight = lines.Count * lineHeight;
-            var v = verticalAlignment;
-            float y0 = v == VerticalAlignmentOptions.Bottom ? bottom + blockHeight : (v == VerticalAlignmentOptions.Top ? top : (top + bottom + blockHeight) * 0.5f);
-            var h = horizontalAlignment;
-            float spacing = m_characterSpacing * size * 0.01f;
-
-            int ci = 0, words = 0, spaces = 0, visibleCount = 0;
-            for (int li = 0; li < lines.Count; li++)
-            {
-                string line = lines[li];
-                float lw = TextMetrics.LineWidth(line, size, isUsingBold, spacing);
-                float x = h == HorizontalAlignmentOptions.Right ? right - lw : (h == HorizontalAlignmentOptions.Center ? (left + right - lw) * 0.5f : left);
-                float baseLine = y0 - (li + 1) * lineHeight + size * 0.25f;
-                var lineInfo = new TMP_LineInfo { firstCharacterIndex = ci, lineHeight = lineHeight, width = right - left, length = lw, alignment = m_textAlignment, baseline = baseLine, ascender = baseLine + size * 0.8f, descender = baseLine - size * 0.2f };
-                int lineStart = ci;
-                foreach (char c in line)
-                {
-                    // Skip over characters the wrap dropped (the space at a break) to stay aligned with the parsed text.
-                    while (ci < n && visible[ci] != c) { info.characterInfo[ci] = new TMP_CharacterInfo { character = visible[ci], index = ci, lineNumber = li, pointSize = size }; ci++; }
-                    if (ci >= n) break;
-                    float adv = TextMetrics.Advance(c, size, isUsingBold) + spacing;
-                    bool isVis = !char.IsWhiteSpace(c) && visibleCount < m_maxVisibleCharacters && ci >= m_firstVisibleCharacter && li < m_maxVisibleLines;
-                    if (!char.IsWhiteSpace(c)) visibleCount++;
-                    if (c == ' ') spaces++;
-                    info.characterInfo[ci] = new TMP_CharacterInfo
-                    {
-                        character = c, index = ci, stringLength = 1, lineNumber = li, pointSize = size, isVisible = isVis, style = m_fontStyle,
-                        color = color, origin = x, xAdvance = x + adv, baseLine = baseLine, ascender = baseLine + size * 0.8f, descender = baseLine - size * 0.2f,
-                        bottomLeft = new Vector3(x, baseLine - size * 0.2f), topLeft = new Vector3(x, baseLine + size * 0.8f),
-                        topRight = new Vector3(x + adv, baseLine + size * 0.8f), bottomRight = new Vector3(x + adv, baseLine - size * 0.2f)
-                    };
-                    x += adv;
-                    ci++;
-                }
-                // The newline (or break) that ends the line belongs to it.
-                if (ci < n && (visible[ci] == '\n' || visible[ci] == ' '))
-                {
-                    info.characterInfo[ci] = new TMP_CharacterInfo { character = visible[ci], index = ci, lineNumber = li, pointSize = size };
-                    ci++;
-                }
-                lineInfo.lastCharacterIndex = Math.Max(lineStart, ci - 1);
-                lineInfo.characterCount = ci - lineStart;
-                info.lineInfo[li] = lineInfo;
-            }
-            for (; ci < n; ci++) info.characterInfo[ci] = new TMP_CharacterInfo { character = visible[ci], index = ci, lineNumber = Math.Max(0, lines.Count - 1), pointSize = size };
-
-            var wordList = new List<TMP_WordInfo>();
-            int start = -1;
-            for (int i = 0; i <= n; i++)
-            {
-                bool wordChar = i < n && (char.IsLetterOrDigit(visible[i]) || visible[i] == '\'' || visible[i] == '-');
-                if (wordChar && start < 0) start = i;
-                else if (!wordChar && start >= 0)
-                {
-                    wordList.Add(new TMP_WordInfo { textComponent = this, firstCharacterIndex = start, lastCharacterIndex = i - 1, characterCount = i - start });
-                    start = -1;
-                    words++;
-                }
-            }
-            info.wordInfo = wordList.ToArray();
-            info.wordCount = words;
-            info.spaceCount = spaces;
-
-            info.linkInfo = new TMP_LinkInfo[links.Count];
-            for (int i = 0; i < links.Count; i++)
-            {
-                var l = links[i];
-                info.linkInfo[i] = new TMP_LinkInfo
-                {
-                    textComponent = this, hashCode = l.Id.GetHashCode(), linkID = l.Id, linkIdLength = l.Id.Length,
-                    linkTextfirstCharacterIndex = l.First, linkTextLength = l.Length, linkText = visible.Substring(l.First, l.Length)
-                };
-            }
-            info.linkCount = links.Count;
         }
 
         protected override void OnEnable()

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.CanvasScaler and GraphicRaycaster: the canvas scale from the screen size, and the raycaster's camera and order.
+// Stand-in for UnityEngine.UI.CanvasScaler and GraphicRaycaster: the canvas's constant scale factor, and the raycaster's camera and order.
 using System;
 using UnityEngine.EventSystems;
 
@@ -9,23 +9,10 @@ namespace UnityEngine.UI
     [DisallowMultipleComponent]
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
-        public enum Unit { Centimeters, Millimeters, Inches, Points, Picas }
-
-        [SerializeField] private ScaleMode m_UiScaleMode = ScaleMode.ConstantPixelSize;
         [SerializeField] protected float m_ReferencePixelsPerUnit = 100;
         [SerializeField] protected float m_ScaleFactor = 1;
-        [SerializeField] protected Vector2 m_ReferenceResolution = new Vector2(800, 600);
-        [SerializeField] protected ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
-        [Range(0, 1)] [SerializeField] protected float m_MatchWidthOrHeight;
-        [SerializeField] protected Unit m_PhysicalUnit = Unit.Points;
-        [SerializeField] protected float m_FallbackScreenDPI = 96;
-        [SerializeField] protected float m_DefaultSpriteDPI = 96;
-        [SerializeField] protected float m_DynamicPixelsPerUnit = 1;
 
         private Canvas m_Canvas;
-        private const float kLogBase = 2;
 
         protected CanvasScaler() { }
 
@@ -48,69 +35,12 @@ namespace UnityEngine.UI
 
         protected virtual void Update() => Handle();
 
+        /// <summary>A constant pixel size: the canvas takes the scale factor as it is set.</summary>
         protected virtual void Handle()
         {
             if (m_Canvas == null || !m_Canvas.isRootCanvas) return;
-            if (m_Canvas.renderMode == RenderMode.WorldSpace)
-            {
-                SetScaleFactor(m_DynamicPixelsPerUnit);
-                SetReferencePixelsPerUnit(m_ReferencePixelsPerUnit);
-                return;
-            }
-            switch (m_UiScaleMode)
-            {
-                case ScaleMode.ConstantPixelSize: HandleConstantPixelSize(); break;
-                case ScaleMode.ScaleWithScreenSize: HandleScaleWithScreenSize(); break;
-                case ScaleMode.ConstantPhysicalSize: HandleConstantPhysicalSize(); break;
-            }
-        }
-
-        protected virtual void HandleConstantPixelSize()
-        {
             SetScaleFactor(m_ScaleFactor);
             SetReferencePixelsPerUnit(m_ReferencePixelsPerUnit);
-        }
-
-        protected virtual void HandleScaleWithScreenSize()
-        {
-            Vector2 screenSize = new Vector2(m_Canvas.pixelRect.width, m_Canvas.pixelRect.height);
-            float scale = 0;
-            switch (m_ScreenMatchMode)
-            {
-                case ScreenMatchMode.MatchWidthOrHeight:
-                {
-                    float logWidth = Mathf.Log(screenSize.x / m_ReferenceResolution.x, kLogBase);
-                    float logHeight = Mathf.Log(screenSize.y / m_ReferenceResolution.y, kLogBase);
-                    float logWeightedAverage = Mathf.Lerp(logWidth, logHeight, m_MatchWidthOrHeight);
-                    scale = Mathf.Pow(kLogBase, logWeightedAverage);
-                    break;
-                }
-                case ScreenMatchMode.Expand:
-                    scale = Mathf.Min(screenSize.x / m_ReferenceResolution.x, screenSize.y / m_ReferenceResolution.y);
-                    break;
-                case ScreenMatchMode.Shrink:
-                    scale = Mathf.Max(screenSize.x / m_ReferenceResolution.x, screenSize.y / m_ReferenceResolution.y);
-                    break;
-            }
-            SetScaleFactor(scale);
-            SetReferencePixelsPerUnit(m_ReferencePixelsPerUnit);
-        }
-
-        protected virtual void HandleConstantPhysicalSize()
-        {
-            float currentDpi = Screen.dpi;
-            float dpi = currentDpi == 0 ? m_FallbackScreenDPI : currentDpi;
-            float targetDPI = 1;
-            switch (m_PhysicalUnit)
-            {
-                case Unit.Centimeters: targetDPI = 2.54f; break;
-                case Unit.Millimeters: targetDPI = 25.4f; break;
-                case Unit.Inches: targetDPI = 1; break;
-                case Unit.Points: targetDPI = 72; break;
-                case Unit.Picas: targetDPI = 6; break;
-            }
-            SetScaleFactor(dpi / targetDPI);
-            SetReferencePixelsPerUnit(m_ReferencePixelsPerUnit * targetDPI / m_DefaultSpriteDPI);
         }
 
         protected void SetScaleFactor(float scaleFactor)

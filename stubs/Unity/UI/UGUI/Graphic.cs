@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.Graphic and MaskableGraphic: colour, material, raycast target and the mesh a UI element would draw.
+// Stand-in for UnityEngine.UI.Graphic and MaskableGraphic: colour, material and raycast target.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -111,7 +111,6 @@ namespace UnityEngine.UI
     public abstract class Graphic : UIBehaviour, ICanvasElement
     {
         private static Material s_DefaultUI;
-        protected static readonly VertexHelper s_VertexHelper = new VertexHelper();
 
         [SerializeField] protected Material m_Material;
         [SerializeField] private Color m_Color = Color.white;
@@ -119,7 +118,6 @@ namespace UnityEngine.UI
         [NonSerialized] private RectTransform m_RectTransform;
         [NonSerialized] private CanvasRenderer m_CanvasRenderer;
         [NonSerialized] private Canvas m_Canvas;
-        private bool m_VertsDirty;
         private bool m_MaterialDirty;
 
         protected UnityAction m_OnDirtyLayoutCallback;
@@ -226,7 +224,6 @@ namespace UnityEngine.UI
         public virtual void SetVerticesDirty()
         {
             if (!IsActive()) return;
-            m_VertsDirty = true;
             CanvasUpdateRegistry.RegisterCanvasElementForGraphicRebuild(this);
             m_OnDirtyVertsCallback?.Invoke();
         }
@@ -243,11 +240,6 @@ namespace UnityEngine.UI
         {
             if (canvasRenderer == null || canvasRenderer.cull) return;
             if (update != CanvasUpdate.PreRender) return;
-            if (m_VertsDirty)
-            {
-                UpdateGeometry();
-                m_VertsDirty = false;
-            }
             if (m_MaterialDirty)
             {
                 UpdateMaterial();
@@ -266,40 +258,7 @@ namespace UnityEngine.UI
             canvasRenderer.SetTexture(mainTexture);
         }
 
-        /// <summary>Builds the element's mesh, lets the mesh modifiers on the object change it, and hands it to the canvas renderer.</summary>
-        protected virtual void UpdateGeometry()
-        {
-            var r = rectTransform.rect;
-            if (r.width >= 0 && r.height >= 0) OnPopulateMesh(s_VertexHelper);
-            else s_VertexHelper.Clear();
-
-            var components = new List<Component>();
-            GetComponents(components);
-            foreach (var c in components)
-                if (c is IMeshModifier mod && (!(c is Behaviour b) || b.isActiveAndEnabled)) mod.ModifyMesh(s_VertexHelper);
-
-            var mesh = new Mesh { name = name };
-            s_VertexHelper.FillMesh(mesh);
-            canvasRenderer.SetMesh(mesh);
-        }
-
-        protected virtual void OnPopulateMesh(VertexHelper vh)
-        {
-            var r = GetPixelAdjustedRect();
-            var v = new Vector4(r.x, r.y, r.x + r.width, r.y + r.height);
-            Color32 color32 = color;
-            vh.Clear();
-            vh.AddVert(new Vector3(v.x, v.y), color32, new Vector2(0f, 0f));
-            vh.AddVert(new Vector3(v.x, v.w), color32, new Vector2(0f, 1f));
-            vh.AddVert(new Vector3(v.z, v.w), color32, new Vector2(1f, 1f));
-            vh.AddVert(new Vector3(v.z, v.y), color32, new Vector2(1f, 0f));
-            vh.AddTriangle(0, 1, 2);
-            vh.AddTriangle(2, 3, 0);
-        }
-
         public virtual void SetNativeSize() { }
-
-        public Rect GetPixelAdjustedRect() => rectTransform.rect;
 
         protected override void OnEnable()
         {
