@@ -1,4 +1,4 @@
-// Stand-in for Mono.Data.Sqlite.SqliteConnection: hands on to Microsoft.Data.Sqlite; SetPassword keeps the key (no cipher here).
+// Stand-in for Mono.Data.Sqlite.SqliteConnection: hands on to Microsoft.Data.Sqlite; a key (SetPassword, Password) is not applied (no cipher here).
 using System;
 using System.Data;
 using System.Data.Common;
@@ -10,18 +10,12 @@ namespace Mono.Data.Sqlite
         internal readonly Microsoft.Data.Sqlite.SqliteConnection Inner = new Microsoft.Data.Sqlite.SqliteConnection();
         private string connectionString = string.Empty;
 
-        /// <summary>The key given by SetPassword or the connection string's Password; kept, not applied.</summary>
-        public string Password { get; private set; }
-
         public SqliteConnection(string connectionString)
         {
             ConnectionString = connectionString;
         }
 
-        public void SetPassword(string password)
-        {
-            Password = password;
-        }
+        public void SetPassword(string password) { }
 
         public override string ConnectionString
         {
@@ -29,16 +23,14 @@ namespace Mono.Data.Sqlite
             set
             {
                 connectionString = value ?? string.Empty;
-                Inner.ConnectionString = Translate(connectionString, out string password);
-                if (password != null) Password = password;
+                Inner.ConnectionString = Translate(connectionString);
             }
         }
 
         // Mono's keys (URI=file:..., Data Source, Read Only, Password, Version...) become Microsoft's
         // (Data Source, Mode); keys Microsoft has no use for are left out.
-        private static string Translate(string mono, out string password)
+        private static string Translate(string mono)
         {
-            password = null;
             var builder = new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder();
             foreach (string part in mono.Split(';'))
             {
@@ -59,9 +51,6 @@ namespace Mono.Data.Sqlite
                         break;
                     case "read only":
                         if (bool.TryParse(value, out bool readOnly) && readOnly) builder.Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadOnly;
-                        break;
-                    case "password":
-                        password = value;
                         break;
                     case "pooling":
                         if (bool.TryParse(value, out bool pooling)) builder.Pooling = pooling;
