@@ -13,6 +13,7 @@ if [ ${#need[@]} -gt 0 ]; then
 fi
 for d in Simulator MetarManager LocalVoice; do sh "stubs/$d/build.sh"; done
 install -D -m 755 stubs/AtisGenerator/generateATIS.exe src/Data/StreamingAssets/AtisGenerator/generateATIS.exe
+install -m 755 stubs/SimBridge/run.bat src/Data/StreamingAssets/run.bat
 db=src/Data/StreamingAssets/Database
 rm -f "$db/world.db" && sqlite3 "$db/world.db" < "$db/world.sql"
 # The player's Data folder that the start runs in (the program writes in it): the shipped data, newer files kept.
