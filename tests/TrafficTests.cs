@@ -111,7 +111,7 @@ public class TrafficTests
     }
 
     // Jetway results: at a stand with two bridges, a single-bridge dock for a medium aircraft is refused as ambiguous and not
-    // counted as a failure to retry, while a heavy gets every bridge of the stand docked to it.
+    // counted as a failure to retry, while a heavy gets every bridge of the stand docked to it and undocked from it.
     [Fact]
     public void JetwaysDockByStandAndSize()
     {
@@ -146,7 +146,8 @@ public class TrafficTests
             Aircraft heavy = AtStand3("BAW222", "B762");
             Assert.True(heavy.AircraftData.IsHeavy);
             Assert.True(Wire.Wait(() => sim.TaltarexJetwayGetHandlePos(2, out x, out y, out z) && Math.Abs(x - 12) > 1, 5));
-            Assert.Equal(2, sim.TaltarexJetwayUndockAllByParking(heavy.AircraftData.SimObjectId, 2));
+            Assert.True(JetwayDockingController.Instance.TryUndock(heavy));
+            Assert.True(Wire.Wait(() => sim.TaltarexJetwayGetHandlePos(2, out x, out y, out z) && Math.Abs(x - 12) < 0.01, 5));
         }
         finally { Application.logMessageReceivedThreaded -= listen; }
     }
