@@ -221,11 +221,12 @@ namespace SemanticParsing
 
         /// <summary>
         /// Reads a number spoken as digits or digit words from startIndex, at most maxDigits long:
-        /// "two seven" and "twenty seven" give "27", "twenty one" gives "21", not "201". Reading
-        /// stops at the first word that is not a number, or with stopAtFilterWords at a filter
-        /// word. No number gives an empty string and nothing consumed.
+        /// "two seven" and "twenty seven" give "27", "twenty one" gives "21", not "201"; with
+        /// scaleWords "two thousand" gives "2000". Reading stops at the first word that is not a
+        /// number, or with stopAtFilterWords at a filter word. No number gives an empty string
+        /// and nothing consumed.
         /// </summary>
-        public static (string number, int consumed) ReadSpokenNumber(string[] words, int startIndex, int maxDigits, bool stopAtFilterWords)
+        public static (string number, int consumed) ReadSpokenNumber(string[] words, int startIndex, int maxDigits, bool stopAtFilterWords, bool scaleWords = false)
         {
             string number = string.Empty;
             int consumed = 0;
@@ -241,7 +242,7 @@ namespace SemanticParsing
 
                 if (lower.Length > 0 && lower.All(char.IsDigit))
                     digits = lower;
-                else if (!TryGetDigit(lower, out digits))
+                else if (!TryGetDigit(lower, out digits) && !(scaleWords && NumberWordToDigit.TryGetValue(lower, out digits)))
                     break;
 
                 if (lastWasTens && digits.Length == 1 && digits != "0")
@@ -256,7 +257,7 @@ namespace SemanticParsing
                 else
                 {
                     number += digits;
-                    lastWasTens = digits.Length == 2 && digits[1] == '0' && digits[0] != '1';
+                    lastWasTens = digits.Length == 2 && digits[1] == '0' && digits[0] != '0' && digits[0] != '1';
                 }
                 consumed++;
             }
@@ -276,45 +277,14 @@ namespace SemanticParsing
                 return string.Empty;
 
             string[] words = input.Split(new[] { ' ', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] bare = words.Select(word => word.Trim(',', '.', '?', '!', ';', ':')).ToArray();
             var result = new List<string>();
-            var run = new System.Text.StringBuilder();
-            bool lastWasTens = false;
-
-            foreach (string word in words)
+            for (int i = 0; i < words.Length; i++)
             {
-                string bare = word.Trim(',', '.', '?', '!', ';', ':');
-                string digits = null;
-
-                if (bare.Length > 0 && bare.All(char.IsDigit))
-                    digits = bare;
-                else if (NumberWordToDigit.TryGetValue(bare, out string mapped))
-                    digits = mapped;
-
-                if (digits == null)
-                {
-                    if (run.Length > 0)
-                    {
-                        result.Add(run.ToString());
-                        run.Clear();
-                    }
-                    result.Add(word);
-                    lastWasTens = false;
-                    continue;
-                }
-
-                if (lastWasTens && digits.Length == 1 && digits != "0")
-                {
-                    run[run.Length - 1] = digits[0];
-                    lastWasTens = false;
-                    continue;
-                }
-
-                run.Append(digits);
-                lastWasTens = digits.Length == 2 && digits[1] == '0' && digits[0] != '0' && digits[0] != '1';
+                var (number, consumed) = ReadSpokenNumber(bare, i, int.MaxValue, false, true);
+                result.Add(consumed > 0 ? number : words[i]);
+                i += Math.Max(consumed, 1) - 1;
             }
-
-            if (run.Length > 0)
-                result.Add(run.ToString());
 
             return string.Join(" ", result);
         }

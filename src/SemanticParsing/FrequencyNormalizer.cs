@@ -133,41 +133,12 @@ namespace SemanticParsing
 
             string[] words = SplitIntoWords(transcription);
 
-            // Reads consecutive number words from start; a tens word takes a following ones digit.
-            int ReadDigits(int start, out string digits)
-            {
-                var builder = new System.Text.StringBuilder();
-                int j = start;
-                bool lastWasTens = false;
-                for (; j < words.Length; j++)
-                {
-                    string lower = words[j].ToLower();
-                    string value;
-                    if (lower.All(char.IsDigit))
-                        value = lower;
-                    else if (!AtcParsingConstants.TryGetDigit(lower, out value))
-                        break;
-
-                    if (lastWasTens && value.Length == 1 && value != "0")
-                    {
-                        builder[builder.Length - 1] = value[0];
-                        lastWasTens = false;
-                        continue;
-                    }
-
-                    builder.Append(value);
-                    lastWasTens = value.Length == 2 && value[1] == '0' && value[0] != '1';
-                }
-                digits = builder.ToString();
-                return j - start;
-            }
-
             bool indicatorSeen = false;
             int i = 0;
             while (i < words.Length)
             {
                 string word = words[i].ToLower();
-                int wholeCount = ReadDigits(i, out string wholeDigits);
+                var (wholeDigits, wholeCount) = AtcParsingConstants.ReadSpokenNumber(words, i, int.MaxValue, false);
                 if (wholeCount == 0)
                 {
                     if (word != "point" && word != "decimal" && AtcParsingConstants.FrequencyIndicators.Contains(word))
@@ -180,7 +151,7 @@ namespace SemanticParsing
                 string separator = next < words.Length ? words[next].ToLower() : null;
                 if ((separator == "point" || separator == "decimal") && next + 1 < words.Length)
                 {
-                    int decimalCount = ReadDigits(next + 1, out string decimalDigits);
+                    var (decimalDigits, decimalCount) = AtcParsingConstants.ReadSpokenNumber(words, next + 1, int.MaxValue, false);
                     if (decimalCount > 0)
                     {
                         if (decimalDigits.Length > 3)

@@ -431,50 +431,20 @@ namespace SemanticParsing
                 consumed++;
             }
 
-            // Digits are read one word at a time until four are collected; "seven seven hundred"
-            // appends "00" and gives 7700, "seven thousand" gives 7000.
-            var builder = new StringBuilder();
-            while (startIndex + consumed < words.Length && builder.Length < 4)
-            {
-                var word = words[startIndex + consumed].ToLower();
-                string digits;
-
-                if (word.All(char.IsDigit))
-                    digits = word;
-                else if (word == "hundred" && builder.Length > 0)
-                    digits = "00";
-                else if (word == "thousand" && builder.Length > 0)
-                    digits = "000";
-                else if (AtcParsingConstants.TryGetDigit(word, out var digit))
-                    digits = digit;
-                else
-                    break;
-
-                // "seventy seven hundred": a tens word takes the ones digit that follows it.
-                if (digits.Length == 2 && digits[1] == '0' && digits[0] != '1' &&
-                    startIndex + consumed + 1 < words.Length &&
-                    AtcParsingConstants.TryGetDigit(words[startIndex + consumed + 1].ToLower(), out var ones) &&
-                    ones.Length == 1 && ones != "0")
-                {
-                    digits = digits[0] + ones;
-                    rawText.Add(words[startIndex + consumed]);
-                    consumed++;
-                }
-
-                builder.Append(digits);
-                rawText.Add(words[startIndex + consumed]);
-                consumed++;
-            }
+            // Four digits; "seven seven hundred" gives 7700, "seven thousand" gives 7000.
+            var (code, read) = AtcParsingConstants.ReadSpokenNumber(words, startIndex + consumed, 4, false, true);
+            rawText.AddRange(words.Skip(startIndex + consumed).Take(read));
+            consumed += read;
 
             // A transponder code has exactly four digits.
-            if (builder.Length != 4)
+            if (code.Length != 4)
                 return (null, 0);
 
             var token = new SemanticToken
             {
                 Type = TokenType.Squawk,
                 RawText = string.Join(" ", rawText),
-                NormalizedValue = builder.ToString(),
+                NormalizedValue = code,
                 Confidence = 1.0f
             };
 
