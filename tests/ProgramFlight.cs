@@ -134,12 +134,15 @@ public class ProgramFlight : IDisposable
 
     void OnTransmission(string text, TransmissionLogType type, bool toPlayer) => Log.Add(type + ": " + text);
 
-    /// <summary>Sets [aircraft] keys of the simulator's scenario (as a user edits it while it runs) and lets the program see them.</summary>
+    /// <summary>Sets [aircraft] (or [world]) keys of the simulator's scenario (as a user edits it while it runs) and lets the program see them.</summary>
     public void Sim(params (string key, string value)[] aircraft)
     {
+        int end = scenario.IndexOf("\n[airport ");   // the aircraft's and the world's keys, not the airports'
+        string keys = scenario[..end];
         foreach (var (key, value) in aircraft)
-            scenario = Regex.IsMatch(scenario, $@"(?m)^{key} = .*$") ? Regex.Replace(scenario, $@"(?m)^{key} = .*$", $"{key} = {value}")
-                : scenario.Replace("[aircraft]\n", $"[aircraft]\n{key} = {value}\n");
+            keys = Regex.IsMatch(keys, $@"(?m)^{key} = .*$") ? Regex.Replace(keys, $@"(?m)^{key} = .*$", $"{key} = {value}")
+                : keys.Replace("[aircraft]\n", $"[aircraft]\n{key} = {value}\n");
+        scenario = keys + scenario[end..];
         File.WriteAllText(Scenario, scenario);
         if (sim == null) return;
         Thread.Sleep(300);   // the simulator looks at its scenario at most four times a second
