@@ -390,6 +390,7 @@ public class VfrFlightTests : IClassFixture<VfrFlightTests.ToHeadcorn>
         flight.Check(flight.Until(() => flight.RadioFree && flight.Actions.Any(a => a.StartsWith("Report Downwind")), 60));
         flight.Choose(flight.Actions.First(a => a.StartsWith("Report Downwind")));
         flight.Hear("GABCD");
+        Assert.Contains(flight.Log, l => l.StartsWith("Player") && l.Contains("downwind runway 28"));   // the join's runway, not Gatwick's
         Fly(51.156667, 0.641667, 1.5, 100, 500, 280);
         flight.Check(flight.Until(() => flight.RadioFree && flight.Actions.Any(a => a.StartsWith("Report Final")), 60));
         flight.Choose(flight.Actions.First(a => a.StartsWith("Report Final")));

@@ -11,6 +11,8 @@ namespace AICommunicationSystem.VFR
         {
         }
 
+        private string activeId;
+
         public override Script GenerateScript()
         {
             Script script = new Script(OnScriptComplete);
@@ -35,7 +37,7 @@ namespace AICommunicationSystem.VFR
             string commName = !info && ControllerAI.Airport != null ? ControllerAI.Airport.name + " " : "";
             TextSpeakPhrase traffic = AerodromeServicePhrases.Traffic(ControllerAI, TargetAircraft, false);
 
-            string activeId = AerodromeServicePhrases.ActiveRunwayId(ControllerAI, null);
+            activeId = AerodromeServicePhrases.ActiveRunwayId(ControllerAI, null);
             string circuitDirection = ControllerAI.Airport != null && !string.IsNullOrEmpty(activeId) ? ControllerAI.Airport.GetCircuitDirection(activeId) : null;
             // Only the exact values "left" and "right" add a circuit segment. Any other value, or
             // null, adds nothing.
@@ -62,6 +64,8 @@ namespace AICommunicationSystem.VFR
         {
             TargetAircraft.AircraftStateFlags.aerodromeServiceStage = AircraftStateFlags.AerodromeServiceStage.InCircuit;
             TargetAircraft.AircraftStateFlags.hasReceivedRunwayInfo = true;
+            // The circuit reports name the runway given here.
+            TargetAircraft.AircraftStateFlags.assignedRunway = activeId;
             // The QNH flag is set even when no QNH was given in this reply.
             TargetAircraft.AircraftStateFlags.hasReceivedQNH = true;
             ControllerAI.TryRefreshActions(TargetAircraft);
