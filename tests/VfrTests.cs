@@ -528,14 +528,20 @@ public class VfrAuDepartureTests : IClassFixture<VfrAuDepartureTests.FromMoorabb
 
     public VfrAuDepartureTests(FromMoorabbin flight) => this.flight = flight;
 
+    /// <summary>The simulator's aircraft airborne, the miles southeast of the field.</summary>
+    void Fly(double nm, int feet) => flight.Sim(("latitude", (-37.975833 - nm / 60 * Math.Sqrt(0.5)).ToString("F6", System.Globalization.CultureInfo.InvariantCulture)),
+        ("longitude", (145.102222 + nm / 60 * Math.Sqrt(0.5) / Math.Cos(37.976 * Math.PI / 180)).ToString("F6", System.Globalization.CultureInfo.InvariantCulture)),
+        ("altitude_ft", feet.ToString()), ("on_ground", "0"), ("airspeed_kt", "100"), ("heading_true", "135"));
+
     void Answer()
     {
         static bool Reply(string action) => action.StartsWith("Readback") || action.StartsWith("Acknowledge");
         if (flight.Until(() => flight.RadioFree && flight.Actions.Any(Reply), 10)) flight.Choose(flight.Actions.First(Reply));
     }
 
-    // J17 (AU): taxi from Ground for a VFR departure (the intention Ground asks for, from the action menu), and the tower at the
-    // holding point clears the departure out of the zone.
+    // J17, J19 (AU): taxi from Ground for a VFR departure (the intention Ground asks for, from the action menu), the tower at the
+    // holding point clears the departure out of the zone; once out, the frequency change (to the conspicuity code) and Melbourne
+    // Centre's Basic Service.
     [Fact]
     public void Au_departure_is_cleared_out_of_the_zone()
     {
@@ -548,5 +554,24 @@ public class VfrAuDepartureTests : IClassFixture<VfrAuDepartureTests.FromMoorabb
         flight.Sim(("com1", "118.100"));
         flight.Say("Moorabbin Tower, VH-ABC, ready for departure");
         flight.Hear("cleared to leave the Moorabbin control zone");
+        string squawk = System.Text.RegularExpressions.Regex.Match(flight.Log.Last(l => l.Contains("control zone")), @"squawk (\d{4})").Groups[1].Value;
+        flight.Choose("Readback");
+        flight.Sim(("transponder", squawk), ("transponder_state", "4"));
+        flight.Hear("cleared for takeoff");
+        Answer();
+
+        Fly(8, 1500);
+        flight.Choose("Request Frequency Change");
+        flight.Hear("squawk 1200");
+        Answer();
+        flight.Sim(("transponder", "1200"), ("com1", "135.700"));
+        flight.Choose("Request Service..");
+        flight.Choose("Request: Basic Service");
+        flight.Hear("pass your message");
+        flight.Choose("Pass Message");
+        flight.Hear("Basic Service, squawk");
+        Assert.False(flight.Atc("squawk " + squawk));   // not the departure's code, which the frequency change replaced
+        flight.Sim(("transponder", System.Text.RegularExpressions.Regex.Match(flight.Log.Last(l => l.Contains("Basic Service, squawk")), @"squawk (\d{4})").Groups[1].Value));
+        Answer();
     }
 }

@@ -31,6 +31,7 @@ namespace AICommunicationSystem.VFR
             // uses the aircraft region, so a mixed-region pair can sign off differently.
             string commonSignoff = ScriptCommon.Signoff(ControllerAI.Region, commonData, true, false);
             string singleSignoff = ScriptCommon.Signoff(TargetAircraft.AircraftData.Region, commonData, false, false);
+            TargetAircraft.AircraftStateFlags.assignedSquawk = AU_VFR_SQUAWK.ToString();
 
             atcComm = script.NewAtcCommunication();
             // There are three equivalent phrasings. The base script presumably picks one, and the
