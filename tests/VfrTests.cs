@@ -541,7 +541,7 @@ public class VfrAuDepartureTests : IClassFixture<VfrAuDepartureTests.FromMoorabb
 
     // J17, J19 (AU): taxi from Ground for a VFR departure (the intention Ground asks for, from the action menu), the tower at the
     // holding point clears the departure out of the zone; once out, the frequency change (to the conspicuity code) and Melbourne
-    // Centre's Basic Service.
+    // Centre's Basic Service, then a zone transit back through Moorabbin with the routing left to the tower.
     [Fact]
     public void Au_departure_is_cleared_out_of_the_zone()
     {
@@ -573,5 +573,12 @@ public class VfrAuDepartureTests : IClassFixture<VfrAuDepartureTests.FromMoorabb
         Assert.False(flight.Atc("squawk " + squawk));   // not the departure's code, which the frequency change replaced
         flight.Sim(("transponder", System.Text.RegularExpressions.Regex.Match(flight.Log.Last(l => l.Contains("Basic Service, squawk")), @"squawk (\d{4})").Groups[1].Value));
         Answer();
+
+        flight.Sim(("com1", "118.100"));
+        flight.Choose("Request Zone Transit");
+        flight.Hear("go ahead");
+        flight.Choose("Pass Message..");
+        flight.Choose("Routing: ATC Decides");
+        flight.Hear("cleared to enter the Moorabbin control zone");
     }
 }

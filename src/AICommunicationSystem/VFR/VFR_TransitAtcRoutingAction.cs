@@ -29,6 +29,11 @@ namespace AICommunicationSystem.VFR
             ParseEvaluator parser = new ParseEvaluator();
             parser.keywords.Add(new ParseKeyword("atc decides", KeywordParseRule.Exact, "", ""));
             parser.keywords.Add(new ParseKeyword("your discretion", KeywordParseRule.Exact, "", ""));
+            // A menu choice is taken by the words of its own message, which holds neither of the two
+            // above: the transit message's words, more of them than a VRP choice's name gives.
+            parser.keywords.Add(new ParseKeyword("vfr", KeywordParseRule.Exact, "", ""));
+            parser.keywords.Add(new ParseKeyword("feet", KeywordParseRule.Exact, "", ""));
+            parser.keywords.Add(new ParseKeyword("transit", KeywordParseRule.Exact, "", ""));
             parseEntry.parseEvaluators.Add(parser);
         }
 
