@@ -580,6 +580,11 @@ namespace Host
                     try { m.Invoke(template, null); }
                     catch (Exception e) { m_NoData.Add($"{template.name} ({(e.InnerException ?? e).Message})"); }
                 }
+                // and its CSV import (ImportFromCsvFile with the country to tag the rows with): Assets/<Type>.<country>.csv.
+                var csv = template.GetType().GetMethod("ImportFromCsvFile");
+                if (csv != null)
+                    foreach (var file in Directory.GetFiles(AssetsDirectory, template.GetType().Name + ".*.csv"))
+                        csv.Invoke(template, new object[] { file, Enum.Parse(csv.GetParameters()[1].ParameterType, Path.GetFileNameWithoutExtension(file).Split('.')[1]) });
             }
 
             void FinishAssets()

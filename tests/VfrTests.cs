@@ -324,8 +324,8 @@ public class VfrFlightTests : IClassFixture<VfrFlightTests.ToHeadcorn>
         flight.Choose(flight.Actions.First(Reply));
     }
 
-    // J17: start-up and taxi from Gatwick Ground, the zone departure and take-off from the tower at the holding point, the handoff to
-    // Director once airborne, radar contact, and the zone boundary report.
+    // J17: start-up and taxi from Gatwick Ground (by a VRP the departure menu lists), the zone departure and take-off from the tower at
+    // the holding point, the handoff to Director once airborne, radar contact, and the zone boundary report.
     [Fact]
     public void Uk_departure_from_startup_to_the_zone_boundary()
     {
@@ -333,10 +333,12 @@ public class VfrFlightTests : IClassFixture<VfrFlightTests.ToHeadcorn>
         flight.Say("Gatwick Ground, G-ABCD request startup VFR departure");
         flight.Hear("startup approved");
         Readback();
-        flight.Say("Gatwick Ground, G-ABCD request taxi");
+        flight.Choose("Request Taxi..");
+        flight.Choose("Departure: By VRP..");
+        flight.Choose("VRP: East Grinstead");
         flight.Hear("taxi holding point B, runway 26L");
         Readback();
-        Assert.True(Flags.hasStartupClearance && Flags.hasTaxiInstructions);
+        Assert.True(Flags.hasStartupClearance && Flags.hasTaxiInstructions && Flags.requestedVfrDepartureVrp == "East Grinstead");
 
         flight.Sim(("latitude", "51.151360"), ("longitude", "-0.171993"), ("heading_true", "180"));   // at holding point B
         flight.Sim(("com1", "124.225"));
