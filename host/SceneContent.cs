@@ -272,7 +272,7 @@ namespace Host
             "CenterWithYouListener", "CenterRadarContact", "TraconRadarContact", "CenterHandoff", "CenterClimbHandler", "AircraftPathHandler", "AircraftSpeedHandler",
             "AircraftVectoringHandler", "FlightChangeRequestListener", "AircraftApproachHandler", "AircraftDescentHandlerListener",
             "AircraftOffCourseHandlerListener", "CenterDirectToAirportHandler", "IfrVfrTrafficAdvisoryListener", "SquawkVerificationListener",
-            "VFR_DepartureApproachCheckInListener", "VFR_ReportDepartureZoneBoundaryListener", "VFR_ApproachRequestJoinListener",
+            "VFR_DepartureApproachCheckInListener", "VFR_ReportDepartureZoneBoundaryListener", "VFR_ApproachRequestJoinListener", "VFR_ReportJoinVrpListener",
             "VFR_ReportAerodromeInSightListener", "VFR_FlightServiceListener", "VFR_ServiceCoverageMonitorListener", "VFR_RequestTransitListener",
             "VFR_ReportTransitVrpListener", "VFR_USDepartureRadarContactListener", "VFR_FrequencyChangeHandlerListener",
             "VFR_TrafficInformationListener", "VFR_FlightInfoBroadcastListener", "AtisUpdateHandler",
@@ -281,8 +281,9 @@ namespace Host
         static readonly string[] TerminalOnly =
         {
             "TraconRadarContact", "IfrVfrTrafficAdvisoryListener", "VFR_DepartureApproachCheckInListener", "VFR_ReportDepartureZoneBoundaryListener",
-            "VFR_ApproachRequestJoinListener", "VFR_ReportAerodromeInSightListener", "VFR_RequestTransitListener", "VFR_ReportTransitVrpListener",
-            "VFR_USDepartureRadarContactListener", "VFR_FrequencyChangeHandlerListener", "VFR_FlightInfoBroadcastListener", "AtisUpdateHandler",
+            "VFR_ApproachRequestJoinListener", "VFR_ReportJoinVrpListener", "VFR_ReportAerodromeInSightListener", "VFR_RequestTransitListener",
+            "VFR_ReportTransitVrpListener", "VFR_USDepartureRadarContactListener", "VFR_FrequencyChangeHandlerListener", "VFR_FlightInfoBroadcastListener",
+            "AtisUpdateHandler",
         };
         static readonly string[] AerodromeService = { "AerodromeServiceFlowListener", "AtisUpdateHandler" };
         public static readonly (string frequency, bool common, string[] listeners)[] ControllerPrefabs =

@@ -432,8 +432,8 @@ public class VfrArrivalTests : IClassFixture<VfrArrivalTests.ToGatwick>
         flight.Choose(flight.Actions.First(a => a.StartsWith(prefix)));
     }
 
-    // J18: the join from Director (a straight-in approach cleared into the zone), the tower's landing clearance on final, the landing,
-    // and the taxi to parking from Ground.
+    // J18: the join from Director (a straight-in approach cleared into the zone by a VRP), the tower's landing clearance on final, the
+    // landing, and the taxi to parking from Ground.
     [Fact]
     public void Uk_join_landing_and_taxi_in_at_gatwick()
     {
@@ -444,7 +444,7 @@ public class VfrArrivalTests : IClassFixture<VfrArrivalTests.ToGatwick>
         string squawk = System.Text.RegularExpressions.Regex.Match(flight.Log.Last(l => l.Contains("pass your message")), @"squawk (\d{4})").Groups[1].Value;
         flight.Sim(("transponder", squawk), ("transponder_state", "4"));
         Choose("Inbound for Landing");
-        flight.Hear("cleared to enter the London Gatwick control zone VFR");
+        flight.Hear("cleared to enter the London Gatwick control zone VFR, route via East Grinstead VRP");
         Choose("Readback");
         Fly(6, 80, 1500, 257);
         Choose("Aerodrome in Sight");
