@@ -551,3 +551,35 @@ public class VfrAuDepartureTests : IClassFixture<VfrAuDepartureTests.FromMoorabb
         flight.Hear("cleared to leave the Moorabbin control zone");
     }
 }
+
+/// <summary>J17 at Jersey: a VFR flight of G-ABCD in a Cessna 172 from Jersey's GA parking to Guernsey.</summary>
+public class VfrJerseyDepartureTests : IClassFixture<VfrJerseyDepartureTests.FromJersey>
+{
+    public class FromJersey : ProgramFlight
+    {
+        public FromJersey() : base("700005", ("atc_type", "CESSNA"), ("atc_model", "C172"), ("latitude", "49.209762"), ("longitude", "-2.192553"),
+            ("heading_true", "353"), ("com1", "134.680")) { Pace = 5; }
+        protected override bool Vfr => true;
+    }
+
+    readonly ProgramFlight flight;
+
+    public VfrJerseyDepartureTests(FromJersey flight) => this.flight = flight;
+
+    // J17: with runway 26 in use, Ground offers an intersection departure (C near the threshold, A half-way along the runway); the player
+    // takes A and is given taxi to its holding point.
+    [Fact]
+    public void Ground_offers_an_intersection_departure()
+    {
+        // on the ATIS until the field has its runway in use (from its METAR), then on Ground
+        flight.Check(flight.Until(() => flight.Data.AirportData.ReturnAirportByIcao("EGJJ").runways.Any(r => r.isActiveDeparture)));
+        flight.Sim(("com1", "121.905"));
+        flight.Choose("Request Intersection Departure..");
+        flight.Choose("Intersection: Departure");
+        flight.Hear("runway 26, advise which intersection you can accept");
+        flight.Check(flight.Until(() => flight.Actions.Contains("Intersection C (4929 feet available)") && flight.Actions.Contains("Intersection A (2799 feet available)")));
+        flight.Choose("Intersection A (2799 feet available)");
+        flight.Hear("taxi holding point A, runway 26");
+        Assert.True(flight.Player.AircraftStateFlags.isIntersectionDeparture);
+    }
+}

@@ -290,7 +290,7 @@ namespace SimBridge
             var result = new JsonArray();
             foreach (JsonObject p in all)
             {
-                p["isTerminus"] = p["connections"].AsArray().Count == 1;
+                p["isTerminus"] = p["connections"].AsArray().Count != 2;   // where paths end or meet, not where one path goes on into the next
                 result.Add(p);
             }
             return result;
