@@ -177,7 +177,7 @@ public class TrafficTests
 }
 
 /// <summary>J23, J24: traffic around the player's flight at EGKK on a Sunday evening of the schedule, when the services' schedule has the
-/// Jersey shuttle's airframe parked beside the player and a Jersey departure at 21:05 parked on the player's other side (the simulator's
+/// Jersey shuttle's airframe parked beside the player and TUI's Jersey departure at 21:05 parked on the player's other side (the simulator's
 /// clock set in its scenario).</summary>
 [TestCaseOrderer("InOrder", "Tests")]
 public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening>
@@ -216,19 +216,19 @@ public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening
     }
 
     // J23: at its departure time by the schedule (the simulator's clock set on to just before it), the aircraft parked at the stand on
-    // the player's other side calls the airport's delivery, is cleared, and pushes back off its stand.
+    // the player's other side (a TUI flight) calls the airport's delivery by its airline's callsign, is cleared, and pushes back.
     [Fact]
     public void Scheduled_departure_calls_for_its_clearance_and_leaves_its_stand()
     {
-        Aircraft Departing() => traffic.ActiveAircraft.FirstOrDefault(a => a.FlightPlan.planCallsign == "RYR4271");
+        Aircraft Departing() => traffic.ActiveAircraft.FirstOrDefault(a => a.FlightPlan.planCallsign == "TOM5KL");
         flight.Check(flight.Until(() => Departing()?.AircraftData.InSim == true, 60));
         Aircraft aircraft = Departing();
         Assert.Equal((TrafficAI.FlightState.Parked, 3), (aircraft.AILogicController.CurrentFlightState, aircraft.AircraftData.AtGate?.gateNumber));
         Vector3 stand = aircraft.transform.position;
         int heard = flight.Log.Count;
         flight.Sim(("time", "2025-06-01T21:04:50"));
-        flight.Check(flight.Until(() => flight.Log.Skip(heard).Any(l => l.StartsWith("Traffic: ") && l.Contains("RYANAIR 4271") && l.Contains("request IFR clearance")), 30));
-        flight.Check(flight.Until(() => flight.Log.Skip(heard).Any(l => l.StartsWith("ATC: RYANAIR 4271, Gatwick Delivery") && l.Contains("cleared to Jersey")) && aircraft.AircraftStateFlags.hasIfrClearance, 30));
+        flight.Check(flight.Until(() => flight.Log.Skip(heard).Any(l => l.StartsWith("Traffic: ") && l.Contains("TOMJET 5KL") && l.Contains("request IFR clearance")), 30));
+        flight.Check(flight.Until(() => flight.Log.Skip(heard).Any(l => l.StartsWith("ATC: TOMJET 5KL, Gatwick Delivery") && l.Contains("cleared to Jersey")) && aircraft.AircraftStateFlags.hasIfrClearance, 30));
         flight.Check(flight.Until(() => aircraft.AILogicController.CurrentFlightState == TrafficAI.FlightState.Pushback && Vector3.Distance(stand, aircraft.transform.position) > 1, 60));
     }
 
