@@ -444,7 +444,7 @@ public class VfrArrivalTests : IClassFixture<VfrArrivalTests.ToGatwick>
         string squawk = System.Text.RegularExpressions.Regex.Match(flight.Log.Last(l => l.Contains("pass your message")), @"squawk (\d{4})").Groups[1].Value;
         flight.Sim(("transponder", squawk), ("transponder_state", "4"));
         Choose("Inbound for Landing");
-        flight.Hear("cleared to enter the London Gatwick control zone VFR, route via East Grinstead VRP");
+        flight.Hear("cleared to enter the London Gatwick control zone VFR, route via East Grinstead");
         Choose("Readback");
         Fly(6, 80, 1500, 257);
         Choose("Aerodrome in Sight");
