@@ -324,8 +324,8 @@ public class VfrFlightTests : IClassFixture<VfrFlightTests.ToHeadcorn>
         flight.Choose(flight.Actions.First(Reply));
     }
 
-    // J17: start-up and taxi from Gatwick Ground, the zone departure and take-off from the tower at the holding point, the handoff to
-    // Director once airborne, radar contact, and the zone boundary report.
+    // J17: start-up and taxi from Gatwick Ground (by a VRP the departure menu lists), the zone departure and take-off from the tower at
+    // the holding point, the handoff to Director once airborne, radar contact, and the zone boundary report.
     [Fact]
     public void Uk_departure_from_startup_to_the_zone_boundary()
     {
@@ -333,10 +333,12 @@ public class VfrFlightTests : IClassFixture<VfrFlightTests.ToHeadcorn>
         flight.Say("Gatwick Ground, G-ABCD request startup VFR departure");
         flight.Hear("startup approved");
         Readback();
-        flight.Say("Gatwick Ground, G-ABCD request taxi");
+        flight.Choose("Request Taxi..");
+        flight.Choose("Departure: By VRP..");
+        flight.Choose("VRP: East Grinstead");
         flight.Hear("taxi holding point B, runway 26L");
         Readback();
-        Assert.True(Flags.hasStartupClearance && Flags.hasTaxiInstructions);
+        Assert.True(Flags.hasStartupClearance && Flags.hasTaxiInstructions && Flags.requestedVfrDepartureVrp == "East Grinstead");
 
         flight.Sim(("latitude", "51.151360"), ("longitude", "-0.171993"), ("heading_true", "180"));   // at holding point B
         flight.Sim(("com1", "124.225"));
@@ -431,8 +433,8 @@ public class VfrArrivalTests : IClassFixture<VfrArrivalTests.ToGatwick>
         flight.Choose(flight.Actions.First(a => a.StartsWith(prefix)));
     }
 
-    // J18: the join from Director (a straight-in approach cleared into the zone), the tower's landing clearance on final, the landing,
-    // and the taxi to parking from Ground.
+    // J18: the join from Director (a straight-in approach cleared into the zone by a VRP), the tower's landing clearance on final, the
+    // landing, and the taxi to parking from Ground.
     [Fact]
     public void Uk_join_landing_and_taxi_in_at_gatwick()
     {
@@ -443,7 +445,7 @@ public class VfrArrivalTests : IClassFixture<VfrArrivalTests.ToGatwick>
         string squawk = System.Text.RegularExpressions.Regex.Match(flight.Log.Last(l => l.Contains("pass your message")), @"squawk (\d{4})").Groups[1].Value;
         flight.Sim(("transponder", squawk), ("transponder_state", "4"));
         Choose("Inbound for Landing");
-        flight.Hear("cleared to enter the London Gatwick control zone VFR");
+        flight.Hear("cleared to enter the London Gatwick control zone VFR, route via East Grinstead");
         Choose("Readback");
         Fly(6, 80, 1500, 257);
         Choose("Aerodrome in Sight");
@@ -584,5 +586,37 @@ public class VfrAuDepartureTests : IClassFixture<VfrAuDepartureTests.FromMoorabb
         flight.Choose("Pass Message..");
         flight.Choose("Routing: ATC Decides");
         flight.Hear("cleared to enter the Moorabbin control zone");
+    }
+}
+
+/// <summary>J17 at Jersey: a VFR flight of G-ABCD in a Cessna 172 from Jersey's GA parking to Guernsey.</summary>
+public class VfrJerseyDepartureTests : IClassFixture<VfrJerseyDepartureTests.FromJersey>
+{
+    public class FromJersey : ProgramFlight
+    {
+        public FromJersey() : base("700006", ("atc_type", "CESSNA"), ("atc_model", "C172"), ("latitude", "49.209762"), ("longitude", "-2.192553"),
+            ("heading_true", "353"), ("com1", "134.680")) { Pace = 5; }
+        protected override bool Vfr => true;
+    }
+
+    readonly ProgramFlight flight;
+
+    public VfrJerseyDepartureTests(FromJersey flight) => this.flight = flight;
+
+    // J17: with runway 26 in use, Ground offers an intersection departure (C near the threshold, A half-way along the runway); the player
+    // takes A and is given taxi to its holding point.
+    [Fact]
+    public void Ground_offers_an_intersection_departure()
+    {
+        // on the ATIS until the field has its runway in use (from its METAR), then on Ground
+        flight.Check(flight.Until(() => flight.Data.AirportData.ReturnAirportByIcao("EGJJ").runways.Any(r => r.isActiveDeparture)));
+        flight.Sim(("com1", "121.905"));
+        flight.Choose("Request Intersection Departure..");
+        flight.Choose("Intersection: Departure");
+        flight.Hear("runway 26, advise which intersection you can accept");
+        flight.Check(flight.Until(() => flight.Actions.Contains("Intersection C (4929 feet available)") && flight.Actions.Contains("Intersection A (2799 feet available)")));
+        flight.Choose("Intersection A (2799 feet available)");
+        flight.Hear("taxi holding point A, runway 26");
+        Assert.True(flight.Player.AircraftStateFlags.isIntersectionDeparture);
     }
 }
