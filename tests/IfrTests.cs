@@ -87,7 +87,7 @@ public class IfrTests : IClassFixture<ProgramFlight>
     }
 
     // J14: take-off, the departure controller identifies and climbs the aircraft, hands it to London Control, which clears it
-    // direct to a fix and checks a requested level against the direction of flight.
+    // direct to a fix, checks a requested level against the direction of flight and hands it on to Jersey Control.
     [Fact]
     public void J14_Departure_and_en_route()
     {
@@ -132,6 +132,14 @@ public class IfrTests : IClassFixture<ProgramFlight>
         flight.Frames(50);
         UnityEngine.Application.logMessageReceived -= count;
         Assert.InRange(rebuilds, 0, 2);
+        // south into Jersey's sector London hands over to Jersey Control (a centre as London), which answers a typed check-in at once
+        flight.Sim(("latitude", "49.9"), ("longitude", "-1.7"));
+        flight.Hear("contact Jersey Control");
+        flight.Choose("Acknowledge Handoff");
+        flight.TuneAsTold();
+        flight.Say("Jersey control, easy 8401, with you passing 7000 climbing flight level 240");
+        flight.Hear("identified");
+        flight.Choose("Acknowledge Instruction");
         flight.Check(flight.Errors.Count == 0);
     }
 
@@ -139,7 +147,7 @@ public class IfrTests : IClassFixture<ProgramFlight>
     [Fact]
     public void J16_Radio_check_report_and_mayday()
     {
-        flight.Say("London control, easy 8401, radio check");
+        flight.Say("Jersey control, easy 8401, radio check");
         flight.Check(flight.Until(() => flight.Atc("5 by 5") || flight.Atc("loud and clear") || flight.Atc("readability 5")));
         flight.Say("easy 8401, report light turbulence");
         flight.Hear("thanks for the PIREP");

@@ -133,6 +133,7 @@ namespace UnityEngine
             if (t.IsGenericTypeDefinition || t.IsInterface || t.IsPointer) return false;
             if (t.Assembly == s_Engine && t.IsValueType) return true;
             if (typeof(UnityEventBase).IsAssignableFrom(t)) return true;
+            if (t.Namespace != null && t.Namespace.StartsWith("System")) return false;   // Unity serializes no other .NET type (HashSet, Dictionary...): a clone keeps its own
             return t.IsSerializable && (t.IsValueType || !t.IsAbstract);
         }
 
