@@ -362,8 +362,8 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
 
     /// <summary>
     /// Moves the runtime path on to the next plan segment after the one being flown (SID, route,
-    /// STAR, approach). An approach that has not been built yet is generated from the aircraft's
-    /// position first. Returns true when a new segment was loaded.
+    /// STAR, approach; after the go-around, the approach again). An approach that has not been built
+    /// yet is generated from the aircraft's position first. Returns true when a new segment was loaded.
     /// </summary>
     public bool AdvanceFlightPath(WaypointPath path, Aircraft aircraft, Airport airport, CommonData commonData)
     {
@@ -386,13 +386,14 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
                 order = new[] { PathSegment.Star, PathSegment.Approach };
                 break;
             case PathSegment.Star:
+            case PathSegment.GoAround:
                 order = new[] { PathSegment.Approach };
                 break;
             case PathSegment.None:
                 order = new[] { PathSegment.Sid, PathSegment.Route, PathSegment.Star, PathSegment.Approach };
                 break;
             default:
-                // Nothing follows the approach or the go-around.
+                // Nothing follows the approach.
                 return false;
         }
 

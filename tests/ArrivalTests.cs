@@ -60,28 +60,47 @@ public class ArrivalTests : IClassFixture<JerseyArrival>
         flight.Check(flight.Errors.Count == 0);
     }
 
-    // J15: on the localiser, cleared for the ILS; the established report hands over to the tower, which clears the landing; off
-    // the runway, ground takes over.
+    // J15: on the localiser, cleared for the ILS; the established report hands over to the tower, which clears the landing (the
+    // first time round the pilot goes around and the approach controller takes the flight back); off the runway, ground takes over.
     [Fact]
     public void J15_Landing_and_vacating()
     {
-        // along the vectors to the final approach fix at the level given, reading back each instruction, until the ILS is cleared
         var path = flight.Player.WaypointPath;
-        for (int i = 0; i < 8 && !flight.Log.Any(l => l.Contains("cleared ILS approach runway 26")); i++)
+        // the first time cleared to land the pilot goes around: the tower sends the flight back to the approach controller, who takes
+        // it over once past the runway's threshold and brings it round to the ILS again
+        for (int round = 1; ; round++)
         {
-            var fix = path.CurrentWaypoint.worldPos.worldCoord;
-            flight.Sim(("latitude", ProgramFlight.Number(fix.latitude)), ("longitude", ProgramFlight.Number(fix.longitude)), ("altitude_ft", "3000"));
-            flight.Mark();
-            if (flight.Until(() => flight.Atc(""), 30)) flight.ReadBack();
+            // along the vectors (on the heading given) to the final approach fix at the level given, reading back each instruction,
+            // until the ILS is cleared
+            for (int i = 0; i < 8 && flight.Log.Count(l => l.StartsWith("ATC") && l.Contains("cleared ILS approach runway 26")) < round; i++)
+            {
+                var fix = path.CurrentWaypoint.worldPos.worldCoord;
+                var vector = flight.Player.AircraftStateFlags.currentVectorInstruction;
+                flight.Mark();
+                flight.Sim(("latitude", ProgramFlight.Number(fix.latitude)), ("longitude", ProgramFlight.Number(fix.longitude)), ("altitude_ft", "3000"),
+                    ("heading_true", ProgramFlight.Number(vector.IsInVectorSegment ? vector.VectorHeading : flight.Player.AircraftData.HeadingTrue)));
+                if (flight.Until(() => flight.Atc(""), 30)) flight.ReadBack();
+            }
+            flight.Sim(("latitude", "49.215"), ("longitude", "-2.07"), ("altitude_ft", "2000"), ("heading_true", "257"), ("airspeed_kt", "160"));
+            flight.Choose("Report Established");
+            flight.Hear("contact Jersey Tower 119.455");
+            flight.ReadBack();
+            flight.TuneAsTold();
+            flight.Choose("Announce on Frequency");
+            flight.Hear("cleared to land");
+            flight.Choose("Acknowledge Landing Clearance");
+            if (round == 2) break;
+            flight.Choose("Declare Go Around");
+            flight.Hear("missed approach");
+            flight.ReadBack();
+            flight.Hear("contact Jersey Approach 118.555");
+            flight.ReadBack();
+            flight.TuneAsTold();
+            flight.Check(flight.Until(() => flight.Player.AircraftStateFlags.isAssignedGoAroundPath));   // the missed approach's path, flown from here
+            flight.Sim(("latitude", "49.207"), ("longitude", "-2.21"), ("altitude_ft", "2500"));
+            flight.Hear("welcome back");
+            flight.ReadBack();
         }
-        flight.Sim(("latitude", "49.215"), ("longitude", "-2.07"), ("altitude_ft", "2000"), ("heading_true", "257"), ("airspeed_kt", "160"));
-        flight.Choose("Report Established");
-        flight.Hear("contact Jersey Tower 119.455");
-        flight.ReadBack();
-        flight.TuneAsTold();
-        flight.Choose("Announce on Frequency");
-        flight.Hear("cleared to land");
-        flight.Choose("Acknowledge Landing Clearance");
         // touchdown and roll-out, then off the runway
         var jersey = flight.Data.AirportData.ReturnAirportByIcao("EGJJ");
         flight.Sim(("latitude", ProgramFlight.Number(jersey.latitude)), ("longitude", ProgramFlight.Number(jersey.longitude)), ("on_ground", "1"), ("airspeed_kt", "40"));

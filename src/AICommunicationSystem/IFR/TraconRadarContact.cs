@@ -7,8 +7,9 @@ namespace AICommunicationSystem.IFR
     {
         /// <summary>
         /// The approach unit takes over the aircraft handed to it: a departure the tower made ready
-        /// for radar contact gets its check-in reply once announced, and an arrival the center handed
-        /// over for the approach gets its approach instruction.
+        /// for radar contact gets its check-in reply once announced, an arrival the center handed
+        /// over for the approach gets its approach instruction, and a go-around past the airport is
+        /// marked so and, when the tower handed it back, welcomed back.
         /// </summary>
         public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
@@ -33,6 +34,21 @@ namespace AICommunicationSystem.IFR
                     flags.assignedRunway = aircraft.FlightPlan.GetAndValidateDestRunway(aircraft, atcAI.CommonData, out _);
                     flags.hasApproachInstruction = true;
                     return (true, new TraconApproachInstructionScript(aircraft, atcAI, isProxy), aircraft);
+                }
+
+                // A go-around is past the airport once past its runway's landing threshold; one the tower handed back is then
+                // taken over and welcomed back, and the approach's own tasks bring it in again.
+                if (flags.isGoingAround && !flags.hasGoAroundPassedAirport && aircraft.ReturnDestAirport() == atcAI.Airport
+                    && atcAI.Airport.runwaysById.TryGetValue(flags.assignedRunway, out RunwayDetails runway)
+                    && Vector3.Dot(aircraft.WorldPosition.Position - runway.ReturnLandPos(atcAI.CommonData.PlayerData),
+                        runway.ReturnRunwayDir(atcAI.CommonData.PlayerData)) > 0f)
+                {
+                    flags.hasGoAroundPassedAirport = true;
+                    if (!atcAI.ReturnAircraftAnnounced(aircraft))
+                    {
+                        atcAI.AnnounceAircraft(aircraft);
+                        return (true, new TraconGoAroundWithYouScript(aircraft, atcAI, isProxy, true), aircraft);
+                    }
                 }
             }
 
