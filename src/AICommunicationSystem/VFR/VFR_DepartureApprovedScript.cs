@@ -44,9 +44,9 @@ namespace AICommunicationSystem.VFR
 
                 case DepartureEvaluationService.DepartureAction.LineupAndWait:
                 {
-                    // The callsign was checked on the ready-for-departure readback, which consumed the
-                    // transcription a check here would read, so the instruction is a command.
-                    bool lawIsCommand = true;
+                    // Read before the flags are applied, so the command state reflects the flags
+                    // as they were on entry.
+                    bool lawIsCommand = DepartureEvaluationService.IsCommand(flags);
                     DepartureEvaluationService.ApplyLineupAndWaitFlags(
                         TargetAircraft, ControllerAI, runwayId);
                     var law = new AircraftTakeoffLineupAndWaitScript(
@@ -63,7 +63,7 @@ namespace AICommunicationSystem.VFR
                     // state.
                     WakeDesignation lastWake = DepartureEvaluationService.GetLastWakeOnRunway(
                         ControllerAI, runwayId);
-                    bool isCommand = true;
+                    bool isCommand = DepartureEvaluationService.IsCommand(flags);
                     DepartureEvaluationService.ApplyTakeoffClearanceFlags(
                         TargetAircraft, ControllerAI, runwayId, evalResult.PointAlongRunway);
                     return CreateTakeoffScript(isCommand, lastWake).GenerateScript();

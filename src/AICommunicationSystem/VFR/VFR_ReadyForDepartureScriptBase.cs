@@ -76,6 +76,9 @@ namespace AICommunicationSystem.VFR
                 evaluator.passOnAnyResponse = true;
             }
 
+            // Every region's reply holds the aircraft short of the runway: the tower's hold-short
+            // instruction, so what departure approval gives next is a command.
+            DepartureEvaluationService.ApplyHoldShortFlags(TargetAircraft);
             // Set on every generation, so any pass moves on to departure approval.
             evaluator.pushScriptOnSuccess = new VFR_DepartureApprovedScript(TargetAircraft, ControllerAI, IsProxy);
             return script;
