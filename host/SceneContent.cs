@@ -339,7 +339,7 @@ namespace Host
             ("Information", true, AerodromeService),
             ("FlightService", true, AerodromeService),
             ("Radio", true, AerodromeService),
-            ("UNICOM", false, new[] { "VFR_SelfAnnounceListener" }),
+            ("UNICOM", false, new[] { "VFR_SelfAnnounceListener", "SystemListener" }),
         };
         // ControllerAI.proxyTaskGroups: the duties a unit takes on where its airport lacks the unit that owns them, as the traffic falls
         // back (delivery's to ground, then tower; ground's to tower; none takes a missing tower's: "no tower services available"). A group

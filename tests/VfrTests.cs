@@ -514,6 +514,11 @@ public class VfrUsDepartureTests : IClassFixture<VfrUsDepartureTests.FromOshkosh
         Assert.False(flight.Atc("frequency change approved"));
         Fly(6.5, 2000);
         flight.Hear("frequency change approved");
+
+        // J20: on the unicom, a typed call that matches no announcement leaves the radio free again.
+        flight.Sim(("com1", "122.800"));
+        flight.Say("Wittman traffic, Cessna 123AB, 6 miles north");
+        flight.Check(flight.Until(() => flight.RadioFree, 30));
     }
 }
 
