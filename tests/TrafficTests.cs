@@ -235,7 +235,8 @@ public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening
 
     // J23: the schedule's Aurigny flight from Guernsey, on its approach as the session starts, comes down to the runway (the simulator
     // answering its height above the ground), lands on 26L, leaves by the runway's exit beyond the displaced landing threshold and taxis
-    // to its stand.
+    // to its stand, where minutes on it stands still (the simulator moves an object on by the last speed it was given), facing the
+    // stand's heading.
     [Fact]
     public void Scheduled_arrival_lands_turns_off_and_parks()
     {
@@ -247,6 +248,8 @@ public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening
         Assert.True(aircraft.AircraftData.Altitude >= 201, $"at {aircraft.AircraftData.Altitude} ft, below the runway at 202 ft");
         flight.Check(flight.Until(() => aircraft.AILogicController.CurrentFlightState == TrafficAI.FlightState.Parked, 600));
         Assert.Equal((40, aircraft), (aircraft.AircraftData.AtGate?.gateNumber, traffic.ActiveAircraft.FirstOrDefault(a => a.FlightPlan.planCallsign == "AUR670")));
+        flight.Until(() => false, 180);
+        Assert.Equal((0.0, aircraft.AircraftData.AtGate.heading), (aircraft.AircraftData.TrafficInjector.GetTrafficData(aircraft.AircraftData.SimObjectId).groundVelocity, aircraft.AircraftData.HeadingTrue));
     }
 
     // J24: the player links the live-traffic account from the account window (the code the program shows is approved on the page it

@@ -652,14 +652,21 @@ namespace TrafficAI
         }
 
         /// <summary>
-        /// At the gate: the reservation is released and the aircraft parks.
+        /// At the gate: the reservation is released and the aircraft stops and parks, facing the
+        /// gate's heading. A parked aircraft gets no more position updates, so its stop (the speed
+        /// readouts the simulator is handed, not only the controller's speed) is sent here: the
+        /// simulator moves an object on by the last speed it was given.
         /// </summary>
         private void ArriveAtGate()
         {
             ClearTrafficHold();
             ReservationSystem?.ReleaseReservation(aircraft);
             logicController.VelocityController.NullifySpeed();
+            aircraft.AircraftData.SetAirSpeedKnots(0);
+            aircraft.AircraftData.SetGroundSpeedKnots(0);
+            aircraft.AircraftData.SetHeadingTrue(Flags.assignedGate.heading);
             logicController.PushFlightState(FlightState.Parked);
+            aircraft.AircraftData.TrafficInjector.UpdateAircraft(aircraft.AircraftData.SimObjectId, aircraft, true);
         }
 
         #endregion
