@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 /// <summary>
 /// Control surfaces, engines and lights of a natively animated traffic model, passed by reference
-/// to TaltarexSimConnect.dll's updateNativeTrafficState. Sequential layout, so field order and
+/// to the simulator library's updateNativeTrafficState. Sequential layout, so field order and
 /// sizes are the native layout.
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]

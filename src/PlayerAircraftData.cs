@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// The player aircraft's state as TaltarexSimConnect.dll's getAircraftData returns it. Filled by
+/// The player aircraft's state as the simulator library's getAircraftData returns it. Filled by
 /// sequential marshalling, so field order and sizes are the native layout.
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]

@@ -2,7 +2,7 @@ using System;
 
 /// <summary>
 /// Where the program's service gateway lives. Requests name the service they want in the
-/// TALTAREX-Service header, so one address serves them all. The SERVER_URL environment
+/// program's service header, so one address serves them all. The SERVER_URL environment
 /// setting overrides the default.
 /// </summary>
 public static class ServerDirectory

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 /// <summary>
 /// An injected simulator object's ground altitude, altitude and ground speed as
-/// TaltarexSimConnect.dll's getTrafficData returns them; all zero when the simulator has no data.
+/// the simulator library's getTrafficData returns them; all zero when the simulator has no data.
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]
 public struct SimObjectData

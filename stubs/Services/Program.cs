@@ -1,7 +1,7 @@
 // Stand-in for the program's web services and the outside services it calls: one local HTTP server on 127.0.0.1
 // (account, message of the day, products, parking, traffic data, speech-to-text, speech relay, LLM relay, the
 // live-traffic broker and API, the flight-planning service, METARs). Requests come either straight (the service
-// gateway address, which names the service in the TALTAREX-Service header) or redirected from their own hosts with
+// gateway address, which names the service in the program's service header) or redirected from their own hosts with
 // the path kept and the original host in X-Forwarded-Host; routes go by that header, then by path.
 //   Services [port]             serve (port also from SERVICES_PORT, default 8080)
 //   Services build-db [sql db]  build the world database from its SQL text

@@ -1,4 +1,4 @@
-// Stand-in for the routing of the program's service hosts: picks the service for a request by the TALTAREX-Service
+// Stand-in for the routing of the program's service hosts: picks the service for a request by the program's service
 // header the gateway callers send, else by the path the caller used (kept when the request is redirected here).
 using System;
 using System.Threading.Tasks;

@@ -1,5 +1,5 @@
 #!/bin/sh
-# Builds the simulator stand-in (TaltarexSimConnect.dll's exports) into out/, with its settings file.
+# Builds the simulator stand-in (the simulator library's exports) into out/, with its settings file.
 set -e
 cd "$(dirname "$0")"
 mkdir -p out

@@ -1,4 +1,4 @@
-/* Stand-in for TaltarexSimConnect.dll's connection, player-aircraft, injection and AI-control
+/* Stand-in for the simulator library's connection, player-aircraft, injection and AI-control
  * exports (the ones SimConnectBindingWrapper imports), acting on the simulated world. */
 #include <math.h>
 #include <stdio.h>

@@ -1,4 +1,4 @@
-/* Stand-in for the ground-handling add-on as TaltarexSimConnect.dll's gsx* exports see it: its
+/* Stand-in for the ground-handling add-on as the simulator library's gsx* exports see it: its
  * menu variables, and the menu file it writes (title line, then one option a line) for the
  * parking, follow-me, handling-operator and services pages, with parking and operators from the
  * settings file's [gsx] section. */

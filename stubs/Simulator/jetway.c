@@ -1,4 +1,4 @@
-/* Stand-in for TaltarexSimConnect.dll's jetway exports: the jetways the settings file places at an
+/* Stand-in for the simulator library's jetway exports: the jetways the settings file places at an
  * airport's stands, loaded on request, docked to and undocked from injected aircraft. */
 #include <math.h>
 #include <stdlib.h>

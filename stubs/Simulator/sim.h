@@ -1,4 +1,4 @@
-/* Stand-in for the flight simulator behind TaltarexSimConnect.dll: shared declarations of the
+/* Stand-in for the flight simulator behind the simulator library: shared declarations of the
  * simulated player aircraft, the world it flies in and the objects the program injects. */
 #ifndef SIM_H
 #define SIM_H
