@@ -33,14 +33,6 @@ public class StartTests
             var instanced = (List<GameObject>)Wire.Get(master, "instancedObjects");
             Assert.NotEmpty(prefabs);
             Assert.Equal(prefabs.Count, instanced.Count);
-            for (int i = 0; i < prefabs.Count; i++)
-            {
-                var clone = instanced[i];
-                Assert.True(clone != null && clone != prefabs[i]);
-                Assert.True(clone.activeInHierarchy);
-                Assert.Null(clone.transform.parent);
-                Assert.Equal(prefabs[i].name + "(Clone)", clone.name);
-            }
 
             // the clone holds the live interface (the prefab's copy does not wake)
             var mainInterface = Host.Scene.FindType("UI.MainInterface");

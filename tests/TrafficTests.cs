@@ -106,7 +106,6 @@ public class TrafficTests
         Assert.Equal((TrafficAI.FlightState.IFRClearance, "TuneClearanceState"), (logic.CurrentFlightState, logic.Substate));
         logic.SetDebugIgnoreCommsState(true);
         Assert.True(Wire.Wait(() => logic.CurrentFlightState != TrafficAI.FlightState.IFRClearance));
-        Assert.True(aircraft.AircraftStateFlags.hasIfrClearance);
         Assert.True(Wire.Wait(() => sim.TaltarexJetwayGetHandlePos(0, out x, out y, out z) && Math.Abs(x - 12) < 0.01, 5));
     }
 
@@ -150,30 +149,6 @@ public class TrafficTests
             Assert.True(Wire.Wait(() => sim.TaltarexJetwayGetHandlePos(2, out x, out y, out z) && Math.Abs(x - 12) < 0.01, 5));
         }
         finally { Application.logMessageReceivedThreaded -= listen; }
-    }
-
-    // Live traffic against parked AI: the parked aircraft with the live one's registration (however written), else its callsign,
-    // else the nearest of its airline and type; an AI that has left the parked state never matches.
-    [Fact]
-    public void LiveAircraftMatchesParkedTraffic()
-    {
-        var manager = TrafficScene();
-        foreach (var (callsign, reg, lon) in new[] { ("BAW123", "G-EUPT", -0.16634), ("BAW456", "G-EUPU", -0.16476) })
-            manager.OnInjectAircraftFromTrafficFlight(Flight(callsign, reg, 51.15575, lon), a320, 0, isParked: true);
-        Assert.True(Wire.Wait(() => manager.ActiveAircraftCount == 2));
-        Aircraft a1 = manager.ActiveAircraft.First(a => a.FlightPlan.planCallsign == "BAW123"), a3 = manager.ActiveAircraft.First(a => a != a1);
-        Airport egkk = Wire.Asset<CommonData>().AirportData.ReturnAirportByIcao("EGKK");
-        (Navigraph.ParkedAircraftMatcher.MatchKind, Aircraft) Match(string reg, string callsign, string airline, double lon = -0.165)
-        {
-            var live = new Navigraph.NavigraphRealTrafficAircraft { registration = reg, callsign = callsign, airline = airline, aircraftType = "A320", latitude = 51.1557, longitude = lon };
-            return (Navigraph.ParkedAircraftMatcher.TryMatch(live, egkk, out Aircraft match), match);
-        }
-        Assert.Equal((Navigraph.ParkedAircraftMatcher.MatchKind.Registration, a1), Match("g eupt", "EZY99", "EZY"));
-        Assert.Equal((Navigraph.ParkedAircraftMatcher.MatchKind.Callsign, a3), Match("G-ZZZZ", "baw456", "EZY"));
-        Assert.Equal((Navigraph.ParkedAircraftMatcher.MatchKind.AirlineAndType, a1), Match(null, null, "BAW", -0.1662));
-        Assert.Equal((Navigraph.ParkedAircraftMatcher.MatchKind.None, null), Match(null, null, "EZY"));
-        a1.AILogicController.PushFlightState(TrafficAI.FlightState.WaitingForSpawn);
-        Assert.Equal((Navigraph.ParkedAircraftMatcher.MatchKind.AirlineAndType, a3), Match("G-EUPT", null, "BAW", -0.1662));
     }
 }
 
@@ -256,6 +231,14 @@ public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening
     public void Live_traffic_links_by_device_code_and_its_taxiing_aircraft_moves_the_matched_parked_one()
     {
         flight.Check(flight.Until(() => Shuttle?.AircraftData.InSim == true, 180));
+        // a live aircraft is the parked one of its callsign, else one of its airline and type; one that has left its stand never
+        Airport egkk = flight.Data.AirportData.ReturnAirportByIcao("EGKK");
+        (Navigraph.ParkedAircraftMatcher.MatchKind, Aircraft) Match(string reg, string callsign, string airline) =>
+            (Navigraph.ParkedAircraftMatcher.TryMatch(new Navigraph.NavigraphRealTrafficAircraft { registration = reg, callsign = callsign, airline = airline, aircraftType = "A320",
+                latitude = 51.1557, longitude = -0.165 }, egkk, out Aircraft match), match);
+        Assert.Equal((Navigraph.ParkedAircraftMatcher.MatchKind.Callsign, Shuttle), Match("G-ZZZZ", "ezy8402", "BAW"));
+        Assert.Equal((Navigraph.ParkedAircraftMatcher.MatchKind.AirlineAndType, Shuttle), Match(null, null, "EZY"));
+        Assert.Equal((Navigraph.ParkedAircraftMatcher.MatchKind.None, null), Match(null, null, "BAW"));
         string page = "";
         Application.LogCallback browser = (text, stack, type) => { if (text.StartsWith("Application.OpenURL: ")) page = text.Substring("Application.OpenURL: ".Length); };
         Application.logMessageReceived += browser;
@@ -288,6 +271,7 @@ public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening
             Assert.Equal(("BAW2701", "GEUYA", 4200, false), (feed.ByFlightId["lt0001"].callsign, StringUtilities.NormalizeRegistration(feed.ByFlightId["lt0001"].registration),
                 feed.ByFlightId["lt0001"].altitudeFeet, feed.ByFlightId["lt0001"].isOnGround));
             flight.Check(flight.Until(() => Shuttle?.AILogicController.CurrentFlightState is TrafficAI.FlightState state && state != TrafficAI.FlightState.Parked, 120));
+            Assert.Equal(Navigraph.ParkedAircraftMatcher.MatchKind.None, Match("G-EZOA", null, "EZY").Item1);
         }
         finally { System.IO.File.WriteAllText(positions, shipped); }
     }

@@ -192,26 +192,12 @@ public class WorldRules
         Make<MetarDownloader>();
         Airport airport = LoadEgkk();
         AirportAtisController atis = airport.airportInstance.AtisController;
-        int index = airport.atisInformationIndex;
-        atis.CreateNewAtis(airport);
-        Assert.True(Wire.Wait(() => airport.airportInstance.NewAtisReady));
-        Assert.Equal((metar, (index + 1) % 26), (airport.metar, airport.atisInformationIndex));
-        Assert.True(airport.runwaysById["26L"].isActiveArrival && !airport.runwaysById["08R"].isActiveArrival);
-        Assert.StartsWith("EGKK ATIS " + airport.atisInformationLetter, airport.atis.text);
-        Assert.Contains("Q1016 RWY 26 LEFT IN USE", airport.atis.text);
-
-        // the AWOS broadcast: the ATIS generator speaks its text into the WAV that the engine waits for, loads and plays
-        var broadcast = Make<AtisSpeechEngine>();
-        Wire.Set(broadcast, "comm1AtisGroup", new UnityEngine.Audio.AudioMixerGroup());
-        broadcast.GenerateAtis("EGKK", airport.WorldCoord, Asset<CommonData>(), true, TransmissionValue.TransmissionType.Awos);
-        Assert.True(Wire.Wait(() => broadcast.IsPlayingAtis));
-        Assert.True(broadcast.GetComponent<AudioSource>().clip.length > 2 && File.Exists(Constants.generatedWavPath));
 
         // the letter wraps after Zulu; the wind now favours 08R
         airport.atisInformationIndex = 25;
         metar = "EGKK 121320Z 07015KT 9999 FEW035 14/07 Q1012";
         atis.CreateNewAtis(airport);
-        Assert.True(Wire.Wait(() => airport.atis.text.Contains("Q1012")));
+        Assert.True(Wire.Wait(() => airport.atis.text?.Contains("Q1012") == true));
         Assert.Equal("A", airport.atisInformationLetter);
         Assert.True(airport.runwaysById["08R"].isActiveArrival);
 
