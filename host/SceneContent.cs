@@ -161,7 +161,8 @@ namespace Host
         };
 
         // The scene's persistent calls from a part's event to its owner: (owner type, path of the event from the owner through its fields,
-        // method of the owner). A validator's fields report their edits; a panel hears its validator's commit and cancel, its modal's close.
+        // method of the owner). A validator's fields report their edits; a panel hears its validator's commit and cancel, its modal's close;
+        // the message of the day's arrows page it.
         public static readonly (string owner, string @event, string method)[] Events =
         {
             ("UI.PasswordValidator", "passwordBase.inputText.onValueChanged", "OnPasswordValueChanged"),
@@ -198,6 +199,8 @@ namespace Host
             ("UI.ProductItem", "selectionToggle.onValueChanged", "OnProductSelected"),
             ("UI.RoadmapItem", "selectionToggle.onValueChanged", "OnProductSelected"),
             ("UI.CommunicationAction", "button.onClick", "OnButtonPress"),
+            ("MessageOfTheDayBox", "scrollArrowLeft.onClick", "TryScrollLeft"),
+            ("MessageOfTheDayBox", "scrollArrowRight.onClick", "TryScrollRight"),
         };
 
         // "...Button" methods that the scene's buttons of other names call: the fly buttons start the flight, and they are

@@ -621,16 +621,22 @@ public class UiTests
         var box = Wire.Get(ui.Main, "messageOfTheDayBox");
         MOTD.MOTDHandler.AddMessageOfTheDayObject(new MOTD.MOTDObject("Maintenance", "Servers down at 02:00Z"));
         MOTD.MOTDHandler.AddMessageOfTheDayObject(new MOTD.MOTDObject("New", "VFR circuits"));
+        MOTD.MOTDHandler.AddMessageOfTheDayObject(new MOTD.MOTDObject("Event", "Fly-in Saturday"));
         try
         {
             Wire.Call(box, "OnInitialize");
             Assert.Equal(1f, Get<CanvasGroup>(box, "canvasGroup").alpha);
-            Assert.Equal("1/2", Get<TMPro.TextMeshProUGUI>(box, "countText").text);
+            Assert.Equal("1/3", Get<TMPro.TextMeshProUGUI>(box, "countText").text);
             Assert.False(Get<UnityEngine.UI.Button>(box, "scrollArrowLeft").interactable);
+            ui.Click("scrollArrowRight");
+            Assert.Equal("2/3", Get<TMPro.TextMeshProUGUI>(box, "countText").text);
+            ui.Click("scrollArrowLeft");
+            Assert.Equal("1/3", Get<TMPro.TextMeshProUGUI>(box, "countText").text);
             Wire.Call(box, "TryScrollRight");
             Wire.Call(box, "TryScrollRight");
-            Assert.Equal("VFR circuits", Get<TMPro.TextMeshProUGUI>(box, "messageText").text);
-            Assert.Equal("2/2", Get<TMPro.TextMeshProUGUI>(box, "countText").text);
+            Wire.Call(box, "TryScrollRight");
+            Assert.Equal("Fly-in Saturday", Get<TMPro.TextMeshProUGUI>(box, "messageText").text);
+            Assert.Equal("3/3", Get<TMPro.TextMeshProUGUI>(box, "countText").text);
             Assert.False(Get<UnityEngine.UI.Button>(box, "scrollArrowRight").interactable);
         }
         finally { MOTD.MOTDHandler.ClearMessagesOfTheDay(); }
