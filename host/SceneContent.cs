@@ -117,7 +117,7 @@ namespace Host
         public static readonly (string owner, string parent, string[] parts)[] PartsWithin =
         {
             ("Tutorial.TutorialPanel", "windowManager/Selection", new[] { "interactiveTutorialButton", "wikiButton", "fbwInstallerButton", "trafficTutorialButton" }),
-            ("Tutorial.TutorialPanel", "windowManager/TutorialChapterSelection", new[] { "startTutorialButton" }),
+            ("Tutorial.TutorialPanel", "windowManager/TutorialChapterSelection", new[] { "startTutorialButton", "backButton" }),
             ("Tutorial.TutorialPanel", "windowManager/TrafficTutorial", new[] { "trafficBackButton" }),
             ("Tutorial.TutorialPanel", "windowManager/InteractiveTutorial", new[] { "interactiveTutorialController" }),
             ("Tutorial.InteractiveTutorialController", "pageWindowManager/TutorialVO", new[] { "voFillbar", "exampleImage", "exampleImageCanvas" }),
@@ -226,6 +226,7 @@ namespace Host
             ("UI.MicrophoneTest", "startTestButton", "StartTest", null),
             ("UI.MicrophoneTest", "concludeTestButton", "ConcludeTest", null),
             ("Tutorial.TutorialPanel", "startTutorialButton", "OnStartInteractiveTutorial", "0"),
+            ("Tutorial.TutorialPanel", "backButton", "ResetSelectionPanel", null),
             ("UI.TaxiMap.TaxiMapPanel", "taxiMapButton", "TogglePanelState", null),
             ("UI.AirportRadioListPanel", "radioListButton", "TogglePanelState", null),
         };

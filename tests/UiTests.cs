@@ -695,6 +695,9 @@ public class UiTests
             ui.Frames(2);
             ui.Click("interactiveTutorialButton");
             Assert.Equal("TutorialChapterSelection", Shown(panel, "windowManager"));
+            ui.Click("TutorialChapterSelection/backButton");
+            Assert.Equal("Selection", Shown(panel, "windowManager"));
+            ui.Click("interactiveTutorialButton");
             ui.Click("startTutorialButton");
             Assert.Equal("InteractiveTutorial", Shown(panel, "windowManager"));
             // the shipped chapter: a voice-over (a blank second), a recording, its playback, each on its page
