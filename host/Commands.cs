@@ -147,7 +147,7 @@ namespace Host
             foreach (var go in Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.InstanceID))
             {
                 if (!Matches(go.transform, parts)) continue;
-                if (go.activeInHierarchy) return go;
+                if (Shown(go)) return go;
                 hiddenMatch ??= go;
             }
             hidden = hiddenMatch != null;
@@ -167,12 +167,33 @@ namespace Host
                     o = o.GetType().GetField(fields[i], System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(o);
                 if (o is Component part && part != null)
                 {
-                    hidden = !part.gameObject.activeInHierarchy;
+                    hidden = !Shown(part.gameObject);
                     return part.gameObject;
                 }
             }
             return null;
         }
+
+        // Shown: active, within no modal that is not open, and within no main window's panel while its window is not open (a panel the
+        // code finds stays awake beside the windows).
+        static bool Shown(GameObject go)
+        {
+            if (!go.activeInHierarchy) return false;
+            var main = Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None).FirstOrDefault(m => m.GetType().FullName == "UI.MainInterface");
+            var wm = main?.GetType().GetField("windowManger", Instance)?.GetValue(main) as WindowManager;
+            string open = wm != null && wm.currentWindowIndex >= 0 && wm.currentWindowIndex < wm.windows.Count ? wm.windows[wm.currentWindowIndex].windowName : null;
+            for (var t = go.transform; t != null; t = t.parent)
+            {
+                var modal = t.GetComponent<ModalWindowManager>();
+                if (modal != null && !modal.isOn) return false;
+                foreach (var (window, field) in SceneContent.MainWindows)
+                    if (wm != null && field != null && window != open && main.GetType().GetField(field, Instance)?.GetValue(main) is Component panel
+                        && panel != null && panel.transform == t) return false;
+            }
+            return true;
+        }
+
+        const System.Reflection.BindingFlags Instance = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
 
         static bool Matches(Transform t, string[] parts)
         {

@@ -162,6 +162,8 @@ public class UiTests
     {
         using var ui = new Ui(agreed: false);
         Assert.True(ui.Shows("Disclaimer"));
+        // a modal not open takes no click (the upsell's cancel would let the first-run intro open over the disclaimer)
+        ui.Click("basePackageUpsellModal/cancelButton");
         var agree = ui.Find<ButtonManager>("agreeButton");
         ui.Frames(24 * 20);
         Assert.False(agree.isInteractable);
@@ -175,6 +177,7 @@ public class UiTests
         ui.Click("PrivacyPolicy/group2/acceptButton");
         Assert.Equal("Login", ui.Window);
         Assert.Equal(1, PlayerPrefs.GetInt("agreementsSeen"));
+        Assert.False(ui.Modal("introModal"));
     }
 
     // ---- J3 ----
@@ -472,6 +475,7 @@ public class UiTests
             const string row = "KeyRebindElement PushToTalk";
             ui.Frames(2);
             Assert.Equal(0, KeyFile()[0]);
+            Wire.Call(ui.Main, "OpenWindow", "Options");
             ui.Click(row + "/rebindButton");
             Assert.True(ui.Modal(row + "/keyRebindModal"));
             ui.Key("F5");
@@ -495,6 +499,7 @@ public class UiTests
         using var ui = new Ui();
         const string row = "KeyRebindElement DoActionOne";
         ui.Frames(2);
+        Wire.Call(ui.Main, "OpenWindow", "Options");
         ui.Click(row + "/rebindButton");
         ui.Key("ContextMenu");
         Assert.Equal("The key contextmenu is not supported. Please select another.", ui.Error());
@@ -535,9 +540,11 @@ public class UiTests
         Assert.False(down.Value);
 
         // bound to a key, the bridge hears it; the program ignores the key itself
+        ui.Click("optionsButton");
         ui.Click("KeyRebindElement PushToTalk/rebindButton");
         ui.Key("F6");
         Assert.Equal(117, KeyFile()[0]);
+        Wire.Call(ui.Main, "OpenWindow", "ATCInterface");
         Press("<Keyboard>/f6", true);
         Assert.False(down.Value);
         Press("<Keyboard>/f6", false);
