@@ -141,7 +141,9 @@ namespace Host
 
         // Buttons of the main windows that no field or "...Button" method names: (window, button, MainInterface method, or "field.Method"
         // of a part or asset it holds, or "Type.Method" of the scene's script of that type; its argument; parent object below the
-        // window). A button named twice calls both, in order: the account's legal buttons open a page to return to the account.
+        // window). A button named twice calls both, in order: the account's legal buttons open a page to return to the account. The menu's
+        // buttons sit on the windows they serve: the main menu's, the options' also on the ATC screen (closing the options returns there in
+        // a flight), and the way back to the main menu on the account, store and roadmap.
         public static readonly (string window, string button, string method, string argument, string parent)[] WindowButtons =
         {
             ("TermsOfUse", "acceptButton", "ContinueFromTermsOfUse", null, "group2"),
@@ -154,6 +156,14 @@ namespace Host
             ("Options", "resetAudioDefaultsButton", "optionsWindow.ResetAudioDefaults", null, null),
             ("Options", "restoreAllDefaultsButton", "restoreAllDefaults.Invoke", null, null),
             ("MainMenu", "donutButton", "UI.DonutSpawner.OnSpawnDonut", null, null),
+            ("MainMenu", "optionsButton", "OpenWindow", "Options", null),
+            ("MainMenu", "accountButton", "OpenWindow", "Account", null),
+            ("MainMenu", "storeButton", "OpenWindow", "Store", null),
+            ("MainMenu", "roadmapButton", "OpenWindow", "Roadmap", null),
+            ("ATCInterface", "optionsButton", "OpenWindow", "Options", null),
+            ("Account", "mainMenuButton", "OpenWindow", "MainMenu", null),
+            ("Store", "mainMenuButton", "OpenWindow", "MainMenu", null),
+            ("Roadmap", "mainMenuButton", "OpenWindow", "MainMenu", null),
             ("Account", "termsOfUseButton", "OpenLegal", null, null),
             ("Account", "termsOfUseButton", "OpenWindow", "TermsOfUse", null),
             ("Account", "privacyPolicyButton", "OpenLegal", null, null),
@@ -215,11 +225,6 @@ namespace Host
         // (owner type, button made under the owner, method, argument).
         public static readonly (string owner, string button, string method, string argument)[] Buttons =
         {
-            ("UI.MainInterface", "optionsButton", "OpenWindow", "Options"),
-            ("UI.MainInterface", "accountButton", "OpenWindow", "Account"),
-            ("UI.MainInterface", "storeButton", "OpenWindow", "Store"),
-            ("UI.MainInterface", "roadmapButton", "OpenWindow", "Roadmap"),
-            ("UI.MainInterface", "mainMenuButton", "OpenWindow", "MainMenu"),
             ("UI.AccountManagementPanel", "changePasswordButton", "OnOpenChangePasswordModal", null),
             ("UI.AccountManagementPanel", "updateEmailButton", "OnOpenUpdateEmailModal", null),
             ("UI.KeyRebindElement", "rebindButton", "StartRebinding", null),

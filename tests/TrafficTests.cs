@@ -249,8 +249,8 @@ public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening
         Assert.Equal((40, aircraft), (aircraft.AircraftData.AtGate?.gateNumber, traffic.ActiveAircraft.FirstOrDefault(a => a.FlightPlan.planCallsign == "AUR670")));
     }
 
-    // J24: the player links the live-traffic account from the account window (the code the program shows is approved on the page it
-    // opens), turns live traffic on in the options, and the feed tracks the aircraft around the player; the live airframe of the
+    // J24: the player links the live-traffic account from the account window (the main menu's, opened here and left for the ATC screen
+    // again; the code the program shows is approved on the page it opens), turns live traffic on in the options, and the feed tracks the aircraft around the player; the live airframe of the
     // parked shuttle taxiing out sends the parked aircraft it matches on its way.
     [Fact]
     public void Live_traffic_links_by_device_code_and_its_taxiing_aircraft_moves_the_matched_parked_one()
@@ -261,7 +261,7 @@ public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening
         Application.logMessageReceived += browser;
         try
         {
-            flight.Click("accountButton");
+            flight.Part<UI.MainInterface>().OpenWindow("Account");
             flight.Click("linkNavigraphButton");
             var shown = Host.Commands.Find("navigraphUserName", out _).GetComponent<TMPro.TextMeshProUGUI>();
             flight.Check(flight.Until(() => page != "" && System.Text.RegularExpressions.Regex.IsMatch(shown.text, "[A-Z]{4}-[A-Z]{4}"), 20));
@@ -280,6 +280,7 @@ public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening
         try
         {
             System.IO.File.WriteAllText(positions, Live(8));
+            flight.Part<UI.MainInterface>().OpenWindow("ATCInterface");
             flight.Click("optionsButton");
             flight.Click("liveTrafficSwitch");
             flight.Click("closeOptionsButton");

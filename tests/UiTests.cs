@@ -363,6 +363,11 @@ public class UiTests
             Assert.Equal(3, O<CustomDropdown>("targetFpsDropdown").selectedItemIndex);
             Assert.Equal(SpeechEngine.SpeechGenerator.SpeechVoiceQuality.Local, Get<VoiceQualityValue>(Wire.Get(options, "controllerVoiceQualityGroup"), "voiceQualitySetting").speechVoiceQuality);
 
+            // the options are the main menu's: none before the sign-in
+            Assert.True(ui.Shows("Login"));
+            ui.Click("optionsButton");
+            Assert.Equal("Login", ui.Window);
+            Wire.Call(ui.Main, "OpenWindow", "MainMenu");
             ui.Click("optionsButton");
             Assert.Equal("Options", ui.Window);
             ui.Slide("voiceVolumeSlider", "40");
@@ -413,6 +418,7 @@ public class UiTests
         try
         {
             var options = ui.Part("UI.OptionsWindowManager");
+            Wire.Call(ui.Main, "OpenWindow", "MainMenu");
             ui.Click("optionsButton");
             ui.Slide("voiceVolumeSlider", "10");
             ui.Click("uiSoundsSwitch");
@@ -580,6 +586,7 @@ public class UiTests
         Assert.Equal("$10.00", Get<TMPro.TextMeshProUGUI>(store, "selectedPrice").text);
         Assert.False(Get<GameObject>(store, "selectedOwnedCheck").activeSelf);
 
+        ui.Click("mainMenuButton");
         ui.Click("roadmapButton");
         var roadmap = ui.Part("UI.RoadmapPanel");
         var holder = Get<Transform>(roadmap, "itemHolder");
