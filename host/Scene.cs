@@ -386,6 +386,8 @@ namespace Host
                 var go = NewChild(owner, name, typeof(UIBehaviour).IsAssignableFrom(type) || type.Namespace?.StartsWith("Michsky") == true || IsProgram(type));
                 var comp = go.GetComponent(type) ?? go.AddComponent(type);
                 if (comp == null) return null;
+                // the inspector values the scene gives a library part (a modal's or notification's texts): Assets/<Type>.<Field>.json
+                if (!IsProgram(type)) LoadData(comp, type.Name + "." + Title(name));
                 c.Components.Add(comp);
                 Enqueue(comp, go, c, IsProgram(type) ? 0 : depth + 1);
                 return comp;

@@ -484,6 +484,7 @@ public class UiTests
             Wire.Call(ui.Main, "OpenWindow", "Options");
             ui.Click(row + "/rebindButton");
             Assert.True(ui.Modal(row + "/keyRebindModal"));
+            Assert.Equal("Press the key to bind, or Escape to cancel.", ui.Find<ModalWindowManager>(row + "/keyRebindModal").windowDescription.text);
             ui.Key("F5");
             Assert.False(ui.Modal(row + "/keyRebindModal"));
             Assert.Equal(116, KeyFile()[0]);
@@ -571,6 +572,7 @@ public class UiTests
         Assert.True(ui.Shows("MainMenu"));
         // after the welcome, the upsell (nothing is owned); then the message of the day, of which the service has none
         Assert.True(ui.Until(() => ui.Modal("basePackageUpsellModal")));
+        Assert.Equal("Base Package", ui.Find<ModalWindowManager>("basePackageUpsellModal").windowTitle.text);
         ui.Click("basePackageUpsellModal/cancelButton");
         Assert.True(ui.Until(() => Get<bool>(ui.Main, "initializedMessageOfTheDay")));
         Assert.Equal(0f, Get<CanvasGroup>(Wire.Get(ui.Main, "messageOfTheDayBox"), "canvasGroup").alpha);
