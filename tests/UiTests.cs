@@ -162,6 +162,8 @@ public class UiTests
     {
         using var ui = new Ui(agreed: false);
         Assert.True(ui.Shows("Disclaimer"));
+        // a modal not open takes no click (the upsell's cancel would let the first-run intro open over the disclaimer)
+        ui.Click("basePackageUpsellModal/cancelButton");
         var agree = ui.Find<ButtonManager>("agreeButton");
         ui.Frames(24 * 20);
         Assert.False(agree.isInteractable);
@@ -175,6 +177,7 @@ public class UiTests
         ui.Click("PrivacyPolicy/group2/acceptButton");
         Assert.Equal("Login", ui.Window);
         Assert.Equal(1, PlayerPrefs.GetInt("agreementsSeen"));
+        Assert.False(ui.Modal("introModal"));
     }
 
     // ---- J3 ----
@@ -360,6 +363,11 @@ public class UiTests
             Assert.Equal(3, O<CustomDropdown>("targetFpsDropdown").selectedItemIndex);
             Assert.Equal(SpeechEngine.SpeechGenerator.SpeechVoiceQuality.Local, Get<VoiceQualityValue>(Wire.Get(options, "controllerVoiceQualityGroup"), "voiceQualitySetting").speechVoiceQuality);
 
+            // the options are the main menu's: none before the sign-in
+            Assert.True(ui.Shows("Login"));
+            ui.Click("optionsButton");
+            Assert.Equal("Login", ui.Window);
+            Wire.Call(ui.Main, "OpenWindow", "MainMenu");
             ui.Click("optionsButton");
             Assert.Equal("Options", ui.Window);
             ui.Slide("voiceVolumeSlider", "40");
@@ -410,6 +418,7 @@ public class UiTests
         try
         {
             var options = ui.Part("UI.OptionsWindowManager");
+            Wire.Call(ui.Main, "OpenWindow", "MainMenu");
             ui.Click("optionsButton");
             ui.Slide("voiceVolumeSlider", "10");
             ui.Click("uiSoundsSwitch");
@@ -472,8 +481,10 @@ public class UiTests
             const string row = "KeyRebindElement PushToTalk";
             ui.Frames(2);
             Assert.Equal(0, KeyFile()[0]);
+            Wire.Call(ui.Main, "OpenWindow", "Options");
             ui.Click(row + "/rebindButton");
             Assert.True(ui.Modal(row + "/keyRebindModal"));
+            Assert.Equal("Press the key to bind, or Escape to cancel.", ui.Find<ModalWindowManager>(row + "/keyRebindModal").windowDescription.text);
             ui.Key("F5");
             Assert.False(ui.Modal(row + "/keyRebindModal"));
             Assert.Equal(116, KeyFile()[0]);
@@ -495,6 +506,7 @@ public class UiTests
         using var ui = new Ui();
         const string row = "KeyRebindElement DoActionOne";
         ui.Frames(2);
+        Wire.Call(ui.Main, "OpenWindow", "Options");
         ui.Click(row + "/rebindButton");
         ui.Key("ContextMenu");
         Assert.Equal("The key contextmenu is not supported. Please select another.", ui.Error());
@@ -533,9 +545,11 @@ public class UiTests
         Assert.False(down.Value);
 
         // bound to a key, the bridge hears it; the program ignores the key itself
+        ui.Click("optionsButton");
         ui.Click("KeyRebindElement PushToTalk/rebindButton");
         ui.Key("F6");
         Assert.Equal(117, KeyFile()[0]);
+        Wire.Call(ui.Main, "OpenWindow", "ATCInterface");
         Press("<Keyboard>/f6", true);
         Assert.False(down.Value);
         Press("<Keyboard>/f6", false);
@@ -556,6 +570,7 @@ public class UiTests
         Assert.True(ui.Shows("MainMenu"));
         // after the welcome, the upsell (nothing is owned); then the message of the day, of which the service has none
         Assert.True(ui.Until(() => ui.Modal("basePackageUpsellModal")));
+        Assert.Equal("Base Package", ui.Find<ModalWindowManager>("basePackageUpsellModal").windowTitle.text);
         ui.Click("basePackageUpsellModal/cancelButton");
         Assert.True(ui.Until(() => Get<bool>(ui.Main, "initializedMessageOfTheDay")));
         Assert.Equal(0f, Get<CanvasGroup>(Wire.Get(ui.Main, "messageOfTheDayBox"), "canvasGroup").alpha);
@@ -571,6 +586,7 @@ public class UiTests
         Assert.Equal("$10.00", Get<TMPro.TextMeshProUGUI>(store, "selectedPrice").text);
         Assert.False(Get<GameObject>(store, "selectedOwnedCheck").activeSelf);
 
+        ui.Click("mainMenuButton");
         ui.Click("roadmapButton");
         var roadmap = ui.Part("UI.RoadmapPanel");
         var holder = Get<Transform>(roadmap, "itemHolder");
@@ -618,16 +634,22 @@ public class UiTests
         var box = Wire.Get(ui.Main, "messageOfTheDayBox");
         MOTD.MOTDHandler.AddMessageOfTheDayObject(new MOTD.MOTDObject("Maintenance", "Servers down at 02:00Z"));
         MOTD.MOTDHandler.AddMessageOfTheDayObject(new MOTD.MOTDObject("New", "VFR circuits"));
+        MOTD.MOTDHandler.AddMessageOfTheDayObject(new MOTD.MOTDObject("Event", "Fly-in Saturday"));
         try
         {
             Wire.Call(box, "OnInitialize");
             Assert.Equal(1f, Get<CanvasGroup>(box, "canvasGroup").alpha);
-            Assert.Equal("1/2", Get<TMPro.TextMeshProUGUI>(box, "countText").text);
+            Assert.Equal("1/3", Get<TMPro.TextMeshProUGUI>(box, "countText").text);
             Assert.False(Get<UnityEngine.UI.Button>(box, "scrollArrowLeft").interactable);
+            ui.Click("scrollArrowRight");
+            Assert.Equal("2/3", Get<TMPro.TextMeshProUGUI>(box, "countText").text);
+            ui.Click("scrollArrowLeft");
+            Assert.Equal("1/3", Get<TMPro.TextMeshProUGUI>(box, "countText").text);
             Wire.Call(box, "TryScrollRight");
             Wire.Call(box, "TryScrollRight");
-            Assert.Equal("VFR circuits", Get<TMPro.TextMeshProUGUI>(box, "messageText").text);
-            Assert.Equal("2/2", Get<TMPro.TextMeshProUGUI>(box, "countText").text);
+            Wire.Call(box, "TryScrollRight");
+            Assert.Equal("Fly-in Saturday", Get<TMPro.TextMeshProUGUI>(box, "messageText").text);
+            Assert.Equal("3/3", Get<TMPro.TextMeshProUGUI>(box, "countText").text);
             Assert.False(Get<UnityEngine.UI.Button>(box, "scrollArrowRight").interactable);
         }
         finally { MOTD.MOTDHandler.ClearMessagesOfTheDay(); }
@@ -686,6 +708,9 @@ public class UiTests
             ui.Frames(2);
             ui.Click("interactiveTutorialButton");
             Assert.Equal("TutorialChapterSelection", Shown(panel, "windowManager"));
+            ui.Click("TutorialChapterSelection/backButton");
+            Assert.Equal("Selection", Shown(panel, "windowManager"));
+            ui.Click("interactiveTutorialButton");
             ui.Click("startTutorialButton");
             Assert.Equal("InteractiveTutorial", Shown(panel, "windowManager"));
             // the shipped chapter: a voice-over (a blank second), a recording, its playback, each on its page
