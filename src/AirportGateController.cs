@@ -760,9 +760,10 @@ public class AirportGateController : MonoBehaviour, IAirportController
             {
                 return null;
             }
-            // The eviction happens before justReturnGate is checked, so a classification-only call
-            // can still remove traffic.
-            aGateDetails.ParkedAircraft.Remove(true);
+            // A call that only returns the gate (a look-ahead or a classification) leaves the
+            // occupant parked.
+            if (!justReturnGate)
+                aGateDetails.ParkedAircraft.Remove(true);
         }
 
         if (justReturnGate)

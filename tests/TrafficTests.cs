@@ -292,3 +292,38 @@ public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening
         finally { System.IO.File.WriteAllText(positions, shipped); }
     }
 }
+
+/// <summary>J23: traffic around the player's flight at EGJJ stand A1 on a Saturday evening of the schedule, when the services' schedule
+/// has Air Arabia's flight to Guernsey at 22:22 parked at stand A2 and easyJet's arrival from Gatwick due at that stand at 22:30 on its
+/// way down to Jersey (past ORTAC, its approach's fixes on the far side of the island).</summary>
+[TestCaseOrderer("InOrder", "Tests")]
+public class TrafficJerseyTests : IClassFixture<TrafficJerseyTests.SaturdayEvening>
+{
+    public class SaturdayEvening : ProgramFlight
+    {
+        public SaturdayEvening() : base("700005", ("time", "2025-06-14T22:10:00"), ("latitude", "49.209654"), ("longitude", "-2.193858"),
+            ("heading_true", "353"), ("com1", "121.905")) { }
+    }
+
+    readonly ProgramFlight flight;
+    readonly TrafficAI.AIAircraftManager traffic;
+
+    public TrafficJerseyTests(SaturdayEvening flight)
+    {
+        this.flight = flight;
+        traffic = flight.Part<TrafficAI.AIAircraftManager>();
+        flight.Pace = 10;
+    }
+
+    Aircraft Active(string callsign) => traffic.ActiveAircraft.FirstOrDefault(a => a.FlightPlan.planCallsign == callsign);
+
+    // J23: the departure is parked at its stand and stays there while the arrival due at the same stand is made and flies on.
+    [Fact]
+    public void Scheduled_departure_stays_parked_at_its_stand_as_the_arrival_to_it_flies_in()
+    {
+        flight.Check(flight.Until(() => Active("ABY2JR")?.AircraftData.InSim == true && Active("EZY8467")?.AircraftData.InSim == true, 120));
+        Aircraft departure = Active("ABY2JR"), arrival = Active("EZY8467");
+        Assert.Equal((TrafficAI.FlightState.Parked, 2), (departure.AILogicController.CurrentFlightState, departure.AircraftData.AtGate?.gateNumber));
+        Assert.Equal((TrafficAI.FlightState.Flight, false), (arrival.AILogicController.CurrentFlightState, arrival.AircraftData.IsOnGround));
+    }
+}

@@ -286,7 +286,9 @@ public class AIAircraftSpawner : MonoBehaviour
         }
 
         // Prevent spawning if too close to destination. A negative distance is not read as "at the destination".
-        float distToDestNm = aircraft.DistanceToDestinationNm();
+        // The intent's spline, placed above, holds the position until the aircraft spawns with it.
+        FlightSpline intentSpline = spawnIntent.flightSpline;
+        float distToDestNm = !intentSpline.IsEmpty && intentSpline.ContainsArrival ? intentSpline.RemainingDistance / 0.1f / 1852f : aircraft.DistanceToDestinationNm();
         // This check runs even when earlier checks failed, so it can replace the delete reason set
         // by them.
         if (distToDestNm >= 0f && distToDestNm <= 10f)
@@ -304,7 +306,7 @@ public class AIAircraftSpawner : MonoBehaviour
         // all other traffic skips the sequencer check.
         if (shouldSpawn && IsArrivalToPlayerAirport(aircraft))
         {
-            float mDistNm = aircraft.DistanceToDestinationNm();
+            float mDistNm = distToDestNm;
             // A negative distance is clamped to 0 before it is passed to the sequencer.
             if (mDistNm < 0f)
                 mDistNm = 0f;
