@@ -295,7 +295,7 @@ public class TrafficFlightTests : IClassFixture<TrafficFlightTests.SundayEvening
 
 /// <summary>J23: traffic around the player's flight at EGJJ stand A1 on a Saturday evening of the schedule, when the services' schedule
 /// has Air Arabia's flight to Guernsey at 22:22 parked at stand A2 and easyJet's arrival from Gatwick due at that stand at 22:30 on its
-/// way down to Jersey (past ORTAC, its approach's fixes on the far side of the island).</summary>
+/// way down to Jersey past ORTAC.</summary>
 [TestCaseOrderer("InOrder", "Tests")]
 public class TrafficJerseyTests : IClassFixture<TrafficJerseyTests.SaturdayEvening>
 {
@@ -328,5 +328,23 @@ public class TrafficJerseyTests : IClassFixture<TrafficJerseyTests.SaturdayEveni
         Assert.Equal("a320_neo_airarabia", departure.AircraftData.TrafficLivery);
         Assert.Equal(277, Singleton<ServerCommunicator>.main.simConnectBindingWrapper.GetTrafficData(departure.AircraftData.SimObjectId).planeAltitude, 0);
         Assert.Equal((TrafficAI.FlightState.Flight, false), (arrival.AILogicController.CurrentFlightState, arrival.AircraftData.IsOnGround));
+    }
+
+    // J23: the arrival lands on runway 26 and leaves it by a right-angled exit (15 kt, RunwayTurnoffGenerator) at no more than that
+    // speed and a margin.
+    [Fact]
+    public void Scheduled_arrival_leaves_the_runway_at_its_turnoff_speed()
+    {
+        flight.Pace = 20;
+        Aircraft arrival = null;
+        float leaving = -1;
+        flight.Check(flight.Until(() =>
+        {
+            arrival ??= Active("EZY8467");
+            if (arrival?.AircraftData.IsOnGround == true && leaving < 0 && Math.Abs(Mathf.DeltaAngle(arrival.AircraftData.HeadingTrue, 262.6f)) > 20)
+                leaving = arrival.AircraftData.GroundSpeedKnots;
+            return arrival?.AILogicController.CurrentFlightState == TrafficAI.FlightState.Taxi;
+        }, 1800));
+        Assert.InRange(leaving, 0, 15 + 10);
     }
 }
