@@ -279,8 +279,10 @@ public class Aircraft : MonoBehaviour
 
     public virtual void SetControllerAI(ControllerAI controllerAI)
     {
-        // Re-setting the same controller is a no-op, avoiding a duplicate registration.
-        if (TunedControllerAI == controllerAI) return;
+        // Re-setting the same controller is a no-op, avoiding a duplicate registration, unless the aircraft was registered before
+        // its flight plan gave it its rules (a start on the frequency): the tune after the plan registers it under them.
+        if (TunedControllerAI == controllerAI && (controllerAI == null || controllerAI.ReturnAircraftRegistered(this, AircraftStateFlags.isIfr)
+            || !AircraftStateFlags.isIfr && !AircraftStateFlags.isVfr)) return;
         // Unregisters from the old controller before registering with the new one so it is never
         // held by both.
         if (TunedControllerAI != null) TunedControllerAI.UnregisterAircraft(this);

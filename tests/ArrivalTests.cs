@@ -1,11 +1,11 @@
 using System.Linq;
 using Xunit;
 
-/// <summary>The flight EGKK-EGJJ started in the air south-west of Guernsey at FL190.</summary>
+/// <summary>The flight EGKK-EGJJ started in the air south-west of Guernsey at FL190, COM1 on Jersey Control.</summary>
 public class JerseyArrival : ProgramFlight
 {
     public JerseyArrival() : base("123456", ("latitude", "49.7"), ("longitude", "-1.6"), ("on_ground", "0"), ("altitude_ft", "19000"),
-        ("heading_true", "225"), ("airspeed_kt", "250"), ("com1", "122.800"), ("transponder_state", "4")) { }
+        ("heading_true", "225"), ("airspeed_kt", "250"), ("com1", "125.200"), ("transponder_state", "4")) { }
 }
 
 // J15, J26: the arrival into Jersey flown through the program's inputs (typed calls, clicked readbacks, the aircraft moved in the
@@ -25,8 +25,8 @@ public class ArrivalTests : IClassFixture<JerseyArrival>
     [Fact]
     public void J15_Descent_to_the_approach()
     {
-        // handed over from London, the pilot tunes Jersey Control and checks in
-        flight.Sim(("transponder", flight.Player.FlightPlan.squawkCode), ("com1", "125.200"));
+        // started on Jersey Control's frequency, the pilot checks in
+        flight.Sim(("transponder", flight.Player.FlightPlan.squawkCode));
         flight.Choose("Announce On Frequency");
         flight.Hear("identified");
         flight.Choose("Call Ready for Descent");
