@@ -83,7 +83,8 @@ public class ArrivalTests : IClassFixture<JerseyArrival>
             }
             flight.Sim(("latitude", "49.215"), ("longitude", "-2.07"), ("altitude_ft", "2000"), ("heading_true", "257"), ("airspeed_kt", "160"));
             flight.Choose("Report Established");
-            flight.Hear("contact Jersey Tower 119.455");
+            // reported as the handoff begins: the handoff is still said before its readback is asked for
+            flight.Check(flight.Until(() => flight.Data.ActionStack.HasResponses) && flight.Atc("contact Jersey Tower 119.455"));
             flight.ReadBack();
             flight.TuneAsTold();
             flight.Choose("Announce on Frequency");

@@ -68,6 +68,8 @@ namespace AICommunicationSystem
 				if (atcAI.CommonData.SpeechState.State == Speech.SpeechInputState.RequestSubmitted)
 				{
 					EventLogger.Log($"[AutoRespondExit] RequestSubmitted, speechPlaying={atcAI.CommonData.SpeechPlaying.Value}, isPlayerSpeech={atcAI.CommonData.SpeechPlayingIsPlayer.Value}");
+					// A request made into a running exchange returns to the communication it cut, as below.
+					nextCommunication = lastCommunication;
 					return true;
 				}
 			}
