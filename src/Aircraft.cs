@@ -391,9 +391,9 @@ public class Aircraft : MonoBehaviour
 
     #region Flight Path Settings
 
-    public float DistanceToDestinationNm()
+    public float DistanceToDestinationNm(FlightSpline spline = null)
     {
-        var spline = FlightSplineLink;
+        spline ??= FlightSplineLink;
         if (spline != null && !spline.IsEmpty && spline.ContainsArrival)
         {
             // Converts spline units to nautical miles at 0.1 units per metre, e.g. 18520 units /

@@ -287,8 +287,7 @@ public class AIAircraftSpawner : MonoBehaviour
 
         // Prevent spawning if too close to destination. A negative distance is not read as "at the destination".
         // The intent's spline, placed above, holds the position until the aircraft spawns with it.
-        FlightSpline intentSpline = spawnIntent.flightSpline;
-        float distToDestNm = !intentSpline.IsEmpty && intentSpline.ContainsArrival ? intentSpline.RemainingDistance / 0.1f / 1852f : aircraft.DistanceToDestinationNm();
+        float distToDestNm = aircraft.DistanceToDestinationNm(spawnIntent.flightSpline);
         // This check runs even when earlier checks failed, so it can replace the delete reason set
         // by them.
         if (distToDestNm >= 0f && distToDestNm <= 10f)
