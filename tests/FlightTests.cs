@@ -27,6 +27,11 @@ public class FlightTests
         Assert.True(AirspaceData.VolumeCount > 0);
         var windows = (Michsky.MUIP.WindowManager)Wire.Get(ui, "windowManger");
         Assert.Equal(UI.MainInterface.windowNameAtc, windows.windows[windows.currentWindowIndex].windowName);
+        // Escape in a flight opens the exit modal with its own title (cancelled, so the shared flight goes on)
+        flight.Key("Escape");
+        var exit = (Michsky.MUIP.ModalWindowManager)Wire.Get(ui, "exitFlightModal");
+        Assert.Equal((true, "Exit Flight"), (exit.isOn, exit.windowTitle.text));
+        flight.Click("exitFlightModal/cancelButton");
         // with a flight running, closing the window asks first
         Assert.False((bool)Wire.Call(ui, "OnWantsToQuit"));
         Assert.True(ApplicationQuitGuard.QuitBlocked);
