@@ -1002,7 +1002,7 @@ namespace Host
             void Set(object obj, string field, object value) => obj.GetType().GetField(field, Fields)?.SetValue(obj, value);
 
             // A public method named "...Button" (OnLoginButton, AgreeButton) is what a button of that name calls: the owner's field of
-            // that name when it has one, otherwise a button made under the owner.
+            // that name when it has one, otherwise a button made under the owner, unless the scene puts it on a window (WindowButtons).
             void MethodButtons(MonoBehaviour mb, GameObject owner, Container c)
             {
                 if (c.Calls == null) return;
@@ -1010,7 +1010,7 @@ namespace Host
                 {
                     if (!IsProgram(m.DeclaringType) || m.ReturnType != typeof(void) || m.GetParameters().Length != 0 || m.IsSpecialName) continue;
                     string n = m.Name;
-                    if (!n.EndsWith("Button") || n.Length <= "Button".Length) continue;
+                    if (!n.EndsWith("Button") || n.Length <= "Button".Length || SceneContent.WindowButtons.Any(b => b.method == n)) continue;
                     string stem = n.StartsWith("On") && n.Length > "OnButton".Length && char.IsUpper(n[2]) ? n.Substring(2) : n;
                     string[] buttons = SceneContent.ButtonsOfMethod.TryGetValue(n, out var named) ? named : new[] { Key(stem) };
                     foreach (string button in buttons)

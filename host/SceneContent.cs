@@ -143,7 +143,9 @@ namespace Host
         // of a part or asset it holds, or "Type.Method" of the scene's script of that type; its argument; parent object below the
         // window). A button named twice calls both, in order: the account's legal buttons open a page to return to the account. The menu's
         // buttons sit on the windows they serve: the main menu's, the options' also on the ATC screen (closing the options returns there in
-        // a flight), and the way back to the main menu on the account, store and roadmap.
+        // a flight), and the way back to the main menu on the account, store and roadmap. So do the "...Button" methods' buttons placed
+        // here: the options' close, the microphone test's on the windows it is opened from (the menu or a flight), and the discord link and
+        // the VFR plan file's browse on the main menu (its flight setup).
         public static readonly (string window, string button, string method, string argument, string parent)[] WindowButtons =
         {
             ("TermsOfUse", "acceptButton", "ContinueFromTermsOfUse", null, "group2"),
@@ -164,6 +166,11 @@ namespace Host
             ("Account", "mainMenuButton", "OpenWindow", "MainMenu", null),
             ("Store", "mainMenuButton", "OpenWindow", "MainMenu", null),
             ("Roadmap", "mainMenuButton", "OpenWindow", "MainMenu", null),
+            ("Options", "closeOptionsButton", "CloseOptionsButton", null, null),
+            ("MainMenu", "microphoneTestButton", "MicrophoneTestButton", null, null),
+            ("ATCInterface", "microphoneTestButton", "MicrophoneTestButton", null, null),
+            ("MainMenu", "discordButton", "OnDiscordButton", null, null),
+            ("MainMenu", "browsePlanFileButton", "OnBrowsePlanFileButton", null, null),
             ("Account", "termsOfUseButton", "OpenLegal", null, null),
             ("Account", "termsOfUseButton", "OpenWindow", "TermsOfUse", null),
             ("Account", "privacyPolicyButton", "OpenLegal", null, null),
@@ -214,11 +221,14 @@ namespace Host
         };
 
         // "...Button" methods that the scene's buttons of other names call: the fly buttons start the flight, and they are
-        // interactable only when the product is owned; the tutorial's next button goes on once a step allows it.
+        // interactable only when the product is owned; the tutorial's next button goes on once a step allows it. The upsell's buy and
+        // cancel are only its modal's confirm and cancel (Events).
         public static readonly Dictionary<string, string[]> ButtonsOfMethod = new Dictionary<string, string[]>
         {
             ["OnStartProgramButton"] = new[] { "ifrFlyButton", "vfrFlyButton" },
             ["OnNextStepButton"] = new[] { "nextButton" },
+            ["UpsellBuyNowButton"] = new string[0],
+            ["UpsellCancelButton"] = new string[0],
         };
 
         // Buttons of the scene that call a method of their owner with a fixed argument (or none), besides the "...Button" methods:

@@ -162,8 +162,12 @@ public class UiTests
     {
         using var ui = new Ui(agreed: false);
         Assert.True(ui.Shows("Disclaimer"));
-        // a modal not open takes no click (the upsell's cancel would let the first-run intro open over the disclaimer)
+        // a modal not open takes no click (the upsell's cancel would let the first-run intro open over the disclaimer), nor do the
+        // upsell's buttons outside it or another window's
         ui.Click("basePackageUpsellModal/cancelButton");
+        ui.Click("upsellBuyNowButton");
+        ui.Click("closeOptionsButton");
+        Assert.Equal("Disclaimer", ui.Window);
         var agree = ui.Find<ButtonManager>("agreeButton");
         ui.Frames(24 * 20);
         Assert.False(agree.isInteractable);
@@ -756,11 +760,12 @@ public class UiTests
         try
         {
             Assert.True(ui.Shows("Login"));
+            Wire.Call(ui.Main, "OpenWindow", "MainMenu");
             ui.Click("microphoneTestButton");
             Assert.Equal("MicrophoneTest", ui.Window);
             ui.Click("startTestButton");
             Assert.Equal("No microphone has been selected! Please select a microphone and try again.", ui.Error());
-            Assert.Equal("Login", ui.Window);
+            Assert.Equal("MainMenu", ui.Window);
 
             ui.Dispose();
             Environment.SetEnvironmentVariable(UnityEngine.Microphone.WavSetting, Microphone());
@@ -769,6 +774,7 @@ public class UiTests
             var talk = new List<bool>();
             Get<BoolEvent>(test, "onPushToTalk").OnEvent += talk.Add;
             Assert.True(ui.Shows("Login"));
+            Wire.Call(ui.Main, "OpenWindow", "MainMenu");
             ui.Click("microphoneTestButton");
             ui.Click("startTestButton");
             Assert.Equal("5", Get<TMPro.TextMeshProUGUI>(test, "countdownText").text);
@@ -778,7 +784,7 @@ public class UiTests
             Assert.Equal(new[] { true, false }, talk);
             Assert.False(string.IsNullOrEmpty(Get<TMPro.TextMeshProUGUI>(test, "resultText").text));
             ui.Click("concludeTestButton");
-            Assert.Equal("Login", ui.Window);
+            Assert.Equal("MainMenu", ui.Window);
         }
         finally
         {
