@@ -174,9 +174,9 @@ namespace Host
             return null;
         }
 
-        // Shown: active, within no modal that is not open, and within no main window's panel while its window is not open (a panel the
-        // code finds stays awake beside the windows).
-        static bool Shown(GameObject go)
+        // Shown: active, within no modal that is not open, within no main window's panel while its window is not open (a panel the
+        // code finds stays awake beside the windows), and while a shown modal is open, within an open one (a modal covers the rest).
+        static bool Shown(GameObject go, bool covered = true)
         {
             if (!go.activeInHierarchy) return false;
             var main = Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None).FirstOrDefault(m => m.GetType().FullName == "UI.MainInterface");
@@ -190,7 +190,8 @@ namespace Host
                     if (wm != null && field != null && window != open && main.GetType().GetField(field, Instance)?.GetValue(main) is Component panel
                         && panel != null && panel.transform == t) return false;
             }
-            return true;
+            return !covered || go.GetComponentInParent<ModalWindowManager>() != null
+                || !Object.FindObjectsByType<ModalWindowManager>(FindObjectsSortMode.None).Any(m => m.isOn && Shown(m.gameObject, false));
         }
 
         const System.Reflection.BindingFlags Instance = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;

@@ -211,6 +211,7 @@ public class UiTests
         ui.Click("logoutButton");
         Assert.Equal("Login", ui.Window);
         Assert.False(ui.Session.IsLoggedIn);
+        ui.Click("loggedOutModal/confirmButton");
         ui.SignIn("newpilot1", "password1");
         Assert.True(ui.Shows("MainMenu"));
         Assert.True(ui.Session.IsLoggedIn);
@@ -293,6 +294,8 @@ public class UiTests
         Assert.True(ui.Shows("Login"));
         ui.SignIn("accountant", "password1");
         Assert.True(ui.Shows("MainMenu"));
+        Assert.True(ui.Until(() => ui.Modal("basePackageUpsellModal")));
+        ui.Click("basePackageUpsellModal/cancelButton");
         ui.Click("accountButton");
         var panel = ui.Part("UI.AccountManagementPanel");
         // the service offers no other version
@@ -314,6 +317,7 @@ public class UiTests
         ui.Type("Account/passwordValidator/passwordConfirm", "password9");
         ui.Click("Account/passwordValidator/enterButton");
         Assert.True(ui.Until(() => ui.Modal("passwordUpdatedModal")));
+        ui.Click("passwordUpdatedModal/confirmButton");
 
         void Email(string email)
         {
@@ -340,6 +344,7 @@ public class UiTests
 
         ui.Click("logoutButton");
         Assert.True(ui.Modal("loggedOutModal"));
+        ui.Click("loggedOutModal/confirmButton");
         ui.SignIn("accountant", "password1");
         Assert.StartsWith("User name or password is incorrect", ui.NextError());
         ui.SignIn("accountant", "password9");
@@ -512,6 +517,8 @@ public class UiTests
         Assert.Equal("The key contextmenu is not supported. Please select another.", ui.Error());
         Assert.Equal(0, KeyFile()[3]);
         ui.Click(row + "/rebindButton");
+        ui.Click("KeyRebindElement ToggleBringToFront/rebindButton");
+        Assert.False(ui.Modal("KeyRebindElement ToggleBringToFront/keyRebindModal"));
         ui.Key("Escape");
         Assert.False(ui.Modal(row + "/keyRebindModal"));
         ui.Click(row + "/rebindButton");
