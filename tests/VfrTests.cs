@@ -473,7 +473,7 @@ public class VfrArrivalTests : IClassFixture<VfrArrivalTests.ToGatwick>
     }
 }
 
-/// <summary>J17 in the US: a VFR flight of N123AB from Oshkosh's ramp, out of the Class D surface area of the world database.</summary>
+/// <summary>J17 in the US: a VFR flight of N123AB, a Cessna 152, from Oshkosh's ramp, out of the Class D surface area of the world database.</summary>
 public class VfrUsDepartureTests : IClassFixture<VfrUsDepartureTests.FromOshkosh>
 {
     public class FromOshkosh : ProgramFlight
@@ -509,6 +509,8 @@ public class VfrUsDepartureTests : IClassFixture<VfrUsDepartureTests.FromOshkosh
         flight.Say("Oshkosh Tower, N123AB, ready for departure runway 36");
         flight.Hear("cleared for takeoff");
         Answer();
+        // the plan's C152, a type the aircraft data doesn't list, takes the light_jet profile, and the cleared flight's path is built
+        flight.Check(flight.Until(() => !flight.Part<PlayerAircraftFlightSpline>().FlightSpline.IsEmpty) && flight.Player.AircraftPerformanceData.configId == "light_jet");
         Fly(4.5, 1500);
         flight.Frames(300);
         Assert.False(flight.Atc("frequency change approved"));
