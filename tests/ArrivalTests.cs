@@ -121,10 +121,8 @@ public class ArrivalTests : IClassFixture<JerseyArrival>
     {
         flight.GroundHandlingOn("gsxArrivalSwitch");
         flight.TuneAsTold();
-        flight.Say("Jersey ground, easy 8401, request taxi to the gate");
-        flight.Hear("say parking");
-        flight.Choose("Gate A1");
-        flight.Hear("taxi");
+        flight.Say("Jersey ground, easy 8401, request taxi to stand A1");
+        flight.Hear("A1, taxi");
         flight.ReadBack();
         var gsx = flight.Part<GSX>();
         flight.Check(flight.Until(() => gsx.gateSelectionComplete && System.IO.File.ReadLines("gsx-menu").First() == "Select handling operator"));

@@ -164,8 +164,8 @@ namespace AICommunicationSystem.IFR
                 operativeWord = gateTypeWord + " " + operativeWord;
             }
 
-            // Normalise "parking" to "ramp" for spoken matching
-            operativeWord = operativeWord.ToLower().Replace("parking", "ramp");
+            // Normalise "parking" to "ramp" and "stand" to "gate" for spoken matching
+            operativeWord = operativeWord.ToLower().Replace("parking", "ramp").Replace("stand", "gate");
 
             // Look up gate details by name (spaces stripped for comparison).
             var gate = allGates.Find(delegate(GateDetails c)
