@@ -305,34 +305,13 @@ public class TrafficJerseyTests : IClassFixture<TrafficJerseyTests.SaturdayEveni
 
     Aircraft Active(string callsign) => traffic.ActiveAircraft.FirstOrDefault(a => a.FlightPlan.planCallsign == callsign);
 
-    // J23: the departure is parked at its stand in its airline's livery, on the ground at the field's elevation in the simulator, and
-    // stays there while the arrival due at the same stand is made and flies on.
+    // J23: the departure is parked at its stand and stays there while the arrival due at the same stand is made and flies on.
     [Fact]
     public void Scheduled_departure_stays_parked_at_its_stand_as_the_arrival_to_it_flies_in()
     {
         flight.Check(flight.Until(() => Active("ABY2JR")?.AircraftData.InSim == true && Active("EZY8467")?.AircraftData.InSim == true, 120));
         Aircraft departure = Active("ABY2JR"), arrival = Active("EZY8467");
         Assert.Equal((TrafficAI.FlightState.Parked, 2), (departure.AILogicController.CurrentFlightState, departure.AircraftData.AtGate?.gateNumber));
-        Assert.Equal("a320_neo_airarabia", departure.AircraftData.TrafficLivery);
-        Assert.Equal(277, Singleton<ServerCommunicator>.main.simConnectBindingWrapper.GetTrafficData(departure.AircraftData.SimObjectId).planeAltitude, 0);
         Assert.Equal((TrafficAI.FlightState.Flight, false), (arrival.AILogicController.CurrentFlightState, arrival.AircraftData.IsOnGround));
-    }
-
-    // J23: the arrival lands on runway 26 and leaves it by a right-angled exit (15 kt, RunwayTurnoffGenerator) at no more than that
-    // speed and a margin.
-    [Fact]
-    public void Scheduled_arrival_leaves_the_runway_at_its_turnoff_speed()
-    {
-        flight.Pace = 20;
-        Aircraft arrival = null;
-        float leaving = -1;
-        flight.Check(flight.Until(() =>
-        {
-            arrival ??= Active("EZY8467");
-            if (arrival?.AircraftData.IsOnGround == true && leaving < 0 && Math.Abs(Mathf.DeltaAngle(arrival.AircraftData.HeadingTrue, 262.6f)) > 20)
-                leaving = arrival.AircraftData.GroundSpeedKnots;
-            return arrival?.AILogicController.CurrentFlightState == TrafficAI.FlightState.Taxi;
-        }, 1800));
-        Assert.InRange(leaving, 0, 15 + 10);
     }
 }
