@@ -21,6 +21,7 @@ public class DebugTests
     public void Fps_counter_and_jitter_overlay_capture_a_slow_frame()
     {
         flight.Click("optionsButton");
+        flight.Click("basePackageUpsellModal/cancelButton");   // the upsell opens once, off the ATC screen
         flight.Click("showFpsSwitch");
         flight.Click("closeOptionsButton");
         var fps = (GameObject)Wire.Get(flight.Part<FpsDisplay>(), "fpsObject");
@@ -41,6 +42,7 @@ public class DebugTests
         Assert.False(InjectionTelemetry.Gate);
         Assert.Equal("100.00", File.ReadAllLines(SpikeCapture.LastPath)[^1].Split(',')[1]);
         flight.Click("optionsButton");
+        flight.Click("basePackageUpsellModal/cancelButton");
         flight.Click("showFpsSwitch");
         flight.Click("closeOptionsButton");
     }

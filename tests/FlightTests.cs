@@ -32,9 +32,10 @@ public class FlightTests
         var exit = (Michsky.MUIP.ModalWindowManager)Wire.Get(ui, "exitFlightModal");
         Assert.Equal((true, "Exit Flight"), (exit.isOn, exit.windowTitle.text));
         flight.Click("exitFlightModal/cancelButton");
-        // with a flight running, closing the window asks first
+        // with a flight running, closing the window asks first (cancelled likewise)
         Assert.False((bool)Wire.Call(ui, "OnWantsToQuit"));
         Assert.True(ApplicationQuitGuard.QuitBlocked);
+        flight.Click("closeApplicationModal/cancelButton");
         // the player's plan downloaded during the flight, which stays on the ATC screen
         var plan = player.playerAircraft.FlightPlan;
         Assert.Equal(("EGKK", "EGJJ", "MID1X", "ORTAC1J"), (plan.planDepartureIcao, plan.planDestinationIcao, plan.plannedSid, plan.plannedStar));

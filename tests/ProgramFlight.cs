@@ -64,9 +64,10 @@ public class ProgramFlight : IDisposable
         Copy(Root + "stubs/Services/data", Services.Program.DataPath);
         Copy(Root + "tests/data/flightplans", Services.Program.DataPath + "/flightplans");   // the tests' plans besides
 
-        // the simulator on its scenario
+        // the simulator on its scenario, its clock (else "now") at a night hour when the services' schedule has no flights, so that no
+        // traffic of the hour the tests run holds the runway
         scenario = File.ReadAllText(AppContext.BaseDirectory + "simulator.ini");
-        Sim(aircraft);
+        Sim(aircraft.Prepend(("time", "2025-06-04T02:00:00")).ToArray());
         new SimConnectBindingWrapper().CloseSimConnect();
         typeof(JetwayDockingController).GetField("s_instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);   // the simulator's jetway data went with its session: the program's jetway controller starts anew, as at a start
         Assert.Equal(0, simUseSettingsFile(Scenario));

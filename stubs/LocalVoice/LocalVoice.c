@@ -2,6 +2,7 @@
  * given into the WAV path, and gives its phonemes as IPA, by handing on to Debian's espeak-ng. */
 #define _GNU_SOURCE
 #include <errno.h>
+#include <fcntl.h>
 #include <pthread.h>
 #include <spawn.h>
 #include <stdio.h>
@@ -53,8 +54,8 @@ static const char *voice(void)
 static int run(char *const argv[], const char *text, char *out, size_t out_size)
 {
     int in_pipe[2] = { -1, -1 }, out_pipe[2] = { -1, -1 };
-    if (text && pipe(in_pipe) != 0) return -1;
-    if (pipe(out_pipe) != 0) { if (text) { close(in_pipe[0]); close(in_pipe[1]); } return -1; }
+    if (text && pipe2(in_pipe, O_CLOEXEC) != 0) return -1;
+    if (pipe2(out_pipe, O_CLOEXEC) != 0) { if (text) { close(in_pipe[0]); close(in_pipe[1]); } return -1; }
     posix_spawn_file_actions_t fa;
     posix_spawn_file_actions_init(&fa);
     if (text) {
