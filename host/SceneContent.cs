@@ -139,7 +139,7 @@ namespace Host
             ("ATCInterface", new[] { "CommunicationActionPanel", "UI.MoveableKeyboardController", "UI.ActionOverlay", "MicInputIcon", "UI.MicrophoneIcon", "UI.MidAirFlightPanel" }),
         };
 
-        // Buttons of the main windows that no field or "...Button" method names: (window, button, MainInterface method, or "field.Method"
+        // Buttons of the main windows that no field holds: (window, button, MainInterface method, or "field.Method"
         // of a part or asset it holds, or "Type.Method" of the scene's script of that type; its argument; parent object below the
         // window). A button named twice calls both, in order: the account's legal buttons open a page to return to the account. The menu's
         // buttons sit on the windows they serve: the main menu's, the options' also on the ATC screen (closing the options returns there in
@@ -281,11 +281,13 @@ namespace Host
         };
 
         // Parts two scripts share in the scene (one audio source the tutorial plays the voice-over and the recording through, one the
-        // microphone is monitored through): (owner type, field) holds what (other type, field) holds.
+        // microphone is monitored through, the analytics switch that the menu's consent turns on and the options save): (owner type, field)
+        // holds what (other type, field) holds.
         public static readonly (string owner, string field, string from, string fromField)[] SharedFields =
         {
             ("Tutorial.TutorialMicrophoneController", "speechPlayback", "Tutorial.InteractiveTutorialController", "voPlaybackSource"),
             ("Tutorial.TutorialWaveformDrawer", "recordingSource", "Tutorial.TutorialMicrophoneController", "micRecognition"),
+            ("UI.MainInterface", "shareDataAnalyticsSwitch", "UI.OptionsWindowManager", "shareDataAnalyticsSwitch"),
         };
 
         // Animation events: (owner type, animator field, state, method of the owner called when the state has played through once).

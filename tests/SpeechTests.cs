@@ -187,9 +187,13 @@ public class SpeechTests
     [Fact]
     public void J10_A_spoken_call_is_heard_and_answered()
     {
+        // J32: the microphone test opened on the ATC screen returns to it, where push-to-talk is taken again
+        flight.Click("microphoneTestButton");
+        flight.Click("basePackageUpsellModal/cancelButton");   // the upsell opens once, off the ATC screen
+        flight.Click("concludeTestButton");
         flight.Speak("easy eight four zero one, radio check");
         flight.Check(flight.Until(() => RadioChecked));
-        Assert.Contains("radio", flight.Log.Last(l => l.StartsWith("Player")).ToLowerInvariant());
+        Assert.Contains("radio", flight.Data.SpeechTranscription.LastTranscription.ToLowerInvariant());
     }
 
     // A call heard as nothing frees the microphone and draws no answer.

@@ -377,6 +377,9 @@ public class UiTests
             ui.Click("optionsButton");
             Assert.Equal("Login", ui.Window);
             Wire.Call(ui.Main, "OpenWindow", "MainMenu");
+            // the analytics consent given at the menu's modal is the options' switch, kept when they close
+            Get<ModalWindowManager>(ui.Main, "dataAnalyticsModal").Open();
+            ui.Click("dataAnalyticsModal/confirmButton");
             ui.Click("optionsButton");
             Assert.Equal("Options", ui.Window);
             ui.Slide("voiceVolumeSlider", "40");
@@ -387,7 +390,6 @@ public class UiTests
             ui.Choose("OptionsWindowManager.controllerVoiceQualityGroup.voiceQualityDropdown", "Premium");
             ui.Choose("autoRespondDropdown", "Copilot");
             ui.Click("streamerModeSwitch");
-            ui.Click("shareDataAnalyticsSwitch");
             ui.Click("dynamicCopilotVoiceSwitch");
             ui.Choose("dynamicCopilotGenderDropdown", "Female");
             ui.Click("activeTrafficSwitch");
@@ -397,6 +399,7 @@ public class UiTests
             Assert.Equal("MainMenu", ui.Window);
             Assert.Equal(120, Application.targetFrameRate);
             Assert.Equal(0.4f, PlayerPrefs.GetFloat("VoiceVolume"), 3);
+            Assert.Equal(1, PlayerPrefs.GetInt("ShareDataAnalytics"));
             Assert.Equal(0.46f, PlayerPrefs.GetFloat("TrafficEnroute"), 3);
             Assert.Equal((int)AICommunicationSystem.VfrFallbackRegion.UK, PlayerPrefs.GetInt("VfrFallbackRegion"));
             Assert.Equal((int)ControllerVoices.VoiceGender.Female, PlayerPrefs.GetInt("DynamicCopilotGender"));

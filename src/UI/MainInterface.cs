@@ -1263,7 +1263,7 @@ namespace UI
 
         public void ConcludeMicrophoneTest()
         {
-            windowManger.OpenWindowByIndex(micTestLastWindowIndex);
+            OpenWindow(windowManger.windows[micTestLastWindowIndex].windowName);
         }
 
         #region UI Methods
