@@ -629,13 +629,15 @@ public class AIAircraftSequencer : MonoBehaviour
             }
         }
 
-        // Clear the convergence flag for tracked aircraft that were not constrained this cycle, so
-        // the follower release logic can free them.
-        foreach (KeyValuePair<int, SequenceState> kvp in trackedAircraft)
+        // Clear the convergence flag for tracked aircraft in this group that were not constrained
+        // this cycle, so the follower release logic can free them.
+        for (int i = 0; i < sequence.Count; i++)
         {
-            if (kvp.Value.convergenceConstrained && !constrainedThisCycle.Contains(kvp.Key))
+            int seqId = sequence[i].aircraft.GetInstanceID();
+            if (trackedAircraft.TryGetValue(seqId, out SequenceState seqState)
+                && seqState.convergenceConstrained && !constrainedThisCycle.Contains(seqId))
             {
-                kvp.Value.convergenceConstrained = false;
+                seqState.convergenceConstrained = false;
             }
         }
     }
