@@ -580,8 +580,10 @@ namespace AICommunicationSystem
             if (!AtisSpeechEngine)
                 return;
 
-            // Airport is used without a null check, so this line needs an airport-bound controller
-            // when a player is registered.
+            // A center with no airport has no ATIS to generate.
+            if (Airport == null)
+                return;
+
             var worldCoord = Airport.WorldCoord;
             AtisSpeechEngine.GenerateAtis(Airport.icaoId, worldCoord, CommonData, true, broadcastType: AtisSpeechEngine.ResolveBroadcastType(CommDetails));
         }
