@@ -110,9 +110,6 @@ namespace AICommunicationSystem
             }
 
             scriptIndex = 0;
-            // Clear runs on the previous script's list, because the field still points at it until
-            // the next line.
-            baseCommunications.Clear();
             baseCommunications = script.communications;
 
             // For proper implemented scripts, the leading pilot communication can be ignored for traffic
@@ -298,9 +295,9 @@ namespace AICommunicationSystem
             }
 
             scriptIndex = 0;
-            // Clears the list shared with the last script, so that script's communications are
-            // emptied too.
-            baseCommunications.Clear();
+            // Detaches from the list shared with the last script, so that script's communications
+            // are kept.
+            baseCommunications = new List<Communication>();
 
             stateMachine = null;
             thisComm = null;
@@ -473,6 +470,17 @@ namespace AICommunicationSystem
                     atcAI,
                     CommunicatingAircraft,
                     evaluators);
+            }
+            else if (nextComm is PlayerAutoCommunication)
+            {
+                stateMachine = new PlayerAutoRespondSpeakState(
+                    Script,
+                    nextComm,
+                    thisComm,
+                    atcAI,
+                    CommunicatingAircraft,
+                    evaluators,
+                    false);
             }
             else if (nextComm is AtcCommunication)
             {
