@@ -148,7 +148,7 @@ namespace AICommunicationSystem.IFR
                     // For the player's destination airport, airborne arrivals are registered with
                     // the runway controller every evaluation. TryAdd is expected to tolerate
                     // repeats.
-                    if (destinationAirport.isPlayerAirport && aircraftStateFlags.hasDescentInstruction)
+                    if (destinationAirport != null && destinationAirport.isPlayerAirport && aircraftStateFlags.hasDescentInstruction)
                     {
                         var runway = aircraftStateFlags.assignedRunway;
 
@@ -164,7 +164,7 @@ namespace AICommunicationSystem.IFR
                     // This is an exclusive-or of the two flags.
                     if (((!doNotTransferToCenter && aiIsCenter) || (doNotTransferToCenter && !aiIsCenter)) && !aircraftStateFlags.hasApproachInstruction && !aircraftStateFlags.isOnApproach)
                     {
-                        var hasApproachFrequency = destinationAirport.hasApproachFrequency;
+                        var hasApproachFrequency = destinationAirport != null && destinationAirport.hasApproachFrequency;
 
                         aircraft.ReturnDestAirport();
 
@@ -336,10 +336,11 @@ namespace AICommunicationSystem.IFR
                                 var speakDistance = aircraft.WaypointPath.DistanceToSegmentEndMiles;
                                 var starGroundSpeed = aircraft.AircraftData.GroundSpeedKnots;
 
-                                // This is the time to the end of the current segment, scaled by
-                                // timeScale. For example, 10 miles at 300 kt gives 10/300*3600 =
-                                // 120 s. A zero distance or speed gives an immediate time.
-                                var timeTillInstruction = (speakDistance > 0 && starGroundSpeed > 0 ? speakDistance / starGroundSpeed * 3600f : 0f) * Time.timeScale;
+                                // This is the time to the end of the current segment; Time.time
+                                // already runs at the current time scale. For example, 10 miles at
+                                // 300 kt gives 10/300*3600 = 120 s. A zero distance or speed gives
+                                // an immediate time.
+                                var timeTillInstruction = (speakDistance > 0 && starGroundSpeed > 0 ? speakDistance / starGroundSpeed * 3600f : 0f);
 
                                 aircraftStateFlags.leavingStarInstructionTime = Time.time + timeTillInstruction;
                                 // Clearing hasApproachChanged here, and after every assignment
@@ -420,10 +421,9 @@ namespace AICommunicationSystem.IFR
 
                                     var timeTillInstruction = (speakDistance > 0 && starGroundSpeed > 0 ? speakDistance / starGroundSpeed * 3600f : 0f);
 
-                                    // Same timing as the STAR case, with the timeScale factor
-                                    // applied after the addition's operand is formed. For example,
-                                    // 10 miles at 300 kt gives 120 s.
-                                    aircraftStateFlags.leavingStarInstructionTime = Time.time + timeTillInstruction * Time.timeScale;
+                                    // Same timing as the STAR case. For example, 10 miles at 300
+                                    // kt gives 120 s.
+                                    aircraftStateFlags.leavingStarInstructionTime = Time.time + timeTillInstruction;
                                     aircraftStateFlags.hasApproachChanged = false;
 
                                     return (true, leavingRouteScript, aircraft);
