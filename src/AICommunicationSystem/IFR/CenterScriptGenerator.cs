@@ -180,9 +180,9 @@ namespace AICommunicationSystem.IFR
             float gs = TargetAircraft.AircraftData.GroundSpeedKnots;
             // Zero distance or zero ground speed gives no delay, which avoids division by zero.
             float etaSec = remainingNm > 0f && gs > 0f ? (remainingNm / gs) * 3600f : 0f;
-            // Multiplies the real-time ETA by Time.timeScale and adds it to Time.time; e.g. 300 s
-            // at timeScale 2 becomes Time.time + 600.
-            flags.directInstructionTime = Time.time + etaSec * Time.timeScale;
+            // Adds the ETA to Time.time, which already runs at the current time scale; e.g. 300 s
+            // becomes Time.time + 300.
+            flags.directInstructionTime = Time.time + etaSec;
 
             atcComm = script.NewAtcCommunication();
             // FAA phrasing says "after", the other regions say "after passing".
