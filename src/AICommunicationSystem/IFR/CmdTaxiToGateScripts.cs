@@ -34,8 +34,8 @@ namespace AICommunicationSystem.IFR
             Script output = new Script(OnScriptComplete);
             CommonData commonData = ControllerAI.CommonData;
             AircraftStateFlags flags = TargetAircraft.AircraftStateFlags;
-            // This can be null. The spoken type then falls back to "ramp", but the non-VFR gate
-            // lookup below still reads optimalGate.gateType.
+            // This can be null. The spoken type then falls back to "ramp", and the non-VFR gate
+            // lookup below falls back to the Ramp type as well.
             GateDetails optimalGate = flags.assignedGate;
 
             // Determine airport logic
@@ -230,12 +230,13 @@ namespace AICommunicationSystem.IFR
             if (vfrRampOnly)
             {
                 // VFR looks up only Ramp-type parking for this aircraft. Otherwise the lookup uses
-                // the assigned gate's type with the extra true argument.
+                // the assigned gate's type (Ramp when none is assigned) with the extra true argument.
                 applicableGatesByType = airport.airportInstance.GateController.ReturnAllGatesByType(GateDetails.GateType.Ramp, TargetAircraft);
             }
             else
             {
-                applicableGatesByType = airport.airportInstance.GateController.ReturnAllGatesByType(optimalGate.gateType, TargetAircraft, true);
+                applicableGatesByType = airport.airportInstance.GateController.ReturnAllGatesByType(
+                    (optimalGate != null) ? optimalGate.gateType : GateDetails.GateType.Ramp, TargetAircraft, true);
             }
 
             
@@ -352,7 +353,7 @@ namespace AICommunicationSystem.IFR
             assignedRunway.AddRange(TargetAircraft.RunwayIdCrossingsIssued);
 
             // Calculate the path from aircraft to gate
-            TaxiReadback taxiReadback = this.ControllerAI.Airport.airportInstance.Pathing.PathCalculator.ReturnTaxiReadback(
+            TaxiReadback taxiReadback = ((ControllerAI.IsCenter) ? TargetAircraft.ReturnClosestAirport() : this.ControllerAI.Airport).airportInstance.Pathing.PathCalculator.ReturnTaxiReadback(
                 aircraftPosition,
                 gateDetails.Position,
                 string.Empty,
@@ -587,7 +588,7 @@ namespace AICommunicationSystem.IFR
         public override Script GenerateScript()
         {
             CommonData commonData = this.ControllerAI.CommonData;
-            string verbalAirportName = WordConverter.FormatAirportName(ControllerAI.Airport.name);
+            string verbalAirportName = WordConverter.FormatAirportName((ControllerAI.IsCenter) ? TargetAircraft.ReturnClosestAirport().name : ControllerAI.Airport.name);
 
             Script output = new Script(OnScriptComplete);
 
