@@ -456,7 +456,9 @@ namespace AICommunicationSystem.IFR
                     }
                     else if (currWp.isStar)
                     {
-                        lowerAnnounce = TargetAircraft.FlightPlan.assignedApproach.ReturnFirstApproachWaypoint().plannedAlt;
+                        lowerAnnounce = TargetAircraft.FlightPlan.assignedApproach != null
+                            ? TargetAircraft.FlightPlan.assignedApproach.ReturnFirstApproachWaypoint().plannedAlt
+                            : 0;
                     }
                     else
                     {
@@ -699,7 +701,9 @@ namespace AICommunicationSystem.IFR
             TargetAircraft.FlightPlan.arrivalDescentRegime = ArrivalDescentRegime.StarPilotsDiscretion;
 
             int currentAlt = Mathf.RoundToInt(TargetAircraft.AircraftData.Altitude);
-            int highestApproachAlt = TargetAircraft.FlightPlan.assignedApproach.ReturnHighestPlannedAltInPath(currentAlt);
+            int highestApproachAlt = TargetAircraft.FlightPlan.assignedApproach != null
+                ? TargetAircraft.FlightPlan.assignedApproach.ReturnHighestPlannedAltInPath(currentAlt)
+                : 0;
             WaypointPath starPath = TargetAircraft.FlightPlan.assignedStar.Path;
 
             // Recomputing the STAR's planned altitudes changes the data the complete path is built
