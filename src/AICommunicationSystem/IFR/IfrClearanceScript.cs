@@ -560,6 +560,7 @@ namespace AICommunicationSystem.IFR
                     }
                     else
                     {
+                        evaluator = action.parseEntry.NewEvaluator(true, 0, string.Empty, ElementAppendRule.Standalone);
                         evaluator.passOnAnyResponse = true;
                     }
                 }
