@@ -352,8 +352,8 @@ namespace AICommunicationSystem.IFR
 
                 string t_fullName = WordConverter.FormatAirportName(t_airport.name);
 
-                // Identifiers are compared in upper case here, but the already-assigned check
-                // below compares requestRunway exactly as given.
+                // Identifiers are compared in upper case here, and the already-assigned check
+                // below compares requestRunway ignoring case.
                 if (!runwaysAvailable.Contains(requestRunway.ToUpper()))
                 {
                     atcComm = script.NewAtcCommunication();
@@ -374,7 +374,7 @@ namespace AICommunicationSystem.IFR
                     return script;
                 }
 
-                if (requestRunway == TargetAircraft.FlightPlan.planDestRunway)
+                if (string.Equals(requestRunway, TargetAircraft.FlightPlan.planDestRunway, StringComparison.OrdinalIgnoreCase))
                 {
                     atcComm = script.NewAtcCommunication();
                     atcComm.transmission.NewPhrase($"{callsignText}, {tsRequestRunway.text} is the runway you're already assigned. Unable runway change.",
@@ -472,7 +472,7 @@ namespace AICommunicationSystem.IFR
                     return script;
                 }
 
-                if (requestRunway == TargetAircraft.FlightPlan.planDepartRunway)
+                if (string.Equals(requestRunway, TargetAircraft.FlightPlan.planDepartRunway, StringComparison.OrdinalIgnoreCase))
                 {
                     atcComm = script.NewAtcCommunication();
                     atcComm.transmission.NewPhrase($"{callsignText}, {tsRequestRunway.text} is the runway you're already assigned for departure. Unable runway change.",
