@@ -122,7 +122,8 @@ namespace AICommunicationSystem.IFR
 
                         if (aircraft.IsPlayer)
                         {
-                            Singleton<FlightPlanningUtilities>.main.TryLockRunwayRegeneration(aircraft);
+                            Singleton<FlightPlanningUtilities>.main.TryUnlockMetarRegeneration(aircraft);
+                            Singleton<FlightPlanningUtilities>.main.TryUnlockRunwayRegeneration(aircraft);
                         }
 
                         return (true, script, aircraft);
