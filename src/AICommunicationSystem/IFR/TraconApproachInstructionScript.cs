@@ -190,7 +190,7 @@ namespace AICommunicationSystem.IFR
             if (region == Phraseology.ICAO & hasAlt)
             {
                 evaluator = action.parseEntry.NewEvaluator(true, 0, string.Empty, ElementAppendRule.Join);
-                evaluator.NewKeyword(tsAltimeter.text ?? string.Empty, KeywordParseRule.CallsignExactNumeric);
+                evaluator.NewKeyword(tsAltimeter.text ?? string.Empty, KeywordParseRule.NumericExact);
                 evaluator.atcResponse.NewPhrase(tsAltimeter.text ?? string.Empty, tsAltimeter.speak ?? string.Empty);
             }
         }
@@ -267,8 +267,7 @@ namespace AICommunicationSystem.IFR
             if (region == Phraseology.ICAO & hasAlt)
             {
                 evaluator = action.parseEntry.NewEvaluator(true, 0, string.Empty, ElementAppendRule.Join);
-                // The altimeter is matched here as an exact number, unlike the visual approach,
-                // which uses the numeric callsign rule.
+                // The altimeter is matched here as an exact number, as in the visual approach.
                 evaluator.NewKeyword(tsAltimeter.text ?? string.Empty, KeywordParseRule.NumericExact);
                 evaluator.atcResponse.NewPhrase(tsAltimeter.text ?? string.Empty, tsAltimeter.speak ?? string.Empty);
             }
