@@ -135,10 +135,11 @@ namespace AICommunicationSystem.IFR
                     intentPhrase = new TextSpeakPhrase(", vectors for the approach");
                     aircraftState.hasSpokenVectorsForApproach = true;
                 }
-                else if (aircraftState.hasReachedCruise && !hasClearedForApproachOrVisual && !aircraftState.hasSpokenVectorsAirport)
+                else if (aircraftState.hasReachedCruise && !hasClearedForApproachOrVisual && !aircraftState.hasSpokenVectorsAirport
+                    && !string.IsNullOrEmpty(TargetAircraft.FlightPlan.planDestinationIcao)
+                    && ControllerAI.CommonData.AirportData.AirportsByIcao.ContainsKey(TargetAircraft.FlightPlan.planDestinationIcao))
                 {
                     string destinationIcao = TargetAircraft.FlightPlan.planDestinationIcao;
-                    // The indexer throws if the destination ICAO is not in the airport table.
                     string airportNameWordsOnly = WordConverter.FormatAirportName(ControllerAI.CommonData.AirportData.AirportsByIcao[destinationIcao].name);
                     intentPhrase = new TextSpeakPhrase(", vectors for " + airportNameWordsOnly);
                     aircraftState.hasSpokenVectorsAirport = true;
