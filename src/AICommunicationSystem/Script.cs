@@ -293,10 +293,9 @@ namespace AICommunicationSystem
         /// </summary>
         public TextSpeakPhrase ReturnResponsePhrase(List<ParseEvaluator> useEvaluators)
         {
-            // Starts at 0, so it finds the minimum only if it is at or below 0. When all
-            // priorities are positive, no evaluator passes the filter below and the reply is just
-            // "Negative,.".
-            int priority = 0;
+            // Starts at the largest int, so it finds the lowest priority value among the
+            // evaluators.
+            int priority = int.MaxValue;
             foreach (var evaluator in useEvaluators)
             {
                 if (priority >= evaluator.priority)
