@@ -45,7 +45,7 @@ namespace AICommunicationSystem
                 float elapsed = Time.time - notOnFrequencyWaitTime;
                 // If the player tunes in during the silent wait, the step ends at once without
                 // pushing any follow-up script.
-                if (playerRegistered)
+                if (playerRegistered && !atcAI.IsPlayerCom1Muted)
                 {
                     return true;
                 }
