@@ -22,9 +22,9 @@ namespace AICommunicationSystem
         public override void RegenerateAction()
         {
             int aircraftAltitude = (int)aircraft.AircraftData.Altitude;
-            // The transition level reads the closest airport directly. Only the metric check below
-            // guards against a null airport.
-            int aircraftTransitionLevel = aircraft.ReturnClosestAirport().transitionLevel;
+            // The transition level reads the closest airport, falling back to zero when there is none.
+            // The metric check below also guards against a null airport.
+            int aircraftTransitionLevel = aircraft.ReturnClosestAirport()?.transitionLevel ?? 0;
 
             bool usesMetricAltitude = (aircraft.ReturnClosestAirport()?.usesMetricAltitude ?? false) &&
                                       commonData.VersionMaster.BuildVersion.EnableMetricAltitude;
