@@ -62,15 +62,15 @@ namespace AICommunicationSystem.VFR
                 foreach (string word in cachedWords)
                 {
                     string lower = word.ToLower();
-                    // Contains is a substring test, so "touching" also counts as touch, and
-                    // "below" or "allow" count as low.
+                    // Contains is a substring test, so "touching" also counts as touch; low
+                    // must be the whole word, so "below" or "follow" do not count.
                     if (lower.Contains("touch"))
                     {
                         flags.vfrLandingIntention = AircraftStateFlags.VFRLandingIntention.TouchAndGo;
                         flags.lastVfrLandingIntention = flags.vfrLandingIntention;
                         return true;
                     }
-                    if (lower.Contains("low"))
+                    if (StringUtilities.RemovePunctuation(lower) == "low")
                     {
                         flags.vfrLandingIntention = AircraftStateFlags.VFRLandingIntention.LowApproach;
                         flags.lastVfrLandingIntention = flags.vfrLandingIntention;
