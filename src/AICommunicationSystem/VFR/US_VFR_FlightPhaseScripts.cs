@@ -127,7 +127,7 @@ namespace AICommunicationSystem.VFR
                     // substring, so "landing" and "touchdown" both count. "touch" is tested before
                     // "land", so "touch and go landing" becomes TouchAndGo.
                     if (cw.Contains("touch"))  { SetIntention(flags, AircraftStateFlags.VFRLandingIntention.TouchAndGo);    return true; }
-                    if (cw.Contains("low"))    { SetIntention(flags, AircraftStateFlags.VFRLandingIntention.LowApproach);    return true; }
+                    if (StringUtilities.RemovePunctuation(cw) == "low") { SetIntention(flags, AircraftStateFlags.VFRLandingIntention.LowApproach);    return true; }
                     if (cw.Contains("full") || cw.Contains("stop") || cw.Contains("land")) { SetIntention(flags, AircraftStateFlags.VFRLandingIntention.FullStopLanding); return true; }
                     // The option also turns on the circuit search, the same as when an intention
                     // change is parsed later.
@@ -476,13 +476,15 @@ namespace AICommunicationSystem.VFR
             // A different intention is accepted directly
             if (detected.Value != currentIntention) return detected;
             // The same intention is only accepted together with a "change" verb
+            string utterance = string.Join(" ", words).ToLower();
             foreach (string w in words)
             {
                 string cw = w.ToLower();
                 // These are substring tests, so "likely" or "target" also count as change verbs.
+                // "make" does not count when it belongs to a traffic direction phrase.
                 if (cw.Contains("request") || cw.Contains("instead") || cw.Contains("change") ||
                     cw.Contains("want") || cw.Contains("like") || cw.Contains("get") ||
-                    cw.Contains("make") || cw.Contains("switch"))
+                    (cw.Contains("make") && !utterance.Contains("traffic")) || cw.Contains("switch"))
                     return detected;
             }
             return null;
@@ -501,7 +503,7 @@ namespace AICommunicationSystem.VFR
                 // gives no change. "full" and "land" come before "low", so "full stop, low" reads
                 // as a full stop.
                 if (w.Contains("full") || w.Contains("land")) return AircraftStateFlags.VFRLandingIntention.FullStopLanding;
-                if (w.Contains("low"))     return AircraftStateFlags.VFRLandingIntention.LowApproach;
+                if (StringUtilities.RemovePunctuation(w) == "low") return AircraftStateFlags.VFRLandingIntention.LowApproach;
                 if (w.Contains("option"))  return AircraftStateFlags.VFRLandingIntention.TheOption;
             }
             return null;
