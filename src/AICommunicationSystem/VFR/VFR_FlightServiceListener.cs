@@ -874,8 +874,8 @@ namespace AICommunicationSystem.VFR
                     int aheadElevationFt = TerrainWrapper.GetElevation(
                         AirspaceProximity.ProjectCoordinateNm(descendCoord, descendHeading, aheadNm));
                     // Negative elevations from the terrain lookup are ignored.
-                    if (aheadElevationFt >= 0 && aheadElevationFt < aglFt)
-                        aglFt = aheadElevationFt;
+                    if (aheadElevationFt >= 0 && currentInt - aheadElevationFt < aglFt)
+                        aglFt = currentInt - aheadElevationFt;
                 }
                 // The value passed as the second argument is the current altitude minus the
                 // adjusted aglFt.
