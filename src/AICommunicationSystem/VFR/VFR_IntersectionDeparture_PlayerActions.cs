@@ -57,8 +57,8 @@ namespace AICommunicationSystem.VFR
             stateFlags.intersectionTaxiwayIcao = intersection.TaxiwayIcao;
             stateFlags.intersectionToraFeet = intersection.RemainingLengthFeet;
             stateFlags.requestedIntersectionIcao = intersection.TaxiwayIcao;
-            // Marks taxi instructions as already held for this intersection.
-            stateFlags.hasTaxiInstructions = true;
+            // Taxi instructions for this intersection are still to be issued by the controller.
+            stateFlags.hasTaxiInstructions = false;
             stateFlags.showIntersectionIntentionSubMenu = false;
 
             // The validated runway entry point is moved to this intersection's taxi point, so the
