@@ -38,7 +38,7 @@ namespace AICommunicationSystem.VFR
                         // happen ~2 miles out — committing another aircraft to landing now would
                         // put both aircraft on the runway simultaneously.
                         runwayOccupied = runwayController.ReturnHasAircraftTakingOffOrLanding(assignedRwy, ac) != null
-                            || runwayController.HasAircraftClearedToLand(assignedRwy, null);
+                            || runwayController.HasAircraftClearedToLand(assignedRwy, ac);
                     }
 
                     // Handled before the flags change so the refresh loop does not re-add this
