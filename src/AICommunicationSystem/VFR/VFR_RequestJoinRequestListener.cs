@@ -64,7 +64,7 @@ namespace AICommunicationSystem.VFR
                     rtf.ClearVFRForFrequencyChange();
 
                     // Check if the target airport is loaded — use standby if not
-                    if (atcAI.Airport.airportInstance == null)
+                    if (atcAI.Airport.airportInstance == null && !atcAI.Airport.isPlayerAirport)
                     {
                         if (!atcAI.Airport.isPlayerAirport)
                         {
