@@ -78,9 +78,9 @@ namespace AICommunicationSystem.VFR
                 BuildDownwindClearance(newScript, commonData, currentAirport, tsRunway, trafficInfo);
             }
 
-            // The alternative-entry evaluator is added only when the Build methods also offered
-            // the "Request ..." actions, since both use the same flag.
-            if (!TargetAircraft.AircraftStateFlags.lookingForVFRCircuits)
+            // The alternative-entry evaluator is added whenever the Build methods offered the
+            // "Request ..." actions: always for straight-in, otherwise only when not looking for circuits.
+            if (!TargetAircraft.AircraftStateFlags.lookingForVFRCircuits || assignedJoinType == VFRJoinType.StraightIn)
             {
                 EvaluatorCommunication eval = newScript.NewEvaluatorCommunication(true);
                 // The pushed script reads the pilot's words afterwards and reissues a clearance
