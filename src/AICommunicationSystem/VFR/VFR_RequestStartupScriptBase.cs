@@ -39,6 +39,7 @@ namespace AICommunicationSystem.VFR
                 skipCallsignCheck = true;
                 TextSpeakPhrase callsignCheckPhrase = GetCallsignVerificationPhrase();
                 evalComm.pushScriptOnStart = new GenericVerifyCallsignEvaluatorScript(TargetAircraft, ControllerAI, IsProxy, this, callsignCheckPhrase);
+                return script;
             }
             List<string> words = ControllerAI.CommonData.SpeechTranscription.Words;
             // When the live transcription is empty, the words cached from the intentions reply are
