@@ -261,7 +261,7 @@ namespace AICommunicationSystem.VFR
                             // VRPs are listed nearest first, sorted on a copy so the airport's own
                             // list keeps its order. Null entries are skipped without using up an
                             // index.
-                            sorted.Sort((a, b) => a.distanceNm.CompareTo(b.distanceNm));
+                            sorted.Sort((a, b) => a == null ? (b == null ? 0 : 1) : b == null ? -1 : a.distanceNm.CompareTo(b.distanceNm));
                             foreach (var entry in sorted)
                             {
                                 if (entry == null || entry.VRP == null) continue;
