@@ -619,6 +619,7 @@ public bool CheckTransponder()
         if (HasRegisteredAirport)
         {
             registeredWithAirport.UnregisterAircraft(this);
+            registeredWithAirport = null;
         }
     }
 
