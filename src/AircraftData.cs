@@ -457,14 +457,11 @@ public class AircraftData
         }
         if (Region == Phraseology.ICAO)
         {
-            // The short forms are derived from the Callsign getter. If the aircraft is already in
-            // the shortened list, that getter returns the current short form rather than the full
-            // callsign.
-            callsignShort = StringUtilities.ShortenCallsignICAO(Callsign, false);
+            callsignShort = StringUtilities.ShortenCallsignICAO(callsign, false);
             // The false/true flag picks between the identity form used for matching and the text
             // form used for display. Trim removes a leading space when the wake suffix is the only
             // text.
-            callsignTextShort = (StringUtilities.ShortenCallsignICAO(Callsign, true) + ReturnWakeDesignation()).Trim();
+            callsignTextShort = (StringUtilities.ShortenCallsignICAO(callsign, true) + ReturnWakeDesignation()).Trim();
             callsignKeywordShort = callsignTextShort;
             CallsignTextShortenedDisplay = callsignTextShort;
             
@@ -474,7 +471,7 @@ public class AircraftData
         else
         {
             // Keep numeric suffix when shortening tail numbers (strip trailing letters only).
-            string shortenedCallsign = StringUtilities.ShortenCallsignFAA(Callsign);
+            string shortenedCallsign = StringUtilities.ShortenCallsignFAA(callsign);
 
             string airframePrefix = ReturnAirframeTypePrefix();
             // The space is added only when a prefix exists, so an empty airframe name leaves no
@@ -705,12 +702,12 @@ public class AircraftData
     /// </summary>
     public void RegenerateCallsignTextAndSpoken(CommonData commonData)
     {
-        var callsignTest = commonData.AirlineCodes.ReturnCallsignPronunciationByCallsign(Callsign);
+        var callsignTest = commonData.AirlineCodes.ReturnCallsignPronunciationByCallsign(callsign);
 
         // Collapsing runs of spaces covers an empty FlightNumber. For example, "N123AB" + " " + ""
         // + " Heavy" becomes "N123AB Heavy".
-        CallsignText = Regex.Replace((Callsign + " " + FlightNumber + ReturnWakeDesignation()).Trim(), @" {2,}", " ");
-            CallsignTextFull = CallsignText;
+        CallsignText = Regex.Replace((callsign + " " + FlightNumber + ReturnWakeDesignation()).Trim(), @" {2,}", " ");
+            CallsignTextFull = callsignText;
 
         // Without a flight number, the whole pronunciation is read out registration-style. With
         // one, the airline pronunciation is followed by the spoken flight number.
@@ -721,7 +718,7 @@ public class AircraftData
                 + ReturnWakeDesignation())
                 .TrimEnd(), @" {2,}", " ");
 
-            CallsignSpokenFull = CallsignSpoken;
+            CallsignSpokenFull = callsignSpoken;
         
     }
     public void SetCallsignIcao(string icaocallsign)
