@@ -1225,13 +1225,14 @@ public class Airport {
         FROM com
         WHERE airport_ident = '{escapedIcao}'
         ORDER BY frequency";
-        // Database values are stored as their raw text. A comm is marked preferred only when its
-        // commValue matches that text exactly.
+        // Database values are in kHz and are formatted as MHz text. A comm is marked preferred only
+        // when its commValue matches that text exactly.
         var frequencies = new HashSet<string>();
         
         using (DatabaseConnection database = new DatabaseConnection()) {
             database.ExecuteQuery(query, record => {
-                frequencies.Add($"{record["frequency"]}");
+                if (!long.TryParse(record["frequency"]?.ToString(), out var freq)) return;
+                frequencies.Add(FrequencyChannel.NormalizeTruncatedName($"{freq / 1000}.{freq % 1000:000}"));
             });
         }
 
@@ -1258,7 +1259,7 @@ public class Airport {
             if (ReturnIsSharedClearanceGround(duplicate))
                 continue;
             // When a type has a single entry, that entry keeps the channel and other types on it
-            // are removed. Otherwise this duplicate is dropped. i skips over the removed entries.
+            // are removed. Otherwise this duplicate is dropped. i steps back past the removed entries.
             if (ReturnCommsOfFreqType(duplicate.frequency) == 1) {
                 alreadyCheckedFrequencies.Add(duplicate);
                 foreach (var aComm in duplicates) {
@@ -1268,7 +1269,8 @@ public class Airport {
                         continue;
                     RemoveComm(aComm);
                 }
-                i += duplicates.RemoveAll(c => c.commValue == duplicate.commValue);
+                i -= duplicates.Take(i).Count(c => c.commValue == duplicate.commValue) + 1;
+                duplicates.RemoveAll(c => c.commValue == duplicate.commValue);
             } else {
                 RemoveComm(duplicate);
             }
