@@ -238,7 +238,7 @@ public class AirportGateController : MonoBehaviour, IAirportController
                 }
             }
         }
-        else if (currentGate == null)
+        if (currentGate == null)
         {
             // Aircraft that cannot use gates only ever try ramps here.
             if (!aircraft.AircraftPerformanceData.canUseGates)
