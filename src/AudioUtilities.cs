@@ -54,11 +54,13 @@ public static class AudioUtilities
         {
             samples[i] *= gain;
 
-            // Only peaks beyond plus or minus 0.9 are soft-clipped; the curve stays inside plus or
-            // minus 0.9 and has no hard edge.
+            // Only peaks beyond plus or minus 0.9 are soft-clipped; the curve joins smoothly at 0.9,
+            // stays inside plus or minus 1 and has no hard edge.
             if (samples[i] > 0.9f || samples[i] < -0.9f)
             {
-                samples[i] = 0.9f * Tanh(samples[i] / 0.9f);
+                float sign = samples[i] > 0f ? 1f : -1f;
+                float excess = Mathf.Abs(samples[i]) - 0.9f;
+                samples[i] = sign * (0.9f + 0.1f * Tanh(excess / 0.1f));
             }
         }
     }
