@@ -104,9 +104,9 @@ namespace CPDLCSystem
                     CPDLC_Response_Filter_Token = tokens[3];
                 }
 
-                if (tokens.Length > 4)
+                if (tokens.Length > 4 && Enum.TryParse(tokens[4], out CPDLCHeader.ResponseRequired parsedResponseCode))
                 {
-                    Enum.TryParse(tokens[4], out responseCode);
+                    responseCode = parsedResponseCode;
                 }
 
                 header = new CPDLCHeader(CPDLC_Response_Filter_Token, responseCode);
@@ -114,13 +114,13 @@ namespace CPDLCSystem
 
             public string ReturnMessageWithoutCPDLCHeader()
             {
-                return System.Text.RegularExpressions.Regex.Replace(content, @"^/DATA2/[^/]*/[^/]*/[^/]*/", string.Empty);
+                return System.Text.RegularExpressions.Regex.Replace(content, @"^/DATA2/[^/]*/[^/]*/[^/]*/", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             }
 
             // is this packet a contentious reply of this packet we've sent?
             public bool IsAMessageResponse()
             {
-                if (content.ToUpper().Contains("YES") || content.ToUpper().Contains("NO") || content.ToUpper().Contains("ROGER") || content.ToUpper().Contains("WILCO")
+                if (content.ToUpper().Contains("YES") || System.Text.RegularExpressions.Regex.IsMatch(content.ToUpper(), @"\bNO\b") || content.ToUpper().Contains("ROGER") || content.ToUpper().Contains("WILCO")
                     || content.ToUpper().Contains("UNABLE") || content.ToUpper().Contains("AFFIRM") || content.ToUpper().Contains("NEGATIVE")
                     || content.ToUpper().Contains("NOT REQUIRED"))
                 {
