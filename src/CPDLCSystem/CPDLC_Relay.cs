@@ -33,6 +33,8 @@ namespace CPDLCSystem
         {
             while (listener is { IsListening: true })
             {
+                try
+                {
                 HttpListenerContext context = await listener.GetContextAsync();
 
                 // Peel out the requests and response objects
@@ -196,6 +198,11 @@ namespace CPDLCSystem
                 
                 // Yield back to the event loop so other tasks can run
                 await Task.Yield();
+                }
+                catch (Exception e)
+                {
+                    EventLogger.Log($"[CPDLC] Error handling request: {e.Message}");
+                }
             }
         }
 
