@@ -252,6 +252,8 @@ namespace CPDLCSystem
                 // Content is upper-cased only after the wait. Every Contains check below is then
                 // case-insensitive, but the logon check at line 186 still sees the original
                 // casing.
+                try
+                {
                 cpdlc_message.content = cpdlc_message.content.ToUpper();
                 // Branch order matters because matching is by substring. A clearance request is
                 // tested before LOGON, and direct-to is tested before the flight level phrases.
@@ -304,6 +306,11 @@ namespace CPDLCSystem
                     var message = new CPDLCMessage.Message(cpdlc_message.toCallsign, PlayerCallsign, CPDLCMessage.MESSAGE_TYPE.CPDLC, "NO MESSAGE HANDLING AVAILABLE FOR THIS REQUEST", new CPDLCHeader(cpdlc_message.ID.ToString(), CPDLCHeader.ResponseRequired.NE));
                     Singleton<CPDLC_Relay>.main.AddCPDLCMessage(message);
                     UIEventLog.Invoke(message.content.Replace("@", ""), TransmissionLogType.CPDLC_ATC, true);
+                }
+                }
+                catch (Exception e)
+                {
+                    SendCPDLCError(cpdlc_message, "CheckForNewMessages — " + e.Message);
                 }
                 // Remove message
                 Singleton<CPDLC_Relay>.main.RemoveCPDLCMessage(cpdlc_message);
@@ -1087,9 +1094,13 @@ namespace CPDLCSystem
             }
             else
             {
-                validatedEntryPoint = currentAirport.airportInstance.Pathing
-                    .ReturnRunwayPathById(runway)
-                    .ReturnClosestTaxiPointWithinExtendedRunwayToOrigin(runway, runwayPos);
+                var runwayPath = currentAirport.airportInstance.Pathing.ReturnRunwayPathById(runway);
+                if (runwayPath == null)
+                {
+                    SendCPDLCError(message, "HandlePushbackClearance — no runway path for the departure runway");
+                    return;
+                }
+                validatedEntryPoint = runwayPath.ReturnClosestTaxiPointWithinExtendedRunwayToOrigin(runway, runwayPos);
             }
             var taxiReadback = currentAirport.airportInstance.Pathing.PathCalculator.ReturnTaxiReadback(
                 runwayPos,
