@@ -422,8 +422,7 @@ public class CircuitManager : MonoBehaviour, IAirportController
                 int theirPriority = GetLegPriority(item.CurrentLeg);
 
                 bool isAhead = false;
-                // Uses the same ahead rule as GetQueuePosition, so this aircraft is the queue
-                // member ahead that is nearest the threshold.
+                // Uses the same ahead rule as GetQueuePosition.
                 if (theirPriority > playerLegPriority)
                 {
                     isAhead = true;
@@ -437,10 +436,9 @@ public class CircuitManager : MonoBehaviour, IAirportController
                 if (isAhead)
                 {
                     Vector3 theirPos = item.Aircraft.transform.position.ReturnWith(y: 0);
-                    // The nearest pick is by threshold distance, not by distance to the queried
-                    // aircraft. The result is therefore the front of the queue among those ahead,
-                    // not the one immediately ahead.
-                    float dist = Vector3.Distance(theirPos, resolved.ThresholdPos);
+                    // The nearest pick is by distance to the queried aircraft, so the result is the
+                    // aircraft immediately ahead to follow.
+                    float dist = Vector3.Distance(theirPos, playerPos);
                     if (dist < nearestDist)
                     {
                         nearestDist = dist;
