@@ -49,13 +49,17 @@ public class ConcreteAirspaceData
         // No polygon contains the point: fall back to the closest region in range
         EventLogger.Log($"[Airspace] Could not find matching region for {coordinate.latitude}, {coordinate.longitude} - returning closest one", false);
 
-        // Null when no region has the point within its Range. Callers that chain FindClosestCenter
-        // will throw on that.
+        // Null when no region has the point within its Range.
         return matchingRegions.FirstOrDefault();
     }
 
     public FrequencyCenter GetFrequencyCenter(WorldCoordinate coordinate, double frequency = 0)
     {
-        return GetRegion(coordinate).FindClosestCenter(coordinate, frequency);
+        var region = GetRegion(coordinate);
+        if (region == null)
+        {
+            return default(FrequencyCenter);
+        }
+        return region.FindClosestCenter(coordinate, frequency);
     }
 }
