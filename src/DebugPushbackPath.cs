@@ -37,6 +37,13 @@ public class DebugPushbackPath : MonoBehaviour
             TaxiPathCalculator.PathingSearchType.DirectionAndAngle, false);
         
         pushbackPath = pathing.CalculatePushbackPath(taxiReadback.taxiPointPath, aircraft);
+
+        if (pushbackPath == null)
+        {
+            pushbackPath = new List<WorldPosition>();
+            Debug.LogWarning("No pushback path could be calculated from this position.");
+            return;
+        }
         
         DrawSpline(pushbackPath);
     }
