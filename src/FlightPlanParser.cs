@@ -12,8 +12,8 @@ using static ExtensionMethods;
 public static class FlightPlanParser
 {
     /// <summary>
-    /// Returns false only when the general, origin or destination block, or the navlog fixes, are
-    /// missing. A SID or STAR failure is logged and still returns true.
+    /// Returns false only when the general, origin, destination, atc or aircraft block, or the
+    /// navlog fixes, are missing. A SID or STAR failure is logged and still returns true.
     /// </summary>
     public static bool LoadRouteData(string str, Aircraft aircraft, CommonData commonData)
     {
@@ -26,9 +26,8 @@ public static class FlightPlanParser
         JToken alternate = json["alternate"];
         JToken aircraftType = json["aircraft"];
         JToken atc = json["atc"];
-        // The atc, aircraft and alternate blocks are not checked here, so if one is missing the
-        // lookups below throw.
-        if (general == null || destination == null || origin == null)
+        // A missing alternate block gives empty alternate fields.
+        if (general == null || destination == null || origin == null || atc == null || aircraftType == null)
         {
             return false;
         }
@@ -54,7 +53,7 @@ public static class FlightPlanParser
         flightPlan.planDestinationIcao = destination["icao_code"].ToObject<string>();
         // The alternate may be a single object or an array. For an array only the first entry is
         // used, and an empty alternate gives "".
-        flightPlan.planAlternateIcao = alternate.HasValues
+        flightPlan.planAlternateIcao = alternate != null && alternate.HasValues
             ? alternate.Type == JTokenType.Array ? alternate.First["icao_code"].ToObject<string>()
             : alternate["icao_code"].ToObject<string>() : "";
         flightPlan.planDepartureSceneryCode = origin["faa_code"].ToString() == "{}"
@@ -63,7 +62,7 @@ public static class FlightPlanParser
         flightPlan.planDestinationSceneryCode = destination["faa_code"].ToString() == "{}"
             ? ""
             : destination["faa_code"].ToObject<string>();
-        flightPlan.planAlternateSceneryCode = alternate.HasValues
+        flightPlan.planAlternateSceneryCode = alternate != null && alternate.HasValues
             ? alternate.Type == JTokenType.Array ? (alternate.First["faa_code"].ToString() == "{}"
                 ? ""
                 : alternate.First["faa_code"].ToObject<string>())
