@@ -1117,8 +1117,8 @@ public static class FlightSplineGenerator
         });
 
         // Add a few secondary points after the runway, so it doesn't do a sharp turn right after takeoff
-        Vector3 secondaryFinalPosition = endPosition + runwayDirection * TransformUtilities.NauticalMilesToMeters(takeoffExtraPointDist1);
-        Vector3 tertiaryFinalPosition = endPosition + runwayDirection * TransformUtilities.NauticalMilesToMeters(takeoffExtraPointDist2);
+        Vector3 secondaryFinalPosition = endPosition + runwayDirection * (TransformUtilities.NauticalMilesToMeters(takeoffExtraPointDist1) * 0.1f);
+        Vector3 tertiaryFinalPosition = endPosition + runwayDirection * (TransformUtilities.NauticalMilesToMeters(takeoffExtraPointDist2) * 0.1f);
 
         float extraPointAltFeet = takeoffExtraPointAlt;
         float cornerAltitudeDelta = (float)TransformUtilities.FeetToMeters(extraPointAltFeet) * 0.1f;
@@ -1655,7 +1655,7 @@ public static class FlightSplineGenerator
         {
             FlightPoint point = flightPoints[i];
             Vector3 nextDir = (flightPoints[i + 1].Position - point.Position).normalized;
-            Vector3 prevDir = (flightPoints[i - 1].Position - flightPoints[i].Position).normalized;
+            Vector3 prevDir = (flightPoints[i].Position - flightPoints[i - 1].Position).normalized;
 
             // Nearly straight points (under 20°) are dropped and both neighbours become fixed, so
             // the next point cannot also be removed and long straights keep their anchor points.
@@ -1750,7 +1750,7 @@ public static class FlightSplineGenerator
             tangentMaxLength
         );
 
-        knot.TangentIn = math.forward() * math.min(
+        knot.TangentIn = -math.forward() * math.min(
             math.distance(knot.Position, inPos) * tension,
             tangentMaxLength
         );
@@ -1778,8 +1778,8 @@ public static class FlightSplineGenerator
             math.up()
         );
 
-        knot.TangentOut = tangentDefaultLength * tension;
-        knot.TangentIn = tangentDefaultLength * tension;
+        knot.TangentOut = math.forward() * (tangentDefaultLength * tension);
+        knot.TangentIn = -math.forward() * (tangentDefaultLength * tension);
 
         return knot;
     }
