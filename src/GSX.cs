@@ -72,7 +72,11 @@ public class GSX : Singleton<GSX>
             EventLogger.Log($"[GSX] Integration enabled.. Departure Handling: {gsxDepartureEnabled} | Arrival Handling: {gsxArrivalEnabled}");
         }
         else
+        {
+            gsxArrivalEnabled = false;
+            gsxDepartureEnabled = false;
             EventLogger.Log("[GSX] Integration disabled");
+        }
     }
 
     /// <summary>
@@ -350,8 +354,8 @@ public class GSX : Singleton<GSX>
         }
         else if (menuTitle.Contains("positions"))
         {
-            // A null number gives the pattern "" here, which matches every option, so the first
-            // option is chosen; the "terminal" pattern after it is then never tried.
+            // Without a gate number only the "terminal" pattern is tried, as the number patterns
+            // would then match options unrelated to the gate.
             var regexes = new List<string>
             {
                 // What these strings match are, respectively:
@@ -372,6 +376,8 @@ public class GSX : Singleton<GSX>
                 
             foreach (var pattern in regexes)
             {
+                if (string.IsNullOrEmpty(gateNumber) && pattern != "terminal")
+                    continue;
                 if (menuOptions.ToList().FindIndex(item => Regex.IsMatch(item, pattern, RegexOptions.IgnoreCase)) >= 0)
                 {
                     
