@@ -26,7 +26,7 @@ public class InputManager : Singleton<InputManager>
             return;
         }
 
-        if (isOnAtcInterface.Value == false)
+        if (isOnAtcInterface.Value == false && !(context.canceled && pushToTalkDown.Value))
         {
             return;
         }
