@@ -89,7 +89,7 @@ public static class MathUtilities
 
     /// <summary>
     /// Closest points are found on the infinite lines, then each parameter is clamped to its
-    /// segment.
+    /// segment, recomputing the other parameter after a clamp.
     /// </summary>
     public static float SegmentSegmentDistance2D(Vector2 p1, Vector2 p2, Vector2 p3, Vector2 p4)
     {
@@ -116,10 +116,18 @@ public static class MathUtilities
         }
         else
         {
-            s = (e * b - f * c) / denom;
-            t = (a * b - e * c) / denom;
-            s = Mathf.Clamp01(s);
-            t = Mathf.Clamp01(t);
+            s = Mathf.Clamp01((e * b - f * c) / denom);
+            t = (e * s + b) / f;
+            if (t < 0f)
+            {
+                t = 0f;
+                s = Mathf.Clamp01(-c / a);
+            }
+            else if (t > 1f)
+            {
+                t = 1f;
+                s = Mathf.Clamp01((e - c) / a);
+            }
         }
 
         Vector2 closest1 = p1 + s * d1;
