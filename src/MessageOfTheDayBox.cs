@@ -54,7 +54,7 @@ public class MessageOfTheDayBox : MonoBehaviour
             return;
 
         // Minimized when it starts collapsed; Update then keeps sliding it toward that height.
-        isMinimized = !startMinimized;
+        isMinimized = startMinimized;
 
         // optional start collapsed
         if (startMinimized)
