@@ -120,16 +120,21 @@ public static class MissedApproachPathBuilder
                     new WorldCoordinate(leg.fixLatitude, leg.fixLongitude), commonData.PlayerData);
                 float dist = ReturnDistanceNm(pos, fixPos);
 
+                bool isHold = code == "HM" || code == "HF" || code == "HA";
+
                 // The first fix stands in for the pull-up (or rides on it): snap to its
                 // position and re-align the track to the charted leg course.
                 if (waypoints.Count == (hasMapFix ? 1 : 0) && dist < MapConsumeNm)
                 {
+                    if (isHold)
+                    {
+                        termination = Termination.Hold;
+                        break;
+                    }
                     pos = fixPos;
                     trueHeading = ReturnTrueCourse(leg, airport, trueHeading);
                     continue;
                 }
-
-                bool isHold = code == "HM" || code == "HF" || code == "HA";
 
                 // Collocated charted fix: it replaces the preceding projected point,
                 // else it is skipped.
