@@ -129,12 +129,15 @@ public struct MonotoneSplineCursor {
 
     float t = math.clamp(length > 0f ? d / length : (float) 0, (float) 0, (float) 1);
     float distance = math.clamp(t, 0f, 1f) * length;
+    if (distance < start) {
+      return spline.ConvertIndexUnit(d, PathIndexUnit.Distance, PathIndexUnit.Knot);
+    }
 
     while (curveIndex < curveCount) {
       float curveLength = spline.GetCurveLength(curveIndex);
       if (distance <= start + curveLength) {
-        // Curve index plus fraction, e.g. curve 2 at 30 of 120 units gives 2.25.
-        return curveIndex + (distance - start) / curveLength;
+        // Curve index plus the curve's interpolation at the distance within it.
+        return curveIndex + spline.GetCurveInterpolation(curveIndex, distance - start);
       }
 
       start += curveLength;
