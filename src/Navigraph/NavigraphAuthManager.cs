@@ -142,7 +142,7 @@ namespace Navigraph
             {
                 // A refresh token kept from an earlier link returns the state to Linked rather
                 // than Idle.
-                SetState(IsLinked ? NavigraphLinkState.Linked : NavigraphLinkState.Idle);
+                SetState(!string.IsNullOrEmpty(refreshToken) ? NavigraphLinkState.Linked : NavigraphLinkState.Idle);
             }
             ClearPendingDeviceCode();
         }
