@@ -179,6 +179,8 @@ namespace Navigraph
             {
                 StopCoroutine(pollLoopCoroutine);
                 pollLoopCoroutine = null;
+                pollInFlight = false;
+                IsPolling = false;
             }
             base.OnDisable();
         }
