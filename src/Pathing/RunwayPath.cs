@@ -236,9 +236,9 @@ namespace Pathing
                     : RunwayDetailsEnd.ReturnStartPos(PlayerData, true);
             }
             
-            // This returns the first filtered entry, which is the one farthest from origin because
+            // This returns the last filtered entry, which is the one closest to origin because
             // of the descending sort in ReturnAllTaxiEntryPoints.
-            return entryPoints[0];
+            return entryPoints[entryPoints.Count - 1];
         }
         
         /// <summary>
