@@ -158,8 +158,11 @@ public class PhoneticMatcher
                     i++;
                     break;
 
-                // C adds nothing to either code.
+                // C codes as S before E, I or Y, otherwise as K.
                 case 'C':
+                    char cCode = (input.Length > i + 1 && "EIY".Contains(input[i + 1])) ? 'S' : 'K';
+                    primary.Append(cCode);
+                    secondary.Append(cCode);
                     i++;
                     break;
 
@@ -181,6 +184,11 @@ public class PhoneticMatcher
                     break;
 
                 default:
+                    if (char.IsLetter(c))
+                    {
+                        primary.Append(c);
+                        secondary.Append(c);
+                    }
                     i++;
                     break;
             }
@@ -359,9 +367,8 @@ public class PhoneticMatcher
             string numberPart = match.Groups[1].Value;  // "2"
             string letterPart = match.Groups[2].Value;  // "left"
 
-            // Case-sensitive: "Left" falls to the default and drops the suffix even though the
-            // regex ignores case.
-            string letter = letterPart switch
+            // The suffix is lower-cased first, so "Left" maps the same as "left".
+            string letter = letterPart.ToLowerInvariant() switch
             {
                 "left" => "L",
                 "right" => "R",
