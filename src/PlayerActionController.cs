@@ -65,6 +65,12 @@ public class PlayerActionController : MonoBehaviour
         // Questions go straight to the LLM controller path, skipping keyword matching.
         if (IsRalroFenEnabled && StringUtilities.ReturnIsLLMQuestion(transcription))
         {
+            if (playerAircraft.TunedControllerAI == null)
+            {
+                requestSubmitted.SetValue(string.Empty);
+                speechTranscription.ClearTranscription();
+                return false;
+            }
             requestSubmitted.SetValue("Pilot Request");
             playerAircraft.TunedControllerAI.StartParseLLMRequest();
             return true;
