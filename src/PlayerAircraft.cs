@@ -245,13 +245,12 @@ public class PlayerAircraft : Aircraft
         if (requestActions == null || requestActions.Count == 0)
             return;
 
-        // When the new list matches the cached one, ignoring order, the stack stays empty after
-        // the clear above and nothing is re-added.
+        // When the new list matches the cached one, ignoring order, the cache is kept and the
+        // actions are re-added after the clear above.
         bool actionListsEqual = ObjectUtilities.ListsAreEqualIgnoreOrder(cachedActions, requestActions);
-        if (actionListsEqual)
-            return;
+        if (!actionListsEqual)
+            cachedActions = requestActions.ToList();
 
-        cachedActions = requestActions.ToList();
         actionStack.AddRequestActions(requestActions);
     }
 
@@ -512,8 +511,15 @@ public class PlayerAircraft : Aircraft
             yield return new WaitForSeconds(1f);
 
         // Wait until free.        
-        while (!TunedControllerAI.RadioCommsReady)
+        while (TunedControllerAI != null && !TunedControllerAI.RadioCommsReady)
             yield return null;
+
+        if (TunedControllerAI == null)
+        {
+            announceSelfRunning = false;
+            announceOnFrequencyChange = false;
+            yield break;
+        }
         
 
         // Checked after the wait because the controller may have announced the aircraft in the
@@ -598,8 +604,8 @@ public class PlayerAircraft : Aircraft
         // Find flight plan airports that use this frequency as ATIS or AWOS within 250 miles.
         string[] icaos =
         {
-            FlightPlan.planDepartureIcao,
-            FlightPlan.planDestinationIcao
+            FlightPlan != null ? FlightPlan.planDepartureIcao : null,
+            FlightPlan != null ? FlightPlan.planDestinationIcao : null
         };
 
         Dictionary<string, Airport> atcs = commonData.AirportData.AirportsByIcao;
@@ -608,7 +614,7 @@ public class PlayerAircraft : Aircraft
         // ATIS or AWOS on this frequency within 250 miles.
         for (int i = 0; i < 2; i++)
         {
-            if (!atcs.ContainsKey(icaos[i]))
+            if (icaos[i] == null || !atcs.ContainsKey(icaos[i]))
                 continue;
 
             Airport icaoAirport = atcs[icaos[i]];
@@ -1006,7 +1012,7 @@ public class PlayerAircraft : Aircraft
             {
                 if (actionStack.ResponseActions[i].actionName == actionName)
                 {
-                    SubmitPlayerAction(actionStack.ResponseActions[i], generateVoice);
+                    SubmitPlayerAction(actionStack.ResponseActions[i], !generateVoice);
                     return;
                 }
             }
@@ -1017,7 +1023,7 @@ public class PlayerAircraft : Aircraft
             {
                 if (actionStack.RequestActions[i].actionName == actionName)
                 {
-                    SubmitPlayerAction(actionStack.RequestActions[i], generateVoice);
+                    SubmitPlayerAction(actionStack.RequestActions[i], !generateVoice);
                     return;
                 }
             }
