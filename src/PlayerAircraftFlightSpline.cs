@@ -17,6 +17,14 @@ public class PlayerAircraftFlightSpline : MonoBehaviour, IAircraftFlightSpline
     private readonly FlightSpline flightSpline = new FlightSpline();
     public FlightSpline FlightSpline => flightSpline;
     private Vector3 playerSplinePos = Vector3.zero;
+    private bool isRegenerating;
+
+    private void OnDisable()
+    {
+        // Deactivating the GameObject stops the generation coroutine, so its callback never runs.
+        if (!gameObject.activeInHierarchy)
+            isRegenerating = false;
+    }
 
     private void Update()
     {
@@ -46,7 +54,7 @@ public class PlayerAircraftFlightSpline : MonoBehaviour, IAircraftFlightSpline
             Singleton<FlightPlanningUtilities>.main.EnsureRuntimePathInSyncBySignature(playerAircraft, flightSpline);
             // A rebuild is forced when the aircraft is more than 200 units off its path, when the
             // state flags ask for it, or when the generator reports the path as stale.
-            if (distToSplinePoint > 200 || playerAircraft.AircraftStateFlags.forceSplineRegeneration || FlightSplineGenerator.IsPathStale(flightSpline, playerAircraft))
+            if (!isRegenerating && (distToSplinePoint > 200 || playerAircraft.AircraftStateFlags.forceSplineRegeneration || FlightSplineGenerator.IsPathStale(flightSpline, playerAircraft)))
             {
                 EventLogger.Log("[Spline] Rebuilding Player Spline", false);
                 // Unregister before regenerating so the database never holds the same instance
@@ -72,14 +80,15 @@ public class PlayerAircraftFlightSpline : MonoBehaviour, IAircraftFlightSpline
                         playerAircraft.WorldPosition.worldCoord, out preOldSplineEval, out _, out _);
                 }
 
-                // Generation is asynchronous; further ticks can start another coroutine before
-                // this callback runs.
+                // Generation is asynchronous; no further rebuild starts until this callback runs.
+                isRegenerating = true;
                 StartCoroutine(FlightSplineGenerator.GenerateFlightSplineCoroutine(
                             playerAircraft,
                             playerAircraft.AircraftData.Altitude, false, (splineData) =>
                 {
                     // The same FlightSpline instance is reinitialised, so anything holding the
                     // FlightSpline property sees the new path.
+                    isRegenerating = false;
                     flightSpline.Initialize(splineData);
                     Singleton<FlightSplineDB>.main.AddSpline(flightSpline);
 
