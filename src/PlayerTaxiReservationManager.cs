@@ -73,6 +73,7 @@ public class PlayerTaxiReservationManager : MonoBehaviour
                 reservationSystem.ReleaseReservation(aircraft);
                 reservationSystem = null;
             }
+            hasReservation = false;
             return;
         }
 
