@@ -35,8 +35,8 @@ public static class PointInPolygon {
         float t1 = determinant / projection;
         float t2 = Vector2.Dot(segmentStart, perpendicular) / projection;
 
-        // t2 in [0,1] keeps the hit on the segment; t1 >= 0 keeps it on the forward half of the
-        // ray.
-        return t1 >= 0 && t2 >= 0 && t2 <= 1;
+        // The hit stays on the segment only when exactly one end lies above the ray, which counts a
+        // shared vertex once; t1 >= 0 keeps it on the forward half of the ray.
+        return t1 >= 0 && ((a.y > o.y) != (b.y > o.y));
     }
 }
