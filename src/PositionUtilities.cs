@@ -487,10 +487,10 @@ public static class PositionUtilities
 
         // Vertical
         string verticalClock = "level";
-        // Dot products of unit vectors lie in -1..1, so with a 5 threshold the result is always
-        // "level".
-        if (upDot > 5f) verticalClock = "above";
-        else if (upDot < -5f) verticalClock = "below";
+        // Dot products of unit vectors lie in -1..1; the same 0.5 threshold as the horizontal
+        // components is used.
+        if (upDot > 0.5f) verticalClock = "above";
+        else if (upDot < -0.5f) verticalClock = "below";
 
         string horizontalClock = "same position";
         // Components above 0.5 (about 60 degrees off axis or closer) count for each side; a target
