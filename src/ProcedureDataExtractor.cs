@@ -58,6 +58,15 @@ public static class ProcedureDataExtractor
 
 
         Airport airport = commonData.AirportData.ReturnAirportByIcao(plan.planDepartureIcao);
+
+        if (airport == null)
+        {
+            plan.planHasSid = false;
+            plan.plannedSid = string.Empty;
+            plan.plannedSidX = string.Empty;
+            return (true, string.Empty);
+        }
+
         // Match order is exact name with runway, then name prefix with runway, then by transition,
         // and the runway-less name matches come only after the closest-fix search.
         Sid targetSid = airport.sids.Find(
