@@ -111,6 +111,7 @@ public class ProcedureRoute
         ShouldSpeakTransition = false;
         HighestRestriction = 0;
         LowestRestriction = -1;
+        TopAltitude = 0;
     }
 
     // MARK: Waypoint Helpers
