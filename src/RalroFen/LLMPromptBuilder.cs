@@ -161,7 +161,7 @@ namespace RalroFen
             var runwayInfo = new StringBuilder();
             bool found = false;
 
-            var icaos = new[] { flightPlan.planDepartureIcao, flightPlan.planDestinationIcao };
+            var icaos = flightPlan == null ? new string[0] : new[] { flightPlan.planDepartureIcao, flightPlan.planDestinationIcao };
             foreach (var icao in icaos)
             {
                 if (commonData.AirportData.AirportsByIcao.ContainsKey(icao))
