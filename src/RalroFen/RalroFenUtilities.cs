@@ -549,7 +549,7 @@ namespace RalroFen
         /// Returns a dump of context about nearby aircraft. NOTE: Uses player position when return data because current implementation of aircraft
         /// info is stale.
         /// </summary>
-        /// <param name="findCallsign">Unused param.</param>
+        /// <param name="findCallsign">Callsign of the aircraft the pilot asked about.</param>
         /// <param name="commonData">Instance of CommonData.</param>
         public static string ReturnTrafficContextsJson(string findCallsign, CommonData commonData)
         {
@@ -608,7 +608,7 @@ namespace RalroFen
                 }
 
                 string flightNumber = StringUtilities.ReturnNumbersInString(temp.AircraftData.FlightNumber, false);
-                bool isPrioritizedAircraftCallsign = temp.AircraftData.CallsignText.Contains(flightNumber);
+                bool isPrioritizedAircraftCallsign = !string.IsNullOrEmpty(findCallsign) && !string.IsNullOrEmpty(flightNumber) && StringUtilities.ReturnNumbersInString(findCallsign, false) == flightNumber;
                 
                 // Return only the player's requested aircraft and then the next 10 closest aircraft
                 if (i < 10 || isPrioritizedAircraftCallsign)
@@ -678,7 +678,7 @@ namespace RalroFen
         /// Returns a dump of context about nearby air aircraft. NOTE: Uses player position when return data because current implementation of aircraft
         /// info is stale.
         /// </summary>
-        /// <param name="findCallsign">Unused param.</param>
+        /// <param name="findCallsign">Callsign of the aircraft the pilot asked about.</param>
         /// <param name="commonData">Instance of CommonData.</param>
         /// <returns>JSON-like formatted string.</returns>
         public static string ReturnTrafficAirContextsJson(string findCallsign, CommonData commonData)
@@ -718,7 +718,7 @@ namespace RalroFen
                 }
 
                 string flightNumber = StringUtilities.ReturnNumbersInString(temp.AircraftData.FlightNumber, false);
-                bool isPrioritizedAircraftCallsign = temp.AircraftData.CallsignText.Contains(flightNumber);
+                bool isPrioritizedAircraftCallsign = !string.IsNullOrEmpty(findCallsign) && !string.IsNullOrEmpty(flightNumber) && StringUtilities.ReturnNumbersInString(findCallsign, false) == flightNumber;
                 
                 // Return only the player's requested aircraft and then the next closest aircraft
                 if (i < 20 || isPrioritizedAircraftCallsign)
