@@ -100,7 +100,7 @@ IMPORTANT: This is a VFR flight. You do not handle flight plans, SIDs, STARs, or
             else if (stationType == Frequency.Approach || stationType == Frequency.ApproachDeparture)
             {
                 whatIf = $"If the pilot asks about joining a circuit, landing, or tower services, respond with 'Contact {towerCallsignName}'.\n";
-                whatIf += $"If the pilot asks for a traffic service such as basic service or radar service, respond with 'That service is not supported at this time'.\n";
+                whatIf += $"If the pilot asks for a Deconfliction Service or Procedural Service, respond with 'That service is not supported at this time'.\n";
             }
             else if (stationType == Frequency.Departure)
             {
