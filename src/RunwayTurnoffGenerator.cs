@@ -292,7 +292,7 @@ public static class RunwayTurnoffGenerator
     /// <returns>Tuple with success flag, cumulative angle, and list of points</returns>
     private static (bool success, float angle, List<TaxiPoint> points)  FollowRunwayTurnoff(TaxiPoint taxiPoint, RunwayPath path, Vector3 runwayDir, PositionUtilities.LeftRight clampLeftRight, WorldCoordinate airportAnchor, Vector3 runwayStartLocal, Vector3 runwayEndLocal, bool cullRunway, Vector3 gatePosition = default)
     {
-        bool reachedHoldShort = false;
+        bool reachedHoldShort = taxiPoint.IsRunwayHoldShort;
         // Runway width converted to metres then to game units (10 m per unit); beyond this
         // distance from the centreline steering switches to the gate.
         double runwayWidth = TransformUtilities.FeetToMeters(path.WidthFeet) * 0.1f;
@@ -300,6 +300,7 @@ public static class RunwayTurnoffGenerator
         TaxiPoint currentPoint = taxiPoint;
         List<TaxiPoint> pointList = new List<TaxiPoint>{ taxiPoint };
         float angle = 0f;
+        if (reachedHoldShort) return (reachedHoldShort, angle, pointList);
 
         do
         {
