@@ -77,7 +77,8 @@ namespace SemanticParsing
                     DebugLog($"Parsed '{digits}' -> '{parsed.Value.value}'");
                     // The same text can match both patterns; this skip stops "121.5" from being
                     // counted twice.
-                    bool alreadyMatched = frequencies.Any(t => t.NormalizedValue == parsed.Value.value);
+                    bool alreadyMatched = frequencies.Any(t => t.NormalizedValue == parsed.Value.value
+                        || (match.Index < t.EndIndex && match.Index + match.Length > t.StartIndex));
                     if (!alreadyMatched)
                     {
                         frequencies.Add(new SemanticToken
