@@ -573,11 +573,21 @@ namespace SemanticParsing
 
             if (!string.IsNullOrEmpty(letterFormTranscription))
             {
-                string strippedLetterForm = StripToAlphanumeric(letterFormTranscription);
-                // The loosest step: letters only need to appear in order, so extra letters in
-                // between (such as a repeated letter from recognition) are tolerated.
-                if (!string.IsNullOrEmpty(strippedExpected) && IsSubsequence(strippedExpected.ToLower(), strippedLetterForm.ToLower()))
-                    return true;
+                string strippedLetterForm = StripToAlphanumeric(letterFormTranscription).ToLower();
+                // The loosest step: letters only need to appear in order within a window at most
+                // two characters longer than the callsign, so a few extra letters in between
+                // (such as a repeated letter from recognition) are tolerated.
+                if (!string.IsNullOrEmpty(strippedExpected))
+                {
+                    string lowerExpected = strippedExpected.ToLower();
+                    int window = lowerExpected.Length + 2;
+                    for (int start = 0; start + lowerExpected.Length <= strippedLetterForm.Length; start++)
+                    {
+                        string candidate = strippedLetterForm.Substring(start, Math.Min(window, strippedLetterForm.Length - start));
+                        if (IsSubsequence(lowerExpected, candidate))
+                            return true;
+                    }
+                }
             }
 
             return false;
