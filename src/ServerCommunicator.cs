@@ -269,7 +269,7 @@ public class ServerCommunicator : Singleton<ServerCommunicator>
     }
     public void SetCommFrequency(string frequency)
     {
-        if (!IsConnected)
+        if (!IsConnected || !isInitializedDirectSimmconnect)
         {
             EventLogger.LogError("SimConnect is not running - cannot set frequency");
             return;
@@ -286,7 +286,7 @@ public class ServerCommunicator : Singleton<ServerCommunicator>
     }
     public void SetCom2Frequency(string frequency)
     {
-        if (!IsConnected)
+        if (!IsConnected || !isInitializedDirectSimmconnect)
         {
             EventLogger.LogError("SimConnect is not running - cannot set COM2 frequency");
             return;
