@@ -85,10 +85,13 @@ public class SimbriefDownloader : MonoBehaviour
 
         SetUIValue(0, "Downloading Flightplan...");
 
-        // An empty id stops here with the downloading and mic-disabled flags still set and the
-        // object not destroyed.
+        // An empty id stops here, clearing the downloading and mic-disabled flags and destroying
+        // the object.
         if (string.IsNullOrEmpty(simbriefId))
         {
+            isFlightplanDownloading.SetValue(false);
+            micDisabledState.SetValue(false);
+            Destroy(gameObject);
             yield break;
         }
         errorOccurredState.SetValue(false);
