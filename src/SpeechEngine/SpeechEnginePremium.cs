@@ -107,13 +107,19 @@ namespace SpeechEngine
             MemoryStream ms = new MemoryStream(request.downloadHandler.data);
             // File.Create replaces any existing file at filePath. The full response is already in
             // memory before writing starts.
-            using (FileStream file = File.Create(filePath))
+            try
             {
-                CopyTo(ms, file);
-                file.Flush();
+                using (FileStream file = File.Create(filePath))
+                {
+                    CopyTo(ms, file);
+                    file.Flush();
+                }
             }
-            //Unlock speech file
-            lockSpeechFile.SetValue(false);
+            finally
+            {
+                //Unlock speech file
+                lockSpeechFile.SetValue(false);
+            }
         }
     }
 }
