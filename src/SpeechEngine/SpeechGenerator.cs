@@ -16,10 +16,10 @@ namespace SpeechEngine
         private static bool localInitialized = false;
         public static SpeechGenerator Com2Instance { get; private set; }
 
-        // Local voices are the only local-family quality.
+        // Basic and Local voices are the local-family qualities.
         public static bool IsLocalFamily(SpeechVoiceQuality quality)
         {
-            return quality == SpeechVoiceQuality.Local;
+            return quality == SpeechVoiceQuality.Local || quality == SpeechVoiceQuality.Basic;
         }
         private float toneMaxVolume;
 
@@ -456,6 +456,7 @@ namespace SpeechEngine
             // An empty spoken phrase produces no audio and leaves the shared state untouched.
             if (string.IsNullOrEmpty(speechRequest.textSpeakPhrase.speak))
             {
+                IsReady = true;
                 yield break;
             }
 
@@ -638,6 +639,18 @@ namespace SpeechEngine
             if (!isProxy)
             {
                 awaitingSpeech.SetValue(false);
+            }
+
+            if (speechError.Value)
+            {
+                if (!isSecondaryChannel)
+                {
+                    speechPlayingIsPlayer.SetValue(false);
+                    speechTargetIsPlayer.SetValue(false);
+                }
+                IsReady = true;
+                currentTransmission = null;
+                yield break;
             }
 
             if (isPlayerRequest)
