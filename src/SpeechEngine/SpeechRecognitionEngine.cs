@@ -121,10 +121,9 @@ namespace SpeechEngine
             {
                 micRecognition.clip = audioClip;
 
-                // Busy-waits until the device reports a position above zero, so playback for level
-                // metering does not start before recording does. It blocks the main thread, and it
-                // never returns if the device never produces samples.
-                while (!(Microphone.GetPosition(useDevice) > 0)) { micRecognition.Play(); }
+                // Waits, one frame at a time, until the device reports a position above zero, so
+                // playback for level metering does not start before recording does.
+                StartCoroutine(PlayWhenMicStarts(useDevice));
             }
 
             startTime = Time.time;
@@ -152,10 +151,24 @@ namespace SpeechEngine
             }
         }
 
+        private IEnumerator PlayWhenMicStarts(string useDevice)
+        {
+            while (processMicHasInput && !(Microphone.GetPosition(useDevice) > 0))
+                yield return null;
+
+            if (processMicHasInput)
+                micRecognition.Play();
+        }
+
         public void StopListeningAndProcessData()
         {
             if (!IsSpeakStateValid())
+            {
+                processMicHasInput = false;
+                StopListening();
+                CleanupStreamingSession();
                 return;
+            }
 
             // Stopwatch starts on PTT release - user-perceived floor.
             e2eStopwatch = Stopwatch.StartNew();
@@ -525,9 +538,10 @@ namespace SpeechEngine
 
             awaitingTranscription.SetValue(true);
 
-            // Copies the session to a local, because CleanupStreamingSession nulls the field while
-            // session stats are still needed below.
+            // Takes the session off the field, so a later hold's session is never the one
+            // disposed here; session stats are still needed below.
             var session = activeStreamingSession;
+            activeStreamingSession = null;
             var finalizeTask = session.FinalizeAsync();
             while (!finalizeTask.IsCompleted)
             {
@@ -535,7 +549,8 @@ namespace SpeechEngine
                 // finalize task is abandoned.
                 if (cancellationRequested)
                 {
-                    CleanupStreamingSession();
+                    try { session.Dispose(); }
+                    catch { }
                     CompleteTranscription(TranscriptionResult.Cancelled());
                     yield break;
                 }
@@ -559,7 +574,8 @@ namespace SpeechEngine
 
             // Stats are copied above before disposal. The verbose log below still reads
             // session.FinalizeMs after Dispose.
-            CleanupStreamingSession();
+            try { session.Dispose(); }
+            catch { }
 
             if (string.IsNullOrEmpty(finalTranscript))
             {
