@@ -30,6 +30,8 @@ namespace SpeechEngine
 
         private ClientWebSocket ws;
         private readonly CancellationTokenSource cts = new CancellationTokenSource();
+        // ClientWebSocket allows only one outstanding send at a time.
+        private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
 
         public bool IsConnected { get; private set; }
         public bool IsFinalReady { get; private set; }
@@ -193,8 +195,13 @@ namespace SpeechEngine
                     closeStreamSent = true;
 
                     var closeMsg = Encoding.UTF8.GetBytes("{\"type\":\"CloseStream\"}");
-                    await ws.SendAsync(new ArraySegment<byte>(closeMsg), WebSocketMessageType.Text, endOfMessage: true, cts.Token)
-                            .ConfigureAwait(false);
+                    await sendLock.WaitAsync(cts.Token).ConfigureAwait(false);
+                    try
+                    {
+                        await ws.SendAsync(new ArraySegment<byte>(closeMsg), WebSocketMessageType.Text, endOfMessage: true, cts.Token)
+                                .ConfigureAwait(false);
+                    }
+                    finally { sendLock.Release(); }
 
                     var timeoutTask = Task.Delay(3000, cts.Token);
                     while (!IsFinalReady && !cts.IsCancellationRequested)
@@ -206,9 +213,9 @@ namespace SpeechEngine
                             LastError = "Timeout waiting for final transcript";
                             lock (stateLock)
                             {
-                                // Only fills in the transcript when nothing is set yet; an empty
+                                // Fills in the transcript from the gathered text; an empty
                                 // buffer leaves IsFinalReady false and the timeout error in place.
-                                if (string.IsNullOrEmpty(FinalTranscript) && interimBuilder.Length > 0)
+                                if (interimBuilder.Length > 0)
                                 {
                                     FinalTranscript = interimBuilder.ToString();
                                     IsFinalReady = true;
@@ -239,8 +246,13 @@ namespace SpeechEngine
                 return;
             try
             {
-                await ws.SendAsync(new ArraySegment<byte>(pcm), WebSocketMessageType.Binary, endOfMessage: true, cts.Token)
-                        .ConfigureAwait(false);
+                await sendLock.WaitAsync(cts.Token).ConfigureAwait(false);
+                try
+                {
+                    await ws.SendAsync(new ArraySegment<byte>(pcm), WebSocketMessageType.Binary, endOfMessage: true, cts.Token)
+                            .ConfigureAwait(false);
+                }
+                finally { sendLock.Release(); }
             }
             catch (Exception e)
             {
