@@ -115,13 +115,13 @@ public static class SphericalUtilities
         float a = Mathf.Pow(Mathf.Sin(latDifference / 2), 2) + Mathf.Cos(lat1Rad) * Mathf.Cos(lat2Rad) * Mathf.Pow(Mathf.Sin(longDifference / 2), 2);
         float c = 2 * Mathf.Atan2(Mathf.Sqrt(a), Mathf.Sqrt(1 - a));
 
-        // Value is in miles, not metres: kilometres times 0.621371.
-        var distance = ((float)EarthRadiusMeters * c) / 1000f * 0.621371f;
+        // Value is in metres.
+        var distance = (float)EarthRadiusMeters * c;
         return distance;
     }
     public static float SpericalDistanceMiles(WorldCoordinate source, WorldCoordinate target)
     {
-        // Applies the miles conversion to an already converted value.
+        // Converts the metres value to miles.
         return SpericalDistanceMeters(source, target) / 1000f * 0.621371f;
     }
 }
