@@ -2033,14 +2033,17 @@ public static string NumberToWords(int number)
         if (region == Phraseology.FAA && randomSelection == 0)
         {
             var altitudeUnhyphenated = NumberToWords(altitude);
-            // FAA word form with 10000-99999 gets the first two digits in front: 11500 becomes "1
-            // 1 eleven thousand five hundred".
+            // FAA word form with 10000-99999 speaks the first two digits then thousand: 11500
+            // becomes "1 1 thousand five hundred".
             if (altitude is >= 10000 and < 100000)
             {
                 // Above ten thousand, prefix the first two digits
                 var altitudeRawOne = altitudeStringRaw.Substring(0, 1);
                 var altitudeRawTwo = altitudeStringRaw.Substring(1, 1);
-                altitudeSpeakPhrase.speak = $"{altitudeRawOne} {altitudeRawTwo} {altitudeUnhyphenated}";
+                var altitudeRemainder = altitude % 1000;
+                altitudeSpeakPhrase.speak = altitudeRemainder == 0
+                    ? $"{altitudeRawOne} {altitudeRawTwo} thousand"
+                    : $"{altitudeRawOne} {altitudeRawTwo} thousand {NumberToWords(altitudeRemainder)}";
             }
             else
             {
@@ -2222,7 +2225,7 @@ public static string NumberToWords(int number)
     {
         // Create a string pattern to grab any number that has a number word preceding it.
         const string pattern =
-            @"(\d+| )?(zero|one|two|three|four|five|six|seven|eight|nine)(\d+| )?|\d+\.\d+";
+            @"(\d+| )?(?<![a-zA-Z])(zero|one|two|three|four|five|six|seven|eight|nine)(?![a-zA-Z])(\d+| )?|\d+\.\d+";
 
         // This will be handled by the MatchEvaluator to convert the number words to decimals
         return Regex.Replace(input, pattern, ReplaceWordWithNumber);
