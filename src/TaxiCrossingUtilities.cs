@@ -95,9 +95,9 @@ public static class TaxiCrossingUtilities
             }
         }
 
-        // A conflict only ends the search, which leaves the exit index at -1, so this denial is
-        // never reached. With no exit found, the crossing is judged by distance below.
-        if (conflictingRunwayFound && exitHoldShortIndex >= 0)
+        // A conflict ends the search before any exit is found and denies the crossing. With no
+        // exit and no conflict found, the crossing is judged by distance below.
+        if (conflictingRunwayFound)
         {
             return false; // deny the runway crossing, and hold short on the entry point for this runway
         }
