@@ -1206,7 +1206,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
                 if (parts.Length > 1)
                 {
                     var action = parts[1].Trim();
-                    Singleton<ToolbarServer>.main.SetAction(action);
+                    EnqueueMainThreadAction(() => Singleton<ToolbarServer>.main.SetAction(action));
                 }
             }
             else if (msg.StartsWith("set_autorespond:"))
@@ -1313,7 +1313,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
     {
         try
         {
-            wss = new WebSocketServer(41716);
+            wss = new WebSocketServer(System.Net.IPAddress.Loopback, 41716);
             wss.AddWebSocketService<Echo>("/");
 
             wss.Start();
