@@ -1577,7 +1577,7 @@ namespace TrafficAI
 
             // Also check that the registration isn't already in the
             // active list.
-            if (ActiveAircraft.Any(a => a.AircraftData.TailNumber == aircraftDefinition.Registration))
+            if (ActiveAircraft.Any(a => a.AircraftData.TailNumber == aircraftDefinition.Registration?.Replace("-", "")))
             {
                 EventLogger.Log($"[Traffic] Duplicate Aircraft {externalIdKey} {aircraftDefinition.Registration} added to block list!");
                 CleanUpInsertTryLists(externalIdKey);
