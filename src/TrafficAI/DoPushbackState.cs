@@ -116,16 +116,26 @@ namespace TrafficAI
 
             var blockers = CurrentAirport.airportInstance.TaxiManager.ReturnBlockersForAircraft(aircraft);
 
-            // Remove blockers in order until reaching a push node the aircraft is still close to.
+            // Remove blockers in order until reaching a push node the aircraft is still close to
+            // or has not yet passed.
             if (blockers != null && blockersCleared < pushbackPositions.Count)
             {
-                // A node counts as cleared once the aircraft is over a tenth of its own length
-                // away, for example 4 m for a 40 m aircraft.
+                // A node counts as cleared once the aircraft has passed it along the path and is over
+                // a tenth of its own length away, for example 4 m for a 40 m aircraft.
                 float clearDist = aircraft.AircraftData.AircraftLengthMeters * 0.1f;
                 Vector3 aircraftPos = transform.position;
                 while (blockersCleared < pushbackPositions.Count && blockers.Count > 0
                        && Vector3.Distance(aircraftPos, pushbackPositions[blockersCleared].Position) > clearDist)
                 {
+                    var nodePos = pushbackPositions[blockersCleared].Position;
+                    var pathDir = blockersCleared > 0
+                        ? nodePos - pushbackPositions[blockersCleared - 1].Position
+                        : blockersCleared + 1 < pushbackPositions.Count
+                            ? pushbackPositions[blockersCleared + 1].Position - nodePos
+                            : Vector3.zero;
+                    if (pathDir != Vector3.zero && Vector3.Dot(aircraftPos - nodePos, pathDir) <= 0f)
+                        break;
+
                     // Always removes the first remaining blocker, which relies on blockers being
                     // stored in push order.
                     CurrentAirport.airportInstance.TaxiManager.RemoveTaxiBlocker(aircraft, blockers[0]);
