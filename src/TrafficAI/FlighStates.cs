@@ -105,14 +105,14 @@ namespace TrafficAI
             flags.hasIfrClearance = true;
             flags.hasTakeoffClearance = true;
 
-            if (aircraft.TunedControllerAI)
-                return;
-
             // At or below 10,000 ft the aircraft tunes the airport's departure frequency, and
-            // above that it tunes Center. All of this is skipped when a controller is already
+            // above that it tunes Center. Tuning is skipped when a controller is already
             // tuned.
-            var frequencyType = aircraft.AircraftData.Altitude <= 10000f ? CurrentAirport.GetDepartureFrequencyType() : Frequency.Center;
-            logicController.TryTuneController(frequencyType);
+            if (!aircraft.TunedControllerAI)
+            {
+                var frequencyType = aircraft.AircraftData.Altitude <= 10000f ? CurrentAirport.GetDepartureFrequencyType() : Frequency.Center;
+                logicController.TryTuneController(frequencyType);
+            }
             aircraft.AircraftData.TrafficManager.UnregisterAircaftFromAirportInstances(aircraft);
             // Loads the SID waypoints only when the path is empty and the plan has a SID, so an
             // existing route is never overwritten.
