@@ -68,6 +68,7 @@ namespace TrafficAI
         private string exitReason = "";
         private float lastExchangeRealtime = -999f;
         private float levelSinceRealtime = -1f;
+        private bool cruiseHeldWhenLevelLeft;
 
         private static float s_lastReanchorRealtime = -999f;
 
@@ -582,6 +583,7 @@ namespace TrafficAI
             lastSpokenLevelFt = Mathf.RoundToInt(mirrorAltFt / 1000f) * 1000;
             trendEpisodeActive = false;
             levelSinceRealtime = IsLiveTrackLevel(ad) ? Time.realtimeSinceStartup : -1f;
+            cruiseHeldWhenLevelLeft = false;
             aircraft.AircraftStateFlags.isLiveFollow = true;
 
             float divNm = TransformUtilities.WorldCoordDistanceMilesFloat(mirrorCoord, PredictedLiveCoord(ad));
@@ -850,10 +852,15 @@ namespace TrafficAI
                 if (levelSinceRealtime < 0f)
                 {
                     levelSinceRealtime = Time.realtimeSinceStartup;
+                    cruiseHeldWhenLevelLeft = false;
                 }
             }
             else
             {
+                if (levelSinceRealtime > 0f)
+                {
+                    cruiseHeldWhenLevelLeft = IsAtCruise;
+                }
                 levelSinceRealtime = -1f;
             }
 
@@ -871,7 +878,7 @@ namespace TrafficAI
                 }
                 // Only climbs from an established cruise are voiced; descents and early climbs
                 // just mark the episode so it is not reconsidered until level again.
-                if (!climbing || !IsAtCruise)
+                if (!climbing || !(IsAtCruise || cruiseHeldWhenLevelLeft))
                 {
                     trendEpisodeActive = true;
                     return;
