@@ -1072,8 +1072,8 @@ namespace TrafficAI
             await LoadTrafficDataAsync(simSecondsInWeek, lowerwindow, upperSimZuluSeconds, departureIcao, destinationIcao, lowerwindowPlayer, upperSimZuluSecondsPlayer, !isInitialLoad);
 
             // The window advances even when the request failed, so a failed hour is not retried.
-            secondsOfLoadedData = upperSimZuluSeconds;
-            secondsOfLoadedDataPlayer = upperSimZuluSecondsPlayer;
+            secondsOfLoadedData = upperSimZuluSeconds % 604800;
+            secondsOfLoadedDataPlayer = upperSimZuluSecondsPlayer % 604800;
 
             if (isTrafficDataFailed)
             {
