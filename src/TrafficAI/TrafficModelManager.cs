@@ -334,17 +334,19 @@ namespace TrafficAI
                 bool found = false;
                 if (isCargo)
                 {
-                    found = liveryByIcaoTypeWithBlanksForCargo.TryGetValue(icaoType, out tempLiveries);
+                    tempLiveries = liveryByIcaoTypeWithBlanksForCargo.Where(kv => fallbackTypeList.Contains(kv.Key)).SelectMany(kv => kv.Value).ToList();
+                    found = tempLiveries.Count > 0;
                 }
                 else
                 {
-                    found = liveryByIcaoTypeWithBlanks.TryGetValue(icaoType, out tempLiveries);
+                    tempLiveries = liveryByIcaoTypeWithBlanks.Where(kv => fallbackTypeList.Contains(kv.Key)).SelectMany(kv => kv.Value).ToList();
+                    found = tempLiveries.Count > 0;
                 }
 
                 if (found)
                 {
-                    // The blank pool is keyed by the requested type, so this keeps only those of
-                    // its liveries whose type is also on the fallback list.
+                    // The blank pools of the fallback types are combined, so this keeps only
+                    // liveries whose type is on the fallback list.
                     var filteredLiveries = tempLiveries.FindAll(aLivery => fallbackTypeList.Contains(aLivery.icaoType));
                     if (filteredLiveries != null && filteredLiveries.Count > 0)
                     {
@@ -515,6 +517,10 @@ namespace TrafficAI
 
             foreach (var file in aircraftFiles)
             {
+                fuselageClickPointCorrection = 0;
+                referenceSimPosition = 0;
+                staticPitch = 0;
+                staticCG = 0;
                 var flightmodelfiles = Directory.GetFiles(Path.GetDirectoryName(file), "flight_model.cfg", SearchOption.TopDirectoryOnly);
                 if (flightmodelfiles.Length != 0)
                 {
@@ -566,10 +572,10 @@ namespace TrafficAI
 
                 var fltsimData = File.ReadAllText(file);
                 ModelAuthor modelAuthor = ModelAuthor.FSLTL;
-                // Checks run in this order, so a path containing both "aig" and "justflight" ends
+                // Checks run in this order, so a path containing both "aig-aitraffic-oci" and "justflight" ends
                 // up as JF, and one with "gamod" ends up as GAMOD. Any path matching none of them
                 // counts as FSLTL.
-                if (file.ToLower().Contains("aig"))
+                if (file.ToLower().Contains("aig-aitraffic-oci"))
                     modelAuthor = ModelAuthor.AIG;
                 if (file.ToLower().Contains("justflight"))
                     modelAuthor = ModelAuthor.JF;
