@@ -432,6 +432,9 @@ public class TrafficMapHandler : MonoBehaviour
     {
         // The SRV record may come as an answer or only as an additional record, so both are
         // checked. A message without SRV gives no port and is ignored.
+        string instanceName = e.ServiceInstanceName?.ToString().TrimEnd('.') ?? string.Empty;
+        if (!instanceName.EndsWith("._simlink._tcp.local", StringComparison.OrdinalIgnoreCase)) return;
+
         SRVRecord srv = e.Message.Answers.OfType<SRVRecord>().FirstOrDefault()
                      ?? e.Message.AdditionalRecords.OfType<SRVRecord>().FirstOrDefault();
         if (srv == null) return;
