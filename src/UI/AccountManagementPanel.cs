@@ -121,8 +121,7 @@ namespace UI
             {
                 versionDropdown.items.Clear();
                 // When the fetch fails, a single fallback item is shown and availableVersions
-                // stays empty. Selecting that item would then index past the end of the list in
-                // OnSelectNewVersion.
+                // stays empty. Selecting that item is then ignored in OnSelectNewVersion.
                 versionDropdown.CreateNewItem("EarlyAccess", listIcon, true);
                 yield break;
             }
@@ -218,6 +217,10 @@ namespace UI
         public void OnSelectNewVersion()
         {
             var idx = versionDropdown.selectedItemIndex;
+            if (idx >= availableVersions.Count)
+            {
+                return;
+            }
             // Relies on the dropdown and availableVersions being index-aligned (see the field
             // above).
             var version = availableVersions[idx];
