@@ -413,6 +413,7 @@ namespace UI
             // Clearing rememberMe makes the login panel ask for credentials again instead of
             // logging straight back in and hitting the same error.
             PlayerPrefs.SetInt("rememberMe", 0);
+            programStarted = false;
             StopAllCoroutines();
             onStopAllSpeechAndReset.Invoke();
             onResetTraffic.Invoke();
@@ -983,6 +984,7 @@ namespace UI
             if (Singleton<ServerCommunicator>.main.HasFailedToConnect)
             {
                 KillAnyRunningServers();
+                serverRunning = false;
 
                 EventLogger.Log("ServerCommunicator, trying another port after failure");
                 FindOpenPort(forceNewPort: true);
@@ -1027,6 +1029,7 @@ namespace UI
                 UpdateConfigFile(serverProcess.StartInfo.WorkingDirectory);
                 serverProcess.StartInfo.FileName = Application.streamingAssetsPath + "/run.bat";
                 serverProcess.Start();
+                serverProcess.BeginOutputReadLine();
             }
 
             if (IsDownloadFacilitiesTrafficOn)
