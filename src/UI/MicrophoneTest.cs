@@ -55,6 +55,7 @@ namespace UI{
 
         private string testOutput = string.Empty;
         private bool subscribedToSpeechOutput = false;
+        private bool pushToTalkHeld = false;
         private bool hasTranscription = false;
         private GameObject deleteObjectWhenComplete;
 
@@ -90,6 +91,10 @@ namespace UI{
             // This also stops a test that is still running, so the speech handler is removed here
             // too in case the coroutine never reached its own removal.
             StopAllCoroutines();
+            if(this.pushToTalkHeld){
+                onPushToTalk.Invoke(false);
+                this.pushToTalkHeld = false;
+            }
             if(subscribedToSpeechOutput){
                 onNewSpeechTranscription.OnEvent -= SpeechOutput;
             }
@@ -152,6 +157,7 @@ namespace UI{
             this.testOutput = string.Empty;
 
             onPushToTalk.Invoke(true);
+            this.pushToTalkHeld = true;
 
             float startTime = Time.time;
             float stopSpeakingTime = 0;
@@ -192,6 +198,7 @@ namespace UI{
             }
 
             onPushToTalk.Invoke(false);
+            this.pushToTalkHeld = false;
             this.isRunningMicTest.SetValue(false);
 
             this.introFrame.SetActive(false);
