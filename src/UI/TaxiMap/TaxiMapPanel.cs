@@ -206,10 +206,11 @@ namespace UI.TaxiMap {
         public void ShowTrafficInfoPanel(Aircraft aircraft)
         {
             trafficInfoPanel.SetActive(true);
-            // Same departure and destination is treated as a parked aircraft; header and details
-            // are left from the previously shown aircraft.
+            // Same departure and destination is treated as a parked aircraft; only the header and
+            // a parked status are shown.
             if (aircraft.FlightPlan.planDepartureIcao == aircraft.FlightPlan.planDestinationIcao)
             {
+                trafficInfoHeader.text = aircraft.AircraftData.Callsign + " " + aircraft.AircraftData.FlightNumber;
                 trafficInfoText.text = $"<b>Status:</b> Parked";
                 return;
             }
