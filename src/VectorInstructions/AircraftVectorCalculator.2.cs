@@ -363,11 +363,13 @@ namespace VectorInstructions
                     return null;
                 }
             }
+            // The trigger's reason without the final-fix suffix added above.
+            string triggerReason = instructionReason.Replace(" (final-intercept)", string.Empty);
             // Soundness check: a player aircraft should not be told to make a dramatic turn
             // on an initial or segment-advance instruction.
             if (aircraft.IsPlayer && !isAlignedToLocalizerPre)
             {
-                if (instructionReason == "Initial" || instructionReason == "SegmentAdvance")
+                if (triggerReason == "Initial" || triggerReason == "SegmentAdvance")
                 {
                     float turnNeeded = Mathf.Abs(Mathf.DeltaAngle(aircraftTrackDegrees, headingForWind));
                     // A turn over 110° on an initial or segment-advance instruction is never
@@ -395,9 +397,9 @@ namespace VectorInstructions
                 // Segment, replan and tube instructions use a tighter duplicate band (5° by
                 // default) than corrective ones (10°), so a genuine leg change is not eaten by
                 // deduplication.
-                float dynamicThreshold = (instructionReason == "SegmentAdvance"
-                    || instructionReason == "Replan"
-                    || instructionReason == "TubeAdjust")
+                float dynamicThreshold = (triggerReason == "SegmentAdvance"
+                    || triggerReason == "Replan"
+                    || triggerReason == "TubeAdjust")
                     ? (targetParams != null ? targetParams.HeadingDedupSegmentAdvanceDeg : 5f)
                     : (targetParams != null ? targetParams.HeadingDedupBufferDeg : 10f);
 
