@@ -51,6 +51,7 @@ namespace VectorInstructions
         {
             public bool outsideLateral;
             public bool outsideVertical;
+            public bool verticalTierTwo;
             public bool adjustPending;
             public float worstCrossSinceBreach;
             public bool nodeReplanPending;
@@ -282,6 +283,7 @@ namespace VectorInstructions
                 state.outerReplanPending = false;
                 state.outsideLateral = false;
                 state.outsideVertical = false;
+                state.verticalTierTwo = false;
                 state.outsideOuter = false;
                 state.worstCrossSinceBreach = 0f;
                 return;
@@ -311,8 +313,8 @@ namespace VectorInstructions
             if (!state.outsideLateral && cross > halfWidth) {
                 state.outsideLateral = true;
                 state.worstCrossSinceBreach = cross;
-                if (finalLeg) {
-                    Log(aircraft, string.Format("breach=lateral|cross={0:F0}m|halfWidth={1:F0}m|STAND-DOWN=final leg (clearance owns the aircraft)|liveTrigger={2}", cross, halfWidth, data.lastTriggerReason));
+                if (finalLeg || recoveryOwned) {
+                    Log(aircraft, string.Format("breach=lateral|cross={0:F0}m|halfWidth={1:F0}m|STAND-DOWN=final leg/recovery (clearance owns the aircraft)|liveTrigger={2}", cross, halfWidth, data.lastTriggerReason));
                 } else {
                     state.adjustPending = true;
                     Log(aircraft, string.Format("breach=lateral|cross={0:F0}m|halfWidth={1:F0}m|action=adjust(rejoin-ahead)|liveTrigger={2}", cross, halfWidth, data.lastTriggerReason));
@@ -327,7 +329,7 @@ namespace VectorInstructions
                     state.adjustPending = false;
                     Log(aircraft, string.Format("reentry=lateral|cross={0:F0}m|band={1:F0}m|action=silence (final leg/recovery)", cross, halfWidth * ReEntryFraction));
                 }
-            } else if (state.outsideLateral && !finalLeg && cross > state.worstCrossSinceBreach + halfWidth * MonotonicWorseFraction) {
+            } else if (state.outsideLateral && !finalLeg && !recoveryOwned && cross > state.worstCrossSinceBreach + halfWidth * MonotonicWorseFraction) {
                 state.worstCrossSinceBreach = cross;
                 state.adjustPending = true;
                 Log(aircraft, string.Format("diverging=lateral|cross={0:F0}m|worst={1:F0}m|halfWidth={2:F0}m|action=re-adjust", cross, state.worstCrossSinceBreach, halfWidth));
@@ -354,11 +356,13 @@ namespace VectorInstructions
 
             // Vertical boundary with hysteresis.
             if (verticalValid) {
-                if (!state.outsideVertical && utilisation > ComfortUtilisation) {
+                if ((!state.outsideVertical && utilisation > ComfortUtilisation)
+                    || (state.outsideVertical && !state.verticalTierTwo && utilisation > TierTwoUtilisation)) {
                     state.outsideVertical = true;
                     string action;
                     // Only tier two queues work; tier one is log-only.
                     if (utilisation > TierTwoUtilisation) {
+                        state.verticalTierTwo = true;
                         if (!finalLeg && !recoveryOwned) {
                             state.nodeReplanPending = true;
                             action = "tier2(VERTICAL-REPLAN — needs more track) ACTION=replan";
@@ -371,6 +375,7 @@ namespace VectorInstructions
                     Log(aircraft, string.Format("breach=vertical|util={0:F2}|comfort={1:F2}|margin={2:F0}ft|action={3}|liveTrigger={4}", utilisation, ComfortUtilisation, margin, action, data.lastTriggerReason));
                 } else if (state.outsideVertical && utilisation < VerticalReEntryUtilisation) {
                     state.outsideVertical = false;
+                    state.verticalTierTwo = false;
                     Log(aircraft, string.Format("reentry=vertical|util={0:F2}|would=silence", utilisation));
                 }
             }
