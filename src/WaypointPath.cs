@@ -193,7 +193,7 @@ public class WaypointPath
 		HashSet<Waypoint> removeWps = new HashSet<Waypoint>();
 		
 		// Every ordered pair is visited in both directions. When both waypoints are in the flight
-		// plan, each is added as curWp in its own turn. When neither is in the flight plan,
+		// plan, only the one visited first as curWp is removed. When neither is in the flight plan,
 		// neither is removed.
 		foreach (Waypoint curWp in Waypoints)
 		{
@@ -216,7 +216,10 @@ public class WaypointPath
 
 				// Preference: If one is from Flight Plan and other is not, remove the non-Flight Plan one (they are nested and ordered by the computer).
 				if (curWp.isInFlightPlan && next.isInFlightPlan)
-					removeWps.Add(curWp);
+				{
+					if (!removeWps.Contains(next))
+						removeWps.Add(curWp);
+				}
 				else if (curWp.isInFlightPlan && !next.isInFlightPlan)
 					removeWps.Add(next);
 				else if (!curWp.isInFlightPlan && next.isInFlightPlan)
@@ -1141,7 +1144,7 @@ public class WaypointPath
 
 		    // Approach-related waypoints round to 100 ft. Others round to 1000 ft, which would
 		    // otherwise shift an approach altitude by up to 500 ft.
-		    bool onIls = waypoint.isFinal || waypoint.isIAF || waypoint.isIF || waypoint.isGoAround || lastAlt >= maxAlt || waypoint.isAlignedToLocalizer;
+		    bool onIls = waypoint.isFinal || waypoint.isIAF || waypoint.isIF || waypoint.isGoAround || (maxAlt > 0 && lastAlt >= maxAlt) || waypoint.isAlignedToLocalizer;
 		    int appliedAlt;
 		    if (onIls)
 			    appliedAlt = AltitudeUtilities.RoundToNearestHundred((int)lastAlt);
@@ -1230,8 +1233,9 @@ public class WaypointPath
 		    }
 		    else if (waypoint.altitudeRestrictionType == Waypoint.AltitudeRestriction.AtLower)
 		    {
-			    // At restrictions keep their existing planned altitude and restart the profile
+			    // At restrictions take the restriction altitude and restart the profile
 			    // from it.
+			    waypoint.plannedAlt = waypoint.altRestrictionLower;
 			    lastAlt = waypoint.plannedAlt;
 		    }
 		    else
