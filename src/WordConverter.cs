@@ -90,7 +90,7 @@ public static class WordConverter
         {
             if (words[i].ToLower() == "to")
             {
-                if (IsNumeric(words[i - 1]) || IsNumeric(words[i + 1]))
+                if (IsNumeric(words[i - 1]) && IsNumeric(words[i + 1]))
                 {
                     convertedWords[i] = "2";
                 }
@@ -106,7 +106,7 @@ public static class WordConverter
 
             if (words[i].ToLower() == "for")
             {
-                if (IsNumeric(words[i - 1]) || IsNumeric(words[i + 1]))
+                if (IsNumeric(words[i - 1]) && IsNumeric(words[i + 1]))
                 {
                     convertedWords[i] = "4";
                 }
