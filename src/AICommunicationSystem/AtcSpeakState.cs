@@ -36,7 +36,7 @@ namespace AICommunicationSystem
 			if (useNotOnFrequencyWait)
 			{
 				// Exit if player becomes registered at any point during wait
-				if (atcAI.IsPlayerRegistered)
+				if (atcAI.IsPlayerRegistered && !atcAI.IsPlayerCom1Muted)
 					return true;
 
 				// Time.time is scaled, so this simulated wait stretches or shrinks with game time.
