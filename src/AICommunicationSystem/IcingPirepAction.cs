@@ -24,7 +24,7 @@ namespace AICommunicationSystem
         {
             // Altitude is truncated to a whole number before formatting, so 4999.9 becomes 4999.
             int aircraftAltitude = (int)aircraft.AircraftData.Altitude;
-            int aircraftTransitionLevel = aircraft.ReturnClosestAirport().transitionLevel;
+            int aircraftTransitionLevel = aircraft.ReturnClosestAirport()?.transitionLevel ?? 0;
 
             // Metric altitude needs both the closest airport to use it and the build to enable it;
             // a null airport here counts as not metric.
