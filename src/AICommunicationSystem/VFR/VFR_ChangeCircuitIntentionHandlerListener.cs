@@ -111,7 +111,7 @@ namespace AICommunicationSystem.VFR
             {
                 string lower = word.ToLower();
                 if (lower.Contains("touch")) { flags.vfrLandingIntention = AircraftStateFlags.VFRLandingIntention.TouchAndGo; flags.lastVfrLandingIntention = flags.vfrLandingIntention; break; }
-                if (lower.Contains("low")) { flags.vfrLandingIntention = AircraftStateFlags.VFRLandingIntention.LowApproach; flags.lastVfrLandingIntention = flags.vfrLandingIntention; break; }
+                if (StringUtilities.RemovePunctuation(lower) == "low") { flags.vfrLandingIntention = AircraftStateFlags.VFRLandingIntention.LowApproach; flags.lastVfrLandingIntention = flags.vfrLandingIntention; break; }
                 if (lower.Contains("full") || lower.Contains("land")) { flags.vfrLandingIntention = AircraftStateFlags.VFRLandingIntention.FullStopLanding; flags.lastVfrLandingIntention = flags.vfrLandingIntention; break; }
                 // Only The Option also switches the aircraft into circuit mode.
                 if (lower.Contains("option")) { flags.vfrLandingIntention = AircraftStateFlags.VFRLandingIntention.TheOption; flags.lastVfrLandingIntention = flags.vfrLandingIntention; flags.SetLookingForVFRCircuits(true); break; }
