@@ -51,7 +51,7 @@ namespace AICommunicationSystem.VFR
                     stateFlags.lastVfrLandingIntention = stateFlags.vfrLandingIntention;
                     return true;
                 }
-                if (w.Contains("low"))
+                if (StringUtilities.RemovePunctuation(w) == "low")
                 {
                     stateFlags.vfrLandingIntention = AircraftStateFlags.VFRLandingIntention.LowApproach;
                     stateFlags.lastVfrLandingIntention = stateFlags.vfrLandingIntention;
