@@ -83,6 +83,18 @@ public class VfrTests
         finally { index.SetValue(null, worldIndex); }
     }
 
+    // J18 (US): the landing intention is read from whole words, "following" is no low approach; and the readback of a touch and go
+    // with its "make left traffic" is no request for a change.
+    [Fact]
+    public void CircuitIntentionIsReadFromThePilotsWords()
+    {
+        object Call(string method, string said, params object[] more) => typeof(US_VFR_DownwindClearanceEvalScript)
+            .GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, more.Prepend(said.Split(' ').ToList()).ToArray());
+        Assert.Equal(AircraftStateFlags.VFRLandingIntention.FullStopLanding, (AircraftStateFlags.VFRLandingIntention?)Call("DetectIntentionFromWords", "N123AB, following the Cessna, full stop"));
+        Assert.Null(Call("ParseIntentionChange", "Cleared touch and go runway 36, after the touch and go, make left traffic, N123AB.",
+            AircraftStateFlags.VFRLandingIntention.TouchAndGo));
+    }
+
     [Fact]
     public void CircuitLegsAndSequencing()
     {
