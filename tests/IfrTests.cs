@@ -179,3 +179,18 @@ public class JerseyDepartureTests : IClassFixture<JerseyDepartureTests.FromJerse
         flight.Check(flight.Errors.Count == 0);
     }
 }
+
+// J16: the pilot reports are built for an aircraft whose plan's airports are not loaded, so that no airport is closest.
+public class PirepTests
+{
+    [Fact]
+    public void Pireps_are_built_with_no_closest_airport()
+    {
+        Wire.Reset();
+        var data = Wire.Asset<CommonData>();
+        var player = Wire.Make<PlayerAircraft>();
+        (player.FlightPlan.planDepartureIcao, player.FlightPlan.planDestinationIcao) = ("EGKK", "EGJJ");
+        Assert.Null(player.ReturnClosestAirport());
+        Assert.Contains("experiencing turbulence", new AICommunicationSystem.TurbulencePirepAction(player, data).transmission.ReturnRandomPhrase().text);
+    }
+}
