@@ -192,5 +192,6 @@ public class PirepTests
         (player.FlightPlan.planDepartureIcao, player.FlightPlan.planDestinationIcao) = ("EGKK", "EGJJ");
         Assert.Null(player.ReturnClosestAirport());
         Assert.Contains("experiencing turbulence", new AICommunicationSystem.TurbulencePirepAction(player, data).transmission.ReturnRandomPhrase().text);
+        Assert.NotEmpty(new AICommunicationSystem.IcingPirepAction(player, data).transmission.ReturnRandomPhrase().text);
     }
 }
