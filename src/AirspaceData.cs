@@ -76,9 +76,7 @@ public static class AirspaceData
 
     public static FrequencyCenter GetFrequencyCenter(WorldCoordinate coordinate, double frequency = 0)
     {
-        // GetRegion returns null when no regions are loaded, and this line does not check for
-        // that.
-        return airspaceData.GetRegion(coordinate).FindClosestCenter(coordinate, frequency);
+        return airspaceData.GetFrequencyCenter(coordinate, frequency);
     }
 
     /// <summary>

@@ -221,6 +221,7 @@ public class WorldRules
         Assert.Contains(AirspaceData.GetAirspacesAt(gatwick, 1500), v => v.Name == "GATWICK CTR");
         Assert.True(AirspaceData.IsInDanger(new WorldCoordinate(50.65, -0.8), 1000) && !AirspaceData.IsInDanger(new WorldCoordinate(50.65, -0.8), 3000));
         Assert.Equal("EGTT", AirspaceData.GetCpdlcLogonCodeAt(gatwick));
+        Assert.True(AirspaceData.GetFrequencyCenter(new WorldCoordinate(0, -150)).IsEmpty);   // mid-Pacific: no region in range
         Assert.Equal("S29", AirspaceData.GetControllingSectorAt(gatwick, 10000).SectorId);
         Assert.True(NearestVorResolver.TryGetNearest(gatwick, 50, out string vor, out _, out float nm));
         Assert.Equal(("Ockham", 13), (vor, (int)nm));
