@@ -28,6 +28,7 @@ public class WorldTests
         Assert.Equal(new[] { "AUR", "BAW", "EZY" }, jersey.airportInstance.GateController.existsAirlineGateMapping.OrderBy(a => a));
         // the wind (240 and 250 degrees) favours the westerly runways
         Assert.Equal(("26L", "26"), (gatwick.runways.Single(r => r.isActiveDeparture).runwayIdentifier, jersey.runways.Single(r => r.isActiveArrival).runwayIdentifier));
+        Assert.Contains(gatwick.comms, c => c.commValue == "121.800" && c.preferred);   // the world database lists GATWICK GROUND
         foreach (var airport in new[] { gatwick, jersey })
         {
             var instance = airport.airportInstance;
