@@ -37,6 +37,9 @@ public class DatalinkTests
         var telex = new CPDLCMessage.Message("GST01", "EGTT", CPDLCMessage.MESSAGE_TYPE.TELEX, "/DATA2/13//N/HELLO");
         telex.parseCPDLCHeadersIntoMessage();
         Assert.Null(telex.header);
+        var wilco = new CPDLCMessage.Message("GST01", "EGTT", CPDLCMessage.MESSAGE_TYPE.CPDLC, "/data2/14/12/N/WILCO");   // as the flight computer sends it
+        wilco.parseCPDLCHeadersIntoMessage();
+        Assert.Equal(("12", "WILCO"), (wilco.header.MRN, wilco.ReturnMessageWithoutCPDLCHeader()));
 
         var pdc = CPDLCMessage.ParseClearance("REQUEST PREDEP CLEARANCE GST01 B738 TO EGJJ AT EGKK STAND 14 ATIS C");
         Assert.Equal(("GST01", "B738", "EGJJ", "EGKK", "14", "C"), (pdc.Callsign, pdc.AircraftType, pdc.Destination, pdc.Departure, pdc.StandNumber, pdc.AtisInformation));
@@ -51,6 +54,7 @@ public class DatalinkTests
         Assert.Equal(new[] { false, true, false, false, false, false }, Kinds("STBY"));
         Assert.Equal(new[] { false, false, false, false, true, false }, Kinds("REQUEST LOGON"));
         Assert.Equal(new[] { false, false, false, false, false, true }, Kinds("REQUEST DIRECT TO LAM"));
+        Assert.Equal(new[] { false, false, false, false, false, false }, Kinds("REQUEST WEATHER DEVIATION NORTH"));
     }
 
     // The station answers what the pilot sends to the airport the aircraft is at, after a controller's delay: a request it cannot
