@@ -557,6 +557,11 @@ public class UiTests
         Assert.True(down.Value);
         Press("<Joystick>/trigger", false);
         Assert.False(down.Value);
+        // released after leaving the ATC screen, push-to-talk still ends
+        Press("<Joystick>/trigger", true);
+        Wire.Call(ui.Main, "OpenWindow", "MainMenu");
+        Press("<Joystick>/trigger", false);
+        Assert.False(down.Value);
 
         // bound to a key, the bridge hears it; the program ignores the key itself
         ui.Click("optionsButton");
