@@ -11,4 +11,10 @@ public class FuzzyMatcherTests
         Assert.Equal("RNAV runway two five", FuzzyMatcher.FindClosestMatch("request rnav, runway two five", options));
         Assert.Null(FuzzyMatcher.FindClosestMatch("hello", options));
     }
+
+    [Fact]
+    public void DirectToFixIsMatchedBySound()
+    {
+        Assert.Equal("KARLY", new PhoneticMatcher(new List<string> { "KARLY", "CARNO" }).FindBestMatch("carlee"));
+    }
 }
