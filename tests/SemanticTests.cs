@@ -67,4 +67,13 @@ public class SemanticTests
             StringUtilities.ParseLLMResponse("Taxi to holding point Bravo, runway 26 Left, via Alpha, Bravo", false, Phraseology.ICAO, commonData).text);
         Assert.Equal("Contact ground 121.8", StringUtilities.ParseLLMResponse("Contact ground 121 point 8", false, Phraseology.ICAO, commonData).text);
     }
+
+    [Fact]
+    public void AlphabeticCallsignNeedsItsLettersTogether()
+    {
+        // A reply without the callsign must not pass on letters scattered through its words.
+        var callsign = new List<ParseEvaluator> { Expect("G-ABCD", KeywordParseRule.CallsignExactAlphabetic) };
+        Assert.Single(Failed(callsign, "cleared for takeoff runway two six, good day"));
+        Assert.Empty(Failed(callsign, "cleared for takeoff runway two six, golf alpha bravo charlie delta"));
+    }
 }
