@@ -76,4 +76,11 @@ public class SemanticTests
         Assert.Single(Failed(callsign, "cleared for takeoff runway two six, good day"));
         Assert.Empty(Failed(callsign, "cleared for takeoff runway two six, golf alpha bravo charlie delta"));
     }
+
+    [Fact]
+    public void FrequencyReadbackNeedsItsDecimals()
+    {
+        // The whole part of a dotted frequency is not a frequency of its own: "118.7" is no readback of 118.000.
+        Assert.Single(Failed(new List<ParseEvaluator> { Expect("118.000", KeywordParseRule.RadioExact) }, "contact tower 118.7"));
+    }
 }
