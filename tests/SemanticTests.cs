@@ -83,4 +83,13 @@ public class SemanticTests
         // The whole part of a dotted frequency is not a frequency of its own: "118.7" is no readback of 118.000.
         Assert.Single(Failed(new List<ParseEvaluator> { Expect("118.000", KeywordParseRule.RadioExact) }, "contact tower 118.7"));
     }
+
+    [Fact]
+    public void HeardWordsHoldingNumberWordsStayWords()
+    {
+        // J10: a heard call is normalised before matching; "done" and "weight" are not "d1" and "w8".
+        var table = UnityEngine.ScriptableObject.CreateInstance<SpeechConversionTable>();
+        Assert.Equal("pushback done ready for departure with weight 62 tonnes",
+            StringUtilities.ParseSpeechTranscription("pushback done, ready for departure with weight six two tonnes", table).Trim());
+    }
 }
