@@ -87,6 +87,8 @@ public class TrafficTests
         var manager = TrafficScene();
         manager.OnInjectAircraftFromTrafficFlight(Flight("BAW789", "G-EUPV", 51.15575, -0.16634), a320, 0, isParked: true);
         Assert.True(Wire.Wait(() => manager.ActiveAircraftCount == 1));
+        manager.OnInjectAircraftFromTrafficFlight(Flight("BAW790", "G-EUPV", 51.15575, -0.16634), a320, 0, isParked: true);   // the same airframe, listed again
+        Assert.False(Wire.Wait(() => manager.ActiveAircraftCount > 1, 3));
         Aircraft aircraft = manager.ActiveAircraft[0];
         aircraft.AircraftData.TrafficInjector.TryInjectAircraftFromFeeder(aircraft, true, null);
         Assert.True(Wire.Wait(() => aircraft.AircraftData.InSim) && JetwayDockingController.Instance.TryDock(aircraft));
