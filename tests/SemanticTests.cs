@@ -56,6 +56,14 @@ public class SemanticTests
     }
 
     [Fact]
+    public void ToAndForBeforeANumberStayWords()
+    {
+        // Heard as digits only between two numbers; before an altitude or a time they are words.
+        Assert.Equal("descend to 3000", WordConverter.ConvertErroneousNumberWords("descend to 3000"));
+        Assert.Equal("hold for 5 minutes", WordConverter.ConvertErroneousNumberWords("hold for 5 minutes"));
+    }
+
+    [Fact]
     public void TypedTextKeepsItsWordsAndJoinsDecimals()
     {
         // A typed call is written as the controller's text is: runways and letters short, "point" a decimal only between digits.
