@@ -293,6 +293,16 @@ public class WorldRules
     }
 
     [Fact]
+    public void Route_KeepsOneOfTwoCloseFlightPlanFixes()
+    {
+        NewScene();
+        Waypoint first = Fix("AAAAA", 52.0, -2.0), second = Fix("BBBBB", 52.0, -1.99);   // under half a mile apart
+        first.isInFlightPlan = second.isInFlightPlan = true;
+        var path = new WaypointPath(new List<Waypoint> { first, second }, true);
+        Assert.Single(path.Waypoints);
+    }
+
+    [Fact]
     public void DirectToFix_HeadingAndTurnSide()
     {
         NewScene();
