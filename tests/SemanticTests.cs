@@ -56,6 +56,14 @@ public class SemanticTests
     }
 
     [Fact]
+    public void ToAndForBeforeANumberStayWords()
+    {
+        // Heard as digits only between two numbers; before an altitude or a time they are words.
+        Assert.Equal("descend to 3000", WordConverter.ConvertErroneousNumberWords("descend to 3000"));
+        Assert.Equal("hold for 5 minutes", WordConverter.ConvertErroneousNumberWords("hold for 5 minutes"));
+    }
+
+    [Fact]
     public void TypedTextKeepsItsWordsAndJoinsDecimals()
     {
         // A typed call is written as the controller's text is: runways and letters short, "point" a decimal only between digits.
@@ -66,5 +74,30 @@ public class SemanticTests
         Assert.Equal("Taxi to holding point B, 26L, via A, B",
             StringUtilities.ParseLLMResponse("Taxi to holding point Bravo, runway 26 Left, via Alpha, Bravo", false, Phraseology.ICAO, commonData).text);
         Assert.Equal("Contact ground 121.8", StringUtilities.ParseLLMResponse("Contact ground 121 point 8", false, Phraseology.ICAO, commonData).text);
+    }
+
+    [Fact]
+    public void AlphabeticCallsignNeedsItsLettersTogether()
+    {
+        // A reply without the callsign must not pass on letters scattered through its words.
+        var callsign = new List<ParseEvaluator> { Expect("G-ABCD", KeywordParseRule.CallsignExactAlphabetic) };
+        Assert.Single(Failed(callsign, "cleared for takeoff runway two six, good day"));
+        Assert.Empty(Failed(callsign, "cleared for takeoff runway two six, golf alpha bravo charlie delta"));
+    }
+
+    [Fact]
+    public void FrequencyReadbackNeedsItsDecimals()
+    {
+        // The whole part of a dotted frequency is not a frequency of its own: "118.7" is no readback of 118.000.
+        Assert.Single(Failed(new List<ParseEvaluator> { Expect("118.000", KeywordParseRule.RadioExact) }, "contact tower 118.7"));
+    }
+
+    [Fact]
+    public void HeardWordsHoldingNumberWordsStayWords()
+    {
+        // J10: a heard call is normalised before matching; "done" and "weight" are not "d1" and "w8".
+        var table = UnityEngine.ScriptableObject.CreateInstance<SpeechConversionTable>();
+        Assert.Equal("pushback done ready for departure with weight 62 tonnes",
+            StringUtilities.ParseSpeechTranscription("pushback done, ready for departure with weight six two tonnes", table).Trim());
     }
 }

@@ -28,6 +28,7 @@ public class WorldTests
         Assert.Equal(new[] { "AUR", "BAW", "EZY" }, jersey.airportInstance.GateController.existsAirlineGateMapping.OrderBy(a => a));
         // the wind (240 and 250 degrees) favours the westerly runways
         Assert.Equal(("26L", "26"), (gatwick.runways.Single(r => r.isActiveDeparture).runwayIdentifier, jersey.runways.Single(r => r.isActiveArrival).runwayIdentifier));
+        Assert.Contains(gatwick.comms, c => c.commValue == "121.800" && c.preferred);   // the world database lists GATWICK GROUND
         foreach (var airport in new[] { gatwick, jersey })
         {
             var instance = airport.airportInstance;
@@ -221,6 +222,7 @@ public class WorldRules
         Assert.Contains(AirspaceData.GetAirspacesAt(gatwick, 1500), v => v.Name == "GATWICK CTR");
         Assert.True(AirspaceData.IsInDanger(new WorldCoordinate(50.65, -0.8), 1000) && !AirspaceData.IsInDanger(new WorldCoordinate(50.65, -0.8), 3000));
         Assert.Equal("EGTT", AirspaceData.GetCpdlcLogonCodeAt(gatwick));
+        Assert.True(AirspaceData.GetFrequencyCenter(new WorldCoordinate(0, -150)).IsEmpty);   // mid-Pacific: no region in range
         Assert.Equal("S29", AirspaceData.GetControllingSectorAt(gatwick, 10000).SectorId);
         Assert.True(NearestVorResolver.TryGetNearest(gatwick, 50, out string vor, out _, out float nm));
         Assert.Equal(("Ockham", 13), (vor, (int)nm));
@@ -288,6 +290,16 @@ public class WorldRules
         var fix = new Waypoint(new WorldPosition(new WorldCoordinate(lat, lon), Asset<PlayerData>()), false);
         fix.SetName(name, name, Asset<CommonData>());
         return fix;
+    }
+
+    [Fact]
+    public void Route_KeepsOneOfTwoCloseFlightPlanFixes()
+    {
+        NewScene();
+        Waypoint first = Fix("AAAAA", 52.0, -2.0), second = Fix("BBBBB", 52.0, -1.99);   // under half a mile apart
+        first.isInFlightPlan = second.isInFlightPlan = true;
+        var path = new WaypointPath(new List<Waypoint> { first, second }, true);
+        Assert.Single(path.Waypoints);
     }
 
     [Fact]
