@@ -1,101 +1,136 @@
-using System;
+using Debugging.Performance;
 using UnityEngine;
-using AICommunicationSystem.IFR;
+using Unity.Profiling;
 
 namespace TrafficAI
 {
     /// <summary>
-    /// Sends the taxi-to-runway request once, then hands over to the waiting substate. It goes
-    /// directly to taxi when instructions are already held.
+    /// Taxi flight phase: arrivals taxi to their gate, departures taxi to the runway through the
+    /// comms substates added in the constructor.
     /// </summary>
-    public class RequestTaxiInstructionsState : TrafficLogicStateBase
+    public class TrafficTaxiState : StateMachineStateBase
     {
-        private IStateMachine parentStateMachine;
+        // Properties
+        public override FlightState FlightState { get; protected set; } = FlightState.Taxi;
+        public bool TaxiOntoRunway { get; set; } = false;
+        public bool HasBlockers { get; private set; } = true;
 
-        public RequestTaxiInstructionsState(
-            IStateMachine parentStateMachine,
-            TrafficLogicController logicController) : base(logicController) 
+        // Attributes
+        private TrafficSplineController splineController => logicController.SplineController;
+
+        // Constructor
+        public TrafficTaxiState(TrafficLogicController logicController) : base(logicController)
         {
-            this.parentStateMachine = parentStateMachine;
+            subStates.Add(new TaxiTuneGroundState(this, logicController));
+            subStates.Add(new RequestTaxiInstructionsState(this, logicController));
+            subStates.Add(new WaitingForTaxiInstructionsState(this, logicController));
+            subStates.Add(new TaxiState(this, logicController, this));
+            subStates.Add(new SwitchToTowerTaxiState(this, logicController));
+            subStates.Add(new WaitingForTakeoffClearanceState(this, logicController, this));
+            subStates.Add(new WaitingInDepartureQueueState(this, logicController, this));
         }
 
-        public override void OnTick()
-        {
-            // Stored every tick, even while waiting, so the velocity controller has a current
-            // previous position when taxi begins.
-            logicController.VelocityController.StoreLastPosition(transform.position);
-            if(logicController.DebugIgnoreComms)
-            {
-                Flags.hasTaxiInstructions = true;
-                Flags.taxiToRunwayRequestSubmitted = true;
-                parentStateMachine.PushSubstate<TaxiState>();
-                return;
-            }
-            // Handle led out FSM for pushback and AC forced push instructions
-            if (Flags.hasTaxiInstructions)
-            {
-                parentStateMachine.PushSubstate<TaxiState>();
-                if (aircraft.AircraftData.InSim)
-                {
-                    aircraft.AircraftData.TrafficInjector.AircraftForceAlt(aircraft.AircraftData.SimObjectId, 0);
-                }
-                return;
-            }
+        public void SetHasBlockers(bool value) => HasBlockers = value;
 
-            if (Flags.taxiToRunwayRequestSubmitted)
-            {
-                // Go to waiting for instructions state
-                parentStateMachine.PushSubstate<WaitingForTaxiInstructionsState>();
-                return;
-            }
+        public void SetTaxiOntoRunway(bool value) => TaxiOntoRunway = value;
 
-            if (CurrentAirport == null)
-                return;
-
-            // Try to submit the request
-            if (!logicController.TrySubmitRequestAction<TaxiToRunwayRequestAction>())
-                return; // Keep waiting until request submitted
-            
-            // Set only after a successful submit. A refused submit is retried on the next tick.
-            Flags.taxiToRunwayRequestSubmitted = true;
-        }
-    }
-
-    public class SwitchToTowerTaxiState : TrafficLogicStateBase
-    {
-        private IStateMachine parentStateMachine;
-
-        public SwitchToTowerTaxiState(IStateMachine parentStateMachine, TrafficLogicController logicController) : base(logicController) 
-        {
-            this.parentStateMachine = parentStateMachine;
-        }
         /// <summary>
-        /// Flaps are set every tick while this state waits, not once.
+        /// Builds the taxi path first, then generates the spline and picks the opening substate.
         /// </summary>
+        public override void OnEnter()
+        {
+            this.TaxiOntoRunway = false;
+            AircraftStateFlags sf = aircraft.AircraftStateFlags;
+
+            if (sf.isLandingPhase)
+            {
+                // Landed aircraft are removed from runway bookkeeping before taxiing to the gate.
+                logicController.CurrentAirport.airportInstance.RunwayController.CleanupOnAircraftRemoval(aircraft);
+                GateDetails gate = sf.assignedGate;
+                // Without an assigned gate there is nowhere to taxi, so the aircraft is returned
+                // to WaitingForSpawn and removed.
+                if (gate == null)
+                {
+                    logicController.PushFlightState(FlightState.WaitingForSpawn);
+                    aircraft.Remove(true);
+                    return;
+                }
+                logicController.GeneratePathToGate(gate);
+                sf.ResetForLandedTaxi();
+            }
+            else
+            {
+                // A runway target already held by the spline controller wins over the flight
+                // plan's departure runway.
+                string targetRwy = !string.IsNullOrEmpty(this.splineController.RunwayTargetId)
+                    ? this.splineController.RunwayTargetId
+                    : aircraft.FlightPlan.planDepartRunway;
+
+                // A departure that cannot be routed is logged and removed rather than left without
+                // a path.
+                if (!logicController.GenerateTaxiPathToRunway(targetRwy, true, sf.assignedExtendedThreshold))
+                {
+                    EventLogger.Log($"[Pathing] {aircraft.name} TAXI_PATH_FAILED rwy={targetRwy} at {logicController.CurrentAirport?.icaoId} - removing aircraft");
+                    aircraft.Remove(true);
+                    return;
+                }
+
+                // Fall back to center when ground can't be tuned and no controller is tuned.
+                if (!logicController.TryTuneGround() && aircraft.TunedControllerAI == null)
+                    logicController.TryTuneCenterUntowered();
+
+                AirportRunwayController taxiRc = logicController.CurrentAirport?.airportInstance?.RunwayController;
+                // The departing list is only updated when both the runway controller and a runway
+                // id exist.
+                if (taxiRc != null && !string.IsNullOrEmpty(targetRwy))
+                    taxiRc.TryAddAircraftToDeparting(targetRwy, aircraft);
+
+                aircraft.AircraftData.TrySetGateUnoccupied();
+
+                // Only aircraft that had pushback clearance get their reservation promoted.
+                if (sf.hasPushbackClearance && this.splineController.ReservationSystem != null)
+                    this.splineController.ReservationSystem.PromoteAfterPushback(aircraft);
+            }
+
+            splineController.GenerateTaxiSplinePath();
+
+            HasBlockers = true;
+
+            // Before the application is ready, comms are skipped and the aircraft taxis straight
+            // away; this return also skips the traffic injector notification below.
+            if (!logicController.CommonData.ApplicationReady.Value)
+            {
+                this.PushSubstate<TaxiState>();
+                return;
+            }
+            else
+            {
+                if (aircraft.AircraftStateFlags.hasTaxiInstructions)
+                {
+                    this.PushSubstate<TaxiState>();
+                }
+                else
+                {
+                    this.PushSubstate<TaxiTuneGroundState>();
+                }
+            }
+            aircraft.AircraftData.TrafficInjector.AircraftToTaxiState(this.aircraft);
+        }
+
+        public override void OnExit()
+        {
+            if (currentSubstate == null)
+                return;
+            currentSubstate.OnExit();
+        }
+
         public override void OnTick()
         {
-            // Set flaps position to 0 upon switching to tower
-            if(aircraft.AircraftData.InSim)
-                aircraft.AircraftData.TrafficInjector.AircraftFlapsSet(aircraft);
-
-            aircraft.AircraftData.SetIsFlapsSet(true);
-
-            // Can't switch yet if not handed off
-            if (CurrentAirport.hasTowerFrequency && !Flags.handedOffTower)
+            if (currentSubstate == null)
                 return;
-
-            // Change to tower frequency and change state where it waits for takeoff clearance
-            if(logicController.TryTuneTower())
-            {
-                parentStateMachine.PushSubstate<WaitingForTakeoffClearanceState>();
-                return;
-            }
-            
-            // Hold-for-release flights move on even if tuning to tower fails.
-            if (aircraft.FlightPlan.holdForRelease)
-            {
-                parentStateMachine.PushSubstate<WaitingForTakeoffClearanceState>();
-            }
+            using ProfilerMarker.AutoScope __idx_prof_0 = InjectionTelemetry.MarkerSubstateOnTick.Auto();
+            currentSubstate.OnTick();
         }
+
     }
 }
