@@ -128,7 +128,7 @@ namespace TrafficAI
         {
             if (currentSubstate == null)
                 return;
-            using ProfilerMarker.AutoScope __idx_prof_0 = InjectionTelemetry.MarkerSubstateOnTick.Auto();
+            using ProfilerMarker.AutoScope tickScope = InjectionTelemetry.MarkerSubstateOnTick.Auto();
             currentSubstate.OnTick();
         }
 
