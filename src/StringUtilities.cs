@@ -3618,9 +3618,9 @@ public static string NumberToWords(int number)
         string visibilitySpeech        = "Visibility currently not available";
 
         // CAVOK also marks the sky as clear in the cloud section below.
-        var clavisOk     = metarChunks.Contains("CAVOK");
+        var isCavok      = metarChunks.Contains("CAVOK");
         
-        if (clavisOk)
+        if (isCavok)
         {
             // Service wording reports CAVOK as 25 km; standard wording as 10 km or more.
             primaryVisibilityReport =
@@ -3826,7 +3826,7 @@ public static string NumberToWords(int number)
         var skyConditionSpeech = new List<string>();
         bool ceilingFound = false;
         // CLR/SKC/NSC/NCD or CAVOK count only when no cloud layer was parsed.
-        bool skyClear = clavisOk || metarChunks.Contains("SKC") || metarChunks.Contains("CLR") || metarChunks.Contains("NSC") || metarChunks.Contains("NCD");
+        bool skyClear = isCavok || metarChunks.Contains("SKC") || metarChunks.Contains("CLR") || metarChunks.Contains("NSC") || metarChunks.Contains("NCD");
 
         foreach (var chunk in metarChunks)
         {
