@@ -4490,11 +4490,11 @@ public static string NumberToWords(int number)
                 // "1/2SM" after a whole-number chunk is read as 1.5sm
                 var visPrevChunk = i > 0 ? metarWords[i - 1] : null;
                 // A whole-mile chunk before the fraction is shown with it: "1 1/2SM".
-                if (TryParseMetarVisibilitySM(chunk, visPrevChunk, out float visibilityMiles, out bool visPercolated))
+                if (TryParseMetarVisibilitySM(chunk, visPrevChunk, out float visibilityMiles, out bool visUsedPrevChunk))
                 {
                     // Both chunks are echoed; the whole-mile chunk was already skipped as an
                     // unmatched group earlier in the loop.
-                    var finalChunk = visPercolated ? $"{visPrevChunk} {chunk}" : chunk;
+                    var finalChunk = visUsedPrevChunk ? $"{visPrevChunk} {chunk}" : chunk;
                     // Less/greater prefixes are taken from the chunk, since the parse removed
                     // them.
                     var visibilityChunkPrefixMetar = chunk.StartsWith("M") ? "less than " : string.Empty;
