@@ -413,17 +413,17 @@ namespace Pathing
 
             // The per-runway counts of total and sandwiched hold shorts are built here but not
             // read in the code shown.
-            var sandedHSByRunwayPair = new Dictionary<string, (int total, int sanded)>();
+            var sandwichedHSByRunwayPair = new Dictionary<string, (int total, int sandwiched)>();
             foreach (var taxiPoint in airportGraph)
             {
                 if (!taxiPoint.IsRunwayHoldShort || taxiPoint.RunwayHoldShortTarget == null)
                     continue;
                 var key = taxiPoint.RunwayHoldShortTarget.IdentifierStart + "/" + taxiPoint.RunwayHoldShortTarget.IdentifierEnd;
-                sandedHSByRunwayPair.TryGetValue(key, out var counts);
+                sandwichedHSByRunwayPair.TryGetValue(key, out var counts);
                 counts.total++;
                 if (taxiPoint.IsSandwichedHoldShort)
-                    counts.sanded++;
-                sandedHSByRunwayPair[key] = counts;
+                    counts.sandwiched++;
+                sandwichedHSByRunwayPair[key] = counts;
             }
         }
 
