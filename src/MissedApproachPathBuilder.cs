@@ -149,16 +149,16 @@ public static class MissedApproachPathBuilder
                     // fix. The projected point's altitude is kept if the fix has none.
                     if (previousHadCharted && waypoints.Count > 0)
                     {
-                        Waypoint riding = ProcedureDataExtractor.ReturnMissedWaypoint(leg, commonData, lastIssuedAlt);
-                        if (riding.plannedAlt == 0)
+                        Waypoint chartedFix = ProcedureDataExtractor.ReturnMissedWaypoint(leg, commonData, lastIssuedAlt);
+                        if (chartedFix.plannedAlt == 0)
                         {
-                            riding.plannedAlt = waypoints[waypoints.Count - 1].plannedAlt;
+                            chartedFix.plannedAlt = waypoints[waypoints.Count - 1].plannedAlt;
                         }
-                        waypoints[waypoints.Count - 1] = riding;
+                        waypoints[waypoints.Count - 1] = chartedFix;
                         previousHadCharted = false;
-                        if (riding.plannedAlt != 0)
+                        if (chartedFix.plannedAlt != 0)
                         {
-                            lastIssuedAlt = riding.plannedAlt;
+                            lastIssuedAlt = chartedFix.plannedAlt;
                         }
                     }
                     continue;
