@@ -526,9 +526,9 @@ namespace AICommunicationSystem.VFR
             if (flags.vfrTransitRecontactRadar
                 && VFR_RequestTransitListener.IsTransitOwner(atcAI, flags))
             {
-                var reconArb = new List<PlayerAction>();
-                reconArb.Add(new VFR_TransitRadarCheckInAction(aircraft, commonData));
-                return reconArb;
+                var radarActions = new List<PlayerAction>();
+                radarActions.Add(new VFR_TransitRadarCheckInAction(aircraft, commonData));
+                return radarActions;
             }
 
             // While awaiting the Tower check-in, the owner on another frequency only
