@@ -355,9 +355,9 @@ namespace AICommunicationSystem.IFR
             // 100 m from the first corridor node at 2 m/s arrives in 50 s, so it counts as
             // opposing.
             float timeToFirstCorridorNodeSec = alongMFirst / nominalGroundMs;
-            float clearParsecsReachableWindowSec = 45f + corridorLen / 0.5f;
+            float reachableWindowSec = 45f + corridorLen / 0.5f;
 
-            return timeToFirstCorridorNodeSec <= clearParsecsReachableWindowSec;
+            return timeToFirstCorridorNodeSec <= reachableWindowSec;
         }
 
         /// <summary>
