@@ -817,22 +817,22 @@ public class OptionsWindowManager : MonoBehaviour, IMainUIPanel
         int value;
 
         // Parked Density
-        value = (int)Mathf.RoundToInt(Mathf.Clamp(PlayerPrefs.GetFloat("TrafficParked"), 0f, 1f) * 10f);
+        value = Mathf.RoundToInt(Mathf.Clamp(PlayerPrefs.GetFloat("TrafficParked"), 0f, 1f) * 10f);
         parkedDensitySlider.value = value;
         trafficParkedDensitySetting.SetValue(value);
 
         // Departures Density
-        value = (int)Mathf.RoundToInt(Mathf.Clamp(PlayerPrefs.GetFloat("TrafficDepartures"), 0f, 1f) * 10f);
+        value = Mathf.RoundToInt(Mathf.Clamp(PlayerPrefs.GetFloat("TrafficDepartures"), 0f, 1f) * 10f);
         departuresDensitySlider.value = value;
         trafficDeparturesDensitySetting.SetValue(value);
 
         // Arrivals Density
-        value = (int)Mathf.RoundToInt(Mathf.Clamp(PlayerPrefs.GetFloat("TrafficArrivals"), 0f, 1f) * 10f);
+        value = Mathf.RoundToInt(Mathf.Clamp(PlayerPrefs.GetFloat("TrafficArrivals"), 0f, 1f) * 10f);
         arrivalsDensitySlider.value = value;
         trafficArrivalsDensitySetting.SetValue(value);
 
         // Enroute Density
-        value = (int)Mathf.RoundToInt(Mathf.Clamp(PlayerPrefs.GetFloat("TrafficEnroute"), 0f, 1f) * 10f);
+        value = Mathf.RoundToInt(Mathf.Clamp(PlayerPrefs.GetFloat("TrafficEnroute"), 0f, 1f) * 10f);
         enrouteDensitySlider.value = value;
         trafficEnrouteDensitySetting.SetValue(value);
 

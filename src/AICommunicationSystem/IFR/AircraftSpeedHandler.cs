@@ -70,7 +70,7 @@ namespace AICommunicationSystem.IFR
                                                     ? (int)lastWaypointInPath.speedRestrictionType
                                                     : 3;
 
-                                                int currentKts = (int)Mathf.RoundToInt((float)aircraft.AircraftData.AirSpeedKnots);
+                                                int currentKts = Mathf.RoundToInt(aircraft.AircraftData.AirSpeedKnots);
                                                 int decelTargetKts = sixPendingSpeed > 0
                                                     ? sixPendingSpeed
                                                     : lastWaypointInPath.speedRestriction;
