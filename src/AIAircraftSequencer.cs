@@ -377,9 +377,9 @@ public class AIAircraftSequencer : MonoBehaviour
         }
         List<Aircraft> combined = gatherActiveScratch;
 
-        if (commonData.PlayerData.playerAircraft && !commonData.PlayerData.isOnGround && !combined.Contains((Aircraft)commonData.PlayerData.playerAircraft))
+        if (commonData.PlayerData.playerAircraft && !commonData.PlayerData.isOnGround && !combined.Contains(commonData.PlayerData.playerAircraft))
         {
-            combined.Add((Aircraft)commonData.PlayerData.playerAircraft);
+            combined.Add(commonData.PlayerData.playerAircraft);
         }
 
         for (int c = 0; c < combined.Count; c++)
@@ -398,7 +398,7 @@ public class AIAircraftSequencer : MonoBehaviour
 
             if (aircraft.IsPlayer)
             {
-                spline.SetSplineTFromPosition(aircraft.AnchorCoord, ((Component)aircraft).transform.position, out _);
+                spline.SetSplineTFromPosition(aircraft.AnchorCoord, aircraft.transform.position, out _);
             }
 
             float trackDistanceNM = aircraft.DistanceToDestinationNm();

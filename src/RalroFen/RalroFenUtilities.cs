@@ -651,8 +651,8 @@ namespace RalroFen
                     int distanceInFeet = Mathf.RoundToInt(distance * 10 * 3.28084f);
                     int distanceInNauticalMiles = Mathf.RoundToInt(distance * 10 / 1852f);
                     Vector3 pilotDirection = PositionUtilities.ReturnVectorFromHeading(player.AircraftData.HeadingTrue);
-                    var (relativeDirection, higherLower) = PositionUtilities.ReturnDirectionStrings(((Component)player).transform.position, 
-                        ((Component)temp).transform.position, pilotDirection);
+                    var (relativeDirection, higherLower) = PositionUtilities.ReturnDirectionStrings(player.transform.position, 
+                        temp.transform.position, pilotDirection);
                     // "level" becomes "level with" so the relative position reads as a phrase, for
                     // example "left level with".
                     if (higherLower == "level")

@@ -799,7 +799,7 @@ namespace AICommunicationSystem.IFR
                 }
             }
 
-            Vector3 acPosFull = ((Component)aircraft).transform.position;
+            Vector3 acPosFull = aircraft.transform.position;
             Vector3 acPos = new Vector3(acPosFull.x, 0f, acPosFull.z);
             // Same world-to-nm scaling as the fallback check (divide by 0.1, then by 1852). The
             // sign tells which side of the final course the aircraft is on, and side detection
