@@ -189,11 +189,11 @@ public class AirportInstance : MonoBehaviour
 
         // The player's ground altitude is tried first; the value is rounded up to whole feet, and
         // zero or negative readings are ignored.
-        if (PlayerAtAirport && PlayerAircraftRef.AircraftData.IsOnGround && Mathf.Ceil((float)commonData.PlayerData.groundAltitude) > 0
-        && Mathf.Ceil((float)commonData.PlayerData.groundAltitude) != this.Airport.elevationFeet)
+        if (PlayerAtAirport && PlayerAircraftRef.AircraftData.IsOnGround && Mathf.Ceil(commonData.PlayerData.groundAltitude) > 0
+        && Mathf.Ceil(commonData.PlayerData.groundAltitude) != this.Airport.elevationFeet)
         {
-            this.Airport.elevationFeet = (int)Mathf.Ceil((float)commonData.PlayerData.groundAltitude);
-            commonData.OnAirportElevationUpdate.Invoke(this.Airport.icaoId, (int)Mathf.Ceil((float)commonData.PlayerData.groundAltitude));
+            this.Airport.elevationFeet = (int)Mathf.Ceil(commonData.PlayerData.groundAltitude);
+            commonData.OnAirportElevationUpdate.Invoke(this.Airport.icaoId, (int)Mathf.Ceil(commonData.PlayerData.groundAltitude));
             ElevationUpdateComplete = true;
             return;
         }

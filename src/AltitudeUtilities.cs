@@ -163,7 +163,7 @@ public static class AltitudeUtilities
 
             // The floor of 0.01 m/s stops a zero or negative vertical rate from dividing by zero.
             float vs_mps = Mathf.Max(0.01f, row.vertical);
-            float gs_kts = Mathf.Max(0f, (float)row.speed);
+            float gs_kts = Mathf.Max(0f, row.speed);
 
             double dist = CalculateClimbSegmentDistance(segBottom, segTop, vs_mps, gs_kts);
             totalMeters += dist;
@@ -232,7 +232,7 @@ public static class AltitudeUtilities
             if (segTop <= segBottom) continue;
 
             float vs_mps = Mathf.Max(0.01f, row.vertical);
-            float gs_kts = Mathf.Max(0f, (float)row.speed);
+            float gs_kts = Mathf.Max(0f, row.speed);
 
             // A row with no ground speed stops the climb at the current altitude.
             if (gs_kts <= 0) return currentAltM * 3.28084f;

@@ -308,7 +308,7 @@ public static class PositionUtilities
             speed = aircraft.AircraftData.AirSpeedKnots;
         // Lower clamp reuses the 70 degree constant as a speed, so the projection assumes at least
         // 70 kt up to 500 kt.
-        float clampedSpeed = Mathf.Clamp((float)speed, PositionUtilities.FieldInSightFacingMaxAngleDeg, 500f);
+        float clampedSpeed = Mathf.Clamp(speed, PositionUtilities.FieldInSightFacingMaxAngleDeg, 500f);
 
         Vector3 startPos = aircraft.WorldPosition.Position;
         Vector3 forwardDir = ReturnVectorFromHeading(aircraft.AircraftData.HeadingTrue);

@@ -950,7 +950,7 @@ public class SimbriefDownloader : MonoBehaviour
 
         if (aircraft.IsPlayer && aircraft.FlightPlan.planHasRoute)
         {
-            float arrivalRateClimbAltAgl = MathF.Max((float)(aircraft.FlightPlan.route.Waypoints.Last().plannedAlt - destAirport.elevationFeet), 0);
+            float arrivalRateClimbAltAgl = MathF.Max(aircraft.FlightPlan.route.Waypoints.Last().plannedAlt - destAirport.elevationFeet, 0);
             // Sets the distance for a direct-to call. For example, a last route fix at 31800 ft
             // AGL gives 31800/318 = 100 miles. The result is floored at 50 miles, and a fix below
             // field elevation counts as 0 AGL.

@@ -915,13 +915,13 @@ namespace RalroFen
             {
                 // Each value is added as its own entry under the same topic.
                 contextInfoResponse.Add(LLMRagDataAsset.LLMRagTopic.RagTopic.Movement,
-                    $"Airspeed is {Mathf.Round((float)player.airspeedKnots)} knots. ");
+                    $"Airspeed is {Mathf.Round(player.airspeedKnots)} knots. ");
                 contextInfoResponse.Add(LLMRagDataAsset.LLMRagTopic.RagTopic.Movement,
-                    $"Groundspeed is {Mathf.Round((float)player.groundVelocity)} knots. ");
+                    $"Groundspeed is {Mathf.Round(player.groundVelocity)} knots. ");
                 contextInfoResponse.Add(LLMRagDataAsset.LLMRagTopic.RagTopic.Movement,
-                    $"Altitude is {Mathf.Round((float)player.altitude)} feet. ");
+                    $"Altitude is {Mathf.Round(player.altitude)} feet. ");
                 contextInfoResponse.Add(LLMRagDataAsset.LLMRagTopic.RagTopic.Movement,
-                    $"Heading is {Mathf.Round((float)player.magneticHeading)} degrees. ");
+                    $"Heading is {Mathf.Round(player.magneticHeading)} degrees. ");
             }
 
             // Squawk

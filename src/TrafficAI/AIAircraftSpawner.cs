@@ -258,7 +258,7 @@ public class AIAircraftSpawner : MonoBehaviour
         {
             distanceToPlayerMiles = aircraftManager.AircraftDistanceToPlayerMilesFloat(aircraft);
 
-            playerAltitude = (float)commonData.PlayerData.altitude;
+            playerAltitude = commonData.PlayerData.altitude;
             // Above 19200 ft the spawn window widens. Within the inner radius (145 or 300) a
             // flight may spawn; between inner and outer (150 or 305) it waits; beyond outer it is
             // deleted.

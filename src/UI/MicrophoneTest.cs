@@ -241,7 +241,7 @@ namespace UI{
                 // 5 gives 75%, and 20 or more gives 0%.
                 score = Mathf.Clamp(score, 0, 20);
 
-                this.testResultPercent = (1 - ((float)score / 20.0f)) * 100.0f;
+                this.testResultPercent = (1 - (score / 20.0f)) * 100.0f;
             }
 
             // The bar is reset to 0 so Update can animate it up to the result.

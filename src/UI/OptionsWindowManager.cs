@@ -1277,7 +1277,7 @@ public class OptionsWindowManager : MonoBehaviour, IMainUIPanel
 
         // The maximum is at least 1 so the division below never divides by zero when no cap is
         // known.
-        float maxTime = Mathf.Max((float)sessionAsset.StandardUnitsMax, 1f);
+        float maxTime = Mathf.Max(sessionAsset.StandardUnitsMax, 1f);
         float actualTime = sessionAsset.StandardUnits;
         // The bar eases toward the real remaining units instead of jumping to them. At 60 frames a
         // second, each frame closes about 5% of the gap (1/60 × 3).

@@ -420,7 +420,7 @@ namespace VectorInstructions
             // This must be read before the tracking fields below are overwritten. It is the turn
             // the previous instruction asked for.
             float prevTurnDeltaDeg = instructionData.lastIssuedInstruction != null
-                ? Mathf.DeltaAngle(instructionData.headingTrueAtLastInstruction, (float)instructionData.lastIssuedInstruction.heading)
+                ? Mathf.DeltaAngle(instructionData.headingTrueAtLastInstruction, instructionData.lastIssuedInstruction.heading)
                 : 0f;
 
             // Update tracking.
@@ -437,7 +437,7 @@ namespace VectorInstructions
 
             if (aircraft.IsPlayer)
             {
-                float turnOntoTDeltaDeg = Mathf.DeltaAngle(aircraftTrackDegrees, (float)heading);
+                float turnOntoTDeltaDeg = Mathf.DeltaAngle(aircraftTrackDegrees, heading);
                 float projectedNm = Vector3.Distance(aircraftPos0, aircraftPosProjected) / 0.1f / 1852f;
                 WindEstimator diagWind = aircraft.WindEstimator;
                 string windSummary = diagWind != null
@@ -629,7 +629,7 @@ namespace VectorInstructions
                 if (instructionData.lastIssuedInstruction != null)
                 {
                     float currentHeading = aircraft.AircraftData.HeadingTrue;
-                    float deltaToLast = Mathf.Abs(Mathf.DeltaAngle(currentHeading, (float)instructionData.lastIssuedInstruction.heading));
+                    float deltaToLast = Mathf.Abs(Mathf.DeltaAngle(currentHeading, instructionData.lastIssuedInstruction.heading));
                     bool targetBehind = trackDeviation >= TargetBehindDeviationDegrees;
                     // Suppress while the aircraft holds the last heading within 15°, unless the
                     // target is behind it.
@@ -638,8 +638,8 @@ namespace VectorInstructions
                         suppressForCompliance = true;
                     }
 
-                    float diffAtIssue = Mathf.DeltaAngle(instructionData.headingTrueAtLastInstruction, (float)instructionData.lastIssuedInstruction.heading);
-                    float diffNow = Mathf.DeltaAngle(currentHeading, (float)instructionData.lastIssuedInstruction.heading);
+                    float diffAtIssue = Mathf.DeltaAngle(instructionData.headingTrueAtLastInstruction, instructionData.lastIssuedInstruction.heading);
+                    float diffNow = Mathf.DeltaAngle(currentHeading, instructionData.lastIssuedInstruction.heading);
                     float absDiffAtIssue = Mathf.Abs(diffAtIssue);
                     bool turnComplete = Mathf.Abs(diffNow) <= TurnCompleteDeltaDegrees;
                     // Also suppress while a big turn toward the last heading is still underway.
@@ -679,8 +679,8 @@ namespace VectorInstructions
                     bool turningToLast = false;
                     if (instructionData.lastIssuedInstruction != null)
                     {
-                        float diffNow = Mathf.DeltaAngle(aircraft.AircraftData.HeadingTrue, (float)instructionData.lastIssuedInstruction.heading);
-                        float diffAtIssue = Mathf.DeltaAngle(instructionData.headingTrueAtLastInstruction, (float)instructionData.lastIssuedInstruction.heading);
+                        float diffNow = Mathf.DeltaAngle(aircraft.AircraftData.HeadingTrue, instructionData.lastIssuedInstruction.heading);
+                        float diffAtIssue = Mathf.DeltaAngle(instructionData.headingTrueAtLastInstruction, instructionData.lastIssuedInstruction.heading);
                         turningToLast = Mathf.Abs(diffAtIssue) > EstablishedHeadingDeltaDegrees
                             && Mathf.Abs(diffNow) > TurnCompleteDeltaDegrees
                             && Mathf.Abs(diffNow) < Mathf.Abs(diffAtIssue)

@@ -75,7 +75,7 @@ namespace VectorInstructions
         public static float ComputeLateralHalfWidthMeters(Aircraft aircraft) {
             // Ground speed stands in for true airspeed here and is floored at 60 kt, so a slow or
             // stopped aircraft still gets a finite, nonzero turn radius.
-            var currentTas = Mathf.Max(60f, (float)aircraft.AircraftData.GroundSpeedKnots) * MetersPerSecondPerKnot;
+            var currentTas = Mathf.Max(60f, aircraft.AircraftData.GroundSpeedKnots) * MetersPerSecondPerKnot;
             var bankRad = Mathf.Max(MinBankDeg, ReturnPerformanceBankDeg(aircraft)) * Mathf.Deg2Rad;
 
             // Level-turn radius r = v^2 / (g tan bank); at 250 kt (about 128.6 m/s) and 25 degrees
@@ -106,7 +106,7 @@ namespace VectorInstructions
         /// diameter at the current speed and bank.
         /// </summary>
         public static float ComputeOuterBoundaryMeters(Aircraft aircraft) {
-            var currentTas = Mathf.Max(60f, (float)aircraft.AircraftData.GroundSpeedKnots) * MetersPerSecondPerKnot;
+            var currentTas = Mathf.Max(60f, aircraft.AircraftData.GroundSpeedKnots) * MetersPerSecondPerKnot;
             var bankDeg = Mathf.Max(MinBankDeg, ReturnPerformanceBankDeg(aircraft));
             var curveRadiusMeters = currentTas * currentTas / (Gravity * Mathf.Tan(bankDeg * Mathf.Deg2Rad));
             // A full turn diameter beyond the lateral half-width, so the outer shell is always
@@ -192,7 +192,7 @@ namespace VectorInstructions
                 return 0f;
             }
             var requiredFeetPerNm = excessFeet / remainingNm;
-            var groundSpeedKnots = Mathf.Max(60f, (float)aircraft.AircraftData.GroundSpeedKnots);
+            var groundSpeedKnots = Mathf.Max(60f, aircraft.AircraftData.GroundSpeedKnots);
             // Converts the descent rate in m/s to feet per nautical mile at the current ground
             // speed: 9 m/s at 240 kt is 1,771.7 ft/min over 4 nm/min, about 443 ft/nm.
             var availableFeetPerNm = Mathf.Abs(ReturnPerformanceDescentMs(aircraft)) * FeetPerMeter * 60f / (groundSpeedKnots / 60f);
@@ -223,7 +223,7 @@ namespace VectorInstructions
             if (remainingNm < MinRemainingNmForUtilisation) {
                 return 0f;
             }
-            var groundSpeedKnots = Mathf.Max(60f, (float)aircraft.AircraftData.GroundSpeedKnots);
+            var groundSpeedKnots = Mathf.Max(60f, aircraft.AircraftData.GroundSpeedKnots);
             var availableFeetPerNm = Mathf.Abs(ReturnPerformanceDescentMs(aircraft)) * FeetPerMeter * 60f / (groundSpeedKnots / 60f);
             // Positive while the aircraft is below the altitude it could still lose at 85 % of the
             // performance gradient; negative once it is above it.

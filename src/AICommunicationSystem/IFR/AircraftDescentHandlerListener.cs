@@ -917,7 +917,7 @@ namespace AICommunicationSystem.IFR
         // Widens with ground speed so the descent starts early enough.
         internal static float ReturnProfileTriggerLeadFeet(Aircraft aircraft)
         {
-            float speedKnots = Mathf.Clamp((float)aircraft.AircraftData.GroundSpeedKnots, 150f, 500f);
+            float speedKnots = Mathf.Clamp(aircraft.AircraftData.GroundSpeedKnots, 150f, 500f);
             // This is the height lost on the slope in 2.5 minutes at the clamped speed. For
             // example, 300 kt gives 300/60*2.5*318 = 3975 ft. At 150 kt it gives 1987.5 ft, so the
             // 2000 ft minimum applies.

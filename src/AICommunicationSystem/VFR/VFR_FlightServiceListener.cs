@@ -496,7 +496,7 @@ namespace AICommunicationSystem.VFR
             double watchedAltitudeFt = sampleAltitude;
             // Groundspeed is floored at 60 kt. The lookahead is gs/60 × 4 min, capped at 25 NM.
             // For example, 120 kt gives 8 NM, sampled at 0, 4 and 8 NM, and 450 kt caps at 25 NM.
-            float groundSpeedKnots = Mathf.Max(60f, (float)aircraft.AircraftData.GroundSpeedKnots);
+            float groundSpeedKnots = Mathf.Max(60f, aircraft.AircraftData.GroundSpeedKnots);
             float lookaheadNm = Mathf.Min(ffBravoLookaheadMaxNm,
                 (groundSpeedKnots / 60f) * ffBravoLookaheadMinutes);
             float headingDegrees = aircraft.AircraftData.HeadingTrue;

@@ -521,7 +521,7 @@ namespace AICommunicationSystem.VFR
             // gives 3,400 and 3,450 gives 3,500.
             int altitudeFeet = (int)(target.AircraftData.Altitude + 50f) / 100 * 100;
             int relativeAltitudeFeet = Mathf.RoundToInt((target.AircraftData.Altitude - observer.AircraftData.Altitude) / 100f) * 100;
-            int groundSpeed = Mathf.RoundToInt((float)target.AircraftData.GroundSpeedKnots);
+            int groundSpeed = Mathf.RoundToInt(target.AircraftData.GroundSpeedKnots);
             bool isReannounce = dedup.ContainsKey(target.GetInstanceID());
             // Clock positions 1 to 6 give "right" and 7 to 12 give "left". First calls carry no
             // side hint.
