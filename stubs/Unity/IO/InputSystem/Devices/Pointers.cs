@@ -13,7 +13,7 @@ namespace UnityEngine.InputSystem
 
         protected Pointer(string layout) : base(layout)
         {
-            position = (Vector2Control)AddChild(new Vector2Control(), "position", "Position", "Vector2").Setup();
+            position = AddChild(new Vector2Control(), "position", "Position", "Vector2").Setup();
             delta = (DeltaControl)AddChild(new DeltaControl(), "delta", "Delta", "Delta").Setup();
             press = AddChild(new ButtonControl(), "press", "Press", "Button");
             press.m_Synthetic = true;
@@ -79,7 +79,7 @@ namespace UnityEngine.InputSystem
         {
             m_StateFormat = new FourCC('J', 'O', 'Y', ' ');
             trigger = AddChild(new ButtonControl(), "trigger", "Trigger", "Button");
-            stick = (Vector2Control)AddChild(new Vector2Control(), "stick", "Stick", "Stick").Setup();
+            stick = AddChild(new Vector2Control(), "stick", "Stick", "Stick").Setup();
             twist = AddChild(new AxisControl(), "twist", "Twist", "Axis");
             m_Buttons = new ButtonControl[ButtonCount + 1];
             m_Buttons[1] = trigger;
