@@ -1229,43 +1229,43 @@ public class AIAircraftSequencer : MonoBehaviour
 
     private static float GetZoneReduction(float trackDistanceNM)
     {
-        if (trackDistanceNM > 80f) return 20f;
-        if (trackDistanceNM > 30f) return 15f;
-        return 10f;
+        if (trackDistanceNM > FarZoneMinNM) return FarZoneReduction;
+        if (trackDistanceNM > MidZoneMinNM) return MidZoneReduction;
+        return CloseZoneReduction;
     }
 
     private static float GetZoneFloor(float trackDistanceNM, float approachSpeed)
     {
-        if (trackDistanceNM > 80f) return 200f;
-        if (trackDistanceNM > 30f) return 170f;
+        if (trackDistanceNM > FarZoneMinNM) return FarZoneFloor;
+        if (trackDistanceNM > MidZoneMinNM) return MidZoneFloor;
         return approachSpeed;
     }
 
     private static float GetMinimumRealisticIas(Aircraft aircraft, float approachSpeedKnots)
     {
         float alt = aircraft.AircraftData.Altitude;
-        if (alt > 20000f)
+        if (alt > HighAltitudeFloorFeet)
         {
-            return Mathf.Max(approachSpeedKnots, 250f);
+            return Mathf.Max(approachSpeedKnots, HighAltitudeIasFloorKnots);
         }
-        if (alt > 10000f)
+        if (alt > MidAltitudeFloorFeet)
         {
-            return Mathf.Max(approachSpeedKnots, 220f);
+            return Mathf.Max(approachSpeedKnots, MidAltitudeIasFloorKnots);
         }
         return approachSpeedKnots;
     }
 
     private static float GetReleaseThreshold(float trackDistanceNM)
     {
-        if (trackDistanceNM > 80f) return 1.050f;
-        if (trackDistanceNM > 30f) return 1.080f;
+        if (trackDistanceNM > FarZoneMinNM) return 1.050f;
+        if (trackDistanceNM > MidZoneMinNM) return 1.080f;
         return 1.100f;
     }
 
     private static float GetPlayerReleaseThreshold(float trackDistanceNM)
     {
-        if (trackDistanceNM > 80f) return PlayerFarReleaseThreshold;
-        if (trackDistanceNM > 30f) return PlayerMidReleaseThreshold;
+        if (trackDistanceNM > FarZoneMinNM) return PlayerFarReleaseThreshold;
+        if (trackDistanceNM > MidZoneMinNM) return PlayerMidReleaseThreshold;
         return PlayerCloseReleaseThreshold;
     }
 
