@@ -501,7 +501,7 @@ public class AIAircraftSequencer : MonoBehaviour
                 float requiredSeparationNM = DetermineRequiredSeparation(
                     sequence[nearIdx].aircraft.AircraftData.AirframeWakeType,
                     sequence[farIdx].aircraft.AircraftData.AirframeWakeType);
-                float convergenceTriggerNM = requiredSeparationNM * 3f;
+                float convergenceTriggerNM = requiredSeparationNM * ConvergenceEarlyTrigger;
 
                 if (physicalNM >= convergenceTriggerNM)
                 {
@@ -1964,7 +1964,7 @@ public class AIAircraftSequencer : MonoBehaviour
         float leaderDistNM = 0f;
         float requiredSeparationNM = float.MaxValue;
         bool useApproachNormaliser = false;
-        float convergenceTargetSpeed = 250f;
+        float convergenceTargetSpeed = ConvergenceMergeSpeedKnots;
 
         for (int j = 0; j < index; j++)
         {
@@ -2007,7 +2007,7 @@ public class AIAircraftSequencer : MonoBehaviour
 
             float effectiveDistNM;
             bool potentialLeaderIsConstrained = false;
-            float potentialConvergenceSpeed = 250f;
+            float potentialConvergenceSpeed = ConvergenceMergeSpeedKnots;
 
             if (onConvergingCourse)
             {
@@ -2083,7 +2083,7 @@ public class AIAircraftSequencer : MonoBehaviour
                 leaderDistNM = effectiveDistNM;
                 requiredSeparationNM = leaderRequired;
                 useApproachNormaliser = potentialLeaderIsConstrained;
-                convergenceTargetSpeed = potentialLeaderIsConstrained ? potentialConvergenceSpeed : 250f;
+                convergenceTargetSpeed = potentialLeaderIsConstrained ? potentialConvergenceSpeed : ConvergenceMergeSpeedKnots;
             }
         }
 
