@@ -53,7 +53,7 @@ public static class SplineProgressUtility
 
         // Sampling/interpolation tolerance: choose an earlier branch only among values in this
         // noise floor, not among honest different-branch separations.
-        float checkedBand = bestDSq * 1.75f * 1.75f;
+        float checkedBand = bestDSq * acceptFactor * acceptFactor;
         const int firstCheckedRank = 0;
         float firstT = firstCheckedRank * step;
         float firstDSq = float.MaxValue;
