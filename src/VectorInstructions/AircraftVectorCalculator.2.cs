@@ -552,7 +552,7 @@ namespace VectorInstructions
             float currentHeading = aircraft.AircraftData.HeadingTrue;
             // 15 deg exceeds the 10 deg turn-complete bar so an already-established pilot
             // is never reported non-compliant by pilot-response latency inside that margin.
-            if (Mathf.Abs(Mathf.DeltaAngle(currentHeading, last.heading)) < 15f)
+            if (Mathf.Abs(Mathf.DeltaAngle(currentHeading, last.heading)) < EstablishedHeadingDeltaDegrees)
             {
                 return true;
             }
@@ -563,7 +563,7 @@ namespace VectorInstructions
             // Compliant also means mid-turn. The issued turn was over 15°, more than 10° of it
             // remains, the remaining turn has shrunk, and the turn still runs in the same
             // direction. A reversal or overshoot fails this.
-            bool wasOppositeTurn = Mathf.Abs(diffAtIssue) > 15f;
+            bool wasOppositeTurn = Mathf.Abs(diffAtIssue) > EstablishedHeadingDeltaDegrees;
             bool haventFinishedTurn = Mathf.Abs(diffNow) > TurnCompleteDeltaDegrees;
             bool turningTowardInstruction = Mathf.Abs(diffNow) < Mathf.Abs(diffAtIssue);
             bool sameTurnDirection = Mathf.Sign(diffNow) == Mathf.Sign(diffAtIssue);
