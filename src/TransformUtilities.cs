@@ -20,8 +20,8 @@ public static class TransformUtilities
         double latitudeCosine = 0.01745329238474369 * anchor.latitude;
         // Wraps the longitude difference into [-180, 180). Example: 179 to -179 gives 2, not -358.
         double delta_deg = ((p.longitude - anchor.longitude + 540.0) % 360.0) - 180.0;
-        double x = delta_deg * 11132.0 * Math.Cos(latitudeCosine);
-        double z = (p.latitude - anchor.latitude) * 11132.0;
+        double x = delta_deg * worldScale * Math.Cos(latitudeCosine);
+        double z = (p.latitude - anchor.latitude) * worldScale;
         return new Vector3((float)x, 0f, (float)z);
     }
 
@@ -62,7 +62,7 @@ public static class TransformUtilities
         forward.latitude = gamePos.z / worldScale + anchor.latitude;
         // Unlike TransformCoord, this does not wrap the longitude, so a result can fall outside
         // -180 to 180.
-        forward.longitude = gamePos.x / (11132.0 * Math.Cos(latitudeCosine)) + anchor.longitude; 
+        forward.longitude = gamePos.x / (worldScale * Math.Cos(latitudeCosine)) + anchor.longitude; 
         return forward;
     }
 
