@@ -506,7 +506,7 @@ public class FlightPlan
     }
 
     // IAS→TAS at altitude using standard atmosphere.
-    private static float IasToTasKnots(float iasKnots, float altitudeFeet)
+    internal static float IasToTasKnots(float iasKnots, float altitudeFeet)
     {
         altitudeFeet = Mathf.Max(altitudeFeet, 0f);
         float relativePressure;

@@ -285,6 +285,25 @@ public class WorldRules
         }
     }
 
+    [Fact]
+    public void WindEstimate_AtCruise_ReadsTrueAirspeed()
+    {
+        NewScene();
+        PlayerAircraft player = Player(new WorldCoordinate(52.0, -2.0), 35000, 90, false);
+        PlayerData data = Asset<PlayerData>();
+        Asset<CommonData>().ApplicationReady.SetValue(true);
+        data.isOnGround = false;
+        data.airspeedKnots = 250;   // indicated; 449 kt true at FL350, so in still air the ground speed is 449 kt
+        data.groundVelocity = 449;
+        for (int frame = 0; frame < 50 * 30; frame++)   // 30 s due east, as the bridge reports it
+        {
+            data.playerLongitude += 449 / 3600.0 * 0.02 / (60 * Math.Cos(52.0 * Math.PI / 180));
+            TestScene.Frames(1);
+        }
+        Assert.True(player.WindEstimator.HasValidEstimate);
+        Assert.True(player.WindEstimator.WindSpeedKnots < 10, player.WindEstimator.WindSpeedKnots + " kt");
+    }
+
     static Waypoint Fix(string name, double lat, double lon)
     {
         var fix = new Waypoint(new WorldPosition(new WorldCoordinate(lat, lon), Asset<PlayerData>()), false);

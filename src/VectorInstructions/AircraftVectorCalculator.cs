@@ -124,7 +124,7 @@ namespace VectorInstructions
             float distToTargetNm = distMeters / 1852f;
 
             // Wind correction
-            float airSpeed = aircraft.AircraftData.AirSpeedKnots;
+            float airSpeed = FlightPlan.IasToTasKnots(aircraft.AircraftData.AirSpeedKnots, aircraft.AircraftData.Altitude);
             float headingForWind = targetHeading;
             float windCorrectionDeg = 0f;
             if (windEstimator != null && windEstimator.HasValidEstimate && airSpeed > 0f)

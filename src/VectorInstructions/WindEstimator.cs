@@ -109,10 +109,11 @@ namespace VectorInstructions
 
                 float headingRad = heading * Mathf.Deg2Rad;
 
-                // Wind = ground velocity minus air velocity, with airspeed used as the air
+                // Wind = ground velocity minus air velocity, with true airspeed used as the air
                 // vector's length and heading as its direction.
-                float wx = gs * Mathf.Sin(bearingRad) - ias * Mathf.Sin(headingRad);
-                float wy = gs * Mathf.Cos(bearingRad) - ias * Mathf.Cos(headingRad);
+                float tas = FlightPlan.IasToTasKnots(ias, aircraftData.Altitude);
+                float wx = gs * Mathf.Sin(bearingRad) - tas * Mathf.Sin(headingRad);
+                float wy = gs * Mathf.Cos(bearingRad) - tas * Mathf.Cos(headingRad);
                 Vector2 instantaneous = new Vector2(wx, wy);
 
                 // Implausible samples are dropped without counting toward validity, but the
