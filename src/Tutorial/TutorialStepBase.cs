@@ -14,7 +14,7 @@ namespace Tutorial
         /// <summary>
         /// Controls the type of this tutorial step
         /// </summary>
-        [field: SerializeField] public StepType Type { get; protected set; }
+        [field: SerializeField] public virtual StepType Type { get; protected set; }
         
         
         // ----------  Other ----------

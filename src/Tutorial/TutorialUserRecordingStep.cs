@@ -15,6 +15,6 @@ namespace Tutorial
         [field: SerializeField, Multiline(3)] public string TextToRead { get;  private set; }
         
         /// <inheritdoc cref="TutorialStepBase.Type" />
-        public StepType Type => StepType.UserRecording;
+        public override StepType Type => StepType.UserRecording;
     }
 }
