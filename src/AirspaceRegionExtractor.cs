@@ -55,8 +55,8 @@ public static class AirspaceRegionExtractor
                         // The same groupCoords list is passed and then cleared, so this relies on
                         // AirspaceRegion copying the coordinates it is given.
                         regions.Add(new AirspaceRegion(groupName, groupCallSign, groupFrequency, groupCoords, groupCpdlcLogonCode));
-                        groupCoords.Clear();
                     }
+                    groupCoords.Clear();
                     groupName = newGroupName;
                 }
 
