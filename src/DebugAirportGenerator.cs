@@ -24,6 +24,10 @@ public class DebugAirportGenerator : MonoBehaviour
 
         airportLoader.LoadAirport(airportToLoad, true, "", false, false);
 
+        // Waits until the shared data has an airport, so the runway defaults below can read it.
+        while (commonData.AirportData.Airports.Count == 0)
+            yield return null;
+
         // An empty setting uses the first runway for departures.
         if (departingRunway == "")
             departingRunway = airportData.Airports[0].runways[0].runwayIdentifier;
@@ -34,11 +38,6 @@ public class DebugAirportGenerator : MonoBehaviour
         // Several runways can be given as a comma list with no spaces, for example "27L,27R".
         string[] departingRunways = departingRunway.Split(',');
         string[] landingRunways = landingRunway.Split(',');
-
-        // Waits until the shared data has an airport; the runway defaults above run before this
-        // wait.
-        while (commonData.AirportData.Airports.Count == 0)
-            yield return null;
 
         foreach (var runway in airportData.Airports[0].runways)
         {
