@@ -119,6 +119,35 @@ public class VfrTests
         circuit.RegisterCircuitAircraft(traffic, "26L");
         Assert.Equal((CircuitLeg.Upwind, 1, null), (Leg(traffic), circuit.GetQueuePosition(s.Player, "26L"), circuit.GetTrafficAhead(s.Player, "26L")));
     }
+
+    // J18 (AU Class C, Gatwick in a Class C zone taken as an Australian field): the arrival clearance numbers the joining aircraft after
+    // the traffic ahead of it only; one 2 nm ahead and three behind make it number 2.
+    [Fact]
+    public void ArrivalSequenceCountsOnlyTheTrafficAhead()
+    {
+        var index = typeof(AirspaceData).GetField("volumeIndex", BindingFlags.Static | BindingFlags.NonPublic);
+        _ = AirspaceData.VolumeCount;
+        var worldIndex = index.GetValue(null);
+        index.SetValue(null, new AirspaceVolumeIndex(new[] { Volume("GATWICK CTR", AirspaceClass.C, 0, 8500, 51.148056, -0.190278, 20) }));
+        try
+        {
+            var s = new VfrScene("EGKK", (Frequency.ApproachDeparture, new[] { typeof(VFR_ApproachRequestJoinListener) }));
+            s.Airport.areaCode = "YM";
+            foreach (float nm in new[] { 6f, 11, 13, 15 })
+            {
+                var t = s.Traffic();
+                s.Place(t, nm, 77, 2000, 257);
+                t.WorldPosition.SetWorldCoordToPosition(t.transform.position);
+                s.Airport.airportInstance.RunwayController.TryAddAircraftToApproaching("26L", t);
+            }
+            s.Fly(8, 77, 2000, 257);
+            (s.Player.FlightPlan.squawkCode, s.Data.PlayerData.transponderValue, s.Data.PlayerData.transponderOn) = ("4521", "4521", true);
+            s.Tune("126.825");
+            s.Say("Gatwick Director, GABCD, inbound");
+            s.Hear("expect runway 26L, number 2,");
+        }
+        finally { index.SetValue(null, worldIndex); }
+    }
 }
 
 // The scene a VFR flow needs: shared assets, the player aircraft, a frequency manager whose controller prefabs carry the listeners,

@@ -1136,7 +1136,7 @@ namespace AICommunicationSystem.VFR
             {
                 if (other == null || other == aircraft) continue;
                 // Counts every other aircraft approaching the runway, including those farther out
-                // than this one; only the fallback sequence number uses this count.
+                // than this one; the sequence number uses inTrail instead.
                 arrivedAhead++;
 
                 float otherNm = TransformUtilities.WorldCoordDistanceMilesFloat(
@@ -1183,10 +1183,9 @@ namespace AICommunicationSystem.VFR
             }
             else
             {
-                // Fallback when the lead is under minArrivalSlotNm away. The number here counts
-                // all other approaching aircraft, not just those ahead, so it can be higher than
-                // inTrail + 1.
-                int seqn = arrivedAhead + 1;
+                // Fallback when the lead is under minArrivalSlotNm away: the same number as above,
+                // counting only the aircraft ahead.
+                int seqn = inTrail + 1;
                 seqText = string.Format(", number {0}", seqn);
                 seqSpeak = ", number " + StringUtilities.NumberToWords(seqn);
             }
