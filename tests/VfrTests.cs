@@ -148,6 +148,21 @@ public class VfrTests
         }
         finally { index.SetValue(null, worldIndex); }
     }
+
+    // J18: a pilot who names the runway he wants in a runway change request is given it, not asked which one he prefers.
+    [Fact]
+    public void RunwayChangeRequestGivesTheRunwayNamed()
+    {
+        var s = new VfrScene("EGKK", (Frequency.Tower, new[] { typeof(VFR_RunwayChangeRequestListener) }));
+        var f = s.Player.AircraftStateFlags;
+        s.Airport.runways.ForEach(r => r.isActiveArrival = true);   // both in use, as at a field of several runways
+        (f.hasVFRClearance, f.lookingForVFRCircuits, f.assignedRunway) = (true, true, "26L");
+        s.Fly(2, 168, 1200, 78);
+        s.Tune("124.225");
+        s.Say("Gatwick Tower, GABCD, request runway 08R");
+        s.Hear("approved, runway 08R");
+        Assert.DoesNotContain(s.Radio.Lines, l => l.Contains("preferred runway"));
+    }
 }
 
 // The scene a VFR flow needs: shared assets, the player aircraft, a frequency manager whose controller prefabs carry the listeners,

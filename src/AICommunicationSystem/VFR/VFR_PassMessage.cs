@@ -157,8 +157,8 @@ namespace AICommunicationSystem.VFR
                     {
                         continue;
                     }
-                    // Naming a runway here matches this expander rather than a choice, so a spoken
-                    // runway opens the sub-menu, and the request sent has no runway stored.
+                    // Naming a runway here matches this expander (the choices are listed only once
+                    // the sub-menu is open), so ReturnRequest stores the runway named.
                     evaluatorText.keywords.Add(new ParseKeyword("request " + runway.runwayIdentifier, KeywordParseRule.RunwayExact, "", ""));
                     evaluatorText.keywords.Add(new ParseKeyword("request runway " + runway.runwayIdentifier, KeywordParseRule.RunwayExact, "", ""));
                 }
@@ -173,11 +173,13 @@ namespace AICommunicationSystem.VFR
         }
 
         /// <summary>
-        /// Opening the sub-menu still returns a request, even though requestedRunwayChange is only
-        /// set by a chosen runway.
+        /// A spoken request is sent at once, with the runway it names stored (null when it names
+        /// none, so the controller asks for one).
         /// </summary>
         public override AtcRequestBase ReturnRequest()
         {
+            string namedRunway = IFR.RequestRunwayChangeEvaluatorScript.MatchRunwayFromTranscription(aircraft, commonData.SpeechTranscription.Transcription, commonData.SpeechTranscription.Words, commonData);
+            aircraft.AircraftStateFlags.requestedRunwayChange = string.IsNullOrEmpty(namedRunway) ? null : namedRunway;
             return new VFR_RunwayChangeRequest(aircraft);
         }
     }
