@@ -171,18 +171,18 @@ public class AirportLoader : MonoBehaviour
 
     private IEnumerator LoadTrafficAirportAsync(string icao, string faa, bool dynamicTier = false)
     {
-        // Takes a budget slot before waiting. Every exit below must give it back with a decrement,
-        // or the budget shrinks for good; the slot is released on the missing-file, locked-file,
-        // unreadable, already-loaded, no-runway and success paths.
-        airportLoadRequestCount++;
-
         // Holds the coroutine here until the number of in-progress traffic loads drops below
-        // maxAirportLoadRequests (50). This coroutine has already counted itself, so its own slot
-        // counts toward the limit.
+        // maxAirportLoadRequests (50). A waiting coroutine has not counted itself yet, so waiting
+        // loads do not count toward the limit.
         while (airportLoadRequestCount >= maxAirportLoadRequests)
         {
             yield return null;
         }
+
+        // Takes a budget slot once it is free. Every exit below must give it back with a decrement,
+        // or the budget shrinks for good; the slot is released on the missing-file, locked-file,
+        // unreadable, already-loaded, no-runway and success paths.
+        airportLoadRequestCount++;
 
         AirportDataExtractorSim extractorSim = new AirportDataExtractorSim();
 
@@ -207,16 +207,15 @@ public class AirportLoader : MonoBehaviour
         float fileWaitStart = Time.time;
         while (!File.Exists(icaoFilePath.ToString()))
         {
-            // Only dynamic loads give up after 30 s. Other traffic loads keep polling until the
-            // file appears.
-            if (dynamicTier && Time.time - fileWaitStart > 30f)
+            // Every traffic load, dynamic or not, gives up after 30 s.
+            if (Time.time - fileWaitStart > 30f)
             {
                 // The sim never wrote the facility file. The load slot taken above must
                 // go back - otherwise the 50-slot budget drains for the whole session -
                 // and the request mark must be released so a later request can retry.
                 airportLoadRequestCount--;
                 airportLoadRequests.Remove(icao);
-                EventLogger.Log("[AirportLoad] " + icao + " traffic facility file never arrived - releasing dynamic load for a later retry", true);
+                EventLogger.Log("[AirportLoad] " + icao + " traffic facility file never arrived - releasing load for a later retry", true);
                 yield break;
             }
             yield return null;

@@ -887,7 +887,9 @@ public class MsfsFlightPlanImporter : MonoBehaviour
 
     /// <summary>
     /// Waits until the airport is loaded and flagged as the player's airport, with elapsed-time
-    /// progress lines in the event log.
+    /// progress lines in the event log. Fails (airportLoadWaitFailed) once the loader holds no load
+    /// of it on two checks in a row: a request queued behind another load of the icao takes the
+    /// load mark within a frame of that load releasing it.
     /// </summary>
     private IEnumerator WaitForPlayerAirport(string icao)
     {
@@ -895,12 +897,20 @@ public class MsfsFlightPlanImporter : MonoBehaviour
 
         float startTime = Time.realtimeSinceStartup;
         float nextProgressLog = startTime + airportLoadProgressFirstLogSeconds;
+        int checksWithoutLoad = 0;
 
         while (true)
         {
             Airport airport = commonData.AirportData.ReturnAirportByIcao(icao);
             if (airport != null && airport.isPlayerAirport)
             {
+                yield break;
+            }
+
+            checksWithoutLoad = AirportLoader.Main?.IsLoadInFlight(icao) == true ? 0 : checksWithoutLoad + 1;
+            if (checksWithoutLoad > 1)
+            {
+                airportLoadWaitFailed = true;
                 yield break;
             }
 

@@ -992,8 +992,10 @@ public class SimbriefDownloader : MonoBehaviour
 
     /// <summary>
     /// Suspends until the airport is loaded and flagged as a player airport. It has no timeout; it
-    /// only logs progress, first after 120 s and then every 60 s. Real time is used, so the spans
-    /// are unaffected by timeScale.
+    /// logs progress, first after 120 s and then every 60 s, and fails (airportLoadWaitFailed) once
+    /// the loader holds no load of it on two checks in a row (a request queued behind another load
+    /// of the icao takes the load mark within a frame of that load releasing it). Real time is
+    /// used, so the spans are unaffected by timeScale.
     /// </summary>
     private IEnumerator WaitForPlayerAirport(string icao)
     {
@@ -1004,12 +1006,20 @@ public class SimbriefDownloader : MonoBehaviour
 
         float startTime = Time.realtimeSinceStartup;
         float nextProgressLog = startTime + airportLoadProgressFirstLogSeconds;
+        int checksWithoutLoad = 0;
 
         while (true)
         {
             if (IsAlreadyPlayerAirport(icao))
             {
                 break;
+            }
+
+            checksWithoutLoad = AirportLoader.Main?.IsLoadInFlight(icao) == true ? 0 : checksWithoutLoad + 1;
+            if (checksWithoutLoad > 1)
+            {
+                airportLoadWaitFailed = true;
+                yield break;
             }
 
             if (Time.realtimeSinceStartup >= nextProgressLog)

@@ -61,6 +61,7 @@ public class PlanFileFlight : ProgramFlight
     }
 }
 
+[TestCaseOrderer("InOrder", "Tests")]
 public class PlanFileTests : IClassFixture<PlanFileFlight>
 {
     readonly PlanFileFlight flight;
@@ -71,6 +72,32 @@ public class PlanFileTests : IClassFixture<PlanFileFlight>
     {
         var plan = flight.Player.FlightPlan;
         Assert.Equal(("EGKK", "EGJJ", "VFR"), (plan.planDepartureIcao, plan.planDestinationIcao, plan.planFlightRules));
+    }
+
+    // Imported again, from a plan whose departure airport has no data (neither in the simulator nor in the world database): the
+    // import stops with the error that the airport could not be loaded.
+    [Fact]
+    public void A_plan_file_from_an_airport_without_data_is_refused()
+    {
+        string pln = Path.Combine(Path.GetTempPath(), "no-airport.pln");
+        File.WriteAllText(pln, File.ReadAllText(AppContext.BaseDirectory + "../../../../tests/data/vfr-egkk-egjj.pln").Replace("EGKK", "ZZZZ"));
+        ((StringValue)Wire.Get(flight.Main, "flightPlanPath")).SetValue(pln);
+        flight.Part<UI.SimbriefDownloadPanel>().OnImportFromMsfsButton();
+        var error = (Michsky.MUIP.ModalWindowManager)Wire.Get(flight.Part<UI.MainInterfaceErrorHandler>(), "fatalErrorModal");
+        flight.Check(flight.Until(() => error.isOn && error.windowDescription.text.StartsWith("Airport ZZZZ could not be loaded."), 90));
+    }
+
+    // The same from the planning service (the menu the error left the player on): its plan from that airport is refused likewise.
+    [Fact]
+    public void A_downloaded_plan_from_an_airport_without_data_is_refused()
+    {
+        string plans = Services.Program.DataPath + "/flightplans/";
+        File.WriteAllText(plans + "700099.json", File.ReadAllText(plans + "700001.json").Replace("EGKK", "ZZZZ"));
+        var error = (Michsky.MUIP.ModalWindowManager)Wire.Get(flight.Part<UI.MainInterfaceErrorHandler>(), "fatalErrorModal");
+        error.Close();
+        flight.Data.SimbriefId.SetValue("700099");
+        flight.Part<UI.SimbriefDownloadPanel>().OnDownloadSimbriefButton();
+        flight.Check(flight.Until(() => error.isOn && error.windowDescription.text.StartsWith("Airport ZZZZ could not be loaded."), 90));
     }
 }
 

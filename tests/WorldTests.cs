@@ -184,6 +184,29 @@ public class WorldRules
         return airport;
     }
 
+    // J7: a traffic load of an airport whose facility file never comes gives up after 30 s and frees the airport's load mark.
+    [Fact]
+    public void TrafficLoad_WithoutFacilityFile_GivesUp()
+    {
+        NewScene();
+        AirportLoader();
+        Asset<LoadAirportEvent>("onLoadAirport").Invoke("ZZZZ", false, "", true);
+        TestScene.Frames(50 * 31);
+        Assert.False(global::AirportLoader.Main.IsLoadInFlight("ZZZZ"));
+    }
+
+    // J7: a hundred traffic loads asked for at once all run, 50 at a time (each gives up after 30 s: no facility files here).
+    [Fact]
+    public void TrafficLoads_AskedForAtOnce_AllRun()
+    {
+        NewScene();
+        AirportLoader();
+        string[] icaos = Enumerable.Range(0, 100).Select(i => "Z" + i.ToString("000")).ToArray();
+        foreach (string icao in icaos) Asset<LoadAirportEvent>("onLoadAirport").Invoke(icao, false, "", true);
+        TestScene.Frames(50 * 62);
+        Assert.DoesNotContain(icaos, global::AirportLoader.Main.IsLoadInFlight);
+    }
+
     [Fact]
     public void J9_NewMetar_AdvancesAtisLetter_AndRunways()
     {
