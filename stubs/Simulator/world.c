@@ -338,11 +338,21 @@ void sim_check_settings(void)
 
 /* ---- time ---------------------------------------------------------------------------------- */
 
+/* The airspeed is indicated; the aircraft moves through the air at true airspeed, which grows as
+ * the air thins with altitude (standard-atmosphere density ratio). */
+static double true_airspeed_kt(const player_world_t *p)
+{
+    double alt = p->alt_ft > 0 ? p->alt_ft : 0;
+    double sigma = alt <= 36089 ? pow(1 - 6.875e-6 * alt, 4.2559) : pow(0.7519, 4.2559) * exp(-(alt - 36089) / 20806);
+    return p->airspeed_kt / sqrt(sigma);
+}
+
 static double ground_speed_kt(double *track_out)
 {
     player_world_t *p = &g_sim.p;
     double h = p->heading * DEG2RAD;
-    double vx = p->airspeed_kt * sin(h), vy = p->airspeed_kt * cos(h);
+    double tas = true_airspeed_kt(p);
+    double vx = tas * sin(h), vy = tas * cos(h);
     if (!p->on_ground) {
         /* Wind blows from wind_dir. */
         double w = p->wind_dir * DEG2RAD;
